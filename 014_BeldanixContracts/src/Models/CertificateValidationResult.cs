@@ -1,0 +1,17 @@
+namespace Beldanix.Contracts.Models
+{
+#region Enums
+
+/// <summary>
+/// Outcome of checking a certificate file; AlmostExpired still means the certificate is usable.
+/// </summary>
+public enum CertificateValidationResult
+{
+    Valid,
+    Expired,
+    PrivateKeyMissing,
+    AlmostExpired
+}
+
+#endregion
+}

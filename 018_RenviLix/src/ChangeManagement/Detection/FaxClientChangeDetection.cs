@@ -1,0 +1,86 @@
+using SWConfigDataLib.Datamanager;
+using RenviLix.ChangeManagement.Logging;
+using RenviLix.Transport;
+
+// ReSharper disable once CheckNamespace
+namespace RenviLix.ChangeManagement.Detection
+{
+    /// <summary>
+    /// Holds the fax client configuration snapshot and logs edits against it.
+    /// </summary>
+    public class FaxClientChangeDetection
+    {
+        private TFaxClientLocalConfig faxClientConfig;
+        private FaxServerChangeLog changeLog;
+
+
+        public FaxClientChangeDetection(DataSetFaxServer ds, FaxServerChangeLog changeLog)
+        {
+            this.changeLog = changeLog;
+
+            // With several rows only the last one is kept as the snapshot; with none the snapshot
+            // stays null.
+            foreach (DataSetFaxServer.FaxClientLocalConfigRow faxClientRow in ds.FaxClientLocalConfig)
+            {
+                faxClientConfig = getConfig(faxClientRow);
+            }
+        }
+
+        public FaxClientChangeDetection(DataSetFaxServer.FaxClientLocalConfigRow row, FaxServerChangeLog changeLog)
+        {
+            this.changeLog = changeLog;
+            faxClientConfig = getConfig(row);
+
+        }
+
+        public void DetectChanges(DataSetFaxServer.FaxClientLocalConfigRow row)
+        {
+            changedFaxClientConfig(faxClientConfig, row);
+        }
+
+        /// <summary>
+        /// Every row is compared against the same single snapshot, which is updated after each
+        /// comparison.
+        /// </summary>
+        public void DetectChanges(DataSetFaxServer ds)
+        {
+            // Check for changes to items in the originals.
+            foreach (DataSetFaxServer.FaxClientLocalConfigRow faxClientRow in ds.FaxClientLocalConfig)
+            {
+                DetectChanges(faxClientRow);
+            }
+        }
+
+
+        internal static TFaxClientLocalConfig getConfig(DataSetFaxServer.FaxClientLocalConfigRow row)
+        {
+            var tConfig = new TFaxClientLocalConfig();
+            applyEntry(tConfig, row);
+            return tConfig;
+        }
+
+        private static void applyEntry(TFaxClientLocalConfig config, DataSetFaxServer.FaxClientLocalConfigRow row)
+        {
+            Helper.ApplyPropertyValues(config, row);
+        }
+
+        internal bool changedFaxClientConfig(TFaxClientLocalConfig config, DataSetFaxServer.FaxClientLocalConfigRow row)
+        {
+            var tracker = new ChangeTracker(false);
+
+            // Clears state left from a previous entry before setting the ID and name for this one.
+            changeLog.ClearCurrent();
+            changeLog.CurrentID = config.UserID;
+            changeLog.CurrentName = ObjectNames.GetUserName(config.UserID);
+            config.Log = changeLog;
+
+            config.PropertyChanged += tracker.PropertyChangedEventHandler;
+            applyEntry(config, row);
+            config.PropertyChanged -= tracker.PropertyChangedEventHandler;
+
+            config.StopLog();
+
+            return tracker.HasBeenChanged;
+        }
+    }
+}

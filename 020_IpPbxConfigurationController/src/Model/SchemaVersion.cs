@@ -1,0 +1,6 @@
+namespace IpPbx.Configuration.Controller.Model
+{
+    public partial class SchemaVersion
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace IpPbx.Configuration.Controller.Model
+{
+	/// <summary>
+	/// None (0) means no site connection.
+	/// </summary>
+	public enum TrunkSiteConnectionType
+	{
+		None = 0,
+		Tight = 1,
+		Loose = 2
+	};
+}
