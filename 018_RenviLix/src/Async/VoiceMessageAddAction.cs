@@ -6,7 +6,7 @@ using IpPbx.Configuration.Controller.Model;
 using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Model.Info;
 using IpPbx.Configuration.Model.Parameters;
-using LanvaNex.Datamanager;
+using SWConfigDataLib.Datamanager;
 using RenviLix.ChangeManagement;
 using RenviLix.Server.Messages;
 using RenviLix.Server.VoiceTranscriptions;

@@ -4,7 +4,7 @@ using IpPbx.Configuration.Controller;
 using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Model.Info;
-using LanvaNex.Datamanager;
+using SWConfigDataLib.Datamanager;
 using RenviLix.ChangeManagement;
 using RenviLix.Server.Messages;
 

@@ -5,7 +5,7 @@ using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Model.Info;
 using IpPbx.Configuration.Model.Parameters;
-using LanvaNex.Datamanager;
+using SWConfigDataLib.Datamanager;
 using RenviLix.ChangeManagement;
 using RenviLix.Server.Messages;
 using RenviLix.Server.VoiceTranscriptions;

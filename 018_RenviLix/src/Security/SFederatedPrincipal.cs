@@ -13,15 +13,15 @@ namespace RenviLix.Security
 	using IpPbx.Configuration.Controller.Model;
 	using IpPbx.Configuration.Model.Entities;
 	using IpPbx.Utility;
-	using SelneRioLib.Datamanager;
-	using SelneRioSharedLib.Config;
-	using SelneRioSharedLib.Exceptions;
+	using SWConfigDataLib.Datamanager;
+	using SWConfigDataSharedLib.Config;
+	using SWConfigDataSharedLib.Exceptions;
 	using RenviLix.CallFlowFileServices;
 	using RenviLix.Extensions;
 	using RenviLix.Security.OpenIdConnect;
 	using RenviLix.Server;
 	using RenviLix.Server.UserSync;
-	using static SelneRioLib.Datamanager.DataSetSecurity;
+	using static SWConfigDataLib.Datamanager.DataSetSecurity;
 
 	/// <summary>
 	/// The federated principal. This class wraps a claims principal created by WIF based on an incoming token.

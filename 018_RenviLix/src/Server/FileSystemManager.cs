@@ -1,5 +1,5 @@
-using SelneRioLib.Datamanager;
-using SelneRioSharedLib.Tracing;
+using SWConfigDataLib.Datamanager;
+using SWConfigDataSharedLib.Tracing;
 using RenviLix.Server.FileDataLocations;
 using IpPbx.Configuration.Controller.FileAdapter;
 using IpPbx.Configuration.Controller.Adapter;

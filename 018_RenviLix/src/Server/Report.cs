@@ -16,12 +16,12 @@ using System.Security.Cryptography.Xml;
 using System.IO.Compression;
 using System.Diagnostics;
 
-using LanvaNex.Datamanager;
-using TorroTia.Tracing;
-using TorroTia.Config;
-using TorroTia.Globalization;
+using SWConfigDataLib.Datamanager;
+using SWConfigDataSharedLib.Tracing;
+using SWConfigDataSharedLib.Config;
+using SWConfigDataSharedLib.Globalization;
 using IpPbx.Configuration.Controller;
-using TorroTia.Security;
+using SWConfigDataSharedLib.Security;
 
 namespace RenviLix.Server
 {

@@ -4,19 +4,19 @@ using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.ServiceModel.Dispatcher;
-using SelneRioLib.Datamanager;
-using SelneRioLib.Factories;
-using SelneRioSharedLib;
-using SelneRioSharedLib.Config;
-using SelneRioSharedLib.Exceptions;
-using SelneRioSharedLib.Tracing;
+using SWConfigDataLib.Datamanager;
+using SWConfigDataLib.Factories;
+using SWConfigDataSharedLib;
+using SWConfigDataSharedLib.Config;
+using SWConfigDataSharedLib.Exceptions;
+using SWConfigDataSharedLib.Tracing;
 using RenviLix.ChangeManagement.Detection.WebServices;
 using RenviLix.Security;
 using RenviLix.Transport;
 using RenviLix.Transport.AccessProfiles;
 using RenviLix.WebServices.WCFUtils;
 using RenviLix.WebServices.Interfaces;
-using SelneRioSharedLib.Transport;
+using SWConfigDataSharedLib.Transport;
 using IpPbxCDSSharedServiceLib.Services.WCFUtils;
 
 namespace RenviLix.WebServices

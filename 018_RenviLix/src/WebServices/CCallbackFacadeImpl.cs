@@ -1,9 +1,9 @@
 namespace RenviLix.WebServices
 {
-    using SelneRioLib.Datamanager;
-    using SelneRioSharedLib.Config;
-    using SelneRioSharedLib.Exceptions;
-    using SelneRioSharedLib.Tracing;
+    using SWConfigDataLib.Datamanager;
+    using SWConfigDataSharedLib.Config;
+    using SWConfigDataSharedLib.Exceptions;
+    using SWConfigDataSharedLib.Tracing;
     using RenviLix.Announcements.Old;
     using RenviLix.ChangeManagement;
     using RenviLix.ChangeManagement.Interfaces;

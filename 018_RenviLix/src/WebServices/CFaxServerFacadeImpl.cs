@@ -5,16 +5,16 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.Data;
 
-using SelneRioSharedLib.Tracing;
-using SelneRioSharedLib.Exceptions;
-using SelneRioLib.Datamanager;
+using SWConfigDataSharedLib.Tracing;
+using SWConfigDataSharedLib.Exceptions;
+using SWConfigDataLib.Datamanager;
 using RenviLix.Security;
 using RenviLix.WebServices.Interfaces;
 using RenviLix.WebServices.WCFUtils;
 using RenviLix.Server;
 using RenviLix.Transport;
 using RenviLix.Transport.FaxServer;
-using SelneRioSharedLib.Config;
+using SWConfigDataSharedLib.Config;
 using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Model.Info;
 using IpPbxCDSSharedServiceLib.Services.WCFUtils;
@@ -399,10 +399,10 @@ namespace RenviLix.WebServices
         // try also to interprete it as a username
         if (dataSetUser.Users.Count == 0)
         {
-          user.fillDataSet(ref dataSetUser, new SelneRioLib.Factories.OrderBy[0], false, false,
+          user.fillDataSet(ref dataSetUser, new SWConfigDataLib.Factories.OrderBy[0], false, false,
             (DMUser.SubtableNames.FaxForwarding), 0, numberOrName, string.Empty,
-            string.Empty, SelneRioLib.Factories.SBoolean.NullBoolean, 
-            SelneRioLib.Factories.SBoolean.NullBoolean);
+            string.Empty, SWConfigDataLib.Factories.SBoolean.NullBoolean, 
+            SWConfigDataLib.Factories.SBoolean.NullBoolean);
         }
         if (dataSetUser.Users.Rows.Count == 1)
         {

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
-using SelneRioSharedLib.Config;
-using SelneRioSharedLib.Exceptions;
-using SelneRioSharedLib.Tracing;
-using SelneRioLib.Datamanager;
+using SWConfigDataSharedLib.Config;
+using SWConfigDataSharedLib.Exceptions;
+using SWConfigDataSharedLib.Tracing;
+using SWConfigDataLib.Datamanager;
 using RenviLix.ChangeManagement.Logging;
 using RenviLix.Server;
 using RenviLix.Security;

@@ -3,15 +3,15 @@ using System.Collections.Generic;
 using System.Data;
 using System.ServiceModel;
 using System.Diagnostics;
-using SelneRioSharedLib.Exceptions;
+using SWConfigDataSharedLib.Exceptions;
 using RenviLix.Transport;
-using SelneRioLib.Datamanager;
+using SWConfigDataLib.Datamanager;
 using RenviLix.Server;
-using SelneRioSharedLib.Tracing;
+using SWConfigDataSharedLib.Tracing;
 using RenviLix.AuthenticationWebServices;
 using RenviLix.Server.PresMgrManager;
 using RenviLix.ChangeManagement;
-using SelneRioLib.File;
+using SWConfigDataLib.File;
 using RenviLix.Static;
 using RenviLix.Security;
 using RenviLix.Server.SyncManager;
@@ -22,7 +22,7 @@ using IpPbx.Model.Info;
 using System.Text;
 using RenviLix.ChangeManagement.Detection;
 using IpPbx.Configuration.Controller.ToasterProcessor;
-using SelneRioSharedLib.Config;
+using SWConfigDataSharedLib.Config;
 
 namespace RenviLix.WebServices
 {
@@ -258,7 +258,7 @@ namespace RenviLix.WebServices
 
 				var ds = new DataSet();
 
-				new SelneRioLib.Datamanager.DMUserView().fillDataSetWithUserInternals(ds);
+				new SWConfigDataLib.Datamanager.DMUserView().fillDataSetWithUserInternals(ds);
 
 				var user = new List<TPresenceContext>(ds.Tables[0].Rows.Count);
 

@@ -7,10 +7,10 @@ namespace RenviLix.WebServices
     using IpPbx.Configuration.Model.Info;
     using IpPbx.Configuration.Model.Util;
     using IpPbx.Utility;
-    using SelneRioLib.Datamanager;
-    using SelneRioLib.Factories;
-    using SelneRioSharedLib.Config;
-    using SelneRioSharedLib.Exceptions;
+    using SWConfigDataLib.Datamanager;
+    using SWConfigDataLib.Factories;
+    using SWConfigDataSharedLib.Config;
+    using SWConfigDataSharedLib.Exceptions;
     using RenviLix.Cache.Manager;
     using RenviLix.ChangeManagement;
     using RenviLix.ChangeManagement.Detection;
@@ -34,7 +34,7 @@ namespace RenviLix.WebServices
     using System.Data;
     using System.Linq;
     using System.ServiceModel;
-    using SelneRioSharedLib.Tracing;
+    using SWConfigDataSharedLib.Tracing;
     using PortBundleType = IpPbx.Configuration.Model.Info.PortBundleType;
     #endregion
 
@@ -634,7 +634,7 @@ namespace RenviLix.WebServices
                 DMPortBundle DM = new DMPortBundle();
                 DataSetPortBundle ds = new DataSetPortBundle();
 
-                var portBundleDataType = (SelneRioLib.Datamanager.PortBundleType)portBundleType;
+                var portBundleDataType = (SWConfigDataLib.Datamanager.PortBundleType)portBundleType;
                 DM.fillDataSetByType(ref ds, TOrderBy.FromTransportOrderByList(orderByList), portBundleDataType, DMPortBundle.embeddedSubTables);
                 var tEnum = new TPortBundleEnum(ds);
 
@@ -972,7 +972,7 @@ namespace RenviLix.WebServices
 
                 SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
 
-                ClassTrace.Trace("GetProviderProfileByPortBundleType", $"PortBundleType: {(SelneRioLib.Datamanager.PortBundleType)type} Returning no removed profiles");
+                ClassTrace.Trace("GetProviderProfileByPortBundleType", $"PortBundleType: {(SWConfigDataLib.Datamanager.PortBundleType)type} Returning no removed profiles");
 
                 var allProviderProfiles = new IpPbx.Configuration.Controller.Adapter.ProfileDataAdapter().GetProviderProfiles((IpPbx.Configuration.Model.Info.PortBundleType)type);
 

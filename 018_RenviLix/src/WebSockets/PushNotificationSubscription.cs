@@ -6,7 +6,7 @@ using System.ServiceModel.Channels;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
-using SelneRioSharedLib.Tracing;
+using SWConfigDataSharedLib.Tracing;
 using RenviLix.Security;
 using RenviLix.RestServices;
 using System.Collections.Generic;
@@ -361,7 +361,7 @@ namespace RenviLix.WebSockets
                 EndTime = DateTime.SpecifyKind(phoneCall.EndTime.GetValueOrDefault(), DateTimeKind.Utc),
                 Type = CallType.Regular,
                 Direction = CallDirection.Incoming,
-                State = GetMobileState((SelneRioLib.Datamanager.SPCState)phoneCall.State),
+                State = GetMobileState((SWConfigDataLib.Datamanager.SPCState)phoneCall.State),
                 CallingName = phoneCall.CallingName,
                 CallingNumber = string.IsNullOrEmpty(phoneCall.CallingNumberCanonical)
                     ? phoneCall.CallingNumber
@@ -382,25 +382,25 @@ namespace RenviLix.WebSockets
         /// <summary>
         /// States not listed below map to Undefined.
         /// </summary>
-        private static CallState GetMobileState(SelneRioLib.Datamanager.SPCState value)
+        private static CallState GetMobileState(SWConfigDataLib.Datamanager.SPCState value)
         {
             switch (value)
             {
-                case SelneRioLib.Datamanager.SPCState.Alerting:
+                case SWConfigDataLib.Datamanager.SPCState.Alerting:
                     return CallState.Unknown;
-                case SelneRioLib.Datamanager.SPCState.Detached:
+                case SWConfigDataLib.Datamanager.SPCState.Detached:
                     return CallState.Unknown;
-                case SelneRioLib.Datamanager.SPCState.Disconnected:
+                case SWConfigDataLib.Datamanager.SPCState.Disconnected:
                     return CallState.Missed;
-                case SelneRioLib.Datamanager.SPCState.Hold:
+                case SWConfigDataLib.Datamanager.SPCState.Hold:
                     return CallState.Unknown;
-                case SelneRioLib.Datamanager.SPCState.Idle:
+                case SWConfigDataLib.Datamanager.SPCState.Idle:
                     return CallState.Initiated;
-                case SelneRioLib.Datamanager.SPCState.Offline:
+                case SWConfigDataLib.Datamanager.SPCState.Offline:
                     return CallState.Trying;
-                case SelneRioLib.Datamanager.SPCState.Ringing:
+                case SWConfigDataLib.Datamanager.SPCState.Ringing:
                     return CallState.Missed;
-                case SelneRioLib.Datamanager.SPCState.Talking:
+                case SWConfigDataLib.Datamanager.SPCState.Talking:
                     return CallState.Missed;
             }
             return CallState.Undefined;

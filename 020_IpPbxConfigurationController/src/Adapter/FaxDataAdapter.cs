@@ -1,6 +1,6 @@
 using System;
 using IpPbx.Configuration.Controller.Common;
-using TorroTia.Tracing;
+using SWConfigDataSharedLib.Tracing;
 using System.Data.SqlClient;
 
 namespace IpPbx.Configuration.Controller.Adapter

@@ -5,7 +5,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using IpPbx.Configuration.Controller.Common;
 using IpPbx.Configuration.Controller.Model;
-using TorroTia.Exceptions;
+using SWConfigDataSharedLib.Exceptions;
 
 namespace IpPbx.Configuration.Controller.Adapter
 {

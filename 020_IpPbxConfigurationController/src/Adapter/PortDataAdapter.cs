@@ -6,7 +6,7 @@ using System.Net;
 using IpPbx.Configuration.Controller.Common;
 using IpPbx.Configuration.Controller.Model;
 using IpPbx.Configuration.Model.Info;
-using TorroTia.Exceptions;
+using SWConfigDataSharedLib.Exceptions;
 using System.Data.Entity;
 
 namespace IpPbx.Configuration.Controller.Adapter

@@ -1,5 +1,5 @@
 using System.ComponentModel.DataAnnotations;
-using SelneRioSharedLib.Enums;
+using SWConfigDataSharedLib.Enums;
 
 namespace IpPbx.Configuration.Controller.Model
 {

@@ -7,7 +7,7 @@ using IpPbx.Configuration.Model;
 using IpPbx.Configuration.Model.Info;
 using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Model.DbManager;
-using LanvaNex;
+using SWConfigDataLib;
 using RenviLix.Server;
 using RenviLix.ChangeManagement.Logging;
 using RenviLix.Server.Messages;
@@ -35,7 +35,7 @@ namespace RenviLix.ChangeManagement.Detection
       public readonly int UserId;
       public readonly int GroupId;
 
-      internal RelationID(LanvaNex.Datamanager.DataSetUser.MembershipRow row)
+      internal RelationID(SWConfigDataLib.Datamanager.DataSetUser.MembershipRow row)
       {
         UserId = row.UserID;
         GroupId = row.GroupID;
@@ -47,7 +47,7 @@ namespace RenviLix.ChangeManagement.Detection
         GroupId = entry.m_GroupID;
       }
 
-      internal RelationID(LanvaNex.Datamanager.DataSetGroups.MembershipRow row)
+      internal RelationID(SWConfigDataLib.Datamanager.DataSetGroups.MembershipRow row)
       {
         UserId = row.UserID;
         GroupId = row.GroupID;
@@ -121,12 +121,12 @@ namespace RenviLix.ChangeManagement.Detection
     /// <param name="ds">User configuration dataset</param>
     /// <param name="tUserEnum">Represent all possible leaf changes to validate the dataset actually contains all users</param>
     public MembershipChangeDetection(
-        LanvaNex.Datamanager.DataSetUser ds,
+        SWConfigDataLib.Datamanager.DataSetUser ds,
         TUserEnum tUserEnum,
         ChangeLog changeLog)
     {
       ChangeLog = changeLog;
-      foreach (LanvaNex.Datamanager.DataSetUser.UsersRow userRow in ds.Users)
+      foreach (SWConfigDataLib.Datamanager.DataSetUser.UsersRow userRow in ds.Users)
       {
         InitUserOriginals(userRow);
       }
@@ -146,7 +146,7 @@ namespace RenviLix.ChangeManagement.Detection
     /// Constructor for detecting changes for one user
     /// </summary>
     public MembershipChangeDetection(
-        LanvaNex.Datamanager.DataSetUser.UsersRow userRow,
+        SWConfigDataLib.Datamanager.DataSetUser.UsersRow userRow,
         TUserEnum.TUserEntry entry,
         ChangeLog changeLog)
     {
@@ -156,12 +156,12 @@ namespace RenviLix.ChangeManagement.Detection
     }
 
     public MembershipChangeDetection(
-        LanvaNex.Datamanager.DataSetGroups ds,
+        SWConfigDataLib.Datamanager.DataSetGroups ds,
         TGroupEnum tGroupEnum,
         ChangeLog changeLog)
     {
       ChangeLog = changeLog;
-      foreach (LanvaNex.Datamanager.DataSetGroups.GroupsRow groupRow in ds.Groups)
+      foreach (SWConfigDataLib.Datamanager.DataSetGroups.GroupsRow groupRow in ds.Groups)
       {
         InitGroupOriginals(groupRow);
       }
@@ -176,7 +176,7 @@ namespace RenviLix.ChangeManagement.Detection
     }
 
     public MembershipChangeDetection(
-        LanvaNex.Datamanager.DataSetGroups.GroupsRow groupRow,
+        SWConfigDataLib.Datamanager.DataSetGroups.GroupsRow groupRow,
         TGroupEnum.TGroupEntry entry,
         ChangeLog changeLog)
     {
@@ -186,7 +186,7 @@ namespace RenviLix.ChangeManagement.Detection
     }
 
     //Call this method after the changes are persisted to detect changes of one user
-    public void DetectChanges(LanvaNex.Datamanager.DataSetUser.UsersRow userRow
+    public void DetectChanges(SWConfigDataLib.Datamanager.DataSetUser.UsersRow userRow
 )
     {
       DetectUserChanges(userRow);
@@ -194,9 +194,9 @@ namespace RenviLix.ChangeManagement.Detection
     }
 
     //Call this method after the changes are persisted to detect changes
-    public void DetectChanges(LanvaNex.Datamanager.DataSetUser ds)
+    public void DetectChanges(SWConfigDataLib.Datamanager.DataSetUser ds)
     {
-      foreach (LanvaNex.Datamanager.DataSetUser.UsersRow userRow in ds.Users)
+      foreach (SWConfigDataLib.Datamanager.DataSetUser.UsersRow userRow in ds.Users)
       {
         DetectUserChanges(userRow);
       }
@@ -204,16 +204,16 @@ namespace RenviLix.ChangeManagement.Detection
     }
 
     //Call this method after the changes are persisted to detect changes
-    public void DetectChanges(LanvaNex.Datamanager.DataSetGroups.GroupsRow groupRow)
+    public void DetectChanges(SWConfigDataLib.Datamanager.DataSetGroups.GroupsRow groupRow)
     {
       DetectGroupChanges(groupRow);
       NotifyGroupChanges();
     }
 
     //Call this method after the changes are persisted to detect changes
-    public void DetectChanges(LanvaNex.Datamanager.DataSetGroups ds)
+    public void DetectChanges(SWConfigDataLib.Datamanager.DataSetGroups ds)
     {
-      foreach (LanvaNex.Datamanager.DataSetGroups.GroupsRow groupRow in ds.Groups)
+      foreach (SWConfigDataLib.Datamanager.DataSetGroups.GroupsRow groupRow in ds.Groups)
       {
         DetectGroupChanges(groupRow);
       }
@@ -234,20 +234,20 @@ namespace RenviLix.ChangeManagement.Detection
       userIdList.Add(userId);
     }
 
-    private void InitUserOriginals(LanvaNex.Datamanager.DataSetUser.UsersRow userRow)
+    private void InitUserOriginals(SWConfigDataLib.Datamanager.DataSetUser.UsersRow userRow)
     {
       ChangeLog.AddUserName(userRow.UserID, userRow.Name);
-      foreach (LanvaNex.Datamanager.DataSetUser.MembershipRow membershipRow in userRow.GetMembershipRows())
+      foreach (SWConfigDataLib.Datamanager.DataSetUser.MembershipRow membershipRow in userRow.GetMembershipRows())
       {
         OriginalsMap.Add(new RelationID(membershipRow), getConfig(membershipRow));
         AddMemberShip(membershipRow.GroupID, membershipRow.UserID);
       }
     }
 
-    private void InitGroupOriginals(LanvaNex.Datamanager.DataSetGroups.GroupsRow groupRow)
+    private void InitGroupOriginals(SWConfigDataLib.Datamanager.DataSetGroups.GroupsRow groupRow)
     {
       ChangeLog.AddGroupName(groupRow.GroupID, groupRow.Name);
-      foreach (LanvaNex.Datamanager.DataSetGroups.MembershipRow membershipRow in groupRow.GetMembershipRows())
+      foreach (SWConfigDataLib.Datamanager.DataSetGroups.MembershipRow membershipRow in groupRow.GetMembershipRows())
       {
         OriginalsMap.Add(new RelationID(membershipRow), getConfig(membershipRow));
         AddMemberShip(membershipRow.GroupID, membershipRow.UserID);
@@ -312,9 +312,9 @@ namespace RenviLix.ChangeManagement.Detection
     /// Only rows that exist after the save are examined. A pair that was dropped without being
     /// listed as deleted in the enums is not detected here.
     /// </summary>
-    private void DetectUserChanges(LanvaNex.Datamanager.DataSetUser.UsersRow userRow)
+    private void DetectUserChanges(SWConfigDataLib.Datamanager.DataSetUser.UsersRow userRow)
     {
-      foreach (LanvaNex.Datamanager.DataSetUser.MembershipRow membershipRow in userRow.GetMembershipRows())
+      foreach (SWConfigDataLib.Datamanager.DataSetUser.MembershipRow membershipRow in userRow.GetMembershipRows())
       {
         RelationID relationID = new(membershipRow);
         TMembership origin;
@@ -332,9 +332,9 @@ namespace RenviLix.ChangeManagement.Detection
       }
     }
 
-    private void DetectGroupChanges(LanvaNex.Datamanager.DataSetGroups.GroupsRow groupRow)
+    private void DetectGroupChanges(SWConfigDataLib.Datamanager.DataSetGroups.GroupsRow groupRow)
     {
-      foreach (LanvaNex.Datamanager.DataSetGroups.MembershipRow membershipRow in groupRow.GetMembershipRows())
+      foreach (SWConfigDataLib.Datamanager.DataSetGroups.MembershipRow membershipRow in groupRow.GetMembershipRows())
       {
         RelationID relationID = new(membershipRow);
         TMembership origin;
@@ -509,7 +509,7 @@ namespace RenviLix.ChangeManagement.Detection
     /// not change the stored original.
     /// </summary>
     internal static TMembership getConfig(
-        LanvaNex.Datamanager.DataSetUser.MembershipRow membershipRow)
+        SWConfigDataLib.Datamanager.DataSetUser.MembershipRow membershipRow)
     {
       var membership = new TMembership();
       applyMembership(membership, membershipRow);
@@ -517,7 +517,7 @@ namespace RenviLix.ChangeManagement.Detection
     }
 
     internal static TMembership getConfig(
-        LanvaNex.Datamanager.DataSetGroups.MembershipRow membershipRow)
+        SWConfigDataLib.Datamanager.DataSetGroups.MembershipRow membershipRow)
     {
       var membership = new TMembership();
       applyMembership(membership, membershipRow);
@@ -525,21 +525,21 @@ namespace RenviLix.ChangeManagement.Detection
     }
     private static void applyMembership(
         TMembership config,
-        LanvaNex.Datamanager.DataSetUser.MembershipRow membershipRow)
+        SWConfigDataLib.Datamanager.DataSetUser.MembershipRow membershipRow)
     {
       Helper.ApplyPropertyValues(config, membershipRow);
     }
 
     private static void applyMembership(
         TMembership config,
-        LanvaNex.Datamanager.DataSetGroups.MembershipRow membershipRow)
+        SWConfigDataLib.Datamanager.DataSetGroups.MembershipRow membershipRow)
     {
       Helper.ApplyPropertyValues(config, membershipRow);
     }
 
     internal bool changedMembershipConfig(
         TMembership config,
-        LanvaNex.Datamanager.DataSetUser.MembershipRow membershipRow)
+        SWConfigDataLib.Datamanager.DataSetUser.MembershipRow membershipRow)
     {
       // The new row values are written onto the original object itself, so after this call the
       // original holds the saved values. That is why the changed lists below hold origin and still
@@ -559,7 +559,7 @@ namespace RenviLix.ChangeManagement.Detection
 
     internal bool changedMembershipConfig(
         TMembership config,
-        LanvaNex.Datamanager.DataSetGroups.MembershipRow membershipRow)
+        SWConfigDataLib.Datamanager.DataSetGroups.MembershipRow membershipRow)
     {
       ChangeTracker tracker = new(false);
       config.Log = ChangeLog;

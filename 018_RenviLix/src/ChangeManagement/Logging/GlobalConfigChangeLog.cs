@@ -3,7 +3,7 @@ namespace RenviLix.ChangeManagement.Logging
 	using System;
 	using System.Collections.Generic;
 	using System.Data;
-    using SelneRioLib.Datamanager;
+    using SWConfigDataLib.Datamanager;
 
     /// <summary>
     /// Turns raw codes in global configuration changes into readable text before they are written.
@@ -18,7 +18,7 @@ namespace RenviLix.ChangeManagement.Logging
             if (this.callProfiles == null)
             {
                 this.callProfiles = new Dictionary<int, string>(20);
-                DataSet dataSet = new DMUser().getValueLists(SelneRioLib.Datamanager.DMUser.ValueLists.Charge_Components);
+                DataSet dataSet = new DMUser().getValueLists(SWConfigDataLib.Datamanager.DMUser.ValueLists.Charge_Components);
                 foreach (DataRow row in dataSet.Tables[0].Rows)
                 {
                     // Column 0 must be an int id and column 1 a string name, otherwise the casts
@@ -39,12 +39,12 @@ namespace RenviLix.ChangeManagement.Logging
                     // turned into a string, or null, is left as it is.
                     if (change.OldValue != null && change.OldValue is int)
                     {
-                        change.OldValue = ((SelneRioLib.Datamanager.DefaultAppMode)(int)change.OldValue).ToString();
+                        change.OldValue = ((SWConfigDataLib.Datamanager.DefaultAppMode)(int)change.OldValue).ToString();
                     }
 
                     if (change.NewValue != null && change.NewValue is int)
                     {
-                        change.NewValue = ((SelneRioLib.Datamanager.DefaultAppMode)(int)change.NewValue).ToString();
+                        change.NewValue = ((SWConfigDataLib.Datamanager.DefaultAppMode)(int)change.NewValue).ToString();
                     }
                     break;
                 case Change.ForeignKeyType.CallProfile:

@@ -1,7 +1,7 @@
 namespace RenviLix.ChangeManagement.Logging
 {
     using IpPbx.Configuration.Model.Info;
-    using SelneRioLib.Datamanager;
+    using SWConfigDataLib.Datamanager;
 
     /// <summary>
     /// Thread-safe logger for group config changes.

@@ -1,8 +1,8 @@
 namespace RenviLix.ChangeManagement.Logging
 {
     using IpPbx.Configuration.Model.Info;
-    using SelneRioLib.Datamanager;
-    using SelneRioSharedLib.Tracing;
+    using SWConfigDataLib.Datamanager;
+    using SWConfigDataSharedLib.Tracing;
     using System;
     using System.Collections.Generic;
 
@@ -25,7 +25,7 @@ namespace RenviLix.ChangeManagement.Logging
         /// conferenceUsers is a reference to the table that holds info about conferences, rooms that
         /// pseudo-DB would return on query. Script processing will add and delete from this structure.
         /// </summary>
-        protected Dictionary<int, SelneRioLib.Datamanager.ChangeLog.ConferenceUser> conferenceUsers;
+        protected Dictionary<int, SWConfigDataLib.Datamanager.ChangeLog.ConferenceUser> conferenceUsers;
 
         /// <summary>
         /// Create an internal number enum change log.
@@ -41,7 +41,7 @@ namespace RenviLix.ChangeManagement.Logging
             catch (Exception ex)
             {
                 // Create empty dictionary
-                conferenceUsers = new Dictionary<int, SelneRioLib.Datamanager.ChangeLog.ConferenceUser>(0);
+                conferenceUsers = new Dictionary<int, SWConfigDataLib.Datamanager.ChangeLog.ConferenceUser>(0);
 				ClassTrace.TraceException(ex, true);
             }
         }

@@ -3,7 +3,7 @@ namespace RenviLix.ChangeManagement.Logging
 	using System.Collections.Generic;
 	using System.Diagnostics;
 	using IpPbx.Configuration.Controller.Model;
-	using SelneRioLib.Datamanager;
+	using SWConfigDataLib.Datamanager;
 	using IpPbx.Configuration.Model.Info;
 
 	/// <summary>

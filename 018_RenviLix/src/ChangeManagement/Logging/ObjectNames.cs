@@ -4,8 +4,8 @@ namespace RenviLix.ChangeManagement.Logging
 	using IpPbxCDSSharedServiceLib.CommonModules;
 	using System;
 	using System.Collections.Concurrent;
-	using SelneRioLib.Datamanager;
-	using SelneRioSharedLib.Tracing;
+	using SWConfigDataLib.Datamanager;
+	using SWConfigDataSharedLib.Tracing;
 	using RenviLix.Server.SyncManager;
 
     /// <summary>

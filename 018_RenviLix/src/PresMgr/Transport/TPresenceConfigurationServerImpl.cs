@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using CommonCDSTypes = IpPbxCDSSharedServiceLib.CDS.CommonModules.CommonCDSTypes;
 using DataContracts = IpPbxCDSSharedServiceLib.CDS.DataContracts;
-using SelneRioLib.Datamanager;
+using SWConfigDataLib.Datamanager;
 using IpPbxCDSSharedServiceLib.CDS.DataContracts;
 using IpPbxCDSSharedServiceLib.CommonModules;
 using IpPbxCDSSharedServiceLib.PresMgr.Contracts;
 using RenviLix.PresMgr.Transport;
-using SelneRioLib.DBAccess;
-using SelneRioSharedLib.Tracing;
+using SWConfigDataLib.DBAccess;
+using SWConfigDataSharedLib.Tracing;
 using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Controller.Model;
 using IpPbx.Configuration.Model.Entities;
@@ -35,8 +35,8 @@ namespace RenviLix.PresMgr.Transport
             SignalRelationsUsersAndGroups
         };
 
-        private static SelneRioSharedLib.Tracing.STraceInfo ClassTrace = new SelneRioSharedLib.Tracing.STraceInfo(
-            SelneRioSharedLib.Tracing.TraceModules.TM_PresenceMgr, (typeof(TPresenceConfigurationServerImpl)));
+        private static SWConfigDataSharedLib.Tracing.STraceInfo ClassTrace = new SWConfigDataSharedLib.Tracing.STraceInfo(
+            SWConfigDataSharedLib.Tracing.TraceModules.TM_PresenceMgr, (typeof(TPresenceConfigurationServerImpl)));
 
         public TPresenceConfigurationServerImpl() : this(PresenceConfigurationType.Full) { }
 
@@ -148,9 +148,9 @@ namespace RenviLix.PresMgr.Transport
             }
 
             // create disabled ports list
-            SelneRioLib.Datamanager.DMPortManager portManager = new SelneRioLib.Datamanager.DMPortManager();
-            SelneRioLib.Datamanager.DataSetPortManager portDataSet = new SelneRioLib.Datamanager.DataSetPortManager();
-            portManager.fillDataSetWithPorts(ref portDataSet, SelneRioLib.Datamanager.PortBundleType.PBT_SyncClient);
+            SWConfigDataLib.Datamanager.DMPortManager portManager = new SWConfigDataLib.Datamanager.DMPortManager();
+            SWConfigDataLib.Datamanager.DataSetPortManager portDataSet = new SWConfigDataLib.Datamanager.DataSetPortManager();
+            portManager.fillDataSetWithPorts(ref portDataSet, SWConfigDataLib.Datamanager.PortBundleType.PBT_SyncClient);
             // Routings through sync ports that are disabled in the port configuration are left out
             // of the snapshot.
             List<int> disabledPortIds = new List<int>(portDataSet.Port.Count);
@@ -509,8 +509,8 @@ namespace RenviLix.PresMgr.Transport
             DataContracts.LoginDeviceType srvLoginDeviceType =
                 (DataContracts.LoginDeviceType)(DataContracts.LoginDeviceType.IMAGK_PC_LOGIN | DataContracts.LoginDeviceType.LOGIN_IPPHONE | DataContracts.LoginDeviceType.LOGIN_SYNCHPHONE);
 
-            SelneRioLib.Datamanager.DMGlobalConfig globalConfigManager = new SelneRioLib.Datamanager.DMGlobalConfig();
-            SelneRioLib.Datamanager.DataSetGlobalConfig globalConfigDataSet = new SelneRioLib.Datamanager.DataSetGlobalConfig();
+            SWConfigDataLib.Datamanager.DMGlobalConfig globalConfigManager = new SWConfigDataLib.Datamanager.DMGlobalConfig();
+            SWConfigDataLib.Datamanager.DataSetGlobalConfig globalConfigDataSet = new SWConfigDataLib.Datamanager.DataSetGlobalConfig();
             globalConfigManager.fillDataSet(ref globalConfigDataSet);
 
             if (globalConfigDataSet.GlobalConfig.Count > 0)
@@ -530,9 +530,9 @@ namespace RenviLix.PresMgr.Transport
         {
             List<TPresenceConfiguration.TTrunk> trunkList = new List<TPresenceConfiguration.TTrunk>();
             // add trunk list
-            SelneRioLib.Datamanager.DMPortManager dmPortManager = new SelneRioLib.Datamanager.DMPortManager();
-            SelneRioLib.Datamanager.DataSetPortManager portsDataSet = new SelneRioLib.Datamanager.DataSetPortManager();
-            dmPortManager.fillDataSetWithPorts(ref portsDataSet, SelneRioLib.Datamanager.PortBundleType.PBT_SyncClient);
+            SWConfigDataLib.Datamanager.DMPortManager dmPortManager = new SWConfigDataLib.Datamanager.DMPortManager();
+            SWConfigDataLib.Datamanager.DataSetPortManager portsDataSet = new SWConfigDataLib.Datamanager.DataSetPortManager();
+            dmPortManager.fillDataSetWithPorts(ref portsDataSet, SWConfigDataLib.Datamanager.PortBundleType.PBT_SyncClient);
             foreach (DataSetPortManager.PortRow portRow in portsDataSet.Port) {
                 string sPrimaryServer = string.Empty;
                 string sSecondaryServer = string.Empty;
@@ -561,8 +561,8 @@ namespace RenviLix.PresMgr.Transport
         /// Uses the first SIPUserID parameter with a non-null value as the trunk name. If there is
         /// none, the port's own name is used.
         /// </summary>
-        private static string getTrunkName(SelneRioLib.Datamanager.DataSetPortManager.PortRow portRow) {
-            foreach (SelneRioLib.Datamanager.DataSetPortManager.PortParametersRow parameterRow in portRow.GetPortParametersRows()) {
+        private static string getTrunkName(SWConfigDataLib.Datamanager.DataSetPortManager.PortRow portRow) {
+            foreach (SWConfigDataLib.Datamanager.DataSetPortManager.PortParametersRow parameterRow in portRow.GetPortParametersRows()) {
                 if (parameterRow.Name.Equals("SIPUserID")) {
                     if (!parameterRow.IsValueStringNull()) {
                         return parameterRow.ValueString;
@@ -587,9 +587,9 @@ namespace RenviLix.PresMgr.Transport
             kSyncManager.fillDataSetWithConnectedSitesAndSyncPorts(kDataset);
 
             // create disabled ports list
-            SelneRioLib.Datamanager.DMPortManager portManager = new SelneRioLib.Datamanager.DMPortManager();
-            SelneRioLib.Datamanager.DataSetPortManager portDataSet = new SelneRioLib.Datamanager.DataSetPortManager();
-            portManager.fillDataSetWithPorts(ref portDataSet, SelneRioLib.Datamanager.PortBundleType.PBT_SyncClient);
+            SWConfigDataLib.Datamanager.DMPortManager portManager = new SWConfigDataLib.Datamanager.DMPortManager();
+            SWConfigDataLib.Datamanager.DataSetPortManager portDataSet = new SWConfigDataLib.Datamanager.DataSetPortManager();
+            portManager.fillDataSetWithPorts(ref portDataSet, SWConfigDataLib.Datamanager.PortBundleType.PBT_SyncClient);
             List<int> disabledPortIds = new List<int>(portDataSet.Port.Count);
             foreach (DataSetPortManager.PortRow portRow in portDataSet.Port.Rows) {
                 if (portRow.Enabled == false) {

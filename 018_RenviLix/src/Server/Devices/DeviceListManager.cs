@@ -1,7 +1,7 @@
 using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Model.Info;
 using IpPbxCDSSharedServiceLib.PresMgr.DataContracts;
-using SelneRioSharedLib.Tracing;
+using SWConfigDataSharedLib.Tracing;
 using System.Collections.Generic;
 using System.Data.SqlTypes;
 using System.Linq;
@@ -14,7 +14,7 @@ namespace RenviLix.Server.Devices
     /// </summary>
     internal class DeviceListManager
     {
-        private static STraceInfo ClassTrace = new STraceInfo(SelneRioSharedLib.Tracing.TraceModules.CdsWs, typeof(DeviceListManager));
+        private static STraceInfo ClassTrace = new STraceInfo(SWConfigDataSharedLib.Tracing.TraceModules.CdsWs, typeof(DeviceListManager));
 
         private DeviceList _DeviceList;
 

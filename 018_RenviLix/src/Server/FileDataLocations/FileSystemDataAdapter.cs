@@ -1,7 +1,7 @@
 using System.IO;
-using SelneRioSharedLib.Common;
-using SelneRioSharedLib.Exceptions;
-using SelneRioSharedLib.Globalization;
+using SWConfigDataSharedLib.Common;
+using SWConfigDataSharedLib.Exceptions;
+using SWConfigDataSharedLib.Globalization;
 
 namespace RenviLix.Server.FileDataLocations
 {

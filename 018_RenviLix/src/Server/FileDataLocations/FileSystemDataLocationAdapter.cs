@@ -1,7 +1,7 @@
 using System;
-using SelneRioLib.File;
-using SelneRioSharedLib.Common;
-using SelneRioSharedLib.Globalization;
+using SWConfigDataLib.File;
+using SWConfigDataSharedLib.Common;
+using SWConfigDataSharedLib.Globalization;
 
 namespace RenviLix.Server.FileDataLocations
 {

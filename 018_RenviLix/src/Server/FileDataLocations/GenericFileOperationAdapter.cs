@@ -3,13 +3,13 @@ using System.Security.Cryptography;
 using System.Text;
 using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Controller.Model;
-using SelneRioLib.Datamanager;
-using SelneRioLib.Datamanager.Extensions;
-using SelneRioSharedLib.Common;
-using SelneRioSharedLib.Config;
-using SelneRioSharedLib.Exceptions;
-using SelneRioSharedLib.Helpers;
-using SelneRioSharedLib.Tracing;
+using SWConfigDataLib.Datamanager;
+using SWConfigDataLib.Datamanager.Extensions;
+using SWConfigDataSharedLib.Common;
+using SWConfigDataSharedLib.Config;
+using SWConfigDataSharedLib.Exceptions;
+using SWConfigDataSharedLib.Helpers;
+using SWConfigDataSharedLib.Tracing;
 
 namespace RenviLix.Server.FileDataLocations
 {
@@ -32,7 +32,7 @@ namespace RenviLix.Server.FileDataLocations
         }
         public GenericFileOperationAdapter()
         {
-            this.dbConnection = SelneRioLib.Config.DBConfig.GetDbConnection();
+            this.dbConnection = SWConfigDataLib.Config.DBConfig.GetDbConnection();
         }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace RenviLix.Server.FileDataLocations
         public byte[] GetFileData(string fileName, FileScope scope,PreDefinedFileCategory category)
         {
             DMFiles m = new DMFiles(dbConnection, true);
-            SelneRioLib.Datamanager.DataSetFiles d = new SelneRioLib.Datamanager.DataSetFiles();
+            SWConfigDataLib.Datamanager.DataSetFiles d = new SWConfigDataLib.Datamanager.DataSetFiles();
             m.fillDataSetWithFileList(ref d, fileName, scope, category);
             // An empty result is reported as a missing file rather than returning null.
             if (d.FileList.Rows.Count == 0)
@@ -54,7 +54,7 @@ namespace RenviLix.Server.FileDataLocations
             byte[] g = FileDataLocationFactory.Get().GetFileDataLocationAdapter(e.FileID, out fileDataInfo).GetFileData();
             if (e.Compressed)
             {
-                g = SelneRioSharedLib.Helpers.FileHelper.DecompressData(g, e.OriginalFileSize);
+                g = SWConfigDataSharedLib.Helpers.FileHelper.DecompressData(g, e.OriginalFileSize);
             }
             return g;
         }
@@ -104,7 +104,7 @@ namespace RenviLix.Server.FileDataLocations
             // marks the row.
             if (bCompressed && !bFileDataIsCompressed)
             {
-                fileData = SelneRioSharedLib.Helpers.FileHelper.CompressData(origFileData);
+                fileData = SWConfigDataSharedLib.Helpers.FileHelper.CompressData(origFileData);
             }
 
             m.fillDataSetWithByMainKey(ref d, Name, Scope, Category, UserID, GroupID, Culture, System.Data.IsolationLevel.ReadCommitted);

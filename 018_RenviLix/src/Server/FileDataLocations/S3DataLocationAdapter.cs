@@ -1,7 +1,7 @@
 using System;
 using IpPbx.Configuration.Controller.FileAdapter;
-using SelneRioSharedLib.Common;
-using SelneRioSharedLib.Globalization;
+using SWConfigDataSharedLib.Common;
+using SWConfigDataSharedLib.Globalization;
 
 namespace RenviLix.Server.FileDataLocations
 {

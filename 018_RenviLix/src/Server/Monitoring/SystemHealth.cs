@@ -6,9 +6,9 @@ using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Controller.Common;
 using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Model.Info;
-using SelneRioLib.Datamanager;
-using SelneRioSharedLib.Config;
-using SelneRioSharedLib.Tracing;
+using SWConfigDataLib.Datamanager;
+using SWConfigDataSharedLib.Config;
+using SWConfigDataSharedLib.Tracing;
 using RenviLix.Properties;
 using RenviLix.Server.Devices;
 using RenviLix.WebServices;
@@ -26,7 +26,7 @@ namespace RenviLix.Server.Monitoring
     public class SystemHealth
     {
         private readonly string _expectedSchemaVersion;
-        private readonly SelneRioSharedLib.Config.SDBConnection _dbConnection;
+        private readonly SWConfigDataSharedLib.Config.SDBConnection _dbConnection;
         private string _currentSchemaVersion;
         private int? _configuredTrunks;
         private DateTimeOffset _lastServerPing;
@@ -54,7 +54,7 @@ namespace RenviLix.Server.Monitoring
         {
             _expectedSchemaVersion = Settings.Default.ExpectedSchemaVersion;
             _dbConnection =
-                new SelneRioSharedLib.Config.SDBConnection(ConnectionManager.ConnectionString);
+                new SWConfigDataSharedLib.Config.SDBConnection(ConnectionManager.ConnectionString);
             this._lastPhoneCall = DateTimeOffset.MinValue;
             this._lastServerPing = DateTimeOffset.MinValue;
             _serviceConfigurationLoadedConfirmations =
@@ -169,7 +169,7 @@ namespace RenviLix.Server.Monitoring
             };
         }
 
-        private static STraceInfo ClassTrace = new STraceInfo(SelneRioSharedLib.Tracing.TraceModules.SelneRioWS, typeof(SystemHealth));
+        private static STraceInfo ClassTrace = new STraceInfo(SWConfigDataSharedLib.Tracing.TraceModules.SelneRioWS, typeof(SystemHealth));
 
         /// <summary>
         /// A fresh instance drops every cached value and timestamp; GetInfo runs at once so the
@@ -219,15 +219,15 @@ namespace RenviLix.Server.Monitoring
                 LastIncomingCall = _systemHealth._lastIncomingCall != null ? _systemHealth._lastIncomingCall.Value.ToString("o") : string.Empty,
                 LastOutgoingConnectedCall = _systemHealth._lastOutgoingConnectedCall != null ? _systemHealth._lastOutgoingConnectedCall.Value.ToString("o") : string.Empty,
                 FileDataLocationInfo = _systemHealth._fileDataLocationInfo,
-                FileBytesDownloadedToday = SDiagnostics.GetPerformanceCounterValue(SelneRioSharedLib.Config.SPerformanceCounterManager.CounterName.NumBytesDownloadedToday),
-                FileBytesDownloadedYesterday = SDiagnostics.GetPerformanceCounterValue(SelneRioSharedLib.Config.SPerformanceCounterManager.CounterName.NumBytesDownloadedYesterday),
-                FileBytesUploadedToday = SDiagnostics.GetPerformanceCounterValue(SelneRioSharedLib.Config.SPerformanceCounterManager.CounterName.NumBytesUploadedToday),
-                FileBytesUploadedYesterday = SDiagnostics.GetPerformanceCounterValue(SelneRioSharedLib.Config.SPerformanceCounterManager.CounterName.NumBytesUploadedYesterday),
-                FilesDownloadedToday = SDiagnostics.GetPerformanceCounterValue(SelneRioSharedLib.Config.SPerformanceCounterManager.CounterName.NumFilesDownloadedToday),
-                FilesDownloadedYesterday = SDiagnostics.GetPerformanceCounterValue(SelneRioSharedLib.Config.SPerformanceCounterManager.CounterName.NumFilesDownloadedYesterday),
-                FilesUploadedToday = SDiagnostics.GetPerformanceCounterValue(SelneRioSharedLib.Config.SPerformanceCounterManager.CounterName.NumFilesUploadedToday),
-                FilesUploadedYesterday = SDiagnostics.GetPerformanceCounterValue(SelneRioSharedLib.Config.SPerformanceCounterManager.CounterName.NumFilesUploadedYesterday),
-                NumberConnectedCallbackServices = SDiagnostics.GetPerformanceCounterValue(SelneRioSharedLib.Config.SPerformanceCounterManager.CounterName.NumberConnectedCallbackApplicationsForUserSubscriptions),
+                FileBytesDownloadedToday = SDiagnostics.GetPerformanceCounterValue(SWConfigDataSharedLib.Config.SPerformanceCounterManager.CounterName.NumBytesDownloadedToday),
+                FileBytesDownloadedYesterday = SDiagnostics.GetPerformanceCounterValue(SWConfigDataSharedLib.Config.SPerformanceCounterManager.CounterName.NumBytesDownloadedYesterday),
+                FileBytesUploadedToday = SDiagnostics.GetPerformanceCounterValue(SWConfigDataSharedLib.Config.SPerformanceCounterManager.CounterName.NumBytesUploadedToday),
+                FileBytesUploadedYesterday = SDiagnostics.GetPerformanceCounterValue(SWConfigDataSharedLib.Config.SPerformanceCounterManager.CounterName.NumBytesUploadedYesterday),
+                FilesDownloadedToday = SDiagnostics.GetPerformanceCounterValue(SWConfigDataSharedLib.Config.SPerformanceCounterManager.CounterName.NumFilesDownloadedToday),
+                FilesDownloadedYesterday = SDiagnostics.GetPerformanceCounterValue(SWConfigDataSharedLib.Config.SPerformanceCounterManager.CounterName.NumFilesDownloadedYesterday),
+                FilesUploadedToday = SDiagnostics.GetPerformanceCounterValue(SWConfigDataSharedLib.Config.SPerformanceCounterManager.CounterName.NumFilesUploadedToday),
+                FilesUploadedYesterday = SDiagnostics.GetPerformanceCounterValue(SWConfigDataSharedLib.Config.SPerformanceCounterManager.CounterName.NumFilesUploadedYesterday),
+                NumberConnectedCallbackServices = SDiagnostics.GetPerformanceCounterValue(SWConfigDataSharedLib.Config.SPerformanceCounterManager.CounterName.NumberConnectedCallbackApplicationsForUserSubscriptions),
                 FederationTelemetry = new FederationTelemetry
                 {
                     NumberOfContactQueriesToday = FederatedIdentityImporter.GetPerformanceCounterValue(SPerformanceCounterManager.FederationCounterName.NumberOfContactQueriesToday),

@@ -5,7 +5,7 @@ using IpPbxCDSWebServicesLib.Server.Common;
 using IpPbxCDSWebServicesLib.Server.UniqueDataId;
 using System;
 using System.Runtime.Serialization;
-using LanvaNex.Datamanager;
+using SWConfigDataLib.Datamanager;
 using RenviLix.Server.SyncManager;
 using IpPbx.Cloud.RegistrationApi.Model.IdentityProviders;
 

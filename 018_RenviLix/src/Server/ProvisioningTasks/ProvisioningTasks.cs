@@ -9,8 +9,8 @@ using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Controller.Model;
 using IpPbx.Configuration.Model.Info;
 using Newtonsoft.Json;
-using SelneRioSharedLib.Config;
-using SelneRioSharedLib.Tracing;
+using SWConfigDataSharedLib.Config;
+using SWConfigDataSharedLib.Tracing;
 using RenviLix.Server.PowerCloud;
 using RenviLix.Server.ProvisioningTasks.Model;
 

@@ -5,9 +5,9 @@ using IpPbxCDSSharedServiceLib.Interfaces.PresMgr;
 using IpPbxCDSSharedServiceLib.Interfaces.PresMgr.DataContracts;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using TorroTia.Config;
-using TorroTia.Security;
-using TorroTia.Tracing;
+using SWConfigDataSharedLib.Config;
+using SWConfigDataSharedLib.Security;
+using SWConfigDataSharedLib.Tracing;
 using RenviLix.ChangeManagement;
 using RenviLix.ChangeManagement.Logging;
 using RenviLix.Server.Licensing;
@@ -27,7 +27,7 @@ namespace RenviLix.Server.ProvisioningTasks
 {
 	internal class PublicNumberProvisioningTasks
 	{
-		internal static TorroTia.Tracing.STraceInfo ClassTrace = new TorroTia.Tracing.STraceInfo(TorroTia.Tracing.TraceModules.IXTENEXProvisioningTasks, typeof(global::RenviLix.Server.ProvisioningTasks.PublicNumberProvisioningTasks));
+		internal static SWConfigDataSharedLib.Tracing.STraceInfo ClassTrace = new SWConfigDataSharedLib.Tracing.STraceInfo(SWConfigDataSharedLib.Tracing.TraceModules.IXTENEXProvisioningTasks, typeof(global::RenviLix.Server.ProvisioningTasks.PublicNumberProvisioningTasks));
 
 		private static readonly ReaderWriterLockSlim _lock = new ReaderWriterLockSlim();
 

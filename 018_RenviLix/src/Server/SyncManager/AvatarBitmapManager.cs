@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using SelneRioLib.Datamanager.Sync;
+using SWConfigDataLib.Datamanager.Sync;
 using IpPbxCDSSharedServiceLib.PresMgr.DataContracts;
 
 namespace RenviLix.Server.SyncManager
@@ -11,7 +11,7 @@ namespace RenviLix.Server.SyncManager
     /// </summary>
     internal class AvatarBitmapManager
     {
-        private static SelneRioSharedLib.Tracing.STraceInfo ClassTrace = new SelneRioSharedLib.Tracing.STraceInfo(SelneRioSharedLib.Tracing.TraceModules.SyncManager, typeof(AvatarBitmapManager));
+        private static SWConfigDataSharedLib.Tracing.STraceInfo ClassTrace = new SWConfigDataSharedLib.Tracing.STraceInfo(SWConfigDataSharedLib.Tracing.TraceModules.SyncManager, typeof(AvatarBitmapManager));
      
         /// <summary>
         /// Get all bitmaps from the database
@@ -26,13 +26,13 @@ namespace RenviLix.Server.SyncManager
             try
             {
                 ClassTrace.TraceInfo("GetAvatarFileList", "()");
-                SelneRioLib.Datamanager.DMFiles dm = new SelneRioLib.Datamanager.DMFiles();
-                SelneRioLib.Datamanager.DataSetFiles ds = new SelneRioLib.Datamanager.DataSetFiles();
-                dm.fillDataSetWithCategoryFileList(ref ds, SelneRioLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(), System.Data.IsolationLevel.ReadCommitted);
+                SWConfigDataLib.Datamanager.DMFiles dm = new SWConfigDataLib.Datamanager.DMFiles();
+                SWConfigDataLib.Datamanager.DataSetFiles ds = new SWConfigDataLib.Datamanager.DataSetFiles();
+                dm.fillDataSetWithCategoryFileList(ref ds, SWConfigDataLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(), System.Data.IsolationLevel.ReadCommitted);
 
                 aBitmaps = new List<SyncAvatarBitmap>(ds.FileList.Rows.Count);
                 IpPbx.Configuration.Controller.FileAdapter.DbFileDataAdapter dbfileAdapter = new IpPbx.Configuration.Controller.FileAdapter.DbFileDataAdapter();
-                foreach (SelneRioLib.Datamanager.DataSetFiles.FileListRow row in ds.FileList)
+                foreach (SWConfigDataLib.Datamanager.DataSetFiles.FileListRow row in ds.FileList)
                 {
                     // Only rows with scope 1 are exported. All other rows are skipped without
                     // being logged.
@@ -101,18 +101,18 @@ namespace RenviLix.Server.SyncManager
             try
             {
                 ClassTrace.TraceInfo("UpdateAvatarBitmaps", "()");
-                SelneRioLib.Datamanager.DMFiles dm = new SelneRioLib.Datamanager.DMFiles();
-                SelneRioLib.Datamanager.DataSetFiles ds = new SelneRioLib.Datamanager.DataSetFiles();
-                dm.fillDataSetWithFileByCategory(ref ds, SelneRioLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(), System.Data.IsolationLevel.ReadCommitted);
+                SWConfigDataLib.Datamanager.DMFiles dm = new SWConfigDataLib.Datamanager.DMFiles();
+                SWConfigDataLib.Datamanager.DataSetFiles ds = new SWConfigDataLib.Datamanager.DataSetFiles();
+                dm.fillDataSetWithFileByCategory(ref ds, SWConfigDataLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(), System.Data.IsolationLevel.ReadCommitted);
 
                 // The trailing "E" ends the site number. So for site 1 the prefix "AS1E" does not
                 // match "AS12E5.png", which belongs to site 12.
                 string sFileNamePrefix = string.Format("AS{0}E", iSiteID);
                 // this is VERY important for the remove step to avoid sub string problems
-                Dictionary<int, SelneRioLib.Datamanager.DataSetFiles.FilesRow> hashExistingFiles = new Dictionary<int, SelneRioLib.Datamanager.DataSetFiles.FilesRow>(200);
-                foreach (SelneRioLib.Datamanager.DataSetFiles.FilesRow row in ds.Files)
+                Dictionary<int, SWConfigDataLib.Datamanager.DataSetFiles.FilesRow> hashExistingFiles = new Dictionary<int, SWConfigDataLib.Datamanager.DataSetFiles.FilesRow>(200);
+                foreach (SWConfigDataLib.Datamanager.DataSetFiles.FilesRow row in ds.Files)
                 {
-                    if (row.Scope == (short)SelneRioLib.Datamanager.FileScope.LocalServer && row.Name.StartsWith(sFileNamePrefix))
+                    if (row.Scope == (short)SWConfigDataLib.Datamanager.FileScope.LocalServer && row.Name.StartsWith(sFileNamePrefix))
                     {
                         try
                         {
@@ -153,8 +153,8 @@ namespace RenviLix.Server.SyncManager
                             // update the name, so the old one is not too get DeleteFileSystemFiles
                             hashExistingFiles[bitmap.m_iUserID].Name = sNewFileName;
                             fileOperation.AddFile(sNewFileName,
-                                SelneRioLib.Datamanager.FileScope.LocalServer,
-                                SelneRioLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(),
+                                SWConfigDataLib.Datamanager.FileScope.LocalServer,
+                                SWConfigDataLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(),
                                 0,
                                 0,
                                 false,
@@ -182,8 +182,8 @@ namespace RenviLix.Server.SyncManager
                         Guid newFileGUID = Guid.NewGuid();
                         string sNewFileName = string.Format("AS{0}E{1}{2}", iSiteID, bitmap.m_iUserID, bitmap.m_sExtension);
                         fileOperation.AddFile(sNewFileName,
-                                SelneRioLib.Datamanager.FileScope.LocalServer,
-                                SelneRioLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(),
+                                SWConfigDataLib.Datamanager.FileScope.LocalServer,
+                                SWConfigDataLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(),
                                 0,
                                 0,
                                 false,
@@ -203,7 +203,7 @@ namespace RenviLix.Server.SyncManager
                     }
 
                 }
-                foreach (SelneRioLib.Datamanager.DataSetFiles.FilesRow row in hashExistingFiles.Values)
+                foreach (SWConfigDataLib.Datamanager.DataSetFiles.FilesRow row in hashExistingFiles.Values)
                 {
                     ClassTrace.TraceVerbose("UpdateAvatarBitmaps", "File {0} will be removed", row.Name);
                     // This only marks the rows as deleted in the in-memory dataset.
@@ -240,14 +240,14 @@ namespace RenviLix.Server.SyncManager
                         // existing file whatever its extension is.
                         string sFileNameUniqueDescription = string.Format("AS{0}E{1}.", iLocalSiteID, bitmap.m_iUserID);
 
-                        string existingFileName = fileDataAdapter.GetFileName(SelneRioLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(), sFileNameUniqueDescription);
+                        string existingFileName = fileDataAdapter.GetFileName(SWConfigDataLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(), sFileNameUniqueDescription);
                         if (!string.IsNullOrEmpty(existingFileName))
                         {
                             // Overwrites the data under the existing name first. The returned file
                             // ID is then used to rename the file if its extension changed.
                             Guid fileID = fileOperation.AddFile(existingFileName,
-                                SelneRioLib.Datamanager.FileScope.LocalServer,
-                                SelneRioLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(),
+                                SWConfigDataLib.Datamanager.FileScope.LocalServer,
+                                SWConfigDataLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(),
                                 0,
                                 0,
                                 true,
@@ -275,8 +275,8 @@ namespace RenviLix.Server.SyncManager
                         {
                             //add with new filename
                             fileOperation.AddFile(sNewFileName,
-                                SelneRioLib.Datamanager.FileScope.LocalServer,
-                                SelneRioLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(),
+                                SWConfigDataLib.Datamanager.FileScope.LocalServer,
+                                SWConfigDataLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(),
                                 0,
                                 0,
                                 true,
@@ -313,18 +313,18 @@ namespace RenviLix.Server.SyncManager
             try
             {
                 ClassTrace.TraceInfo("DeleteAvatarBitmaps", "()");
-                SelneRioLib.Datamanager.DMFiles dm = new SelneRioLib.Datamanager.DMFiles();
-                SelneRioLib.Datamanager.DataSetFiles ds = new SelneRioLib.Datamanager.DataSetFiles();
-                dm.fillDataSetWithFileByCategory(ref ds, SelneRioLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(), System.Data.IsolationLevel.ReadCommitted);
+                SWConfigDataLib.Datamanager.DMFiles dm = new SWConfigDataLib.Datamanager.DMFiles();
+                SWConfigDataLib.Datamanager.DataSetFiles ds = new SWConfigDataLib.Datamanager.DataSetFiles();
+                dm.fillDataSetWithFileByCategory(ref ds, SWConfigDataLib.Datamanager.PreDefinedFileCategory.AvatarBitmap.ToString(), System.Data.IsolationLevel.ReadCommitted);
 
                 // The same prefix rule as in the update path. The trailing "E" keeps site 1 from
                 // matching the files of site 12.
                 string sFileNamePrefix = string.Format("AS{0}E", iSiteID);
                 // this is VERY important for the remove step to avoid sub string problems
-                Dictionary<int, SelneRioLib.Datamanager.DataSetFiles.FilesRow> hashExistingFiles = new Dictionary<int, SelneRioLib.Datamanager.DataSetFiles.FilesRow>(200);
-                foreach (SelneRioLib.Datamanager.DataSetFiles.FilesRow row in ds.Files)
+                Dictionary<int, SWConfigDataLib.Datamanager.DataSetFiles.FilesRow> hashExistingFiles = new Dictionary<int, SWConfigDataLib.Datamanager.DataSetFiles.FilesRow>(200);
+                foreach (SWConfigDataLib.Datamanager.DataSetFiles.FilesRow row in ds.Files)
                 {
-                    if (row.Scope == (short)SelneRioLib.Datamanager.FileScope.LocalServer && row.Name.StartsWith(sFileNamePrefix))
+                    if (row.Scope == (short)SWConfigDataLib.Datamanager.FileScope.LocalServer && row.Name.StartsWith(sFileNamePrefix))
                     {
                         try
                         {
@@ -348,7 +348,7 @@ namespace RenviLix.Server.SyncManager
                 }
 
                 int iDelete = hashExistingFiles.Count;
-                foreach (SelneRioLib.Datamanager.DataSetFiles.FilesRow row in hashExistingFiles.Values)
+                foreach (SWConfigDataLib.Datamanager.DataSetFiles.FilesRow row in hashExistingFiles.Values)
                 {
                     row.Delete();
                 }

@@ -3,8 +3,8 @@ using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Model.RedirectProvisioningService;
 using IpPbx.LORVENIA.Provisioning.Model;
 using Newtonsoft.Json;
-using LanvaNex.Datamanager;
-using TorroTia.Tracing;
+using SWConfigDataLib.Datamanager;
+using SWConfigDataSharedLib.Tracing;
 using RenviLix.ChangeManagement;
 using RenviLix.Security;
 using RenviLix.Server.PowerCloud;
@@ -60,7 +60,7 @@ namespace RenviLix.Server.SystemPhones
 		/// Processes the action.
 		/// </summary>
 		/// <param name="trace">The trace.</param>
-		public override void ProcessAction(TorroTia.Tracing.STraceInfo trace)
+		public override void ProcessAction(SWConfigDataSharedLib.Tracing.STraceInfo trace)
 		{
 			var certificateDa = new CertificateDataAdapter();
 			var lorveniaDa = new LorveniaDataAdapter();
@@ -263,7 +263,7 @@ namespace RenviLix.Server.SystemPhones
 		/// <param name="trace">The trace.</param>
 		/// <param name="device">The device.</param>
 		/// <param name="lorveniaDa">The LORVENIA da.</param>
-		private static void RemovePhoneFilesByDevice(TorroTia.Tracing.STraceInfo trace,
+		private static void RemovePhoneFilesByDevice(SWConfigDataSharedLib.Tracing.STraceInfo trace,
 			UserLorveniaDevice device, LorveniaDataAdapter lorveniaDa)
 		{
 			using (var registerPbxApi = new PbxRegisterApi(true))
@@ -343,7 +343,7 @@ namespace RenviLix.Server.SystemPhones
 			// Compressed entries are expanded using the stored FileSize as the target length.
 			if (dsf.FileList[0].Compressed)
 			{
-				return TorroTia.Helpers.FileHelper.DecompressData(fileData, dsf.FileList[0].FileSize);
+				return SWConfigDataSharedLib.Helpers.FileHelper.DecompressData(fileData, dsf.FileList[0].FileSize);
 			}
 			else
 			{
@@ -357,7 +357,7 @@ namespace RenviLix.Server.SystemPhones
 		/// <param name="trace">The trace.</param>
 		/// <param name="device">The device.</param>
 		/// <returns>System.Boolean.</returns>
-		private static async Task<bool> YealinkRpsUnRegister(TorroTia.Tracing.STraceInfo trace, UserLorveniaDevice device)
+		private static async Task<bool> YealinkRpsUnRegister(SWConfigDataSharedLib.Tracing.STraceInfo trace, UserLorveniaDevice device)
 		{
 			try
 			{
@@ -377,7 +377,7 @@ namespace RenviLix.Server.SystemPhones
 				{
 					if (!registerPbxApi.Connected)
 					{
-						throw new TorroTia.Exceptions.SSystemException("RPS Service is not available");
+						throw new SWConfigDataSharedLib.Exceptions.SSystemException("RPS Service is not available");
 					}
 					// If the device is already absent at the redirect service, this counts as
 					// success and no unregister is sent.
@@ -413,7 +413,7 @@ namespace RenviLix.Server.SystemPhones
 				trace.TraceException(e, true);
 				// Unlike YealinkRpsRegister, a non-aggregate failure here propagates to the caller
 				// as a FaultException instead of returning false.
-				throw new FaultException<TorroTia.Exceptions.TException>(TorroTia.Exceptions.SSoapException.CreateTException(e));
+				throw new FaultException<SWConfigDataSharedLib.Exceptions.TException>(SWConfigDataSharedLib.Exceptions.SSoapException.CreateTException(e));
 			}
 		}
 
@@ -423,7 +423,7 @@ namespace RenviLix.Server.SystemPhones
 		/// <param name="trace">The trace.</param>
 		/// <param name="device">The device.</param>
 		/// <returns>System.Boolean.</returns>
-		private static async Task<bool> YealinkRpsRegister(TorroTia.Tracing.STraceInfo trace, UserLorveniaDevice device)
+		private static async Task<bool> YealinkRpsRegister(SWConfigDataSharedLib.Tracing.STraceInfo trace, UserLorveniaDevice device)
 		{
 			try
 			{
@@ -440,7 +440,7 @@ namespace RenviLix.Server.SystemPhones
 				{
 					if (!registerPbxApi.Connected)
 					{
-						throw new TorroTia.Exceptions.SSystemException("RPS Service is not available");
+						throw new SWConfigDataSharedLib.Exceptions.SSystemException("RPS Service is not available");
 					}
 					var result = await registerPbxApi.RpsGetDeviceRegistrationStatus("Yealink", "none", device.MacAddress);
 					trace.Trace("EnableOpenVpnAction", "RpsGetDeviceRegistrationStatus: {0}", result.ToString());

@@ -1,5 +1,5 @@
 using IpPbx.Configuration.Model.Interfaces;
-using SelneRioSharedLib.Config;
+using SWConfigDataSharedLib.Config;
 using System.Collections.Generic;
 using System.Linq;
 

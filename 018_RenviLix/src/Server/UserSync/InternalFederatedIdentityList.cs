@@ -1,9 +1,9 @@
 using IpPbx.Configuration.Model.Interfaces;
 using IpPbx.Configuration.Controller.Model;
-using SelneRioSharedLib.Config;
-using SelneRioSharedLib.DalModel;
-using SelneRioSharedLib.Tools;
-using SelneRioSharedLib.Tracing;
+using SWConfigDataSharedLib.Config;
+using SWConfigDataSharedLib.DalModel;
+using SWConfigDataSharedLib.Tools;
+using SWConfigDataSharedLib.Tracing;
 using RenviLix.Configuration;
 using RenviLix.Server.ProvisioningTasks;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using Microsoft.Graph;
 using Newtonsoft.Json;
-using SelneRioSharedLib.Tracing;
+using SWConfigDataSharedLib.Tracing;
 using RenviLix.Server.UserSync.ErrorHandling;
 using System;
 using System.Net.Http;

@@ -1,5 +1,5 @@
 using Microsoft.Graph;
-using SelneRioSharedLib.Tracing;
+using SWConfigDataSharedLib.Tracing;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;

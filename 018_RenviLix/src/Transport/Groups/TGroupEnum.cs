@@ -4,14 +4,14 @@ namespace RenviLix.Transport.Groups
 	using System.Data;
 	
 	using System.Runtime.Serialization;
-	using SelneRioSharedLib;
-	using SelneRioSharedLib.BLL;
-	using SelneRioSharedLib.Datamanager;
-	using SelneRioSharedLib.Types;
-	using SelneRioSharedLib.Exceptions;
-	using SelneRioLib;
-	using SelneRioLib.Datamanager;
-	using SelneRioLib.Types;
+	using SWConfigDataSharedLib;
+	using SWConfigDataSharedLib.BLL;
+	using SWConfigDataSharedLib.Datamanager;
+	using SWConfigDataSharedLib.Types;
+	using SWConfigDataSharedLib.Exceptions;
+	using SWConfigDataLib;
+	using SWConfigDataLib.Datamanager;
+	using SWConfigDataLib.Types;
 	
 	///<summary>
 	///	TGroupEnum.

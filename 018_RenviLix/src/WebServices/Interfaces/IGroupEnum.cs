@@ -1,6 +1,6 @@
 using System;
-using LanvaNex;
-using LanvaNex.Datamanager;
+using SWConfigDataLib;
+using SWConfigDataLib.Datamanager;
 using System.ServiceModel;
 using RenviLix.Transport;
 using RenviLix.Transport.Groups;
@@ -26,39 +26,39 @@ namespace RenviLix.WebServices.Interfaces
         void Ping();
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         string[] GetSupportedClientVersions();
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         Int32 GetCurrentUserID();
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         Int32 GetCurrentUserName(out String UserName);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         void CheckVersion();
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         Boolean HasRole(BuildInRoles role);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         string[] GetPossibleIpPbxUserNames();
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TimeSpan GetServerRequestTimeOut();
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         void Clear(Guid RowId);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TOrderBy[] getOrderByList();
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace RenviLix.WebServices.Interfaces
         /// stored.
         /// </summary>
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         void updateEntry(ref TGroupEnum.TGroupEntry tEntry, bool validateAndSave);
 
         /// <summary>
@@ -75,7 +75,7 @@ namespace RenviLix.WebServices.Interfaces
         /// the returned object rather than keep references to its old entries.
         /// </summary>
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         void updateEnum(ref TGroupEnum tEnum);
 
         /// <summary>
@@ -83,27 +83,27 @@ namespace RenviLix.WebServices.Interfaces
         /// client changes.
         /// </summary>
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         void reloadEnum(ref TGroupEnum tEnum);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TValueList[] getValueLists(UInt32 ValueLists);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TGroupEnum.TGroupEntry addGroupByGroupID(Guid DataRowID, Int32 GroupID);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TGroupEnum.TGroupEntry addGroupByGroupName(Guid DataRowID, string GroupName);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TSignalRelationEnum GetSignalRelations(TGroupEnum.TGroupEntry tEntry);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         void SetSignalRelations(TGroupEnum.TGroupEntry tEntry, TSignalRelationEnum tEntries);
 
         /// <summary>
@@ -111,7 +111,7 @@ namespace RenviLix.WebServices.Interfaces
         /// same aRowId is passed to Clear to release the rows.
         /// </summary>
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TGroupEnum getEnumByNameFilter(Guid aRowId, Int32 firstRow, Int32 maxRows, string szFilter, TOrderBy[] orderByList);
 
         /// <summary>
@@ -119,27 +119,27 @@ namespace RenviLix.WebServices.Interfaces
         /// updateEnum.
         /// </summary>
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TGroupEnum ExecuteNameFilter(string szFilter, bool forUpdate);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TGroupEnum getEnumByInternalNameFilter(Guid aRowId, Int32 firstRow, Int32 maxRows, string szFilter, TOrderBy[] orderByList);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TGroupEnum getEnumByGroupIDFilter(Guid aRowId, Int32 firstRow, Int32 maxRows, Int32 GroupID);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TGroupEnum getEnumByGroupIDFilterEx(Int32 GroupID, bool forUpdate);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TGroupEnum getEnumIsEveryoneGroups(Guid aRowId, Int32 firstRow, Int32 maxRows, Boolean IsEveryoneGroup);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         Boolean IsGroupId(Int32 groupId);
 
         /// <summary>
@@ -147,7 +147,7 @@ namespace RenviLix.WebServices.Interfaces
         /// the only success signal the contract gives.
         /// </summary>
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         Boolean SetGroupCallDeliveryDisabledFlag(Int32 groupId, Int32 userId, bool value);
         
         /// <summary>
@@ -155,7 +155,7 @@ namespace RenviLix.WebServices.Interfaces
         /// without picking a group.
         /// </summary>
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         void ResetGroupCallDeliveryDisabledFlag(Int32? groupId);
 
         /// <summary>
@@ -163,19 +163,19 @@ namespace RenviLix.WebServices.Interfaces
         /// unless list types are mapped in the client proxy.
         /// </summary>
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         List<Membership> GetMembershipList(Int32 groupId);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TPublicNumbersWithOwnersViewEnum GetPublicNumberWithOwnerView();
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TInternalNumbersWithOwnersViewEnum GetInternalNumberWithOwnerView();
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         Int32 GetLocalSiteID();
     }
 }

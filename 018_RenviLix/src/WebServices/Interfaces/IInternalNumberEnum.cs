@@ -1,6 +1,6 @@
 using System;
-using LanvaNex;
-using LanvaNex.Datamanager;
+using SWConfigDataLib;
+using SWConfigDataLib.Datamanager;
 using System.ServiceModel;
 using RenviLix.Transport;
 using RenviLix.Transport.InternalNumbers;
@@ -23,39 +23,39 @@ namespace RenviLix.WebServices.Interfaces
         void Ping();
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         string[] GetSupportedClientVersions();
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         Int32 GetCurrentUserID();
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         Int32 GetCurrentUserName(out String UserName);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         void CheckVersion();
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         Boolean HasRole(BuildInRoles role);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         string[] GetPossibleIpPbxUserNames();
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TimeSpan GetServerRequestTimeOut();
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         void Clear(Guid RowId);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TOrderBy[] getOrderByList();
 
         /// <summary>
@@ -63,19 +63,19 @@ namespace RenviLix.WebServices.Interfaces
         /// the server assigned.
         /// </summary>
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         void updateEntry(ref TInternalNumberEnum.TInternalNumberEntry tEntry, bool validateAndSave);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         void updateEnum(ref TInternalNumberEnum tEnum);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         void reloadEnum(ref TInternalNumberEnum tEnum);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TValueList[] getValueLists(UInt32 ValueLists);
 
         /// <summary>
@@ -83,35 +83,35 @@ namespace RenviLix.WebServices.Interfaces
         /// entry.
         /// </summary>
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         void addInternalNumberEntry(ref TInternalNumberEnum.TInternalNumberEntry tEntry);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         void deleteInternalNumberEntry(Int32 InternalNumberID);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TInternalNumberEnum getEnumByID(Int32 InternalNumberID);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TInternalNumberEnum getEnumByNumber(string Number, TOrderBy[] orderByList);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TInternalNumberEnum getEnum(TOrderBy[] orderByList);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TInternalNumberEnum getEnumByUserID(Int32 UserID, TOrderBy[] orderByList);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TInternalNumberEnum getEnumByGroupID(Int32 GroupID, TOrderBy[] orderByList);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         TValidPortBundleEnum GetValidPortBundlesForPublicNumber(string number);
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace RenviLix.WebServices.Interfaces
         /// collides with.
         /// </summary>
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         Boolean CheckInternalNumber(String InternalNumber);
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace RenviLix.WebServices.Interfaces
         /// strings throughout, so leading zeros are kept.
         /// </summary>
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         String GetNextInternalNumber(String InternalNumber);
 
         /// <summary>
@@ -135,11 +135,11 @@ namespace RenviLix.WebServices.Interfaces
         /// the client receives depends on its proxy settings.
         /// </summary>
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         ICollection<InternalCollisionInfo> GetCollisionInfosForInternalNumber(string internalNumber);
 
         [OperationContract]
-        [FaultContract(typeof(TorroTia.Exceptions.TException))]
+        [FaultContract(typeof(SWConfigDataSharedLib.Exceptions.TException))]
         List<RestrictedInternalNumberUsageViewEntry> GetRestrictedInternalNumberUsageView();
     }
 }
