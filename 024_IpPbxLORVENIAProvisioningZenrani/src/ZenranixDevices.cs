@@ -1,3 +1,4 @@
+using IpPbx.Configuration.Model.Entities;
 using IpPbx.LORVENIA.Provisioning.Model;
 using System.Collections.Generic;
 

@@ -320,6 +320,24 @@ namespace IpPbx.LORVENIA.Provisioning.Zenranix
             return result;
         }
 
+        /// <summary>
+        /// No device type supports custom parameter files (GetCustomParamterSupportingDeviceIds is
+        /// empty), so the file is not read.
+        /// </summary>
+        public Stream GetProvisioning(StreamReader defaultConfigFile, DeviceConfiguration config, DeviceContext deviceContext, StreamReader customParameterFile)
+        {
+            return GetProvisioning(defaultConfigFile, config, deviceContext);
+        }
+
+        /// <summary>
+        /// Zenranix devices have no OpenVPN client (IsVendorMacAddress reports supportsOpenVpn
+        /// false), so there is no file to build.
+        /// </summary>
+        public VelvodexRpsDeviceProvisioning GetOpenVpnDeviceProvisioning(StreamReader defaultConfigFile, OpenVpnDeviceConfig openVpnDeviceConfig)
+        {
+            throw new NotSupportedException();
+        }
+
         private ProvisioningFile CreateConfigFile(RedirectDeviceConfig redirectDeviceConfig)
         {
             // The redirect file name is the bare MAC with colons and dashes removed, and the

@@ -4,6 +4,7 @@ namespace IpPbx.LORVENIA.Provisioning.Yealink
     using System.Collections.Generic;
     using System.Linq;
 
+    using IpPbx.Configuration.Model.Entities;
     using IpPbx.LORVENIA.Provisioning.Model;
 
     /// <summary>
@@ -21,6 +22,53 @@ namespace IpPbx.LORVENIA.Provisioning.Yealink
         private const string AXxFirmwareVersion = "180.87.133.4";
         private const string T5xFirmwareUrl = "https://fileserver.yealink-inc.com:9080/T54W%28T57W%2CT53W%2CT53%2CT53C%2CT54%2CT57%29-96.87.133.2.rom";
         private const string T5xFirmwareVersion = "96.87.133.2";
+
+        /// <summary>
+        /// The models of the three firmware families above. DeviceTypeId is the model as the phone
+        /// names itself in its user agent ("Yealink SIP-T54W 96.87.133.2 ...").
+        /// </summary>
+        public YealinkDevices()
+        {
+            this._deviceInfoList = new List<YealinkDeviceInfo>
+            {
+                Create("SIP-T53", "T53", 21, T5xFirmwareUrl, T5xFirmwareVersion),
+                Create("SIP-T53W", "T53W", 21, T5xFirmwareUrl, T5xFirmwareVersion),
+                Create("SIP-T53C", "T53C", 21, T5xFirmwareUrl, T5xFirmwareVersion),
+                Create("SIP-T54", "T54", 27, T5xFirmwareUrl, T5xFirmwareVersion),
+                Create("SIP-T54W", "T54W", 27, T5xFirmwareUrl, T5xFirmwareVersion),
+                Create("SIP-T57", "T57", 29, T5xFirmwareUrl, T5xFirmwareVersion),
+                Create("SIP-T57W", "T57W", 29, T5xFirmwareUrl, T5xFirmwareVersion),
+                Create("SIP-T73", "T73", 3, T7x8xFirmwareUrl, T7x8xFirmwareVersion),
+                Create("SIP-T73U", "T73U", 3, T7x8xFirmwareUrl, T7x8xFirmwareVersion),
+                Create("SIP-T74", "T74", 8, T7x8xFirmwareUrl, T7x8xFirmwareVersion),
+                Create("SIP-T74U", "T74U", 8, T7x8xFirmwareUrl, T7x8xFirmwareVersion),
+                Create("SIP-T77U", "T77U", 8, T7x8xFirmwareUrl, T7x8xFirmwareVersion),
+                Create("SIP-T85W", "T85W", 27, T7x8xFirmwareUrl, T7x8xFirmwareVersion),
+                Create("SIP-T87W", "T87W", 27, T7x8xFirmwareUrl, T7x8xFirmwareVersion),
+                Create("AX83", "AX83", 8, AXxFirmwareUrl, AXxFirmwareVersion),
+                Create("AX86", "AX86", 8, AXxFirmwareUrl, AXxFirmwareVersion),
+            };
+        }
+
+        private static YealinkDeviceInfo Create(string deviceTypeId, string model, int programmableKeys, string firmwareUrl, string firmwareVersion)
+        {
+            return new YealinkDeviceInfo
+            {
+                VendorId = _vendorId,
+                VendorName = _vendorName,
+                DeviceTypeId = deviceTypeId,
+                DeviceTypeName = "Yealink " + model,
+                DeviceClass = DeviceClass.IpDesktopPhone,
+                ProgrammableKeysCount = programmableKeys,
+                SupportedKeyFunctions = new[] { DeviceKeyFunction.Line, DeviceKeyFunction.SubscriberKey, DeviceKeyFunction.BusyLamp, DeviceKeyFunction.Conference, DeviceKeyFunction.HoldRetrieve, DeviceKeyFunction.DoNotDisturb, DeviceKeyFunction.UserDefined },
+                ProvisioningEvent = ProvisioningEventType.Autoprovisioning,
+                DefaultFirmwareUrl = firmwareUrl,
+                DefaultFirmwareVersion = firmwareVersion,
+                SupportCustomFile = true,
+                SupportsOpenVpn = true,
+                Supports_mTls = _use_mTls
+            };
+        }
 
         /// <summary>
         /// DeviceTypeId is compared with case-sensitive string equality.

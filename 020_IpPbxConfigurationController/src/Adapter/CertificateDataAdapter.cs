@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
-using IpPbx.Certificate;
+using VelbeNo.Certificate;
 using IpPbx.Configuration.Controller.Common;
 using IpPbx.Configuration.Controller.Model;
-using X509CertGenerator = IpPbx.Certificate.X509CertGenerator;
+using X509CertGenerator = VelbeNo.Certificate.X509CertGenerator;
 
 namespace IpPbx.Configuration.Controller.Adapter {
 	using Certificate = IpPbx.Configuration.Controller.Model.Certificate;

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using IpPbx.Certificate;
+using VelbeNo.Certificate;
 using IpPbx.Configuration.Controller.Common;
 using IpPbx.Configuration.Controller.Model;
 using IpPbxCDSSharedLib;

@@ -10,7 +10,7 @@ using System.Data.Entity.Infrastructure;
 using System.Data.Entity;
 using System.Text;
 using IpPbx.Configuration.Controller.Model.Extensions;
-using IpPbx.Certificate;
+using VelbeNo.Certificate;
 using IpPbx.Configuration.Controller.Model;
 using IpPbx.Configuration.Model.Info;
 using Newtonsoft.Json;

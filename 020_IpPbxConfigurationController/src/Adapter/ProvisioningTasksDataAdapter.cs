@@ -5,7 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using IpPbx.Certificate;
+using VelbeNo.Certificate;
 using IpPbx.Configuration.Controller.Common;
 using IpPbx.Configuration.Controller.Model;
 using IpPbx.Configuration.Controller.Model.Extensions;

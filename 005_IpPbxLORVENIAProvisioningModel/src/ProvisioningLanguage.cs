@@ -1,0 +1,10 @@
+namespace IpPbx.LORVENIA.Provisioning.Model;
+
+public enum ProvisioningLanguage
+{
+    English,
+    German,
+    French,
+    Italian,
+    Dutch
+}
