@@ -1,0 +1,43 @@
+namespace SWConfigDataSharedLib.Globalization
+{
+    /// <summary>Keys of the product's UI and server strings; <see cref="SResourceManager.Localize(SStringResources, object[])"/> gives the text.</summary>
+    public enum SStringResources
+    {
+        None = 0,
+        AllCalls,
+        Certificate_Common_1,
+        Certificate_Organization,
+        Certificate_Server_1,
+        Certificate_User_1,
+        CompanyStrClient,
+        DecryptionFailed,
+        GenerateUserSuffix,
+        GetAppFolderName,
+        GsFILE_CDS_FILE_AWS_S3,
+        GsFILE_CDS_FILE_BLOBS,
+        GsFILE_CDS_FILE_SYSTEM,
+        NoScrErrorNoVoiceMessages,
+        NoScrErrorServiceNotAvailable,
+        No_License,
+        OemId,
+        OemName,
+        PhoneKeyBlfLabel,
+        PhoneKeyCallforwardLabel,
+        PhoneKeyCallpickupLabel,
+        PhoneKeyDirectpickupLabel,
+        PhoneKeyIntercomLabel,
+        PhoneKeyLineLabel,
+        PhoneKeyMulticastPagingLabel,
+        PhoneKeyOpenlisteningLabel,
+        PhoneKeyParkLabel,
+        PhoneKeyPresenceLabel,
+        PhoneKeySnomXmlLabel,
+        PhoneKeySpeedDialLabel,
+        PhoneKeyTextidleLabel,
+        PleaseWaitUserExistsError,
+        RecordingMovedToSystemFile,
+        VoicemailBody,
+        VoicemailSubject,
+        WelcomeMailOemLabel,
+    }
+}
