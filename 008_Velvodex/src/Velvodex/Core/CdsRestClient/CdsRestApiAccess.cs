@@ -12,6 +12,7 @@ using Velvodex.Core.CdsRestClient.Auth;
 using Velvodex.Core.CdsRestClient.Model;
 using Velvodex.Core.PresenceSync.Contracts.Interfaces;
 using Velvodex.Core.PresenceSync.Contracts.Model;
+using Velvodex.Core.RestHttpClientInternalExtension;
 
 namespace Velvodex.Core.CdsRestClient
 {

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Velvodex.Core.CdsRestClient.Model;
+using Velvodex.Core.PresenceSync.Contracts.Model;
 
 namespace Velvodex.Core.CdsRestClient
 {
@@ -20,9 +22,9 @@ namespace Velvodex.Core.CdsRestClient
         Task<CdsRestApiEmployeeNumber[]> GetUserPhoneNumbersAsync(int siteId, int userId);
         Task PostUserPresenceAsync(int velvodexUserId, CdsRestApiPresencePublication presence);
         /// <summary>
-        /// Takes an array, so several publications go in one call, unlike PostUserPresenceAsync.
+        /// Takes several publications in one call, unlike PostUserPresenceAsync.
         /// </summary>
-        Task PostManyPresencePublicationsAsync(CdsRestApiLocalUserPresencePublication[] presencePublications);
+        Task PostManyPresencePublicationsAsync(IEnumerable<CdsRestApiLocalUserPresencePublication> presencePublications);
         Task PutUserPresenceConfigAsync(int velvodexUserId, CdsRestApiPresenceConfiguration presenceConfig);
         /// <summary>
         /// encrypt defaults to true here, unlike the encrypted flag of IConfigReader.ReadString,
@@ -33,5 +35,6 @@ namespace Velvodex.Core.CdsRestClient
         Task DeleteServiceSettingAsync(string serviceName, string hostName, string key);
         Task PostTelemetryAsync(bool enabled, DateTimeOffset lastSyncRun, string lastStatusMessage);
         Task<int> GetLocalSiteIdAsync();
+        Task<CdsRestApiPresenceSyncServiceConfiguration> GetPresenceSyncServiceConfiguration();
     }
 }

@@ -5,6 +5,8 @@ namespace Velvodex.Core.PresenceSync.Cds
 
     using Microsoft.Extensions.Logging;
 
+    using Velvodex.Core.CdsRestClient;
+    using Velvodex.Core.CdsRestClient.Model;
     using Velvodex.Core.PresenceSync.Contracts.Enums;
     using Velvodex.Core.PresenceSync.Contracts.Interfaces;
     using Velvodex.Core.PresenceSync.Contracts.Model;

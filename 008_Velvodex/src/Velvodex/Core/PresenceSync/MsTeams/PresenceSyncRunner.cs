@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Velvodex.Core.CdsRestClient;
 using Velvodex.Core.PresenceSync.Cds;
 using Velvodex.Core.PresenceSync.MsTeams.MsTeams;
 using System;
@@ -25,13 +26,18 @@ namespace Velvodex.Core.PresenceSync.MsTeams
       ILogger<MsTeamsSubsystem> msTeamsLogger,
       ILogger<PresenceSyncRunner> presenceSyncLogger,
       ILogger<EventLog> aEventLogger,
-      IConfiguration configuration)
+      IConfiguration configuration,
+      ILogger<CdsRestApiAccess> cdsRestApiLogger,
+      ILogger<PresenceSyncConfiguration> presenceSyncConfigurationLogger)
     {
       this.logger = presenceSyncLogger;
-      this.cdsSubsystem = new CdsSubsystem(cdsLogger, configuration);
-      // The Teams subsystem receives the telephony subsystem, so the telephony one must be built
-      // first.
-      this.msTeamsSubsystem = new MsTeamsSubsystem(msTeamsLogger, aEventLogger, configuration, this.cdsSubsystem);
+      // Both subsystems share the CDS access; the telephony subsystem fills the cache that the
+      // Teams subsystem matches against, so the cache must be built first.
+      var cdsRestApiAccess = new CdsRestApiAccess(configuration, cdsRestApiLogger);
+      var cdsCache = new CdsCache(cdsRestApiAccess, new ServiceConfiguration(cdsLogger, cdsRestApiAccess));
+      this.cdsSubsystem = new CdsSubsystem(cdsLogger, configuration, cdsCache, cdsRestApiAccess,
+        new PresenceSyncConfiguration(presenceSyncConfigurationLogger, cdsRestApiAccess));
+      this.msTeamsSubsystem = new MsTeamsSubsystem(msTeamsLogger, aEventLogger, configuration, cdsCache);
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -39,13 +45,14 @@ namespace Velvodex.Core.PresenceSync.MsTeams
       logger.LogInformation("Service started");
 
       // StartNew with an async lambda returns the outer task, which completes at the lambda's
-      // first await, so ExecuteAsync does not wait for either main task or observe its faults.
+      // first await, so ExecuteAsync does not wait for the main task or observe its faults.
       await Task.Factory.StartNew(async () =>
       {
-        Task cdsMainTask = this.cdsSubsystem.GetMainTask(stoppingToken);
+        // The telephony side runs its socket and its user-list loop on its own.
+        this.cdsSubsystem.Connect(stoppingToken);
+        this.cdsSubsystem.StartUserSync(stoppingToken);
         Task msTeamsMainTask = this.msTeamsSubsystem.GetMainTask(stoppingToken);
-        // WhenAll waits for both loops and faults if either one throws.
-        await Task.WhenAll(new Task[] { cdsMainTask, msTeamsMainTask });
+        await msTeamsMainTask;
       },
       stoppingToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
     }

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
-using Velvodex.Core.PresenceSync.MsTeamsRestClient.Entities;
+using Velvodex.Core.PresenceSync.MsTeams.MsTeams;
+using Velvodex.Core.PresenceSync.MsTeams.MsTeams.Entities;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -3,6 +3,7 @@ namespace Velvodex.Core.PresenceSync.Contracts.Interfaces
     using System.Collections.Generic;
     using System.Security.Cryptography.X509Certificates;
 
+    using Velvodex.Core.CdsRestClient.Model;
     using Velvodex.Core.PresenceSync.Contracts.Enums;
     using Velvodex.Core.PresenceSync.Contracts.Model;
 

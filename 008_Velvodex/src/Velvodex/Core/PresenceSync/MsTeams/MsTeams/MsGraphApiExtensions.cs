@@ -16,7 +16,7 @@ namespace Velvodex.Core.PresenceSync.MsTeams.MsTeams
   {
     // Via https://github.com/microsoftgraph/msgraph-sdk-dotnet-community-examples/tree/master/Example%204%20%E2%80%94%20Custom%20Deserializer
 
-    public static async Task<T> SendAsyncNewtonsoft<T>(this BaseRequest request, ILogger logger, object serializableObject, CancellationToken cancellationToken)
+    public static async Task<T> SendAsyncNewtonsoft<T>(this BaseRequest request, ILogger logger, object serializableObject = null, CancellationToken cancellationToken = default)
     {
       try
       {

@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Graph;
 using Velvodex.Core.CdsRestClient;
-using Velvodex.Core.CdsRestClient.ApiAccess;
 using Velvodex.Core.CdsRestClient.Model;
 using Velvodex.Core.PresenceSync.Cds;
 using Velvodex.Core.PresenceSync.Common;
