@@ -58,6 +58,7 @@ namespace IpPbxPresMgr {
                 // This must be set before SetActiveState runs, because SetActiveState reads the
                 // flag when it queues the SetIFBStateAction.
                 presentitiyManager.IsMasterOrStandalone = bIsMasterOrStandalone;
+                presentitiyManager.cIntersiteSubscriptionManager = cIntersiteSubscriptionManager;
                 try {
                     PresenceManagerImpl.ClassTrace.TraceInfo("Init", "Sending server started...started.", new object[0]);
                     WCFPresenceManagerFacadeClient presencePresMgrFacadeFromCds = IpPbxPresMgr.SyncManagement.ConnectionFactory.GetPresencePresMgrFacadeFromCDS();
@@ -355,7 +356,7 @@ namespace IpPbxPresMgr {
                 if (presentityContext == null)
                     throw new System.ArgumentException(string.Format("Presentity Context could not be found by number or name: {0}", (object)sNameOrNumber));
                 EntityID entityId1 = presentityContext.GetEntityID();
-                EntityID entityId2 = new EntityID(PresentitySiteManager.LocalPresentitySiteManager.iSiteID, iRequestingUserID);
+                EntityID entityId2 = new EntityID(PresentitiySiteManager.LocalPresentitySiteManager.iSiteID, iRequestingUserID);
                 if (!presentitiyManager.SignalRelationManager.IsUserAAllowedToReceiveStatusFromUserB(entityId2, entityId1, SignalType.Status)) {
                     PresenceManagerImpl.ClassTrace.TraceInfo("GetFreeStatusText", "No Status signalling from user {0} to user {1} configured", new object[2]
                     {
@@ -655,7 +656,7 @@ namespace IpPbxPresMgr {
                 if (presentityContext == null)
                     throw new System.ArgumentException(string.Format("Presentity Context could not be found by number or name: {0}", (object)sNameOrNumber));
                 EntityID entityId1 = presentityContext.GetEntityID();
-                EntityID entityId2 = new EntityID(PresentitySiteManager.LocalPresentitySiteManager.iSiteID, iRequestingUserID);
+                EntityID entityId2 = new EntityID(PresentitiySiteManager.LocalPresentitySiteManager.iSiteID, iRequestingUserID);
                 if (!presentitiyManager.SignalRelationManager.IsUserAAllowedToReceiveStatusFromUserB(entityId2, entityId1, SignalType.Status)) {
                     PresenceManagerImpl.ClassTrace.TraceInfo("GetSimpleUserState", "No Status signalling from user {0} to user {1} configured", new object[2]
                     {
@@ -774,6 +775,23 @@ namespace IpPbxPresMgr {
             } catch (Exception ex) {
                 throw new COMException(string.Format("Exception: {0} with {1} at {2}", (object)ex.GetType().Name, (object)ex.Message, (object)ex.StackTrace), (int)Hresult.E_FAIL);
             }
+        }
+
+        /// <summary>
+        /// Loads a test configuration of one site with 1000 users the given number of times, each
+        /// load replacing the previous repository, and reports the private bytes of the process.
+        /// </summary>
+        public void CreateTestRepository(int times, out int iPrivateBytes) {
+            PresenceManager presentitiyManager = PresenceManager.GetPresentitiyManager();
+            for (int i = 0; i < times; i++) {
+                TPresenceConfiguration config = new TPresenceConfiguration { iLocalSiteID = 1 };
+                config.colSiteList.Add(new TPresenceConfiguration.TIpPbxSite { gSiteID = new System.Guid(1, 0, 0, new byte[8]), iSiteID = 1, sServerHost = "localhost", sStandbyServerHost = string.Empty, sSipRealm = "test" });
+                for (int iUser = 1; iUser <= 1000; iUser++) {
+                    config.colUserList.Add(new TPresenceConfiguration.TUser { iSiteID = 1, iUserID = iUser, sName = "TestUser" + iUser, asNumbers = new string[] { (1000 + iUser).ToString() }, eLoginDeviceType = LoginDeviceType.LOGIN_ALL });
+                }
+                presentitiyManager.InitWithConfigurationFromCDS(config);
+            }
+            iPrivateBytes = (int)System.Math.Min(int.MaxValue, Process.GetCurrentProcess().PrivateMemorySize64);
         }
 
         public long? GetPendingActions() {

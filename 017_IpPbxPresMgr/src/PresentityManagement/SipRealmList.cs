@@ -1,4 +1,4 @@
-using IpPbxCDSSharedServiceLib.CDS.DataContracts.TPresenceConfiguration;
+using static IpPbxCDSSharedServiceLib.CDS.DataContracts.TPresenceConfiguration;
 using SWConfigDataSharedLib.Tracing;
 using System;
 using System.Collections.Generic;

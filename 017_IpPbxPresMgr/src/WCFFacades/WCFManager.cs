@@ -3,6 +3,7 @@ using SWConfigDataSharedLib.Exceptions;
 using IpPbxCDSSharedServiceLib.Services;
 using IpPbxCDSSharedServiceLib.PresMgr;
 using IpPbxPresMgr.WCFFacades.interfaces;
+using IpPbxPresMgr.WCFPresenceSyncFacade;
 
 namespace IpPbxPresMgr.WCFFacades
 {
