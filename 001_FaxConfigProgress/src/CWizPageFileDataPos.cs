@@ -1,10 +1,8 @@
-using Framework;
 using System;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 
-using ConfigUtility;
 
 [global::System.Runtime.InteropServices.StructLayoutAttribute(global::System.Runtime.InteropServices.LayoutKind.Sequential, Size = 408)]
 internal struct CWizPageFileDataPos

@@ -1,7 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using ConfigUtility;
-using HttpCommunication;
 using System.Data.SqlClient;
 
 /// <summary>

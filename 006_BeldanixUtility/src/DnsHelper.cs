@@ -17,7 +17,7 @@ namespace Beldanix.Utility
         /// <summary>
         /// Resolve SERVERNAME with DNS
         /// </summary>
-        public static Task<Result<string>> ResolveServernameAsync(string servername, IProgress<int> progress, CancellationToken cancellationToken)
+        public static Task<Result<string>> ResolveServernameAsync(string servername, IProgress<int> progress = null, CancellationToken cancellationToken = default)
         {
             // The token only stops the task from starting. A lookup that is already running is not
             // interrupted.
@@ -44,7 +44,7 @@ namespace Beldanix.Utility
         /// <summary>
         /// Get own Hostname 
         /// </summary>
-        public static Task<Result<string>> GetHostnameAsync(IProgress<int> progress, CancellationToken cancellationToken)
+        public static Task<Result<string>> GetHostnameAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default)
         {
             return Task.Run(() =>
             {
@@ -69,7 +69,7 @@ namespace Beldanix.Utility
         /// <summary>
         /// Get own IpAddress 
         /// </summary>
-        public static Task<Result<IPAddress>> GetOwnIpAddressAsync(IProgress<int> progress, CancellationToken cancellationToken)
+        public static Task<Result<IPAddress>> GetOwnIpAddressAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default)
         {
             return Task.Run(() =>
             {

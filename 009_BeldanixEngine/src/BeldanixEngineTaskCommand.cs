@@ -207,9 +207,9 @@ namespace Beldanix.Engine
 
         private Result<string> GetBeldanixCliFilepath()
         {
-            // MainModule can be null. Then FileInfo throws, and the catch below turns that into a
-            // generic install failure.
-            var beldanixServiceFilepath = Process.GetCurrentProcess().MainModule?.FileName;
+            // The CLI sits in the program's folder. The process's main module is the runtime
+            // itself where the program runs under Mono, so it can't point at that folder.
+            var beldanixServiceFilepath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, BeldanixCliExe);
             string beldanixCliFilepath;
             try
             {

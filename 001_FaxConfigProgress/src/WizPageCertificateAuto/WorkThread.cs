@@ -5,10 +5,6 @@ using System.Security.Principal;
 using System.Management;
 
 using Microsoft.Win32;
-using LocalUser;
-using Framework;
-using ConfigUtility;
-using IpPbxCommon;
 using System.Net.Http;
 
 

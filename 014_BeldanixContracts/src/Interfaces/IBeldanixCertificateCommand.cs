@@ -23,20 +23,20 @@ public interface IBeldanixCertificateCommand
     Task<Result<CertificateInfo>> InstallCertificateAsync(
         FileInfo certificateFilePath,
         SecureString certificateFilePassword,
-        IProgress<int> progress,
-        CancellationToken cancellationToken);
+        IProgress<int> progress = null,
+        CancellationToken cancellationToken = default);
 
     Task<Result> GenerateAndInstallCertificateAsync(
-        IProgress<int> progress,
-        CancellationToken cancellationToken);
+        IProgress<int> progress = null,
+        CancellationToken cancellationToken = default);
 
     Task<Result> RenewCertificateAsync(
-        IProgress<int> progress,
-        CancellationToken cancellationToken);
+        IProgress<int> progress = null,
+        CancellationToken cancellationToken = default);
 
     Task<Result> RemoveCertificateAsync(
-        IProgress<int> progress,
-        CancellationToken cancellationToken);
+        IProgress<int> progress = null,
+        CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Reads certificate details from a file without installing the certificate.

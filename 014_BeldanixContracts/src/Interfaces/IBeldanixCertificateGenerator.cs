@@ -16,10 +16,10 @@ public interface IBeldanixCertificateGenerator
     Task<Result> GenerateAndInstallCertificate(
         string servername, 
         string emailAddress,
-        IProgress<int> progress,
-        CancellationToken cancellationToken);
+        IProgress<int> progress = null,
+        CancellationToken cancellationToken = default);
 
-    Task<Result> RenewCertificate(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> RenewCertificate(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     #endregion
 }

@@ -15,60 +15,60 @@ public interface IBeldanixConfiguration
 {
     #region Public Methods and Operators
 
-    Task<Result<bool>> IsTrustEstablishedAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<bool>> IsTrustEstablishedAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> AddFenveDorDnsAdminUser(string windowsUserIdentity, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> AddFenveDorDnsAdminUser(string windowsUserIdentity, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result<BeldanixConfiguration>> GetBeldanixConfigurationAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<BeldanixConfiguration>> GetBeldanixConfigurationAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> RemoveBeldanixConfigurationAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> RemoveBeldanixConfigurationAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> SetServernameModeAsync(ServernameMode mode, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetServernameModeAsync(ServernameMode mode, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> SetDnsInfoAsync(string servername, string ipAddress, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetDnsInfoAsync(string servername, string ipAddress, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> SetLetsEncryptEmailAsync(string emailAddress, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetLetsEncryptEmailAsync(string emailAddress, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> SetTlsCertificateModeAsync(CertificateMode certificateMode, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetTlsCertificateModeAsync(CertificateMode certificateMode, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result<CertificateInfo>> GetBeldanixCertificateInfoAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<CertificateInfo>> GetBeldanixCertificateInfoAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> SetCertificateInfoAsync(CertificateInfo certificateInfo, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetCertificateInfoAsync(CertificateInfo certificateInfo, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> RemoveBeldanixCertificateInfoAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> RemoveBeldanixCertificateInfoAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Produces a password that callers can pass to task account setup and certificate generation.
     /// </summary>
     string GetRandomPassword();
 
-    Task<Result<RemoteConnectorInfo>> GetRemoteConnectorInfoAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<RemoteConnectorInfo>> GetRemoteConnectorInfoAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     Task<Result> SetRemoteConnectorAccessAsync(
         RemoteConnectorAccessInfo remoteConnectorAccessInfo,
-        IProgress<int> progress,
-        CancellationToken cancellationToken);
+        IProgress<int> progress = null,
+        CancellationToken cancellationToken = default);
 
-    Task<Result> SetRemoteConnectorEnableAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetRemoteConnectorEnableAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> SetRemoteConnectorDisableAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetRemoteConnectorDisableAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     Task<Result> GenerateRemoteConnectorCertificatesAsync(
         RemoteConnectorGeneratorInfo remoteConnectorGeneratorInfo,
-        IProgress<int> progress,
-        CancellationToken cancellationToken);
+        IProgress<int> progress = null,
+        CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Saves the generator options without generating any certificates.
     /// </summary>
     Task<Result> SetRemoteConnectorGeneratorConfiguration(
         RemoteConnectorGeneratorInfo remoteConnectorGeneratorInfo,
-        IProgress<int> progress,
-        CancellationToken cancellationToken);
+        IProgress<int> progress = null,
+        CancellationToken cancellationToken = default);
 
-    Task<Result> SetRemoteConnectorAutoClientCertsAsync(bool autoGenerateClientCertificates, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetRemoteConnectorAutoClientCertsAsync(bool autoGenerateClientCertificates, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> SetControlCenterConfiguration(string sccBaseUrl, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetControlCenterConfiguration(string sccBaseUrl, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     #endregion
 }

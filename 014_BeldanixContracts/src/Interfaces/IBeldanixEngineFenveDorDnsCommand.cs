@@ -18,19 +18,19 @@ public interface IBeldanixEngineFenveDorDnsCommand
     /// <summary>
     /// Registers the given address and returns the assigned server name.
     /// </summary>
-    Task<Result<DnsRegistration>> RegisterDnsAsync(string ipAddress, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<DnsRegistration>> RegisterDnsAsync(string ipAddress, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result<DnsRegistration>> UpdateDnsAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<DnsRegistration>> UpdateDnsAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> RemoveDnsAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> RemoveDnsAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Publishes the challenge token; remove it with RemoveDnsChallengeAsync once issuance
     /// finishes.
     /// </summary>
-    Task<Result> AddDnsChallengeAsync(string challengeToken, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> AddDnsChallengeAsync(string challengeToken, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> RemoveDnsChallengeAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> RemoveDnsChallengeAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     #endregion
 }

@@ -15,13 +15,13 @@ public interface IBeldanixEngineGetConfigurationCommand
 {
     #region Public Methods and Operators
 
-    Task<Result<BeldanixConfiguration>> GetConfigurationAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<BeldanixConfiguration>> GetConfigurationAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result<CertificateInfo>> GetCertificateInfoAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<CertificateInfo>> GetCertificateInfoAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result<RemoteConnectorInfo>> GetRemoteConnectorInfoAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<RemoteConnectorInfo>> GetRemoteConnectorInfoAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result<bool>> IsTrustEstablished(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<bool>> IsTrustEstablished(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     #endregion
 }

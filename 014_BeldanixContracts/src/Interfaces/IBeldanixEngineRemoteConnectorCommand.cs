@@ -15,23 +15,23 @@ public interface IBeldanixEngineRemoteConnectorCommand
 {
     #region Public Methods and Operators
 
-    Task<Result> SetRemoteConnectorAccessAsync(RemoteConnectorAccessInfo remoteConnectorAccessInfo, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetRemoteConnectorAccessAsync(RemoteConnectorAccessInfo remoteConnectorAccessInfo, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> SetRemoteConnectorEnableAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetRemoteConnectorEnableAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> SetRemoteConnectorDisableAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetRemoteConnectorDisableAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     Task<Result> GenerateRemoteConnectorCertificatesAsync(
         RemoteConnectorGeneratorInfo remoteConnectorGeneratorInfo,
-        IProgress<int> progress,
-        CancellationToken cancellationToken);
+        IProgress<int> progress = null,
+        CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Creates self-signed certificates for the config data store.
     /// </summary>
-    Task<Result> GenerateCdsSelfSignedCertificatesAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> GenerateCdsSelfSignedCertificatesAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> SetRemoteConnectorAutoClientCertsAsync(bool autoGenerateClientCertificates, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetRemoteConnectorAutoClientCertsAsync(bool autoGenerateClientCertificates, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     #endregion
 }

@@ -15,24 +15,24 @@ public interface IBeldanixEngineSetConfigurationCommand
 {
     #region Public Methods and Operators
 
-    Task<Result> SetServernameModeAsync(ServernameMode mode, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetServernameModeAsync(ServernameMode mode, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> SetTlsModeAsync(CertificateMode certificateMode, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetTlsModeAsync(CertificateMode certificateMode, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> SetDnsInfoAsync(string servername, string ipAddress, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetDnsInfoAsync(string servername, string ipAddress, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> SetLetsEncryptEmailAsync(string emailAddress, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetLetsEncryptEmailAsync(string emailAddress, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> SetCertificateInfoAsync(CertificateInfo certificateInfo, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetCertificateInfoAsync(CertificateInfo certificateInfo, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Removes the stored configuration; the certificate info has a separate removal call.
     /// </summary>
-    Task<Result> RemoveBeldanixConfigurationAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> RemoveBeldanixConfigurationAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> RemoveBeldanixCertificateInfoAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> RemoveBeldanixCertificateInfoAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> SetSccUrlAsync(string sccBaseUrl, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> SetSccUrlAsync(string sccBaseUrl, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     #endregion
 }

@@ -15,9 +15,9 @@ public interface IBeldanixEngineTaskCommand
 {
     #region Public Methods and Operators
 
-    Task<Result> InstallTaskAsync(TaskType taskType, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> InstallTaskAsync(TaskType taskType, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> RemoveTaskAsync(TaskType taskType, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> RemoveTaskAsync(TaskType taskType, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     #endregion
 }

@@ -14,18 +14,18 @@ public interface IBeldanixEngineValidationCommand
 {
     #region Public Methods and Operators
 
-    Task<Result> InitData(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> InitData(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> ValidateBeldanixConfig(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> ValidateBeldanixConfig(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> ValidateRemoteConnectorConfig(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> ValidateRemoteConnectorConfig(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result<bool>> IsValidMode(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<bool>> IsValidMode(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Runs synchronously and checks a name before it is saved.
     /// </summary>
-    Result PreValidateFqdn(string fqdn, IProgress<int> progress, CancellationToken cancellationToken);
+    Result PreValidateFqdn(string fqdn, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     void SetConfigurationCompleted(bool completed);
 

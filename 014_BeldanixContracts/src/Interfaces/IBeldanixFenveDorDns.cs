@@ -15,18 +15,18 @@ public interface IBeldanixFenveDorDns
 {
     #region Public Methods and Operators
 
-    Task<Result<DnsRegistration>> RegisterDnsAsync(string ipAddress, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<DnsRegistration>> RegisterDnsAsync(string ipAddress, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result<DnsRegistration>> UpdateDnsAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<DnsRegistration>> UpdateDnsAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> RemoveDnsAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> RemoveDnsAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Adds a challenge token and returns the current registration.
     /// </summary>
-    Task<Result<DnsRegistration>> AddChallengeAsync(string token, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<DnsRegistration>> AddChallengeAsync(string token, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> RemoveChallengeAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> RemoveChallengeAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     #endregion
 }

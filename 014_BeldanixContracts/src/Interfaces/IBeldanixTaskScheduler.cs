@@ -19,22 +19,22 @@ public interface IBeldanixTaskScheduler
         TaskSchedulerInfo taskSchedulerInfo,
         UserInfo userInfo,
         TaskAction taskAction,
-        IProgress<int> progress,
-        CancellationToken cancellationToken);
+        IProgress<int> progress = null,
+        CancellationToken cancellationToken = default);
 
-    Task<Result> RemoveTaskAsync(string taskName, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> RemoveTaskAsync(string taskName, IProgress<int> progress = null, CancellationToken cancellationToken = default);
     
     /// <summary>
     /// The password is passed as a plain string.
     /// </summary>
-    Task<Result<UserInfo>> GetTaskUserAccountAsync(TaskType taskType, string securePassword, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<UserInfo>> GetTaskUserAccountAsync(TaskType taskType, string securePassword, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
-    Task<Result> GrantUserRightsAsync(string username, string privilegeName, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> GrantUserRightsAsync(string username, string privilegeName, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Reports AlreadyInGroup when the user is already a member, rather than failing.
     /// </summary>
-    Task<Result<AddToGroupResult>> AddUserToWindowsGroupAsync(WindowsGroupType groupType, UserInfo userInfo, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<AddToGroupResult>> AddUserToWindowsGroupAsync(WindowsGroupType groupType, UserInfo userInfo, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     #endregion
 }

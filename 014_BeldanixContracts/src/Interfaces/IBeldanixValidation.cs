@@ -14,7 +14,7 @@ public interface IBeldanixValidation
 {
     #region Public Methods and Operators
 
-    void InitData(ValidationData initialData, IProgress<int> progress, CancellationToken cancellationToken);
+    void InitData(ValidationData initialData, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     void SetConfigurationCompleted(bool completed);
 
@@ -25,7 +25,7 @@ public interface IBeldanixValidation
 
     Result<RemoteConnectorValidationResult> ValidateRemoteConnectorConfig(ValidationData currentDataFromDb);
 
-    Result<BeldanixFqdnValidationResult> PreValidateFqdn(string fqdn, IProgress<int> progress, CancellationToken cancellationToken);
+    Result<BeldanixFqdnValidationResult> PreValidateFqdn(string fqdn, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     #endregion
 }

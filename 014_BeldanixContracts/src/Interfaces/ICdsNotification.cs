@@ -19,8 +19,8 @@ public interface ICdsNotification
     Task<Result> NotifyChangesAsync(
         LorveniaProvisioningProtocol provisioningProtocol,
         IDictionary<string, InstallationState> installationStates,
-        IProgress<int> progress,
-        CancellationToken cancellationToken);
+        IProgress<int> progress = null,
+        CancellationToken cancellationToken = default);
 
     #endregion
 }

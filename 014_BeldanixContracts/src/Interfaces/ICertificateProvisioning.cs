@@ -22,20 +22,20 @@ public interface ICertificateProvisioning
     /// </summary>
     Task<Result<InstallationState>> ProvisionAsync(
         X509Certificate2 certificate,
-        IProgress<int> progress,
-        CancellationToken cancellationToken);
+        IProgress<int> progress = null,
+        CancellationToken cancellationToken = default);
 
-    Task<Result> DeprovisionAsync(string certificateThumbprint, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> DeprovisionAsync(string certificateThumbprint, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     IpPbxServices GetService();
 
-    Task<Result> RemoveCertificateFromStore(string thumbprint, IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result> RemoveCertificateFromStore(string thumbprint, IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Reads the thumbprint the service currently uses, so the caller can compare it with the
     /// stored one.
     /// </summary>
-    Task<Result<string>> GetProvisionedCertificateThumbprintAsync(IProgress<int> progress, CancellationToken cancellationToken);
+    Task<Result<string>> GetProvisionedCertificateThumbprintAsync(IProgress<int> progress = null, CancellationToken cancellationToken = default);
 
     #endregion
 }

@@ -25,22 +25,17 @@ public interface IWindowsApi
     Result<bool> IsServiceInstalled(string serviceName);
 
     /// <summary>
-    /// Returns an int on success.
+    /// Gives the account the service runs as read access to the private key so that the service
+    /// can use the certificate.
     /// </summary>
-    Result<int> BindCertificateToIISWebsite(string websiteName, byte[] certificateHash, string storeName);
-
-    /// <summary>
-    /// Gives the Network Service account read access to the private key so that services running as
-    /// it can use the certificate.
-    /// </summary>
-    Result AllowNetworkServiceToAccessPrivateKey(X509Certificate2 certificate);
+    Result AllowServiceAccountToAccessPrivateKey(X509Certificate2 certificate, string serviceName);
 
     Result<X509Store> GetServiceStore(string serviceName);
 
     /// <summary>
     /// Rebinds the certificate for the given URL and port.
     /// </summary>
-    Result UpdateCertificate(X509Certificate2 certificate, string baseUrl, int port);
+    Result UpdateCertificate(X509Certificate2 certificate, string baseUrl, int port, NetshBindingAccount bindingAccount = NetshBindingAccount.None);
 
     Result RemoveUrlRegistration(string baseUrl, int port);
 
@@ -87,8 +82,6 @@ public interface IWindowsApi
     Result<string> ReadStringFromRegistry(string relativeSubkeyPath, string keyname);
 
     Result<string> GetCertificateThumbprint(int port);
-
-    Result<int> GetHttpsPortForIISWebsite(string websiteName);
 
     #endregion
 }

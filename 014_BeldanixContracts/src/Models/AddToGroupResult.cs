@@ -5,7 +5,8 @@ namespace Beldanix.Contracts.Models
 public enum WindowsGroupEvent
 {
     Added,
-    AlreadyInGroup
+    AlreadyInGroup,
+    AlreadyMember = AlreadyInGroup
 }
 
 #endregion

@@ -49,7 +49,33 @@ public enum ErrorCode
     FqdnValidationFailedUnexpectedly,
     FqdnValidationDataNotInitialized,
     FqdnValidationFqdnChanged,
-    InvalidCertificateFile
+    InvalidCertificateFile,
+    // Names of the same codes used by the engine and the desktop wizard's error mapper.
+    TaskSchedulerException = InstallScheduledTaskFailed,
+    UnexpectedValidationError = ValidationCommandFailedUnexpectedly,
+    BeldanixValidationDataIsNull = ValidationCommandDataNotInitialized,
+    SomethingHasChanged = ValidationCommandConfigurationNotCompleted,
+    BeldanixConfig9000 = ValidationCommandConfigurationNotCompleted,
+    FqdnHasChanged = ValidationCommandFqdnChanged,
+    BeldanixConfigInconclusive = ValidationCommandFqdnChanged,
+    NoServerCertificateInstalled = ValidationCommandCertificateNotInstalled,
+    BeldanixConfig9012 = ValidationCommandCertificateNotInstalled,
+    RemoteConnectorIsEnabledAndHostIsIncorrectlyConfigured = ValidationCommandConfigureRc,
+    BeldanixConfig9100 = ValidationCommandConfigureRc,
+    RemoteConnectorIsDisabledAndHostIsIncorrectlyConfigured = ValidationCommandConfigureRcLater,
+    BeldanixConfig9200 = ValidationCommandConfigureRcLater,
+    BeldanixTlsModeUnknown = ValidationCommandRunConfigWizard,
+    BeldanixConfigNotFound = ValidationCommandRunConfigWizard,
+    BeldanixConfigInvalid = RemoteConnectorValidation,
+    UnexpectedFqdnValidationError = FqdnValidationFailedUnexpectedly,
+    FqdnValidationDataIsNull = FqdnValidationDataNotInitialized,
+    FqdnValidationFqdnHasChanged = FqdnValidationFqdnChanged,
+    BeldanixConfig9300 = FqdnValidationFqdnChanged,
+    CertificatAlmostExpired = CertificateAlmostExpired,
+    CertificateErrorSslFailed = PrivateKeyNotFound,
+    CertificateError2116 = InvalidCertificateFile,
+    CertificatErrorRemoteConnection = GetCertificateInfoFromFileFailed,
+    FqdnError = ValidationFailed
 }
 
 #endregion

@@ -9,7 +9,8 @@ public enum BeldanixFqdnValidationResult
 {
     Ok,
     NotInitialized,
-    FqdnChanged
+    FqdnChanged,
+    BeldanixValidationDataIsNull = NotInitialized
 }
 
 #endregion

@@ -13,7 +13,11 @@ public enum BeldanixValidationResult
     FqdnChanged,
     CertificateNotInstalled,
     RunConfigWizard,
-    NotInitialized
+    NotInitialized,
+    Error = NotInitialized,
+    ServerChanged = ConfigurationNotCompleted,
+    NoServerCertificateInstalled = CertificateNotInstalled,
+    BeldanixTlsModeUnknown = RunConfigWizard
 }
 
 #endregion

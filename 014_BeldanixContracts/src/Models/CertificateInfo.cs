@@ -10,7 +10,9 @@ public enum InstallationState
 {
     Installed,
     NotInstalled,
-    InstallationFailed
+    InstallationFailed,
+    NA,
+    Failed = InstallationFailed
 }
 
 public enum IpPbxServices
@@ -18,7 +20,10 @@ public enum IpPbxServices
     ConfigDataStore,
     VelvodexControlCenter,
     ManagementApi,
-    GlobalPhonebook
+    GlobalPhonebook,
+    EmailService,
+    IpPbxManagementApi = ManagementApi,
+    IpPbxScc = VelvodexControlCenter
 }
 
 #endregion

@@ -8,6 +8,17 @@ public enum CertificateMode
     Automatic,
     Manual,
     SelfSigned,
-    Unknown
+    Unknown,
+    Transitional,
+    // Names of the same modes used by the engine, the desktop wizard and the CDS adapter.
+    LetsEncrypt = Automatic,
+    Letsencrypt = Automatic,
+    Auto = Automatic,
+    Velvodex = Automatic,
+    External = Manual,
+    Certificate = Manual,
+    Server = SelfSigned,
+    Undefined = Unknown,
+    NotConfigured = Unknown
 }
 }

@@ -10,7 +10,13 @@ public enum CertificateValidationResult
     Valid,
     Expired,
     PrivateKeyMissing,
-    AlmostExpired
+    AlmostExpired,
+    Ok = Valid,
+    MissingPrivateKey = PrivateKeyMissing,
+    PrivateKeyNotFound = PrivateKeyMissing,
+    NearExpiration = AlmostExpired,
+    CertificateAlmostExpired = AlmostExpired,
+    CertificateExpired = Expired
 }
 
 #endregion

@@ -9,7 +9,9 @@ public enum RemoteConnectorValidationResult
 {
     Ok,
     ConfigureRc,
-    ConfigureRcLater
+    ConfigureRcLater,
+    RemoteConnectorIsEnabledAndHostIsIncorrectlyConfigured = ConfigureRc,
+    RemoteConnectorIsDisabledAndHostIsIncorrectlyConfigured = ConfigureRcLater
 }
 
 #endregion

@@ -7,6 +7,14 @@ public enum ServernameMode
 {
     Automatic,
     Manual,
-    Unknown
+    Unknown,
+    // Names of the same modes used by the desktop wizard and the CDS adapter.
+    Auto = Automatic,
+    VelvodexProvidedDns = Automatic,
+    Dns = Automatic,
+    OwnName = Manual,
+    HardCoded = Manual,
+    Undefined = Unknown,
+    NotConfigured = Unknown
 }
 }

@@ -6,6 +6,13 @@ namespace Beldanix.Contracts.Models
 public enum TaskType
 {
     IpPbxFenveDorDns,
-    IpPbxLetsEncrypt
+    IpPbxLetsEncrypt,
+    CleanupDirs,
+    UpdateConfigurationFileTask,
+    // Names of the same tasks used by the engine and the desktop wizard.
+    MonitorDynamicIp = IpPbxFenveDorDns,
+    VelvodexControl = IpPbxFenveDorDns,
+    RemoteConnector = IpPbxFenveDorDns,
+    LetsEncrypt = IpPbxLetsEncrypt
 }
 }

@@ -7,5 +7,9 @@ public enum WindowsGroupType
 {
     AdminGroup,
     IpPbxServiceGroup,
+    // Names of the same groups used by the task scheduler adapter and the engine.
+    LocalAdmin = AdminGroup,
+    Administrators = AdminGroup,
+    RemoteDesktopUsers = IpPbxServiceGroup,
 }
 }

@@ -1,0 +1,77 @@
+using System.Runtime.Serialization;
+
+namespace IpPbx.Configuration.Model.Entities
+{
+    /// <summary>
+    /// Remote connector settings: endpoints, enable state and the connector certificates.
+    /// </summary>
+    [DataContract]
+    public class RemoteConnectorConfig
+    {
+        [DataMember]
+        public int Id { get; set; }
+
+        [DataMember]
+        public bool Enabled { get; set; }
+
+        [DataMember]
+        public EndPoint AuthenticationEndpoint { get; set; } = new EndPoint();
+
+        [DataMember]
+        public EndPoint AuthenticationFallbackEndpoint { get; set; }
+
+        [DataMember]
+        public EndPoint ConnectorEndpoint { get; set; } = new EndPoint();
+
+        [DataMember]
+        public EndPoint ConnectorFallbackEndpoint { get; set; }
+
+        [DataMember]
+        public CertificateMode CertificateMode { get; set; }
+
+        [DataMember]
+        public string RootCertificateThumbprint { get; set; }
+
+        [DataMember]
+        public string ServerCertificateThumbprint { get; set; }
+
+        [DataMember]
+        public string ClientCertificateThumbprint { get; set; }
+
+        [DataMember]
+        public bool SystemManagedCertificateSecurity { get; set; }
+
+        [DataMember]
+        public bool CreateClientCertificatesAutomatically { get; set; }
+    }
+
+    /// <summary>Host and port of a remote connector endpoint.</summary>
+    [DataContract]
+    public class EndPoint
+    {
+        [DataMember]
+        public int EndPointId { get; set; }
+
+        [DataMember]
+        public string Protocol { get; set; }
+
+        [DataMember]
+        public string Host { get; set; }
+
+        [DataMember]
+        public string Path { get; set; }
+
+        [DataMember]
+        public int Port { get; set; }
+    }
+
+    /// <summary>How the remote connector certificates are made.</summary>
+    [DataContract]
+    public enum CertificateMode
+    {
+        [EnumMember] None,
+        [EnumMember] V124,
+        [EnumMember] Auto,
+        [EnumMember] Generated
+    }
+}

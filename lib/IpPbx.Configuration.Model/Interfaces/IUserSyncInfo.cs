@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+
+namespace IpPbx.Configuration.Model.Interfaces
+{
+    public class IUserSyncInfo
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace IpPbx.Configuration.Model.Parameter
+{
+    public class ForwardingConfigParameters
+    {
+    }
+}

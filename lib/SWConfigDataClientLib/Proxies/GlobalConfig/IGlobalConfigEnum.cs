@@ -1,0 +1,30 @@
+using System.ServiceModel;
+using IpPbx.Configuration.Model.Entities;
+
+namespace SWConfigDataClientLib.Proxies.GlobalConfig
+{
+    /// <summary>
+    /// Client side of the store's global configuration facade: the remote connector
+    /// configuration.
+    /// </summary>
+    [ServiceContract(Name = "IGlobalConfigEnum", Namespace = "http://tempuri.org/")]
+    public interface IGlobalConfigEnum
+    {
+        [OperationContract]
+        RemoteConnectorConfig GetRemoteConnectorConfig();
+
+        [OperationContract]
+        void SaveRemoteConnectorConfig(RemoteConnectorConfig config);
+    }
+
+    /// <summary>
+    /// Client side of the store's server facade (IIppbxServerFacade): the server type. The type
+    /// is read by its name, so server types this client doesn't know read as Unknown.
+    /// </summary>
+    [ServiceContract(Name = "IIppbxServerFacade", Namespace = "http://tempuri.org/")]
+    public interface IIppbxServerFacade
+    {
+        [OperationContract]
+        string GetCurrentServerType();
+    }
+}

@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+
+namespace SWConfigDataClientLib.Proxies.Users
+{
+    /// <summary>
+    /// Client side of the store's user facade (IUserEnum): the operations the clients call, under
+    /// the server contract's name, operation and parameter names.
+    /// </summary>
+    [ServiceContract(Name = "IUserEnum", Namespace = "http://tempuri.org/")]
+    public interface IUserEnum
+    {
+        [OperationContract]
+        TValueList[] getValueLists(uint ValueLists);
+
+        [OperationContract]
+        TUserEnum getEnumByNameFilter(Guid aRowId, int firstRow, int maxRows, string szFilter, TOrderBy[] orderByList);
+
+        [OperationContract]
+        void updateEnum(ref TUserEnum tEnum);
+
+        [OperationContract]
+        UserPasswordSetResult SetUserCredentials(int userId, string login, string password, bool userHasToChangePassword);
+
+        [OperationContract]
+        void SetSipCredentials(int userId, string sipUserId, string sipUserName, string sipPassword);
+
+        [OperationContract]
+        bool AddNtAccount(int userId, string ntAccount);
+
+        [OperationContract]
+        void CopyUserProfile(int sourceUserId, int targetUserId);
+    }
+
+    /// <summary>
+    /// Proxy of the user facade. PrimaryCollection holds the users read or to be added; Update
+    /// sends the new ones and gives them the IDs the store assigned.
+    /// </summary>
+    public class UserEnum : ClientBase<IUserEnum>
+    {
+        /// <summary>The value lists of the user data manager (its ValueLists flags).</summary>
+        [Flags]
+        public enum ValueLists : uint
+        {
+            Locations = 1,
+            FeatureProfiles = 2,
+            InternalNumbers = 4,
+            Charge_Components = 8,
+            Groups = 16,
+            AdminProfiles = 32
+        }
+
+        public UserEnum(Binding binding, EndpointAddress remoteAddress) : base(binding, remoteAddress)
+        {
+        }
+
+        public List<UserEntry> PrimaryCollection { get; } = new List<UserEntry>();
+
+        /// <summary>The lists, each by key; a list the store doesn't send stays empty.</summary>
+        public Dictionary<int, ValueList> GetValueList(ValueLists list) =>
+            ValueList.FromTransport(Channel.getValueLists((uint)list), list.ToString());
+
+        /// <summary>Reads the users whose name matches the filter (SQL LIKE) into PrimaryCollection.</summary>
+        public void FillByNameFilter(string filter)
+        {
+            var result = Channel.getEnumByNameFilter(Guid.Empty, 0, int.MaxValue, filter, null);
+            PrimaryCollection.Clear();
+            PrimaryCollection.AddRange(result.UsersEntries ?? new UserEntry[0]);
+        }
+
+        /// <summary>Sends the users not yet stored (UserID -1) and takes over the stored values.</summary>
+        public void Update()
+        {
+            var added = PrimaryCollection.Where(u => u.UserID == -1).ToList();
+            var tEnum = new TUserEnum { UsersEntries = added.ToArray(), UsersDeletedEntries = new UserEntry[0] };
+            Channel.updateEnum(ref tEnum);
+            for (var i = 0; i < added.Count && i < tEnum.UsersEntries.Length; i++)
+            {
+                PrimaryCollection[PrimaryCollection.IndexOf(added[i])] = tEnum.UsersEntries[i];
+            }
+        }
+
+        public UserPasswordSetResult SetUserCredentials(int userId, string login, string password, bool userHasToChangePassword) =>
+            Channel.SetUserCredentials(userId, login, password, userHasToChangePassword);
+
+        public void SetSipCredentials(int userId, string sipUserId, string sipUserName, string sipPassword) =>
+            Channel.SetSipCredentials(userId, sipUserId, sipUserName, sipPassword);
+
+        public bool AddNtAccount(int userId, string ntAccount) => Channel.AddNtAccount(userId, ntAccount);
+
+        public void CopyUserProfile(int sourceUserId, int targetUserId) => Channel.CopyUserProfile(sourceUserId, targetUserId);
+    }
+
+    /// <summary>The users of one enumeration, as the store's user facade sends them.</summary>
+    [DataContract(Namespace = Namespace)]
+    public class TUserEnum
+    {
+        internal const string Namespace = "http://schemas.datacontract.org/2004/07/RenviLix.Transport.Users";
+
+        [DataMember] public UserEntry[] UsersEntries;
+        [DataMember] public UserEntry[] UsersDeletedEntries;
+    }
+
+    /// <summary>
+    /// One user (a row of the Users table). A new entry has UserID -1 until the store saved it.
+    /// </summary>
+    [DataContract(Name = "TUserEnum.TUserEntry", Namespace = TUserEnum.Namespace)]
+    public class UserEntry
+    {
+        [DataMember(Name = "m_UserID")] public int UserID = -1;
+        [DataMember(Name = "m_Name")] public string Name;
+        [DataMember(Name = "m_Comment")] public string Comment;
+        [DataMember(Name = "m_EMailAddr")] public string EMailAddr;
+        [DataMember(Name = "m_ProfileID")] public int ProfileID;
+        [DataMember(Name = "m_FeatureProfileID")] public int FeatureProfileID;
+        [DataMember(Name = "m_LocationID")] public int LocationID;
+        [DataMember(Name = "m_IpPbxLoginAllowed")] public bool IpPbxLoginAllowed;
+        [DataMember(Name = "m_WindowsLoginAllowed")] public bool WindowsLoginAllowed;
+        [DataMember(Name = "m_FederatedLoginAllowed")] public bool FederatedLoginAllowed;
+        [DataMember(Name = "m_NumberMobilePhone")] public string NumberMobilePhone;
+        [DataMember(Name = "m_LanPhonePin")] public string LanPhonePin;
+        [DataMember(Name = "m_AutoLoginPhone")] public string AutoLoginPhone;
+        [DataMember(Name = "m_AutoLogin")] public bool AutoLogin;
+        [DataMember(Name = "m_ExchangeMailbox")] public string ExchangeMailbox;
+
+        public override string ToString() => Name;
+    }
+
+    /// <summary>The store's answer to a credentials change; its details are not read here.</summary>
+    [DataContract(Namespace = "http://schemas.datacontract.org/2004/07/IpPbx.Configuration.Model.Info")]
+    public class UserPasswordSetResult
+    {
+    }
+}
