@@ -58,7 +58,7 @@ namespace SWConfigDataClientLib
             var serverFacade = new IppbxServerFacade(binding, CreateAddress("IppbxServerFacade"));
             try
             {
-                return new GlobalConfigItems(serverFacade.GetCurrentServerType());
+                return new GlobalConfigItems(serverFacade.GetCurrentServerType()) { Store = GetGlobalConfigEnum() };
             }
             finally
             {

@@ -68,6 +68,8 @@ namespace TraceTool.Classes
 
         public int InstalledApplicationCount { get; set; }
 
+        public IEnumerable<TraceApplication> TraceApplications => traceApplications.Values;
+
         public void SetTraceFilePath(string value)
         {
             foreach (TraceApplication traceApplication in traceApplications.Values)

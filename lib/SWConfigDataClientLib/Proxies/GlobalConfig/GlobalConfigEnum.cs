@@ -8,7 +8,7 @@ namespace SWConfigDataClientLib.Proxies.GlobalConfig
     /// <summary>
     /// Proxy of the global configuration facade.
     /// </summary>
-    public class GlobalConfigEnum : ClientBase<IGlobalConfigEnum>
+    public partial class GlobalConfigEnum : ClientBase<IGlobalConfigEnum>
     {
         public GlobalConfigEnum(Binding binding, EndpointAddress remoteAddress) : base(binding, remoteAddress)
         {
@@ -37,7 +37,7 @@ namespace SWConfigDataClientLib.Proxies.GlobalConfig
     /// <summary>
     /// Global configuration items of the store.
     /// </summary>
-    public class GlobalConfigItems
+    public partial class GlobalConfigItems
     {
         public GlobalConfigItems(ServerType serverType)
         {

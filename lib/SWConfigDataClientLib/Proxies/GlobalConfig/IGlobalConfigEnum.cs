@@ -8,7 +8,7 @@ namespace SWConfigDataClientLib.Proxies.GlobalConfig
     /// configuration.
     /// </summary>
     [ServiceContract(Name = "IGlobalConfigEnum", Namespace = "http://tempuri.org/")]
-    public interface IGlobalConfigEnum
+    public partial interface IGlobalConfigEnum
     {
         [OperationContract]
         RemoteConnectorConfig GetRemoteConnectorConfig();

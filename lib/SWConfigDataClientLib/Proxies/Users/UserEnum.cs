@@ -12,7 +12,7 @@ namespace SWConfigDataClientLib.Proxies.Users
     /// the server contract's name, operation and parameter names.
     /// </summary>
     [ServiceContract(Name = "IUserEnum", Namespace = "http://tempuri.org/")]
-    public interface IUserEnum
+    public partial interface IUserEnum
     {
         [OperationContract]
         TValueList[] getValueLists(uint ValueLists);
@@ -40,7 +40,7 @@ namespace SWConfigDataClientLib.Proxies.Users
     /// Proxy of the user facade. PrimaryCollection holds the users read or to be added; Update
     /// sends the new ones and gives them the IDs the store assigned.
     /// </summary>
-    public class UserEnum : ClientBase<IUserEnum>
+    public partial class UserEnum : ClientBase<IUserEnum>
     {
         /// <summary>The value lists of the user data manager (its ValueLists flags).</summary>
         [Flags]
@@ -80,7 +80,7 @@ namespace SWConfigDataClientLib.Proxies.Users
             Channel.updateEnum(ref tEnum);
             for (var i = 0; i < added.Count && i < tEnum.UsersEntries.Length; i++)
             {
-                PrimaryCollection[PrimaryCollection.IndexOf(added[i])] = tEnum.UsersEntries[i];
+                added[i].CopyFrom(tEnum.UsersEntries[i]);
             }
         }
 
@@ -109,7 +109,7 @@ namespace SWConfigDataClientLib.Proxies.Users
     /// One user (a row of the Users table). A new entry has UserID -1 until the store saved it.
     /// </summary>
     [DataContract(Name = "TUserEnum.TUserEntry", Namespace = TUserEnum.Namespace)]
-    public class UserEntry
+    public partial class UserEntry
     {
         [DataMember(Name = "m_UserID")] public int UserID = -1;
         [DataMember(Name = "m_Name")] public string Name;
