@@ -19,7 +19,7 @@ namespace IpPbx.Configuration.Controller
         /// </summary>
         static GlobalSettingsContext()
         {
-            Database.SetInitializer<IpPbxContext>(null);
+            Database.SetInitializer<GlobalSettingsContext>(null);
         }
 
         /// <summary>

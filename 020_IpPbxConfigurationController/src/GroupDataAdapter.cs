@@ -4,6 +4,7 @@ using System.Linq;
 using System.Data.Entity;
 using IpPbx.Configuration.Controller.Common;
 using IpPbx.Configuration.Model.Entities;
+using IpPbx.Configuration.Controller.Model;
 using IpPbx.Configuration.Model.Info;
 
 namespace IpPbx.Configuration.Controller

@@ -782,8 +782,8 @@ namespace IpPbx.Configuration.Controller
                     return context.MailServers
                                   .Any(x => x.VoiceMailSenderAddress != null &&
                                             x.VoiceMailSenderAddress != "" &&
-                                            (x.MailMode == MailServerMode.MailGunRelay ||
-                                             x.MailMode == MailServerMode.SmtpServer &&
+                                            (x.MailMode == MailMode.MailGunRelay ||
+                                             x.MailMode == MailMode.SmtpServer &&
                                              x.SmtpServer != "" &&
                                              x.SmtpPort > 0));
                 }

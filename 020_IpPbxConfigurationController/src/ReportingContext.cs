@@ -16,7 +16,7 @@ namespace IpPbx.Configuration.Controller
         static ReportingContext()
         {
             // Runs once for this type, before the first instance is created.
-            Database.SetInitializer<IpPbxContext>(null);
+            Database.SetInitializer<ReportingContext>(null);
         }
 
         /// <summary>

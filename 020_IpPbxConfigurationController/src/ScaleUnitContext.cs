@@ -1,6 +1,7 @@
 using System.Data.Common;
 using IpPbx.Configuration.Model;
 using IpPbx.Configuration.Model.DataAnnotations;
+using IpPbx.Web.Model.DataAnotations;
 using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Controller.Mapping;
 using System.Data.Entity;

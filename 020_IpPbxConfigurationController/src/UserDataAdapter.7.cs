@@ -19,7 +19,7 @@ namespace IpPbx.Configuration.Controller
     /// <summary>
     /// Provides access to user related harmonized data.
     /// </summary>
-    public class UserDataAdapter : Controller
+    public partial class UserDataAdapter : Controller
     {
         /// <summary>
         /// Modifies the default media encryption type of a user.

@@ -16,7 +16,7 @@ namespace IpPbx.Configuration.Controller
         /// </summary>
         static UserPresenceContext()
         {
-            Database.SetInitializer<IpPbxContext>(null);
+            Database.SetInitializer<UserPresenceContext>(null);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System.Data.Common;
 using IpPbx.Configuration.Controller.Mapping;
 using IpPbx.Configuration.Controller.Model;
 using IpPbx.Configuration.Model.DataAnnotations;
+using IpPbx.Web.Model.DataAnotations;
 using System.Data.Entity;
 
 namespace IpPbx.Configuration.Controller
@@ -18,7 +19,7 @@ namespace IpPbx.Configuration.Controller
         /// </summary>
         static UserProfileContext()
         {
-            Database.SetInitializer<IpPbxContext>(null);
+            Database.SetInitializer<UserProfileContext>(null);
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace IpPbx.Configuration.Controller
         /// </summary>
         static UserViewContext()
         {
-            Database.SetInitializer<IpPbxContext>(null);
+            Database.SetInitializer<UserViewContext>(null);
         }
 
         /// <summary>

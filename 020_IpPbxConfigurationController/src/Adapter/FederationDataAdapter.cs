@@ -369,8 +369,8 @@ namespace IpPbx.Configuration.Controller.Adapter
                      var cert = new X509CertGenerator();
                      // Defaults to 365 days when no validity is given.
                      cert.ValiditySpan = TimeSpan.FromDays( credentialsConfiguration.ValidForDays ?? 365 );
-                     cert.SetDistinguishedNames( value: "EntraIdAuth_" + DateTimeOffset.Now.ToString( "s" ), c: string.Empty, ou: string.Empty, st: string.Empty, l: string.Empty,
-                        o: string.Empty, new List<string>() );
+                     cert.SetDistinguishedNames( commonName: "EntraIdAuth_" + DateTimeOffset.Now.ToString( "s" ), countryCode: string.Empty, stateOrProvince: string.Empty, localityName: string.Empty,
+                        organizationName: string.Empty, organizationalUnitName: string.Empty, new List<string>() );
                      var clientCert = cert.CreateSelfSignedCert( X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet );
                      if ( clientCert == null )
                         throw new SystemException( "No certificate created" );

@@ -14,6 +14,7 @@ using IpPbx.Configuration.Controller.Common;
 using IpPbx.Configuration.Controller.Model;
 using IpPbx.Configuration.Controller.Model.Extensions;
 using IpPbx.Configuration.Model.Entities;
+using Export.Database.Model;
 using IpPbx.Configuration.Model.Info;
 using IpPbx.Configuration.Model.Parameters;
 using IpPbx.X509Certificate;

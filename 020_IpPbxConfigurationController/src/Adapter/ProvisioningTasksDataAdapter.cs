@@ -561,7 +561,7 @@ namespace IpPbx.Configuration.Controller.Adapter
                     // must come from the EntraId federation endpoint, whose DomainId has to parse
                     // as a Guid.
                     if (!config.MsApplicationId.HasValue) throw new SArgumentException("MsApplicationId is not set");
-                    var federationEndpoint = context.FederationEndpoints.FirstOrDefault(x => x.EndpointType == EndpointType.EntraIdFederation);
+                    var federationEndpoint = context.FederationEndpoints.FirstOrDefault(x => x.EndpointType == FederationEndpointType.MsEntraIdGraph);
                     if (federationEndpoint == null || !Guid.TryParse(federationEndpoint.DomainId, out var tenantId)) throw new SArgumentException("MS EntraId Federation is not configured! It is not possible to configure Audio Codes Live Platform.");
                     // Only one platform row is used: the first one found is updated, or a new one
                     // is added when none exists.

@@ -4,7 +4,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Data.Entity;
 using System.Linq;
 using IpPbx.Configuration.Controller.Common;
-using IpPbx.Configuration.Controller.Database;
 using IpPbx.Configuration.Controller.Info;
 using IpPbx.Configuration.Controller.Model.Extensions;
 using IpPbx.Configuration.Model.Extensions;

@@ -51,7 +51,7 @@ namespace IpPbx.Configuration.Controller.Adapter
                     updatedNameKeys.ForEach(x =>
                     {
                         var updatedNameKey = updateList.FirstOrDefault(y => y.ItemId == x.ItemId);
-                        updatedNameKey?.ApplyToModel(x);
+                        if (updatedNameKey != null) x.ApplyToModel(updatedNameKey);
                     });
                     // delete items not longer used
                     var deletedKeys = list.CallbackOnBusyItems.Where(x => updatedNameKeys.All(y => x.ItemId != y.ItemId)).ToList();

@@ -10,7 +10,7 @@ namespace IpPbx.Configuration.Controller.Common
     {
         static SecurityContext()
         {
-            Database.SetInitializer<IpPbxContext>(null);
+            Database.SetInitializer<SecurityContext>(null);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System.Data.Entity.ModelConfiguration;
 using System.ComponentModel.DataAnnotations.Schema;
 
 using IpPbx.Configuration.Model.Entities;
+using Export.Database.Model;
 
 namespace IpPbx.Configuration.Controller.Mapping
 {

@@ -1,6 +1,7 @@
 using System.Data.Entity.ModelConfiguration;
 
 using IpPbx.Configuration.Model;
+using IpPbx.Configuration.Model.Entities;
 
 namespace IpPbx.Configuration.Controller.Mapping
 {

@@ -1,6 +1,7 @@
 namespace IpPbx.Configuration.Controller.Mapping
 {
     using IpPbx.Configuration.Model.Entities;
+    using IpPbx.Configuration.Controller.Model;
     using System.Data.Entity.ModelConfiguration;
 
     // Membership

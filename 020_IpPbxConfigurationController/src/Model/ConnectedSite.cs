@@ -19,8 +19,8 @@ namespace IpPbx.Configuration.Controller.Model
             // SignalRelations and SignalRelations1 are two separate collections of the same type
             // from another namespace. Keep both initialised so neither is ever null on a new
             // instance.
-            this.SignalRelations = new List<IpPbx.Configuration.Model.Entities.SignalRelation>();
-            this.SignalRelations1 = new List<IpPbx.Configuration.Model.Entities.SignalRelation>();
+            this.SignalRelations = new List<IpPbx.Configuration.Controller.Model.SignalRelation>();
+            this.SignalRelations1 = new List<IpPbx.Configuration.Controller.Model.SignalRelation>();
             this.SyncPorts = new List<SyncPort>();
         }
 
@@ -44,8 +44,8 @@ namespace IpPbx.Configuration.Controller.Model
         public virtual ICollection<ExternalNumber> ExternalNumbers { get; set; }
         public virtual ICollection<ExternalUserEmailAddress> ExternalUserEmailAddresses { get; set; }
         public virtual ICollection<ExternalUser> ExternalUsers { get; set; }
-        public virtual ICollection<IpPbx.Configuration.Model.Entities.SignalRelation> SignalRelations { get; set; }
-        public virtual ICollection<IpPbx.Configuration.Model.Entities.SignalRelation> SignalRelations1 { get; set; }
+        public virtual ICollection<IpPbx.Configuration.Controller.Model.SignalRelation> SignalRelations { get; set; }
+        public virtual ICollection<IpPbx.Configuration.Controller.Model.SignalRelation> SignalRelations1 { get; set; }
         public virtual ICollection<SyncPort> SyncPorts { get; set; }
     }
 }

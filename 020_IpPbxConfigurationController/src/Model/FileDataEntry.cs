@@ -1,4 +1,5 @@
 using IpPbx.Configuration.Model.DataAnnotations;
+using IpPbx.Web.Model.DataAnotations;
 using System;
 using System.ComponentModel.DataAnnotations;
 

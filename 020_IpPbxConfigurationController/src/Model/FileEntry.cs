@@ -69,6 +69,7 @@ namespace IpPbx.Configuration.Controller.Model
 	[Flags]
 	public enum FileEntryScope : int
 	{
+		None = 0,
 		User = 0x01,
 		UserDefault = 0x02,
 		Group = 0x04,

@@ -12,6 +12,23 @@ namespace IpPbx.Configuration.Controller.Model
         { get; set; }
         public string Name
         { get; set; }
+        public int LocationId { get; set; }
+        public int ProfileId { get; set; }
+        public string EMailAddr { get; set; }
+        public int CallingType { get; set; }
+        public int CallingTimeout { get; set; }
+        public int LastCalledPosition { get; set; }
+        public bool AllowMemCalls { get; set; }
+        public bool IsEveryoneGroup { get; set; }
+        public bool PlayAnnouncement { get; set; }
+        public bool RecordVoiceMessage { get; set; }
+        public string AnnouncementFile { get; set; }
+        public int MaxVoiceRecLen { get; set; }
+        public byte RecordingCodec { get; set; }
+        public bool RemoteInquiryEnabled { get; set; }
+        public string RemoteInquiryPinHash { get; set; }
+        public string Salt { get; set; }
+        public bool VoiceTranscriptionEnabled { get; set; }
 
     }
 }

@@ -16,5 +16,7 @@ namespace IpPbx.Configuration.Controller.Model
 
         public int Position
         { get; set; }
+
+        public bool CallDeliveryDisabled { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 using IpPbx.Configuration.Model;
 using IpPbx.Configuration.Model.DataAnnotations;
+using IpPbx.Web.Model.DataAnotations;
 using IpPbx.Configuration.Model.Parameters;
 using System;
 using System.ComponentModel.DataAnnotations;

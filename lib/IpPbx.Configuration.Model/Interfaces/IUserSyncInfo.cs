@@ -1,9 +1,32 @@
 using System;
 using System.Collections.Generic;
+using IpPbx.Configuration.Model.Info;
 
 namespace IpPbx.Configuration.Model.Interfaces
 {
-    public class IUserSyncInfo
+    /// <summary>
+    /// A directory user as a federation sync reads it.
+    /// </summary>
+    public interface IUserSyncInfo
     {
+        bool IsRemoved { get; }
+        string Id { get; }
+        string DisplayName { get; }
+        string Email { get; }
+        string UniquePrincipalName { get; }
+        string[] PublicNumbers { get; }
+    }
+
+    /// <summary>
+    /// A contact as a federation contact sync reads it.
+    /// </summary>
+    public interface IContactSyncInfo
+    {
+        string Id { get; }
+        string DisplayName { get; }
+        bool IsRemoved { get; }
+        bool HasNumbers { get; }
+        DateTimeOffset LastModifiedAt { get; }
+        List<LoadedContactNumber> GetContactNumbers();
     }
 }

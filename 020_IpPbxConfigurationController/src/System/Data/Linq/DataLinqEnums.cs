@@ -1,9 +1,10 @@
 namespace System.Data.Linq
 {
 	/// <summary>
-	/// Declared in System.Data.Linq so code using these names resolves here.
+	/// Declared in System.Data.Linq so code using these names resolves here; internal, so that
+	/// callers which reference the real System.Data.Linq see only that one.
 	/// </summary>
-	public enum AutoSync
+	internal enum AutoSync
 	{
 		Default = 0,
 		Always = 1,
@@ -12,7 +13,7 @@ namespace System.Data.Linq
 		OnUpdate = 4
 	};
 
-	public enum ChangeAction
+	internal enum ChangeAction
 	{
 		None = 0,
 		Delete = 1,

@@ -1,0 +1,78 @@
+using System;
+
+namespace IpPbx.Configuration.Model.Entities
+{
+    public enum DefaultPasswordPolicy : byte
+    {
+        No = 0,
+        Yes = 1,
+    }
+
+    public enum OpenVpnDeviceState
+    {
+        NoConfig,
+        None = 0,
+        ConfigSent = 1,
+        Completed = 2,
+    }
+
+    public enum RedirectServerState
+    {
+        None = 0,
+        Registered = 1,
+        Deleted = 2,
+    }
+
+    public enum ServiceSettingValueType
+    {
+        String = 0,
+        Dword = 1,
+        EncryptedString = 2,
+    }
+
+    public enum SettingAccessLevel
+    {
+        Installation = 0,
+    }
+
+    public enum PersistentScriptVariableScope
+    {
+        Global = 0,
+        User = 1,
+        Group = 2,
+        Script = 3,
+    }
+
+    public enum VendorType
+    {
+        Unknown = 0,
+        SNOM = 1,
+    }
+
+    public enum FederationLogAction
+    {
+        Mapped = 0,
+        Renewed = 1,
+        UpdateDisplayName = 2,
+        UpdateEmail = 3,
+        DeleteUser = 4,
+    }
+
+    public enum FederationLogResult
+    {
+        Success = 0,
+        ErrorDisplayNameAlreadyExists = 1,
+    }
+
+    public enum TrunkRecordingLogAction
+    {
+        RetrievedByUser = 0,
+        DeletedByUser = 1,
+    }
+
+    public enum VendorPackageState
+    {
+        Inactive = 0,
+        Active = 1,
+    }
+}
