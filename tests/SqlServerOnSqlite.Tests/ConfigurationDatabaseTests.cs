@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using IpPbx.Configuration.Controller;
+using IpPbx.Configuration.Controller.Adapter;
+using IpPbx.Configuration.Controller.FileAdapter;
+using IpPbx.Configuration.Controller.Model;
+using IpPbx.Configuration.Model.Info;
+using SqlServerOnSqlite;
+using Xunit;
+
+namespace SqlServerOnSqlite.Tests
+{
+    /// <summary>The configuration controller's adapters on a new database file of the SQLite stand-in for SQL Server.</summary>
+    public class ConfigurationDatabaseTests : IDisposable
+    {
+        private readonly string file = Path.Combine(Path.GetTempPath(), "cds-" + Guid.NewGuid().ToString("N") + ".db");
+        private readonly string connectionString;
+
+        public ConfigurationDatabaseTests()
+        {
+            connectionString = "Data Source=" + file + ";Initial Catalog=IpPbx;Integrated Security=True;MultipleActiveResultSets=True";
+            SqliteDatabase.Install(connectionString);
+        }
+
+        public void Dispose()
+        {
+            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+            foreach (string path in new[] { file, file + "-wal", file + "-shm" })
+                File.Delete(path);
+        }
+
+        [Fact]
+        public void UserIsCreatedReadChangedAndDeleted()
+        {
+            var users = new UserDataAdapter(connectionString);
+            User created = users.CreateUser(new User { Name = "Alice", Login = "alice", LocationID = 1, ProfileID = 1, FeatureProfileID = 1, AdminProfileID = 2 });
+
+            Assert.Equal("alice", users.GetUser(created.UserID).Login);
+            Assert.True(users.SetPasswordExpired(created.UserID, true));
+            Assert.True(users.IsUserPasswordExpired(created.UserID));
+            Assert.Equal(0, users.SetLanPhonePin(created.UserID, "1234"));
+            Assert.True(users.UserHasLanPhonePin(created.UserID));
+            Assert.True(users.DeleteUser(created.UserID));
+            Assert.Null(users.GetUser(created.UserID));
+            Assert.False(users.DeleteUser(created.UserID));
+        }
+
+        [Fact]
+        public void NewDatabaseHoldsTheAdministratorWithItsLocalPassword()
+        {
+            FullUserCredentials credentials = new LoginDataAdapter(connectionString).GetUserFullCredentials("admin", out List<UserRole> roles, out bool displayNameMatch);
+
+            Assert.Equal(UserCredentials.HashPassword("admin", credentials.Salt), credentials.IpPbxPasswordHash);
+            Assert.Contains(roles, r => r.RoleName == "IpPbxAdmins");
+            Assert.False(displayNameMatch);
+        }
+
+        [Fact]
+        public void CallJournalKeepsTheNewestCallsUpToTheListLength()
+        {
+            var party = new CallParty { Name = "Bob", Number = "200", NumberCanonical = "+200" };
+            var journal = new CallJournalDataAdapter(connectionString);
+            DateTime start = new DateTime(2024, 5, 6, 7, 8, 9);
+            for (int call = 1; call <= 2; call++)
+                Assert.True(journal.AddPhoneCall(call, 1, party, default(SPCStateModel), start.AddMinutes(call), party, null, start, start, 2, out _, out _, out _));
+
+            Assert.True(journal.AddPhoneCall(3, 1, party, default(SPCStateModel), start.AddMinutes(3), party, null, start, start, 2, out int calls, out int newCalls, out int? removed));
+            Assert.Equal(2, calls);
+            Assert.Equal(2, newCalls);
+            Assert.Equal(1, removed);
+            Assert.False(journal.AddPhoneCall(4, 99, party, default(SPCStateModel), start, party, null, start, start, 2, out _, out _, out _));
+        }
+
+        [Fact]
+        public void FileDataIsAppendedAndReadInChunks()
+        {
+            var files = new DbFileDataAdapter(connectionString);
+            Guid id = Guid.NewGuid();
+            files.CreateFileData(id, new byte[] { 1, 2, 3 });
+            files.AppendFileData(id, new byte[] { 4, 5 });
+
+            Assert.Equal(5, files.GetFileSize(id));
+            Assert.Equal(new byte[] { 4, 5 }, files.GetFileChunkByFileDataId(id, 3, 10));
+            Assert.Empty(files.GetFileChunkByFileDataId(id, 5, 10));
+            Assert.Equal(0, files.DeleteFileData(id));
+            Assert.Null(files.GetFileSize(id));
+        }
+    }
+}
