@@ -6,10 +6,9 @@ using System.Web.Configuration;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
-using SWXDataLib;
 using Microsoft.Win32;
-using IpPbxCDSClientLib.Proxies.Users;
-using SWXCDSClientLibManager;
+using SWConfigDataClientLib.Proxies.Users;
+using SWConfigDataClientLib;
 using System.DirectoryServices;
 
 using System.Web.Services;
@@ -18,12 +17,7 @@ using System.Data.SqlTypes;
 
 using System.Web.UI.WebControls;
 using System.Web.SessionState;
-using Web.App_Code;
-using VelvodexWebClientDotNet.Proxies.TelephonyWebClient.DataRequestService;
-using VelvodexWebClientDotNet.Proxies.TelephonyWebClient.DataServices;
 using System.Linq;
-using VelvodexLibraries.UserInformation;
-using VelvodexLibraries.WebAdminLibrary;
 
 public partial class adminvg : System.Web.UI.Page, IRequiresSessionState
 {

@@ -141,14 +141,14 @@ public partial class adminvg : System.Web.UI.Page, System.Web.SessionState.IRequ
                     VGglobal.global_log_to_file("admin", "Checking VG_License_user ", 222);
                     // The last argument true selects the licence user. The status user check below
                     // passes false.
-                    if (!VGglobal.get_swyxuserinfo("admin", out intvalue, out swyxusername, out swyxuserpin, true))
+                    if (!VGglobal.get_swyxuserinfo("admin", ref intvalue, ref swyxusername, ref swyxuserpin, true))
                     {
                         LibManager libPTr = null;
                         // When the licence user lookup fails, any account with that name is
                         // deleted before it is created again, so the new account does not clash
                         // with an old one.
                         delete_user_from_velvodex(ref libPTr, "VG_License_user");
-                        if (VGglobal.create_swyxuser_and_swyxpassword_choice("admin", out intvalue, fieldusername, fieldpassword, true) == false)
+                        if (VGglobal.create_swyxuser_and_swyxpassword_choice("admin", ref intvalue, fieldusername, fieldpassword, true) == false)
                         {
                             VGglobal.global_log_to_file("admin", String.Format("create_swyxuser_and_swyxpassword_choice not succesfull, system error denying login"), 226, LogSeverity.Error);
                             Session["userstate"] = 2;
@@ -166,7 +166,7 @@ public partial class adminvg : System.Web.UI.Page, System.Web.SessionState.IRequ
                         // The code treats statusgroup as follows: 0 means the group was found, -1
                         // means the script user is rebuilt, and -2 or -3 deny the login. If
                         // rebuilding the user fails, -1 becomes -2 and the login is denied.
-                        int statusgroup = VGglobal.get_groupinfo("admin", out tekst2, true);
+                        int statusgroup = VGglobal.get_groupinfo("admin", ref tekst2, true);
                         if (statusgroup == -1)
                         {
                             VGglobal.global_log_to_file("admin", "Get groupinfo not succesfull, creating new swyxuser", 226, LogSeverity.Error);
@@ -177,7 +177,7 @@ public partial class adminvg : System.Web.UI.Page, System.Web.SessionState.IRequ
                             // so no stale account is left behind.
                             if (string.Compare(swyxusername, "VG_License_user", true) != 0)
                                 delete_user_from_velvodex(ref libPTr, "VG_License_user");
-                            if (VGglobal.create_swyxuser_and_swyxpassword_choice("admin", out intvalue, fieldusername, fieldpassword, true) == false)
+                            if (VGglobal.create_swyxuser_and_swyxpassword_choice("admin", ref intvalue, fieldusername, fieldpassword, true) == false)
                                 statusgroup = -2;
                         }
                         if (statusgroup == 0)
@@ -221,13 +221,13 @@ public partial class adminvg : System.Web.UI.Page, System.Web.SessionState.IRequ
                             if (numstatus == 1)
                             {
                                 position = 100;
-                                if (!VGglobal.get_swyxuserinfo("admin", out statusintvalue, out statusswyxusername, out statusswyxuserpin, false))
+                                if (!VGglobal.get_swyxuserinfo("admin", ref statusintvalue, ref statusswyxusername, ref statusswyxuserpin, false))
                                 {
                                     LibManager libPTr = null;
                                     position = 500;
                                     delete_user_from_velvodex(ref libPTr, "VG_Status_user");
                                     position = 200;
-                                    if (VGglobal.create_swyxuser_and_swyxpassword_choice("admin", out statusintvalue, fieldusername, fieldpassword, false) == false)
+                                    if (VGglobal.create_swyxuser_and_swyxpassword_choice("admin", ref statusintvalue, fieldusername, fieldpassword, false) == false)
                                     {
                                         position = 201;
                                         VGglobal.global_log_to_file("admin", String.Format("create_swyxuser_and_swyxpassword_choice not succesfull for VG_Status_user, system error denying login"), 226, LogSeverity.Error);

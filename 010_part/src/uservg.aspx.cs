@@ -1,6 +1,6 @@
 using System;
 using System.Data.SqlClient;
-using IpPbxCDSClientLib;
+using SWConfigDataClientLib;
 
 public partial class uservg : System.Web.UI.Page
 {

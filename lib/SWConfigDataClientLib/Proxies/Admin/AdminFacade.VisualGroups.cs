@@ -105,8 +105,7 @@ namespace SWConfigDataClientLib.Proxies.Admin
     public enum SCl4LicenseType
     {
         Permanent,
-        Floating,
-        Temporary
+        Floating
     }
 
     /// <summary>One licence installed on the server.</summary>
@@ -214,7 +213,6 @@ namespace SWConfigDataClientLib.Proxies.Admin
     /// <summary>The kinds of signal relation; System relations signal a group's state to a user.</summary>
     public enum SignalType
     {
-        Status = 1,
         System = 2
     }
 

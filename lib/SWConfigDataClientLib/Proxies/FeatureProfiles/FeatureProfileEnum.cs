@@ -23,7 +23,7 @@ namespace SWConfigDataClientLib.Proxies.FeatureProfiles
 
         public List<FeatureProfileEntry> PrimaryCollection { get; } = new List<FeatureProfileEntry>();
 
-        /// <summary>Reads all feature profiles; the store sends them in its own order, so an empty order list is what it honours.</summary>
+        /// <summary>Reads all feature profiles, in the store's order (its getEnum takes no sort order).</summary>
         public void ExecuteAllFilter(OrderByList orderBy)
         {
             PrimaryCollection.Clear();
