@@ -5,7 +5,7 @@ using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Model.Info;
 using IpPbxCDSSharedServiceLib.CommonModules;
 using SWConfigDataLib.Config;
-using SWConfigDataLib.Config.DBConfig;
+using static SWConfigDataLib.Config.DBConfig;
 using SWConfigDataLib.Datamanager;
 using SWConfigDataLib.File;
 using SWConfigDataSharedLib.Config;
@@ -507,7 +507,7 @@ namespace RenviLix.ChangeManagement
         /// Generic change notification. Only subscribers of Type whose EntityID is 0 or equals
         /// EntityID receive it (see ChangedNotifyAction).
         /// </summary>
-        public static void NotifyChanged(SubscriptionType Type, int EntityID, bool Deleted, bool Created)
+        public static void NotifyChanged(SubscriptionType Type, int EntityID = 0, bool Deleted = false, bool Created = false)
         {
             ChangeManager.ClassTraceNotify.TraceInfo("NotifyChanged", "({0},{1})", Type, EntityID);
             ms_Singleton.AddAction(new ChangedNotifyAction(Type, EntityID, Deleted, Created));

@@ -39,6 +39,7 @@ using IpPbx.Web.Model.Auth;
 using IpPbx.Web.Model.Parameters;
 using Microsoft.IdentityModel.Tokens;
 using SwaggerWcf.Attributes;
+using WCFUtils = RenviLix.WebServices.WCFUtils;
 
 namespace RenviLix.RestServices
 {

@@ -248,7 +248,7 @@ namespace RenviLix.Security
 							// if no matching user found, throw exception
 							if (m_IpPbxIdentity == null)
 							{
-								throw new SSecurityAccessException(SSecurityAccessException.AccessErr.AccessDenied, SMessageResources.ResourceString.NoPrivilege, m_SelectedIpPbxUserName);
+								throw new SSecurityAccessException(SSecurityAccessException.AccessErr.AccessDenied, SMessageResources.NoPrivilege, m_SelectedIpPbxUserName);
 							}
 						}
 						else
@@ -325,7 +325,7 @@ namespace RenviLix.Security
 					// Check the following:  1) This wasn't an ippbx user  AND  2) This wasn't an admin user  AND 3) Windows user is ambiguous
                     if(!m_FoundAdminUser && m_IpPbxIdentity == null && !m_WindowsUserIsAmbiguous)
 					{
-						throw new SSecurityAccessException(SSecurityAccessException.AccessErr.AccessDenied, SMessageResources.ResourceString.NoPrivilege, qs.Name);
+						throw new SSecurityAccessException(SSecurityAccessException.AccessErr.AccessDenied, SMessageResources.NoPrivilege, qs.Name);
 					}
                     else			
 					{

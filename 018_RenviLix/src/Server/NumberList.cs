@@ -4,7 +4,7 @@ using System.Linq;
 using IpPbxCDSSharedServiceLib;
 using IpPbxCDSSharedServiceLib.CommonModules;
 using IpPbx.Configuration.Controller.Adapter;
-using IpPbxCDSSharedServiceLib.CDS.DataContracts.TPresenceConfiguration;
+using static IpPbxCDSSharedServiceLib.CDS.DataContracts.TPresenceConfiguration;
 
 namespace RenviLix.Server
 {

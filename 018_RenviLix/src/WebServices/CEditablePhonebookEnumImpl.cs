@@ -127,7 +127,7 @@ namespace RenviLix.WebServices
             ClassTrace.TraceInfo("CheckVersion", "()");
             try
             {
-                Dictionary<String, WSConfig.ServerVersion> supportedClients
+                IDictionary<String, Version> supportedClients
                     = WSConfig.GetSupportedClientVersions(WSConfig.ClientType.AdminClient);
 
                 // The client version comes from the server context of the current call and must

@@ -115,7 +115,7 @@ namespace RenviLix.WebServices
       ClassTrace.TraceInfo("CheckVersion", "()");
       try
       {
-        IDictionary<string, string> clientVersions =
+        IDictionary<string, Version> clientVersions =
                WSConfig.GetSupportedClientVersions(WSConfig.ClientType.ServerClient);
         string myVersion = SServerContext.Current.ClientVersion;
         if (!clientVersions.ContainsKey(myVersion))

@@ -25,7 +25,7 @@ using System.Data;
 using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Controller;
-using Membership = IpPbx.Configuration.Model.Entities.Membership;
+using Membership = IpPbx.Configuration.Controller.Model.Membership;
 using RenviLix.Server.Licensing;
 
 namespace RenviLix.WebServices

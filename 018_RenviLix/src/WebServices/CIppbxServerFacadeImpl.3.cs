@@ -33,7 +33,7 @@ using RenviLix.Transport.StationConfig;
 using RenviLix.Server.PublicNumbers;
 using RenviLix.Server.OctoAttendantClassesByDN;
 
-using static RenviLix.WebServices.WCFUtils;
+using RenviLix.WebServices.WCFUtils;
 using static RenviLix.WebServices.WCFUtils.SDiagnostics;
 using static RenviLix.Security.StringHide;
 using static RenviLix.Security.SWSSecurityManager;

@@ -653,7 +653,7 @@ namespace RenviLix.WebServices
 					else
 					{
 						if (alreadyPresent.ContainsKey(MIN) && alreadyPresent[MIN] != UserID)
-							throw new SConfigDataException((SMessageResources)MessageResId.ExceptionMudAlreadyPresentInOtherUser, new object[] { MIN });
+							throw new SConfigDataException(SMessageResources.MIN_Already_Assigned, new object[] { MIN });
 
 						existingUserMins.MobileIdentificationNumbers.AddMobileIdentificationNumbersRow(UserID, MIN);
 						ClassTrace.TraceVerbose("SetUserMINs", "(UserID: {0}) adding: {1}", UserID, MIN);

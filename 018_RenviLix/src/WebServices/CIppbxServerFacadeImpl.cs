@@ -2,7 +2,7 @@ using IpPbx.Configuration.Model.Info;
 using IpPbxCDSSharedServiceLib.Services.WCFUtils;
 using SWConfigDataLib;
 using SWConfigDataLib.Datamanager;
-using SWConfigDataLib.Datamanager.DMBase;
+using static SWConfigDataLib.Datamanager.DMBase;
 using SWConfigDataLib.Datamanager.DMDataObjects;
 using SWConfigDataSharedLib.Config;
 using SWConfigDataSharedLib.Exceptions;

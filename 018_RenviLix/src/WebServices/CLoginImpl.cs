@@ -23,6 +23,7 @@ using RenviLix.Security.OpenIdConnect;
 using RenviLix.WebServices.Interfaces;
 using RenviLix.WebServices.WCFUtils;
 using TokenValidationResultType = IpPbx.Configuration.Model.Info.TokenValidationResultType;
+using PasswordPolicy = RenviLix.Security.PasswordPolicy;
 
 namespace RenviLix.WebServices
 {

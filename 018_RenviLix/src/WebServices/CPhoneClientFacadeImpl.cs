@@ -49,6 +49,7 @@ using RenviLix.Http.ErrorHandling;
 using IpPbx.Cloud.RegistrationApi.Model;
 using IpPbx.Web.Model.ClientData;
 using IpPbx.Cloud.RegistrationApi;
+using Group = IpPbx.Web.Model.Group;
 
 namespace RenviLix.WebServices
 {

@@ -10,12 +10,12 @@ using System.Security.Permissions;
 using System.Security.Principal;
 using System.ServiceModel;
 using System.Data;
+using WCFUtils = RenviLix.WebServices.WCFUtils;
 
 
 namespace RenviLix.WebServices
 {
     using SPerformanceCounterManager = SWConfigDataSharedLib.Config.SPerformanceCounterManager;
-    using WCFUtils = RenviLix.WebServices.WCFUtils;
     
     using SWConfigDataLib.Datamanager;
     using SWConfigDataSharedLib.Tracing;

@@ -24,8 +24,10 @@ using RenviLix.Transport.Users;
 using IpPbx.LORVENIA.Provisioning.Model;
 using RenviLix.WebServices.WCFUtils;
 using IpPbxCDSSharedServiceLib.Services.WCFUtils;
-using WSConfig = RenviLix.ProductKeyEditions.WSConfig;
+using WSConfig = RenviLix.WSConfig;
 using IpPbx.Configuration.Controller;
+using PhonebookManager = RenviLix.Server.PhonebookManager;
+using SyncManager = RenviLix.Server.SyncManager;
 
 namespace RenviLix.WebServices
 {

@@ -28,6 +28,7 @@ using RenviLix.WebServices;
 using RenviLix.WebServices.Interfaces;
 using RenviLix.WebServices.WCFUtils;
 using KindOfChange = IpPbx.Configuration.Model.Info.KindOfChange;
+using PasswordPolicy = RenviLix.Security.PasswordPolicy;
 
 namespace RenviLix.WebServices
 {

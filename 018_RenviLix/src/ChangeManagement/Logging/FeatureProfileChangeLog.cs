@@ -1,4 +1,5 @@
 using IpPbx.Configuration.Model.Info;
+using RenviLix.Transport;
 
 namespace RenviLix.ChangeManagement.Logging
 {

@@ -1,6 +1,7 @@
 namespace RenviLix.ChangeManagement.Logging
 {
 	using IpPbx.Configuration.Model.Info;
+	using RenviLix.Transport;
 
 	/// <summary>
 	/// Thread-safe logger for file config changes.

@@ -2,6 +2,7 @@ using System;
 using IpPbx.Configuration.Controller.FileAdapter;
 using SWConfigDataSharedLib.Common;
 using SWConfigDataSharedLib.Globalization;
+using S3FileAdapter = IpPbx.Configuration.Controller.FileAdapter.S3FileAdapter;
 
 namespace RenviLix.Server.FileDataLocations
 {

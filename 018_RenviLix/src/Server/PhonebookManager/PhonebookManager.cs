@@ -13,6 +13,7 @@ using SWConfigDataLib.FMUtils;
 using SWConfigDataSharedLib.Tracing;
 using RenviLix.ChangeManagement;
 using RenviLix.Server.SyncManager;
+using RenviLix.Transport;
 using RenviLix.Transport.UserPhoneBook;
 using RenviLix.WebSockets;
 using System;
@@ -1003,10 +1004,10 @@ namespace RenviLix.Server.PhonebookManager
             }
         }
 
-        internal static void NotifyUserEmailAddressChanged(TUserEmailAddress config, bool deleted, bool created)
+        internal static void NotifyUserEmailAddressChanged(TUserEmailAddress config, bool IsRemoved = false, bool IsNew = false)
         {
             ClassTrace.TraceInfo("NotifyUserEmailAddressChanged", "(User: {0}, Address: {1}, deleted: {2}, created: {3})",
-                config.UserID, config.Address, deleted, created);
+                config.UserID, config.Address, IsRemoved, IsNew);
 
             TPBXPhonebookUserEmailAddressData contact = new TPBXPhonebookUserEmailAddressData();
             // Site comes from SyncManager, so this only handles addresses of the local site.
@@ -1027,7 +1028,7 @@ namespace RenviLix.Server.PhonebookManager
                     // The existing ref id is reused so clients keep addressing the same entry.
                     contact.m_lRefID = newContact.m_lRefID;
 
-                    if (deleted)
+                    if (IsRemoved)
                     {
                         // A deleted entry is removed from the list but still receives the new data
                         // below.

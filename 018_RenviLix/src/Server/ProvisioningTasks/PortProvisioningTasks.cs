@@ -16,6 +16,7 @@ using RenviLix.ChangeManagement;
 using RenviLix.ChangeManagement.Logging;
 using RenviLix.Security;
 using RenviLix.Server.Connectivity;
+using PortBundleType = IpPbx.Configuration.Model.Info.PortBundleType;
 
 namespace RenviLix.Server.ProvisioningTasks
 {

@@ -114,7 +114,7 @@ namespace RenviLix.Server.SystemPhones
 
                 // This is done after the assembly is in place so the composition container finds
                 // the new parts on this cold start.
-                Provisioning.AddFolderCompositionContainer(localPackageDir, coldStart: true);
+                Provisioning.AddFolderCompositionContainer(localPackageDir, recompose: true);
 
                 if (resources)
                 {
@@ -172,7 +172,7 @@ namespace RenviLix.Server.SystemPhones
 
                 // The folder is removed from composition before it is deleted, so no new parts are
                 // loaded from it.
-                Provisioning.RemoveFolderFromCompositionContainer(localPackageDir, coldStart: true);
+                Provisioning.RemoveFolderFromCompositionContainer(localPackageDir, recompose: true);
 
                 var localFolder = new DirectoryInfo(localPackageDir);
                 if (localFolder.Exists)

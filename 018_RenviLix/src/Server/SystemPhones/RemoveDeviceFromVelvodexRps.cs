@@ -77,7 +77,7 @@ namespace RenviLix.Server.SystemPhones
 
                 // Without an instance id the service cannot tell which system the files belong to,
                 // so the call is skipped.
-                if (string.IsNullOrEmpty(RenviLix.LicenseManager.InstanceId))
+                if (string.IsNullOrEmpty(RenviLix.Server.LicenseManager.InstanceId))
                 {
                     trace.TraceError(nameof(RemoveDeviceFromVelvodexRps), "No Instance Id");
                     return;

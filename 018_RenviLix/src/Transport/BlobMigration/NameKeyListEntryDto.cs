@@ -1,5 +1,5 @@
 using System.Runtime.Serialization;
-using static SWConfigDataSharedLib.Enums;
+using SWConfigDataSharedLib.Enums;
 
 namespace RenviLix.Transport.BlobMigration
 {

@@ -506,6 +506,19 @@ namespace RenviLix.Transport.Groups
                 }
                 return boundDataRow;
             }
+
+			/// <summary>
+			/// With bGetEmptyRowIfNotFound an entry whose row is no longer in DataRowStore gets a new,
+			/// unbound row instead of an error.
+			/// </summary>
+			public virtual DataSetGroups.GroupsRow GetBoundDataRow(bool applyChanges = true, bool bGetEmptyRowIfNotFound = false)
+			{
+				if (bGetEmptyRowIfNotFound && !DataRowStore.Instance.Contains(this.m_DataRowId))
+				{
+					return this.GetUnboundDataRow();
+				}
+				return this.GetBoundDataRow(applyChanges);
+			}
 		
 
 			/// <summary>

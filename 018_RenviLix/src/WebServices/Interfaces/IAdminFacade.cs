@@ -19,6 +19,7 @@ using RenviLix.Security;
 using RenviLix.Server;
 using RenviLix.Transport;
 using RenviLix.Transport.Admin;
+using TConnectedSiteEnum = RenviLix.Transport.IppbxServer.TConnectedSiteEnum;
 using IpPbxCDSSharedServiceLib.PresMgr.DataContracts;
 
 

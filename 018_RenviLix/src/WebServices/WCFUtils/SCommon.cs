@@ -7,6 +7,9 @@ namespace RenviLix.WebServices.WCFUtils
 {
   internal class SCommon
   {
+    /// <summary>Role needed to delete configuration data such as users (the administrators who may write users).</summary>
+    internal static readonly SWConfigDataLib.Datamanager.BuildInRoles RequiredRole_DataAdmin = SWConfigDataLib.Datamanager.BuildInRoles.SystemAdministrator;
+
     /// <summary>
     /// Uses the receive timeout of the host's first endpoint binding, and the TCP default when the
     /// host has no endpoints. It expects to run inside a WCF operation on a ServiceHost.

@@ -371,7 +371,7 @@ namespace RenviLix.Server.UserSync.Entities
     /// A directory user as read for sync.
     /// </summary>
     [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
-    public class MsGraphUser : MsGraphEntity, IUserSyncInfo
+    public class MsGraphUser : MsGraphEntity, IpPbx.Configuration.Model.Interfaces.IUserSyncInfo
     {
         [JsonProperty("businessPhones", NullValueHandling = NullValueHandling.Ignore, Required = Required.Default)]
         public string[] BusinessPhones { get; set; } = new string[0];
@@ -402,6 +402,9 @@ namespace RenviLix.Server.UserSync.Entities
         
         [JsonProperty("mobilePhone", NullValueHandling = NullValueHandling.Ignore, Required = Required.Default)]
         public string MobilePhone { get; set; }
+
+        /// <summary>The user's office numbers.</summary>
+        public string[] PublicNumbers => BusinessPhones;
     }
     
 }
