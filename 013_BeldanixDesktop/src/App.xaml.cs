@@ -1,13 +1,21 @@
 using Prism.DryIoc;
 using Prism.Events;
 using Prism.Ioc;
+using Beldanix.Adapter.CDSAccess;
+using Beldanix.Adapter.CDSAccess.Interfaces;
+using Beldanix.Adapter.TaskScheduler;
+using Beldanix.Adapter.WindowsApi;
+using Beldanix.Contracts.Interfaces;
+using Beldanix.Engine;
 using Beldanix.Desktop.PubSub;
 using Beldanix.Desktop.Resources;
 using Beldanix.Desktop.ViewModels;
 using Beldanix.Desktop.Views;
 using Beldanix.Utility;
 using System;
+using System.Configuration;
 using System.Globalization;
+using System.IO;
 using System.Threading;
 using System.Windows;
 using Serilog;
@@ -51,7 +59,30 @@ namespace Beldanix.Desktop
         /// </summary>
         protected override void RegisterTypes(IContainerRegistry containerRegistry)
         {
-            
+            // The engine commands and adapters the command line uses, one instance each.
+            containerRegistry.RegisterInstance(Log.Logger);
+            containerRegistry.RegisterSingleton<IAppSettings, AppSettingsDesktop>();
+            containerRegistry.RegisterSingleton<ILibManagerAccess, LibManagerAccess>();
+            containerRegistry.RegisterSingleton<IBeldanixConfiguration, BeldanixConfigurationAdapter>();
+            containerRegistry.RegisterSingleton<IWindowsApi, WindowsApi>();
+            containerRegistry.RegisterSingleton<IBeldanixTaskScheduler, TaskSchedulerAdapter>();
+            containerRegistry.RegisterSingleton<IBeldanixFenveDorDns, FenveDorDnsAdapter>();
+            containerRegistry.RegisterSingleton<ICdsNotification, CdsNotificationAdapter>();
+            containerRegistry.RegisterSingleton<ICertificateProvisioningProvider, CertificateProvisioningProvider>();
+            containerRegistry.RegisterSingleton<IBeldanixValidation, BeldanixValidation>();
+            var baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            var letsEncryptClient = ConfigurationManager.AppSettings["LetsEncryptClientPath"];
+            containerRegistry.RegisterInstance<IBeldanixCertificateGenerator>(new LetsEncryptCertificateGenerator(Log.Logger,
+                string.IsNullOrWhiteSpace(letsEncryptClient) ? null : Path.Combine(baseDirectory, letsEncryptClient),
+                Path.Combine(baseDirectory, "Beldanix.Cli.exe")));
+            containerRegistry.RegisterSingleton<IBeldanixEngineGetConfigurationCommand, BeldanixEngineGetConfigurationCommand>();
+            containerRegistry.RegisterSingleton<IBeldanixEngineSetConfigurationCommand, BeldanixEngineSetConfigurationCommand>();
+            containerRegistry.RegisterSingleton<IBeldanixEngineTaskCommand, BeldanixEngineTaskCommand>();
+            containerRegistry.RegisterSingleton<IBeldanixEngineFenveDorDnsCommand, BeldanixEngineFenveDorDnsCommand>();
+            containerRegistry.RegisterSingleton<IBeldanixEngineValidationCommand, BeldanixEngineValidationCommand>();
+            containerRegistry.RegisterSingleton<IBeldanixEngineRemoteConnectorCommand, BeldanixEngineRemoteConnectorCommand>();
+            containerRegistry.RegisterSingleton<IBeldanixCertificateCommand, BeldanixCertificateCommand>();
+
             containerRegistry.RegisterForNavigation<ServerName>();
             containerRegistry.RegisterForNavigation<RemoteConnectorAccess>();
             containerRegistry.RegisterForNavigation<OwnServer>();
@@ -84,10 +115,10 @@ namespace Beldanix.Desktop
             StartFocusListener();
 
             //Standardkultur aus den Einstellungen setzen.
-            Resource.Culture = new CultureInfo(Properties.Settings.Default.Culture);
+            Resource.Culture = new CultureInfo(Desktop.Properties.Settings.Default.Culture);
 
             //Serilog RollingFileLogger Konfiguration
-            var productName = Properties.Settings.Default.ProductName;
+            var productName = Desktop.Properties.Settings.Default.ProductName;
             // The event log sink only receives events carrying an "EventLog" property; all other
             // events go to the file loggers from app settings.
             Log.Logger = new LoggerConfiguration()

@@ -8,6 +8,8 @@ using System;
 
 namespace Beldanix.Desktop.ViewModels
 {
+    using Views = Beldanix.Desktop.Enums.Views;
+
     /// <summary>
     /// Keeps the wizard's step indicators (Selected/Completed per step) in line with the view being
     /// shown. Views publish NavigateToViewEvent to drive it, and the only step the user can click

@@ -17,6 +17,8 @@ using System.Windows;
 
 namespace Beldanix.Desktop.ViewModels
 {
+    using Views = Beldanix.Desktop.Enums.Views;
+
     /// <summary>
     /// Step where the administrator enters their own FQDN and checks it resolves through DNS. Next
     /// switches the engine to manual server name and TLS modes, then continues to

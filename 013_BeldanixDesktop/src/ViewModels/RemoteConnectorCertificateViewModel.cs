@@ -14,6 +14,8 @@ using Beldanix.Utility;
 
 namespace Beldanix.Desktop.ViewModels
 {
+    using Views = Beldanix.Desktop.Enums.Views;
+
     /// <summary>
     /// Wizard step that generates root and server certificates. Moving on is blocked until
     /// certificates exist that match the chosen password mode, and leaving saves the
@@ -205,7 +207,7 @@ namespace Beldanix.Desktop.ViewModels
                 if (!value)
                     OnStyleChangeRequested(nameof(CertificateGenerationNecessary));
                 else
-                    OnStyleChangeRequested(nameof(CertificateGenerationNecessary), notExecuted: true);
+                    OnStyleChangeRequested(nameof(CertificateGenerationNecessary), reset: true);
 
                 MoveNextCommand.RaiseCanExecuteChanged();
             }

@@ -15,6 +15,8 @@ using System.Threading.Tasks;
 
 namespace Beldanix.Desktop.ViewModels
 {
+    using Views = Beldanix.Desktop.Enums.Views;
+
     public sealed class ServerNameViewModel : BaseViewModel
     {
         #region Commands

@@ -10,6 +10,8 @@ using Beldanix.Utility;
 
 namespace Beldanix.Desktop.ViewModels
 {
+    using Views = Beldanix.Desktop.Enums.Views;
+
     /// <summary>
     /// Summary page. It reads the stored configuration, the certificate info and the remote
     /// connector setting from the engine, and it marks the configuration as completed only while

@@ -16,6 +16,8 @@ using Beldanix.Utility;
 
 namespace Beldanix.Desktop.ViewModels
 {
+    using Views = Beldanix.Desktop.Enums.Views;
+
     /// <summary>
     /// DNS registration page. A request stores the registered name and IP in the configuration.
     /// Next then replaces the renewal tasks. Next is enabled only after a request on this instance

@@ -7,6 +7,8 @@ using Beldanix.Utility;
 
 namespace Beldanix.Desktop.ViewModels
 {
+    using Views = Beldanix.Desktop.Enums.Views;
+
     /// <summary>
     /// Start page of the wizard. Next leads to the server name page.
     /// </summary>

@@ -1,0 +1,4 @@
+// The namespace RemoteConnectorCertificateViewModel imports; it uses nothing from it.
+namespace Beldanix.Desktop.Extensions
+{
+}

@@ -1,0 +1,11 @@
+using Prism.Events;
+
+namespace Beldanix.Desktop.PubSub
+{
+    /// <summary>
+    /// Hides the main window's alert banner.
+    /// </summary>
+    public class CloseAlertEvent : PubSubEvent
+    {
+    }
+}
