@@ -82,12 +82,15 @@ namespace SqlServerOnSqlite
             return builder.TryGetValue("Data Source", out object value) || builder.TryGetValue("Server", out value) ? value as string : null;
         }
 
-        /// <summary>SQLite's connection string for the file of a SQL Server connection string: Guids stored as text, waits on locks.</summary>
+        /// <summary>
+        /// SQLite's connection string for the file of a SQL Server connection string: Guids stored as text, waits on
+        /// locks, foreign keys enforced (the schema's ON DELETE CASCADE, as SQL Server does).
+        /// </summary>
         internal static string ToSqlite(string connectionString)
         {
             string file = DataSource(connectionString);
             return string.IsNullOrEmpty(file) ? string.Empty
-                : new SQLiteConnectionStringBuilder { DataSource = file, BinaryGUID = false, JournalMode = SQLiteJournalModeEnum.Wal, DefaultTimeout = 30 }.ToString();
+                : new SQLiteConnectionStringBuilder { DataSource = file, BinaryGUID = false, JournalMode = SQLiteJournalModeEnum.Wal, DefaultTimeout = 30, ForeignKeys = true }.ToString();
         }
     }
 }

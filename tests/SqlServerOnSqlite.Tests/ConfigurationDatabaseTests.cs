@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using IpPbx.Configuration.Controller;
@@ -8,6 +9,8 @@ using IpPbx.Configuration.Controller.FileAdapter;
 using IpPbx.Configuration.Controller.Model;
 using IpPbx.Configuration.Model.Info;
 using SqlServerOnSqlite;
+using SWConfigDataLib.Config;
+using SWConfigDataLib.Datamanager;
 using Xunit;
 
 namespace SqlServerOnSqlite.Tests
@@ -55,6 +58,28 @@ namespace SqlServerOnSqlite.Tests
             Assert.Equal(UserCredentials.HashPassword("admin", credentials.Salt), credentials.IpPbxPasswordHash);
             Assert.Contains(roles, r => r.RoleName == "IpPbxAdmins");
             Assert.False(displayNameMatch);
+        }
+
+        [Fact]
+        public void FeatureProfileStoredByTheDataManagerIsReadByTheAdapter()
+        {
+            DBConfig.ProviderFactory = Factory.Instance;
+            DBConfig.IdentitySql = SqliteDatabase.IdentitySql;
+            DBConfig.setDBConnectionString(connectionString);
+            var ds = new DataSetFeatureProfile();
+            DataRow profile = ds.FeatureProfile.NewRow();
+            profile["Name"] = "Sales";
+            ds.FeatureProfile.Rows.Add(profile);
+            DataRow entry = ds.FeatureProfileEntry.NewRow();
+            entry["FeatureProfileID"] = profile["FeatureProfileID"];
+            entry["FeatureID"] = Guid.NewGuid();
+            ds.FeatureProfileEntry.Rows.Add(entry);
+            new DMFeatureProfiles().updateDataSet(ds);
+
+            var adapter = new FeatureProfileDataAdapter(connectionString);
+            int id = adapter.GetFeatureProfileId("Sales");
+            Assert.Equal((int)profile["FeatureProfileID"], id);
+            Assert.Equal(entry["FeatureID"], adapter.GetAllFeatureProfiles().Single(p => p.FeatureProfileID == id).FeatureProfileEntries.Single().FeatureID);
         }
 
         [Fact]

@@ -233,22 +233,41 @@ namespace IpPbx.Configuration.Controller.Common
             modelBuilder.Configurations.Add(new MailServerMap());
             modelBuilder.Configurations.Add(new UserEmailAddressMap());
 
-            // Entities without a map of their own: their keys (tables and columns by convention).
-            modelBuilder.Entity<ExternalMembership>().HasKey(x => new { x.ConnectedIpPbxID, x.UserID, x.GroupID });
-            modelBuilder.Entity<ExternalUserEmailAddress>().HasKey(x => x.ExternalAddressID);
-            modelBuilder.Entity<FaxChannel>().HasKey(x => x.ChannelId);
-            modelBuilder.Entity<FaxForwardingConfigEntry>().HasKey(x => x.FaxForwardingID);
-            modelBuilder.Entity<FaxServerConfig>().HasKey(x => x.ServerId);
-            modelBuilder.Entity<FeatureListEntry>().HasKey(x => x.FeatureID);
-            modelBuilder.Entity<FeatureProfileEntry>().HasKey(x => x.EntryID);
-            modelBuilder.Entity<FeatureProfileUsage>().HasKey(x => x.FeatureProfileID);
-            modelBuilder.Entity<GlobalPhonebookEntry>().HasKey(x => x.GlobalPhonebookId);
-            modelBuilder.Entity<LicenseData>().HasKey(x => x.LicenseDataType);
-            modelBuilder.Entity<SignalRelation>().HasKey(x => x.SigRelID);
-            modelBuilder.Entity<SipCredentials>().HasKey(x => x.EntryID);
-            modelBuilder.Entity<SyncPort>().HasKey(x => x.PortID);
-            modelBuilder.Entity<UserEntryUaCsta>().HasKey(x => x.UserID);
-            modelBuilder.Entity<UserTwoFactorAuthKey>().HasKey(x => x.UserId);
+            modelBuilder.Configurations.Add(new AdminProfileMap());
+            modelBuilder.Configurations.Add(new AdminProfileEntryMap());
+
+            // Entities without a map of their own: their tables (the names SWConfigDataLib's data managers use
+            // too) and keys; columns by convention.
+            modelBuilder.Entity<CallDetailRecord>().ToTable("CallDetailRecords");
+            modelBuilder.Entity<ExternalMembership>().ToTable("ExternalMembership").HasKey(x => new { x.ConnectedIpPbxID, x.UserID, x.GroupID });
+            modelBuilder.Entity<ExternalNumber>().ToTable("ExternalNumbers");
+            modelBuilder.Entity<ExternalUser>().ToTable("ExternalUsers");
+            modelBuilder.Entity<ExternalUserEmailAddress>().ToTable("ExternalUserEmailAddresses").HasKey(x => x.ExternalAddressID);
+            modelBuilder.Entity<FaxChannel>().ToTable("FaxChannels").HasKey(x => x.ChannelId);
+            modelBuilder.Entity<FaxForwardingConfigEntry>().ToTable("FaxForwarding").HasKey(x => x.FaxForwardingID);
+            modelBuilder.Entity<FaxServerConfig>().ToTable("FaxServerConfig").HasKey(x => x.ServerId);
+            modelBuilder.Entity<FeatureListEntry>().ToTable("FeatureList").HasKey(x => x.FeatureID);
+            modelBuilder.Entity<FeatureProfile>().ToTable("FeatureProfile");
+            modelBuilder.Entity<FeatureProfileEntry>().ToTable("FeatureProfileEntry").HasKey(x => x.EntryID);
+            modelBuilder.Entity<FeatureProfileUsage>().ToTable("FeatureProfileUsages").HasKey(x => x.FeatureProfileID);
+            modelBuilder.Entity<GlobalPhonebookEntry>().ToTable("GlobalPhonebookEntries").HasKey(x => x.GlobalPhonebookId);
+            modelBuilder.Entity<InternalNumber>().ToTable("InternalNumbers");
+            modelBuilder.Entity<LicenseData>().ToTable("LicenseData").HasKey(x => x.LicenseDataType);
+            modelBuilder.Entity<Location>().ToTable("Locations");
+            modelBuilder.Entity<SignalRelation>().ToTable("SignalRelations").HasKey(x => x.SigRelID);
+            modelBuilder.Entity<SipCredentials>().ToTable("SipCredentials").HasKey(x => x.EntryID);
+            modelBuilder.Entity<SubstitutedNumber>().ToTable("SubstitutedNumbers");
+            modelBuilder.Entity<SyncPort>().ToTable("SyncPorts").HasKey(x => x.PortID);
+            modelBuilder.Entity<UserEntryUaCsta>().ToTable("UserEntryUaCstas").HasKey(x => x.UserID);
+            modelBuilder.Entity<UserTwoFactorAuthKey>().ToTable("UserTwoFactorAuthKeys").HasKey(x => x.UserId);
+
+            // Group is a second class over the Groups table beside GroupEntry (mapped above): it came in only through
+            // SignalRelation's navigations and made a second table. The relation's ends are its own columns.
+            modelBuilder.Ignore<Group>();
+            modelBuilder.Entity<SignalRelation>().HasRequired(x => x.ConnectedSite).WithMany(x => x.SignalRelations).HasForeignKey(x => x.SiteId).WillCascadeOnDelete(false);
+            modelBuilder.Entity<SignalRelation>().HasRequired(x => x.ConnectedSite1).WithMany(x => x.SignalRelations1).HasForeignKey(x => x.SignalToSiteId).WillCascadeOnDelete(false);
+            modelBuilder.Entity<SignalRelation>().HasOptional(x => x.User).WithMany().HasForeignKey(x => x.UserId);
+            modelBuilder.Entity<SignalRelation>().HasOptional(x => x.User1).WithMany().HasForeignKey(x => x.SignalToUserId);
         }
     }
 }

@@ -86,6 +86,17 @@ namespace SWConfigDataLib.Datamanager
 
         public string GetInternalNumberByID(int InternalNumberID) => Scalar<string>("SELECT [Number] FROM [InternalNumbers] WHERE [InternalNumberID] = @p0", InternalNumberID);
 
+        /// <summary>
+        /// The substitutions (SubstitutedNumbers) of the internal numbers of a user, of a group or of one
+        /// number (each filter only above 0): the number, and the user or group that uses it (Name).
+        /// </summary>
+        public DataTable GetUsedSubstitutedNumbers(int UserID, int GroupID, int InternalNumberID) =>
+            Query("SELECT s.[SubstitutedNumberID], s.[InternalNumberID], n.[Number], s.[UserID], s.[GroupID], COALESCE(u.[Name], g.[Name]) AS [Name] "
+                + "FROM [SubstitutedNumbers] s JOIN [InternalNumbers] n ON n.[InternalNumberID] = s.[InternalNumberID] "
+                + "LEFT JOIN [Users] u ON u.[UserID] = s.[UserID] LEFT JOIN [Groups] g ON g.[GroupID] = s.[GroupID] "
+                + "WHERE (@p0 <= 0 OR n.[UserID] = @p0) AND (@p1 <= 0 OR n.[GroupID] = @p1) AND (@p2 <= 0 OR s.[InternalNumberID] = @p2)",
+                UserID, GroupID, InternalNumberID);
+
         /// <summary>The port bundles with a port whose number range covers the public number.</summary>
         public void fillDataSetWithValidPortBundles(ref DataSetInternalNumbers ds, string Number)
         {

@@ -98,7 +98,7 @@ namespace SWConfigDataLib.Datamanager
         public int[] GetRoutedNumberIDsWithDescriptionLike(string Description) =>
             Column<int>("SELECT [RoutedNumberID] FROM [RoutedNumbers] WHERE [Description] LIKE @p0", Description).ToArray();
 
-        public void FillDataSetWithPSK(DataSetPortBundle ds, int PortID, PSKType type) => FillWhere(ds.PortPSK, "[PortID] = @p0 AND [PSKType] = @p1", PortID, (short)type);
+        public void FillDataSetWithPSK(DataSetPortBundle ds, int PortID, PSKType type) => FillWhere(ds.PortPSK, "[PortID] = @p0 AND [Type] = @p1", PortID, (short)type);
 
         public int UpdateDataSetWithPSK(DataSetPortBundle ds) => Update(ds.PortPSK);
 

@@ -49,8 +49,8 @@ namespace SWConfigDataLib.Datamanager
         {
             var dm = new DMFeatureProfiles(connection);
             foreach (Guid id in FeatureListBase.AllUserFeatureIDs)
-                if (dm.Scalar<int>("SELECT COUNT(*) FROM [FeatureListEntries] WHERE [FeatureID] = @p0", id) == 0)
-                    dm.Exec("INSERT INTO [FeatureListEntries] ([FeatureID], [Name], [Description]) VALUES (@p0, @p1, @p2)", id, FeatureListBase.GetFeatureName(id), string.Empty);
+                if (dm.Scalar<int>("SELECT COUNT(*) FROM [FeatureList] WHERE [FeatureID] = @p0", id) == 0)
+                    dm.Exec("INSERT INTO [FeatureList] ([FeatureID], [Name], [Description]) VALUES (@p0, @p1, @p2)", id, FeatureListBase.GetFeatureName(id), string.Empty);
         }
     }
 

@@ -59,6 +59,10 @@ namespace SWConfigDataLib.Datamanager
         /// Whether a public number lies in a number range of a trunk port; ambiguous when the ranges of
         /// more than one port bundle cover it.
         /// </summary>
+        /// <summary>Whether the number lies in the number range (head number with or without country and area code, and a tail between start and end).</summary>
+        public static bool IsInNumberRange(string number, string country, string area, string head, string tailStart, string tailEnd) =>
+            NumberRange.Covers(number, country, area, head, tailStart, tailEnd);
+
         public bool CheckNewPublicNumber(string PublicNumber, out bool Ambiguous)
         {
             int bundles = Query("SELECT p.[PortBundleID], r.[CountryCode], r.[AreaCode], r.[HeadNumber], r.[TailNumberStart], r.[TailNumberEnd] "

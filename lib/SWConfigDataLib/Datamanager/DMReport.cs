@@ -104,7 +104,7 @@ namespace SWConfigDataLib.Datamanager
         }
 
         /// <summary>Feature names by feature ID.</summary>
-        public Hashtable FeatureNames() => Table("SELECT [FeatureID], [Name] FROM [FeatureListEntries]");
+        public Hashtable FeatureNames() => Table("SELECT [FeatureID], [Name] FROM [FeatureList]");
 
         /// <summary>Accounting item names by item type.</summary>
         public Hashtable AccountingItemNames() => Table("SELECT [ItemType], [Name] FROM [AccountingItems]");

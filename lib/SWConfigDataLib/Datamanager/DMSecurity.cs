@@ -13,7 +13,7 @@ namespace SWConfigDataLib.Datamanager
 
     /// <summary>
     /// Roles and rights: the roles (Roles), the admin profiles with the API roles they grant
-    /// (AdminProfiles, AdminProfileEntries) and the Windows accounts that hold an admin profile
+    /// (AdminProfiles, AdminProfileEntry) and the Windows accounts that hold an admin profile
     /// (AdminUsers). A PBX user holds the roles of its admin profile (Users.AdminProfileID) and always
     /// the IpPbxUser role.
     /// </summary>
@@ -25,7 +25,7 @@ namespace SWConfigDataLib.Datamanager
         public static SubtableNames embeddedSubTables = SubtableNames.None;
 
         private const string UserRoles = "SELECT u.[UserID], u.[Name], u.[Locked], e.[APIRoleName] AS [RoleName] FROM [Users] u "
-            + "JOIN [AdminProfileEntries] e ON e.[AdminProfileID] = u.[AdminProfileID] WHERE {0} "
+            + "JOIN [AdminProfileEntry] e ON e.[AdminProfileID] = u.[AdminProfileID] WHERE {0} "
             + "UNION SELECT u.[UserID], u.[Name], u.[Locked], 'IpPbxUser' AS [RoleName] FROM [Users] u WHERE {0}";
 
         public DMSecurity() { }
@@ -58,9 +58,9 @@ namespace SWConfigDataLib.Datamanager
         /// <summary>The admin user of a Windows account (by name or SID) and the roles of its admin profile.</summary>
         public void fillDataSetWithUserAndRoles(ref DataSetSecurity ds, string windowsName, SecurityIdentifier sid)
         {
-            FillWhere(ds.AdminUsers, "[Name] = @p0 OR [SID] = @p1", windowsName, sid?.Value ?? string.Empty);
+            FillWhere(ds.AdminUsers, "[WindowsIdentitiy] = @p0 OR [SID] = @p1", windowsName, sid?.Value ?? string.Empty);
             Fill(ds.RolesOfWindowsUser, "SELECT a.[AdminUserID], e.[APIRoleName] AS [RoleName] FROM [AdminUsers] a "
-                + "JOIN [AdminProfileEntries] e ON e.[AdminProfileID] = a.[AdminProfileID] WHERE a.[Name] = @p0 OR a.[SID] = @p1", windowsName, sid?.Value ?? string.Empty);
+                + "JOIN [AdminProfileEntry] e ON e.[AdminProfileID] = a.[AdminProfileID] WHERE a.[WindowsIdentitiy] = @p0 OR a.[SID] = @p1", windowsName, sid?.Value ?? string.Empty);
         }
 
         /// <summary>The PBX users (ID and name) the Windows account (SID) is mapped to.</summary>
@@ -72,7 +72,7 @@ namespace SWConfigDataLib.Datamanager
         {
             FillWhere(ds.AdminProfiles, null);
             FillWhere(ds.AdminProfileEntries, null);
-            FillWhere(ds.AdminUsers, "[Name] = @p0 OR [SID] = @p0", windowsName);
+            FillWhere(ds.AdminUsers, "[WindowsIdentitiy] = @p0 OR [SID] = @p0", windowsName);
         }
 
         /// <summary>Stores an admin profile with the API roles it grants and returns its saved row.</summary>
@@ -103,6 +103,13 @@ namespace SWConfigDataLib.Datamanager
         }
 
         public int updateAdminRows(DataSetSecurity ds) => Update(ds, "AdminProfiles", "AdminProfileEntries", "AdminUsers");
+
+        /// <summary>All admin profiles and all admin users (the Windows accounts with an admin profile).</summary>
+        public void fillDataSetWithAdminUsers(ref DataSetSecurity ds)
+        {
+            FillWhere(ds.AdminProfiles, null);
+            FillWhere(ds.AdminUsers, null);
+        }
 
         /// <summary>The security level each admin profile requires, by AdminProfileID.</summary>
         public Dictionary<int, short> GetRequiredSecurityLevels() =>

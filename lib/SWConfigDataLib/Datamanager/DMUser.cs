@@ -140,9 +140,13 @@ namespace SWConfigDataLib.Datamanager
 
         public void fillDataSetWithRedialItems(ref DataSetUser ds, int UserID) => FillWhere(ds.RedialItems, new[] { new OrderBy("DateTime", true) }, "[UserID] = @p0", UserID);
 
-        public void FillDataSetWithPSK(DataSetUser ds, int UserID, PSKType type) => FillWhere(ds.PSK, "[UserID] = @p0 AND [PSKType] = @p1", UserID, (short)type);
+        public void FillDataSetWithPSK(DataSetUser ds, int UserID, PSKType type) => FillWhere(ds.PSK, "[UserID] = @p0 AND [Type] = @p1", UserID, (short)type);
 
         public int UpdateDataSetWithPSK(DataSetUser ds) => Update(ds.PSK);
+
+        /// <summary>Whether a user other than the given one (0: any user) has the phone PIN.</summary>
+        public bool IsLanPhonePinUsed(string pin, int exceptUserID) =>
+            Scalar<int>("SELECT COUNT(*) FROM [Users] WHERE [LanPhonePin] = @p0 AND [UserID] <> @p1", pin, exceptUserID) > 0;
 
         /// <summary>All internal numbers with the name of their owner (user or group).</summary>
         public void FillDataSetWithInternalNumberView(DataSetUser ds) => Fill(ds.InternalNumbersView,
@@ -157,7 +161,7 @@ namespace SWConfigDataLib.Datamanager
 
         public DataSet getValueLists(ValueLists lists) => ValueLists(lists,
             List(ValueLists.Locations, "SELECT [LocationID], [Name] FROM [Locations]"),
-            List(ValueLists.FeatureProfiles, "SELECT [FeatureProfileID], [Name] FROM [FeatureProfiles]"),
+            List(ValueLists.FeatureProfiles, "SELECT [FeatureProfileID], [Name] FROM [FeatureProfile]"),
             List(ValueLists.InternalNumbers, "SELECT [InternalNumberID], [Number] FROM [InternalNumbers]"),
             List(ValueLists.Charge_Components, "SELECT [ProfileID], [Name] FROM [Profiles]"),
             List(ValueLists.Groups, "SELECT [GroupID], [Name] FROM [Groups]"),
@@ -221,15 +225,15 @@ namespace SWConfigDataLib.Datamanager
             return max;
         }
 
-        public string GetIpPbxOwnerSIDByUserID(int UserID) => Scalar<string>("SELECT [OwnerSID] FROM [UserOwnerSIDs] WHERE [UserID] = @p0", UserID) ?? string.Empty;
+        public string GetIpPbxOwnerSIDByUserID(int UserID) => Scalar<string>("SELECT [OwnerSID] FROM [ADOwner] WHERE [UserID] = @p0", UserID) ?? string.Empty;
 
-        public int GetIpPbxUserBySID(string sid) => Scalar<int>("SELECT [UserID] FROM [UserOwnerSIDs] WHERE [OwnerSID] = @p0", sid);
+        public int GetIpPbxUserBySID(string sid) => Scalar<int>("SELECT [UserID] FROM [ADOwner] WHERE [OwnerSID] = @p0", sid);
 
-        public void AddOwnerSID(int UserID, string sid) => Exec("INSERT INTO [UserOwnerSIDs] ([UserID], [OwnerSID]) VALUES (@p0, @p1)", UserID, sid);
+        public void AddOwnerSID(int UserID, string sid) => Exec("INSERT INTO [ADOwner] ([UserID], [OwnerSID]) VALUES (@p0, @p1)", UserID, sid);
 
-        public void SetOwnerSID(int UserID, string sid) => Exec("UPDATE [UserOwnerSIDs] SET [OwnerSID] = @p1 WHERE [UserID] = @p0", UserID, sid);
+        public void SetOwnerSID(int UserID, string sid) => Exec("UPDATE [ADOwner] SET [OwnerSID] = @p1 WHERE [UserID] = @p0", UserID, sid);
 
-        public void DeleteADOwner(int UserID) => Exec("DELETE FROM [UserOwnerSIDs] WHERE [UserID] = @p0", UserID);
+        public void DeleteADOwner(int UserID) => Exec("DELETE FROM [ADOwner] WHERE [UserID] = @p0", UserID);
 
         /// <summary>The NT account of every user that has exactly one.</summary>
         public Dictionary<int, string> GetUniqueNTAccountMappings() =>

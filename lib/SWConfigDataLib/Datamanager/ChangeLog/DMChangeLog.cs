@@ -57,6 +57,10 @@ namespace SWConfigDataLib.Datamanager.ChangeLog
             maxDate = row[1] is DateTime max ? max : DateTime.UtcNow;
         }
 
+        /// <summary>Deletes the entries logged from start to end (both included) up to the entry ID; returns how many.</summary>
+        public int DeleteLogEntries(DateTime start, DateTime end, int maxChangeLogId) =>
+            Exec("DELETE FROM [ChangeLog] WHERE [Date] >= @p0 AND [Date] <= @p1 AND [ChangeLogId] <= @p2", start, end, maxChangeLogId);
+
         /// <summary>The conference users (Users.ConferenceUser) by ID, with the number of conference rooms each owns.</summary>
         public Dictionary<int, ConferenceUser> GetConferenceUserFromDatabase() =>
             Query("SELECT u.[UserID], u.[Name], (SELECT COUNT(*) FROM [ConferenceRoom] r WHERE r.[UserID] = u.[UserID]) FROM [Users] u WHERE u.[ConferenceUser] = 1")

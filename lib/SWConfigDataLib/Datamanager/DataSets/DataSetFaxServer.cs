@@ -15,7 +15,7 @@ namespace SWConfigDataLib.Datamanager
 
         public class FaxServerConfigDataTable : TypedTable<FaxServerConfigRow>
         {
-            public FaxServerConfigDataTable() : base("FaxServerConfig", "ServerID", "ServerID:int! H323Alias:string QueueScanInterval:int Bps:int FaxHeader:string JournalIncomingEnabled:bool JournalOutgoingEnabled:bool CoverPageFile:string ActivityLogType:int LastJournalPrintTime:DateTime") { ExtendedProperties["DbTable"] = "FaxServerConfigs"; }
+            public FaxServerConfigDataTable() : base("FaxServerConfig", "ServerID", "ServerID:int! H323Alias:string QueueScanInterval:int Bps:int FaxHeader:string JournalIncomingEnabled:bool JournalOutgoingEnabled:bool CoverPageFile:string ActivityLogType:int LastJournalPrintTime:DateTime") { }
         }
 
         public class FaxServerConfigRow : TypedRow

@@ -15,7 +15,7 @@ namespace SWConfigDataLib.Datamanager
 
         public class FeatureProfileDataTable : TypedTable<FeatureProfileRow>
         {
-            public FeatureProfileDataTable() : base("FeatureProfile", "FeatureProfileID", "FeatureProfileID:int+ Name:string! Description:string DisplayName:string GlobalId:Guid") { ExtendedProperties["DbTable"] = "FeatureProfiles"; }
+            public FeatureProfileDataTable() : base("FeatureProfile", "FeatureProfileID", "FeatureProfileID:int+ Name:string! Description:string DisplayName:string GlobalId:Guid") { }
             public FeatureProfileRow FindByFeatureProfileID(int featureProfileID) => Find(featureProfileID);
         }
 
@@ -31,7 +31,7 @@ namespace SWConfigDataLib.Datamanager
 
         public class FeatureProfileEntryDataTable : TypedTable<FeatureProfileEntryRow>
         {
-            public FeatureProfileEntryDataTable() : base("FeatureProfileEntry", "EntryID", "EntryID:int+ FeatureProfileID:int! FeatureID:Guid!") { ExtendedProperties["DbTable"] = "FeatureProfileEntries"; }
+            public FeatureProfileEntryDataTable() : base("FeatureProfileEntry", "EntryID", "EntryID:int+ FeatureProfileID:int! FeatureID:Guid!") { }
         }
 
         public class FeatureProfileEntryRow : TypedRow

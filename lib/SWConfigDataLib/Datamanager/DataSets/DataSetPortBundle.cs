@@ -134,15 +134,15 @@ namespace SWConfigDataLib.Datamanager
 
         public class PortPSKDataTable : TypedTable<PortPSKRow>
         {
-            public PortPSKDataTable() : base("PortPSK", "PortID,PSKType", "PortID:int! PSKType:short! PSK:bytes") { }
-            public PortPSKRow AddPortPSKRow(int PortID, short PSKType, byte[] PSK) => AddValues(PortID, PSKType, PSK);
+            public PortPSKDataTable() : base("PortPSK", "PortID,Type", "PortID:int! Type:short! PSK:bytes") { }
+            public PortPSKRow AddPortPSKRow(int PortID, short Type, byte[] PSK) => AddValues(PortID, Type, PSK);
         }
 
         public class PortPSKRow : TypedRow
         {
             internal PortPSKRow(DataRowBuilder builder) : base(builder) { }
             public int PortID { get => F<int>("PortID"); set => this["PortID"] = value; }
-            public short PSKType { get => F<short>("PSKType"); set => this["PSKType"] = value; }
+            public short Type { get => F<short>("Type"); set => this["Type"] = value; }
             public byte[] PSK { get => F<byte[]>("PSK"); set => this["PSK"] = value; }
         }
     }

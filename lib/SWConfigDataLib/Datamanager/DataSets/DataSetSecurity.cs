@@ -16,8 +16,8 @@ namespace SWConfigDataLib.Datamanager
 
         public class AdminUsersDataTable : TypedTable<AdminUsersRow>
         {
-            public AdminUsersDataTable() : base("AdminUsers", "AdminUserID", "AdminUserID:int+ Name:string SID:string AdminProfileID:int!") { }
-            public AdminUsersRow AddAdminUsersRow(string Name, string SID, AdminProfilesRow adminProfilesRow) => AddValues(Name, SID, adminProfilesRow);
+            public AdminUsersDataTable() : base("AdminUsers", "AdminUserID", "AdminUserID:int+ WindowsIdentitiy:string SID:string AdminProfileID:int!") { }
+            public AdminUsersRow AddAdminUsersRow(string WindowsIdentitiy, string SID, AdminProfilesRow adminProfilesRow) => AddValues(WindowsIdentitiy, SID, adminProfilesRow);
         }
 
         public class AdminUsersRow : TypedRow
@@ -68,7 +68,7 @@ namespace SWConfigDataLib.Datamanager
 
         public class AdminProfileEntriesDataTable : TypedTable<AdminProfileEntriesRow>
         {
-            public AdminProfileEntriesDataTable() : base("AdminProfileEntries", "AdminProfileEntryID", "AdminProfileEntryID:int+ AdminProfileID:int! APIRoleName:string!") { }
+            public AdminProfileEntriesDataTable() : base("AdminProfileEntries", "AdminProfileEntryID", "AdminProfileEntryID:int+ AdminProfileID:int! APIRoleName:string!") { ExtendedProperties["DbTable"] = "AdminProfileEntry"; }
             public AdminProfileEntriesRow NewAdminProfileEntriesRow() => NewTypedRow();
             public void AddAdminProfileEntriesRow(AdminProfileEntriesRow row) => Rows.Add(row);
         }

@@ -137,7 +137,7 @@ namespace SWConfigDataLib.Datamanager
 
         public class ExternalMembershipDataTable : TypedTable<ExternalMembershipRow>
         {
-            public ExternalMembershipDataTable() : base("ExternalMembership", "ConnectedIpPbxID,UserID,GroupID", "ConnectedIpPbxID:int! UserID:int! GroupID:int!") { ExtendedProperties["DbTable"] = "ExternalMemberships"; }
+            public ExternalMembershipDataTable() : base("ExternalMembership", "ConnectedIpPbxID,UserID,GroupID", "ConnectedIpPbxID:int! UserID:int! GroupID:int!") { }
             public ExternalMembershipRow AddExternalMembershipRow(ConnectedSitesRow connectedSitesRow, int UserID, int GroupID) => AddValues(connectedSitesRow, UserID, GroupID);
         }
 

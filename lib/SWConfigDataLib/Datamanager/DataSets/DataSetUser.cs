@@ -87,15 +87,15 @@ namespace SWConfigDataLib.Datamanager
 
         public class PSKDataTable : TypedTable<PSKRow>
         {
-            public PSKDataTable() : base("PSK", "UserID,PSKType", "UserID:int! PSKType:short! PSK:bytes") { }
-            public PSKRow AddPSKRow(int UserID, short PSKType, byte[] PSK) => AddValues(UserID, PSKType, PSK);
+            public PSKDataTable() : base("PSK", "UserID,Type", "UserID:int! Type:short! PSK:bytes") { }
+            public PSKRow AddPSKRow(int UserID, short Type, byte[] PSK) => AddValues(UserID, Type, PSK);
         }
 
         public class PSKRow : TypedRow
         {
             internal PSKRow(DataRowBuilder builder) : base(builder) { }
             public int UserID { get => F<int>("UserID"); set => this["UserID"] = value; }
-            public short PSKType { get => F<short>("PSKType"); set => this["PSKType"] = value; }
+            public short Type { get => F<short>("Type"); set => this["Type"] = value; }
             public byte[] PSK { get => F<byte[]>("PSK"); set => this["PSK"] = value; }
         }
 
@@ -211,7 +211,7 @@ namespace SWConfigDataLib.Datamanager
 
         public class FaxForwardingDataTable : TypedTable<FaxForwardingRow>
         {
-            public FaxForwardingDataTable() : base("FaxForwarding", "FaxForwardingID", "FaxForwardingID:int+ UserID:int! Type:short! Address:string Data:string") { ExtendedProperties["DbTable"] = "FaxForwardingConfigEntries"; }
+            public FaxForwardingDataTable() : base("FaxForwarding", "FaxForwardingID", "FaxForwardingID:int+ UserID:int! Type:short! Address:string Data:string") { }
         }
 
         public class FaxForwardingRow : TypedRow
