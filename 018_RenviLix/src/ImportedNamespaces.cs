@@ -119,7 +119,6 @@ namespace RenviLix.ChangeManagement.Info { }
 namespace RenviLix.ChangeManagement.Logging.CompareLogs { }
 namespace RenviLix.ChangeManagement.Partials { }
 namespace RenviLix.ChangeManagement.Utilities { }
-namespace RenviLix.Config { }
 namespace RenviLix.Configuration { }
 namespace RenviLix.ContactsAndCallHistory { }
 namespace RenviLix.ContactsAndCallHistory.DataAccess { }
@@ -141,14 +140,12 @@ namespace RenviLix.Fxo { }
 namespace RenviLix.Http.ErrorHandling { }
 namespace RenviLix.Integration.SpaceManager { }
 namespace RenviLix.LDAPProvider { }
-namespace RenviLix.Lib.Convert { }
 namespace RenviLix.License { }
 namespace RenviLix.Licensing { }
 namespace RenviLix.Logging.AuditTrail { }
 namespace RenviLix.Net.Http.RestClient { }
 namespace RenviLix.RealtimeData { }
 namespace RenviLix.Reporting { }
-namespace RenviLix.RestServices.WCFUtils { }
 namespace RenviLix.Route.Manager { }
 namespace RenviLix.SWForceWS { }
 namespace RenviLix.Security.BigIp { }
@@ -156,7 +153,6 @@ namespace RenviLix.Server.AuthorizationManager { }
 namespace RenviLix.Server.Backups { }
 namespace RenviLix.Server.CallDiagnosticLogging { }
 namespace RenviLix.Server.CallJournal { }
-namespace RenviLix.Server.ChangeManagement { }
 namespace RenviLix.Server.Controller.RestScimAccess { }
 namespace RenviLix.Server.Devices.Model { }
 namespace RenviLix.Server.OctoAttendantClassesByDN { }

@@ -26,6 +26,7 @@ using IpPbx.Configuration.Model.Entities.CentralPhonebookCrawler;
 using IpPbx.Configuration.Model.Info;
 using IpPbx.LORVENIA.Provisioning.Model;
 using IpPbx.Web.Model;
+using Version = System.Version;
 using IpPbx.Web.Model.Common;
 using System.ServiceModel.Channels;
 using SWConfigDataLib.Maintenance.MaintenanceData;

@@ -17,7 +17,7 @@ namespace RenviLix.RestServices
     using RenviLix.ChangeManagement.Detection;
     using RenviLix.ChangeManagement.Logging;
     using RenviLix.RestServices.Interfaces;
-    using RenviLix.RestServices.WCFUtils;
+    using RenviLix.WebServices.WCFUtils;
     using RenviLix.Security;
     using RenviLix.Server;
     using RenviLix.Server.CallDiagnosticLogging;
@@ -33,6 +33,7 @@ namespace RenviLix.RestServices
     using IpPbx.Configuration.Model.Entities;
     using IpPbx.Configuration.Model.Info;
     using IpPbx.Web.Model;
+    using FileCategory = IpPbx.Web.Model.FileCategory;
 
     /// <summary>
     /// This Service manages the files of the calling user.

@@ -35,6 +35,7 @@ using IpPbx.Configuration.Model;
 using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Model.Info;
 using IpPbx.Web.Model;
+using Credentials = IpPbx.Web.Model.Credentials;
 using IpPbx.Web.Model.Auth;
 using IpPbx.Web.Model.Parameters;
 using Microsoft.IdentityModel.Tokens;

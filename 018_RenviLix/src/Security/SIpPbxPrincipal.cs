@@ -164,7 +164,7 @@ namespace RenviLix.Security
             throw new SSecurityAccessException(SSecurityAccessException.AccessErr.InvalidCredentials, SMessageResources.LoginNotValid, userName);
         }
 
-        private static void LockUser(int userId)
+        internal static void LockUser(int userId)
         {
             var datamanager = new DMUser();
             var dataset = new DataSetUser();

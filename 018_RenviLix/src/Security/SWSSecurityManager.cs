@@ -165,11 +165,8 @@ namespace RenviLix.Security
         /// </summary>
         public static string GetSecurityToken(SPrincipal principal, AccessTokenType tokenType)
         {
-            SigningCredentials credentials = StsCertCredentials.GetSigningCredentials();
-            if (credentials == null)
-            {
-                throw new SSecurityException("No certificate configured for signing tokens");
-            }
+            // Without an STS certificate the monthly keys of the installation sign the token.
+            SigningCredentials credentials = StsCertCredentials.GetSigningCredentials() ?? STSCredentials.GetSigningCredentials(DateTime.Now);
 
             int userId = principal.GetIpPbxUserID();
             var identity = new ClaimsIdentity();
@@ -232,15 +229,12 @@ namespace RenviLix.Security
                 if (Issuer.Equals(token.Issuer) || PowerCloudIssuer.Equals(token.Issuer))
                 {
                     SecurityKey key = StsCertCredentials.GetValidationJsonWebKey();
-                    if (key == null)
-                    {
-                        throw new SSecurityAccessException(SSecurityAccessException.AccessErr.SecurityTokenValidationFailed, SMessageResources.MsgAuthInvalidToken);
-                    }
                     var parameters = new TokenValidationParameters
                     {
                         ValidIssuers = new[] { Issuer, PowerCloudIssuer },
                         ValidateAudience = false,
-                        IssuerSigningKey = key,
+                        // without an STS certificate: the monthly keys (see STSCredentials)
+                        IssuerSigningKeys = key != null ? new[] { key } : STSCredentials.GetValidationKeys(DateTime.Now),
                     };
                     return handler.ValidateToken(encodedToken, parameters, out _);
                 }

@@ -21,6 +21,7 @@ using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Model.Info;
 using IpPbx.PowerCloud.Configuration.Providers;
 using IpPbx.Web.Model;
+using Feature = SWConfigDataSharedLib.Config.Feature;
 using IpPbxSrvRCW;
 using IpPbxCDSLib.Helpers;
 using SWConfigDataLib.Config;
@@ -1685,7 +1686,7 @@ namespace RenviLix.Server
             }
         }
 
-        private static string GetLocalVelvodexInstanceId(RequestDocumentProvider requestDocumentProvider)
+        internal static string GetLocalVelvodexInstanceId(RequestDocumentProvider requestDocumentProvider)
         {
             var velvodexInstanceId = Settings.Default.VelvodexWareInstanceId;
 

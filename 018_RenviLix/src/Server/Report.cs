@@ -1114,7 +1114,7 @@ namespace RenviLix.Server
 
             // get license serial
             string sSerial = "";
-            IpPbxSrvRCW.SClLicense cIpPbxLicense = new IpPbxSrvRCW.SClLicense(Config.IpPbxServerAddress);
+            IpPbxSrvRCW.SClLicense cIpPbxLicense = new IpPbxSrvRCW.SClLicense(SWConfigDataSharedLib.Config.Config.IpPbxServerAddress);
             IpPbxSrvRCW.TSCl4LicenseInfo[] aLicenseInfo = new IpPbxSrvRCW.TSCl4LicenseInfo[32];
             cIpPbxLicense.GetAllLicenses(ref aLicenseInfo);
             foreach (IpPbxSrvRCW.TSCl4LicenseInfo cLicInfo in aLicenseInfo)

@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using SWConfigDataSharedLib.Exceptions;
 
 using SWConfigDataLib.Datamanager;
+using RenviLix.Security;
 using RenviLix.Server;
 using RenviLix.Server.Messages;
 using RenviLix.WebServices;

@@ -1,5 +1,6 @@
 using IpPbx.Configuration.Model.Info;
 using IpPbxCDSSharedServiceLib.Services.WCFUtils;
+using SignalType = IpPbxCDSSharedServiceLib.CommonModules.SignalType;
 using SWConfigDataLib;
 using SWConfigDataLib.Datamanager;
 using static SWConfigDataLib.Datamanager.DMBase;
@@ -58,11 +59,7 @@ namespace RenviLix.WebServices
             }
         }
 
-        static int? TestActionCount
-        {
-            get { return py; }
-            set { py = value; }
-        }
+        static int? TestActionCount { get; set; }
 
         // ------------------------------------------------------------------
         // Basic info

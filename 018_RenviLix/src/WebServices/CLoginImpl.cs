@@ -9,6 +9,7 @@ using IpPbx.Configuration.Controller.Model;
 using IpPbx.Configuration.Model.Info;
 using IpPbx.Configuration.Model.Parameters;
 using IpPbx.Web.Model;
+using Credentials = IpPbx.Web.Model.Credentials;
 using IpPbxCDSSharedServiceLib.Services.WCFUtils;
 using Newtonsoft.Json.Linq;
 using SWConfigDataLib.Datamanager;

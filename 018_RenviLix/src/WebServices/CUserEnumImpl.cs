@@ -275,7 +275,7 @@ namespace RenviLix.WebServices {
                         // LockUser does.
                         if( !entry.m_Locked_Is_Null && entry.m_Locked ) {
                             ClassTrace.TraceInfo( "updateEntry", "unassign LORVENIA devices from locked user" );
-                            SystemPhones.Provisioning.OnDeleteUser( entry.m_UserID );
+                            Server.SystemPhones.Provisioning.OnDeleteUser( entry.m_UserID );
                         }
                     }
 
@@ -412,7 +412,7 @@ namespace RenviLix.WebServices {
                 // deleted while its cloud subscription still exists.
                 OnDeleteRemoteServiceUser( UserID );
 
-                SystemPhones.Provisioning.OnDeleteUser( UserID );
+                Server.SystemPhones.Provisioning.OnDeleteUser( UserID );
 
                 IEnumerable<Guid> recordedVoicemailList;
                 new VoiceMessageDataAdapter().DeleteVoiceMessages( UserID, out recordedVoicemailList );

@@ -89,6 +89,9 @@ namespace IpPbx.Configuration.Controller.Adapter
         }
 
 
+        /// <summary>The task of the ID as transfer object; null when there is none.</summary>
+        public ProvisioningTaskDto GetProvisioningTaskInfo(int taskId) => GetProvisioningTask(taskId)?.ToDto();
+
         public ProvisioningTaskDto GetProvisioningInfoForPort(int portId)
         {
             try

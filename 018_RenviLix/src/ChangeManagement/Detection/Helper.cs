@@ -39,7 +39,15 @@ namespace RenviLix.ChangeManagement.Detection
                 {
                     continue;
                 }
-                value = Convert(value, type);
+                try
+                {
+                    value = Convert(value, type);
+                }
+                catch (Exception e) when (e is InvalidCastException || e is FormatException || e is OverflowException)
+                {
+                    // a column of another type than the property (e.g. a short flag for a bool) is left out
+                    continue;
+                }
                 if (member is PropertyInfo p)
                 {
                     p.SetValue(target, value);
@@ -54,6 +62,15 @@ namespace RenviLix.ChangeManagement.Detection
         private static bool TryGetValue(object source, string name, out object value)
         {
             value = null;
+            if (source is DetectionHelper.ValueBag bag)
+            {
+                if (bag.Values.TryGetValue(name, out value))
+                {
+                    return true;
+                }
+                // a column "bName" fills the property "Name"
+                return bag.Values.TryGetValue("b" + name, out value);
+            }
             if (source is DataRow row)
             {
                 if (!row.Table.Columns.Contains(name) || row.RowState == DataRowState.Deleted || row.RowState == DataRowState.Detached)

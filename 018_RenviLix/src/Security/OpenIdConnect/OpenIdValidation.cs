@@ -295,7 +295,7 @@ namespace RenviLix.Security.OpenIdConnect
         {
             try
             {
-                using (var sclPBX = new IpPbxSrvRCW.SClPbx(Config.IpPbxServerAddress))
+                using (var sclPBX = new IpPbxSrvRCW.SClPbx(SWConfigDataSharedLib.Config.Config.IpPbxServerAddress))
                 {
                     var presenceManageFacade = ConnectionFactory.GetPresencePresMgrFacadeFromCDS();
                     try

@@ -97,7 +97,7 @@ namespace RenviLix.Server.LdapPhonebookSync
         /// certificate info, a missing "GlobalPhonebook" state or a missing configuration all fall
         /// back to the local DNS host name.
         /// </summary>
-        private string GetLdapHostname()
+        internal static string GetLdapHostname()
         {
             PlatformDataAdatper platformDataAdatper = new PlatformDataAdatper();
             var beldanixCertificateInfo = platformDataAdatper.GetBeldanixCertificateInfo("IpPbxServer");

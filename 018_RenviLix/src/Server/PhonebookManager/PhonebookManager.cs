@@ -1,6 +1,7 @@
 using IpPbx.Web.Controller;
 using IpPbx.Web.Controller.Controller;
 using IpPbx.Web.Model;
+using PresenceStatus = IpPbxCDSSharedServiceLib.CDS.PhonebookStatus;
 using IpPbxCDSLib.CDSApi;
 using IpPbxCDSSharedLib.PhonbookData;
 using IpPbxCDSSharedServiceLib.CDS;

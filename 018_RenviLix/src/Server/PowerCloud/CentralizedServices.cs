@@ -25,7 +25,8 @@ namespace RenviLix.Server.PowerCloud
     public enum EventType
     {
         Notify,
-        Action
+        Action,
+        Property
     }
 
     /// <summary>

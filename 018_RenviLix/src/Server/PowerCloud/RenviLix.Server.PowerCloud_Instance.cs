@@ -40,7 +40,7 @@ namespace RenviLix.Server.PowerCloud
                 return;
             }
 
-            if (typedEvent.EventType == EventType.Action && typedEvent.Name == EventName.Reregister)
+            if (typedEvent.EventType == EventType.Action && typedEvent.Name == EventName.ReRegisterInstance)
             {
                 ClassTrace.Trace("PushInstanceEvent", "Reregistration of instance started");
                 LicenseManager.StartReregistration();

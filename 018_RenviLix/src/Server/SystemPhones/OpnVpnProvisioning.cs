@@ -51,7 +51,7 @@ namespace RenviLix.Server.SystemPhones
             foreach (string macAddress in adapter.GetDeviceMacAddressListOfVelvodexRpsRegisteredDevices())
             {
                 UserLorveniaDevice device = adapter.GetUserLorveniaDevice(macAddress);
-                if (device != null && device.VelvodexRpsState == RedirectServerState.Deleted)
+                if (device != null && device.VelvodexRpsState == VelvodexRpsDeviceState.Deleted)
                 {
                     EnqueueAction(new RemoveDeviceFromVelvodexRps(device));
                 }

@@ -7,7 +7,7 @@ namespace RenviLix.WebServices.Adapters
     /// Hands the trace of a data store class to the cloud registration library (request documents,
     /// service credentials), which writes its messages through it.
     /// </summary>
-    public class TraceAdapter
+    public class TraceAdapter : IpPbx.Cloud.RegistrationApi.Interfaces.ITraceAdapter
     {
         private readonly STraceInfo _trace;
 

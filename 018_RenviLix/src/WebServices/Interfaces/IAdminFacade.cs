@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using System.Net.Security;
+using Export.Database.Model;
 using IpPbx.Cloud.RegistrationApi.Model;
 using IpPbx.Cloud.RegistrationApi.Model.Licensing;
 using IpPbx.Cloud.RegistrationApi.Model.Model.Federation;

@@ -4,10 +4,14 @@ using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Model.Info;
 using IpPbx.Model.Info;
 using IpPbx.Web.Model;
+using FeatureProfile = IpPbx.Web.Model.FeatureProfile;
 using IpPbxCDSSharedServiceLib.CDS.DataContracts;
 using IpPbxCDSSharedServiceLib.PresMgr.DataContracts;
 using SWConfigDataLib.Datamanager;
 using SWConfigDataLib.Datamanager.ClientUserData;
+using NameKeyList = SWConfigDataLib.Datamanager.ClientUserData.NameKeyList;
+using NameKeyListEntry = SWConfigDataLib.Datamanager.ClientUserData.NameKeyListEntry;
+using NumberHistoryList = SWConfigDataLib.Datamanager.ClientUserData.NumberHistoryList;
 using SWConfigDataLib.Datamanager.PhoneClient;
 using SWConfigDataSharedLib.Exceptions;
 using System;
@@ -600,10 +604,10 @@ namespace RenviLix.WebServices.Interfaces
         ICollection<IpPbx.Web.Model.Group> GetGroups(int userId);
         [OperationContract]
         [FaultContract(typeof(TException))]
-        IpPbx.Configuration.Model.Entities.GroupEntry GetGroup(int groupId);
+        IpPbx.Configuration.Controller.Model.GroupEntry GetGroup(int groupId);
         [OperationContract]
         [FaultContract(typeof(TException))]
-        IpPbx.Configuration.Model.Entities.GroupEntry PutGroupVoiceMailConfiguration(IpPbx.Configuration.Model.Entities.GroupEntry groupEntry);
+        IpPbx.Configuration.Controller.Model.GroupEntry PutGroupVoiceMailConfiguration(IpPbx.Configuration.Controller.Model.GroupEntry groupEntry);
         [OperationContract]
         [FaultContract(typeof(TException))]
         Tenant GetTenantInfo(int userId);

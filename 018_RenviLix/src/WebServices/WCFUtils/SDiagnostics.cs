@@ -10,6 +10,7 @@ using System.ServiceModel.Description;
 using System.ServiceModel.Web;
 using System.Text;
 using IpPbx.Web.Model;
+using Version = System.Version;
 using IpPbxCDSSharedServiceLib.Services.WCFUtils;
 using SWConfigDataSharedLib.Config;
 using SWConfigDataSharedLib.Exceptions;
