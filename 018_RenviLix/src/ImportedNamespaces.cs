@@ -79,7 +79,6 @@ namespace IpPbx.X509Certificate.Interface { }
 namespace IpPbx.X509Certificate.X509 { }
 namespace IpPbxCDSLib.CDSApi { }
 namespace IpPbxCDSLib.Configuration.Client.JsonModels { }
-namespace IpPbxCDSLib.Helpers { }
 namespace IpPbxCDSLib.PhoneClient { }
 namespace IpPbxCDSLib.SharedDBAccess { }
 namespace IpPbxCDSLib.WebServices.Interfaces { }

@@ -38,6 +38,8 @@ namespace RenviLix.Security
         protected StringCollection m_RoleNames;
         protected DateTime m_InitTime;
         protected IIdentity qs;
+        /// <summary>The identity under the name SFederatedPrincipal uses for it.</summary>
+        protected IIdentity principal { get => qs; set => qs = value; }
         protected bool m_bPasswordExpired;
         protected bool m_bLocked;
         protected List<int> GroupIds;

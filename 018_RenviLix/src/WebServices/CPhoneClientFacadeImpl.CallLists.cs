@@ -466,16 +466,16 @@ namespace RenviLix.WebServices
             }
         }
 
-        /// <summary>Marks all messages of the user, or (userId null) of the group.</summary>
+        /// <summary>Marks all messages of the group when one is given, else of the user.</summary>
         public bool SetVoiceMessageAllViewedAt(int? userId, int? groupId, bool viewed)
         {
             SDiagnostics.OnCallReceived(ClassTrace, "SetVoiceMessageAllViewedAt");
             try
             {
-                if (!userId.HasValue && !groupId.HasValue) throw new SArgumentException("Neither user nor group given");
-                if (userId.HasValue) userId = CheckUserAccess(userId.Value, true);
                 if (groupId.HasValue) CheckGroupAccess(groupId.Value);
-                CallEntryManager.AddAction(new VoiceMessagesSetAllViewedAction(userId, groupId, SWSSecurityManager.GetCurrentIpPbxUserName(), VoiceMessageChangeReason, viewed));
+                else if (userId.HasValue) userId = CheckUserAccess(userId.Value, true);
+                else throw new SArgumentException("Neither user nor group given");
+                CallEntryManager.AddAction(new VoiceMessagesSetAllViewedAction(userId ?? 0, groupId ?? 0, SWSSecurityManager.GetCurrentIpPbxUserName(), VoiceMessageChangeReason, viewed));
                 return true;
             }
             catch (Exception e)

@@ -516,7 +516,7 @@ namespace RenviLix.WebServices
             }
         }
 
-        /// <summary>Every sound file must exist among the user's music files; one missing file refuses the whole list.</summary>
+        /// <summary>Every sound file must exist among the user's ring tone files; one missing file refuses the whole list.</summary>
         public ICollection<RingingSoundInfo> PutRingingSounds(int userId, Guid? originatingSubscription, ICollection<RingingSoundInfo> incomingRingingSoundInfos, int totalNumber)
         {
             SDiagnostics.OnCallReceived(ClassTrace, "PutRingingSounds");
@@ -526,7 +526,7 @@ namespace RenviLix.WebServices
                 if (incomingRingingSoundInfos == null) return new List<RingingSoundInfo>();
 
                 var platform = new PlatformDataAdatper();
-                RingingSoundInfo missing = incomingRingingSoundInfos.FirstOrDefault(x => !platform.FileExists(userId, x.FileName, FileEntryCategory.Music));
+                RingingSoundInfo missing = incomingRingingSoundInfos.FirstOrDefault(x => !platform.FileExists(userId, x.FileName, FileEntryCategory.RingTones));
                 if (missing != null) throw new SArgumentException("File not found: " + missing.FileName);
 
                 var update = new UserClientDataUpdate { ListName = UserProfileDataAdapter.RingingSoundListName.@default.ToString(), UserId = userId, OriginatingSubscription = originatingSubscription };

@@ -234,7 +234,7 @@ namespace RenviLix.WebServices
                 SWSSecurityManager.AssertCallingPrincipalRole(BuildInRoles.WebClientAdmin);
 
                 var keyValuePairEntry = new UserProfileDataAdapter()
-                    .GetKeyValuePair(userId, UserProfileDataAdapter.KeyValuePairListName.ClientData, key.ToString());
+                    .GetKeyValuePair(userId, UserProfileDataAdapter.KeyValuePairListName.Main, key.ToString());
 
                 if (keyValuePairEntry != null)
                 {
@@ -277,7 +277,7 @@ namespace RenviLix.WebServices
                 ChangeLog log = new ChangeLog();
 
                 var keyValuePairInfos = adapter.PutClientKeyValuePairs(userId,
-                    UserProfileDataAdapter.KeyValuePairListName.ClientData,
+                    UserProfileDataAdapter.KeyValuePairListName.Main,
                     new List<KeyValuePairInfo>() { value }, (info) => log.Add(info));
 
                 if (keyValuePairInfos.Count > 0)
@@ -285,7 +285,7 @@ namespace RenviLix.WebServices
                     ChangeManager.NotifyChanged(SubscriptionType.UserProfile, userId, false, false);
                     UserNotifyQueue.NotifyUserClientData(new UserClientDataUpdate()
                     {
-                        ListName = UserProfileDataAdapter.KeyValuePairListName.ClientData.ToString(),
+                        ListName = UserProfileDataAdapter.KeyValuePairListName.Main.ToString(),
                         KeyValuePairs = keyValuePairInfos,
                         UserId = userId,
                         ContainedClientDataUpdateTypes = IpPbx.Configuration.Model.Info.UserClientDataUpdateType.KeyValuePairsUpdate

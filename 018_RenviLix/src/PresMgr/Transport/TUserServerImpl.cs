@@ -61,7 +61,7 @@ namespace RenviLix.PresMgr.Transport
                     StartTime = x.StartTime,
                     EndTime = x.EndTime,
                     Header = x.Header,
-                    ShowAs = x.ShowAs
+                    ShowAs = (IpPbxCDSSharedServiceLib.Interfaces.CDS.DataContracts.ShowAs)x.ShowAs
                 }
             ).ToList();
         }

@@ -174,6 +174,11 @@ namespace RenviLix.Server.PhonebookManager
                         number = externalNumber.m_strNumber;
                         hide = externalNumber.m_bHide;
                         break;
+                    case TPBXPhonebookUserData user when !string.IsNullOrEmpty(user.m_strEmail):
+                        // The e-mail address goes with the numbers (not dialable, so it alone leaves an entry empty).
+                        AddEmployeeNumber(all, entry.m_EntityID, user.m_strEmail, EmployeeNumberType.EMailAddress);
+                        AddEmployeeNumber(visible, entry.m_EntityID, user.m_strEmail, EmployeeNumberType.EMailAddress);
+                        continue;
                     default:
                         continue;
                 }

@@ -237,6 +237,25 @@ namespace RenviLix.Server.UserSync
             }
         }
 
+        /// <summary>The directory users the last import read, each with the PBX user it is linked to.</summary>
+        public static UserListFromFederationIdProvider GetFederationIdentities()
+        {
+            lock (_sync)
+            {
+                var result = new UserListFromFederationIdProvider();
+                foreach (var user in _externalList.GetUsers())
+                {
+                    result.Users.Add(new UserInfoFromFederationIdProvider
+                    {
+                        Id = user.Id,
+                        Name = user.DisplayName,
+                        AssignedVelvodexUserId = _internalList.GetVelvodexWareUserId(user.Id)
+                    });
+                }
+                return result;
+            }
+        }
+
         #endregion
 
         #region configuration

@@ -102,7 +102,7 @@ namespace RenviLix.Server.UserSync
                 {
                     return null;
                 }
-                contacts.AddRange((reply.People ?? new List<MsGraphPeople>()).Where(x => x.Phones != null && x.Phones.Any()).Select(x => (IContactSyncInfo)x.ToLoadedContact()));
+                contacts.AddRange((reply.Peoples ?? new List<MsGraphPeople>()).Where(x => x.Phones != null && x.Phones.Any()).Select(x => (IContactSyncInfo)x.ToLoadedContact()));
                 url = reply.ODataNextLink;
             }
             FederatedIdentityImporter.IncreasePerformanceCounterValue(SPerformanceCounterManager.FederationCounterName.NumberOfPeopleContactsReadToday, contacts.Count);

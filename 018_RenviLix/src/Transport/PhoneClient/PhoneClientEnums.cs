@@ -71,5 +71,10 @@ namespace RenviLix.Transport.PhoneClient
     [DataContract]
     public class TCtiSettings
     {
+        [DataMember] public int m_UserID;
+        [DataMember] public string m_ControlledNumber;
+        [DataMember] public bool m_EnableDeliveryTo3pcc;
+        [DataMember] public bool m_UseAsSystemPhone;
+        [DataMember] public bool m_Use3pccAllowed;
     }
 }
