@@ -38,6 +38,7 @@ namespace IpPbx.Configuration.Model.DbManager { }
 namespace IpPbx.Configuration.Model.Directory { }
 namespace IpPbx.Configuration.Model.Entities.CentralPhonebookCrawler { }
 namespace IpPbx.Configuration.Model.Enums { }
+namespace IpPbx.Configuration.Model.Exceptions { }
 namespace IpPbx.Configuration.Model.Helpers { }
 namespace IpPbx.Configuration.Model.Jobs { }
 namespace IpPbx.Configuration.Model.Localization { }
@@ -54,7 +55,6 @@ namespace IpPbx.Core.Serializable { }
 namespace IpPbx.Infrastructure { }
 namespace IpPbx.LORVENIA.Provisioning.Controller.Model { }
 namespace IpPbx.Logger { }
-namespace IpPbx.Model.Info { }
 namespace IpPbx.PowerCloud.Configuration.Providers { }
 namespace IpPbx.Service.Controller { }
 namespace IpPbx.Service.Controller.Model.TeamsCalendar { }
@@ -139,7 +139,6 @@ namespace RenviLix.Fxo { }
 namespace RenviLix.Http.ErrorHandling { }
 namespace RenviLix.Integration.SpaceManager { }
 namespace RenviLix.LDAPProvider { }
-namespace RenviLix.License { }
 namespace RenviLix.Licensing { }
 namespace RenviLix.Logging.AuditTrail { }
 namespace RenviLix.Net.Http.RestClient { }

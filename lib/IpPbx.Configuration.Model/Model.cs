@@ -5,12 +5,6 @@ using IpPbx.Configuration.Model.Info;
 
 namespace IpPbx.Configuration.Model
 {
-    public enum CallDirection
-    {
-        Incoming = 0,
-        Outgoing = 1,
-    }
-
     public class SipCredentials
     {
         public SipCredentials Clone()

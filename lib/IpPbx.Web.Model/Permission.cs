@@ -9,5 +9,7 @@ namespace IpPbx.Web.Model
         ALLOW_AUTO_PLAY_CALL_RECORDINGS,
         Cloud,
         LICENSE_VM_TOOLS,
+        CUSTOMDCMDEFAULT,
+        Use3pcc,
     }
 }

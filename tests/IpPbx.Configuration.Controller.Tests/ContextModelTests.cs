@@ -28,6 +28,7 @@ namespace IpPbx.Configuration.Controller.Tests
             {
                 c => new IpPbxContext(c), c => new UserProfileContext(c), c => new GlobalSettingsContext(c), c => new SecurityContext(c),
                 c => new UserViewContext(c), c => new UserPresenceContext(c), c => new ScaleUnitContext(c), c => new ReportingContext(c),
+                c => new IpPbx.Web.Controller.Context.IPbxUserContext(c.ConnectionString),
             };
             foreach (var create in contexts)
             {

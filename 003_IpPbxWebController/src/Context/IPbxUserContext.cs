@@ -21,6 +21,7 @@ namespace IpPbx.Web.Controller.Context
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
+            modelBuilder.Configurations.Add(new ChatConfigurationEntityMap());
             modelBuilder.Configurations.Add(new CtiConfigurationEntityMap());
             modelBuilder.Configurations.Add(new FavoriteListEntityMap());
             modelBuilder.Configurations.Add(new FavoriteEntityMap());
@@ -30,6 +31,7 @@ namespace IpPbx.Web.Controller.Context
             modelBuilder.Configurations.Add(new LineKeyListEntityMap());
             modelBuilder.Configurations.Add(new LineKeyListEntryEntityMap());
             modelBuilder.Configurations.Add(new MailServerEntityMap());
+            modelBuilder.Configurations.Add(new MembershipEntityMap());
             modelBuilder.Configurations.Add(new RemoteInquiryConfigurationEntityMap());
             modelBuilder.Configurations.Add(new RemoteInquiryCredentialsEntityMap());
         }

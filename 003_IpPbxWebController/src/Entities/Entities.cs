@@ -42,6 +42,12 @@ namespace IpPbx.Web.Controller.Entities
         public int FavoriteNumber { get; set; }
         public string DialNumber { get; set; }
         public string Label { get; set; }
+        public bool DeleteForDial { get; set; }
+        public bool DialImmediately { get; set; }
+        public bool DirectCall { get; set; }
+        public int? EmployeeId { get; set; }
+        public int? EmployeeEntityType { get; set; }
+        public int? EmployeeSiteId { get; set; }
     }
 
     public class FaxConfigurationEntity
@@ -112,9 +118,9 @@ namespace IpPbx.Web.Controller.Entities
     public class RemoteInquiryConfigurationEntity
     {
         public int UserId { get; set; }
-        public bool Enabled { get; set; }
-        public string PIN { get; set; }
-        public bool UsePIN { get; set; }
+        public bool? Enabled { get; set; }
+        public byte[] PIN { get; set; }
+        public bool? UsePIN { get; set; }
     }
 
     public class RemoteInquiryCredentialsEntity
@@ -126,5 +132,23 @@ namespace IpPbx.Web.Controller.Entities
         public string ServerName { get; set; }
         public bool UseSsl { get; set; }
         public bool UseFromAddress { get; set; }
+    }
+
+    /// <summary>
+    /// The chat service id of a user, a column of Users.
+    /// </summary>
+    public class ChatConfigurationEntity
+    {
+        public int UserId { get; set; }
+        public string ChatUserId { get; set; }
+    }
+
+    /// <summary>
+    /// A user's membership in a group (Membership).
+    /// </summary>
+    public class MembershipEntity
+    {
+        public int UserId { get; set; }
+        public int GroupId { get; set; }
     }
 }

@@ -22,6 +22,13 @@ namespace IpPbx.Web.Controller.Mapping
             Property(t => t.FavoriteNumber).HasColumnName("NameKeyNumber");
             Property(t => t.DialNumber).HasColumnName("DialNumber");
             Property(t => t.Label).HasColumnName("Label");
+            Property(t => t.DeleteForDial).HasColumnName("DeleteForDial");
+            Property(t => t.DialImmediately).HasColumnName("DialImmediately");
+            Property(t => t.DirectCall).HasColumnName("DirectCall");
+            // A favourite bound to a phonebook user keeps that user's entity reference.
+            Property(t => t.EmployeeId).HasColumnName("IpPbxEntityID");
+            Property(t => t.EmployeeEntityType).HasColumnName("IpPbxEntityType");
+            Property(t => t.EmployeeSiteId).HasColumnName("IpPbxSiteID");
         }
     }
 }

@@ -623,6 +623,13 @@ namespace RenviLix.ChangeManagement
         /// config is dereferenced here on the caller's thread, so a null config throws before
         /// anything is queued.
         /// </summary>
+        /// <summary>An entry of the phone firmware list (CFirmwareEnumImpl) changed: subscribers of the firmware list reload it.</summary>
+        public static void NotifyFirmwareChanged(int entryId, TFirmware config, bool deleted, bool created)
+        {
+            ChangeManager.ClassTraceNotify.TraceInfo("NotifyFirmwareChanged", "({0},{1},{2})", entryId, deleted, created);
+            NotifyChanged(SubscriptionType.LorveniaFirmware, entryId, deleted, created);
+        }
+
         public static void NotifyLorveniaFirmwareChanged(FirmwareLorvenia config, bool deleted, bool created)
         {
             ChangeManager.ClassTraceNotify.TraceInfo("NotifyLorveniaFirmwareChanged", "({0},{1},{2})", config.DeviceTypeId, deleted, created);

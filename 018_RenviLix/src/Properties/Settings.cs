@@ -36,6 +36,14 @@ namespace RenviLix.Properties
         [DefaultSettingValue("0")]
         public int UserNotificationThreads => (int)this[nameof(UserNotificationThreads)];
 
+        /// <summary>
+        /// Port (on 127.0.0.1) of the push notification socket where WCF has no WebSockets (Mono), served by
+        /// PushNotificationWebSocketHost under ippbx/client/v1.0/pushnotification.
+        /// </summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("9202")]
+        public int PushNotificationWebSocketPort => (int)this[nameof(PushNotificationWebSocketPort)];
+
         /// <summary>Thumbprint of the LocalMachine\My certificate that decrypts stored passwords.</summary>
         [ApplicationScopedSetting]
         [DefaultSettingValue("")]
@@ -188,5 +196,54 @@ namespace RenviLix.Properties
         [ApplicationScopedSetting]
         [DefaultSettingValue("Missed snapshots in total")]
         public string MailSumMissedSnapshots => (string)this[nameof(MailSumMissedSnapshots)];
+        /// <summary>Seconds an upload may take before the upload transaction is dropped.</summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("300")]
+        public int FileUploadTimeoutInSeconds => (int)this[nameof(FileUploadTimeoutInSeconds)];
+
+        /// <summary>Serve the plain "all users" query from a cache that is loaded at start.</summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("False")]
+        public bool PreloadAllUsers => (bool)this[nameof(PreloadAllUsers)];
+
+        /// <summary>Free database space (MB) below which the database maintenance warns.</summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("500")]
+        public int FreeDBSpaceWarning => (int)this[nameof(FreeDBSpaceWarning)];
+
+        /// <summary>Free file system space (MB) below which the database maintenance warns.</summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("500")]
+        public int FreeFSSpaceWarning => (int)this[nameof(FreeFSSpaceWarning)];
+
+        /// <summary>Certificate store (StoreName) of the certificates report mails are encrypted for.</summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("My")]
+        public string ReportMailCertificateStore => (string)this[nameof(ReportMailCertificateStore)];
+
+        /// <summary>Store location (StoreLocation) of the report mail certificates.</summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("LocalMachine")]
+        public string ReportMailCertificateLocation => (string)this[nameof(ReportMailCertificateLocation)];
+
+        /// <summary>Thumbprint of the vendor's report mail certificate; empty: reports to the vendor go unencrypted.</summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("")]
+        public string ReportMailCertificateVendor => (string)this[nameof(ReportMailCertificateVendor)];
+
+        /// <summary>Thumbprint of the provider's report mail certificate; empty: reports to the provider go unencrypted.</summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("")]
+        public string ReportMailCertificateProvider => (string)this[nameof(ReportMailCertificateProvider)];
+
+        /// <summary>Mail body of a report whose attachment is encrypted.</summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("The attached report is encrypted.")]
+        public string MailEncryptedAttachment => (string)this[nameof(MailEncryptedAttachment)];
+
+        /// <summary>Reports are also mailed to the provider.</summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("False")]
+        public bool ReportMailProviderEnabled => (bool)this[nameof(ReportMailProviderEnabled)];
     }
 }

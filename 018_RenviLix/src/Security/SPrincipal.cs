@@ -73,6 +73,9 @@ namespace RenviLix.Security
 
         internal bool CanSetOwnPassword { get; set; }
 
+        /// <summary>An access token for this principal (see SWSSecurityManager.GetSecurityToken).</summary>
+        public string GetSecurityToken() => SWSSecurityManager.GetSecurityToken(this);
+
         /// <summary>
         /// Keys under which this principal is cached. The default is the lower-cased identity name;
         /// the list holds a null entry when there is no identity. Derived types may add keys, for

@@ -382,6 +382,12 @@ namespace RenviLix.Security
             }
         }
 
+        /// <summary>True when the Windows account was authenticated by the transport (Kerberos/NTLM).</summary>
+        public bool CheckIsAuthenticated()
+        {
+            return qs != null && qs.IsAuthenticated;
+        }
+
         /// <summary>
         /// Triggers a fresh Refresh after Reset, so the flag reflects current database state.
         /// </summary>

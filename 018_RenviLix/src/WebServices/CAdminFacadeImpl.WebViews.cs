@@ -9,6 +9,7 @@ using IpPbx.Configuration.Model.Info;
 using IpPbx.Configuration.Model.Parameters;
 using RenviLix.Security;
 using RenviLix.Server;
+using RenviLix.Transport.Admin;
 using RenviLix.WebServices.WCFUtils;
 using SWConfigDataLib.Datamanager;
 using SWConfigDataSharedLib.Exceptions;
@@ -167,6 +168,43 @@ namespace RenviLix.WebServices
         #endregion
 
         #region internal numbers
+
+        /// <summary>Every public number with the internal number it routes to, the owner and the trunks it comes in on.</summary>
+        public TInternalAndExternalNumbersViewEnum GetInternalAndExternalNumbersView()
+        {
+            SDiagnostics.OnCallReceived(ClassTrace, "GetInternalAndExternalNumbersView");
+            try
+            {
+                SWSSecurityManager.AssertCallingPrincipalRole(AdminViewRoles);
+
+                var rows = new PlatformDataAdatper().CreateNumberMappingAdminView(out int procResult);
+                if (procResult != 0)
+                {
+                    ClassTrace.TraceWarning("GetInternalAndExternalNumbersView", "Number mapping view returned {0}", procResult);
+                }
+                return new TInternalAndExternalNumbersViewEnum
+                {
+                    InternalAndExternalNumbersViewEntries = rows.Select(r => new TInternalAndExternalNumbersViewEnum.TInternalAndExternalNumbersViewEntry
+                    {
+                        m_PublicNumberID = r.PublicNumberID,
+                        m_PublicNumber = r.PublicNumber,
+                        m_InternalNumberID = r.InternalNumberID,
+                        m_InternalNumber = r.InternalNumber,
+                        m_UserID = r.UserID ?? 0,
+                        m_UserID_Is_Null = !r.UserID.HasValue,
+                        m_GroupID = r.GroupID ?? 0,
+                        m_GroupID_Is_Null = !r.GroupID.HasValue,
+                        m_UserOrGroupName = r.UserOrGroupName,
+                        m_Trunks = r.Trunks
+                    }).ToArray()
+                };
+            }
+            catch (Exception e)
+            {
+                ClassTrace.TraceError("GetInternalAndExternalNumbersView", "Failed with {0}", e.Message);
+                throw new FaultException<TException>(SSoapException.CreateTException(e));
+            }
+        }
 
         public IEnumerable<InternalNumberInfo> GetUserInternalNumbers()
         {

@@ -247,7 +247,7 @@ namespace RenviLix.WebServices
 			}
 		}
 
-		private static void CheckForforwardingEnabled(int userId)
+		internal static void CheckForforwardingEnabled(int userId)
 		{
 			var functionalPermission = new UserProfileDataAdapter().GetKeyValuePairs(userId, UserProfileDataAdapter.KeyValuePairListName.FunctionalPermissions, new[] { "EnableForwardings" }).FirstOrDefault();
 

@@ -54,7 +54,6 @@ using RenviLix.FileManagement;
 using RenviLix.Integration.SpaceManager;
 using SWConfigDataSharedServiceLib.Services.Models;
 using RenviLix.LDAPProvider;
-using RenviLix.License;
 using RenviLix.Reporting;
 using RenviLix.Security;
 using RenviLix.Stub;

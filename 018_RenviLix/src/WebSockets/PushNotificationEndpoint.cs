@@ -115,6 +115,8 @@ namespace RenviLix.WebSockets
         {
             ClassTrace.Trace("Start", "Starting...");
             singleton._Start();
+            // Where WCF has no WebSockets (Mono) the socket is served by the transport adapter.
+            PushNotificationWebSocketHost.Start(Properties.Settings.Default.PushNotificationWebSocketPort);
         }
         /// <summary>
         /// Only sets the stop flag and wakes one worker. Each worker passes the wake-up on as it
@@ -123,6 +125,8 @@ namespace RenviLix.WebSockets
         public static void Stop()
         {
             ClassTrace.Trace("Stop", "Stopping");
+
+            PushNotificationWebSocketHost.Stop();
 
             if (singleton != null)
             {

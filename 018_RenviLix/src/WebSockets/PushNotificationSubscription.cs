@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Text;
@@ -62,6 +63,10 @@ namespace RenviLix.WebSockets
             syncLock = new ReaderWriterLockSlim();
             ClassTrace.Trace("PushNotificationSubscription", string.Format("()"));
 
+            // A socket of the Mono transport adapter (PushNotificationWebSocketHost) has no WCF
+            // session: no callback channel, its frames go to the socket itself.
+            if (OperationContext.Current == null)
+                return;
             // Must run inside the operation context that created the session; the callback channel
             // and Closed hook are taken here because OperationContext.Current is not available
             // later from notify threads.
@@ -111,7 +116,22 @@ namespace RenviLix.WebSockets
             var prop = (WebSocketMessageProperty)message.Properties["WebSocketMessageProperty"];
             ClassTrace.Trace("Receive", "MessageType: {0}", prop.MessageType.ToString());
 
-            if (context != null && prop.MessageType == WebSocketMessageType.Close)
+            if (principal == null && !message.IsEmpty)
+            {
+                byte[] data = message.GetBody<byte[]>();
+                string receivedMessage = Encoding.UTF8.GetString(data);
+            }
+
+            Receive(prop.WebSocketContext, prop.MessageType);
+        }
+
+        /// <summary>
+        /// One frame of the client on the socket of <paramref name="socketContext"/>; the WCF endpoint and
+        /// the Mono transport adapter both hand their frames on here.
+        /// </summary>
+        internal void Receive(WebSocketContext socketContext, WebSocketMessageType messageType)
+        {
+            if (context != null && messageType == WebSocketMessageType.Close)
             {
                 ClassTrace.Trace("Receive", "CloseAsync received");
                 PushNotificationEndpoint.DeleteSubscription(this);
@@ -131,13 +151,8 @@ namespace RenviLix.WebSockets
                         // The context must be set before the Close check above can act, so a Close
                         // arriving before authentication falls through to authentication instead
                         // of deleting.
-                        this.context = prop.WebSocketContext;
+                        this.context = socketContext;
                         var dict = HttpUtility.ParseQueryString(context.RequestUri.Query);
-                        if (!message.IsEmpty)
-                        {
-                            byte[] data = message.GetBody<byte[]>();
-                            string receivedMessage = Encoding.UTF8.GetString(data);
-                        }
 
                         // The token comes from the query string of the upgrade request, not from
                         // the message body; a missing parameter yields null and is left to the
@@ -263,19 +278,16 @@ namespace RenviLix.WebSockets
                 pushNotification.Type = "ICollection<IpPbx.Web.Model.CallJournalStatistics>";
             }
             var serializeObject = JsonConvert.SerializeObject(pushNotification);
-            // Sent as a UTF-8 text frame; without the message property the binding would not know
-            // the frame type.
-            var msg = ByteStreamMessage.CreateMessage(new ArraySegment<byte>(Encoding.UTF8.GetBytes(serializeObject)));
-            msg.Properties["WebSocketMessageProperty"] = new WebSocketMessageProperty
-            {
-                MessageType = WebSocketMessageType.Text
-            };
 
             // Any send failure removes the subscription; the caller continues with other
             // subscriptions and no exception escapes.
             try
             {
-                this.callback.Send(msg);
+                // Without a WCF session (Mono transport adapter) the frame goes to the socket directly.
+                if (this.callback != null)
+                    SendOverWcf(serializeObject);
+                else
+                    context.WebSocket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(serializeObject)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
             }
             catch (CommunicationObjectAbortedException)
             {
@@ -298,6 +310,23 @@ namespace RenviLix.WebSockets
 
             // Also traced after a failed send, since the catch blocks do not return.
             ClassTrace.TraceVerbose("PushNotificationSubscription", "Notify on Subscription sent");
+        }
+
+        /// <summary>
+        /// Names the WCF WebSocket types Mono lacks, so it is kept out of the methods Mono runs (it fails
+        /// when it is compiled, not where it is called from).
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void SendOverWcf(string serializeObject)
+        {
+            // Sent as a UTF-8 text frame; without the message property the binding would not know
+            // the frame type.
+            var msg = ByteStreamMessage.CreateMessage(new ArraySegment<byte>(Encoding.UTF8.GetBytes(serializeObject)));
+            msg.Properties["WebSocketMessageProperty"] = new WebSocketMessageProperty
+            {
+                MessageType = WebSocketMessageType.Text
+            };
+            this.callback.Send(msg);
         }
     }
 

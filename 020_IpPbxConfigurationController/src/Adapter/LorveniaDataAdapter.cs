@@ -1913,7 +1913,7 @@ namespace IpPbx.Configuration.Controller.Adapter
                     // Collects the MACs of devices whose redirect-server state is Deleted or whose
                     // OpenVPN setup is Completed.
                     List<string> originalMacAddresses = context.UserLorveniaDevices.Where(
-                        x => x.VelvodexRpsState == RedirectServerState.Deleted || x.OpenVpnConfigState == OpenVpnDeviceState.Completed).Select(x => x.MacAddress).ToList();
+                        x => x.VelvodexRpsState == VelvodexRpsDeviceState.Deleted || x.OpenVpnConfigState == OpenVpnDeviceState.Completed).Select(x => x.MacAddress).ToList();
 
                     // we must normalize the mac adreses because they have been stored in a incorrect way for some period
                     List<string> macAddress = originalMacAddresses

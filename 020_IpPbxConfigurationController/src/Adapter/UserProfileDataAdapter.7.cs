@@ -69,6 +69,57 @@ namespace IpPbx.Configuration.Controller.Adapter
 
 
         /// <summary>
+        /// Replaces the target user's keys numbered startNumber to stopNumber of the named list by
+        /// the source user's: a key the source has is copied, a key it lacks is cleared. A missing
+        /// target list is created like the source's. Returns one entry per number of the range, an
+        /// empty one (number only) for each cleared key.
+        /// </summary>
+        public List<Model.NameKeyListEntry> ReplaceNameKeyRange(int sourceUserId, int targetUserId, string name, int startNumber, int stopNumber)
+        {
+            try
+            {
+                using (var context = CreateUserProfileContext())
+                {
+                    var sourceList = context.NameKeyLists.Include(x => x.NameKeyListEntries)
+                        .FirstOrDefault(x => x.UserId == sourceUserId && x.Name == name);
+                    var targetList = context.NameKeyLists.Include(x => x.NameKeyListEntries)
+                        .FirstOrDefault(x => x.UserId == targetUserId && x.Name == name);
+                    if (targetList == null)
+                    {
+                        targetList = context.NameKeyLists.Add(new Model.NameKeyList
+                        {
+                            UserId = targetUserId,
+                            Created = DateTime.UtcNow,
+                            Name = name,
+                            DisplayName = sourceList?.DisplayName,
+                            MaxNameKeyCount = sourceList?.MaxNameKeyCount ?? DefaultMaxNameKeyCount,
+                            NameKeyListEntries = new List<Model.NameKeyListEntry>()
+                        });
+                    }
+
+                    bool InRange(Model.NameKeyListEntry entry) => entry.NameKeyNumber >= startNumber && entry.NameKeyNumber <= stopNumber;
+                    context.NameKeyEntries.RemoveRange(targetList.NameKeyListEntries.Where(InRange).ToList());
+                    var copies = (sourceList?.NameKeyListEntries ?? new List<Model.NameKeyListEntry>()).Where(InRange).Select(x => x.CopyEntry(targetList)).ToList();
+                    copies.ForEach(x => targetList.NameKeyListEntries.Add(x));
+                    targetList.Updated = DateTime.UtcNow;
+                    context.SaveChanges();
+
+                    var result = new List<Model.NameKeyListEntry>();
+                    for (int number = startNumber; number <= stopNumber; number++)
+                    {
+                        result.Add(copies.FirstOrDefault(x => x.NameKeyNumber == number)
+                                   ?? new Model.NameKeyListEntry { NameKeyNumber = number, Command = number + 37001 });
+                    }
+                    return result;
+                }
+            }
+            catch (Exception e)
+            {
+                throw HandleException(e);
+            }
+        }
+
+        /// <summary>
         /// Same rules as CopyNameKeys, applied to web-link key lists: no source means nothing to
         /// do, and an existing target list is kept as it is.
         /// </summary>

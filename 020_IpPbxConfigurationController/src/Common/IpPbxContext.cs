@@ -99,6 +99,7 @@ namespace IpPbx.Configuration.Controller.Common
         public DbSet<PublicNumberProvisioningViewEntry> PublicNumberProvisioningView { get; set; }
         public DbSet<PublicNumber> PublicNumbers { get; set; }
         public DbSet<RedialItem> RedialItems { get; set; }
+        public DbSet<RemoteConnectorConfig> RemoteConnectorConfigs { get; set; }
         public DbSet<RestrictedInternalGroupDirectUsage> RestrictedInternalGroupDirectUsages { get; set; }
         public DbSet<RestrictedInternalGroupRangeUsage> RestrictedInternalGroupRangeUsages { get; set; }
         public DbSet<RestrictedInternalNumber> RestrictedInternalNumbers { get; set; }
@@ -182,6 +183,7 @@ namespace IpPbx.Configuration.Controller.Common
             modelBuilder.Configurations.Add(new MembershipMap());
             modelBuilder.Configurations.Add(new NumberProfileMap());
             modelBuilder.Configurations.Add(new OpenVpnConfigurationMap());
+            modelBuilder.Configurations.Add(new RemoteConnectorConfigMap());
             modelBuilder.Configurations.Add(new PersistentScriptVariableMap());
             modelBuilder.Configurations.Add(new PhoneBookMap());
             modelBuilder.Configurations.Add(new PortBundleMap());

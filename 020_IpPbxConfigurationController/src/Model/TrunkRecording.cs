@@ -2,6 +2,7 @@ using IpPbx.Configuration.Model;
 using IpPbx.Configuration.Model.DataAnnotations;
 using IpPbx.Web.Model.DataAnotations;
 using IpPbx.Configuration.Model.Parameters;
+using IpPbx.LORVENIA.Provisioning.Model;
 using System;
 using System.ComponentModel.DataAnnotations;
 

@@ -7,6 +7,7 @@ namespace IpPbx.Configuration.Controller.Model
 	{
 		None = 0,
 		Tight = 1,
+		TightP2P = Tight,
 		Loose = 2
 	};
 }

@@ -46,6 +46,28 @@ namespace IpPbx.Configuration.Model.DataAnnotations
             return true;
         }
 
+        /// <summary>The hardware id of a MAC address ("MAC" and its twelve hex digits); null for no MAC address.</summary>
+        public static string FromMacAddressToHardwareId(string macAddress)
+        {
+            var digits = Parse(macAddress, 12, out _);
+            return digits == null ? null : HardwareIdPrefix + digits;
+        }
+
+        /// <summary>
+        /// The MAC address of a device's SIP user id: its user part ("sip:" and "@domain" aside)
+        /// is the device's hardware id.
+        /// </summary>
+        public static bool TryGetMacAddressFromSipUserId(string sipUserId, out string macAddress)
+        {
+            var user = sipUserId?.Trim() ?? string.Empty;
+            if (user.StartsWith("sip:", StringComparison.OrdinalIgnoreCase))
+            {
+                user = user.Substring(4);
+            }
+            var at = user.IndexOf('@');
+            return TryGetMacAddressFromHardwareId(at >= 0 ? user.Substring(0, at) : user, out macAddress);
+        }
+
         /// <summary>
         /// The address as "AA:BB:CC:DD:EE:FF", and the form it was written in; an address that is
         /// no MAC address comes back unchanged with DeviceAddressFormat.Invalid.
@@ -123,6 +145,15 @@ namespace IpPbx.Configuration.Model.DataAnnotations
             }
             ipei = MacAddressAttribute.Parse(hardwareId.Substring(HardwareIdPrefix.Length), 10, out _);
             return ipei != null;
+        }
+
+        /// <summary>
+        /// The IPEI as its ten upper-case hex digits, and the form it was written in; a text that
+        /// is no IPEI comes back unchanged with DeviceAddressFormat.Invalid.
+        /// </summary>
+        public static string NormalizeIpei(string ipei, out DeviceAddressFormat format)
+        {
+            return MacAddressAttribute.Parse(ipei, 10, out format) ?? ipei;
         }
     }
 }

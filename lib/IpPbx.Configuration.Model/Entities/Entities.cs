@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
 using IpPbx.Configuration.Model.Info;
 
 namespace IpPbx.Configuration.Model.Entities
@@ -12,6 +13,10 @@ namespace IpPbx.Configuration.Model.Entities
         public string PublicIpAddress { get; set; }
         public CredentialsConfiguration ServiceCredentials { get; set; }
         public CredentialsConfigurationInfo ServiceCredentialsInfo { get; set; }
+        public bool PostNewDayOneTask { get; set; }
+        public ProvisioningTaskDto ProvisioningTaskInfo { get; set; }
+        public TrunkDeviceInfo TrunkDeviceInfo { get; set; }
+        public int MsTeamsDirectLicenseCount { get; set; }
     }
 
     public enum CredentialType
@@ -23,6 +28,7 @@ namespace IpPbx.Configuration.Model.Entities
         Password,
         Undefined,
         Unknown,
+        Cert = Certificate,
     }
 
     [Flags]
@@ -34,17 +40,40 @@ namespace IpPbx.Configuration.Model.Entities
         LOGIN_SYNCHPHONE = 4,
     }
 
+    /// <summary>The kind of an identity federation endpoint; None while none is configured.</summary>
     public enum FederationEndpointType
     {
+        None,
         ExchangeOnline,
         MsEntraIdGraph,
+        AzureAd,
+        AzureEntraID,
+        Cognitive,
+        IdentityProvider,
+        Microsoft,
+        MicrosoftOffice365MailAccess,
+        PresenceSyncApi,
     }
 
+    /// <summary>
+    /// The firmware configured for a phone type (table FirmwareLorvenia); the Default* values,
+    /// the DECT system type and the allowed URL schemes come from the vendor package.
+    /// </summary>
     public class FirmwareLorvenia
     {
-        public int DeviceTypeId { get; set; }
+        public string DeviceTypeId { get; set; }
         public int Id { get; set; }
-        public int VendorId { get; set; }        public string FwVersion { get; set; }        public string FwUrl { get; set; }        public bool UpdateEnabled { get; set; }        public bool AutoSyncEnabled { get; set; }
+        public string VendorId { get; set; }
+        public string VendorName { get; set; }
+        public DateTime? LastSync { get; set; }
+        public string FwVersion { get; set; }
+        public string FwUrl { get; set; }
+        public bool UpdateEnabled { get; set; }
+        public bool AutoSyncEnabled { get; set; }
+        [NotMapped] public string DefaultFwVersion { get; set; }
+        [NotMapped] public string DefaultFwUrl { get; set; }
+        [NotMapped] public string DectSystemType { get; set; }
+        [NotMapped] public string AllowedFirmwareUrlSchemes { get; set; }
     }
 
     /// <summary>
@@ -64,6 +93,7 @@ namespace IpPbx.Configuration.Model.Entities
         public string PublicNumber { get; set; }
         public string EMail { get; set; }
         public string Name { get; set; }
+        public ResellerContact ResellerContact { get; set; }
     }
 
     public class VendorPackage
@@ -111,11 +141,44 @@ namespace IpPbx.Configuration.Model.Entities
         DectBase,
         DesktopPart,
         MobilePart,
+        Base,
+        ConfigManager,
+        DC,
+        DECTHandsetGap,
+        Dect,
+        DectSystem,
+        GenericUrlProvisioning,
+        PhoneWithSignalButton,
+        Recepcionist,
+        StandardLineProvisioning,
+        SystemBase,
+        SystemPhone,
+        TDect,
+        VelvodexPhone,
+        VelvodexSoftphone,
     }
 
     public enum PhoneKeyFunction
     {
+        None,
         InternalNumber,
+        BLF,
+        Callforward,
+        Callpickup,
+        Default,
+        Directpickup,
+        Intercom,
+        Line,
+        Location,
+        MailBox,
+        MulticastPaging,
+        Openlistening,
+        Park,
+        Presence,
+        Snom_XML,
+        SpeedDial,
+        SpeedDialing,
+        Textidle,
     }
 
     public enum CredentialsStatus
@@ -126,6 +189,7 @@ namespace IpPbx.Configuration.Model.Entities
         CredentialsContactScopesNotGrantedError = 3,
         CredentialsCalendarScopesNotGrantedError = 4,
         Error = 5,
+        Ok = CredentialsOK,
     }
 
     public enum ActionOnRemovedFederationIdentity
@@ -137,12 +201,5 @@ namespace IpPbx.Configuration.Model.Entities
     {
         Disabled = 0,
         Enabled = 1,
-    }
-
-    public enum ProvisioningEventType
-    {
-        None = 0,
-        IpAddressChanged = 1,
-        IpPbxCheckSync = 2,
     }
 }

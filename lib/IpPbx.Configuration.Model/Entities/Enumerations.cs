@@ -14,13 +14,12 @@ namespace IpPbx.Configuration.Model.Entities
         None = 0,
         ConfigSent = 1,
         Completed = 2,
-    }
-
-    public enum RedirectServerState
-    {
-        None = 0,
-        Registered = 1,
-        Deleted = 2,
+        CONFIGERROR,
+        Configured,
+        Disabled,
+        Failes,
+        GENERATED,
+        REMOVED,
     }
 
     public enum ServiceSettingValueType
@@ -28,11 +27,16 @@ namespace IpPbx.Configuration.Model.Entities
         String = 0,
         Dword = 1,
         EncryptedString = 2,
+        AesString = EncryptedString,
     }
 
     public enum SettingAccessLevel
     {
         Installation = 0,
+        Advanced,
+        Critical,
+        Standard,
+        System,
     }
 
     public enum PersistentScriptVariableScope
@@ -74,5 +78,7 @@ namespace IpPbx.Configuration.Model.Entities
     {
         Inactive = 0,
         Active = 1,
+        Removed,
+        activated = Active,
     }
 }

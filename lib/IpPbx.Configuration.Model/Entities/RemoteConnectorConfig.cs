@@ -15,6 +15,18 @@ namespace IpPbx.Configuration.Model.Entities
         public bool Enabled { get; set; }
 
         [DataMember]
+        public int? AuthenticationEndpointId { get; set; }
+
+        [DataMember]
+        public int? AuthenticationFallbackEndpointId { get; set; }
+
+        [DataMember]
+        public int? ConnectorEndpointId { get; set; }
+
+        [DataMember]
+        public int? ConnectorFallbackEndpointId { get; set; }
+
+        [DataMember]
         public EndPoint AuthenticationEndpoint { get; set; } = new EndPoint();
 
         [DataMember]
@@ -43,6 +55,14 @@ namespace IpPbx.Configuration.Model.Entities
 
         [DataMember]
         public bool CreateClientCertificatesAutomatically { get; set; }
+
+        /// <summary>
+        /// The password of the connector certificates, encrypted with the certificate whose
+        /// thumbprint is EncThumbprint; never sent to clients.
+        /// </summary>
+        public byte[] SystemManagedCertificateSecurityKey { get; set; }
+
+        public string EncThumbprint { get; set; }
     }
 
     /// <summary>Host and port of a remote connector endpoint.</summary>

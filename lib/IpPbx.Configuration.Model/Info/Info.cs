@@ -88,6 +88,10 @@ namespace IpPbx.Configuration.Model.Info
         LorveniaOpenApp,
         LorveniaPhone,
         MicrosoftLync,
+        Android,
+        Desktop,
+        PBX,
+        Velvodex,
     }
 
     /// <summary>
@@ -114,28 +118,8 @@ namespace IpPbx.Configuration.Model.Info
     {
         public bool Confirmed { get; set; }
         public bool FederationEnabled { get; set; }
-        public string OperatorTenant { get; set; }
+        public bool OperatorTenant { get; set; }
         public string TenantDomain { get; set; }
-    }
-
-    public class FederationEndpointConfiguration
-    {
-        public string ApplicationId { get; set; }
-        public bool AuthenticationEnabled { get; set; }
-        public bool CalendarSyncEnabled { get; set; }
-        public bool ContactSyncEnabled { get; set; }
-        public string DisplayName { get; set; }
-        public string DomainId { get; set; }
-        public bool Enabled { get; set; }
-        public FederationEndpointType EndpointType { get; set; }
-        public string GraphApiUrl { get; set; }
-        public string MetadataDocument { get; set; }
-        public PresenceStatusSyncMode PresenceSyncMode { get; set; }
-        public ServiceTelemetry PresenceSyncServiceTelemetry { get; set; }
-        public CredentialsConfigurationInfo ServiceCredentialsInfo { get; set; }
-        public SyncConfiguration SyncConfiguration { get; set; }
-        public bool SyncFederatedDisplayNames { get; set; }
-        public int UserSynchronization { get; set; }
     }
 
     public class GetAllowedInternalNumberListReturnModel
@@ -250,6 +234,62 @@ namespace IpPbx.Configuration.Model.Info
             UseIMClient,
             UsePhoneHeadset,
             UseVanityNumbers,
+            AlwaysFlashIntercom,
+            AlwaysOnTopEnabled,
+            AttendedTransferConfType,
+            AutoAddAllListKeys,
+            AutoAnswerEnabled,
+            AutoMuteZeroVolumeEnabled,
+            AutoRegisterTabs,
+            AutoStartRecordingEnabled,
+            BlfPollTimer,
+            BradTabInitiallyVisible,
+            CallForwardingAlwaysActive,
+            CallForwardingBusyActive,
+            CallTimeoutTimer,
+            ConsultationTransfer,
+            DisableBackground,
+            DisableCallLogRefreshButton,
+            DisableHoverEffectForButtons,
+            DoNotDisturbFromSwa,
+            EnableMainLogoLinkToContactsView,
+            EnableMainLogoLinkToMainView,
+            EnableMainLogoLinkToPhoneView,
+            EnableMainLogoLinkToPreferencesView,
+            EnableMainLogoLinkToRecentView,
+            EnableParallelIncomingCallAlerting,
+            EndOnSecondHangupEnabled,
+            FilterExtensionRanges,
+            FilterExtensionSpecific,
+            FlashGui,
+            HideVoiceMail,
+            IgnorePresenceFromCc,
+            InitialListTab,
+            MaxBufferedCalls,
+            MaxCallLogs,
+            MaxParticipantsInSwConferenceMain,
+            MaxParticipantsInSwConferenceNotBridgeManager,
+            MotifUiEnabled,
+            ReturnVmHotKeyEnabled,
+            SavedCallDuration,
+            ShowCallInformationInRecentWindow,
+            ShowExtension,
+            ShowExtensionPopup,
+            ShowHuntGroupName,
+            ShowMyPhoneInSimpleView,
+            ShowPhonesWithoutDefaultLocation,
+            ShowPreviousDay,
+            ShowTooltipsOnMouseOver,
+            ShowUserIdAtTop,
+            ShowVoiceMessageIndicator,
+            Theme,
+            TooltipMode,
+            TransferType,
+            UseBuiltInResolving,
+            UseComboBoxInPhoneView,
+            UseLargeFontOnFlashcall,
+            UseTiledButtonsInViews,
+            UserDndServiceEnabled,
         }
     }
 
@@ -283,6 +323,7 @@ namespace IpPbx.Configuration.Model.Info
         public List<IContactSyncInfo> Contacts { get; set; }
         public bool FullSync { get; set; }
         public string Source { get; set; }
+        public ContactsDelta DeltaQuery { get; set; }
     }
 
     public class LoadedContactNumber
@@ -296,6 +337,7 @@ namespace IpPbx.Configuration.Model.Info
     {
         DeleteAndReboot,
         None,
+        ChangeCredentials,
     }
 
     public enum LorveniaDeviceInfoFilter
@@ -313,8 +355,10 @@ namespace IpPbx.Configuration.Model.Info
 
     public class LorveniaProvisioningNotifyInfo
     {
-        public int? EventType { get; set; }
+        public ProvisioningEventType? EventType { get; set; }
         public string SipUserId { get; set; }
+        public string SipRegisterCallId { get; set; }
+        public string Uri { get; set; }
     }
 
     public class MailServerConfiguration
@@ -376,6 +420,9 @@ namespace IpPbx.Configuration.Model.Info
         Completed,
         ConfReady,
         NotConfigured,
+        ConfigurationUnprovisioned,
+        Disabled,
+        Provisioned,
     }
 
     public class PhoneSettingDto
@@ -414,6 +461,8 @@ namespace IpPbx.Configuration.Model.Info
         Nat,
         Sip,
         SipTrunk,
+        AudioCodes,
+        VelvodexAccessLink,
     }
 
     public class ProfileEntry
@@ -435,6 +484,10 @@ namespace IpPbx.Configuration.Model.Info
     public enum ProvTaskResult
     {
         Success,
+        Aborted,
+        Cancelled,
+        Failed,
+        Succeeded,
     }
 
     public enum ProvTaskState
@@ -442,12 +495,23 @@ namespace IpPbx.Configuration.Model.Info
         Cancelled,
         Finished,
         New,
+        Aborted,
+        NotSent,
+        ReadyToCancel,
+        Sent,
     }
 
     public enum ProvTaskType
     {
         DayOne,
         Unassign,
+        Activate,
+        AssignPublicNumber,
+        CreateOrUpdateCustomer,
+        Deactivate,
+        Deprovision,
+        Provision,
+        RemovePublicNumber,
     }
 
     public class ProvisioningTaskDto
@@ -520,8 +584,18 @@ namespace IpPbx.Configuration.Model.Info
         Confidential = 3,
     }
 
+    /// <summary>What a service last reported about itself.</summary>
+    /// <summary>
+    /// The state a local service reports (POST instance/service/telemetry): the service sends
+    /// Enabled, LastProcessRun (ISO 8601) and LastProcessStatus.
+    /// </summary>
+    [System.Runtime.Serialization.DataContract]
     public class ServiceTelemetry
     {
+        [System.Runtime.Serialization.DataMember] public string ServiceName { get; set; }
+        [System.Runtime.Serialization.DataMember(Name = "Enabled")] public bool Active { get; set; }
+        [System.Runtime.Serialization.DataMember(Name = "LastProcessStatus")] public string LastStatusMessage { get; set; }
+        [System.Runtime.Serialization.DataMember] public string LastProcessRun { get; set; }
     }
 
     public enum ShowAs
@@ -552,10 +626,17 @@ namespace IpPbx.Configuration.Model.Info
     public class SipUserAgentInfo
     {
         public string CurrentFirmwareVersion { get; set; }
+        public bool CheckPromoteMasterBase { get; set; }
     }
 
+    /// <summary>How a vendor's SIP user agent string is read: the pattern and the group of each part.</summary>
     public class SipUserAgentRegExpressionInfo
     {
+        public string RegularExpression { get; set; }
+        public int VendorPosition { get; set; }
+        public int ProductNamePosition { get; set; }
+        public int ProductVersionPosition { get; set; }
+        public int FirmwareVersionPosition { get; set; }
     }
 
     public class SyncConfiguration
@@ -604,6 +685,10 @@ namespace IpPbx.Configuration.Model.Info
         public int UrlKeyListLength { get; set; }
         public List<UrlKeyInfo> UrlKeys { get; set; }
         public int UserId { get; set; }
+        public ReloadContent ReloadContent { get; set; }
+
+        /// <summary>The subscription of the client that made the change; it is not told of it.</summary>
+        public Guid? OriginatingSubscription { get; set; }
     }
 
     public class UserEntryUaCsta
@@ -665,6 +750,12 @@ namespace IpPbx.Configuration.Model.Info
         ErrorUploadFailed,
         Ready,
         Requested,
+        Disabled,
+        Failed,
+        Initiated,
+        None,
+        Pending,
+        TranscriptionFailed,
     }
 
     public class CallParty

@@ -14,7 +14,6 @@ namespace IpPbx.Configuration.Model.Interfaces
         string DisplayName { get; }
         string Email { get; }
         string UniquePrincipalName { get; }
-        string[] PublicNumbers { get; }
     }
 
     /// <summary>
@@ -26,7 +25,7 @@ namespace IpPbx.Configuration.Model.Interfaces
         string DisplayName { get; }
         bool IsRemoved { get; }
         bool HasNumbers { get; }
-        DateTimeOffset LastModifiedAt { get; }
+        DateTimeOffset? LastModifiedAt { get; }
         List<LoadedContactNumber> GetContactNumbers();
     }
 }

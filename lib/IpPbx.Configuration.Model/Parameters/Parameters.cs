@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Model.Info;
+using CallDirection = IpPbx.LORVENIA.Provisioning.Model.CallDirection;
 
 namespace IpPbx.Configuration.Model.Parameters
 {
@@ -15,7 +16,7 @@ namespace IpPbx.Configuration.Model.Parameters
 
     public class NewTrunkRecordingParam
     {
-        public CallDirection CallDirection { get; set; }
+        public IpPbx.LORVENIA.Provisioning.Model.CallDirection CallDirection { get; set; }
         public int CallId { get; set; }
         public DateTime EndTimeUtc { get; set; }
         public string FileFullName { get; set; }

@@ -59,6 +59,27 @@ namespace RenviLix.ChangeManagement.Detection
             }
         }
 
+        /// <summary>Equal contents (two nulls are equal).</summary>
+        internal static bool CompareBytes(byte[] a, byte[] b)
+        {
+            if (a == null || b == null)
+            {
+                return a == b;
+            }
+            if (a.Length != b.Length)
+            {
+                return false;
+            }
+            for (int i = 0; i < a.Length; i++)
+            {
+                if (a[i] != b[i])
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
         private static bool TryGetValue(object source, string name, out object value)
         {
             value = null;

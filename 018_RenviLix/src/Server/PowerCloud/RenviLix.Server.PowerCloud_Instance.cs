@@ -211,7 +211,7 @@ namespace RenviLix.Server.PowerCloud
                 ClassTrace.Trace("UpdateLorveniaFirmwareInfos",
                     "Getting meta information from Firmware Information Service done");
 
-                if (result.Result != FisResult.Success)
+                if (result.Result != Result.Succeeded)
                 {
                     ClassTrace.TraceWarning("UpdateLorveniaFirmwareInfos",
                         "Could not get version information from Firmware Information Service: " + result.Message);

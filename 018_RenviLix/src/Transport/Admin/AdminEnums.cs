@@ -171,7 +171,27 @@ namespace RenviLix.Transport.Admin
         }
     }
 
-    [DataContract] public class TInternalAndExternalNumbersViewEnum : TEnum { }
+    /// <summary>The public numbers with the internal number they route to, its owner (user or group) and the trunks they come in on.</summary>
+    [DataContract]
+    public class TInternalAndExternalNumbersViewEnum : TEnum
+    {
+        [DataMember] public TInternalAndExternalNumbersViewEntry[] InternalAndExternalNumbersViewEntries;
+
+        [DataContract]
+        public class TInternalAndExternalNumbersViewEntry
+        {
+            [DataMember] public int m_PublicNumberID;
+            [DataMember] public string m_PublicNumber;
+            [DataMember] public int m_InternalNumberID;
+            [DataMember] public string m_InternalNumber;
+            [DataMember] public int m_UserID;
+            [DataMember] public bool m_UserID_Is_Null;
+            [DataMember] public int m_GroupID;
+            [DataMember] public bool m_GroupID_Is_Null;
+            [DataMember] public string m_UserOrGroupName;
+            [DataMember] public string m_Trunks;
+        }
+    }
 
     /// <summary>The users' internal numbers with the public numbers that route to them.</summary>
     [DataContract]

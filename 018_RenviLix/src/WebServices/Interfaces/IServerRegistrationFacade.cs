@@ -9,7 +9,6 @@ using SWConfigDataSharedLib.MediaEventLib;
 using SWConfigDataSharedLib.Enums;
 using SWConfigDataLib.Security;
 using RenviLix.Transport;
-using RenviLix.Transport.IpPbx;
 
 namespace RenviLix.WebServices.Interfaces
 {

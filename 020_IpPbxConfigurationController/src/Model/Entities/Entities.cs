@@ -42,7 +42,7 @@ namespace IpPbx.Configuration.Model.Entities
         public string MetadataDocument { get; set; }
         public string DomainId { get; set; }
         public int? CredentialsId { get; set; }
-        public int UserSynchronization { get; set; }
+        public UserSyncType UserSynchronization { get; set; }
         public string GraphApiUrl { get; set; }
         public string DisplayName { get; set; }
         public bool AuthenticationEnabled { get; set; }
@@ -200,6 +200,23 @@ namespace IpPbx.Configuration.Model.Entities
         public byte[] ValueStringEncrypted { get; set; }
         public string Thumbprint { get; set; }
         public SettingAccessLevel Level { get; set; }
+
+        /// <summary>
+        /// The id the subscribers of one service on one host use: a hash (FNV-1a, 32 bit) of the
+        /// service and host name, case-insensitive, the same in every process.
+        /// </summary>
+        public int GetOwnerHash()
+        {
+            unchecked
+            {
+                uint hash = 2166136261;
+                foreach (char c in ((Service ?? string.Empty) + "@" + (HostName ?? string.Empty)).ToLowerInvariant())
+                {
+                    hash = (hash ^ c) * 16777619;
+                }
+                return (int)hash;
+            }
+        }
     }
 
     public class TrunkRecordingLogEntry
@@ -249,7 +266,8 @@ namespace IpPbx.Configuration.Model.Entities
         public string SipUserAgentStringRegEx { get; set; }
         public string OpenVpnDeviceCertThumbprint { get; set; }
         public OpenVpnDeviceState OpenVpnConfigState { get; set; }
-        public RedirectServerState VelvodexRpsState { get; set; }
+        public VelvodexRpsDeviceState VelvodexRpsState { get; set; }
+        public IpPbx.Configuration.Model.DataAnnotations.DeviceAddressFormat AddressFormat { get; set; }
 
         /// <summary>
         /// The id the device reports itself with: its MAC address, or the IPEI of a DECT handset.
@@ -354,6 +372,12 @@ namespace IpPbx.Configuration.Model.Entities
         public byte[] Transcription { get; set; }
         public VoiceMessageTranscriptionState TranscriptionState { get; set; }
         public byte? ConfidenceLevel { get; set; }
+
+        /// <summary>The transcription as text (stored UTF-8); null while there is none.</summary>
+        public string TranscriptionText()
+        {
+            return Transcription == null ? null : System.Text.Encoding.UTF8.GetString(Transcription);
+        }
     }
 
     public class VoiceMessageTranscription

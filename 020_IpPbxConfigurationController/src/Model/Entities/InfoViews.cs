@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using SWConfigDataSharedLib.Common;
 using IpPbx.Configuration.Model.Entities;
+using IpPbx.Configuration.Model.DataAnnotations;
 
 namespace IpPbx.Configuration.Model.Info
 {
@@ -12,14 +14,14 @@ namespace IpPbx.Configuration.Model.Info
     {
         public int GroupId { get; set; }
         public string Category { get; set; }
-        public byte FileDataLocation { get; set; }
+        public FileDataLocationInfo FileDataLocation { get; set; }
         public long? FileUsage { get; set; }
     }
 
     public class FileCategoryDataUsage
     {
         public string Category { get; set; }
-        public byte FileDataLocation { get; set; }
+        public FileDataLocationInfo FileDataLocation { get; set; }
         public long? FileUsage { get; set; }
         public int? FileCount { get; set; }
     }
@@ -28,7 +30,7 @@ namespace IpPbx.Configuration.Model.Info
     {
         public int UserId { get; set; }
         public string Category { get; set; }
-        public byte FileDataLocation { get; set; }
+        public FileDataLocationInfo FileDataLocation { get; set; }
         public long? FileUsage { get; set; }
     }
 
@@ -58,7 +60,7 @@ namespace IpPbx.Configuration.Model.Info
         public string MacAddress { get; set; }
         public string DeviceTypeId { get; set; }
         public string LocalProxyAddressEncoded { get; set; }
-        public int? ProvisioningEvent { get; set; }
+        public ProvisioningEventType? ProvisioningEvent { get; set; }
         public string Pin { get; set; }
         public string CurrentFirmwareVersion { get; set; }
         public bool FirmwareUpdateEnabled { get; set; }
@@ -85,6 +87,13 @@ namespace IpPbx.Configuration.Model.Info
         public int? MaxHandsets { get; set; }
         public string CanBeMixedWith { get; set; }
         public byte[] Timestamp { get; set; }
+
+        /// <summary>The id the device reports itself with: its MAC address, or the IPEI of a DECT handset.</summary>
+        public string HardwareId => !string.IsNullOrEmpty(MacAddress) ? MacAddress : Ipei;
+
+        /// <summary>Whether the device is the master base of its DECT system.</summary>
+        public bool MasterBase => !string.IsNullOrEmpty(MacAddress) && !string.IsNullOrEmpty(DectSystemMasterMacAddress)
+            && string.Equals(MacAddressAttribute.NormalizeMac(MacAddress, out _), MacAddressAttribute.NormalizeMac(DectSystemMasterMacAddress, out _), StringComparison.OrdinalIgnoreCase);
     }
 
     public class PublicNumberProvisioningViewEntry
@@ -172,6 +181,9 @@ namespace IpPbx.Configuration.Model.Info
     public class PersonalContactResult
     {
         public List<UserFederatedContactNumber> FederatedContacts { get; set; }
+        public long ServerProcessId { get; set; }
+        public long Timestamp { get; set; }
+        public FederationEndpointType FederationEndpointType { get; set; }
     }
 
     public class DeleteLorveniaDeviceResult
@@ -203,9 +215,63 @@ namespace IpPbx.Configuration.Model.Info
             (VoiceMessages ?? (VoiceMessages = new List<VoiceMessage>())).Add(voiceMessage);
         }
 
+        public List<UserPhoneCallbackRequest> CallbackRequests { get; set; }
+        public List<RedialItem> RedialItems { get; set; }
+        public List<int> RemovedPhoneCalls { get; set; }
+        public List<int> RemovedVoiceMessages { get; set; }
+        public List<int> RemovedCallbackRequests { get; set; }
+        public List<int> RemovedRedialItems { get; set; }
+        public List<int> RemovedFromGroups { get; set; }
+
         public void AddPhoneCall(UserPhoneCallListViewEntry phoneCall)
         {
             (PhoneCalls ?? (PhoneCalls = new List<UserPhoneCallListViewEntry>())).Add(phoneCall);
+        }
+
+        public void AddCallbackRequest(UserPhoneCallbackRequest callbackRequest)
+        {
+            (CallbackRequests ?? (CallbackRequests = new List<UserPhoneCallbackRequest>())).Add(callbackRequest);
+        }
+
+        public void AddRedialItem(RedialItem redialItem)
+        {
+            (RedialItems ?? (RedialItems = new List<RedialItem>())).Add(redialItem);
+        }
+
+        /// <summary>A copy whose lists can change without changing this update's lists.</summary>
+        public CallJournalUpdate Clone()
+        {
+            var clone = (CallJournalUpdate)MemberwiseClone();
+            clone.VoiceMessages = VoiceMessages?.ToList();
+            clone.PhoneCalls = PhoneCalls?.ToList();
+            clone.CallbackRequests = CallbackRequests?.ToList();
+            clone.RedialItems = RedialItems?.ToList();
+            clone.RemovedPhoneCalls = RemovedPhoneCalls?.ToList();
+            clone.RemovedVoiceMessages = RemovedVoiceMessages?.ToList();
+            clone.RemovedCallbackRequests = RemovedCallbackRequests?.ToList();
+            clone.RemovedRedialItems = RemovedRedialItems?.ToList();
+            clone.RemovedFromGroups = RemovedFromGroups?.ToList();
+            return clone;
+        }
+
+        public static CallJournalUpdate CreateDeletePhoneCallJournalUpdate(List<int> callIds, int userId)
+        {
+            return new CallJournalUpdate { UserId = userId, RemovedPhoneCalls = callIds };
+        }
+
+        public static CallJournalUpdate CreateDeleteCallbackRequestJournalUpdate(List<int> callIds, int userId)
+        {
+            return new CallJournalUpdate { UserId = userId, RemovedCallbackRequests = callIds };
+        }
+
+        public static CallJournalUpdate CreateDeleteRedialItemJournalUpdate(List<int> redialItemIds, int userId)
+        {
+            return new CallJournalUpdate { UserId = userId, RemovedRedialItems = redialItemIds };
+        }
+
+        public static CallJournalUpdate CreateDeleteFromGroupJournalUpdate(List<int> groupIds, int userId)
+        {
+            return new CallJournalUpdate { UserId = userId, RemovedFromGroups = groupIds };
         }
     }
 }
