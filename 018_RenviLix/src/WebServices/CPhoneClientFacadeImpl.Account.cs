@@ -7,6 +7,7 @@ using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Controller.Model;
 using IpPbx.Configuration.Model;
 using IpPbx.Configuration.Model.Info;
+using IpPbx.Model.Info;
 using SWConfigDataLib.Datamanager;
 using SWConfigDataLib.Datamanager.PhoneClient;
 using SWConfigDataSharedLib.Exceptions;

@@ -58,6 +58,8 @@ namespace IpPbxCDSSharedServiceLib.CommonModules
     public enum SignalType
     {
         [EnumMember] Status = 1,
+        /// <summary>Message waiting indication: a group's (or user's) voicemail state signalled to a user (the admin client calls this type System).</summary>
+        [EnumMember] MWI = 2,
         [EnumMember] ST_PhonebookStatusProvider = 3,
     }
 }

@@ -1,7 +1,14 @@
 using System;
 using System.Configuration;
+using System.IdentityModel.Selectors;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
+using System.ServiceModel.Security;
+using System.ServiceModel.Web;
+using SWConfigDataSharedLib.Tracing;
 
 namespace IpPbxCDSSharedServiceLib.Services
 {
@@ -10,21 +17,103 @@ namespace IpPbxCDSSharedServiceLib.Services
     /// the transports its <see cref="ServiceBindConfig"/> asks for:
     /// named pipe  net.pipe://localhost/{name}/{service class},
     /// TCP         net.tcp://{machine}:{tcp port}/{name}/{service class},
-    /// HTTP        http://{machine}:{http port}/{name}/{service class} (also the metadata address).
+    /// HTTP        http://{machine}:{http port}/{name}/{service class} (also the metadata address),
+    /// REST        http(s)://{machine}:{port}/{path} (WebServiceHost),
+    /// with "/{authentication type}" after the service class where it is not the default one.
     /// Mono's WCF opens named-pipe hosts but its clients cannot connect to them, so under Mono a
-    /// service that asks for a named pipe is served on its TCP address instead. Mono's TCP
-    /// transport also cannot share a port between services: there the setting
-    /// WCFHostingTcpPort.{service class} gives a service its own TCP port.
+    /// service that asks for a named pipe is served on its TCP address instead; Mono's TCP
+    /// transport cannot share a port between services, so there the port is shared by
+    /// <see cref="TcpPortSharing"/> (the setting WCFHostingTcpPort.{service class} still gives a
+    /// service its own TCP port). The authentication plug-ins are set on each host where WCF calls
+    /// them; Mono's WCF calls none of them, there <see cref="MonoCredentialsAdapter"/> does.
     /// </summary>
     public class WCFHosting
     {
+        private static readonly STraceInfo ClassTrace = new STraceInfo(TraceModules.WcfCommunication, typeof(WCFHosting));
+
         private readonly ServiceBindConfig[] m_aConfigs;
+
+        // Mono has no ServiceAuthenticationManager: its managers are kept as objects, so that this
+        // class loads there; only the accessors and SetAuthenticationManager name the type.
+        private static object ms_oServiceAuthenticationManager;
+        private static object ms_oNamedPipesAuthenticationManager;
+        private static object ms_oLorveniaAddressWithPinAuthenticationManager;
+        private static object ms_oLorveniaCertificateAuthenticationManager;
+        private static object ms_oLorveniaInternalWithUserPinAuthenticationManager;
+
+        /// <summary>How the callers of a service are authenticated.</summary>
+        public enum AuthentificationType
+        {
+            /// <summary>REST: bearer token (ServiceAuthenticationManager); SOAP: user name and password, or the access token header.</summary>
+            Default,
+            /// <summary>The access token in the custom SOAP header (NamedPipesAuthenticationManager).</summary>
+            NamedPipes,
+            /// <summary>No credentials (sign-in services).</summary>
+            Anonymous,
+            /// <summary>The caller's Windows account.</summary>
+            Windows,
+            /// <summary>Desk phones by address and PIN.</summary>
+            LorveniaAddressWithPin,
+            /// <summary>Desk phones by their client certificate (mutual TLS).</summary>
+            LorveniaCertificate,
+            /// <summary>Desk phones on behalf of a user with the user's PIN.</summary>
+            LorveniaInternalWithUserPin
+        }
 
         /// <summary>Receive timeout of TCP sessions (the time a session may stay idle).</summary>
         public static TimeSpan tTcpReceiveTimeout { get; set; } = TimeSpan.FromMinutes(10);
 
+        /// <summary>Receive timeout of the TCP sessions of the administration facades.</summary>
+        public static TimeSpan tTcpAdminReceiveTimeout { get; set; } = TimeSpan.FromMinutes(10);
+
+        /// <summary>Certificate the services authenticate themselves with.</summary>
+        public static X509Certificate2 ServiceCertificate { get; set; }
+
+        /// <summary>Checks user name and password of SOAP callers.</summary>
+        public static UserNamePasswordValidator UserNameValidator { get; set; }
+
+        /// <summary>Checks a user name with a JSON web token as password.</summary>
+        public static UserNamePasswordValidator JasonWebTokenValidator { get; set; }
+
+        /// <summary>Checks the client certificates of desk phones.</summary>
+        public static X509CertificateValidator LorveniaDeviceCertificateValidator { get; set; }
+
+        public static ServiceAuthenticationManager ServiceAuthenticationManager
+        {
+            get => (ServiceAuthenticationManager)ms_oServiceAuthenticationManager;
+            set => ms_oServiceAuthenticationManager = value;
+        }
+
+        public static ServiceAuthenticationManager NamedPipesAuthenticationManager
+        {
+            get => (ServiceAuthenticationManager)ms_oNamedPipesAuthenticationManager;
+            set => ms_oNamedPipesAuthenticationManager = value;
+        }
+
+        public static ServiceAuthenticationManager LorveniaAddressWithPinAuthenticationManager
+        {
+            get => (ServiceAuthenticationManager)ms_oLorveniaAddressWithPinAuthenticationManager;
+            set => ms_oLorveniaAddressWithPinAuthenticationManager = value;
+        }
+
+        public static ServiceAuthenticationManager LorveniaCertificateAuthenticationManager
+        {
+            get => (ServiceAuthenticationManager)ms_oLorveniaCertificateAuthenticationManager;
+            set => ms_oLorveniaCertificateAuthenticationManager = value;
+        }
+
+        public static ServiceAuthenticationManager LorveniaInternalWithUserPinAuthenticationManager
+        {
+            get => (ServiceAuthenticationManager)ms_oLorveniaInternalWithUserPinAuthenticationManager;
+            set => ms_oLorveniaInternalWithUserPinAuthenticationManager = value;
+        }
+
         /// <summary>True when running on Mono, whose named-pipe transport cannot be used.</summary>
         public static bool IsMono { get; } = Type.GetType("Mono.Runtime") != null;
+
+        /// <summary>False where WCF lacks ServiceAuthenticationManager (Mono): then it calls no authentication plug-in.</summary>
+        public static bool HasServiceAuthenticationManager { get; } =
+            Type.GetType("System.ServiceModel.ServiceAuthenticationManager, System.ServiceModel, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089") != null;
 
         public WCFHosting(ServiceBindConfig[] aConfigs, string sName, int iTcpPort, int iHttpPort)
         {
@@ -37,14 +126,24 @@ namespace IpPbxCDSSharedServiceLib.Services
             }
         }
 
-        /// <summary>Opens every service that is not open yet; with bTryMex also publishes metadata over HTTP where possible.</summary>
+        /// <summary>
+        /// Opens every service that is not open yet; with bTryMex also publishes metadata over HTTP where possible.
+        /// A service that cannot be opened is logged and left closed; the others are opened.
+        /// </summary>
         public void Start(bool bTryMex)
         {
             foreach (ServiceBindConfig config in m_aConfigs)
             {
                 if (!config.IsOpened)
                 {
-                    config.Start(bTryMex);
+                    try
+                    {
+                        config.Start(bTryMex);
+                    }
+                    catch (Exception ex)
+                    {
+                        ClassTrace.TraceError("Start", "{0} not opened ({1}): {2}", config.ServiceName, config.Addresses, ex.Message);
+                    }
                 }
             }
         }
@@ -60,6 +159,25 @@ namespace IpPbxCDSSharedServiceLib.Services
             }
         }
 
+        private static object AuthenticationManager(AuthentificationType type)
+        {
+            switch (type)
+            {
+                case AuthentificationType.Default: return ms_oServiceAuthenticationManager;
+                case AuthentificationType.NamedPipes: return ms_oNamedPipesAuthenticationManager;
+                case AuthentificationType.LorveniaAddressWithPin: return ms_oLorveniaAddressWithPinAuthenticationManager;
+                case AuthentificationType.LorveniaCertificate: return ms_oLorveniaCertificateAuthenticationManager;
+                case AuthentificationType.LorveniaInternalWithUserPin: return ms_oLorveniaInternalWithUserPinAuthenticationManager;
+                default: return null;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void SetAuthenticationManager(ServiceHostBase host, object manager)
+        {
+            host.Authentication.ServiceAuthenticationManager = (ServiceAuthenticationManager)manager;
+        }
+
         /// <summary>One hosted service: its class, its contract and the transports it is served on.</summary>
         public class ServiceBindConfig
         {
@@ -69,6 +187,9 @@ namespace IpPbxCDSSharedServiceLib.Services
             private readonly bool m_bTcp;
             private readonly bool m_bHttp;
             private readonly TimeSpan m_tReceiveTimeout;
+            private readonly string m_sRestPath;
+            private readonly int m_iRestPort;
+            private readonly bool m_bHttps;
             private ServiceHost m_Host;
             internal string m_sHostingName;
             internal int m_iTcpPort;
@@ -85,19 +206,42 @@ namespace IpPbxCDSSharedServiceLib.Services
                 MachineName = ConfigurationManager.AppSettings["WCFHostingMachineName"] ?? Environment.MachineName;
             }
 
+            /// <summary>A REST service (WebServiceHost) at http(s)://{machine}:{iPort}/{sPath}.</summary>
+            public ServiceBindConfig(Type tService, Type tContract, string sPath, int iPort, bool bHttps, TimeSpan tReceiveTimeout)
+                : this(tService, tContract, false, false, false, tReceiveTimeout)
+            {
+                m_sRestPath = sPath.Trim('/');
+                m_iRestPort = iPort;
+                m_bHttps = bHttps;
+            }
+
             /// <summary>Host name in the TCP and HTTP addresses; the setting WCFHostingMachineName, else this machine's name.</summary>
             public string MachineName { get; set; }
 
+            public AuthentificationType AuthentificationType { get; set; }
+
+            /// <summary>A REST config served as a WebSocket (the push notifications) instead of REST.</summary>
+            public bool WebSocket { get; set; }
+
             public bool IsOpened => m_Host != null && m_Host.State == CommunicationState.Opened;
+
+            internal string ServiceName => m_tService.Name;
 
             /// <summary>The setting WCFHostingTcpPort.{service class}, else the TCP port of the hosting.</summary>
             public int TcpPort => int.TryParse(ConfigurationManager.AppSettings["WCFHostingTcpPort." + m_tService.Name], out int iPort) ? iPort : m_iTcpPort;
 
-            public string TcpAddress => string.Format("net.tcp://{0}:{1}/{2}/{3}", MachineName, TcpPort, m_sHostingName, m_tService.Name);
+            private string ServicePath => m_sHostingName + "/" + m_tService.Name + (AuthentificationType == AuthentificationType.Default ? "" : "/" + AuthentificationType);
 
-            public string NamedPipeAddress => string.Format("net.pipe://localhost/{0}/{1}", m_sHostingName, m_tService.Name);
+            public string TcpAddress => string.Format("net.tcp://{0}:{1}/{2}", MachineName, TcpPort, ServicePath);
 
-            public string HttpAddress => string.Format("http://{0}:{1}/{2}/{3}", MachineName, m_iHttpPort, m_sHostingName, m_tService.Name);
+            public string NamedPipeAddress => "net.pipe://localhost/" + ServicePath;
+
+            public string HttpAddress => string.Format("http://{0}:{1}/{2}", MachineName, m_iHttpPort, ServicePath);
+
+            public string RestAddress => string.Format("{0}://{1}:{2}/{3}", m_bHttps ? "https" : "http", MachineName, m_iRestPort, m_sRestPath);
+
+            internal string Addresses => m_sRestPath != null ? RestAddress
+                : ((m_bNamedPipe && !IsMono ? NamedPipeAddress + " " : "") + (m_bTcp || (m_bNamedPipe && IsMono) ? TcpAddress + " " : "") + (m_bHttp ? HttpAddress : "")).Trim();
 
             public void Start()
             {
@@ -106,36 +250,144 @@ namespace IpPbxCDSSharedServiceLib.Services
 
             internal void Start(bool bTryMex)
             {
-                ServiceHost host = new ServiceHost(m_tService);
+                if (!HasServiceAuthenticationManager && AuthentificationType >= AuthentificationType.LorveniaAddressWithPin)
+                {
+                    ClassTrace.TraceWarning("Start", "{0} ({1}) not opened: its authentication ({2}) is a ServiceAuthenticationManager, which this runtime's WCF lacks",
+                        m_tService.Name, Addresses, AuthentificationType);
+                    return;
+                }
+                if (WebSocket && IsMono)
+                {
+                    ClassTrace.TraceWarning("Start", "{0} ({1}) not opened: this runtime's WCF has no WebSockets", m_tService.Name, RestAddress);
+                    return;
+                }
+
+                ServiceHost host = m_sRestPath != null ? new WebServiceHost(m_tService) : new ServiceHost(m_tService);
+                if (m_sRestPath != null)
+                {
+                    host.AddServiceEndpoint(m_tContract, WebSocket ? WebSocketBinding() : RestBinding(), RestAddress);
+                }
                 if (m_bNamedPipe && !IsMono)
                 {
                     host.AddServiceEndpoint(m_tContract, new NetNamedPipeBinding(NetNamedPipeSecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, ReaderQuotas = MaxQuotas() }, NamedPipeAddress);
                 }
                 if (m_bTcp || (m_bNamedPipe && IsMono))
                 {
-                    NetTcpBinding tcp = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, ReaderQuotas = MaxQuotas(), ReceiveTimeout = m_tReceiveTimeout };
-                    host.AddServiceEndpoint(m_tContract, tcp, TcpAddress);
+                    NetTcpBinding tcp = new NetTcpBinding(AuthentificationType == AuthentificationType.Windows && !IsMono ? SecurityMode.Transport : SecurityMode.None)
+                        { MaxReceivedMessageSize = int.MaxValue, ReaderQuotas = MaxQuotas(), ReceiveTimeout = m_tReceiveTimeout };
+                    ServiceEndpoint endpoint = host.AddServiceEndpoint(m_tContract, tcp, TcpAddress);
+                    if (IsMono)
+                    {
+                        endpoint.ListenUri = TcpPortSharing.Register(new Uri(TcpAddress));
+                    }
                 }
                 if (m_bHttp)
                 {
                     host.AddServiceEndpoint(m_tContract, new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue, ReaderQuotas = MaxQuotas() }, HttpAddress);
                 }
-                if (bTryMex)
+                if (bTryMex && m_sRestPath == null)
                 {
                     host.Description.Behaviors.Add(new ServiceMetadataBehavior { HttpGetEnabled = true, HttpGetUrl = new Uri(HttpAddress + "/mex") });
                 }
+                ApplyAuthentication(host);
                 try
                 {
                     host.Open();
                 }
-                catch (Exception) when (bTryMex)
+                catch (Exception) when (bTryMex && m_sRestPath == null)
                 {
                     // Metadata is optional: without it the service is opened on its transports alone.
                     host.Abort();
+                    ReleaseTcpPort();
                     Start(false);
                     return;
                 }
+                catch (Exception)
+                {
+                    host.Abort();
+                    ReleaseTcpPort();
+                    throw;
+                }
+                if (IsMono && (m_bTcp || m_bNamedPipe))
+                {
+                    MonoNetTcpWarmUp.Run(host);
+                }
                 m_Host = host;
+                ClassTrace.Trace("Start", "{0} opened: {1}", m_tService.Name, Addresses);
+            }
+
+            private Binding RestBinding()
+            {
+                WebHttpBinding binding = new WebHttpBinding(m_bHttps ? WebHttpSecurityMode.Transport : WebHttpSecurityMode.None)
+                    { MaxReceivedMessageSize = int.MaxValue, ReaderQuotas = MaxQuotas(), ReceiveTimeout = m_tReceiveTimeout };
+                if (!IsMono && AuthentificationType == AuthentificationType.Windows)
+                {
+                    binding.Security.Mode = m_bHttps ? WebHttpSecurityMode.Transport : WebHttpSecurityMode.TransportCredentialOnly;
+                    binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Windows;
+                }
+                else if (AuthentificationType == AuthentificationType.LorveniaCertificate)
+                {
+                    binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Certificate;
+                }
+                if (IsMono)
+                {
+                    binding.ContentTypeMapper = new MonoRestErrorHandler.JsonContentTypeMapper();
+                }
+                return binding;
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            private Binding WebSocketBinding()
+            {
+                HttpTransportBindingElement transport = m_bHttps ? new HttpsTransportBindingElement() : new HttpTransportBindingElement();
+                transport.MaxReceivedMessageSize = int.MaxValue;
+                transport.WebSocketSettings.TransportUsage = WebSocketTransportUsage.Always;
+                transport.WebSocketSettings.CreateNotificationOnConnection = true;
+                return new CustomBinding(new ByteStreamMessageEncodingBindingElement(), transport) { ReceiveTimeout = m_tReceiveTimeout };
+            }
+
+            private void ApplyAuthentication(ServiceHost host)
+            {
+                if (ServiceCertificate != null)
+                {
+                    host.Credentials.ServiceCertificate.Certificate = ServiceCertificate;
+                }
+                if (UserNameValidator != null)
+                {
+                    host.Credentials.UserNameAuthentication.UserNamePasswordValidationMode = UserNamePasswordValidationMode.Custom;
+                    host.Credentials.UserNameAuthentication.CustomUserNamePasswordValidator = UserNameValidator;
+                }
+                if (AuthentificationType == AuthentificationType.LorveniaCertificate && LorveniaDeviceCertificateValidator != null)
+                {
+                    host.Credentials.ClientCertificate.Authentication.CertificateValidationMode = X509CertificateValidationMode.Custom;
+                    host.Credentials.ClientCertificate.Authentication.CustomCertificateValidator = LorveniaDeviceCertificateValidator;
+                }
+                if (HasServiceAuthenticationManager)
+                {
+                    // The default manager reads the bearer token of REST requests; SOAP callers give user name and password.
+                    object manager = m_sRestPath == null && AuthentificationType == AuthentificationType.Default ? null : AuthenticationManager(AuthentificationType);
+                    if (manager != null)
+                    {
+                        SetAuthenticationManager(host, manager);
+                    }
+                    return;
+                }
+                foreach (ServiceEndpoint endpoint in host.Description.Endpoints)
+                {
+                    endpoint.Behaviors.Add(new MonoCredentialsAdapter(AuthentificationType, m_sRestPath != null));
+                    if (m_sRestPath != null)
+                    {
+                        endpoint.Behaviors.Add(new MonoRestErrorHandler());
+                    }
+                }
+            }
+
+            private void ReleaseTcpPort()
+            {
+                if (IsMono && (m_bTcp || m_bNamedPipe))
+                {
+                    TcpPortSharing.Unregister(new Uri(TcpAddress));
+                }
             }
 
             /// <summary>Closes the service; bAbort drops open sessions at once instead of letting them end.</summary>
@@ -155,6 +407,7 @@ namespace IpPbxCDSSharedServiceLib.Services
                 {
                     host.Close();
                 }
+                ReleaseTcpPort();
             }
 
             private static System.Xml.XmlDictionaryReaderQuotas MaxQuotas()

@@ -85,7 +85,7 @@ namespace RenviLix.Security.WCF
                             if (includedVendorDeviceInfo.Supports_mTls)
                             {
                                 var mTlsProvisioningEndpoint =
-                                    new UriBuilder(Provisioning.GetProvisioningUrl4mTls(DataManager.DataManager.Instance));
+                                    new UriBuilder(Provisioning.GetProvisioningUrl4mTls());
                                 var requestUri = new UriBuilder(WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri);
                                 var path = requestUri.Path.Substring(
                                     requestUri.Path.IndexOf("provision/") + "provision/".Length);
