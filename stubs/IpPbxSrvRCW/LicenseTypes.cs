@@ -32,6 +32,8 @@ namespace IpPbxSrvRCW
         public DateTime m_ExpirationDate;
         public uint m_ExpirationDays;
         public DateTime m_ExpiresOnDate;
+        public uint m_OEMID;
+        public uint m_VersionNumber;
     }
 
     /// <summary>A feature the installed licences enable.</summary>

@@ -2,9 +2,11 @@
 // rebuilt: it answers as a server with no licence installed (no licences, no enabled features, no serial number,
 // no customer, no licence request).
 // Nothing here can install or enable a licence: every key is refused.
+using System;
+
 namespace IpPbxSrvRCW
 {
-    public class SClLicense
+    public class SClLicense : IDisposable
     {
         /// <summary>The error code of a query that the server has no licence data for.</summary>
         public const uint NoLicense = 1;
@@ -12,6 +14,11 @@ namespace IpPbxSrvRCW
         public SClLicense(string sServerAddress)
         {
             ServerAddress = sServerAddress;
+        }
+
+        /// <summary>Releases the connection to the PBX server (the stand-in holds none).</summary>
+        public void Dispose()
+        {
         }
 
         public string ServerAddress { get; }
