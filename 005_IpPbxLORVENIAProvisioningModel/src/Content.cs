@@ -15,6 +15,10 @@ public class Content
 
     public string AssemblyFileName { get; set; }
 
+    public string VendorName { get; set; }
+
+    public string Version { get; set; }
+
     [XmlArrayItem("File")]
     public List<string> Images { get; set; } = new List<string>();
 

@@ -268,6 +268,40 @@ namespace IpPbx.Configuration.Controller
 
 	    #region AdminProfiles
 
+        /// <summary>
+        /// Adds the given admin profiles, or updates the stored profile of the same name, and gives each the API roles
+        /// of the given one. Profiles not in the list stay (administrators may use them). Returns the number of rows written.
+        /// </summary>
+        public int PutAdminProfiles(ICollection<AdminProfile> profiles)
+        {
+            try
+            {
+                using (var sContext = this.CreateSecurityContext())
+                {
+                    foreach (var profile in profiles)
+                    {
+                        var stored = sContext.AdminProfiles.Include("AdminProfileEntries").FirstOrDefault(x => x.Name == profile.Name)
+                                     ?? sContext.AdminProfiles.Add(new AdminProfile { Name = profile.Name });
+                        stored.DisplayName = profile.DisplayName;
+                        stored.Description = profile.Description;
+                        stored.Hidden = profile.Hidden;
+                        stored.SystemProfile = profile.SystemProfile;
+                        stored.Type = profile.Type;
+                        stored.RequiredSecurityLevel = profile.RequiredSecurityLevel;
+                        var roles = profile.AdminProfileEntries.Select(x => x.APIRoleName).Distinct().ToList();
+                        sContext.AdminProfileEntries.RemoveRange(stored.AdminProfileEntries.Where(x => !roles.Contains(x.APIRoleName)).ToList());
+                        foreach (var role in roles.Where(r => stored.AdminProfileEntries.All(x => x.APIRoleName != r)).ToList())
+                            stored.AdminProfileEntries.Add(new AdminProfileEntry { APIRoleName = role });
+                    }
+                    return sContext.SaveChanges();
+                }
+            }
+            catch (Exception ex)
+            {
+                throw this.HandleException(ex);
+            }
+        }
+
         public int GetAdministratorProfileId(string name)
         {
             try

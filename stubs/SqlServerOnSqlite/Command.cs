@@ -15,6 +15,8 @@ namespace SqlServerOnSqlite
     public sealed class Command : DbCommand
     {
         private static readonly Regex Dbo = new Regex(@"(\[dbo\]|\bdbo)\.(?=[\[\w])", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        // SQLite's EF6 SQL for Skip without Take has OFFSET without LIMIT, which SQLite only takes after a LIMIT.
+        private static readonly Regex BareOffset = new Regex(@"(?<!\bLIMIT\s+(-?\d+|@\w+)\s+)\bOFFSET\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private readonly SQLiteCommand inner;
         private readonly Parameters parameters = new Parameters();
@@ -127,6 +129,8 @@ namespace SqlServerOnSqlite
         {
             string text = CommandText ?? string.Empty;
             inner.CommandText = text.IndexOf("dbo", StringComparison.OrdinalIgnoreCase) >= 0 ? Dbo.Replace(text, string.Empty) : text;
+            if (text.IndexOf("OFFSET", StringComparison.OrdinalIgnoreCase) >= 0)
+                inner.CommandText = BareOffset.Replace(inner.CommandText, "LIMIT -1 OFFSET");
             inner.Parameters.Clear();
             foreach (DbParameter parameter in parameters.Items)
                 inner.Parameters.Add(ToSqlite(parameter));

@@ -19,7 +19,7 @@ namespace SWConfigDataLib.Tests
             DBConfig.setDBConnectionString("Data Source=" + file);
             foreach (DataTable table in tables)
                 Execute("CREATE TABLE [" + (table.ExtendedProperties["DbTable"] ?? table.TableName) + "] ("
-                    + string.Join(", ", table.Columns.Cast<DataColumn>().Select(c => "[" + c.ColumnName + "] " + Type(c))) + ")");
+                    + string.Join(", ", table.Columns.Cast<DataColumn>().Select(c => "[" + (c.ExtendedProperties["DbColumn"] ?? c.ColumnName) + "] " + Type(c) + (c.AllowDBNull || c.AutoIncrement || !Numeric(c) ? "" : " NOT NULL DEFAULT 0"))) + ")");
         }
 
         private static string Type(DataColumn c) =>
@@ -27,6 +27,9 @@ namespace SWConfigDataLib.Tests
             : c.DataType == typeof(int) ? "INT" : c.DataType == typeof(short) ? "SMALLINT" : c.DataType == typeof(byte) ? "TINYINT" : c.DataType == typeof(long) ? "BIGINT"
             : c.DataType == typeof(bool) ? "BIT" : c.DataType == typeof(DateTime) ? "DATETIME" : c.DataType == typeof(Guid) ? "UNIQUEIDENTIFIER"
             : c.DataType == typeof(decimal) ? "DECIMAL" : c.DataType == typeof(byte[]) ? "BLOB" : "NVARCHAR";
+
+        /// <summary>Columns that the database fills with 0 when an insert leaves them out, as its defaults do.</summary>
+        private static bool Numeric(DataColumn c) => c.DataType == typeof(bool) || (c.DataType.IsPrimitive && c.DataType != typeof(char));
 
         public void Execute(string sql)
         {

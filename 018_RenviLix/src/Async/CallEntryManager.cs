@@ -472,7 +472,7 @@ namespace RenviLix.Async
             int totalCallCount;
             int newIncomingCallCount;
             int? deletedPhoneCallId;
-            callJournalDataAdapter.AddPhoneCall(m_IpPbxPhoneCallID, m_UserID, _callingParty, m_State, m_DateTime, _calledParty, _connectedParty, _connectedDate, _endDate, newCallCount, out totalCallCount, out newIncomingCallCount, out deletedPhoneCallId);
+            callJournalDataAdapter.AddPhoneCall(m_IpPbxPhoneCallID, m_UserID, _callingParty, (IpPbx.Configuration.Model.Info.SPCStateModel)m_State, m_DateTime, _calledParty, _connectedParty, _connectedDate, _endDate, newCallCount, out totalCallCount, out newIncomingCallCount, out deletedPhoneCallId);
 
             // Check for automatically linked voice messages
             voiceMessageDataAdapter.AddCallToCallJournalUpdate(m_IpPbxPhoneCallID, changes);

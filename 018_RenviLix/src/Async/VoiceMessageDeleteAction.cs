@@ -134,10 +134,10 @@ namespace RenviLix.Async
 					// the file size.
 					if (!fileRow.IsGroupIDNull() && fileRow.GroupID != 0)
 						UserFileQuotas.Get()
-							.AddGroupUsage(fileRow.GroupID, fileRow.Category, fileDataLocation, -1 * fileRow.FileSize);
+							.AddGroupUsage(fileRow.GroupID, fileRow.Category, (IpPbx.Configuration.Model.Info.FileDataLocationInfo)fileDataLocation, -1 * fileRow.FileSize);
 					if (!fileRow.IsUserIDNull() && fileRow.UserID != 0)
 						UserFileQuotas.Get()
-							.AddUserUsage(fileRow.UserID, fileRow.Category, fileDataLocation, -1 * fileRow.FileSize);
+							.AddUserUsage(fileRow.UserID, fileRow.Category, (IpPbx.Configuration.Model.Info.FileDataLocationInfo)fileDataLocation, -1 * fileRow.FileSize);
 				}
 
 				dataset.Files.FirstOrDefault()?.Delete();

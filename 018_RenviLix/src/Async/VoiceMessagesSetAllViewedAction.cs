@@ -23,10 +23,10 @@ namespace RenviLix.Async
 		private readonly string _reason;
 		private readonly bool _viewed;
 
-		public VoiceMessagesSetAllViewedAction(int userId, int groupId, string authorizedUser, string reason, bool viewed)
-			: base(userId)
+		public VoiceMessagesSetAllViewedAction(int? userId, int? groupId, string authorizedUser, string reason, bool viewed)
+			: base(userId ?? 0)
 		{
-			_groupId = groupId;
+			_groupId = groupId ?? 0;
 			_authorizedUser = authorizedUser;
 			_reason = reason;
 			_viewed = viewed;

@@ -630,7 +630,7 @@ namespace RenviLix.ChangeManagement
             NotifyChanged(SubscriptionType.LorveniaFirmware, entryId, deleted, created);
         }
 
-        public static void NotifyLorveniaFirmwareChanged(FirmwareLorvenia config, bool deleted, bool created)
+        public static void NotifyLorveniaFirmwareChanged(FirmwareLorvenia config, bool deleted = false, bool created = false)
         {
             ChangeManager.ClassTraceNotify.TraceInfo("NotifyLorveniaFirmwareChanged", "({0},{1},{2})", config.DeviceTypeId, deleted, created);
             ms_Singleton.AddAction(new LorveniaFirmwareNotifyAction(config, deleted, created));
@@ -785,7 +785,7 @@ namespace RenviLix.ChangeManagement
         /// <summary>
         /// Group-side counterpart: groupOwner true, userOwner false.
         /// </summary>
-        public static void NotifyGroupMembershipChanged(int iGroupID, TMembership config, bool Deleted, bool Created, bool GroupDeleted)
+        public static void NotifyGroupMembershipChanged(int iGroupID, TMembership config, bool Deleted = false, bool Created = false, bool GroupDeleted = false)
         {
             ChangeManager.ClassTraceNotify.TraceInfo("NotifyGroupMembershipChanged", "({0},{1},{2})", iGroupID, Deleted, Created);
             ms_Singleton.AddAction(new MembershipNotifyAction(iGroupID, config, Deleted, Created, true, false, GroupDeleted));
@@ -908,7 +908,7 @@ namespace RenviLix.ChangeManagement
         /// Packs the user/profile pairs into a FeatureChanges payload. The collection must not be
         /// null because ToArray is called on it.
         /// </summary>
-        public static void NotifyUserFeatureProfileIds(ICollection<Tuple<int, int>> userFeatureProfileIds, bool reloadProfiles)
+        public static void NotifyUserFeatureProfileIds(ICollection<Tuple<int, int>> userFeatureProfileIds, bool reloadProfiles = false)
         {
             var featureChanges = new FeatureChanges
             {
@@ -926,7 +926,7 @@ namespace RenviLix.ChangeManagement
         /// Both collections must not be null. ReloadFeatureProfiles is always false in this
         /// payload, whatever reloadProfiles is.
         /// </summary>
-        public static void NotifyUserAddOnFeatureIds(ICollection<Tuple<int, Guid>> userAddOnFeatureIdsAdded, ICollection<Tuple<int, Guid>> userAddOnFeatureIdsRemoved, bool reloadProfiles)
+        public static void NotifyUserAddOnFeatureIds(ICollection<Tuple<int, Guid>> userAddOnFeatureIdsAdded, ICollection<Tuple<int, Guid>> userAddOnFeatureIdsRemoved, bool reloadProfiles = false)
         {
             var featureChanges = new FeatureChanges
             {
@@ -997,6 +997,9 @@ namespace RenviLix.ChangeManagement
                 deleted,
                 created));
         }
+
+        public static void NotifyVoiceMessage(CallJournalUpdate callJournalUpdate, bool addVoiceMessage = false, bool removeVoiceMessage = false)
+            => NotifyVoiceMessage(callJournalUpdate, false, removeVoiceMessage, addVoiceMessage);
 
         /// <summary>
         /// originatingSubscription lets the client that made the change be skipped when the worker

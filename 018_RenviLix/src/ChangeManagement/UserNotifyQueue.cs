@@ -833,13 +833,13 @@ namespace RenviLix.ChangeManagement
             ms_Singleton.AddUserNotifyAction(new PhonebookStatusNotifyAction(status, Deleted, Created), true);
         }
 
-        public static void NotifyPhonebookChanged(TPBXPhonebookUserEmailAddressData data, bool Deleted, bool Created)
+        public static void NotifyPhonebookChanged(TPBXPhonebookUserEmailAddressData data, bool Deleted, bool Created = false)
         {
             ClassTrace.TraceInfo("NotifyPhonebookChanged", "(UserEMail: {0},{1},{2})", data.m_EntityID, Deleted, Created);
             ms_Singleton.AddUserNotifyAction(new PhonebookUserEMailAddressNotifyAction(data, Deleted, Created), true);
         }
 
-        public static void NotifyChatUserIdChanged(TPBXPhonebookUserData data, bool Deleted, bool Created)
+        public static void NotifyChatUserIdChanged(TPBXPhonebookUserData data, bool Deleted = false, bool Created = false)
         {
             ClassTrace.TraceInfo("NotifyChatUserIdChanged", "(UserEMail: {0},{1},{2})", data.m_EntityID, Deleted, Created);
             ms_Singleton.AddUserNotifyAction(new PhonebookChatUserIdNotifyAction(data, Deleted, Created), true);

@@ -38,7 +38,7 @@ namespace RenviLix.Defaults
 
         private void CreateKeyValueDefaults(int userId, IpPbx.Configuration.Controller.Adapter.UserProfileDataAdapter da)
         {
-            ICollection<IpPbx.Configuration.Model.Info.KeyValuePairInfo> listResult = da.GetClientKeyValuePairs(userId, KeyValuePairListName.UserProfileAndPhoneSettings);
+            ICollection<IpPbx.Configuration.Model.Info.KeyValuePairInfo> listResult = da.GetClientKeyValuePairs(userId, KeyValuePairListName.Main);
 
             // Each call appends at most one entry to listResult. Nothing is written until the
             // single PutClientKeyValuePairs call below, so the order of these calls does not
@@ -102,7 +102,7 @@ namespace RenviLix.Defaults
 
             // The whole list goes back in one call, including entries that were already present.
             // The callback passed in does nothing with each item.
-            da.PutClientKeyValuePairs(userId, KeyValuePairListName.UserProfileAndPhoneSettings, listResult, info => { });
+            da.PutClientKeyValuePairs(userId, KeyValuePairListName.Main, listResult, info => { });
         }
 
         /// <summary>
@@ -136,34 +136,34 @@ namespace RenviLix.Defaults
 
         private void CreateDefaultLineKeys(int userId, IpPbx.Configuration.Controller.Adapter.UserProfileDataAdapter da)
         {
-            da.GetLineKeyConfiguration(userId, LineKeyListName.UserProfileKeys);
+            da.GetLineKeyConfiguration(userId, LineKeyListName.@default);
         }
 
         private void CreateDefaultTabs(int userId, IpPbx.Configuration.Controller.Adapter.UserProfileDataAdapter da)
         {
-            ICollection<IpPbx.Configuration.Model.Info.TabInfo> tl = da.GetTabConfiguration(userId, TabListName.UserProfileTabs);
+            ICollection<IpPbx.Configuration.Model.Info.TabInfo> tl = da.GetTabConfiguration(userId, TabListName.@default);
             // The list is written only when it comes back empty, and it is written back empty with
             // a count of zero. The stored tab list then exists but holds no tabs.
             if (tl.Count == 0)
-                da.PutTabConfiguration(userId, tl, tl.Count, TabListName.UserProfileTabs, out bool _);
+                da.PutTabConfiguration(userId, tl, tl.Count, TabListName.@default, out bool _);
             else
                 ClassTrace.TraceWarning(nameof(CreateDefaultTabs), $"Tab key list already exists");
         }
 
         private void CreateDefaultNameKeys(int userId, IpPbx.Configuration.Controller.Adapter.UserProfileDataAdapter da)
         {
-            var l = da.GetNameKeyList(userId, IpPbx.Configuration.Controller.Model.NameKeyListListName.UserProfileNameKeyList);
+            var l = da.GetNameKeyList(userId, IpPbx.Configuration.Controller.Model.NameKeyListListName.@default);
             // Here "none yet" means a null result, not an empty collection. An existing but empty
             // name key list is left alone.
             if (l == null)
-                da.ReplaceNameKeys(userId, IpPbx.Configuration.Controller.Model.NameKeyListListName.UserProfileNameKeyList, new List<IpPbx.Configuration.Controller.Model.NameKeyListEntry>(), null, out var _, out var _);
+                da.ReplaceNameKeys(userId, IpPbx.Configuration.Controller.Model.NameKeyListListName.@default, new List<IpPbx.Configuration.Controller.Model.NameKeyListEntry>(), null, out var _, out var _);
             else
                 ClassTrace.TraceWarning(nameof(CreateDefaultNameKeys), $"Name key list already exists");
         }
 
         private void CreateDefaultUrlKeys(int userId, IpPbx.Configuration.Controller.Adapter.UserProfileDataAdapter da)
         {
-            da.GetUrlKeys(userId, UrlKeyListName.UserProfileUrlKeyList.ToString(), out _);
+            da.GetUrlKeys(userId, UrlKeyListName.@default.ToString(), out _);
         }
 
         /// <summary>
@@ -183,7 +183,7 @@ namespace RenviLix.Defaults
         {
             // This count, not cfgHotKey.Count, decides whether defaults are added. New entries are
             // appended to the same list instance that the adapter returned.
-            List<IpPbx.Configuration.Model.Info.HotKeyInfo> cfgHotKey = da.GetHotKeys(userId, HotKeyListName.UserProfileHotKeys.ToString(), out int count);
+            List<IpPbx.Configuration.Model.Info.HotKeyInfo> cfgHotKey = da.GetHotKeys(userId, HotKeyListName.@default.ToString(), out int count);
             // The defaults are added only when the user has no hot keys at all. A partial list is
             // never topped up, so a user who removed some keys does not get them back.
             if (count == 0)
@@ -262,7 +262,7 @@ namespace RenviLix.Defaults
 
                 // The count passed is the full list length, 56 when starting from empty, which
                 // tells the adapter how many entries to store.
-                da.PutHotKeys(userId, HotKeyListName.UserProfileHotKeys.ToString(), cfgHotKey, cfgHotKey.Count, out bool _);
+                da.PutHotKeys(userId, HotKeyListName.@default.ToString(), cfgHotKey, cfgHotKey.Count, out bool _);
             }
             else
                 ClassTrace.TraceWarning(nameof(CreateDefaultHotKeys), $"Hot key list already exists");

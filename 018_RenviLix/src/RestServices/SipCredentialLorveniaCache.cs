@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using IpPbx.LORVENIA.Provisioning.Model;
+using SipCredentialsLorvenia = IpPbx.LORVENIA.Provisioning.Model.SipCredentialsConfiguration;
 
 namespace RenviLix.RestServices
 {

@@ -1071,7 +1071,7 @@ namespace RenviLix.RestServices
 
             CheckAccessRights(userIdString, out int userId);
 
-            UserProfiles up = new UserProfiles();
+            UserProfileDataAdapter up = new UserProfileDataAdapter();
 
             // Keys may be separated by commas or semicolons and are trimmed. For example, "a, b;c"
             // gives a, b and c, while "a,,b" gives a, an empty key, and b. A null keys string
@@ -1083,7 +1083,7 @@ namespace RenviLix.RestServices
                keyList.Add(key.Trim());
             }
 
-            return up.GetKeyValuePairs(userId, UserProfiles.KeyValuePairListName.Settings, keyList);
+            return up.GetKeyValuePairs(userId, UserProfileDataAdapter.KeyValuePairListName.Main, keyList);
          }
          catch (Exception e)
          {
@@ -1106,13 +1106,13 @@ namespace RenviLix.RestServices
 
             CheckAccessRights(userIdString, out int userId);
 
-            UserProfiles up = new UserProfiles();
+            UserProfileDataAdapter up = new UserProfileDataAdapter();
 
             List<ProfileEntry> profiles = new List<ProfileEntry>();
             // A single entry is wrapped in a list because the profile store only accepts lists.
             profiles.Add(userProfileElement);
 
-            up.PutKeyValuePairs(userId, UserProfiles.KeyValuePairListName.Settings, profiles);
+            up.PutKeyValuePairs(userId, UserProfileDataAdapter.KeyValuePairListName.Main, profiles, info => { });
 
             return true;
          }

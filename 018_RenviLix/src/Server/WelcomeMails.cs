@@ -143,7 +143,7 @@ namespace RenviLix.Server
             {
                 DataSetUserView.UsersRow drUserView = ds.Users.FindByUserID(userId);
                 DataSetAdmin.UserAdminView1Row drAdmin = dsAdmin.UserAdminView1.FindByUserID(userId);
-                var userLorveniaDevices = lorveniaDataAdapter.GetUserPhoneDevices(locationId: 0, userId: userId);
+                var userLorveniaDevices = lorveniaDataAdapter.GetUserPhoneDevices(0, userId);
                 var sortedUserLorveniaDevices = userLorveniaDevices.OrderBy(x => x.Id);
                 // The LORVENIA devices are fetched before validation, so they are also fetched for
                 // users who are skipped.

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Runtime.Serialization;
+using IpPbx.Configuration.Controller.Model;
 
 namespace RenviLix.Transport
 {
@@ -108,5 +110,45 @@ namespace RenviLix.Transport
     [DataContract]
     public class TGatewayBoardConfig
     {
+    }
+
+    /// <summary>
+    /// The profile lists of the configuration controller as a data set of one table whose columns are named
+    /// like those of the profile tables (ProviderProfilesV2, NumberProfilesV2), as the profile transfer lists read them.
+    /// </summary>
+    public static class ProfileListExtensions
+    {
+        public static DataSet ToDataSet(this List<ProviderProfile> profiles)
+        {
+            DataTable table = Table("ProviderProfiles", "ProviderProfileID", typeof(int), "ProviderID", typeof(string), "ProviderName", typeof(string), "ProfileType", typeof(string),
+                "FileID", typeof(int), "Node", typeof(string), "PortBundleType", typeof(int), "Removed", typeof(bool), "Origin", typeof(int), "OriginDate", typeof(DateTimeOffset));
+            foreach (ProviderProfile p in profiles)
+            {
+                table.Rows.Add(p.ProviderProfileId, p.ProviderId, p.ProviderName, p.ProfileType, p.FileId, p.Node, (int)p.PortBundleType, p.Removed, (int)p.Origin, (object)p.OriginDate ?? DBNull.Value);
+            }
+            return table.DataSet;
+        }
+
+        public static DataSet ToDataSet(this List<NumberProfile> profiles)
+        {
+            DataTable table = Table("NumberProfiles", "NumberProfileID", typeof(int), "ProfileID", typeof(string), "ProfileName", typeof(string), "FileID", typeof(int),
+                "Node", typeof(string), "Origin", typeof(int), "OriginDate", typeof(DateTimeOffset));
+            foreach (NumberProfile p in profiles)
+            {
+                table.Rows.Add(p.NumberProfileId, p.ProfileId, p.ProfileName, p.FileId, p.Node, (int)p.Origin, (object)p.OriginDate ?? DBNull.Value);
+            }
+            return table.DataSet;
+        }
+
+        /// <summary>A table of the given columns (name, type pairs) in a new data set.</summary>
+        private static DataTable Table(string name, params object[] columns)
+        {
+            var table = new DataSet().Tables.Add(name);
+            for (int i = 0; i < columns.Length; i += 2)
+            {
+                table.Columns.Add((string)columns[i], (Type)columns[i + 1]);
+            }
+            return table;
+        }
     }
 }

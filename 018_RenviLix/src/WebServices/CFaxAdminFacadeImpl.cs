@@ -124,7 +124,7 @@ namespace RenviLix.WebServices
 
             try
             {
-                Dictionary<string, DateTime> dicSupportedClientVersions =
+                var dicSupportedClientVersions =
                     WSConfig.GetSupportedClientVersions(WSConfig.ClientType.PhoneClient);
 
                 if (!dicSupportedClientVersions.ContainsKey(SServerContext.Current.ClientVersion))

@@ -27,6 +27,7 @@ using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Controller;
 using Membership = IpPbx.Configuration.Controller.Model.Membership;
 using RenviLix.Server.Licensing;
+using GroupEntry = IpPbx.Configuration.Controller.Model.GroupEntry;
 
 namespace RenviLix.WebServices
 {

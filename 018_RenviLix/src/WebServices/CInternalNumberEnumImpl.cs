@@ -743,6 +743,30 @@ namespace RenviLix.WebServices
             }
         }
 
+        /// <summary>
+        /// The entries of the dial plan (internal numbers, public access prefixes, trunk access prefixes, emergency
+        /// numbers) that the number collides with: the same number, a prefix of it, or an entry it is a prefix of.
+        /// </summary>
+        public ICollection<InternalCollisionInfo> GetCollisionInfosForInternalNumber(string internalNumber)
+        {
+            const string functionName = "GetCollisionInfosForInternalNumber";
+            ClassTrace.TraceInfo(functionName, "Number: " + internalNumber);
+            try
+            {
+                SDiagnostics.OnCallReceived(ClassTrace, functionName, SPerformanceCounterManager.CounterName.None);
+                SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
+                var adapter = new InternalNumberDataAdapter();
+                return adapter.GetCollidingInternalNumbers(adapter.GetInternalNumberMap(), internalNumber, InternalNumberDataAdapter.UniqueInternalSourceTable.Internals, 0)
+                    .Select(x => new InternalCollisionInfo { Number = x.Number, SourceTable = x.SourceTable.ToString(), SourceId = x.SourceId, CountryCode = x.CountryCode })
+                    .ToList();
+            }
+            catch (Exception ex)
+            {
+                ClassTrace.TraceError(functionName, "Failed with {0}", ex.Message);
+                throw new FaultException<TException>(SSoapException.CreateTException(ex));
+            }
+        }
+
         public string GetNextInternalNumber(string InternalNumber)
         {
             ClassTrace.Function = "GetNextInternalNumber";

@@ -249,7 +249,7 @@ namespace RenviLix.WebServices
 
 		internal static void CheckForforwardingEnabled(int userId)
 		{
-			var functionalPermission = new UserProfileDataAdapter().GetKeyValuePairs(userId, UserProfileDataAdapter.KeyValuePairListName.FunctionalPermissions, new[] { "EnableForwardings" }).FirstOrDefault();
+			var functionalPermission = new UserProfileDataAdapter().GetKeyValuePairs(userId, UserProfileDataAdapter.KeyValuePairListName.Main, new[] { "EnableForwardings" }).FirstOrDefault();
 
 			if (functionalPermission != null
 				&& functionalPermission.ValueInt == 0

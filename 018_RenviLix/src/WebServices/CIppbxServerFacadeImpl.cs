@@ -28,6 +28,8 @@ using IpPbx.Configuration.Controller;
 using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Model.Entities;
 using IpPbxCDSLib.WebServices.Interfaces;
+using Membership = IpPbx.Configuration.Controller.Model.Membership;
+using SignalRelation = IpPbx.Configuration.Controller.Model.SignalRelation;
 
 namespace RenviLix.WebServices
 {

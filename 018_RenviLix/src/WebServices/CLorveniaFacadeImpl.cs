@@ -792,7 +792,7 @@ namespace RenviLix.WebServices
 			var defaultFeatureProfile = (int)datamanager.ReadGlobalConfigItem("CDS", "GlobalConfig", "DefaultFeatureProfile", 1);
 			userDataAdapter.ApplyFeatureProfile(userId, defaultFeatureProfile,
 				FeatureProfileImport.EmptyPofileId, FeatureProfileImport.DeactivatedPofileId,
-				CloudLicenseBroker.Get().CanAssignUserOnFeatureProfile(userId, defaultFeatureProfile, alertOnTimeFrameViolation: false));
+				CloudLicenseBroker.Get().CanAssignUserOnFeatureProfile(userId, defaultFeatureProfile));
 		}
 
 		/// <summary>
@@ -1090,12 +1090,12 @@ namespace RenviLix.WebServices
 				if (enabled)
 				{
 					vendorPackage.State = VendorPackageState.Active;
-					PackageHandler.Activate("ActivateVendorPackage", vendorPackage.FileID);
+					PackageHandler.Activate("ActivateVendorPackage", vendorPackage.FileID, true);
 				}
 				else
 				{
 					vendorPackage.State = VendorPackageState.Inactive;
-					PackageHandler.Deactivate(vendorPackage.FileID);
+					PackageHandler.Deactivate(vendorPackage.FileID, true);
 				}
 
 				dao.PutVendorPackage(vendorPackage);
@@ -1249,7 +1249,7 @@ namespace RenviLix.WebServices
 						$"Could not delete key module for user with id {userId} and desk phone with hardware address {hardwareId}. There are no configured key modules.");
 				}
 
-				var configuredKeyModules = lorveniaDevice.ConfiguredKeyModules;
+				var configuredKeyModules = lorveniaDevice.ConfiguredKeyModules ?? 0;
 				if (keyModuleToRemove <= 0 || keyModuleToRemove > configuredKeyModules)
 				{
 					throw new SBaseException(
@@ -1266,7 +1266,7 @@ namespace RenviLix.WebServices
 				lorveniaAdapter.PutLorveniaDevicePhoneKeys(lorveniaDevice.UserID, lorveniaDevice.Id, buttonsToUpdate);
 				
 				lorveniaAdapter.UpdateLorveniaDevice(lorveniaDevice.UserID, lorveniaDevice.MacAddress,
-					(lorveniaDevice.ConfiguredKeyModules - 1 == 0) ? LorveniaKeyModule.None : lorveniaDevice.KeyModule.Value, lorveniaDevice.ConfiguredKeyModules - 1);
+					(configuredKeyModules - 1 == 0) ? LorveniaKeyModule.None : lorveniaDevice.KeyModule.Value, configuredKeyModules - 1);
 
 				ChangeManager.NotifyLorveniaDeviceConfigurationChanged(lorveniaDevice.UserID, lorveniaDeviceInfo, DataModification.Modified);
 				Provisioning.NotifyDevice(lorveniaDevice);
@@ -1314,7 +1314,7 @@ namespace RenviLix.WebServices
 						KeyIndex = keyIndex,
 						Label = String.Empty,
 						SpeedDialIndex = null,
-						KeyModule = lorveniaDevice.ConfiguredKeyModules + 1,
+						KeyModule = (lorveniaDevice.ConfiguredKeyModules ?? 0) + 1,
 						DeviceId = lorveniaDevice.Id
 					});
 				}
@@ -1325,7 +1325,7 @@ namespace RenviLix.WebServices
 						$"Could not add key module for user with id {userId} and desk phone with hardwareId address {hardwareId}. PutLorveniaDevicePhoneKeys returned false");
 				}
 
-				lorveniaAdapter.UpdateLorveniaDevice(lorveniaDevice.UserID, lorveniaDevice.MacAddress, module, lorveniaDevice.ConfiguredKeyModules + 1);
+				lorveniaAdapter.UpdateLorveniaDevice(lorveniaDevice.UserID, lorveniaDevice.MacAddress, module, (lorveniaDevice.ConfiguredKeyModules ?? 0) + 1);
 				
 				ChangeManager.NotifyLorveniaDeviceConfigurationChanged(lorveniaDevice.UserID, lorveniaAdapter.GetLorveniaDeviceInfo(lorveniaDevice.UserID, lorveniaDevice.HardwareId), DataModification.Modified);
 				Provisioning.NotifyDevice(lorveniaDevice);

@@ -113,7 +113,7 @@ namespace RenviLix.WebServices
             
             try
             {
-                int Version = SServerContext.Current.ClientVersion;
+                string Version = SServerContext.Current.ClientVersion;
 
                 if (!WSConfig.GetSupportedClientVersions(WSConfig.ClientType.AdminClient).ContainsKey(Version))
                     throw new SConfigDataException(SMessageResources.Data_UnknownSoapClient,

@@ -788,7 +788,7 @@ namespace IpPbx.Configuration.Controller.Adapter
         /// <summary>
         /// Gets all file category data usage
         /// </summary>
-        public List<FileCategoryDataUsage> GetFileUsage(string category)
+        public List<FileCategoryDataUsage> GetFileUsage(string category = null)
         {
             try
             {

@@ -61,7 +61,7 @@ namespace IpPbx.Configuration.Controller.Adapter
             }
         }
 
-        public Dictionary<int, List<UserAppointment>> GetUserAppointments(int? userId)
+        public Dictionary<int, List<UserAppointment>> GetUserAppointments(int? userId = null)
         {
             try
             {
@@ -78,7 +78,7 @@ namespace IpPbx.Configuration.Controller.Adapter
             }
         }
 
-        public Dictionary<int, UserFederatedAppointmentConfig> GetUserFederatedAppointmentConfig(bool calendarSyncEnabled, int? userId)
+        public Dictionary<int, UserFederatedAppointmentConfig> GetUserFederatedAppointmentConfig(bool calendarSyncEnabled, int? userId = null)
         {
             try
             {

@@ -49,6 +49,9 @@ namespace IpPbx.Configuration.Controller.Model
 		/** device issuer information file (e.g. *.p12) */
 		LorveniaDeviceIssuerFile = 30,
 
+		/** user's own ringing sounds */
+		Music = 31,
+
 		// do not add at end because improper Enum.ToString() used!
 		MaxValue			// !!!insert new Value at this position!!!
 	};
@@ -85,6 +88,10 @@ namespace IpPbx.Configuration.Controller.Model
 	{
 		CloudConnectorBox_Firmware,
 		Lorvenia_Firmware,
-		Lorvenia_Logo
+		Lorvenia_Logo,
+		/** no vendor plug-in knows the device type */
+		Unknown,
+		/** a firmware image flashed onto the device */
+		Flash
 	}
 }

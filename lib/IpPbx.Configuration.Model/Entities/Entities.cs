@@ -98,7 +98,7 @@ namespace IpPbx.Configuration.Model.Entities
 
     public class VendorPackage
     {
-        public int FileID { get; set; }
+        public Guid FileID { get; set; }
         public string PackageId { get; set; }
         public VendorPackageState State { get; set; }
         public string VendorName { get; set; }

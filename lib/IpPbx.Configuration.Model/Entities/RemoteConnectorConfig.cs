@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization;
 
 namespace IpPbx.Configuration.Model.Entities
@@ -63,6 +66,11 @@ namespace IpPbx.Configuration.Model.Entities
         public byte[] SystemManagedCertificateSecurityKey { get; set; }
 
         public string EncThumbprint { get; set; }
+
+        /// <summary>The host names of the configured endpoints: the names the server certificate must carry.</summary>
+        public List<string> GetFqdnList() =>
+            new[] { AuthenticationEndpoint, AuthenticationFallbackEndpoint, ConnectorEndpoint, ConnectorFallbackEndpoint }
+                .Where(e => !string.IsNullOrEmpty(e?.Host)).Select(e => e.Host).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     /// <summary>Host and port of a remote connector endpoint.</summary>

@@ -7,9 +7,16 @@ namespace IpPbx.Configuration.Model.Info
     // Results that service contracts return and that no code of the parts fills or reads yet:
     // they carry only what their producers will set.
 
+    /// <summary>A dial plan entry that an internal number collides with.</summary>
     [DataContract]
     public class InternalCollisionInfo
     {
+        [DataMember] public string Number { get; set; }
+        /// <summary>Kind of entry: Internals, PAP, PortBundleAccessPrefix, EmergencyNumber or EmergencyNumberRangeMatch.</summary>
+        [DataMember] public string SourceTable { get; set; }
+        /// <summary>Id of the entry in its table.</summary>
+        [DataMember] public int SourceId { get; set; }
+        [DataMember] public string CountryCode { get; set; }
     }
 
     [DataContract]
@@ -128,9 +135,12 @@ namespace IpPbx.Configuration.Model.Info
         [DataMember] public bool IdeasAllowed { get; set; }
     }
 
+    /// <summary>A codec recordings can be stored in: its value in the configuration and its name.</summary>
     [DataContract]
     public class RecordingCodecType
     {
+        [DataMember] public byte Id { get; set; }
+        [DataMember] public string Name { get; set; }
     }
 
     /// <summary>The source of the adapters that read and write the data of stored files at their location.</summary>

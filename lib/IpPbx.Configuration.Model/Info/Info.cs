@@ -388,7 +388,7 @@ namespace IpPbx.Configuration.Model.Info
 
     public class NameKeyListEntryInfo
     {
-        public int Command { get; set; }
+        public int? Command { get; set; }
         public bool DeleteForDial { get; set; }
         public bool DialImmediately { get; set; }
         public string DialNumber { get; set; }

@@ -46,7 +46,7 @@ namespace IpPbx.Configuration.Model.Info
         [DataMember] public string Username { get; set; }
         [DataMember] public string AccessToken { get; set; }
         [DataMember] public string RefreshToken { get; set; }
-        [DataMember] public List<string> PossibleIpPbxUsernames { get; set; }
+        [DataMember] public string[] PossibleIpPbxUsernames { get; set; }
     }
 
     [DataContract]

@@ -70,15 +70,19 @@ namespace SWConfigDataLib.Datamanager
         /// <summary>The database table of a typed table: its "DbTable" property, else its own name.</summary>
         protected static string DbTable(DataTable table) => table.ExtendedProperties["DbTable"] as string ?? table.TableName;
 
+        /// <summary>The database column of a typed column: its "DbColumn" property, else its own name.</summary>
+        protected static string DbColumn(DataColumn column) => column.ExtendedProperties["DbColumn"] as string ?? column.ColumnName;
+
         /// <summary>SELECT of the table's columns from its database table (or the given FROM clause).</summary>
         protected static string Select(DataTable table, string from = null) =>
-            "SELECT " + string.Join(", ", table.Columns.Cast<DataColumn>().Select(c => "[" + c.ColumnName + "]")) + " FROM " + (from ?? "[" + DbTable(table) + "]");
+            "SELECT " + string.Join(", ", table.Columns.Cast<DataColumn>().Select(c => DbColumn(c) == c.ColumnName ? Quote.Name(c.ColumnName) : Quote.Name(DbColumn(c)) + " AS " + Quote.Name(c.ColumnName)))
+            + " FROM " + (from ?? Quote.Name(DbTable(table)));
 
         /// <summary>ORDER BY of the sort keys that name columns of the table (others are left out).</summary>
         protected static string OrderClause(DataTable table, OrderBy[] orderBy)
         {
             string[] keys = (orderBy ?? new OrderBy[0]).Where(o => o.ColumnName != null && table.Columns.Contains(o.ColumnName))
-                .Select(o => "[" + table.Columns[o.ColumnName].ColumnName + "]" + (o.Descending ? " DESC" : "")).ToArray();
+                .Select(o => Quote.Name(DbColumn(table.Columns[o.ColumnName])) + (o.Descending ? " DESC" : "")).ToArray();
             return keys.Length == 0 ? string.Empty : " ORDER BY " + string.Join(", ", keys);
         }
 
@@ -115,7 +119,7 @@ namespace SWConfigDataLib.Datamanager
             for (int i = 0; i < all.Length; i += 500)
             {
                 object[] part = all.Skip(i).Take(500).ToArray();
-                FillWhere(child, "[" + foreignKey + "] IN (" + string.Join(", ", part.Select((k, j) => "@p" + j)) + ")", part);
+                FillWhere(child, Quote.Name(foreignKey) + " IN (" + string.Join(", ", part.Select((k, j) => "@p" + j)) + ")", part);
             }
         }
 
@@ -215,11 +219,11 @@ namespace SWConfigDataLib.Datamanager
 
         private int Write(DbConnection connection, DbTransaction transaction, DataTable table, bool deletions, List<DataRow> written)
         {
-            string name = "[" + DbTable(table) + "]";
+            string name = Quote.Name(DbTable(table));
             DataColumn[] key = table.PrimaryKey.Length > 0 ? table.PrimaryKey : table.Columns.Cast<DataColumn>().ToArray();
             DataColumn identity = table.Columns.Cast<DataColumn>().FirstOrDefault(c => c.AutoIncrement);
             DataColumn[] values = table.Columns.Cast<DataColumn>().Where(c => !c.AutoIncrement).ToArray();
-            string where = string.Join(" AND ", key.Select((c, i) => "[" + c.ColumnName + "] = @p" + i));
+            string where = string.Join(" AND ", key.Select((c, i) => Quote.Name(DbColumn(c)) + " = @p" + i));
             int count = 0;
             foreach (DataRow row in table.Rows.Cast<DataRow>().ToArray())
             {
@@ -230,7 +234,7 @@ namespace SWConfigDataLib.Datamanager
                 }
                 else if (!deletions && row.RowState == DataRowState.Added)
                 {
-                    string sql = "INSERT INTO " + name + " (" + string.Join(", ", values.Select(c => "[" + c.ColumnName + "]")) + ") VALUES ("
+                    string sql = "INSERT INTO " + name + " (" + string.Join(", ", values.Select(c => Quote.Name(DbColumn(c)))) + ") VALUES ("
                         + string.Join(", ", values.Select((c, i) => "@p" + i)) + ")";
                     DbCommand insert = Command(connection, sql, values.Select(c => row[c]).ToArray(), transaction);
                     if (identity == null)
@@ -247,7 +251,7 @@ namespace SWConfigDataLib.Datamanager
                     DataColumn[] set = values.Where(c => !key.Contains(c)).ToArray();
                     if (set.Length == 0)
                         continue;
-                    string sql = "UPDATE " + name + " SET " + string.Join(", ", set.Select((c, i) => "[" + c.ColumnName + "] = @p" + (key.Length + i)))
+                    string sql = "UPDATE " + name + " SET " + string.Join(", ", set.Select((c, i) => Quote.Name(DbColumn(c)) + " = @p" + (key.Length + i)))
                         + " WHERE " + where;
                     count += Command(connection, sql, key.Select(c => row[c, DataRowVersion.Original]).Concat(set.Select(c => row[c])).ToArray(), transaction).ExecuteNonQuery();
                 }
@@ -269,5 +273,12 @@ namespace SWConfigDataLib.Datamanager
                 foreach (DataRow childRow in child.Rows)
                     childRow[child.Column] = row[identity];
         }
+    }
+
+    /// <summary>Quoting of the names the data managers put into their SQL statements.</summary>
+    public static class Quote
+    {
+        /// <summary>A table or column name as a bracketed identifier (a ']' in it doubled).</summary>
+        public static string Name(string identifier) => "[" + identifier.Replace("]", "]]") + "]";
     }
 }

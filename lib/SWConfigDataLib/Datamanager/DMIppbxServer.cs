@@ -238,25 +238,32 @@ namespace SWConfigDataLib.Datamanager
         public void fillDataSetWithAlluserNTAccounts(ref DataSetIppbxServer ds) =>
             Fill(ds.UserNTAccounts, "SELECT a.[EntryID], a.[UserID], a.[NTAccount], u.[Name] AS [UserName] FROM [UserNTAccounts] a JOIN [Users] u ON u.[UserID] = a.[UserID]");
 
-        public void fillDataSetWithPorts(ref DataSetIppbxServer ds) => Fill(ds.Ports, Ports);
+        public void fillDataSetWithPorts(ref DataSetIppbxServer ds) => FillPorts(ds, Ports);
 
-        public void fillDataSetWithPortsByPortID(ref DataSetIppbxServer ds, int PortID) => Fill(ds.Ports, Ports + " WHERE p.[PortID] = @p0", PortID);
+        public void fillDataSetWithPortsByPortID(ref DataSetIppbxServer ds, int PortID) => FillPorts(ds, Ports + " WHERE p.[PortID] = @p0", PortID);
 
-        public void fillDataSetWithPortsByName(ref DataSetIppbxServer ds, string Name) => Fill(ds.Ports, Ports + " WHERE p.[Name] = @p0", Name);
+        public void fillDataSetWithPortsByName(ref DataSetIppbxServer ds, string Name) => FillPorts(ds, Ports + " WHERE p.[Name] = @p0", Name);
 
         public void fillDataSetWithPortsBySIPUserID(ref DataSetIppbxServer ds, string SIPUserID) => FillPortsByParameter(ds, "SIPUserID", SIPUserID);
 
         public void fillDataSetWithPortsBySIPUserName(ref DataSetIppbxServer ds, string SIPUserName) => FillPortsByParameter(ds, "SIPUserName", SIPUserName);
 
         private void FillPortsByParameter(DataSetIppbxServer ds, string parameter, string value) =>
-            Fill(ds.Ports, Ports + " WHERE p.[PortID] IN (SELECT [PortID] FROM [PortParameters] WHERE [Name] = @p0 AND [ValueString] = @p1)", parameter, value);
+            FillPorts(ds, Ports + " WHERE p.[PortID] IN (SELECT [PortID] FROM [PortParameters] WHERE [Name] = @p0 AND [ValueString] = @p1)", parameter, value);
+
+        /// <summary>Fills the ports a query selects, with their parameters.</summary>
+        private void FillPorts(DataSetIppbxServer ds, string sql, params object[] args)
+        {
+            Fill(ds.Ports, sql, args);
+            FillChildren(ds.PortParameters, "PortID", Keys(ds.Ports, "PortID"));
+        }
 
         /// <summary>The ports whose number ranges cover the public number.</summary>
         public void fillDataSetWithPortsByMatchingPublicNumber(ref DataSetIppbxServer ds, string PublicNumber)
         {
             foreach (DataRow r in Query("SELECT [PortID], [CountryCode], [AreaCode], [HeadNumber], [TailNumberStart], [TailNumberEnd] FROM [PortNumberRanges]").Rows)
                 if (NumberRange.Covers(PublicNumber, r[1] as string, r[2] as string, r[3] as string, r[4] as string, r[5] as string) && ds.Ports.FindByPortID((int)r[0]) == null)
-                    Fill(ds.Ports, Ports + " WHERE p.[PortID] = @p0", r[0]);
+                    FillPorts(ds, Ports + " WHERE p.[PortID] = @p0", r[0]);
         }
 
         public void fillDataSetWithPortSelection(ref DataSetIppbxServer ds, int PortBundleID, int CallingPartyID, CallingPartyType callingPartyType, string CallingNumber, string CalledParty) =>

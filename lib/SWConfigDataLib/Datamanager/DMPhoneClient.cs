@@ -11,6 +11,15 @@ namespace SWConfigDataLib.Datamanager
 
         public DMPhoneClient(SDBConnection connection, bool unused = false) : base(connection) { }
 
+        /// <summary>The phone client settings of the user (one row of Users).</summary>
+        public void fillDataSet(DataSetPhoneClient ds, int UserID) => FillWhere(ds.Users, "[UserID] = @p0", UserID);
+
+        /// <summary>Writes the changed phone client settings of the users back to Users.</summary>
+        public int updateDataSet(DataSetPhoneClient ds) => Update(ds.Users);
+
+        /// <summary>What the phone client shows of the user.</summary>
+        public void fillDataSetWithPhoneClientView(DataSetPhoneClient ds, int UserID) => FillWhere(ds.PhoneClientView, "[UserID] = @p0", UserID);
+
         /// <summary>The mobile identification numbers of the user, or of all users for UserID 0.</summary>
         public void fillDataSetWithMINs(DataSetPhoneClient ds, int UserID) => FillWhere(ds.MobileIdentificationNumbers, "@p0 = 0 OR [UserID] = @p0", UserID);
 

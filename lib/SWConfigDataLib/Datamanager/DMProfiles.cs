@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using SWConfigDataLib.Config;
 using SWConfigDataLib.Factories;
 using SWConfigDataSharedLib.Config;
 
@@ -100,7 +101,13 @@ namespace SWConfigDataLib.Datamanager
         public DataSetEditablePhoneBook.EditablePhonebookRow selectSingleEntry(int EntryID)
         {
             var ds = new DataSetEditablePhoneBook();
-            fillDataSet(ref ds, EntryID, false);
+            return selectSingleEntry(ref ds, EntryID, false);
+        }
+
+        /// <summary>Fills the entry into the data set and returns its row, or null (the entry has no sub tables).</summary>
+        public DataSetEditablePhoneBook.EditablePhonebookRow selectSingleEntry(ref DataSetEditablePhoneBook ds, int EntryID, bool withSubtables)
+        {
+            fillDataSet(ref ds, EntryID, withSubtables);
             return ds.EditablePhonebook.FindByEntryID(EntryID);
         }
 
@@ -135,11 +142,40 @@ namespace SWConfigDataLib.Datamanager
         /// All users with their crypted PBX password (UserLegacyView) and mobile identification numbers;
         /// no system phone flag is stored, so UseAsSystemPhone stays NULL.
         /// </summary>
-        public void fillDataSet(DataSetUserView ds)
+        public void fillDataSet(DataSetUserView ds) => FillUsers(ds, null);
+
+        /// <summary>
+        /// The users a query selects (see <see cref="UserViewQuery"/>); with checkPermission only users whose
+        /// login is permitted, that is who are not locked. A forced logout is resolved by the caller.
+        /// </summary>
+        public void fillDataSet(DataSetUserView ds, UserViewQuery query, object value, bool checkPermission)
+        {
+            string where;
+            switch (query)
+            {
+                case UserViewQuery.GetAllUsers:
+                case UserViewQuery.GetAllUsersCached:
+                    where = null;
+                    break;
+                case UserViewQuery.GroupByUser:
+                    where = "u.[UserID] = @p0";
+                    break;
+                case UserViewQuery.QueryByUserName:
+                    where = "u.[Name] = @p0";
+                    break;
+                default:
+                    throw new ArgumentException("Query " + query + " selects no users", nameof(query));
+            }
+            if (checkPermission)
+                where = (where == null ? "" : where + " AND ") + "u.[Locked] = 0";
+            FillUsers(ds, where, value);
+        }
+
+        private void FillUsers(DataSetUserView ds, string where, params object[] args)
         {
             Fill(ds.Users, "SELECT u.[UserID], u.[Name], u.[ShortName], u.[LocationID], u.[Locked], u.[IpPbxLoginAllowed], u.[WindowsLoginAllowed], u.[SIPLoginAllowed], "
-                + "u.[MobileExtensionEnabled], u.[NumberMobilePhone], u.[LanPhonePin], u.[AutoLogin], l.[IpPbxPassword], u.[EMailAddr] "
-                + "FROM [Users] u LEFT JOIN [UserLegacyView] l ON l.[UserID] = u.[UserID]");
+                + "u.[MobileExtensionEnabled], u.[NumberMobilePhone], u.[LanPhonePin], u.[AutoLogin], u.[AutoLoginPhone], l.[IpPbxPassword], u.[EMailAddr], u.[RIPIN] "
+                + "FROM [Users] u LEFT JOIN [UserLegacyView] l ON l.[UserID] = u.[UserID]" + (where == null ? "" : " WHERE " + where), where == null ? new object[0] : args);
             FillChildren(ds.MobileIdentificationNumbers, "UserID", Keys(ds.Users, "UserID"));
         }
 
@@ -197,6 +233,50 @@ namespace SWConfigDataLib.Datamanager
         public DMClientUserData(SDBConnection connection, bool unused = false) : base(connection) { }
 
         public System.Collections.Generic.List<int> GetAllUserIDs() => Column<int>("SELECT [UserID] FROM [Users] ORDER BY [UserID]");
+
+        /// <summary>The client data keys (ClientUserDataKey) by id.</summary>
+        public System.Collections.Generic.Dictionary<int, string> GetKeys() =>
+            Query("SELECT [ClientUserDataKeyID], [Name] FROM [ClientUserDataKey] WHERE [Name] IS NOT NULL").Rows.Cast<DataRow>().ToDictionary(r => To<int>(r[0]), r => (string)r[1]);
+
+        /// <summary>Adds a client data key and returns its id.</summary>
+        public int AddKey(string name) => Scalar<int>("INSERT INTO [ClientUserDataKey] ([Name]) VALUES (@p0); " + DBConfig.IdentitySql, name);
+
+        /// <summary>The values of a user's client data list (none when the user has no list of that name).</summary>
+        public System.Collections.Generic.List<ClientUserData.ClientUserDataListEntry> GetListEntries(int UserID, string listName) =>
+            Query("SELECT e.[ClientUserDataListEntryID], e.[ClientUserDataListID], e.[UserDataKey], e.[ValueInt], e.[ValueString] FROM [ClientUserDataListEntry] e "
+                + "JOIN [ClientUserDataList] l ON l.[ClientUserDataListID] = e.[ClientUserDataListID] WHERE l.[UserID] = @p0 AND l.[Name] = @p1", UserID, listName)
+            .Rows.Cast<DataRow>().Select(r => new ClientUserData.ClientUserDataListEntry
+            {
+                ClientUserDataListEntryID = To<int>(r[0]), ClientUserDataListID = To<int>(r[1]), UserDataKey = To<int>(r[2]), ValueInt = To<int>(r[3]), ValueString = To<string>(r[4]),
+            }).ToList();
+
+        /// <summary>
+        /// Writes values of a user's client data list, which is created when missing: an entry without id takes
+        /// the id of the list's entry of its key, or is added; the list's Updated time is set.
+        /// </summary>
+        public void SaveListEntries(int UserID, string listName, System.Collections.Generic.IEnumerable<ClientUserData.ClientUserDataListEntry> entries)
+        {
+            DateTime now = DateTime.UtcNow;
+            int listID = Scalar<int>("SELECT [ClientUserDataListID] FROM [ClientUserDataList] WHERE [UserID] = @p0 AND [Name] = @p1", UserID, listName);
+            if (listID == 0)
+                listID = Scalar<int>("INSERT INTO [ClientUserDataList] ([UserID], [Name], [Created], [Updated], [MaxCount], [Filter]) VALUES (@p0, @p1, @p2, @p2, 0, 0); "
+                    + DBConfig.IdentitySql, UserID, listName, now);
+            else
+                Exec("UPDATE [ClientUserDataList] SET [Updated] = @p1 WHERE [ClientUserDataListID] = @p0", listID, now);
+            foreach (ClientUserData.ClientUserDataListEntry entry in entries)
+            {
+                entry.ClientUserDataListID = listID;
+                if (entry.ClientUserDataListEntryID == 0)
+                    entry.ClientUserDataListEntryID = Scalar<int>("SELECT [ClientUserDataListEntryID] FROM [ClientUserDataListEntry] WHERE [ClientUserDataListID] = @p0 AND [UserDataKey] = @p1",
+                        listID, entry.UserDataKey);
+                if (entry.ClientUserDataListEntryID == 0)
+                    entry.ClientUserDataListEntryID = Scalar<int>("INSERT INTO [ClientUserDataListEntry] ([ClientUserDataListID], [UserDataKey], [ValueInt], [ValueString]) "
+                        + "VALUES (@p0, @p1, @p2, @p3); " + DBConfig.IdentitySql, listID, entry.UserDataKey, entry.ValueInt, entry.ValueString);
+                else
+                    Exec("UPDATE [ClientUserDataListEntry] SET [ValueInt] = @p1, [ValueString] = @p2 WHERE [ClientUserDataListEntryID] = @p0",
+                        entry.ClientUserDataListEntryID, entry.ValueInt, entry.ValueString);
+            }
+        }
     }
 
     /// <summary>Maintenance of the configuration database.</summary>

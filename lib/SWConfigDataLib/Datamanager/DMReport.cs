@@ -234,6 +234,8 @@ namespace SWConfigDataLib.Datamanager
 
         public void fillDataSetWithReseller(DataSetReportLicensing ds, Guid resellerID) => FillWhere(ds.Reseller, "[ResellerID] = @p0", resellerID);
 
+        public void fillDataSetWithAllClients(DataSetReportLicensing ds) => FillWhere(ds.Client, null);
+
         public void fillDataSetWithClientsByClientID(DataSetReportLicensing ds, Guid clientID) => FillWhere(ds.Client, "[ClientID] = @p0", clientID);
 
         public void fillDataSetWithReportList(DataSetReportLicensing ds) => Fill(ds.ReportList, Select(ds.ReportList) + " ORDER BY [GenerationDate]");

@@ -23,7 +23,8 @@ namespace SWConfigDataLib.Datamanager
             UserIntrusionNumbers = 64,
             FaxForwarding = 128,
             sntUserFileNames = 256,
-            ALL = 511, All = ALL,
+            InternalNumbers = 512,
+            ALL = 1023, All = ALL,
         }
 
         [Flags]
@@ -39,16 +40,17 @@ namespace SWConfigDataLib.Datamanager
         }
 
         /// <summary>The sub tables a user transport carries.</summary>
-        public static SubtableNames embeddedSubTables = SubtableNames.Membership | SubtableNames.UserEmailAddresses | SubtableNames.UserNTAccounts | SubtableNames.UserIntrusionNumbers;
+        public static SubtableNames embeddedSubTables = SubtableNames.Membership | SubtableNames.UserEmailAddresses | SubtableNames.UserNTAccounts | SubtableNames.UserIntrusionNumbers | SubtableNames.InternalNumbers;
 
         private static readonly (SubtableNames flag, string table)[] subtables =
         {
             (SubtableNames.Membership, "Membership"), (SubtableNames.sntPhoneBook, "PhoneBook"), (SubtableNames.sntSignalRelations, "SignalRelations"),
             (SubtableNames.UserEmailAddresses, "UserEmailAddresses"), (SubtableNames.UserNTAccounts, "UserNTAccounts"), (SubtableNames.UserSituations, "UserSituations"),
             (SubtableNames.UserIntrusionNumbers, "UserIntrusionNumbers"), (SubtableNames.FaxForwarding, "FaxForwarding"), (SubtableNames.sntUserFileNames, "UserFileNames"),
+            (SubtableNames.InternalNumbers, "InternalNumbers"),
         };
 
-        private static readonly string[] writeOrder = { "Users", "Membership", "PhoneBook", "SignalRelations", "UserEmailAddresses", "UserNTAccounts", "UserSituations", "UserIntrusionNumbers", "FaxForwarding" };
+        private static readonly string[] writeOrder = { "Users", "Membership", "PhoneBook", "SignalRelations", "UserEmailAddresses", "UserNTAccounts", "UserSituations", "UserIntrusionNumbers", "FaxForwarding", "InternalNumbers" };
 
         public DMUser() { }
 

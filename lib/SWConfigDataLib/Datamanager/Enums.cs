@@ -142,4 +142,36 @@ namespace SWConfigDataLib.Datamanager
     /// <summary>Which call directions are recorded (RecDirections, flags).</summary>
     [Flags]
     public enum SRecDirection : byte { None = 0, Incoming = 1, Outgoing = 2, Both = 3 }
+
+    /// <summary>
+    /// Kind of installation and licensing this server runs as (global config Server/Licensing/ServerType,
+    /// stored as its number). An unset value is AllInOne: a stand-alone server with a licence file.
+    /// </summary>
+    public enum ServerType
+    {
+        AllInOne = 0, Client = 1, IpPbx = 2, Cloud = 3,
+        Pbx = 4, Cds = 5, Provisioning = 6, PowerCloud = 7, Standard = 8, Community = 9,
+        InterCluster = 10, IntraCluster = 11, SBC = 12, Active = 13, Ucc = 14, Cc = 15, CTS = 16, FenveDor = 17, VelvodexCD = 18,
+    }
+
+    /// <summary>
+    /// What a client asks the fax service to do with a fax job: the fax service's action code, which the
+    /// server hands on unchanged.
+    /// </summary>
+    public enum EFaxJobControlAction : uint { }
+
+    /// <summary>Which users DMUserView.fillDataSet selects (the PBX server's user queries).</summary>
+    public enum UserViewQuery
+    {
+        /// <summary>All users.</summary>
+        GetAllUsers = 0,
+        /// <summary>The user whose UserID is the value.</summary>
+        GroupByUser = 1,
+        /// <summary>The user whose name is the value.</summary>
+        QueryByUserName = 2,
+        /// <summary>A forced logout: the caller resolves the login ID (the value) and asks for its user by GroupByUser.</summary>
+        ForceUserLogout = 3,
+        /// <summary>All users, as the preloaded user list holds them.</summary>
+        GetAllUsersCached = 4,
+    }
 }

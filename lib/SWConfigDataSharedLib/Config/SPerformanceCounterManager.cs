@@ -52,6 +52,7 @@ namespace SWConfigDataSharedLib.Config
             IncomingRequestsTotal,
             IpPbxCDSWebService,
             IpPbxDirectoryServVersionCall,
+            IpDialPlanElnedexConnectLicenseConsumption,
             LoginWindowsHit,
             MsTeamsUsersLicensed,
             NET_WS_CALL_COUNT,

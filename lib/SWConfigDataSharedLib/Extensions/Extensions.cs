@@ -16,6 +16,14 @@ namespace SWConfigDataSharedLib.Extensions
         /// <summary>The time without its fraction of a second.</summary>
         public static DateTime TrimMilliseconds(this DateTime time)
             => new DateTime(time.Ticks - time.Ticks % TimeSpan.TicksPerSecond, time.Kind);
+
+        /// <summary>The last day of the date's month (the day monthly reports are made).</summary>
+        public static DateTime Last(this DateTime date)
+            => new DateTime(date.Year, date.Month, DateTime.DaysInMonth(date.Year, date.Month), 0, 0, 0, date.Kind);
+
+        /// <summary>The time as an offset time; a time of unspecified kind (as stored) is taken as UTC.</summary>
+        public static DateTimeOffset ToDateTimeOffset(this DateTime time)
+            => new DateTimeOffset(time.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(time, DateTimeKind.Utc) : time);
     }
 
     public static class X509Certificate2Extensions

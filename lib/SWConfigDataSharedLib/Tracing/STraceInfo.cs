@@ -60,6 +60,7 @@ namespace SWConfigDataSharedLib.Tracing
         public void TraceWarning(string function, string format, params object[] args) => Write(TraceLevel.Warning, function, format, args);
 
         public void TraceInfo(string message) => Write(TraceLevel.Info, Function, message, null);
+        public void TraceInfo(object message) => Write(TraceLevel.Info, Function, message?.ToString(), null);
         public void TraceInfo(string function, string format, params object[] args) => Write(TraceLevel.Info, function, format, args);
 
         public void TraceVerbose(string message) => Write(TraceLevel.Verbose, Function, message, null);

@@ -249,7 +249,7 @@ namespace RenviLix.ChangeManagement.Detection
         public static void OnChangeVoicemailCounter(int userId, int newCount)
         {
             var counter = new TVoicemailCounter();
-            Helper.ApplyPropertyValues(counter, new { UserID = userId, Count = newCount, VoiceMailCount = newCount, NewVMCount = newCount });
+            Helper.ApplyPropertyValues(counter, new { UserID = userId, NewVoicemail = newCount, Count = newCount, VoiceMailCount = newCount, NewVMCount = newCount });
             ChangeManager.NotifyVoiceMailCounterChanged(userId, counter, false, false);
         }
     }

@@ -187,9 +187,9 @@ namespace RenviLix.ChangeManagement.Logging
             internals[internalNumberID] = number;
         }
 
-        public bool Add(IpPbx.Configuration.Model.Info.ChangeInfo change)
+        public void Add(IpPbx.Configuration.Model.Info.ChangeInfo change)
         {
-            return Add(new Change(change.ItemId, change.ItemName, change.Type, change.NewValue, change.ItemAttributeName, change.OldValue));
+            Add(new Change(change.ItemId, change.ItemName, change.Type, change.NewValue, change.ItemAttributeName, change.OldValue));
         }
 
         public void AddFeatureProfile(int featureProfileID, string name)

@@ -104,7 +104,7 @@ namespace RenviLix.Server.Config
 
     private (string, string) GetLicenseServerCredentials(DMGlobalConfig config)
     {
-      string activationPassword = RemoteStatus.GetActivationPassword(ClassTrace, loadCredentialsFromStore: false);
+      string activationPassword = RemoteStatus.GetActivationPassword(ClassTrace, createIfNotExistsOrNoDecryptable: false);
 
       if (string.IsNullOrWhiteSpace(activationPassword))
       {

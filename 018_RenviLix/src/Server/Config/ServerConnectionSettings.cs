@@ -54,7 +54,7 @@ namespace RenviLix.Server.Config
       if (activationDocument != null)
       {
         DMGlobalConfig config = new DMGlobalConfig();
-        string activationPassword = RemoteStatus.GetActivationPassword(classTrace, config, loadCredentialsFromStore: false);
+        string activationPassword = RemoteStatus.GetActivationPassword(classTrace, config, createIfNotExistsOrNoDecryptable: false);
         if (!string.IsNullOrEmpty(activationPassword))
         {
           clientCert = activationDocument.GetCertificate(activationPassword);
@@ -109,7 +109,7 @@ namespace RenviLix.Server.Config
       }
 
       var configObj = new DMGlobalConfig();
-      string activationPassword = RemoteStatus.GetActivationPassword(classTrace, configObj, loadCredentialsFromStore: false);
+      string activationPassword = RemoteStatus.GetActivationPassword(classTrace, configObj, createIfNotExistsOrNoDecryptable: false);
 
       X509Certificate2 clientCert = null;
       if (!string.IsNullOrEmpty(activationPassword))
@@ -149,7 +149,7 @@ namespace RenviLix.Server.Config
       }
 
       var configObj = new DMGlobalConfig();
-      string activationPassword = RemoteStatus.GetActivationPassword(classTrace, configObj, loadCredentialsFromStore: false);
+      string activationPassword = RemoteStatus.GetActivationPassword(classTrace, configObj, createIfNotExistsOrNoDecryptable: false);
       if (string.IsNullOrEmpty(activationPassword))
       {
         return null;

@@ -75,7 +75,7 @@ namespace RenviLix.Server.Devices
         {
             _singleton._DeviceList.SendNotifyMeOnNextNewUserDevice(userId);
         }
-        internal static ICollection<UserDeviceInfo> GetUserDeviceInfoList(int? userId)
+        internal static ICollection<UserDeviceInfo> GetUserDeviceInfoList(int? userId = null)
         {
             return _singleton._DeviceList.GetUserDeviceInfoList(userId);
         }

@@ -626,7 +626,7 @@ namespace RenviLix.Server.Licensing
                 {
                     ClassTrace.TraceWarning("LimitConfiguration",
                         $"No SClVelvodexDirect4MSTeams licenses found but Audio Codes Live Platform is configured. Audio codes platform will be removed");
-                    SWConfigDataWSCPortBundleExternal.RemoveAudioCodesLivePlatform(new ChangeLog("LicenseBroker"));
+                    WebServices.CPortBundleEnumImpl.RemoveAudioCodesLivePlatform(new ChangeLog("LicenseBroker"));
                 }
             }
         }

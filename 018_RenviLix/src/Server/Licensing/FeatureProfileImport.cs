@@ -16,12 +16,20 @@ namespace RenviLix.Server.Licensing
     public static class FeatureProfileImport
     {
         private static readonly STraceInfo ClassTrace = new STraceInfo(TraceModules.ConfigService, typeof(FeatureProfileImport));
-        private static int? _deactivatedProfileId;
-        private static int? _emptyProfileId;
+        private static Guid? _deactivatedProfileId;
+        private static Guid? _emptyProfileId;
 
-        public static int DeactivatedPofileId => _deactivatedProfileId ?? (_deactivatedProfileId = new FeatureProfileDataAdapter().GetFeatureProfileId("Deactivated")).Value;
+        /// <summary>Global id of the built-in profile "Deactivated".</summary>
+        public static Guid DeactivatedPofileId => _deactivatedProfileId ?? (_deactivatedProfileId = GlobalIdOf("Deactivated")).Value;
 
-        public static int EmptyPofileId => _emptyProfileId ?? (_emptyProfileId = new FeatureProfileDataAdapter().GetFeatureProfileId("Empty")).Value;
+        /// <summary>Global id of the built-in profile "Empty".</summary>
+        public static Guid EmptyPofileId => _emptyProfileId ?? (_emptyProfileId = GlobalIdOf("Empty")).Value;
+
+        private static Guid GlobalIdOf(string profileName)
+        {
+            var adapter = new FeatureProfileDataAdapter();
+            return adapter.GetGlobalId(adapter.GetFeatureProfileId(profileName)) ?? Guid.Empty;
+        }
 
         public static bool ImportProfiles(LicenseDocument licenseDocument)
         {

@@ -245,8 +245,8 @@ namespace RenviLix.Server.PresMgrManager
                     EndTime = x.EndTime,
                     StartTime = x.StartTime,
                     Header = x.Header,
-                    ShowAs = x.ShowAs,
-                    Sensitivity = x.Sensitivity
+                    ShowAs = (IpPbxCDSSharedServiceLib.Interfaces.CDS.DataContracts.ShowAs)x.ShowAs,
+                    Sensitivity = (IpPbxCDSSharedServiceLib.Interfaces.CDS.DataContracts.Sensitivity)x.Sensitivity
                 }).ToArray();
                 _removedAppointments = removedAppointments.ToArray();
             }

@@ -159,16 +159,16 @@ namespace RenviLix.Server.SyncManager
                                 0,
                                 false,
                                 false,
-                                "", audit: true,
-                                isUniqueFilename: false,
-                                enableAutomaticCompression: true,
-                                virtualFileName: "",
+                                "", true,
+                                false,
+                                true,
+                                "",
                                 bitmap.m_aBitmap,
-                                webPartnerAccessInternal: true,
-                                retentionUntilNextRetrieval: 60,
-                                updateExisting: true,
-                                originalFileSize: bitmap.m_iOrigSize,
-                                lastModification: bitmap.m_dLastModification);
+                                true,
+                                60,
+                                true,
+                                bitmap.m_iOrigSize,
+                                bitmap.m_dLastModification);
                             // This counter is incremented but only used locally.
                             iTmpCount++;
                         }
@@ -188,16 +188,16 @@ namespace RenviLix.Server.SyncManager
                                 0,
                                 false,
                                 false,
-                                "", audit: true,
-                                isUniqueFilename: false,
-                                enableAutomaticCompression: true,
-                                virtualFileName: "",
+                                "", true,
+                                false,
+                                true,
+                                "",
                                 bitmap.m_aBitmap,
-                                webPartnerAccessInternal: true,
-                                retentionUntilNextRetrieval: 60,
-                                updateExisting: true,
-                                originalFileSize: bitmap.m_iOrigSize,
-                                lastModification: bitmap.m_dLastModification);
+                                true,
+                                60,
+                                true,
+                                bitmap.m_iOrigSize,
+                                bitmap.m_dLastModification);
                         ClassTrace.TraceVerbose("UpdateAvatarBitmaps", "New Bitmap of user {0}", bitmap.m_iUserID);
                         iTmpCount++;
                     }
@@ -252,15 +252,15 @@ namespace RenviLix.Server.SyncManager
                                 0,
                                 true,
                                 false,
-                                "Updated by BitmapMessage", audit: false,
-                                isUniqueFilename: false,
-                                enableAutomaticCompression: true,
-                                virtualFileName: "",
+                                "Updated by BitmapMessage", false,
+                                false,
+                                true,
+                                "",
                                 bitmap.m_aBitmap,
-                                webPartnerAccessInternal: true,
-                                retentionUntilNextRetrieval: 60,
-                                updateExisting: true,
-                                originalFileSize: bitmap.m_iOrigSize);
+                                true,
+                                60,
+                                true,
+                                bitmap.m_iOrigSize);
                             ClassTrace.Trace("UpdateAvatarBitmaps", "Avatar replaced for user {0}/{1}", iLocalSiteID, bitmap.m_iUserID);
                             // The name comparison ignores case, so "AS1E5.PNG" and "AS1E5.png" are
                             // not renamed.
@@ -281,15 +281,15 @@ namespace RenviLix.Server.SyncManager
                                 0,
                                 true,
                                 false,
-                                "Updated by BitmapMessage", audit: false,
-                                isUniqueFilename: false,
-                                enableAutomaticCompression: true,
-                                virtualFileName: "",
+                                "Updated by BitmapMessage", false,
+                                false,
+                                true,
+                                "",
                                 bitmap.m_aBitmap,
-                                webPartnerAccessInternal: true,
-                                retentionUntilNextRetrieval: 60,
-                                updateExisting: true,
-                                originalFileSize: bitmap.m_iOrigSize);
+                                true,
+                                60,
+                                true,
+                                bitmap.m_iOrigSize);
                             ClassTrace.Trace("UpdateAvatarBitmaps", "Avatar added for user {0}/{1}", iLocalSiteID, bitmap.m_iUserID);
                         }
                     }

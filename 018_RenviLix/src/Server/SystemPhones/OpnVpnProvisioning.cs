@@ -58,6 +58,8 @@ namespace RenviLix.Server.SystemPhones
             }
         }
 
+        public static void Stop() => Queue.CompleteAdding();
+
         private static void EnsureWorker()
         {
             lock (StartLock)

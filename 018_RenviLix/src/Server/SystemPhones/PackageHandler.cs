@@ -294,7 +294,8 @@ namespace RenviLix.Server.SystemPhones
                 false,
                 false,
                 "",
-                System.IO.File.ReadAllBytes(fileInfo.FullName)
+                System.IO.File.ReadAllBytes(fileInfo.FullName),
+                true
                 );
         }
 

@@ -511,7 +511,7 @@ namespace RenviLix.Server.SystemPhones
         internal static bool GetUse_mTls(string deviceTypeId)
         {
             //No Mutual TLS supported in cloud server (IPCS-16609)
-            if (LicenseManager.ServerType == ServerType.Cloud || deviceTypeId.IsNullOrEmpty())
+            if (LicenseManager.ServerType == ServerType.Cloud || string.IsNullOrEmpty(deviceTypeId))
             {
                 return false;
             }
@@ -737,6 +737,11 @@ namespace RenviLix.Server.SystemPhones
             }
         }
 
+        /// <summary>The label of a vendor plug-in's key function: busy lamp is the BLF key, the others go by name.</summary>
+        public static SStringResources KeyFunctionToStringResource(DeviceKeyFunction function)
+            => KeyFunctionToStringResource(function == DeviceKeyFunction.BusyLamp ? PhoneKeyFunction.BLF
+                : Enum.TryParse(function.ToString(), out PhoneKeyFunction phoneKeyFunction) ? phoneKeyFunction : PhoneKeyFunction.None);
+
         public static SStringResources KeyFunctionToStringResource(PhoneKeyFunction function)
         {
             switch (function)
@@ -810,7 +815,7 @@ namespace RenviLix.Server.SystemPhones
         {
             // A user without a speed-dial list counts as 0, so every speed-dial key on the device
             // is cleared.
-            var targetSpeedDialCount = new UserProfileDataAdapter().GetNameKeyList(targetUserId, NameKeyListListName.SpeedDialNumber)?.MaxNameKeyCount ?? 0;
+            var targetSpeedDialCount = new UserProfileDataAdapter().GetNameKeyList(targetUserId, NameKeyListListName.@default)?.MaxNameKeyCount ?? 0;
 
             var keyConfigOnDevice = from x in da.GetLorveniaKeyConfiguration(deviceId) where x.Function == PhoneKeyFunction.SpeedDial && x.SpeedDialIndex.HasValue select x;
 

@@ -37,7 +37,7 @@ namespace RenviLix.Server.UserSync
 			_credentials = credentials;
 			if (credentials.CredentialType == CredentialType.Password)
 			{
-				string password = credentials.GetPassword(EncryptionCertificateProvider.GetDefault(), ignoreErrors: false);
+				string password = credentials.GetPassword(EncryptionCertificateProvider.GetDefault());
 				_app = ConfidentialClientApplicationBuilder.Create(endpoint.ApplicationId).WithTenantId(endpoint.DomainId).WithClientSecret(password)
 					.WithRedirectUri("http://localhost/")
 					.Build();
@@ -48,7 +48,7 @@ namespace RenviLix.Server.UserSync
 			}
 			if (credentials.CredentialType == CredentialType.Cert)
 			{
-				System.Security.Cryptography.X509Certificates.X509Certificate2 certificate = credentials.GetCertificate(EncryptionCertificateProvider.GetDefault(), ignoreErrors: false);
+				System.Security.Cryptography.X509Certificates.X509Certificate2 certificate = credentials.GetCertificate(EncryptionCertificateProvider.GetDefault());
 				_app = ConfidentialClientApplicationBuilder.Create(endpoint.ApplicationId).WithTenantId(endpoint.DomainId).WithCertificate(certificate)
 					.WithRedirectUri("http://localhost/")
 					.Build();

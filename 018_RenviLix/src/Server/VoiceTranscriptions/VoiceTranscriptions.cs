@@ -266,6 +266,11 @@ namespace RenviLix.Server.VoiceTranscriptions
             return IsVoiceTranscriptionEnabledAndLicensed(newVoiceMessageParameters.UserId, newVoiceMessageParameters.GroupId, da);
         }
 
+        internal static bool IsVoiceTranscriptionEnabledAndLicensed(NewVoiceNoticeParameters newVoiceNoticeParameters, VoiceMessageDataAdapter da)
+        {
+            return IsVoiceTranscriptionEnabledAndLicensed(newVoiceNoticeParameters.UserId, newVoiceNoticeParameters.GroupId, da);
+        }
+
         /// <summary>
         /// The checks run from broadest to narrowest: server type, server default, user licence,
         /// group setting, user setting. The first one that refuses returns false.
@@ -596,7 +601,7 @@ namespace RenviLix.Server.VoiceTranscriptions
             return true;
         }
 
-        private void OnWebSocketNotifyCallback(CentralizedServicesWebsocket sender,
+        private void OnWebSocketNotifyCallback(object sender,
             CentralizedServicesEvent notify)
         {
             VoiceMessageDataAdapter dataAdapter = new VoiceMessageDataAdapter();

@@ -256,14 +256,18 @@ namespace RenviLix.ChangeManagement
     [DataContract]
     public class TMobileIdentificationNumber
     {
+        [DataMember] public int UserID { get; set; }
+        [DataMember] public string MIN { get; set; }
     }
 
     /// <summary>
-    /// A user's voicemail counter.
+    /// A user's voicemail counter: the number of new voicemails.
     /// </summary>
     [DataContract]
     public class TVoicemailCounter
     {
+        [DataMember] public int UserID { get; set; }
+        [DataMember] public int NewVoicemail { get; set; }
     }
 
     /// <summary>
@@ -272,6 +276,16 @@ namespace RenviLix.ChangeManagement
     [DataContract]
     public class TUserMediaConfig
     {
+        [DataMember] public int UserID { get; set; }
+        [DataMember] public bool CodecG711 { get; set; }
+        [DataMember] public bool CodecG711_A_law { get; set; }
+        [DataMember] public bool CodecG722 { get; set; }
+        [DataMember] public bool CodecG729 { get; set; }
+        [DataMember] public bool CodecT38 { get; set; }
+        [DataMember] public bool CodecTransparent { get; set; }
+        [DataMember] public short CodecPreferenceMode { get; set; }
+        [DataMember] public bool UseServerDefaultCodecs { get; set; }
+        [DataMember] public short MediaEncryptionType { get; set; }
     }
 
     /// <summary>
@@ -288,6 +302,9 @@ namespace RenviLix.ChangeManagement
     [DataContract]
     public class TUserMeuClientConfig
     {
+        [DataMember] public int UserID { get; set; }
+        [DataMember] public bool MobileExtensionEnabled { get; set; }
+        [DataMember] public string NumberMobilePhone { get; set; }
     }
 
     /// <summary>
@@ -299,11 +316,15 @@ namespace RenviLix.ChangeManagement
     }
 
     /// <summary>
-    /// A user's phone client settings.
+    /// A user's phone client settings: what the client deletes when it exits.
     /// </summary>
     [DataContract]
     public class TPhoneUserClient
     {
+        [DataMember] public int UserID { get; set; }
+        [DataMember] public bool DelRedialListOnExit { get; set; }
+        [DataMember] public bool DelPhoneCallListOnExit { get; set; }
+        [DataMember] public bool DelPhoneCBListOnExit { get; set; }
     }
 
     /// <summary>
@@ -312,6 +333,9 @@ namespace RenviLix.ChangeManagement
     [DataContract]
     public class TParallelCall
     {
+        [DataMember] public int EntryID { get; set; }
+        [DataMember] public int UserID { get; set; }
+        [DataMember] public string Number { get; set; }
     }
 
     /// <summary>
@@ -320,5 +344,8 @@ namespace RenviLix.ChangeManagement
     [DataContract]
     public class TUserNTAccount
     {
+        [DataMember] public int EntryID { get; set; }
+        [DataMember] public int UserID { get; set; }
+        [DataMember] public string NTAccount { get; set; }
     }
 }

@@ -102,9 +102,10 @@ namespace RenviLix.Transport.IppbxServer
                 if (!m_AccessPrefix_Is_Null) { m_AccessPrefix = (string)dataRow["AccessPrefix"]; }
                 m_Description_Is_Null = dataRow.IsNull("Description");
                 if (!m_Description_Is_Null) { m_Description = (string)dataRow["Description"]; }
+                m_TPortParameterEnum = new RenviLix.Transport.PortBundle.TPortParameterEnum(dataRow.GetChildRows("FK_Ports_PortParameters"), false);
             }
 
-            /// <summary>The port's parameters; the server's port list holds none, so Init leaves it unset.</summary>
+            /// <summary>The port's parameters (copies, not bound to their rows).</summary>
             [DataMember] public RenviLix.Transport.PortBundle.TPortParameterEnum m_TPortParameterEnum;
         }
     }

@@ -106,9 +106,10 @@ namespace RenviLix.Transport.IppbxServer
                 if (!m_UseAsSystemPhone_Is_Null) { m_UseAsSystemPhone = (bool)dataRow["UseAsSystemPhone"]; }
                 m_EMailAddr_Is_Null = dataRow.IsNull("EMailAddr");
                 if (!m_EMailAddr_Is_Null) { m_EMailAddr = (string)dataRow["EMailAddr"]; }
+                if (!dataRow.IsNull("RIPIN")) { m_RIPIN = (byte[])dataRow["RIPIN"]; }
             }
 
-            /// <summary>Hidden by StringHide before an entry leaves the server; the user view holds no such column.</summary>
+            /// <summary>The remote inquiry PIN; StringHide hides it before an entry leaves the server.</summary>
             [DataMember] public byte[] m_RIPIN;
         }
     }

@@ -82,6 +82,7 @@ namespace RenviLix.Transport.Users
             [DataMember] public Guid m_DataRowId;
             [DataMember] public TMembershipEnum m_TMembershipEnum;
             [DataMember] public TUserEmailAddressesEnum m_TUserEmailAddressesEnum;
+            [DataMember] public TInternalNumberEnum m_TInternalNumberEnum;
             [DataMember] public int m_UserID;
             [DataMember] public bool m_UserID_Is_Null;
             [DataMember] public string m_Name;
@@ -394,6 +395,7 @@ namespace RenviLix.Transport.Users
                 if (!m_ChatUserId_Is_Null) { m_ChatUserId = (string)dataRow["ChatUserId"]; }
                 m_TMembershipEnum = new TMembershipEnum(dataRow.GetChildRows("FK_Users_Membership"), forUpdate);
                 m_TUserEmailAddressesEnum = new TUserEmailAddressesEnum(dataRow.GetChildRows("FK_Users_UserEmailAddresses"), forUpdate);
+                m_TInternalNumberEnum = new TInternalNumberEnum(dataRow.GetChildRows("FK_Users_InternalNumbers"), forUpdate);
             }
 
             /// <summary>The new row gets no UserID here: the table assigns it when the row is added.</summary>
@@ -1058,6 +1060,7 @@ namespace RenviLix.Transport.Users
                     }
                     if (m_TMembershipEnum != null) { m_TMembershipEnum.UpdateDataSet(ref dataSet); }
                     if (m_TUserEmailAddressesEnum != null) { m_TUserEmailAddressesEnum.UpdateDataSet(ref dataSet); }
+                    if (m_TInternalNumberEnum != null) { m_TInternalNumberEnum.UpdateDataSet(ref dataSet); }
                 }
                 catch (Exception)
                 {
@@ -1120,6 +1123,11 @@ namespace RenviLix.Transport.Users
                     m_TUserEmailAddressesEnum.SetForeignKey((int)newRow["UserID"]);
                     m_TUserEmailAddressesEnum.UpdateDataSet(ref dataSet);
                 }
+                if (m_TInternalNumberEnum != null)
+                {
+                    m_TInternalNumberEnum.SetForeignKey((int)newRow["UserID"]);
+                    m_TInternalNumberEnum.UpdateDataSet(ref dataSet);
+                }
                 return newRow;
             }
 
@@ -1129,11 +1137,9 @@ namespace RenviLix.Transport.Users
                 DataSetUser.UsersRow boundDataRow = GetBoundDataRow();
                 if (m_TMembershipEnum != null) { m_TMembershipEnum.Delete(); }
                 if (m_TUserEmailAddressesEnum != null) { m_TUserEmailAddressesEnum.Delete(); }
+                if (m_TInternalNumberEnum != null) { m_TInternalNumberEnum.Delete(); }
                 boundDataRow.Delete();
             }
-
-            /// <summary>The user's internal numbers; the user data set holds no internal number table, so Init leaves it unset.</summary>
-            [DataMember] public TInternalNumberEnum m_TInternalNumberEnum;
         }
     }
 }

@@ -7,6 +7,7 @@ using RenviLix.Transport.Groups;
 using IpPbx.Configuration.Model.Info;
 using System.Collections.Generic;
 using IpPbx.Configuration.Model.Entities;
+using Membership = IpPbx.Configuration.Controller.Model.Membership;
 
 namespace RenviLix.WebServices.Interfaces
 {

@@ -16,6 +16,9 @@ using SWConfigDataLib.File;
 using RenviLix.Server.Messages;
 using RenviLix.Transport;
 using RenviLix.Transport.IppbxServer;
+using Membership = IpPbx.Configuration.Controller.Model.Membership;
+using SignalRelation = IpPbx.Configuration.Controller.Model.SignalRelation;
+using GroupEntry = IpPbx.Configuration.Controller.Model.GroupEntry;
 
 namespace RenviLix.WebServices.Interfaces
 {

@@ -69,7 +69,7 @@ namespace RenviLix.WebServices.WCFUtils
     /// </summary>
     internal static void OnCallReceived(
       STraceInfo cTraceSwitch,
-      string sMethodName,
+      [System.Runtime.CompilerServices.CallerMemberName] string sMethodName = "",
       SPerformanceCounterManager.CounterName counterName = SPerformanceCounterManager.CounterName.ServiceMonitor,
       bool noIdentity = false)
     {

@@ -88,15 +88,15 @@ namespace IpPbx.Configuration.Model.Info
         public S3ConnectionStatus S3ConnectionStatus { get; set; }
         public TenantFileQuotaInfo TenantFileQuotaInfo { get; set; }
         public FileDataLocationCategoryInfo FileDataLocationInfo { get; set; }
-        public long FileBytesDownloadedToday { get; set; }
-        public long FileBytesDownloadedYesterday { get; set; }
-        public long FileBytesUploadedToday { get; set; }
-        public long FileBytesUploadedYesterday { get; set; }
-        public long FilesDownloadedToday { get; set; }
-        public long FilesDownloadedYesterday { get; set; }
-        public long FilesUploadedToday { get; set; }
-        public long FilesUploadedYesterday { get; set; }
-        public long NumberConnectedCallbackServices { get; set; }
+        public long? FileBytesDownloadedToday { get; set; }
+        public long? FileBytesDownloadedYesterday { get; set; }
+        public long? FileBytesUploadedToday { get; set; }
+        public long? FileBytesUploadedYesterday { get; set; }
+        public long? FilesDownloadedToday { get; set; }
+        public long? FilesDownloadedYesterday { get; set; }
+        public long? FilesUploadedToday { get; set; }
+        public long? FilesUploadedYesterday { get; set; }
+        public long? NumberConnectedCallbackServices { get; set; }
         public FederationTelemetry FederationTelemetry { get; set; }
     }
 

@@ -6,11 +6,15 @@ namespace SWConfigDataLib.Datamanager
 {
     public partial class DataSetIppbxServer : TypedDataSet
     {
-        public DataSetIppbxServer() : base("DataSetIppbxServer", new PortsDataTable(), new PortSelectionDataTable(), new UserNTAccountsDataTable(), new NumberMappingDataTable(), new RoutedNumbersDataTable(), new NumberOwnerListDataTable(), new NamesByNumberDataTable(), new PBXPhonebookDataTable(), new NumberPossibleHitsDataTable(), new UserPublicNumbersDataTable(), new UserInternalNumbersDataTable())
+        public DataSetIppbxServer() : base("DataSetIppbxServer", new PortsDataTable(), new PortSelectionDataTable(), new UserNTAccountsDataTable(), new NumberMappingDataTable(), new RoutedNumbersDataTable(), new NumberOwnerListDataTable(), new NamesByNumberDataTable(), new PBXPhonebookDataTable(), new NumberPossibleHitsDataTable(), new UserPublicNumbersDataTable(), new UserInternalNumbersDataTable(), new DataSetPortBundle.PortParametersDataTable())
         {
+            Relate("FK_Ports_PortParameters", "Ports", "PortID", "PortParameters", "PortID");
         }
 
         public PortsDataTable Ports => Table<PortsDataTable>("Ports");
+
+        /// <summary>The parameters of the ports (same table as the port bundle's).</summary>
+        public DataSetPortBundle.PortParametersDataTable PortParameters => Table<DataSetPortBundle.PortParametersDataTable>("PortParameters");
 
         public class PortsDataTable : TypedTable<PortsRow>
         {

@@ -10,6 +10,9 @@ namespace SWConfigDataLib.Datamanager
         {
         }
 
+        /// <summary>The roles that may change the call journal and the callback requests of users: the administrators and the PBX server.</summary>
+        public static readonly BuildInRoles[] writeRoles = { BuildInRoles.SystemAdministrator, BuildInRoles.ServerApp };
+
         public UserPhoneCallsDataTable UserPhoneCalls => Table<UserPhoneCallsDataTable>("UserPhoneCalls");
 
         public class UserPhoneCallsDataTable : TypedTable<UserPhoneCallsRow>

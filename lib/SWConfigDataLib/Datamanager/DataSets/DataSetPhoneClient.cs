@@ -6,15 +6,30 @@ namespace SWConfigDataLib.Datamanager
 {
     public partial class DataSetPhoneClient : TypedDataSet
     {
-        public DataSetPhoneClient() : base("DataSetPhoneClient", new UsersDataTable(), new MobileIdentificationNumbersDataTable(), new ParallelCallsDataTable(), new PhoneBookDataTable(), new PBXPhoneBookDataTable())
+        public DataSetPhoneClient() : base("DataSetPhoneClient", new UsersDataTable(), new MobileIdentificationNumbersDataTable(), new ParallelCallsDataTable(), new PhoneBookDataTable(), new PBXPhoneBookDataTable(), new PhoneClientViewDataTable())
         {
         }
 
         public UsersDataTable Users => Table<UsersDataTable>("Users");
 
+        /// <summary>
+        /// The user's settings a phone client reads and changes (Users): call lists, forwarding, remote inquiry,
+        /// media, voicemail counter, mobile extension and the PBX password. A flag column "bName" holds the
+        /// smallint column Name as a bool.
+        /// </summary>
         public class UsersDataTable : TypedTable<UsersRow>
         {
-            public UsersDataTable() : base("Users", "UserID", "UserID:int! bEnablePhoneCallList:bool bRedialImmediately:bool bDelRedialListOnExit:bool bDelPhoneCallListOnExit:bool bSuppressOwnNumber:bool MaxRedialListLen:int MaxPhoneCallListLen:int") { }
+            public UsersDataTable() : base("Users", "UserID", "UserID:int! bEnablePhoneCallList:bool bRedialImmediately:bool bDelRedialListOnExit:bool bDelPhoneCallListOnExit:bool "
+                + "bDelPhoneCBListOnExit:bool bSuppressOwnNumber:bool MaxRedialListLen:int MaxPhoneCallListLen:int DefaultFwd:short DefaultFwdNum:string FwdOnBusy:short "
+                + "FwdOnBusyNumber:string FwdOnNoAnswer:short FwdOnNoAnswerNumber:string FwdOnNoAnswerTimeout:int SecondCallEnabled:short FwdSecCall:short EnableParallelCalls:bool "
+                + "LoginDeviceType:byte! VoiceMailFile:string MaxVoiceMailRecLen:int RecordingCodec:byte EMailAddr:string VoiceTranscriptionEnabled:int! RIEnabled:bool RIUsePIN:bool "
+                + "RIPIN:bytes CodecG711:bool! CodecG711_A_law:bool! CodecG722:bool! CodecG729:bool! CodecT38:bool! CodecTransparent:bool! CodecPreferenceMode:short! "
+                + "UseServerDefaultCodecs:bool! MediaEncryptionType:short! NewVoicemail:int! MobileExtensionEnabled:bool! NumberMobilePhone:string IpPbxPassword:bytes")
+            {
+                foreach (DataColumn column in Columns)
+                    if (column.ColumnName[0] == 'b' && char.IsUpper(column.ColumnName[1]))
+                        column.ExtendedProperties["DbColumn"] = column.ColumnName.Substring(1);
+            }
         }
 
         public class UsersRow : TypedRow
@@ -27,6 +42,24 @@ namespace SWConfigDataLib.Datamanager
             public void SetbEnablePhoneCallListNull() => this["bEnablePhoneCallList"] = DBNull.Value;
             public bool IsbRedialImmediatelyNull() => IsNull("bRedialImmediately");
             public void SetbRedialImmediatelyNull() => this["bRedialImmediately"] = DBNull.Value;
+        }
+
+        public PhoneClientViewDataTable PhoneClientView => Table<PhoneClientViewDataTable>("PhoneClientView");
+
+        /// <summary>What a phone client shows of a user (read from Users): name, location, profiles, app mode and remote inquiry.</summary>
+        public class PhoneClientViewDataTable : TypedTable<PhoneClientViewRow>
+        {
+            public PhoneClientViewDataTable() : base("PhoneClientView", "UserID", "UserID:int! Name:string! ShortName:string EMailAddr:string LocationID:int! FeatureProfileID:int! "
+                + "AppMode:int! Locked:bool! NewVoicemail:int! RIEnabled:bool RIUsePIN:bool RIPIN:bytes")
+            {
+                ExtendedProperties["DbTable"] = "Users";
+            }
+        }
+
+        public class PhoneClientViewRow : TypedRow
+        {
+            internal PhoneClientViewRow(DataRowBuilder builder) : base(builder) { }
+            public int UserID { get => F<int>("UserID"); set => this["UserID"] = value; }
         }
 
         public MobileIdentificationNumbersDataTable MobileIdentificationNumbers => Table<MobileIdentificationNumbersDataTable>("MobileIdentificationNumbers");

@@ -6,7 +6,7 @@ namespace SWConfigDataLib.Datamanager
 {
     public partial class DataSetUser : TypedDataSet
     {
-        public DataSetUser() : base("DataSetUser", new UsersDataTable(), new MembershipDataTable(), new PSKDataTable(), new PhoneBookDataTable(), new RedialItemsDataTable(), new SignalRelationsDataTable(), new UserEmailAddressesDataTable(), new UserNTAccountsDataTable(), new UserSituationsDataTable(), new UserIntrusionNumbersDataTable(), new FaxForwardingDataTable(), new UserFileNamesDataTable(), new InternalNumbersViewDataTable(), new PublicNumbersViewDataTable())
+        public DataSetUser() : base("DataSetUser", new UsersDataTable(), new MembershipDataTable(), new PSKDataTable(), new PhoneBookDataTable(), new RedialItemsDataTable(), new SignalRelationsDataTable(), new UserEmailAddressesDataTable(), new UserNTAccountsDataTable(), new UserSituationsDataTable(), new UserIntrusionNumbersDataTable(), new FaxForwardingDataTable(), new UserFileNamesDataTable(), new InternalNumbersDataTable(), new InternalNumbersViewDataTable(), new PublicNumbersViewDataTable())
         {
             Relate("FK_Users_Membership", "Users", "UserID", "Membership", "UserID");
             Relate("FK_Users_PhoneBook", "Users", "UserID", "PhoneBook", "UserID");
@@ -17,6 +17,7 @@ namespace SWConfigDataLib.Datamanager
             Relate("FK_Users_UserIntrusionNumbers", "Users", "UserID", "UserIntrusionNumbers", "UserID");
             Relate("FK_Users_FaxForwarding", "Users", "UserID", "FaxForwarding", "UserID");
             Relate("FK_Users_UserFileNames", "Users", "UserID", "UserFileNames", "UserID");
+            Relate("FK_Users_InternalNumbers", "Users", "UserID", "InternalNumbers", "UserID");
         }
 
         public UsersDataTable Users => Table<UsersDataTable>("Users");
@@ -67,6 +68,7 @@ namespace SWConfigDataLib.Datamanager
             public UserIntrusionNumbersRow[] GetUserIntrusionNumbersRows() => Children<UserIntrusionNumbersRow>("FK_Users_UserIntrusionNumbers");
             public FaxForwardingRow[] GetFaxForwardingRows() => Children<FaxForwardingRow>("FK_Users_FaxForwarding");
             public UserFileNamesRow[] GetUserFileNamesRows() => Children<UserFileNamesRow>("FK_Users_UserFileNames");
+            public InternalNumbersRow[] GetInternalNumbersRows() => Children<InternalNumbersRow>("FK_Users_InternalNumbers");
         }
 
         public MembershipDataTable Membership => Table<MembershipDataTable>("Membership");
@@ -231,6 +233,19 @@ namespace SWConfigDataLib.Datamanager
         {
             internal UserFileNamesRow(DataRowBuilder builder) : base(builder) { }
             public int FileID { get => F<int>("FileID"); set => this["FileID"] = value; }
+        }
+
+        public InternalNumbersDataTable InternalNumbers => Table<InternalNumbersDataTable>("InternalNumbers");
+
+        public class InternalNumbersDataTable : TypedTable<InternalNumbersRow>
+        {
+            public InternalNumbersDataTable() : base("InternalNumbers", "InternalNumberID", "InternalNumberID:int+ Number:string! Hide:bool! UserID:int GroupID:int IsFaxNumber:bool!") { }
+        }
+
+        public class InternalNumbersRow : TypedRow
+        {
+            internal InternalNumbersRow(DataRowBuilder builder) : base(builder) { }
+            public int InternalNumberID { get => F<int>("InternalNumberID"); set => this["InternalNumberID"] = value; }
         }
 
         public InternalNumbersViewDataTable InternalNumbersView => Table<InternalNumbersViewDataTable>("InternalNumbersView");

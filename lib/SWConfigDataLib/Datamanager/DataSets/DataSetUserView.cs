@@ -15,7 +15,7 @@ namespace SWConfigDataLib.Datamanager
 
         public class UsersDataTable : TypedTable<UsersRow>
         {
-            public UsersDataTable() : base("Users", "UserID", "UserID:int! Name:string! ShortName:string LocationID:int! Locked:bool! IpPbxLoginAllowed:bool! WindowsLoginAllowed:bool! SIPLoginAllowed:bool! MobileExtensionEnabled:bool! NumberMobilePhone:string LanPhonePin:string AutoLogin:bool! IpPbxPassword:bytes UseAsSystemPhone:bool EMailAddr:string") { }
+            public UsersDataTable() : base("Users", "UserID", "UserID:int! Name:string! ShortName:string LocationID:int! Locked:bool! IpPbxLoginAllowed:bool! WindowsLoginAllowed:bool! SIPLoginAllowed:bool! MobileExtensionEnabled:bool! NumberMobilePhone:string LanPhonePin:string AutoLogin:bool! AutoLoginPhone:string IpPbxPassword:bytes UseAsSystemPhone:bool EMailAddr:string RIPIN:bytes") { }
             public UsersRow FindByUserID(int userID) => Find(userID);
         }
 

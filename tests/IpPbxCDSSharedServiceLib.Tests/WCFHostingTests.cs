@@ -1,0 +1,155 @@
+using System;
+using System.IdentityModel.Selectors;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Runtime.Serialization;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Web;
+using System.Text;
+using System.Threading.Tasks;
+using IpPbxCDSSharedServiceLib.Services;
+using SWConfigDataSharedLib.WCFUtils;
+using Xunit;
+
+namespace IpPbxCDSSharedServiceLib.Tests
+{
+    [DataContract]
+    public class Item
+    {
+        [DataMember] public string Name { get; set; }
+        [DataMember] public int Count { get; set; }
+    }
+
+    [ServiceContract]
+    public interface IItems
+    {
+        [OperationContract, WebGet(UriTemplate = "items/{name}", ResponseFormat = WebMessageFormat.Json)]
+        Item Get(string name);
+
+        [OperationContract, WebInvoke(Method = "POST", UriTemplate = "items", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
+        Item Post(Item item);
+    }
+
+    [ServiceContract]
+    public interface ICounter
+    {
+        [OperationContract]
+        Item Add(Item item, int count);
+    }
+
+    public class ItemService : IItems
+    {
+        public Item Get(string name) => new Item { Name = name + "@" + OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name, Count = 1 };
+
+        public Item Post(Item item) => item;
+    }
+
+    public class CounterA : ICounter
+    {
+        public Item Add(Item item, int count) => new Item { Name = "A:" + item.Name + "@" + OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name, Count = item.Count + count };
+    }
+
+    public class CounterB : ICounter
+    {
+        public Item Add(Item item, int count) => new Item { Name = "B:" + item.Name, Count = item.Count + count };
+    }
+
+    /// <summary>Accepts the tokens Token() makes (a token as password of its user).</summary>
+    public class TokenValidator : UserNamePasswordValidator
+    {
+        public override void Validate(string userName, string password)
+        {
+            if (password != Token(userName))
+                throw new FaultException("bad token");
+        }
+
+        internal static string Token(string user) =>
+            "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"unique_name\":\"" + user + "\"}")).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".sig";
+    }
+
+    public class WCFHostingTests : IDisposable
+    {
+        private readonly int m_iTcpPort = FreePort();
+        private readonly int m_iHttpPort = FreePort();
+        private readonly WCFHosting m_Hosting;
+        private readonly HttpClient m_Http = new HttpClient();
+
+        public WCFHostingTests()
+        {
+            WCFHosting.JasonWebTokenValidator = new TokenValidator();
+            var configs = new[]
+            {
+                new WCFHosting.ServiceBindConfig(typeof(ItemService), typeof(IItems), "test/v1.0", m_iHttpPort, false, WCFHosting.tTcpReceiveTimeout),
+                new WCFHosting.ServiceBindConfig(typeof(CounterA), typeof(ICounter), false, true, false, WCFHosting.tTcpReceiveTimeout),
+                new WCFHosting.ServiceBindConfig(typeof(CounterB), typeof(ICounter), false, true, false, WCFHosting.tTcpReceiveTimeout),
+            };
+            foreach (var config in configs)
+                config.MachineName = "127.0.0.1";
+            m_Hosting = new WCFHosting(configs, "Test", m_iTcpPort, 0);
+            m_Hosting.Start(false);
+        }
+
+        public void Dispose()
+        {
+            m_Hosting.Stop();
+            WCFHosting.JasonWebTokenValidator = null;
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private Task<HttpResponseMessage> Get(string route, string token)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{m_iHttpPort}/test/v1.0/items/{route}");
+            if (token != null)
+                request.Headers.Add("Authorization", "Bearer " + token);
+            return m_Http.SendAsync(request);
+        }
+
+        private ICounter Counter(string service) =>
+            new ChannelFactory<ICounter>(new NetTcpBinding(SecurityMode.None) { SendTimeout = TimeSpan.FromSeconds(20) }, $"net.tcp://127.0.0.1:{m_iTcpPort}/Test/{service}").CreateChannel();
+
+        [Fact]
+        public async Task RestRouteAndSoapOperationsOfTwoServicesOnOneTcpPortAnswer()
+        {
+            var rest = await Get("pen", TokenValidator.Token("alice"));
+            Assert.Equal(HttpStatusCode.OK, rest.StatusCode);
+            Assert.Contains("\"Name\":\"pen@alice\"", await rest.Content.ReadAsStringAsync());
+
+            // Concurrent first calls: the operations were warmed after Open().
+            var calls = Enumerable.Range(0, 6).Select(i => Task.Run(() => Counter(i % 2 == 0 ? "CounterA" : "CounterB").Add(new Item { Name = "x", Count = i }, 10))).ToArray();
+            var results = await Task.WhenAll(calls);
+            Assert.Equal(Enumerable.Range(10, 6), results.Select(r => r.Count));
+            Assert.Equal("A:x@", results[0].Name);
+            Assert.Equal("B:x", results[1].Name);
+        }
+
+        [Fact]
+        public async Task RestCallersWithoutOrWithARefusedTokenGet401()
+        {
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Get("pen", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Get("pen", TokenValidator.Token("alice") + "x")).StatusCode);
+        }
+
+        [Fact]
+        public void SoapCallerIsAuthenticatedByTheAccessTokenHeader()
+        {
+            var counter = Counter("CounterA");
+            using (new OperationContextScope((IContextChannel)counter))
+            {
+                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader(SCustomHeader.HeaderName, SCustomHeader.HeaderNamespace,
+                    new SCustomHeaderData { AccessToken = TokenValidator.Token("bob") }));
+                Assert.Equal("A:x@bob", counter.Add(new Item { Name = "x" }, 1).Name);
+            }
+        }
+    }
+}
