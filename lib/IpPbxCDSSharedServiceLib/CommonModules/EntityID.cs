@@ -60,8 +60,8 @@ namespace IpPbxCDSSharedServiceLib.CommonModules
         }
 
         /// <summary>A user id.</summary>
-        public QualilifiedEntityID(int iSiteID, int iEntityID)
-            : this(iSiteID, iEntityID, QualilifiedEntityType.User)
+        public QualilifiedEntityID(int sideID, int iEntityID)
+            : this(sideID, iEntityID, QualilifiedEntityType.User)
         {
         }
 

@@ -19,7 +19,7 @@ namespace IpPbxCDSSharedServiceLib.Services
     /// TCP         net.tcp://{machine}:{tcp port}/{name}/{service class},
     /// HTTP        http://{machine}:{http port}/{name}/{service class} (also the metadata address),
     /// REST        http(s)://{machine}:{port}/{path} (WebServiceHost),
-    /// with "/{authentication type}" after the service class where it is not the default one.
+    /// with "/NamedPipes" after the service class for the callers authenticated by the access token header.
     /// Mono's WCF opens named-pipe hosts but its clients cannot connect to them, so under Mono a
     /// service that asks for a named pipe is served on its TCP address instead; Mono's TCP
     /// transport cannot share a port between services, so there the port is shared by
@@ -230,7 +230,7 @@ namespace IpPbxCDSSharedServiceLib.Services
             /// <summary>The setting WCFHostingTcpPort.{service class}, else the TCP port of the hosting.</summary>
             public int TcpPort => int.TryParse(ConfigurationManager.AppSettings["WCFHostingTcpPort." + m_tService.Name], out int iPort) ? iPort : m_iTcpPort;
 
-            private string ServicePath => m_sHostingName + "/" + m_tService.Name + (AuthentificationType == AuthentificationType.Default ? "" : "/" + AuthentificationType);
+            private string ServicePath => m_sHostingName + "/" + m_tService.Name + (AuthentificationType == AuthentificationType.NamedPipes ? "/NamedPipes" : "");
 
             public string TcpAddress => string.Format("net.tcp://{0}:{1}/{2}", MachineName, TcpPort, ServicePath);
 
@@ -290,6 +290,7 @@ namespace IpPbxCDSSharedServiceLib.Services
                     host.Description.Behaviors.Add(new ServiceMetadataBehavior { HttpGetEnabled = true, HttpGetUrl = new Uri(HttpAddress + "/mex") });
                 }
                 ApplyAuthentication(host);
+                System.Transactions.Transaction ambient = System.Transactions.Transaction.Current;
                 try
                 {
                     host.Open();
@@ -308,9 +309,15 @@ namespace IpPbxCDSSharedServiceLib.Services
                     ReleaseTcpPort();
                     throw;
                 }
+                finally
+                {
+                    // Mono's Open leaves a transaction of its own as the thread's ambient one: the next
+                    // database connection of this thread would enlist in it.
+                    System.Transactions.Transaction.Current = ambient;
+                }
                 if (IsMono && (m_bTcp || m_bNamedPipe))
                 {
-                    MonoNetTcpWarmUp.Run(host);
+                    MonoNetTcpDispatch.Prepare(host);
                 }
                 m_Host = host;
                 ClassTrace.Trace("Start", "{0} opened: {1}", m_tService.Name, Addresses);

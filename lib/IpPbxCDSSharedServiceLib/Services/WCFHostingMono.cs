@@ -2,8 +2,10 @@
 // - TcpPortSharing: the Windows Net.Tcp Port Sharing service. Mono's net.tcp listener takes a port for one
 //   service, so each service listens on a private loopback port and the shared port hands each connection on
 //   by the via address of its framing preamble.
-// - MonoNetTcpWarmUp: Mono's formatters fill their serializer cache without a lock, and concurrent first
-//   calls of an operation corrupt it; each operation's serializers are made once, in order, after Open().
+// - MonoNetTcpDispatch: Mono's formatters fill their serializer cache without a lock, and concurrent first
+//   calls of an operation corrupt it: each operation's serializers are made once, in order, after Open().
+//   Its per-session instance contexts are kept in a dictionary without a lock, and sessions opened at the
+//   same time corrupt it: they are kept in a concurrent one.
 // - MonoCredentialsAdapter: Mono's WCF calls no authentication plug-in (no ServiceAuthenticationManager,
 //   validators never called, no security context). The adapter reads the caller's credentials (bearer
 //   token, Basic, the access token header), calls the validators set on WCFHosting and sets the security
@@ -11,6 +13,7 @@
 // - MonoRestErrorHandler: a request body Mono's WebHttp cannot map, or a fault it writes without SOAP
 //   version, ends the process; the content type mapper and this error handler answer such requests instead.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IdentityModel.Claims;
@@ -171,10 +174,10 @@ namespace IpPbxCDSSharedServiceLib.Services
         }
     }
 
-    /// <summary>Makes the serializers of every operation of an opened host once (see the top of this file).</summary>
-    internal static class MonoNetTcpWarmUp
+    /// <summary>Prepares the dispatch of an opened net.tcp host for concurrent calls (see the top of this file).</summary>
+    internal static class MonoNetTcpDispatch
     {
-        internal static void Run(ServiceHostBase host)
+        internal static void Prepare(ServiceHostBase host)
         {
             foreach (ChannelDispatcher channel in host.ChannelDispatchers.OfType<ChannelDispatcher>())
             {
@@ -184,6 +187,10 @@ namespace IpPbxCDSSharedServiceLib.Services
                     if (description == null)
                     {
                         continue;
+                    }
+                    if (endpoint.DispatchRuntime.InstanceContextProvider?.GetType().Name == "SessionInstanceContextProvider")
+                    {
+                        endpoint.DispatchRuntime.InstanceContextProvider = new SessionInstanceContexts();
                     }
                     MessageVersion version = description.Binding.MessageVersion;
                     foreach (DispatchOperation operation in endpoint.DispatchRuntime.Operations)
@@ -220,6 +227,28 @@ namespace IpPbxCDSSharedServiceLib.Services
         private static object[] Defaults(MessagePartDescriptionCollection parts) => parts.Select(p => Default(p.Type)).ToArray();
 
         private static object Default(Type type) => type != null && type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
+
+        /// <summary>One instance context per session, as Mono's provider keeps them.</summary>
+        private class SessionInstanceContexts : IInstanceContextProvider
+        {
+            private readonly ConcurrentDictionary<string, InstanceContext> m_Sessions = new ConcurrentDictionary<string, InstanceContext>();
+
+            public InstanceContext GetExistingInstanceContext(Message message, IContextChannel channel) =>
+                m_Sessions.TryGetValue(channel.SessionId ?? "", out InstanceContext context) ? context : null;
+
+            public void InitializeInstanceContext(InstanceContext instanceContext, Message message, IContextChannel channel)
+            {
+                string key = channel.SessionId ?? "";
+                m_Sessions[key] = instanceContext;
+                channel.Closed += (sender, e) => m_Sessions.TryRemove(key, out _);
+            }
+
+            public bool IsIdle(InstanceContext instanceContext) => false;
+
+            public void NotifyIdle(InstanceContextIdleCallback callback, InstanceContext instanceContext)
+            {
+            }
+        }
     }
 
     /// <summary>Authenticates the callers of one endpoint with WCFHosting's validators (see the top of this file).</summary>
@@ -228,6 +257,12 @@ namespace IpPbxCDSSharedServiceLib.Services
         private static readonly FieldInfo ms_PrimaryIdentity = typeof(ServiceSecurityContext).GetField("primary_identity", BindingFlags.NonPublic | BindingFlags.Instance);
         private readonly WCFHosting.AuthentificationType m_Type;
         private readonly bool m_bRest;
+
+        static MonoCredentialsAdapter()
+        {
+            // Mono's ServiceSecurityContext.Current is a static that nothing sets: it answers anonymous, not null.
+            typeof(ServiceSecurityContext).GetField("current", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, SecurityContext(null));
+        }
 
         internal MonoCredentialsAdapter(WCFHosting.AuthentificationType type, bool bRest)
         {
@@ -265,19 +300,25 @@ namespace IpPbxCDSSharedServiceLib.Services
             {
                 throw new AuthenticationException(ex.Message, ex);
             }
-            ServiceSecurityContext context = ServiceSecurityContext.Anonymous;
-            if (identity != null)
-            {
-                context = new ServiceSecurityContext(new List<IAuthorizationPolicy> { new IdentityPolicy(identity) }.AsReadOnly());
-                ms_PrimaryIdentity?.SetValue(context, identity); // Mono's PrimaryIdentity does not read the policies
-            }
             MessageProperties properties = OperationContext.Current.IncomingMessageProperties;
             if (properties.Security == null)
             {
                 properties.Security = new SecurityMessageProperty();
             }
-            properties.Security.ServiceSecurityContext = context;
+            properties.Security.ServiceSecurityContext = SecurityContext(identity);
             return null;
+        }
+
+        /// <summary>
+        /// The security context of the identity, or an anonymous one. Mono's PrimaryIdentity does not read the
+        /// policies (its anonymous context has none at all), so the field behind it is set too.
+        /// </summary>
+        private static ServiceSecurityContext SecurityContext(IIdentity identity)
+        {
+            ServiceSecurityContext context = new ServiceSecurityContext(
+                (identity == null ? new List<IAuthorizationPolicy>() : new List<IAuthorizationPolicy> { new IdentityPolicy(identity) }).AsReadOnly());
+            ms_PrimaryIdentity?.SetValue(context, identity ?? new GenericIdentity(""));
+            return context;
         }
 
         public void BeforeSendReply(ref Message reply, object correlationState)
@@ -366,7 +407,6 @@ namespace IpPbxCDSSharedServiceLib.Services
             public bool Evaluate(EvaluationContext context, ref object state)
             {
                 context.Properties["Identities"] = new List<IIdentity> { m_Identity };
-                context.Properties["Principal"] = new GenericPrincipal(m_Identity, new string[0]);
                 return true;
             }
         }
