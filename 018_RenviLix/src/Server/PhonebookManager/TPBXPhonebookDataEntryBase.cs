@@ -32,6 +32,12 @@ namespace RenviLix.Server.PhonebookManager
         [DataMember]
         public long m_lTimeStamp;
 
+        /// <summary>A new entry is newer than everything the clients have (data contracts are read without it).</summary>
+        public TPBXPhonebookDataEntryBase()
+        {
+            m_lTimeStamp = PhonebookManager.NextTimestamp();
+        }
+
         /// <summary>
         /// Takes over the data of an entry of the same entity. On this level only the entity itself can
         /// differ; a change takes the timestamp of the new data and is notified.

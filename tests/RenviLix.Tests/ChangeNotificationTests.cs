@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Concurrent;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using RenviLix.ChangeManagement;
+using RenviLix.ChangeManagement.Detection;
+using RenviLix.ChangeManagement.Interfaces;
+using SWConfigDataLib.Datamanager;
+using Xunit;
+
+namespace RenviLix.Tests
+{
+    [Collection("database")]
+    public class ChangeNotificationTests
+    {
+        /// <summary>A subscribed client: records the callbacks the change manager makes.</summary>
+        private sealed class Client : RealProxy
+        {
+            public readonly BlockingCollection<Tuple<string, TChangeInfo>> Calls = new BlockingCollection<Tuple<string, TChangeInfo>>();
+
+            public Client() : base(typeof(ICDSFacadeCallback)) { }
+
+            public ICDSFacadeCallback Callback => (ICDSFacadeCallback)GetTransparentProxy();
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                Calls.Add(Tuple.Create(call.MethodName, call.InArgs.Length > 0 ? call.InArgs[0] as TChangeInfo : null));
+                return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
+            }
+        }
+
+        [Fact]
+        public void GroupChangeReachesTheSubscriptionsOfThatGroupOnly()
+        {
+            Database.Execute("INSERT INTO Groups (Name, ProfileID, LocationID) VALUES ('Sales', 1, 1)");
+            var dm = new DMGroup();
+            var stored = new DataSetGroups();
+            dm.fillDataSetByName(ref stored, "Sales", DMGroup.embeddedSubTables);
+            int groupId = stored.Groups[0].GroupID;
+            var ofGroup = new Client();
+            var ofOtherGroup = new Client();
+            ChangeManager.AddSubscription(Guid.NewGuid(), SubscriptionType.Groups, ofGroup.Callback, groupId);
+            ChangeManager.AddSubscription(Guid.NewGuid(), SubscriptionType.Groups, ofOtherGroup.Callback, groupId + 1);
+
+            var detector = new GroupEnumChangeDetector(stored.Groups[0], null);
+            stored.Groups[0].Name = "Sales and Marketing";
+            dm.updateDataSet(stored);
+            detector.detectChanges(stored.Groups[0]);
+
+            Assert.True(ofGroup.Calls.TryTake(out var notification, TimeSpan.FromSeconds(10)));
+            Assert.Equal("OnNotifyGroupChanged", notification.Item1);
+            Assert.Equal(groupId, notification.Item2.EntityID);
+            Assert.False(ofOtherGroup.Calls.TryTake(out _, TimeSpan.FromSeconds(1)));
+        }
+    }
+}

@@ -1,0 +1,48 @@
+using System.Collections.Generic;
+using System.Linq;
+using IpPbx.Configuration.Controller;
+using IpPbx.Configuration.Controller.Model;
+using RenviLix.Server.PowerCloud.Model;
+using RenviLix.Server.PowerCloud.Profiles;
+using RenviLix.WebServices;
+using Xunit;
+
+namespace RenviLix.Tests
+{
+    [Collection("database")]
+    public class FacadeTests
+    {
+        [Fact]
+        public void InternalNumberCollidesWithTheNumbersItIsAPrefixOf()
+        {
+            int userId = Database.CreateUser("numbered", "Number-2024!");
+            Database.Execute("INSERT INTO InternalNumbers (Number, UserID) VALUES ('205', " + userId + ")");
+            Database.SignIn("admin", "admin");
+
+            var collisions = new CInternalNumberEnumImpl().GetCollisionInfosForInternalNumber("20");
+
+            var collision = Assert.Single(collisions);
+            Assert.Equal("205", collision.Number);
+            Assert.Equal("Internals", collision.SourceTable);
+        }
+
+        [Fact]
+        public void ImportedAdminProfileGetsExactlyThePublishedRoles()
+        {
+            AdminProfileInfoList Published(params string[] roles) => new AdminProfileInfoList
+            {
+                Changed = true,
+                AdminProfiles = new List<AdminProfile> { new AdminProfile { Name = "Helpdesk", DisplayName = "Helpdesk", AdminProfileEntries = roles.Select(r => new AdminProfileEntry { APIRoleName = r }).ToList() } },
+            };
+
+            AdminProfileImport.ImportListFromPowerCloud(Published("ConfigRead", "Administrators"));
+            AdminProfileImport.ImportListFromPowerCloud(Published("ConfigRead", "SecureValuesR"));
+
+            int profileId = new UserDataAdapter().GetAdministratorProfileId("Helpdesk");
+            Database.CreateUser("helper", "Helper-2024!", profileId);
+            var principal = Database.SignIn("helper", "Helper-2024!");
+            Assert.True(principal.IsInRole("SecureValuesR"));
+            Assert.False(principal.IsInRole("Administrators"));
+        }
+    }
+}
