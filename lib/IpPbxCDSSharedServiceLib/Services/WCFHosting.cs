@@ -262,10 +262,16 @@ namespace IpPbxCDSSharedServiceLib.Services
                     return;
                 }
 
-                ServiceHost host = m_sRestPath != null ? new WebServiceHost(m_tService) : new ServiceHost(m_tService);
+                ServiceHost host = m_sRestPath != null && !WebSocket ? new WebServiceHost(m_tService) : new ServiceHost(m_tService);
                 if (m_sRestPath != null)
                 {
-                    host.AddServiceEndpoint(m_tContract, WebSocket ? WebSocketBinding() : RestBinding(), RestAddress);
+                    ServiceEndpoint endpoint = host.AddServiceEndpoint(m_tContract, WebSocket ? WebSocketBinding() : RestBinding(), RestAddress);
+                    if (!WebSocket)
+                    {
+                        // WebHttp's error handler first, so that this one answers after it.
+                        endpoint.Behaviors.Add(new WebHttpBehavior());
+                        endpoint.Behaviors.Add(new RestErrorHandler());
+                    }
                 }
                 if (m_bNamedPipe && !IsMono)
                 {
@@ -338,7 +344,7 @@ namespace IpPbxCDSSharedServiceLib.Services
                 }
                 if (IsMono)
                 {
-                    binding.ContentTypeMapper = new MonoRestErrorHandler.JsonContentTypeMapper();
+                    binding.ContentTypeMapper = new RestErrorHandler.JsonContentTypeMapper();
                 }
                 return binding;
             }
@@ -382,10 +388,6 @@ namespace IpPbxCDSSharedServiceLib.Services
                 foreach (ServiceEndpoint endpoint in host.Description.Endpoints)
                 {
                     endpoint.Behaviors.Add(new MonoCredentialsAdapter(AuthentificationType, m_sRestPath != null));
-                    if (m_sRestPath != null)
-                    {
-                        endpoint.Behaviors.Add(new MonoRestErrorHandler());
-                    }
                 }
             }
 

@@ -10,8 +10,9 @@
 //   validators never called, no security context). The adapter reads the caller's credentials (bearer
 //   token, Basic, the access token header), calls the validators set on WCFHosting and sets the security
 //   context the services read.
-// - MonoRestErrorHandler: a request body Mono's WebHttp cannot map, or a fault it writes without SOAP
+// - RestErrorHandler: a request body Mono's WebHttp cannot map, or a fault it writes without SOAP
 //   version, ends the process; the content type mapper and this error handler answer such requests instead.
+//   (The error handler also answers the faults with an HTTP status on every runtime.)
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -412,10 +413,14 @@ namespace IpPbxCDSSharedServiceLib.Services
         }
     }
 
-    /// <summary>Answers the REST requests that would end the process under Mono (see the top of this file).</summary>
-    internal class MonoRestErrorHandler : IEndpointBehavior, IErrorHandler
+    /// <summary>
+    /// Answers the REST requests that would end the process under Mono (see the top of this file). On every
+    /// runtime it answers a fault that carries an HTTP status and a detail (WebFaultException) with that
+    /// status and the detail as JSON, and a refused caller with 401.
+    /// </summary>
+    internal class RestErrorHandler : IEndpointBehavior, IErrorHandler
     {
-        private static readonly STraceInfo ClassTrace = new STraceInfo(TraceModules.WcfCommunication, typeof(MonoRestErrorHandler));
+        private static readonly STraceInfo ClassTrace = new STraceInfo(TraceModules.WcfCommunication, typeof(RestErrorHandler));
 
         public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection parameters)
         {
@@ -443,13 +448,31 @@ namespace IpPbxCDSSharedServiceLib.Services
             {
                 error = error.InnerException;
             }
-            HttpStatusCode status = error is MonoCredentialsAdapter.AuthenticationException ? HttpStatusCode.Unauthorized : HttpStatusCode.InternalServerError;
-            string message = error is TypeLoadException || error is MissingMemberException
-                ? "Not available on this runtime: " + error.Message : error.Message;
-            ClassTrace.TraceWarning("ProvideFault", "{0}: {1}", (int)status, message);
-            fault = Message.CreateMessage(version, null, message, new DataContractJsonSerializer(typeof(string)));
+            object status = error.GetType().GetProperty("StatusCode")?.GetValue(error);
+            PropertyInfo detail = error.GetType().GetProperty("Detail");
+            object body;
+            if (error is MonoCredentialsAdapter.AuthenticationException)
+            {
+                status = HttpStatusCode.Unauthorized;
+                body = error.Message;
+            }
+            else if (status is HttpStatusCode && detail != null)
+            {
+                body = detail.GetValue(error);
+            }
+            else if (WCFHosting.IsMono)
+            {
+                status = HttpStatusCode.InternalServerError;
+                body = error is TypeLoadException || error is MissingMemberException ? "Not available on this runtime: " + error.Message : error.Message;
+            }
+            else
+            {
+                return; // WCF's own answer
+            }
+            ClassTrace.TraceWarning("ProvideFault", "{0}: {1}", (int)status, error.Message);
+            fault = Message.CreateMessage(version, null, body, new DataContractJsonSerializer(body?.GetType() ?? typeof(string)));
             fault.Properties[WebBodyFormatMessageProperty.Name] = new WebBodyFormatMessageProperty(WebContentFormat.Json);
-            HttpResponseMessageProperty response = new HttpResponseMessageProperty { StatusCode = status };
+            HttpResponseMessageProperty response = new HttpResponseMessageProperty { StatusCode = (HttpStatusCode)status };
             response.Headers[HttpResponseHeader.ContentType] = "application/json";
             fault.Properties[HttpResponseMessageProperty.Name] = response;
         }
