@@ -10,6 +10,8 @@ using Beldanix.Cli;
 using Beldanix.Contracts.Models;
 using Beldanix.Engine;
 using Beldanix.Utility;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
 using Serilog;
 using VelbeNo.Certificate;
 using Xunit;
@@ -55,7 +57,7 @@ namespace Beldanix.Tests
         {
             var pfx = Path.GetTempFileName();
             var certificate = CreateServerCertificate("pbx.example.test");
-            File.WriteAllBytes(pfx, certificate.Export(X509ContentType.Pfx, "secret"));
+            File.WriteAllBytes(pfx, ExportPfx(certificate, "secret"));
             try
             {
                 var exitCode = (await engine.CreateConfigureManualCommand(new ConfigurationInfoManual
@@ -63,7 +65,7 @@ namespace Beldanix.Tests
                     Servername = "pbx.example.test", CertFile = pfx, Password = PasswordHelper.GetSecurePassword("secret")
                 }));
 
-                Assert.Equal(0, exitCode);
+                Assert.True(exitCode == 0, output.ToString());
                 Assert.Equal(ServernameMode.Manual, store.Configuration.ServernameMode);
                 Assert.Equal(CertificateMode.Manual, store.Configuration.TlsCertificateMode);
                 Assert.Equal(certificate.Thumbprint, store.Certificate.Thumbprint);
@@ -174,6 +176,21 @@ namespace Beldanix.Tests
             var generator = new X509CertGenerator();
             generator.SetDistinguishedNames(host, null, null, null, null, null, new List<string> { host });
             return generator.CreateServerCert(authority.CreateRootCert());
+        }
+
+        // Mono's own PFX export pads the key's integers (as for a private exponent shorter than the
+        // modulus), and Mono then reads such a file without its key: the file is written as a
+        // Windows or OpenSSL export would write it.
+        private static byte[] ExportPfx(X509Certificate2 certificate, string password)
+        {
+            var store = new Pkcs12StoreBuilder().Build();
+            var entry = new X509CertificateEntry(DotNetUtilities.FromX509Certificate(certificate));
+            store.SetKeyEntry("key", new AsymmetricKeyEntry(DotNetUtilities.GetKeyPair(certificate.GetRSAPrivateKey()).Private), new[] { entry });
+            using (var stream = new MemoryStream())
+            {
+                store.Save(stream, password.ToCharArray(), new SecureRandom());
+                return stream.ToArray();
+            }
         }
 
         private static bool IsInMachineStore(string thumbprint)

@@ -17,8 +17,8 @@ namespace IpPbx.Configuration.Model.DataAnnotations
     }
 
     /// <summary>
-    /// A MAC address. Devices are identified by a hardware id, "MAC" followed by the twelve hex
-    /// digits; the address itself is kept as "AA:BB:CC:DD:EE:FF".
+    /// A MAC address. Devices are identified by a hardware id: the address, or "MAC" followed by
+    /// the twelve hex digits; the address itself is kept as "AA:BB:CC:DD:EE:FF".
     /// </summary>
     public class MacAddressAttribute : ValidationAttribute
     {
@@ -33,11 +33,12 @@ namespace IpPbx.Configuration.Model.DataAnnotations
         public static bool TryGetMacAddressFromHardwareId(string hardwareId, out string macAddress)
         {
             macAddress = null;
-            if (hardwareId == null || !hardwareId.StartsWith(HardwareIdPrefix, StringComparison.OrdinalIgnoreCase))
+            if (hardwareId == null)
             {
                 return false;
             }
-            var digits = Parse(hardwareId.Substring(HardwareIdPrefix.Length), 12, out _);
+            // The address itself is a hardware id too (UserLorveniaDevice.HardwareId).
+            var digits = Parse(hardwareId.StartsWith(HardwareIdPrefix, StringComparison.OrdinalIgnoreCase) ? hardwareId.Substring(HardwareIdPrefix.Length) : hardwareId, 12, out _);
             if (digits == null)
             {
                 return false;
@@ -124,7 +125,7 @@ namespace IpPbx.Configuration.Model.DataAnnotations
     }
 
     /// <summary>
-    /// The IPEI of a DECT handset: ten hex digits. Its hardware id is "IPEI" followed by them.
+    /// The IPEI of a DECT handset: ten hex digits. Its hardware id is the IPEI, or "IPEI" followed by it.
     /// </summary>
     public class IpeiAttribute : ValidationAttribute
     {
@@ -139,11 +140,11 @@ namespace IpPbx.Configuration.Model.DataAnnotations
         public static bool TryGetIpeiFromHardwareId(string hardwareId, out string ipei)
         {
             ipei = null;
-            if (hardwareId == null || !hardwareId.StartsWith(HardwareIdPrefix, StringComparison.OrdinalIgnoreCase))
+            if (hardwareId == null)
             {
                 return false;
             }
-            ipei = MacAddressAttribute.Parse(hardwareId.Substring(HardwareIdPrefix.Length), 10, out _);
+            ipei = MacAddressAttribute.Parse(hardwareId.StartsWith(HardwareIdPrefix, StringComparison.OrdinalIgnoreCase) ? hardwareId.Substring(HardwareIdPrefix.Length) : hardwareId, 10, out _);
             return ipei != null;
         }
 

@@ -73,6 +73,14 @@ namespace RenviLix.Server.SystemPhones
             {
                 Console.WriteLine(compositionException.ToString());
             }
+            catch (ReflectionTypeLoadException typeLoadException)
+            {
+                // Where WCF lacks the base of the authentication managers (Mono), not all types of this
+                // assembly load: its parts come from the types that do.
+                _catalog = new AggregateCatalog(new TypeCatalog(typeLoadException.Types.Where(type => type != null)));
+                _compositionContainer = new CompositionContainer(_catalog);
+                _compositionContainer.ComposeParts(this);
+            }
         }
 
         /// <summary>

@@ -68,12 +68,9 @@ namespace RenviLix.Server.SystemPhones
 
             var configuration = BuildConfiguration(context, device, true);
 
-            string template = string.IsNullOrEmpty(context.TemplateFileName) ? string.Empty : new GenericFileOperationAdapter().GetTemplateFileData(context.TemplateFileName);
-            if (template == null)
-            {
-                ClassTrace.TraceWarning(nameof(GetProvisioningFile), "Template {0} of {1} not found", context.TemplateFileName, context.Vendor);
-                template = string.Empty;
-            }
+            // The templates of the vendor packages are stored as system files of category Style when a package is activated.
+            string template = string.IsNullOrEmpty(context.TemplateFileName) ? string.Empty
+                : DMFiles.GetFileContents(new GenericFileOperationAdapter().GetFileData(context.TemplateFileName, FileScope.System, PreDefinedFileCategory.Style));
 
             Stream result;
             using (var reader = new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(template))))
