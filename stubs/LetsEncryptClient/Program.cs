@@ -91,7 +91,7 @@ namespace LetsEncryptClient
 
                 var password = Convert.ToBase64String(Guid.NewGuid().ToByteArray()).TrimEnd('=');
                 var pfxFile = Path.Combine(dataDirectory, host + ".pfx");
-                File.WriteAllBytes(pfxFile, certificate.Export(X509ContentType.Pfx, password));
+                File.WriteAllBytes(pfxFile, ExportPfx(certificate, password));
                 File.WriteAllBytes(Path.Combine(dataDirectory, host + ".cer"), certificate.Export(X509ContentType.Cert));
                 Console.WriteLine($"Issued certificate {certificate.Thumbprint} for {host} ({email}), valid until {certificate.NotAfter:yyyy-MM-dd}.");
 
@@ -114,8 +114,25 @@ namespace LetsEncryptClient
             var generator = new X509CertGenerator();
             generator.SetDistinguishedNames("Local ACME Test Authority", null, null, null, "LetsEncryptClient", null);
             var authority = generator.CreateRootCert();
-            File.WriteAllBytes(authorityFile, authority.Export(X509ContentType.Pfx, string.Empty));
+            File.WriteAllBytes(authorityFile, ExportPfx(authority, string.Empty));
             return authority;
+        }
+
+        /// <summary>
+        /// PKCS#12 written through BouncyCastle: Mono's own PFX export pads the key's numbers and
+        /// now and then writes a key that its loader (and so the CLI's install) rejects.
+        /// </summary>
+        private static byte[] ExportPfx(X509Certificate2 certificate, string password)
+        {
+            var store = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
+            var entry = new Org.BouncyCastle.Pkcs.X509CertificateEntry(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(certificate));
+            var key = Org.BouncyCastle.Security.DotNetUtilities.GetKeyPair(certificate.GetRSAPrivateKey()).Private;
+            store.SetKeyEntry("key", new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(key), new[] { entry });
+            using (var stream = new MemoryStream())
+            {
+                store.Save(stream, password.ToCharArray(), new Org.BouncyCastle.Security.SecureRandom());
+                return stream.ToArray();
+            }
         }
 
         private static int RunHook(string hook, string arguments)
