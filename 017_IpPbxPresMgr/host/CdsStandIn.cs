@@ -1,7 +1,8 @@
 // Stand-in for the configuration data store's presence manager facade (018's
-// RenviLix.PresMgr.WCFPresenceManagerFacadeImpl, hosted by the data store service, which does not
-// run here yet). It serves a small configuration (one site, two users, one signal relation) and
-// records the calls the presence manager makes, so the example can show them.
+// RenviLix.PresMgr.WCFPresenceManagerFacadeImpl, which the data store service hosts): the real one
+// reads the configuration from the data store's database and hands the calls on to its managers,
+// and this example has no database. It serves a small configuration (one site, two users, one
+// signal relation) and records the calls the presence manager makes, so the example can show them.
 using System;
 using System.Collections.Generic;
 using IpPbxCDSSharedServiceLib.CDS;

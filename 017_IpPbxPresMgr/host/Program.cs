@@ -47,12 +47,11 @@ namespace IpPbxPresMgr.Host
                 presenceManager.SetSpeakingState2(1, "alice-phone", (int)SimpleUserCallState.SUCS_UserHasNoCall);
                 Expect(bobWatchesAlice, "alice hung up");
 
-                // The data store's own copy of the contract, over TCP (the named pipe it uses elsewhere
-                // does not work under Mono).
-                ChannelFactory<RenviLix.WCFPresMgrCDSFacade.IWCFCDSFacade> cdsFacade = new ChannelFactory<RenviLix.WCFPresMgrCDSFacade.IWCFCDSFacade>(new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:9096/IpPbxSrv/WCFCDSFacadeImpl");
-                RenviLix.WCFPresMgrCDSFacade.IWCFCDSFacade facade = cdsFacade.CreateChannel();
+                // The data store's client, addressed as the data store addresses it: the named pipe,
+                // which under Mono it reaches over net.tcp at WCFHostingMachineName, port 9093.
+                RenviLix.WCFPresMgrCDSFacade.WCFCDSFacadeClient facade = new RenviLix.WCFPresMgrCDSFacade.WCFCDSFacadeClient(new NetNamedPipeBinding(), new EndpointAddress("net.pipe://localhost/IpPbxSrv/WCFCDSFacadeImpl"));
                 facade.SetRichStatus(1, false, true, "in a meeting", DateTime.MaxValue, "", DateTime.MinValue, true, true);
-                ((IClientChannel)facade).Close();
+                facade.Close();
                 Expect(bobWatchesAlice, "the data store set alice to do-not-disturb over the CDS facade");
 
                 Console.WriteLine("GetSimpleUserState(\"alice\") = {0}", (RichUserState)presenceManager.GetSimpleUserState("alice"));

@@ -1,0 +1,96 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using IpPbxCDSSharedServiceLib.CDS;
+using IpPbxCDSSharedServiceLib.CommonModules;
+using IpPbxCDSSharedServiceLib.Services;
+using IpPbxPresMgr;
+using IpPbxPresMgrSubs;
+using RenviLix.Server.PresMgrManager;
+using Xunit;
+using Phonebook = RenviLix.Server.PhonebookManager.PhonebookManager;
+
+namespace RenviLix.Tests
+{
+    /// <summary>
+    /// The data store and the presence manager (017) reach each other over net.tcp on 127.0.0.1, each at the address
+    /// its settings give: the data store hosts its facade for the presence manager, the presence manager starts as the
+    /// PBX server starts it. The settings are read from a configuration file with free ports, so the run has an
+    /// application domain of its own.
+    /// </summary>
+    public class PresenceFeedTests
+    {
+        [Fact]
+        public void Rich_status_reaches_the_presence_manager_and_comes_back_as_phonebook_status()
+        {
+            int presMgrPort = FreePort(), cdsPort = FreePort();
+            string config = Path.GetTempFileName();
+            File.WriteAllText(config, "<configuration><appSettings><add key='WCFHostingMachineName' value='127.0.0.1' />"
+                + string.Concat(new[] { "WCFSubscriberFacadeImpl", "WCFCDSFacadeImpl", "WCFPresenceSyncFacadeImpl" }.Select(s => $"<add key='WCFHostingTcpPort.{s}' value='{presMgrPort}' />"))
+                + $"<add key='CDSPresenceManagerFacadeAddress' value='net.tcp://127.0.0.1:{cdsPort}/ConfigDatastore/WCFPresenceManagerFacadeImpl' />"
+                + "</appSettings></configuration>");
+            AppDomain domain = AppDomain.CreateDomain("presence", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            try
+            {
+                var run = (PresenceFeed)domain.CreateInstanceAndUnwrap(typeof(PresenceFeed).Assembly.FullName, typeof(PresenceFeed).FullName);
+                string[] result = run.SetDoNotDisturb(cdsPort);
+                Assert.Equal(new[] { "in a meeting", "in a meeting" }, result);
+            }
+            finally
+            {
+                File.Delete(config);
+            }
+        }
+
+        private static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+
+    /// <summary>
+    /// Runs in the test's application domain: the data store sets a user to do-not-disturb with an away text; returns
+    /// the text the presence manager holds for him and the one the data store's phonebook got back from it.
+    /// </summary>
+    public class PresenceFeed : MarshalByRefObject
+    {
+        public string[] SetDoNotDisturb(int cdsPort)
+        {
+            int user = Database.CreateUser("presence", "Presence-2024!");
+            _ = RenviLix.Server.SyncManager.SyncManager.iSideID; // the data store has its site
+            WCFHosting cds = new WCFHosting(new[] { new WCFHosting.ServiceBindConfig(typeof(PresMgr.WCFPresenceManagerFacadeImpl), typeof(IWCFPresenceManagerFacade), true, false, false, WCFHosting.tTcpReceiveTimeout) },
+                "ConfigDatastore", cdsPort, 0);
+            cds.Start(false);
+            PresenceManagerImpl presenceManager = new PresenceManagerImpl();
+            try
+            {
+                presenceManager.Init(new IntersiteSubscriptionManagerRecorder(), true);
+                presenceManager.SetActiveState(true);
+                PresMgrAPIManager.Start();
+                PresMgrAPIManager.AddAction(new PresMgrAPIManager.SetPersistentRichPresenceInformationAction(user, false, true, "in a meeting", DateTime.MaxValue, "", DateTime.MinValue, true, true));
+
+                Func<string> awayText = () => Phonebook.GetRichStatusEntries(0, 0, 0, false, new System.Collections.Generic.List<QualilifiedEntityID>()).SingleOrDefault(e => e.m_EntityID.iEntityID == user)?.m_sAwayText;
+                Stopwatch watch = Stopwatch.StartNew();
+                while (awayText() != "in a meeting" && watch.Elapsed < TimeSpan.FromSeconds(20))
+                {
+                    Thread.Sleep(50);
+                }
+                return new[] { presenceManager.GetUserFreeStatusTextByUserID(user), awayText() };
+            }
+            finally
+            {
+                PresMgrAPIManager.Stop();
+                presenceManager.Stop();
+                cds.Stop();
+            }
+        }
+    }
+}
