@@ -72,6 +72,7 @@ namespace ConfigDataStoreService
                 (typeof(CFeatureProfileEnumImpl), typeof(IFeatureProfileEnum)),
                 (typeof(CFilesFacadeImpl), typeof(IFilesFacade)),
                 (typeof(CFirmwareEnumImpl), typeof(IFirmwareEnum)),
+                (typeof(CGlobalConfigEnumImpl), typeof(IGlobalConfigEnum)),
                 (typeof(CGroupEnumImpl), typeof(IGroupEnum)),
                 (typeof(CInternalNumberEnumImpl), typeof(IInternalNumberEnum)),
                 (typeof(CIppbxServerFacadeImpl), typeof(IIppbxServerFacade)),
@@ -105,6 +106,8 @@ namespace ConfigDataStoreService
             bindConfigs.Add(Rest(typeof(UserService), typeof(IUserService), "user", httpPort, bHttps, AuthentificationType.Default));
             bindConfigs.Add(Rest(typeof(FileService), typeof(IFileService), "files", httpPort, bHttps, AuthentificationType.Default));
             bindConfigs.Add(Rest(typeof(PhonebookService), typeof(IPhonebookService), "phonebook", httpPort, bHttps, AuthentificationType.Default));
+            // Its employees routes at the root (employees/...), where the presence sync (008) reads them.
+            bindConfigs.Add(Rest(typeof(PhonebookService), typeof(IPhonebookService), "", httpPort, bHttps, AuthentificationType.Default));
             bindConfigs.Add(Rest(typeof(ConnectorService), typeof(IConnectorService), "connector", httpPort, bHttps, AuthentificationType.Default));
             bindConfigs.Add(Rest(typeof(ServiceConfigService), typeof(IServiceSettingsService), "servicesettings", httpPort, bHttps, AuthentificationType.Default));
             bindConfigs.Add(Rest(typeof(InstanceService), typeof(IInstanceService), "instance", httpPort, bHttps, AuthentificationType.Default));
@@ -159,6 +162,10 @@ namespace ConfigDataStoreService
             {
                 SetAuthenticationManagers();
             }
+            else
+            {
+                WCFHosting.DeviceAuthentication = LorveniaAuthentication.Authenticate;
+            }
 
             LoadSettingsSync.GetWSLibSettings();
 
@@ -188,19 +195,12 @@ namespace ConfigDataStoreService
             }
 
             RenviLix.ChangeManagement.ChangeManager.Start();
+            // Hands what the services queue for the presence manager (e.g. reg-less presence publications) on to it.
+            RenviLix.Server.SyncManager.SyncManager.Start();
             FileUploadManager.Start();
             UserFileQuotas.Get().LoadAll();
             RenviLix.Async.CallEntryManager.Start();
-            try
-            {
-                RenviLix.Server.SystemPhones.Provisioning.OnServiceStart();
-            }
-            catch (TypeInitializationException ex) when (!WCFHosting.HasServiceAuthenticationManager && ex.InnerException is System.Reflection.ReflectionTypeLoadException)
-            {
-                // Its plug-in catalog reads all types of RenviLix, and the authentication managers among them
-                // can't be loaded where WCF lacks ServiceAuthenticationManager (Mono).
-                ClassTrace.TraceError("Start", "Phone provisioning not started: {0}", ex.InnerException.Message);
-            }
+            RenviLix.Server.SystemPhones.Provisioning.OnServiceStart();
             RenviLix.Server.UserSync.FederatedIdentityImporter.Reset(ServiceName, true, false);
             ClassTrace.Trace("Start", "Started");
         }
@@ -212,6 +212,7 @@ namespace ConfigDataStoreService
             RenviLix.Async.CallEntryManager.Stop();
             RenviLix.Server.SystemPhones.OpnVpnProvisioning.Stop();
             RenviLix.ChangeManagement.ChangeManager.Stop();
+            RenviLix.Server.SyncManager.SyncManager.Stop();
             PushNotificationEndpoint.Stop();
             ClassTrace.Trace("Stop", "Stopped");
         }

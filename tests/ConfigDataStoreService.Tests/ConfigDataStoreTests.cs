@@ -1,16 +1,23 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.Text;
 using System.Threading.Tasks;
+using IpPbx.Web.Model;
+using RenviLix.Transport.Users;
+using RenviLix.WebServices.Interfaces;
 using SWConfigDataSharedLib.Config;
+using SWConfigDataSharedLib.WCFUtils;
 using Xunit;
 
 namespace ConfigDataStoreService.Tests
 {
-    /// <summary>The service started in-process on free ports (REST over HTTP) against a fresh SQLite database.</summary>
+    /// <summary>The service started in-process on free ports (SOAP over net.tcp, REST over HTTP) against a fresh SQLite database.</summary>
     public class RunningService : IDisposable
     {
         private readonly ConfigDataStore m_Service = new ConfigDataStore();
@@ -19,8 +26,10 @@ namespace ConfigDataStoreService.Tests
         {
             string directory = Path.Combine(Path.GetTempPath(), "cds-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
-            m_Service.StartServices(new SDBConnection("Data Source=" + Path.Combine(directory, "config.db")), FreePort(), HttpPort, FreePort(), FreePort(), true);
+            m_Service.StartServices(new SDBConnection("Data Source=" + Path.Combine(directory, "config.db")), TcpPort, HttpPort, FreePort(), FreePort(), true);
         }
+
+        public int TcpPort { get; } = FreePort();
 
         public int HttpPort { get; } = FreePort();
 
@@ -39,7 +48,7 @@ namespace ConfigDataStoreService.Tests
         }
     }
 
-    public class ConfigDataStoreTests : IClassFixture<RunningService>
+    public partial class ConfigDataStoreTests : IClassFixture<RunningService>
     {
         private readonly RunningService m_Service;
         private readonly HttpClient m_Http = new HttpClient();
@@ -50,6 +59,9 @@ namespace ConfigDataStoreService.Tests
         }
 
         private string Url(string route) => $"http://127.0.0.1:{m_Service.HttpPort}/ippbx/client/v1.0/{route}";
+
+        private T Facade<T>(string service) =>
+            new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), $"net.tcp://127.0.0.1:{m_Service.TcpPort}/ConfigDatastore/{service}").CreateChannel();
 
         private Task<HttpResponseMessage> Login(string password) =>
             m_Http.PostAsync(Url("login/acquiretoken"), new StringContent("{\"UserName\":\"admin\",\"Password\":\"" + password + "\"}", Encoding.UTF8, "application/json"));
@@ -75,6 +87,48 @@ namespace ConfigDataStoreService.Tests
             var login = await Login("wrong");
             Assert.Equal(HttpStatusCode.Unauthorized, login.StatusCode);
             Assert.Contains("InvalidCredentials", await login.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public void AUserIsCreatedReadChangedAndDeletedThroughTheUserFacade()
+        {
+            var login = Facade<ILogin>("CLoginImpl");
+            string token;
+            using ((IClientChannel)login)
+                token = login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken;
+            var users = Facade<IUserEnum>("CUserEnumImpl");
+            using ((IClientChannel)users)
+            using (new OperationContextScope((IContextChannel)users))
+            {
+                // The caller's token and the admin client's version go with every call, as the admin client sends them.
+                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader(SCustomHeader.HeaderName, SCustomHeader.HeaderNamespace, new SCustomHeaderData { AccessToken = token }));
+                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", users.GetSupportedClientVersions().Last()));
+                var created = new TUserEnum
+                {
+                    UsersEntries = new[]
+                    {
+                        new TUserEnum.TUserEntry
+                        {
+                            m_UserID_Is_Null = true, m_Name = "Alice", m_LocationID = 1, m_ProfileID = 1, m_FeatureProfileID = 1, m_AdminProfileID = 2,
+                            m_TMembershipEnum = new TMembershipEnum { MembershipEntries = new TMembershipEnum.TMembershipEntry[0], MembershipDeletedEntries = new TMembershipEnum.TMembershipEntry[0] },
+                            m_TUserEmailAddressesEnum = new TUserEmailAddressesEnum { UserEmailAddressesEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0], UserEmailAddressesDeletedEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0] },
+                            m_TInternalNumberEnum = new TInternalNumberEnum { InternalNumbersEntries = new TInternalNumberEnum.TInternalNumberEntry[0], InternalNumbersDeletedEntries = new TInternalNumberEnum.TInternalNumberEntry[0] }
+                        }
+                    },
+                    UsersDeletedEntries = new TUserEnum.TUserEntry[0]
+                };
+                users.updateEnum(ref created);
+                int id = created.UsersEntries[0].m_UserID;
+
+                var entry = users.getEnumUserIDFilterEx(id, true).UsersEntries.Single();
+                Assert.Equal("Alice", entry.m_Name);
+                entry.m_Name = "Alice Smith";
+                users.updateEntry(ref entry, true);
+                Assert.Equal("Alice Smith", users.getEnumUserIDFilterEx(id, false).UsersEntries.Single().m_Name);
+
+                users.deleteUserEntry(id);
+                Assert.Empty(users.getEnumUserIDFilterEx(id, false).UsersEntries);
+            }
         }
     }
 }

@@ -108,6 +108,15 @@ namespace IpPbxCDSSharedServiceLib.Services
             set => ms_oLorveniaInternalWithUserPinAuthenticationManager = value;
         }
 
+        /// <summary>
+        /// Where WCF lacks ServiceAuthenticationManager (Mono): the part of the desk phones' managers
+        /// (LorveniaAddressWithPin, LorveniaCertificate, LorveniaInternalWithUserPin), which <see cref="MonoCredentialsAdapter"/>
+        /// runs where WCF would run the manager, with the client certificate of the request (LorveniaCertificate). True:
+        /// the principal is stored in the request; false: the request is answered with the status and headers set on the
+        /// outgoing response. Without it their endpoints are not opened there.
+        /// </summary>
+        public static Func<AuthentificationType, X509Certificate2, bool> DeviceAuthentication { get; set; }
+
         /// <summary>True when running on Mono, whose named-pipe transport cannot be used.</summary>
         public static bool IsMono { get; } = Type.GetType("Mono.Runtime") != null;
 
@@ -250,7 +259,7 @@ namespace IpPbxCDSSharedServiceLib.Services
 
             internal void Start(bool bTryMex)
             {
-                if (!HasServiceAuthenticationManager && AuthentificationType >= AuthentificationType.LorveniaAddressWithPin)
+                if (!HasServiceAuthenticationManager && AuthentificationType >= AuthentificationType.LorveniaAddressWithPin && DeviceAuthentication == null)
                 {
                     ClassTrace.TraceWarning("Start", "{0} ({1}) not opened: its authentication ({2}) is a ServiceAuthenticationManager, which this runtime's WCF lacks",
                         m_tService.Name, Addresses, AuthentificationType);
@@ -271,6 +280,10 @@ namespace IpPbxCDSSharedServiceLib.Services
                         // WebHttp's error handler first, so that this one answers after it.
                         endpoint.Behaviors.Add(new WebHttpBehavior());
                         endpoint.Behaviors.Add(new RestErrorHandler());
+                        if (IsMono)
+                        {
+                            endpoint.Behaviors.Add(new MonoPatchRequests());
+                        }
                     }
                 }
                 if (m_bNamedPipe && !IsMono)
@@ -345,6 +358,7 @@ namespace IpPbxCDSSharedServiceLib.Services
                 if (IsMono)
                 {
                     binding.ContentTypeMapper = new RestErrorHandler.JsonContentTypeMapper();
+                    return RestErrorHandler.WithBodyEncoding(binding);
                 }
                 return binding;
             }

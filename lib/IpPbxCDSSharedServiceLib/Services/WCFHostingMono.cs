@@ -9,10 +9,16 @@
 // - MonoCredentialsAdapter: Mono's WCF calls no authentication plug-in (no ServiceAuthenticationManager,
 //   validators never called, no security context). The adapter reads the caller's credentials (bearer
 //   token, Basic, the access token header), calls the validators set on WCFHosting and sets the security
-//   context the services read.
+//   context the services read. On the desk phones' endpoints it runs WCFHosting.DeviceAuthentication (their
+//   managers' part) where WCF would run their manager, after the operation is selected, with the client
+//   certificate of the request: Mono's WCF hands on none, its HttpListener keeps only the TLS connection's.
 // - RestErrorHandler: a request body Mono's WebHttp cannot map, or a fault it writes without SOAP
 //   version, ends the process; the content type mapper and this error handler answer such requests instead.
+//   Its message encoder fails on a POST without content type or body (a device's logon) while the request is
+//   received, which also ends the process: BodyEncoding reads such a request as an empty raw body.
 //   (The error handler also answers the faults with an HTTP status on every runtime.)
+// - MonoPatchRequests: Mono's WCF takes only POST, PUT, GET, DELETE and OPTIONS requests and leaves any other
+//   one unanswered; a PATCH is handed to it as a PUT that carries its method, which the operation selection reads.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -23,15 +29,18 @@ using System.IdentityModel.Selectors;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization.Json;
+using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Security;
+using System.ServiceModel.Web;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
@@ -281,7 +290,15 @@ namespace IpPbxCDSSharedServiceLib.Services
 
         public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher dispatcher)
         {
-            dispatcher.DispatchRuntime.MessageInspectors.Add(this);
+            if (m_Type < WCFHosting.AuthentificationType.LorveniaAddressWithPin)
+            {
+                dispatcher.DispatchRuntime.MessageInspectors.Add(this);
+                return;
+            }
+            foreach (DispatchOperation operation in dispatcher.DispatchRuntime.Operations)
+            {
+                operation.Invoker = new DeviceAuthenticationInvoker(operation.Invoker, m_Type);
+            }
         }
 
         public void Validate(ServiceEndpoint endpoint)
@@ -384,11 +401,101 @@ namespace IpPbxCDSSharedServiceLib.Services
             return new GenericIdentity(name, "Bearer");
         }
 
-        /// <summary>Credentials of a REST caller that were missing or refused (401).</summary>
+        /// <summary>Credentials of a REST caller that were missing or refused (401, or the status and headers of the answer).</summary>
         internal class AuthenticationException : Exception
         {
             internal AuthenticationException(string message, Exception inner) : base(message, inner)
             {
+            }
+
+            internal AuthenticationException(HttpStatusCode status, string message, WebHeaderCollection headers = null) : base(message)
+            {
+                Status = status;
+                Headers = headers;
+            }
+
+            internal HttpStatusCode Status { get; } = HttpStatusCode.Unauthorized;
+
+            internal WebHeaderCollection Headers { get; }
+        }
+
+        /// <summary>Authenticates a desk phone before its operation is invoked (see the top of this file).</summary>
+        private class DeviceAuthenticationInvoker : IOperationInvoker
+        {
+            private readonly IOperationInvoker m_Inner;
+            private readonly WCFHosting.AuthentificationType m_Type;
+
+            internal DeviceAuthenticationInvoker(IOperationInvoker inner, WCFHosting.AuthentificationType type)
+            {
+                m_Inner = inner;
+                m_Type = type;
+            }
+
+            public bool IsSynchronous => m_Inner.IsSynchronous;
+
+            public object[] AllocateInputs() => m_Inner.AllocateInputs();
+
+            public object Invoke(object instance, object[] inputs, out object[] outputs)
+            {
+                try
+                {
+                    Authenticate();
+                }
+                catch (Exception ex)
+                {
+                    throw new TargetInvocationException(ex); // the exception Mono hands to the error handlers
+                }
+                return m_Inner.Invoke(instance, inputs, out outputs);
+            }
+
+            public IAsyncResult InvokeBegin(object instance, object[] inputs, AsyncCallback callback, object state) => m_Inner.InvokeBegin(instance, inputs, callback, state);
+
+            public object InvokeEnd(object instance, out object[] outputs, IAsyncResult result) => m_Inner.InvokeEnd(instance, out outputs, result);
+
+            /// <summary>
+            /// A certificate the validator refuses is refused as WCF's HTTPS transport does (403); an exception of the
+            /// authentication fails it, as WCF fails the authentication when its manager throws.
+            /// </summary>
+            private void Authenticate()
+            {
+                X509Certificate2 certificate = m_Type == WCFHosting.AuthentificationType.LorveniaCertificate ? ClientCertificate() : null;
+                try
+                {
+                    if (certificate != null)
+                    {
+                        WCFHosting.LorveniaDeviceCertificateValidator?.Validate(certificate);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    throw new AuthenticationException(HttpStatusCode.Forbidden, ex.Message);
+                }
+                bool bAuthenticated;
+                try
+                {
+                    bAuthenticated = WCFHosting.DeviceAuthentication(m_Type, certificate);
+                }
+                catch (Exception ex)
+                {
+                    throw new AuthenticationException(ex.Message, ex);
+                }
+                if (!bAuthenticated)
+                {
+                    OutgoingWebResponseContext response = WebOperationContext.Current.OutgoingResponse;
+                    throw new AuthenticationException(response.StatusCode, response.StatusCode.ToString(), response.Headers);
+                }
+            }
+
+            /// <summary>The client certificate of the request's TLS connection (Mono's HttpListenerContext, its connection's SslStream).</summary>
+            private static X509Certificate2 ClientCertificate()
+            {
+                const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+                RequestContext request = OperationContext.Current.RequestContext;
+                object context = request?.GetType().GetField("context", Private)?.GetValue(request);
+                object listenerContext = context?.GetType().GetProperty("Source")?.GetValue(context);
+                object connection = listenerContext?.GetType().GetProperty("Connection", Private)?.GetValue(listenerContext);
+                X509Certificate certificate = (connection?.GetType().GetField("ssl_stream", Private)?.GetValue(connection) as SslStream)?.RemoteCertificate;
+                return certificate == null ? null : new X509Certificate2(certificate);
             }
         }
 
@@ -416,7 +523,7 @@ namespace IpPbxCDSSharedServiceLib.Services
     /// <summary>
     /// Answers the REST requests that would end the process under Mono (see the top of this file). On every
     /// runtime it answers a fault that carries an HTTP status and a detail (WebFaultException) with that
-    /// status and the detail as JSON, and a refused caller with 401.
+    /// status and the detail as JSON, and a refused caller with 401 or the status and headers its authentication answered.
     /// </summary>
     internal class RestErrorHandler : IEndpointBehavior, IErrorHandler
     {
@@ -451,9 +558,10 @@ namespace IpPbxCDSSharedServiceLib.Services
             object status = error.GetType().GetProperty("StatusCode")?.GetValue(error);
             PropertyInfo detail = error.GetType().GetProperty("Detail");
             object body;
-            if (error is MonoCredentialsAdapter.AuthenticationException)
+            MonoCredentialsAdapter.AuthenticationException authentication = error as MonoCredentialsAdapter.AuthenticationException;
+            if (authentication != null)
             {
-                status = HttpStatusCode.Unauthorized;
+                status = authentication.Status;
                 body = error.Message;
             }
             else if (status is HttpStatusCode && detail != null)
@@ -473,8 +581,101 @@ namespace IpPbxCDSSharedServiceLib.Services
             fault = Message.CreateMessage(version, null, body, new DataContractJsonSerializer(body?.GetType() ?? typeof(string)));
             fault.Properties[WebBodyFormatMessageProperty.Name] = new WebBodyFormatMessageProperty(WebContentFormat.Json);
             HttpResponseMessageProperty response = new HttpResponseMessageProperty { StatusCode = (HttpStatusCode)status };
+            if (authentication?.Headers != null)
+            {
+                response.Headers.Add(authentication.Headers);
+            }
             response.Headers[HttpResponseHeader.ContentType] = "application/json";
             fault.Properties[HttpResponseMessageProperty.Name] = response;
+        }
+
+        /// <summary>The binding with its message encoder wrapped in <see cref="BodyEncoding"/>.</summary>
+        internal static Binding WithBodyEncoding(WebHttpBinding binding)
+        {
+            BindingElementCollection elements = binding.CreateBindingElements();
+            MessageEncodingBindingElement encoding = elements.Find<MessageEncodingBindingElement>();
+            elements[elements.IndexOf(encoding)] = new BodyEncoding(encoding);
+            return new CustomBinding(elements) { ReceiveTimeout = binding.ReceiveTimeout };
+        }
+
+        /// <summary>Reads a request without content type or body as an empty raw body (see the top of this file).</summary>
+        private class BodyEncoding : MessageEncodingBindingElement
+        {
+            private readonly MessageEncodingBindingElement m_Inner;
+
+            internal BodyEncoding(MessageEncodingBindingElement inner)
+            {
+                m_Inner = inner;
+            }
+
+            public override MessageVersion MessageVersion
+            {
+                get => m_Inner.MessageVersion;
+                set => m_Inner.MessageVersion = value;
+            }
+
+            public override BindingElement Clone() => new BodyEncoding((MessageEncodingBindingElement)m_Inner.Clone());
+
+            public override MessageEncoderFactory CreateMessageEncoderFactory() => new Factory(m_Inner.CreateMessageEncoderFactory());
+
+            public override T GetProperty<T>(BindingContext context) => m_Inner.GetProperty<T>(context);
+
+            public override bool CanBuildChannelListener<TChannel>(BindingContext context) => context.CanBuildInnerChannelListener<TChannel>();
+
+            public override IChannelListener<TChannel> BuildChannelListener<TChannel>(BindingContext context)
+            {
+                context.BindingParameters.Add(this);
+                return context.BuildInnerChannelListener<TChannel>();
+            }
+
+            private class Factory : MessageEncoderFactory
+            {
+                private readonly MessageEncoderFactory m_Inner;
+
+                internal Factory(MessageEncoderFactory inner)
+                {
+                    m_Inner = inner;
+                }
+
+                public override MessageEncoder Encoder => new Encoder(m_Inner.Encoder);
+
+                public override MessageVersion MessageVersion => m_Inner.MessageVersion;
+            }
+
+            private class Encoder : MessageEncoder
+            {
+                private readonly MessageEncoder m_Inner;
+
+                internal Encoder(MessageEncoder inner)
+                {
+                    m_Inner = inner;
+                }
+
+                public override string ContentType => m_Inner.ContentType;
+
+                public override string MediaType => m_Inner.MediaType;
+
+                public override MessageVersion MessageVersion => m_Inner.MessageVersion;
+
+                public override bool IsContentTypeSupported(string contentType) => contentType == null || m_Inner.IsContentTypeSupported(contentType);
+
+                /// <summary>Without content type the inner encoder reads the body as raw bytes.</summary>
+                public override Message ReadMessage(ArraySegment<byte> buffer, BufferManager bufferManager, string contentType) =>
+                    m_Inner.ReadMessage(buffer, bufferManager, buffer.Count == 0 ? null : contentType);
+
+                public override Message ReadMessage(Stream stream, int maxSizeOfHeaders, string contentType)
+                {
+                    MemoryStream body = new MemoryStream();
+                    stream.CopyTo(body);
+                    body.Position = 0;
+                    return m_Inner.ReadMessage(body, maxSizeOfHeaders, body.Length == 0 ? null : contentType);
+                }
+
+                public override void WriteMessage(Message message, Stream stream) => m_Inner.WriteMessage(message, stream);
+
+                public override ArraySegment<byte> WriteMessage(Message message, int maxMessageSize, BufferManager bufferManager, int messageOffset) =>
+                    m_Inner.WriteMessage(message, maxMessageSize, bufferManager, messageOffset);
+            }
         }
 
         /// <summary>Reads XML bodies as XML, files as raw bytes and everything else as JSON.</summary>
@@ -487,6 +688,62 @@ namespace IpPbxCDSSharedServiceLib.Services
                     : type.Contains("octet-stream") || type.StartsWith("multipart/") ? WebContentFormat.Raw
                     : WebContentFormat.Json;
             }
+        }
+    }
+
+    /// <summary>Takes the REST PATCH requests that Mono's WCF leaves unanswered (see the top of this file).</summary>
+    internal class MonoPatchRequests : IEndpointBehavior, IDispatchOperationSelector
+    {
+        private const string MethodHeader = "X-HTTP-Method";
+        private IDispatchOperationSelector m_Inner;
+
+        public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection parameters)
+        {
+        }
+
+        public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime runtime)
+        {
+        }
+
+        /// <summary>Selects with WebHttp's selector; once the listener is open, its requests pass through Rewrite.</summary>
+        public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher dispatcher)
+        {
+            m_Inner = dispatcher.DispatchRuntime.OperationSelector;
+            dispatcher.DispatchRuntime.OperationSelector = this;
+            ChannelDispatcher channel = dispatcher.ChannelDispatcher;
+            channel.Opened += (sender, e) =>
+            {
+                object manager = channel.Listener.GetType().GetProperty("ListenerManager", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)?.GetValue(channel.Listener);
+                if (manager?.GetType().GetField("listener", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(manager) is HttpListener listener)
+                {
+                    AuthenticationSchemeSelector select = listener.AuthenticationSchemeSelectorDelegate;
+                    listener.AuthenticationSchemeSelectorDelegate = request => Rewrite(request, select, listener.AuthenticationSchemes);
+                }
+            };
+        }
+
+        public void Validate(ServiceEndpoint endpoint)
+        {
+        }
+
+        public string SelectOperation(ref Message message)
+        {
+            if (message.Properties.TryGetValue(HttpRequestMessageProperty.Name, out object value) && value is HttpRequestMessageProperty request && request.Headers[MethodHeader] == "PATCH")
+            {
+                request.Method = "PATCH";
+            }
+            return m_Inner.SelectOperation(ref message);
+        }
+
+        /// <summary>Runs before Mono's WCF sees the request (the listener's scheme selection): a PATCH becomes a PUT with its method in a header.</summary>
+        private static AuthenticationSchemes Rewrite(HttpListenerRequest request, AuthenticationSchemeSelector select, AuthenticationSchemes schemes)
+        {
+            if (request.HttpMethod == "PATCH")
+            {
+                request.Headers[MethodHeader] = "PATCH";
+                typeof(HttpListenerRequest).GetField("method", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(request, "PUT");
+            }
+            return select?.Invoke(request) ?? schemes;
         }
     }
 }
