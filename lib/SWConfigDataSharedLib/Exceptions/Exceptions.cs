@@ -92,9 +92,10 @@ namespace SWConfigDataSharedLib.Exceptions
         public bool CanRetry { get; }
     }
 
-    /// <summary>Access refused: a reason (<see cref="AccessErr"/>) and, for password errors, the user and its policy.</summary>
+    /// <summary>Access refused: a reason (<see cref="AccessErr"/>) and, for password errors, the user and its policy.
+    /// A security exception: the authentication managers catch SSecurityException around logins that throw it.</summary>
     [Serializable]
-    public class SSecurityAccessException : SBaseException
+    public class SSecurityAccessException : SSecurityException
     {
         public enum AccessErr
         {
