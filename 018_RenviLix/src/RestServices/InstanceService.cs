@@ -860,15 +860,12 @@ namespace RenviLix.RestServices
                 SDiagnostics.OnWebMethodInvoked(ClassTrace, "GetPresenceSyncServiceConfiguration");
                 SWSSecurityManager.AssertCallingPrincipalRole(ServiceRoles);
 
-                var adapter = new FederationDataAdapter();
-                var config = adapter.GetFederationConfiguration(FederationEndpointType.PresenceSyncApi, FederatedIdentityImporter.GetCombinedCredentialsStatus(), SystemHealth.GetServiceTelemetry(PresenceSyncServiceName));
+                var config = new FederationDataAdapter().GetFederationEndpoint(FederationEndpointType.PresenceSyncApi, out var credentials, out _);
                 if (config == null)
                 {
                     // Not configured: the service stays off.
                     return new PresenceSyncServiceConfiguration { EndpointType = FederationEndpointType.PresenceSyncApi, Enabled = false, PresenceSyncMode = PresenceStatusSyncMode.Disabled };
                 }
-
-                adapter.GetFederationEndpoint(FederationEndpointType.PresenceSyncApi, out var credentials, out _);
 
                 // The same configuration the endpoint's change pushes, with the stored credentials.
                 return new PresenceSyncServiceConfiguration

@@ -19,13 +19,14 @@ namespace IpPbx.Configuration.Model.Entities
         public int MsTeamsDirectLicenseCount { get; set; }
     }
 
+    /// <summary>None is what a request that names no type carries (0); the presence sync service reads 0 to 2.</summary>
     public enum CredentialType
     {
-        Certificate,
+        None = 0,
+        Password = 1,
+        Certificate = 2,
         EntraIdCertificate,
         EntraIdPassword,
-        None,
-        Password,
         Undefined,
         Unknown,
         Cert = Certificate,

@@ -26,6 +26,8 @@ namespace Velvodex.Core.CdsRestClient
     {
         private const string VelvodexServiceUser = "VelvodexInternalServiceUser";
         private const string KeyVelvodexWareServer  = "CdsServer";
+        private const string KeyCdsUserName = "CdsUserName";
+        private const string KeyCdsPassword = "CdsPassword";
         public readonly ICdsRestApiAuthenticationProvider AuthenticationProvider;
         public readonly ILogger<CdsRestApiAccess> Logger;
 
@@ -39,11 +41,12 @@ namespace Velvodex.Core.CdsRestClient
 
             var httpClientHandler = new CdsRestApiDefaultHttpClientHandler(velvodexWareServer, true, logger);
             InnerHttpClient = new HttpClient(httpClientHandler) { BaseAddress = baseServicesUri };
-            // All requests authenticate as the fixed VelvodexServiceUser name, not as the synced
-            // users.
+            // All requests authenticate as the VelvodexServiceUser name (or the one the settings
+            // give with a password), not as the synced users.
             AuthenticationProvider = new CdsRestApiWindowsUserAuthenticationProvider(logger)
             {
-                UserName = VelvodexServiceUser
+                UserName = configuration.GetValue(KeyCdsUserName, VelvodexServiceUser),
+                Password = configuration.GetValue<string>(KeyCdsPassword)
             };
             Logger = logger;
         }

@@ -12,7 +12,8 @@ namespace Velvodex.Core.CdsRestClient.Auth
     /// <summary>
     /// Gets a CDS token through the Windows login of the CDS (POST windowslogin/acquiretoken, sent
     /// with the client's Windows credentials), naming the PBX user in UserName, and keeps it until
-    /// it is reset.
+    /// it is reset. Where a Password is given (no Windows identity, e.g. under Mono), the PBX login
+    /// (POST login/acquiretoken) with UserName and Password gets it instead.
     /// </summary>
     public class CdsRestApiWindowsUserAuthenticationProvider : ICdsRestApiAuthenticationProvider
     {
@@ -26,6 +27,8 @@ namespace Velvodex.Core.CdsRestClient.Auth
 
         public string UserName { get; set; }
 
+        public string Password { get; set; }
+
         public CdsRestApiAuthenticationResult CurrentAccessToken { get; private set; }
 
         public async Task EnsureAccessTokenAsync(HttpClient httpClient)
@@ -37,8 +40,8 @@ namespace Velvodex.Core.CdsRestClient.Auth
                     return;
 
                 logger.LogTrace($"Acquiring a CDS token for {UserName}");
-                var payload = new StringContent(JsonConvert.SerializeObject(new { UserName }), Encoding.UTF8, "application/json");
-                var response = await httpClient.PostAsync("windowslogin/acquiretoken", payload).ConfigureAwait(false);
+                var payload = new StringContent(JsonConvert.SerializeObject(string.IsNullOrEmpty(Password) ? (object)new { UserName } : new { UserName, Password }), Encoding.UTF8, "application/json");
+                var response = await httpClient.PostAsync(string.IsNullOrEmpty(Password) ? "windowslogin/acquiretoken" : "login/acquiretoken", payload).ConfigureAwait(false);
                 response.EnsureSuccessStatusCode();
 
                 var token = JsonConvert.DeserializeObject<CdsRestApiAuthenticationResult>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
