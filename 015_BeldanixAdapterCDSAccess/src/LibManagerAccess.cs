@@ -6,12 +6,14 @@ using FluentResults;
 using Beldanix.Adapter.CDSAccess.Interfaces;
 using Serilog;
 using SWConfigDataClientLib;
+using SWConfigDataSharedLib.Exceptions;
 
 namespace Beldanix.Adapter.CDSAccess
 {
     /// <summary>
-    /// Opens the configuration data store with the Windows identity of the process (trusted
-    /// login) for each action.
+    /// Opens the configuration data store for each action, with the Windows identity of the
+    /// process (trusted login) or the store account of the program's settings (the client
+    /// library's choice).
     /// </summary>
     public class LibManagerAccess : ILibManagerAccess
     {
@@ -41,10 +43,15 @@ namespace Beldanix.Adapter.CDSAccess
         {
             try
             {
-                using (var libManager = new LibManager { AuthenticationMode = SProxyObject.AuthenticationMode.WindowsTrusted })
+                using (var libManager = new LibManager())
                 {
                     return action(libManager);
                 }
+            }
+            catch (FaultException<TException> ex)
+            {
+                logger.Error("CDS refused the request: {errorMessage:l}", ex.Detail.Message);
+                return Result.Fail<T>("CDS refused the request: " + ex.Detail.Message);
             }
             catch (Exception ex) when (ex is CommunicationException || ex is TimeoutException || ex is SocketException)
             {

@@ -7,6 +7,7 @@ using SWConfigDataClientLib;
 using SWConfigDataClientLib.Proxies;
 using SWConfigDataClientLib.Proxies.Numbers;
 using SWConfigDataClientLib.Proxies.Users;
+using SWConfigDataSharedLib.Exceptions;
 
 namespace DirectoryHelper.ImportManager
 {
@@ -29,6 +30,7 @@ namespace DirectoryHelper.ImportManager
         private Dictionary<int, ValueList> featureProfiles;
         private Dictionary<int, ValueList> locations;
         private List<UserEntry> existingUsers;
+        private int userAdminProfileID;
 
         public bool forwardToFaxClientEnabled, forwardToFaxClient, faxForwardingEnabled, allowLanPhone, emailNotification, generatePIN;
         public string faxForwarding, DefaultLanPhonePIN;
@@ -88,6 +90,9 @@ namespace DirectoryHelper.ImportManager
                     locations = userEnum.GetValueList(UserEnum.ValueLists.Locations);
                     userEnum.FillByNameFilter("%");
                     existingUsers = userEnum.PrimaryCollection.ToList();
+                    // New users are plain users: the admin profile IpPbxUser, else none.
+                    userAdminProfileID = libManager.GetAdminFacade().GetAdminProfilesView()
+                        .Where(p => p.Name == "IpPbxUser" || p.Name == "none").OrderBy(p => p.Name != "IpPbxUser").FirstOrDefault()?.AdminProfileID ?? 0;
                     profiles = newProfiles;
                 }
                 finally
@@ -127,7 +132,7 @@ namespace DirectoryHelper.ImportManager
                     }
                     catch (Exception ex) when (ex is CommunicationException || ex is TimeoutException)
                     {
-                        FailedUsers.Add(new KeyValuePair<string, string>(users[i].Name, ex.Message));
+                        FailedUsers.Add(new KeyValuePair<string, string>(users[i].Name, (ex as FaultException<TException>)?.Detail.Message ?? ex.Message));
                         if (userEnum.State == CommunicationState.Faulted)
                         {
                             throw;
@@ -161,6 +166,7 @@ namespace DirectoryHelper.ImportManager
                 ProfileID = FindKey(Profiles, user.CallPermissionProfile) ?? UserDefaultValues.ProfileID,
                 FeatureProfileID = FindKey(FeatureProfiles, user.FeatureProfile) ?? UserDefaultValues.FeatureProfileID,
                 LocationID = template?.LocationID ?? locations.Keys.FirstOrDefault(),
+                AdminProfileID = userAdminProfileID,
                 IpPbxLoginAllowed = !string.IsNullOrEmpty(user.Login),
                 WindowsLoginAllowed = UserDefaultValues.WindowsLoginAllowed || !string.IsNullOrEmpty(user.NtAccount),
                 FederatedLoginAllowed = UserDefaultValues.FederatedLoginAllowed,

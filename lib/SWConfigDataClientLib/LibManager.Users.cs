@@ -6,10 +6,10 @@ namespace SWConfigDataClientLib
     /// <summary>The proxies of the user and number facades; the caller closes them.</summary>
     public partial class LibManager
     {
-        public UserEnum GetUserEnum() => new UserEnum(binding, CreateAddress("UserEnum"));
+        public UserEnum GetUserEnum() => Connect(new UserEnum(binding, CreateAddress("CUserEnumImpl")), p => p.Endpoint);
 
-        public InternalNumberEnum GetInternalNumberEnum() => new InternalNumberEnum(binding, CreateAddress("InternalNumberEnum"));
+        public InternalNumberEnum GetInternalNumberEnum() => Connect(new InternalNumberEnum(binding, CreateAddress("CInternalNumberEnumImpl")), p => p.Endpoint);
 
-        public PublicNumberEnum GetPublicNumberEnum() => new PublicNumberEnum(binding, CreateAddress("PublicNumberEnum"));
+        public PublicNumberEnum GetPublicNumberEnum() => Connect(new PublicNumberEnum(binding, CreateAddress("CPublicNumberEnumImpl")), p => p.Endpoint);
     }
 }

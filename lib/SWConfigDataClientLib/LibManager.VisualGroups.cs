@@ -1,4 +1,3 @@
-using System.ServiceModel.Description;
 using SWConfigDataClientLib.Proxies.FeatureProfiles;
 using SWConfigDataClientLib.Proxies.Files;
 using SWConfigDataClientLib.Proxies.Groups;
@@ -13,21 +12,10 @@ namespace SWConfigDataClientLib
 
         public string Password { get; set; }
 
-        public GroupEnum GetGroupEnum() => WithCredentials(new GroupEnum(binding, CreateAddress("GroupEnum")), p => p.ClientCredentials);
+        public GroupEnum GetGroupEnum() => Connect(new GroupEnum(binding, CreateAddress("CGroupEnumImpl")), p => p.Endpoint);
 
-        public FilesFacade GetFilesFacade() => WithCredentials(new FilesFacade(binding, CreateAddress("FilesFacade")), p => p.ClientCredentials);
+        public FilesFacade GetFilesFacade() => Connect(new FilesFacade(binding, CreateAddress("CFilesFacadeImpl")), p => p.Endpoint);
 
-        public FeatureProfileEnum GetFeatureProfileEnum() =>
-            WithCredentials(new FeatureProfileEnum(binding, CreateAddress("FeatureProfileEnum")), p => p.ClientCredentials);
-
-        private T WithCredentials<T>(T proxy, System.Func<T, ClientCredentials> credentials)
-        {
-            if (AuthenticationMode != SProxyObject.AuthenticationMode.WindowsTrusted)
-            {
-                credentials(proxy).UserName.UserName = Username;
-                credentials(proxy).UserName.Password = Password;
-            }
-            return proxy;
-        }
+        public FeatureProfileEnum GetFeatureProfileEnum() => Connect(new FeatureProfileEnum(binding, CreateAddress("CFeatureProfileEnumImpl")), p => p.Endpoint);
     }
 }

@@ -211,10 +211,12 @@ namespace RenviLix.Transport.Groups
                 }
             }
 
+            /// <summary>The entry is bound to its new row, so that applying the group's changes again doesn't add it twice.</summary>
             public virtual DataSetGroups.MembershipRow AddToDataSet(ref DataSetGroups dataSet)
             {
                 DataSetGroups.MembershipRow newRow = CreateDataRow(dataSet.Membership);
                 dataSet.Membership.Rows.Add(newRow);
+                m_DataRowId = DataRowStore.Instance.Add(newRow);
                 return newRow;
             }
 

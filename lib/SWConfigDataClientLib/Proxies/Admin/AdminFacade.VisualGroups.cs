@@ -102,10 +102,12 @@ namespace SWConfigDataClientLib.Proxies.Admin
         [DataMember(Name = "m_EffectiveTotalVelvodexPlusVisualGroupsEnhanced")] public uint EffectiveTotalVelvodexPlusVisualGroupsEnhanced;
     }
 
+    [DataContract(Name = "TSCl4LicenseType", Namespace = AdminTransport.Licensing)]
     public enum SCl4LicenseType
     {
-        Permanent,
-        Floating
+        [EnumMember] Permanent,
+        [EnumMember] Floating,
+        [EnumMember] Temporary
     }
 
     /// <summary>One licence installed on the server.</summary>
@@ -114,9 +116,7 @@ namespace SWConfigDataClientLib.Proxies.Admin
     {
         [DataMember(Name = "m_ProductID")] public uint ProductID;
         [DataMember(Name = "m_LicenseCount")] public uint LicenseCount;
-        [DataMember(Name = "m_Type")] private int type;
-
-        public SCl4LicenseType Type => (SCl4LicenseType)type;
+        [DataMember(Name = "m_Type")] public SCl4LicenseType Type;
     }
 
     public class SCl4LicenseInfoList : List<SCl4LicenseInfo>
@@ -224,7 +224,8 @@ namespace SWConfigDataClientLib.Proxies.Admin
 
     /// <summary>
     /// One signal relation: a user or group whose state is signalled to a user. Its columns may be
-    /// null; setting one clears its null flag.
+    /// null; setting one clears its null flag (the user and target group this client doesn't set
+    /// stay null).
     /// </summary>
     [DataContract(Name = "TSignalRelationEnum.TSignalRelationEntry", Namespace = AdminTransport.Namespace)]
     public class SignalRelationEntry
@@ -235,6 +236,8 @@ namespace SWConfigDataClientLib.Proxies.Admin
         [DataMember(Name = "m_SignalToUserId_Is_Null")] private bool signalToUserIdIsNull = true;
         [DataMember(Name = "m_Type")] private int type;
         [DataMember(Name = "m_Type_Is_Null")] private bool typeIsNull = true;
+        [DataMember(Name = "m_UserId_Is_Null")] private bool userIdIsNull = true;
+        [DataMember(Name = "m_SignalToGroupId_Is_Null")] private bool signalToGroupIdIsNull = true;
 
         public int GroupId
         {

@@ -28,9 +28,10 @@ namespace SWConfigDataClientLib.Proxies.GlobalConfig
         {
         }
 
+        /// <summary>The store sends the name of its server type; "Cloud" is the server licensed online (the licence server checks it).</summary>
         public ServerType GetCurrentServerType()
         {
-            return Enum.TryParse(Channel.GetCurrentServerType(), out ServerType serverType) ? serverType : ServerType.Unknown;
+            return Channel.GetCurrentServerType() == "Cloud" ? ServerType.SWIXOnDns : ServerType.Unknown;
         }
     }
 
@@ -48,8 +49,8 @@ namespace SWConfigDataClientLib.Proxies.GlobalConfig
     }
 
     /// <summary>
-    /// Kind of licensing the server runs with; SWIXOnDns is online licensing, which the
-    /// provided DNS names need.
+    /// Kind of licensing the server runs with: SWIXOnDns is online licensing, which the provided
+    /// DNS names need; Unknown is any other kind (licence file, hosted tenant, ...).
     /// </summary>
     public enum ServerType
     {

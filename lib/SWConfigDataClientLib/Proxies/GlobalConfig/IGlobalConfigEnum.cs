@@ -18,8 +18,8 @@ namespace SWConfigDataClientLib.Proxies.GlobalConfig
     }
 
     /// <summary>
-    /// Client side of the store's server facade (IIppbxServerFacade): the server type. The type
-    /// is read by its name, so server types this client doesn't know read as Unknown.
+    /// Client side of the store's server facade (IIppbxServerFacade): the server type, read by
+    /// the name the store sends.
     /// </summary>
     [ServiceContract(Name = "IIppbxServerFacade", Namespace = "http://tempuri.org/")]
     public interface IIppbxServerFacade

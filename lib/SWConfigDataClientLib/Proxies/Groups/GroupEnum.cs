@@ -81,10 +81,16 @@ namespace SWConfigDataClientLib.Proxies.Groups
         [DataMember] public GroupEntry[] GroupsDeletedEntries;
     }
 
-    /// <summary>One group (a row of the Groups table) with its members. A new entry has no GroupID until the store saved it.</summary>
+    /// <summary>
+    /// One group (a row of the Groups table) with its members. A new entry has no GroupID until the
+    /// store saved it. The columns this client doesn't name are kept as the store sent them and sent
+    /// back unchanged.
+    /// </summary>
     [DataContract(Name = "TGroupEnum.TGroupEntry", Namespace = TGroupEnum.Namespace)]
-    public class GroupEntry
+    public class GroupEntry : IExtensibleDataObject
     {
+        public ExtensionDataObject ExtensionData { get; set; }
+
         [DataMember(Name = "m_DataRowId")] private Guid dataRowId;
         [DataMember(Name = "m_GroupID")] public int GroupID;
         [DataMember(Name = "m_GroupID_Is_Null")] private bool groupIdIsNull;
@@ -123,6 +129,7 @@ namespace SWConfigDataClientLib.Proxies.Groups
             Name = saved.Name;
             Comment = saved.Comment;
             members = saved.members ?? new MembershipEntryCollection();
+            ExtensionData = saved.ExtensionData;
         }
     }
 
@@ -162,8 +169,10 @@ namespace SWConfigDataClientLib.Proxies.Groups
 
     /// <summary>A user's membership in a group (a row of the Membership table).</summary>
     [DataContract(Name = "TMembershipEnum.TMembershipEntry", Namespace = TGroupEnum.Namespace)]
-    public class MembershipEntry
+    public class MembershipEntry : IExtensibleDataObject
     {
+        public ExtensionDataObject ExtensionData { get; set; }
+
         [DataMember(Name = "m_DataRowId")] private Guid dataRowId;
         [DataMember(Name = "m_UserID")] public int UserID;
         [DataMember(Name = "m_GroupID")] public int GroupID;

@@ -49,7 +49,7 @@ namespace SWConfigDataClientLib.Proxies.Numbers
         }
     }
 
-    /// <summary>An internal number of a user (a row of the InternalNumbers table).</summary>
+    /// <summary>An internal number of a user (a row of the InternalNumbers table; its group stays null).</summary>
     [DataContract(Name = "TInternalNumberEnum.TInternalNumberEntry", Namespace = "http://schemas.datacontract.org/2004/07/RenviLix.Transport.InternalNumbers")]
     public class InternalNumberEntry
     {
@@ -57,6 +57,7 @@ namespace SWConfigDataClientLib.Proxies.Numbers
         [DataMember(Name = "m_Number")] public string Number;
         [DataMember(Name = "m_UserID")] public int UserID;
         [DataMember(Name = "m_IsFaxNumber")] public bool IsFaxNumber;
+        [DataMember(Name = "m_GroupID_Is_Null")] private bool groupIdIsNull = true;
     }
 
     /// <summary>A public number, routed to an internal number (a row of the PublicNumbers table).</summary>

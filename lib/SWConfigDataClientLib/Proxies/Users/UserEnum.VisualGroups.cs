@@ -64,6 +64,9 @@ namespace SWConfigDataClientLib.Proxies.Users
                 field.SetValue(this, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
             UserID = -1;
             userIdIsNull = true;
+            memberships = new ChildList.Memberships();
+            emailAddresses = new ChildList.EmailAddresses();
+            internalNumbers = new ChildList.InternalNumbers();
         }
 
         /// <summary>Saves this user through the facade that read it.</summary>

@@ -106,11 +106,14 @@ namespace SWConfigDataClientLib.Proxies.Users
     }
 
     /// <summary>
-    /// One user (a row of the Users table). A new entry has UserID -1 until the store saved it.
+    /// One user (a row of the Users table). A new entry has UserID -1 until the store saved it. The
+    /// columns this client doesn't name are kept as the store sent them and sent back unchanged.
     /// </summary>
     [DataContract(Name = "TUserEnum.TUserEntry", Namespace = TUserEnum.Namespace)]
-    public partial class UserEntry
+    public partial class UserEntry : IExtensibleDataObject
     {
+        public ExtensionDataObject ExtensionData { get; set; }
+
         [DataMember(Name = "m_UserID")] public int UserID = -1;
         [DataMember(Name = "m_Name")] public string Name;
         [DataMember(Name = "m_Comment")] public string Comment;
@@ -126,8 +129,61 @@ namespace SWConfigDataClientLib.Proxies.Users
         [DataMember(Name = "m_AutoLoginPhone")] public string AutoLoginPhone;
         [DataMember(Name = "m_AutoLogin")] public bool AutoLogin;
         [DataMember(Name = "m_ExchangeMailbox")] public string ExchangeMailbox;
+        [DataMember(Name = "m_TMembershipEnum")] private ChildList.Memberships memberships = new ChildList.Memberships();
+        [DataMember(Name = "m_TUserEmailAddressesEnum")] private ChildList.EmailAddresses emailAddresses = new ChildList.EmailAddresses();
+        [DataMember(Name = "m_TInternalNumberEnum")] private ChildList.InternalNumbers internalNumbers = new ChildList.InternalNumbers();
 
         public override string ToString() => Name;
+    }
+
+    /// <summary>
+    /// The lists a user entry carries (memberships, e-mail addresses, internal numbers): empty for a
+    /// new user, kept as the store sent them for a stored one.
+    /// </summary>
+    internal static class ChildList
+    {
+        [DataContract(Name = "TMembershipEnum", Namespace = TUserEnum.Namespace)]
+        internal class Memberships
+        {
+            [DataMember] private Entry[] MembershipEntries = new Entry[0];
+            [DataMember] private Entry[] MembershipDeletedEntries = new Entry[0];
+
+            [DataContract(Name = "TMembershipEnum.TMembershipEntry", Namespace = TUserEnum.Namespace)]
+            internal class Entry : Kept
+            {
+            }
+        }
+
+        [DataContract(Name = "TUserEmailAddressesEnum", Namespace = TUserEnum.Namespace)]
+        internal class EmailAddresses
+        {
+            [DataMember] private Entry[] UserEmailAddressesEntries = new Entry[0];
+            [DataMember] private Entry[] UserEmailAddressesDeletedEntries = new Entry[0];
+
+            [DataContract(Name = "TUserEmailAddressesEnum.TUserEmailAddressesEntry", Namespace = TUserEnum.Namespace)]
+            internal class Entry : Kept
+            {
+            }
+        }
+
+        [DataContract(Name = "TInternalNumberEnum", Namespace = TUserEnum.Namespace)]
+        internal class InternalNumbers
+        {
+            [DataMember] private Entry[] InternalNumbersEntries = new Entry[0];
+            [DataMember] private Entry[] InternalNumbersDeletedEntries = new Entry[0];
+
+            [DataContract(Name = "TInternalNumberEnum.TInternalNumberEntry", Namespace = TUserEnum.Namespace)]
+            internal class Entry : Kept
+            {
+            }
+        }
+
+        /// <summary>An entry of a list, kept whole as the store sent it.</summary>
+        [DataContract]
+        internal class Kept : IExtensibleDataObject
+        {
+            public ExtensionDataObject ExtensionData { get; set; }
+        }
     }
 
     /// <summary>The store's answer to a credentials change; its details are not read here.</summary>
