@@ -12,7 +12,7 @@ namespace Beldanix.Engine
     /// <summary>
     /// Gets the certificate from Let's Encrypt through the ACME client program. The client proves
     /// the name with a DNS-01 challenge and installs the certificate by calling back the CLI
-    /// ("swyxondns challenge add/remove", "install certificate").
+    /// (its DNS challenge add/remove commands, "install certificate").
     /// </summary>
     public class LetsEncryptCertificateGenerator : IBeldanixCertificateGenerator
     {

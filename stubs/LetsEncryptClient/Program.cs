@@ -1,7 +1,7 @@
 // Stands in for the Let's Encrypt ACME client and the Let's Encrypt certificate authority, which
 // can't be reached from here. Like an ACME client with DNS-01 validation and script
-// installation it registers a challenge token through the hook program ("swyxondns challenge add
-// -t <token>"), issues a 90-day server certificate for the host, signed by a local certificate
+// installation it registers a challenge token through the hook program (its DNS challenge add
+// command), issues a 90-day server certificate for the host, signed by a local certificate
 // authority made with X509CertGenerator and kept in the data directory (app setting
 // "DataDirectory", default "acme" beside this program), hands it to the hook program ("install
 // certificate -c <pfx> -p <password>") and removes the challenge again. "--renew" issues a new

@@ -27,6 +27,17 @@ namespace IpPbx.Configuration.Controller.Tests
             Assert.Equal(DeviceAddressFormat.Colon, format);
             Assert.Equal("12345", IpeiAttribute.NormalizeIpei("12345", out format));
             Assert.Equal(DeviceAddressFormat.Invalid, format);
+
+            Assert.True(MacAddressAttribute.TryGetMacAddressFromHardwareId("MAC00-04-13-2a-bb-cc", out mac));
+            Assert.Equal("00:04:13:2A:BB:CC", mac);
+            Assert.False(MacAddressAttribute.TryGetMacAddressFromHardwareId("IPEI0328D3C918", out _));
+            Assert.True(IpeiAttribute.TryGetIpeiFromHardwareId("IPEI0328d3c918", out var ipei));
+            Assert.Equal("0328D3C918", ipei);
+
+            Assert.Equal("00:04:13:2A:BB:CC", MacAddressAttribute.NormalizeMac("0004132abbcc", out format));
+            Assert.Equal(DeviceAddressFormat.Plain, format);
+            Assert.Equal("00:04:13", MacAddressAttribute.NormalizeMac("00:04:13", out format));
+            Assert.Equal(DeviceAddressFormat.Invalid, format);
         }
 
         [Fact]

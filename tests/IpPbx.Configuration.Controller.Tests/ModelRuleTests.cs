@@ -1,5 +1,4 @@
 using System;
-using IpPbx.Configuration.Model.DataAnnotations;
 using IpPbx.Configuration.Model.Info;
 using IpPbx.Web.Model.DataAnotations;
 using Xunit;
@@ -31,21 +30,6 @@ namespace IpPbx.Configuration.Controller.Tests
                 other.HandlePredefinedKey();
                 Assert.Equal(KeyValuePairInfo.PredefinedClientDataKey.None, other.PredefinedKey);
             }
-        }
-
-        [Fact]
-        public void HardwareIdsNameAMacAddressOrAnIpei()
-        {
-            Assert.True(MacAddressAttribute.TryGetMacAddressFromHardwareId("MAC00-04-13-2a-bb-cc", out var mac));
-            Assert.Equal("00:04:13:2A:BB:CC", mac);
-            Assert.False(MacAddressAttribute.TryGetMacAddressFromHardwareId("IPEI0328D3C918", out _));
-            Assert.True(IpeiAttribute.TryGetIpeiFromHardwareId("IPEI0328d3c918", out var ipei));
-            Assert.Equal("0328D3C918", ipei);
-
-            Assert.Equal("00:04:13:2A:BB:CC", MacAddressAttribute.NormalizeMac("0004132abbcc", out var format));
-            Assert.Equal(DeviceAddressFormat.Plain, format);
-            Assert.Equal("00:04:13", MacAddressAttribute.NormalizeMac("00:04:13", out format));
-            Assert.Equal(DeviceAddressFormat.Invalid, format);
         }
 
         private class Stored

@@ -44,12 +44,13 @@ namespace RenviLix.Tests
             return user.UserID;
         }
 
-        /// <summary>Runs SQL on the database (to set up configuration values).</summary>
-        internal static void Execute(string sql)
+        /// <summary>Runs SQL on the database (to set up configuration values); the arguments are @p0, @p1, ...</summary>
+        internal static void Execute(string sql, params object[] args)
         {
             using (var connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + ConnectionString.Split(';')[0].Substring("Data Source=".Length)))
             using (var command = new System.Data.SQLite.SQLiteCommand(sql, connection))
             {
+                for (int i = 0; i < args.Length; i++) command.Parameters.AddWithValue("@p" + i, args[i]);
                 connection.Open();
                 command.ExecuteNonQuery();
             }

@@ -16,7 +16,7 @@ namespace RenviLix.Tests
         public void InternalNumberCollidesWithTheNumbersItIsAPrefixOf()
         {
             int userId = Database.CreateUser("numbered", "Number-2024!");
-            Database.Execute("INSERT INTO InternalNumbers (Number, UserID) VALUES ('205', " + userId + ")");
+            Database.Execute("INSERT INTO InternalNumbers (Number, UserID) VALUES ('205', @p0)", userId);
             Database.SignIn("admin", "admin");
 
             var collisions = new CInternalNumberEnumImpl().GetCollisionInfosForInternalNumber("20");

@@ -34,7 +34,7 @@ namespace RenviLix.Tests
         public void AdministratorSetsOnlyPasswordsThePolicyAllows()
         {
             int userId = Database.CreateUser("newcomer", "Start-2024!");
-            Database.Execute("UPDATE Users SET PasswordPolicyEnabled = 1 WHERE UserID = " + userId);
+            Database.Execute("UPDATE Users SET PasswordPolicyEnabled = 1 WHERE UserID = @p0", userId);
             Database.SignIn("admin", "admin");
             var facade = new CUserEnumImpl();
 

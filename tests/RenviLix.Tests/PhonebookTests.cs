@@ -18,7 +18,7 @@ namespace RenviLix.Tests
             int watched = Database.CreateUser("watched", "Watch-2024!");
             int stranger = Database.CreateUser("stranger", "Watch-2024!");
             int site = SyncManager.iSideID;
-            Database.Execute($"INSERT INTO SignalRelations (UserId, Type, SignalToUserId, SiteId, SignalToSiteId) VALUES ({watched}, 3, {watcher}, {site}, {site})");
+            Database.Execute("INSERT INTO SignalRelations (UserId, Type, SignalToUserId, SiteId, SignalToSiteId) VALUES (@p0, 3, @p1, @p2, @p2)", watched, watcher, site);
             Phonebook.GetPublicPhonebook(true, 0, out _, new List<TPBXEditablePhonebookEntryData>(), new List<TPBXPhonebookInternalNumberData>(),
                 new List<TPBXPhonebookPublicNumberData>(), new List<TPBXPhonebookExternalNumberData>(), new List<TPBXPhonebookGroupData>(),
                 new List<TPBXPhonebookUserData>(), new List<TPBXPhonebookSiteData>(), new List<TPBXPhonebookUserEmailAddressData>(), out _);

@@ -13,7 +13,7 @@ namespace RenviLix.Tests
         public void PinIsMaskedForCallersWithoutSecureValueRightsAndRestoredOnWrite()
         {
             int userId = Database.CreateUser("masked", "Masked-2024!");
-            Database.Execute("UPDATE Users SET RIPIN = X'0102030405060708' WHERE UserID = " + userId);
+            Database.Execute("UPDATE Users SET RIPIN = @p0 WHERE UserID = @p1", StoredPin, userId);
             Database.SignIn("masked", "Masked-2024!");
             var unchanged = new TUserEnum.TUserEntry { m_UserID = userId, m_RIPIN = (byte[])StoredPin.Clone() };
             var changed = new TUserEnum.TUserEntry { m_UserID = userId, m_RIPIN = (byte[])StoredPin.Clone() };

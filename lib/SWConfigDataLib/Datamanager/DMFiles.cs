@@ -129,17 +129,6 @@ namespace SWConfigDataLib.Datamanager
             return result;
         }
 
-        /// <summary>The text of a provisioning template of the device or system scope.</summary>
-        public string GetTemplateFileData(string fileName)
-        {
-            var ds = new DataSetFiles();
-            fillDataSetWithFileList(ref ds, fileName, FileScope.Device | FileScope.System, PreDefinedFileCategory.ProvisioningTemplate);
-            DataSetFiles.FileListRow file = ds.FileList.FirstOrDefault() ?? throw new ArgumentException("Template not found: " + fileName);
-            if ((FileDataLocation)file.FileDataLocation != FileDataLocation.Database)
-                throw new NotSupportedException("Template " + fileName + " is not stored in the database");
-            return GetFileContents(Scalar<byte[]>("SELECT [FileData] FROM [FileData] WHERE [FileDataID] = @p0", file.FileDataID));
-        }
-
         /// <summary>The text of stored file data: gzip-compressed data is unpacked; the encoding comes from a byte order mark, else UTF-8.</summary>
         public static string GetFileContents(byte[] data)
         {

@@ -103,15 +103,6 @@ namespace SWConfigDataSharedLib.Config
             return FromCryptedString(additionalKey, crypted);
         }
 
-        /// <summary>Stores the connection crypted in the registry value of the given name.</summary>
-        public void ToRegistry(string additionalKey, string valueName)
-        {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Config.RegistryKeyPath))
-            {
-                key.SetValue(valueName, ToCryptedString(additionalKey), RegistryValueKind.String);
-            }
-        }
-
         private static string ReadRegistry(string valueName)
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Config.RegistryKeyPath))

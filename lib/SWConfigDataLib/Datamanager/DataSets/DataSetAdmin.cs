@@ -30,9 +30,7 @@ namespace SWConfigDataLib.Datamanager
             public string InternalFaxNumbers { get => F<string>("InternalFaxNumbers"); set => this["InternalFaxNumbers"] = value; }
             public string PublicFaxNumbers { get => F<string>("PublicFaxNumbers"); set => this["PublicFaxNumbers"] = value; }
             public bool IsLoginNull() => IsNull("Login");
-            public void SetLoginNull() => this["Login"] = DBNull.Value;
             public bool IsUserEmailAddressNull() => IsNull("UserEmailAddress");
-            public void SetUserEmailAddressNull() => this["UserEmailAddress"] = DBNull.Value;
         }
     }
 }

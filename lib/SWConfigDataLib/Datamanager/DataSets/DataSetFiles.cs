@@ -43,9 +43,7 @@ namespace SWConfigDataLib.Datamanager
             public byte FileDataLocation { get => F<byte>("FileDataLocation"); set => this["FileDataLocation"] = value; }
             public Guid FileDataID { get => F<Guid>("FileDataID"); set => this["FileDataID"] = value; }
             public bool IsDescriptionNull() => IsNull("Description");
-            public void SetDescriptionNull() => this["Description"] = DBNull.Value;
             public bool IsGroupIDNull() => IsNull("GroupID");
-            public void SetGroupIDNull() => this["GroupID"] = DBNull.Value;
             public bool IsUserIDNull() => IsNull("UserID");
             public void SetUserIDNull() => this["UserID"] = DBNull.Value;
             public FileIncludesRow[] GetFileIncludesRows() => Children<FileIncludesRow>("FK_Files_FileIncludes");
@@ -77,7 +75,6 @@ namespace SWConfigDataLib.Datamanager
             public byte FileDataLocation { get => F<byte>("FileDataLocation"); set => this["FileDataLocation"] = value; }
             public Guid FileDataID { get => F<Guid>("FileDataID"); set => this["FileDataID"] = value; }
             public bool IsGroupIDNull() => IsNull("GroupID");
-            public void SetGroupIDNull() => this["GroupID"] = DBNull.Value;
             public bool IsUserIDNull() => IsNull("UserID");
             public void SetUserIDNull() => this["UserID"] = DBNull.Value;
         }

@@ -176,7 +176,6 @@ namespace SWConfigDataLib.Datamanager
             public bool IsRecordingsRetentionDaysNull() => IsNull("RecordingsRetentionDays");
             public void SetRecordingsRetentionDaysNull() => this["RecordingsRetentionDays"] = DBNull.Value;
             public bool IsRecordingsRetentionMaxDaysNull() => IsNull("RecordingsRetentionMaxDays");
-            public void SetRecordingsRetentionMaxDaysNull() => this["RecordingsRetentionMaxDays"] = DBNull.Value;
             public bool IsVoiceMessageRetentionDaysNull() => IsNull("VoiceMessageRetentionDays");
             public void SetVoiceMessageRetentionDaysNull() => this["VoiceMessageRetentionDays"] = DBNull.Value;
             public bool IsVoiceMessageRetentionMaxDaysNull() => IsNull("VoiceMessageRetentionMaxDays");

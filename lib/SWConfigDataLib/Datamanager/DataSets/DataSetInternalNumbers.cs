@@ -30,7 +30,6 @@ namespace SWConfigDataLib.Datamanager
             public int GroupID { get => F<int>("GroupID"); set => this["GroupID"] = value; }
             public bool IsFaxNumber { get => F<bool>("IsFaxNumber"); set => this["IsFaxNumber"] = value; }
             public bool IsGroupIDNull() => IsNull("GroupID");
-            public void SetGroupIDNull() => this["GroupID"] = DBNull.Value;
             public bool IsUserIDNull() => IsNull("UserID");
             public void SetUserIDNull() => this["UserID"] = DBNull.Value;
         }

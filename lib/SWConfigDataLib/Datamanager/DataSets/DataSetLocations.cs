@@ -30,9 +30,7 @@ namespace SWConfigDataLib.Datamanager
             public int InternalNumberIDForUndeliverableCalls { get => F<int>("InternalNumberIDForUndeliverableCalls"); set => this["InternalNumberIDForUndeliverableCalls"] = value; }
             public int ExternalNumberIDForUndeliverableCalls { get => F<int>("ExternalNumberIDForUndeliverableCalls"); set => this["ExternalNumberIDForUndeliverableCalls"] = value; }
             public bool IsExternalNumberIDForUndeliverableCallsNull() => IsNull("ExternalNumberIDForUndeliverableCalls");
-            public void SetExternalNumberIDForUndeliverableCallsNull() => this["ExternalNumberIDForUndeliverableCalls"] = DBNull.Value;
             public bool IsInternalNumberIDForUndeliverableCallsNull() => IsNull("InternalNumberIDForUndeliverableCalls");
-            public void SetInternalNumberIDForUndeliverableCallsNull() => this["InternalNumberIDForUndeliverableCalls"] = DBNull.Value;
         }
 
         public PublicAccessPrefixDataTable PublicAccessPrefix => Table<PublicAccessPrefixDataTable>("PublicAccessPrefix");

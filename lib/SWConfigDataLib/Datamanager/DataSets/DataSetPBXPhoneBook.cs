@@ -25,7 +25,6 @@ namespace SWConfigDataLib.Datamanager
             public string Name { get => F<string>("Name"); set => this["Name"] = value; }
             public string ChatUserId { get => F<string>("ChatUserId"); set => this["ChatUserId"] = value; }
             public bool IsChatUserIdNull() => IsNull("ChatUserId");
-            public void SetChatUserIdNull() => this["ChatUserId"] = DBNull.Value;
         }
     }
 }

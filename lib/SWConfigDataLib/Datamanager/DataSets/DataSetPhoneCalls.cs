@@ -40,19 +40,12 @@ namespace SWConfigDataLib.Datamanager
             public string CalledNumberCanonical { get => F<string>("CalledNumberCanonical"); set => this["CalledNumberCanonical"] = value; }
             public string ConnectedNumberCanonical { get => F<string>("ConnectedNumberCanonical"); set => this["ConnectedNumberCanonical"] = value; }
             public bool IsCalledNumberCanonicalNull() => IsNull("CalledNumberCanonical");
-            public void SetCalledNumberCanonicalNull() => this["CalledNumberCanonical"] = DBNull.Value;
             public bool IsCallingNumberCanonicalNull() => IsNull("CallingNumberCanonical");
-            public void SetCallingNumberCanonicalNull() => this["CallingNumberCanonical"] = DBNull.Value;
             public bool IsConnectedNameNull() => IsNull("ConnectedName");
-            public void SetConnectedNameNull() => this["ConnectedName"] = DBNull.Value;
             public bool IsConnectedNumberNull() => IsNull("ConnectedNumber");
-            public void SetConnectedNumberNull() => this["ConnectedNumber"] = DBNull.Value;
             public bool IsConnectedNumberCanonicalNull() => IsNull("ConnectedNumberCanonical");
-            public void SetConnectedNumberCanonicalNull() => this["ConnectedNumberCanonical"] = DBNull.Value;
             public bool IsEndTimeNull() => IsNull("EndTime");
-            public void SetEndTimeNull() => this["EndTime"] = DBNull.Value;
             public bool IsStartTimeNull() => IsNull("StartTime");
-            public void SetStartTimeNull() => this["StartTime"] = DBNull.Value;
         }
 
         public UserPhoneCallbackRequestsDataTable UserPhoneCallbackRequests => Table<UserPhoneCallbackRequestsDataTable>("UserPhoneCallbackRequests");

@@ -39,9 +39,7 @@ namespace SWConfigDataLib.Datamanager
             public bool bEnablePhoneCallList { get => F<bool>("bEnablePhoneCallList"); set => this["bEnablePhoneCallList"] = value; }
             public bool bRedialImmediately { get => F<bool>("bRedialImmediately"); set => this["bRedialImmediately"] = value; }
             public bool IsbEnablePhoneCallListNull() => IsNull("bEnablePhoneCallList");
-            public void SetbEnablePhoneCallListNull() => this["bEnablePhoneCallList"] = DBNull.Value;
             public bool IsbRedialImmediatelyNull() => IsNull("bRedialImmediately");
-            public void SetbRedialImmediatelyNull() => this["bRedialImmediately"] = DBNull.Value;
         }
 
         public PhoneClientViewDataTable PhoneClientView => Table<PhoneClientViewDataTable>("PhoneClientView");
@@ -118,7 +116,6 @@ namespace SWConfigDataLib.Datamanager
         {
             internal PBXPhoneBookRow(DataRowBuilder builder) : base(builder) { }
             public int UserID { get => F<int>("UserID"); set => this["UserID"] = value; }
-            public bool IsEditableEntryIDNull() => IsNull("EditableEntryID");
             public void SetEditableEntryIDNull() => this["EditableEntryID"] = DBNull.Value;
         }
     }

@@ -50,9 +50,7 @@ namespace SWConfigDataLib.Datamanager
             public int ValueInt { get => F<int>("ValueInt"); set => this["ValueInt"] = value; }
             public byte[] ValueBinary { get => F<byte[]>("ValueBinary"); set => this["ValueBinary"] = value; }
             public bool IsValueBinaryNull() => IsNull("ValueBinary");
-            public void SetValueBinaryNull() => this["ValueBinary"] = DBNull.Value;
             public bool IsValueStringNull() => IsNull("ValueString");
-            public void SetValueStringNull() => this["ValueString"] = DBNull.Value;
         }
     }
 }

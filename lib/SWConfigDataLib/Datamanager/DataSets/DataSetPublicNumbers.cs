@@ -26,7 +26,6 @@ namespace SWConfigDataLib.Datamanager
             public int InternalNumberID { get => F<int>("InternalNumberID"); set => this["InternalNumberID"] = value; }
             public string Number { get => F<string>("Number"); set => this["Number"] = value; }
             public bool IsInternalNumberIDNull() => IsNull("InternalNumberID");
-            public void SetInternalNumberIDNull() => this["InternalNumberID"] = DBNull.Value;
         }
 
         public InternalNumbersDataTable InternalNumbers => Table<InternalNumbersDataTable>("InternalNumbers");

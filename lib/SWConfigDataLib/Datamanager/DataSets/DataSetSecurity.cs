@@ -94,7 +94,6 @@ namespace SWConfigDataLib.Datamanager
             public int AdminUserID { get => F<int>("AdminUserID"); set => this["AdminUserID"] = value; }
             public string RoleName { get => F<string>("RoleName"); set => this["RoleName"] = value; }
             public bool IsAdminUserIDNull() => IsNull("AdminUserID");
-            public void SetAdminUserIDNull() => this["AdminUserID"] = DBNull.Value;
         }
 
         public IppbxUserWithRolesDataTable IppbxUserWithRoles => Table<IppbxUserWithRolesDataTable>("IppbxUserWithRoles");

@@ -67,7 +67,6 @@ namespace SWConfigDataLib.Datamanager
             public int RoutingIpPbxID { get => F<int>("RoutingIpPbxID"); set => this["RoutingIpPbxID"] = value; }
             public string CallbackIpAddress { get => F<string>("CallbackIpAddress"); set => this["CallbackIpAddress"] = value; }
             public bool IsCallbackIpAddressNull() => IsNull("CallbackIpAddress");
-            public void SetCallbackIpAddressNull() => this["CallbackIpAddress"] = DBNull.Value;
             public ConnectedSitesRow ConnectedSitesRow { get => Parent<ConnectedSitesRow>("FK_ConnectedSites_SyncPorts"); set => SetParent("FK_ConnectedSites_SyncPorts", value); }
         }
 
@@ -106,13 +105,11 @@ namespace SWConfigDataLib.Datamanager
             public int LoginDeviceType { get => F<int>("LoginDeviceType"); set => this["LoginDeviceType"] = value; }
             public string ChatUserId { get => F<string>("ChatUserId"); set => this["ChatUserId"] = value; }
             public bool IsChatUserIdNull() => IsNull("ChatUserId");
-            public void SetChatUserIdNull() => this["ChatUserId"] = DBNull.Value;
             public bool IsCommentNull() => IsNull("Comment");
             public void SetCommentNull() => this["Comment"] = DBNull.Value;
             public bool IsEMailAddrNull() => IsNull("EMailAddr");
             public void SetEMailAddrNull() => this["EMailAddr"] = DBNull.Value;
             public bool IsLoginDeviceTypeNull() => IsNull("LoginDeviceType");
-            public void SetLoginDeviceTypeNull() => this["LoginDeviceType"] = DBNull.Value;
         }
 
         public ExternalGroupDataTable ExternalGroup => Table<ExternalGroupDataTable>("ExternalGroup");
@@ -208,7 +205,6 @@ namespace SWConfigDataLib.Datamanager
             public int SiteId { get => F<int>("SiteId"); set => this["SiteId"] = value; }
             public Guid GlobalID { get => F<Guid>("GlobalID"); set => this["GlobalID"] = value; }
             public bool IsGlobalIDNull() => IsNull("GlobalID");
-            public void SetGlobalIDNull() => this["GlobalID"] = DBNull.Value;
             public bool IsGroupIdNull() => IsNull("GroupId");
             public void SetGroupIdNull() => this["GroupId"] = DBNull.Value;
             public bool IsSignalToGroupIdNull() => IsNull("SignalToGroupId");
@@ -251,13 +247,9 @@ namespace SWConfigDataLib.Datamanager
             public string AppointmentText { get => F<string>("AppointmentText"); set => this["AppointmentText"] = value; }
             public DateTime AppointmentExpirationDate { get => F<DateTime>("AppointmentExpirationDate"); set => this["AppointmentExpirationDate"] = value; }
             public bool IsAppointmentExpirationDateNull() => IsNull("AppointmentExpirationDate");
-            public void SetAppointmentExpirationDateNull() => this["AppointmentExpirationDate"] = DBNull.Value;
             public bool IsAppointmentTextNull() => IsNull("AppointmentText");
-            public void SetAppointmentTextNull() => this["AppointmentText"] = DBNull.Value;
             public bool IsAwayTextNull() => IsNull("AwayText");
-            public void SetAwayTextNull() => this["AwayText"] = DBNull.Value;
             public bool IsExpirationDateNull() => IsNull("ExpirationDate");
-            public void SetExpirationDateNull() => this["ExpirationDate"] = DBNull.Value;
         }
 
         public GlobalUserListDataTable GlobalUserList => Table<GlobalUserListDataTable>("GlobalUserList");
@@ -340,9 +332,7 @@ namespace SWConfigDataLib.Datamanager
             public byte LoginDeviceType { get => F<byte>("LoginDeviceType"); set => this["LoginDeviceType"] = value; }
             public string ChatUserId { get => F<string>("ChatUserId"); set => this["ChatUserId"] = value; }
             public bool IsDefaultFwdNull() => IsNull("DefaultFwd");
-            public void SetDefaultFwdNull() => this["DefaultFwd"] = DBNull.Value;
             public bool IsDefaultFwdNumNull() => IsNull("DefaultFwdNum");
-            public void SetDefaultFwdNumNull() => this["DefaultFwdNum"] = DBNull.Value;
             public LocalUserNumberListRow[] GetLocalUserNumberListRows() => Children<LocalUserNumberListRow>("FK_LocalUserList_LocalUserNumberList");
         }
 

@@ -55,10 +55,8 @@ namespace SWConfigDataLib.Datamanager
             public DateTime LoginTime { get => F<DateTime>("LoginTime"); set => this["LoginTime"] = value; }
             public bool IsEMailAddrNull() => IsNull("EMailAddr");
             public void SetEMailAddrNull() => this["EMailAddr"] = DBNull.Value;
-            public bool IsLoginTimeNull() => IsNull("LoginTime");
             public void SetLoginTimeNull() => this["LoginTime"] = DBNull.Value;
             public bool IsRIPINNull() => IsNull("RIPIN");
-            public void SetRIPINNull() => this["RIPIN"] = DBNull.Value;
             public MembershipRow[] GetMembershipRows() => Children<MembershipRow>("FK_Users_Membership");
             public PhoneBookRow[] GetPhoneBookRows() => Children<PhoneBookRow>("FK_Users_PhoneBook");
             public SignalRelationsRow[] GetSignalRelationsRows() => Children<SignalRelationsRow>("FK_Users_SignalRelations");
@@ -134,11 +132,8 @@ namespace SWConfigDataLib.Datamanager
             public DateTime EndTime { get => F<DateTime>("EndTime"); set => this["EndTime"] = value; }
             public string NumberCanonical { get => F<string>("NumberCanonical"); set => this["NumberCanonical"] = value; }
             public bool IsEndTimeNull() => IsNull("EndTime");
-            public void SetEndTimeNull() => this["EndTime"] = DBNull.Value;
             public bool IsNumberCanonicalNull() => IsNull("NumberCanonical");
-            public void SetNumberCanonicalNull() => this["NumberCanonical"] = DBNull.Value;
             public bool IsStartTimeNull() => IsNull("StartTime");
-            public void SetStartTimeNull() => this["StartTime"] = DBNull.Value;
         }
 
         public SignalRelationsDataTable SignalRelations => Table<SignalRelationsDataTable>("SignalRelations");

@@ -36,16 +36,10 @@ namespace SWConfigDataLib.Datamanager
             public bool AutoLogin { get => F<bool>("AutoLogin"); set => this["AutoLogin"] = value; }
             public byte[] IpPbxPassword { get => F<byte[]>("IpPbxPassword"); set => this["IpPbxPassword"] = value; }
             public bool UseAsSystemPhone { get => F<bool>("UseAsSystemPhone"); set => this["UseAsSystemPhone"] = value; }
-            public bool IsIpPbxPasswordNull() => IsNull("IpPbxPassword");
-            public void SetIpPbxPasswordNull() => this["IpPbxPassword"] = DBNull.Value;
             public bool IsLanPhonePinNull() => IsNull("LanPhonePin");
-            public void SetLanPhonePinNull() => this["LanPhonePin"] = DBNull.Value;
             public bool IsNumberMobilePhoneNull() => IsNull("NumberMobilePhone");
-            public void SetNumberMobilePhoneNull() => this["NumberMobilePhone"] = DBNull.Value;
             public bool IsShortNameNull() => IsNull("ShortName");
-            public void SetShortNameNull() => this["ShortName"] = DBNull.Value;
             public bool IsUseAsSystemPhoneNull() => IsNull("UseAsSystemPhone");
-            public void SetUseAsSystemPhoneNull() => this["UseAsSystemPhone"] = DBNull.Value;
             public MobileIdentificationNumbersRow[] GetMobileIdentificationNumbersRows() => Children<MobileIdentificationNumbersRow>("FK_Users_MobileIdentificationNumbers");
         }
 
