@@ -962,18 +962,7 @@ namespace RenviLix.RestServices
                 }
 
                 // The settings the mail service gets with the mail settings push, password included.
-                var certificate = EncryptionCertificateProvider.GetDefault();
-                return new MailSettings
-                {
-                    SmtpServer = mailServer.SmtpServer,
-                    SmtpPort = (ushort)mailServer.SmtpPort,
-                    UseSsl = mailServer.SmtpWithTls,
-                    UseSmtpAuthentication = mailServer.UseSmtpAuthentication,
-                    SmtpUser = mailServer.SmtpCredentials?.UserName,
-                    SmtpPassword = mailServer.SmtpCredentials?.GetPassword(certificate, false),
-                    SenderAddress = mailServer.VoiceMailSenderAddress,
-                    MailMode = mailServer.MailMode
-                };
+                return CAdminFacadeImpl.ToMailSettings(mailServer, EncryptionCertificateProvider.GetDefault());
             }
             catch (Exception e)
             {

@@ -85,14 +85,6 @@ namespace RenviLix.Server
             }
         }
 
-        public static bool IsFaxJobLocked(int jobId)
-        {
-            lock (Lock)
-            {
-                return LockedJobs.Contains(jobId);
-            }
-        }
-
         /// <summary>Unlocks every locked job and returns how many were locked.</summary>
         public static int UnlockAllFaxJobs()
         {

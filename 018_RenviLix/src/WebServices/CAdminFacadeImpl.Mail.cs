@@ -113,17 +113,7 @@ namespace RenviLix.WebServices
                 }
 
                 // The mail service takes its settings from the push notification, password included.
-                PushNotificationEndpoint.NotifyMailSettingsUpdate(new MailSettings
-                {
-                    SmtpServer = mailServer.SmtpServer,
-                    SmtpPort = (ushort)mailServer.SmtpPort,
-                    UseSsl = mailServer.SmtpWithTls,
-                    UseSmtpAuthentication = mailServer.UseSmtpAuthentication,
-                    SmtpUser = mailServer.SmtpCredentials?.UserName,
-                    SmtpPassword = mailServer.SmtpCredentials?.GetPassword(certificate, false),
-                    SenderAddress = mailServer.VoiceMailSenderAddress,
-                    MailMode = mailServer.MailMode
-                });
+                PushNotificationEndpoint.NotifyMailSettingsUpdate(ToMailSettings(mailServer, certificate));
                 ChangeManager.NotifyChanged(SubscriptionType.IpPbxSrvMailServer, mailServer.EntryId);
                 SLoginManager.ResetControlCenterConfiguration();
 
@@ -150,6 +140,22 @@ namespace RenviLix.WebServices
                 ClassTrace.TraceError("IsMailServerConfigured", "Failed with {0}", e.Message);
                 throw new FaultException<TException>(SSoapException.CreateTException(e));
             }
+        }
+
+        /// <summary>The settings the mail service works with (the mail settings push and the instance service), password included.</summary>
+        internal static MailSettings ToMailSettings(MailServer mailServer, System.Security.Cryptography.X509Certificates.X509Certificate2 certificate)
+        {
+            return new MailSettings
+            {
+                SmtpServer = mailServer.SmtpServer,
+                SmtpPort = (ushort)mailServer.SmtpPort,
+                UseSsl = mailServer.SmtpWithTls,
+                UseSmtpAuthentication = mailServer.UseSmtpAuthentication,
+                SmtpUser = mailServer.SmtpCredentials?.UserName,
+                SmtpPassword = mailServer.SmtpCredentials?.GetPassword(certificate, false),
+                SenderAddress = mailServer.VoiceMailSenderAddress,
+                MailMode = mailServer.MailMode
+            };
         }
 
         /// <summary>The stored server as the admin edits it; the password never leaves the server.</summary>

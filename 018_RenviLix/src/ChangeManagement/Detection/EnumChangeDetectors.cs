@@ -26,15 +26,13 @@ namespace RenviLix.ChangeManagement.Detection
         }
 
         private readonly List<TableWatch> _watches = new List<TableWatch>();
-        private readonly string _mainTable;
         private readonly string _mainKey;
         private DataRow _mainRow;
         private object _parentId;
         private bool _wholeSet;
 
-        protected EnumChangeDetectorBase(string mainTable, string mainKey, ChangeLog changeLog)
+        protected EnumChangeDetectorBase(string mainKey, ChangeLog changeLog)
         {
-            _mainTable = mainTable;
             _mainKey = mainKey;
             ChangeLog = changeLog;
         }
@@ -139,12 +137,11 @@ namespace RenviLix.ChangeManagement.Detection
     /// <summary>Users with their memberships, Windows accounts, signal relations and e-mail addresses.</summary>
     public class UserEnumChangeDetector : EnumChangeDetectorBase
     {
-        private static readonly STraceInfo ClassTrace = new STraceInfo(TraceModules.CONFIG_DATA_WS_DATA_ACCESS, typeof(UserEnumChangeDetector));
         private static readonly Func<string, bool> ForwardingColumns = DetectionHelper.ColumnsOf<TForwardingConfig>("UserID");
         private readonly UserEmailAddressChangeDetection _emailAddresses;
 
         public UserEnumChangeDetector(DataSetUser.UsersRow row)
-            : base("Users", "UserID", new UserChangeLog())
+            : base("UserID", new UserChangeLog())
         {
             Register();
             Start(row);
@@ -160,7 +157,7 @@ namespace RenviLix.ChangeManagement.Detection
         }
 
         public UserEnumChangeDetector(DataSetUser ds, TUserEnum tEnum)
-            : base("Users", "UserID", new UserChangeLog())
+            : base("UserID", new UserChangeLog())
         {
             Register();
             Start(ds);
@@ -258,14 +255,14 @@ namespace RenviLix.ChangeManagement.Detection
     public class GroupEnumChangeDetector : EnumChangeDetectorBase
     {
         public GroupEnumChangeDetector(DataSetGroups.GroupsRow row, object entry)
-            : base("Groups", "GroupID", new GroupChangeLog())
+            : base("GroupID", new GroupChangeLog())
         {
             Register();
             Start(row);
         }
 
         public GroupEnumChangeDetector(DataSetGroups ds, object tEnum)
-            : base("Groups", "GroupID", new GroupChangeLog())
+            : base("GroupID", new GroupChangeLog())
         {
             Register();
             Start(ds);
@@ -341,14 +338,14 @@ namespace RenviLix.ChangeManagement.Detection
     public class FeatureProfileEnumChangeDetector : EnumChangeDetectorBase
     {
         public FeatureProfileEnumChangeDetector(DataSetFeatureProfile.FeatureProfileRow row, object entry)
-            : base("FeatureProfile", "FeatureProfileID", new FeatureProfileChangeLog())
+            : base("FeatureProfileID", new FeatureProfileChangeLog())
         {
             Register();
             Start(row);
         }
 
         public FeatureProfileEnumChangeDetector(DataSetFeatureProfile ds, object tEnum)
-            : base("FeatureProfile", "FeatureProfileID", new FeatureProfileChangeLog())
+            : base("FeatureProfileID", new FeatureProfileChangeLog())
         {
             Register();
             Start(ds);
@@ -391,7 +388,7 @@ namespace RenviLix.ChangeManagement.Detection
     public class FaxServerConfigEnumChangeDetector : EnumChangeDetectorBase
     {
         public FaxServerConfigEnumChangeDetector(DataSetFaxServer.FaxClientLocalConfigRow row)
-            : base("FaxClientLocalConfig", "UserID", new FaxServerChangeLog())
+            : base("UserID", new FaxServerChangeLog())
         {
             Watch("FaxClientLocalConfig", null, changes =>
             {
@@ -419,14 +416,14 @@ namespace RenviLix.ChangeManagement.Detection.WebServices
     public class LocationEnumChangeDetector : EnumChangeDetectorBase
     {
         public LocationEnumChangeDetector(DataSetLocations.LocationsRow row, object entry)
-            : base("Locations", "LocationID", new LocationChangeLog())
+            : base("LocationID", new LocationChangeLog())
         {
             Register();
             Start(row);
         }
 
         public LocationEnumChangeDetector(DataSetLocations ds, object tEnum)
-            : base("Locations", "LocationID", new LocationChangeLog())
+            : base("LocationID", new LocationChangeLog())
         {
             Register();
             Start(ds);
@@ -467,14 +464,14 @@ namespace RenviLix.ChangeManagement.Detection.WebServices
     public class AccessProfileEnumChangeDetection : EnumChangeDetectorBase
     {
         public AccessProfileEnumChangeDetection(DataSetRightsProfile.ProfilesRow row, object entry)
-            : base("Profiles", "ProfileID", new ChangeLog())
+            : base("ProfileID", new ChangeLog())
         {
             Register();
             Start(row);
         }
 
         public AccessProfileEnumChangeDetection(DataSetRightsProfile ds, object tEnum)
-            : base("Profiles", "ProfileID", new ChangeLog())
+            : base("ProfileID", new ChangeLog())
         {
             Register();
             Start(ds);

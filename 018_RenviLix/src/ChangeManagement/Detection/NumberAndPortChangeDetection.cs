@@ -269,7 +269,6 @@ namespace RenviLix.ChangeManagement.Detection
     {
         private readonly RowTracker _tracker = new RowTracker(DetectionHelper.ColumnsOf<TPortHostEnabled>("PortID", "PortBundleType"));
         private readonly Dictionary<int, short> _bundleTypes = new Dictionary<int, short>();
-        private readonly DataRow _bundleRow;
 
         public PortHostEnabledChangeDetection(DataSetPortBundle ds, object tEnum, ChangeLog changeLog)
         {
@@ -279,7 +278,6 @@ namespace RenviLix.ChangeManagement.Detection
 
         public PortHostEnabledChangeDetection(DataSetPortBundle.PortBundleRow bundleRow, object tEntry, ChangeLog changeLog)
         {
-            _bundleRow = bundleRow;
             _tracker.Take(Ports(bundleRow));
             RememberBundles(new[] { bundleRow });
         }

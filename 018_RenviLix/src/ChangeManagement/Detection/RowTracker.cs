@@ -80,15 +80,6 @@ namespace RenviLix.ChangeManagement.Detection
             Take(rows);
         }
 
-        public int Count => _originals.Count;
-
-        public IEnumerable<RowValues> Originals => _originals.Values;
-
-        public bool TryGetOriginal(string key, out RowValues values)
-        {
-            return _originals.TryGetValue(key, out values);
-        }
-
         public void Take(IEnumerable rows)
         {
             if (rows == null)

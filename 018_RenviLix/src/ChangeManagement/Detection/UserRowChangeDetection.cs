@@ -25,13 +25,9 @@ namespace RenviLix.ChangeManagement.Detection
             _tracker.Take(userRow);
         }
 
-        /// <summary>The changed columns of the last comparison.</summary>
-        protected List<string> LastChangedColumns { get; private set; } = new List<string>();
-
         protected void Detect(DataRow userRow)
         {
             var changes = _tracker.Compare(userRow);
-            LastChangedColumns = changes.Modified.SelectMany(m => m.Columns).ToList();
             if (!changes.Any)
             {
                 return;

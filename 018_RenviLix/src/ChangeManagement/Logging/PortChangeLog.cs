@@ -16,14 +16,6 @@ namespace RenviLix.ChangeManagement.Logging
         private readonly Dictionary<int, string> ports = new Dictionary<int, string>();
         private readonly Dictionary<int, string> bundles = new Dictionary<int, string>();
 
-        public PortChangeLog()
-        {
-        }
-
-        public PortChangeLog(string currentUserName) : base(currentUserName)
-        {
-        }
-
         public void AddPortName(int portID, string name)
         {
             ports[portID] = name;

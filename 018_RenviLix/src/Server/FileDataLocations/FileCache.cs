@@ -91,28 +91,5 @@ namespace RenviLix.Server.FileDataLocations
                 _items[fileDataId] = new FileCacheItem { FileDataId = fileDataId, FileName = fileName, LastModificationDate = lastModification };
             }
         }
-
-        /// <summary>Forgets a file (it was changed or deleted).</summary>
-        public void Remove(Guid fileDataId)
-        {
-            lock (_sync)
-            {
-                if (_items.TryGetValue(fileDataId, out var item))
-                {
-                    _items.Remove(fileDataId);
-                    if (item.FileName != null)
-                    {
-                        try
-                        {
-                            File.Delete(item.FileName);
-                        }
-                        catch (IOException)
-                        {
-                            // a reader still has it open; it is overwritten on the next Add
-                        }
-                    }
-                }
-            }
-        }
     }
 }

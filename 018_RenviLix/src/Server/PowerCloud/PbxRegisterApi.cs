@@ -22,7 +22,7 @@ using WebVersion = IpPbx.Web.Model.Version;
 namespace RenviLix.Server.PowerCloud
 {
     /// <summary>
-    /// HTTP client of the licence and registration service ("FenveDor", address in
+    /// HTTP client of the licence and registration service (address in
     /// LicenseManager.LicenseServerAddress): registration and licence documents, federation
     /// configuration, the profile lists, usage upload, the redirect provisioning service (RPS) and
     /// the phone files kept there.

@@ -18,8 +18,6 @@ namespace RenviLix.WebServices.Adapters
 
         public void Trace(string method, string message) => _trace.Trace(method, message);
 
-        public void TraceVerbose(string method, string message) => _trace.TraceVerbose(method, message);
-
         public void TraceInfo(string method, string message) => _trace.TraceInfo(method, message);
 
         public void TraceWarning(string method, string message) => _trace.TraceWarning(method, message);

@@ -26,8 +26,6 @@ namespace RenviLix.Server.PowerCloud.Model
     /// <summary>The UC tenant a user (or "*@domain") belongs to.</summary>
     public class UcTenantInfo
     {
-        public string TenantName { get; set; }
-        public string TenantDomain { get; set; }
         public string AbsoluteUcPortalUrl { get; set; }
     }
 
@@ -36,7 +34,6 @@ namespace RenviLix.Server.PowerCloud.Model
     {
         public bool CdsSucceeded { get; set; }
         public bool S3Succeeded { get; set; }
-        public string Error { get; set; }
     }
 
     /// <summary>Outcome of uploading the provisioning files of a phone, by file name.</summary>
