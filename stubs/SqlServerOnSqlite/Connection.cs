@@ -39,6 +39,8 @@ namespace SqlServerOnSqlite
         public Connection()
         {
             Inner.StateChange += (sender, e) => OnStateChange(e);
+            // SQL Server's identity columns are int; SQLite's (the rowid) must be declared INTEGER, which it reads as long.
+            Inner.AddTypeMapping("INTEGER", DbType.Int32, false);
         }
 
         public Connection(string connectionString) : this()

@@ -84,13 +84,15 @@ namespace SqlServerOnSqlite
 
         /// <summary>
         /// SQLite's connection string for the file of a SQL Server connection string: Guids stored as text, waits on
-        /// locks, foreign keys enforced (the schema's ON DELETE CASCADE, as SQL Server does).
+        /// locks, foreign keys enforced (the schema's ON DELETE CASCADE, as SQL Server does), the connection's own
+        /// type names (Connection).
         /// </summary>
         internal static string ToSqlite(string connectionString)
         {
             string file = DataSource(connectionString);
             return string.IsNullOrEmpty(file) ? string.Empty
-                : new SQLiteConnectionStringBuilder { DataSource = file, BinaryGUID = false, JournalMode = SQLiteJournalModeEnum.Wal, DefaultTimeout = 30, ForeignKeys = true }.ToString();
+                : new SQLiteConnectionStringBuilder { DataSource = file, BinaryGUID = false, JournalMode = SQLiteJournalModeEnum.Wal, DefaultTimeout = 30, ForeignKeys = true,
+                    Flags = SQLiteConnectionFlags.Default | SQLiteConnectionFlags.UseConnectionTypes }.ToString();
         }
     }
 }

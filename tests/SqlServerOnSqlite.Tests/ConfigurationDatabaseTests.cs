@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using System.IO;
 using System.Linq;
 using IpPbx.Configuration.Controller;
@@ -58,6 +59,23 @@ namespace SqlServerOnSqlite.Tests
             Assert.Equal(UserCredentials.HashPassword("admin", credentials.Salt), credentials.IpPbxPasswordHash);
             Assert.Contains(roles, r => r.RoleName == "IpPbxAdmins");
             Assert.False(displayNameMatch);
+        }
+
+        [Fact]
+        public void UntypedFillGivesIdentityColumnsAsIntAsSqlServerDoes()
+        {
+            var table = new DataTable();
+            using (DbConnection connection = Factory.Instance.CreateConnection())
+            using (DbDataAdapter adapter = Factory.Instance.CreateDataAdapter())
+            {
+                connection.ConnectionString = connectionString;
+                adapter.SelectCommand = connection.CreateCommand();
+                adapter.SelectCommand.CommandText = "SELECT [UserID] FROM [Users]";
+                adapter.Fill(table);
+            }
+
+            Assert.Equal(typeof(int), table.Columns[0].DataType);
+            Assert.IsType<int>(table.Rows[0][0]);
         }
 
         [Fact]

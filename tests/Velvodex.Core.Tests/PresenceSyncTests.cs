@@ -2,12 +2,10 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
@@ -22,81 +20,65 @@ using Xunit;
 
 namespace Velvodex.Core.Tests
 {
+    [Collection(SignInCollection.Name)]
     public class PresenceSyncTests
     {
         private const string ClientId = "0c4f1c55-0000-4000-8000-00000000a001";
         private const string TeamsUser = "presence.reader@example.com";
         private const string TeamsPassword = "StandIn-Password-1";
 
+        private readonly SignInCertificate signInCertificate;
+
+        public PresenceSyncTests(SignInCertificate signInCertificate)
+        {
+            this.signInCertificate = signInCertificate;
+        }
+
         [Fact]
         public async Task TeamsPresenceOfAUserMatchedByMailReachesTheCdsAndUnmatchedUsersAreSkipped()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "velvodex-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            MakeTrustedCertificate(folder);
             string graphUrl = $"http://127.0.0.1:{FreePort()}/beta";
 
-            try
+            using (var signIn = new SignInService(0, signInCertificate.Certificate, ClientId, TeamsUser, TeamsPassword))
+            using (var graph = new GraphService(graphUrl, signIn.IsIssued))
             {
-                using (var signIn = new SignInService(0, new X509Certificate2(Path.Combine(folder, "signin.pfx"), "standin"), ClientId, TeamsUser, TeamsPassword))
-                using (var graph = new GraphService(graphUrl, signIn.IsIssued))
+                graph.AddOrUpdateUser(new GraphUser { Id = "teams-alice", DisplayName = "Alice", Mail = "Alice@Example.com", Availability = "Busy", Activity = "InACall" });
+                graph.AddOrUpdateUser(new GraphUser { Id = "teams-carol", DisplayName = "Carol", Mail = "carol@example.com", Availability = "Away", Activity = "Away" });
+
+                // Bob has no Teams user; Carol's address belongs to a user of another site only.
+                var cds = new RecordingCdsAccess(
+                    Employee(1, 7, "Alice", "alice@example.com"),
+                    Employee(1, 8, "Bob", "bob@example.com"),
+                    Employee(2, 9, "Carol", "carol@example.com"));
+                var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
                 {
-                    graph.AddOrUpdateUser(new GraphUser { Id = "teams-alice", DisplayName = "Alice", Mail = "Alice@Example.com", Availability = "Busy", Activity = "InACall" });
-                    graph.AddOrUpdateUser(new GraphUser { Id = "teams-carol", DisplayName = "Carol", Mail = "carol@example.com", Availability = "Away", Activity = "Away" });
+                    ["MsTeamsGraphApiUrl"] = graphUrl,
+                    ["MsTeamsUserListReloadPeriodInSeconds"] = "1",
+                    ["MsTeamsPresencePeriodInSeconds"] = "1",
+                }).Build();
+                var serviceConfiguration = new TestServiceConfiguration($"https://127.0.0.1:{signIn.Port}/tfp/standin/B2C_1_ropc");
 
-                    // Bob has no Teams user; Carol's address belongs to a user of another site only.
-                    var cds = new RecordingCdsAccess(
-                        Employee(1, 7, "Alice", "alice@example.com"),
-                        Employee(1, 8, "Bob", "bob@example.com"),
-                        Employee(2, 9, "Carol", "carol@example.com"));
-                    var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
-                    {
-                        ["MsTeamsGraphApiUrl"] = graphUrl,
-                        ["MsTeamsUserListReloadPeriodInSeconds"] = "1",
-                        ["MsTeamsPresencePeriodInSeconds"] = "1",
-                    }).Build();
-                    var serviceConfiguration = new TestServiceConfiguration($"https://127.0.0.1:{signIn.Port}/tfp/standin/B2C_1_ropc");
+                // Joined as PresenceSyncRunner joins them: the CDS subsystem fills the cache the Teams subsystem matches against.
+                var cdsCache = new CdsCache(cds, serviceConfiguration);
+                var cdsSubsystem = new CdsSubsystem(NullLogger<CdsSubsystem>.Instance, configuration, cdsCache, cds,
+                    new PresenceSyncConfiguration(NullLogger<PresenceSyncConfiguration>.Instance, cds));
+                var msTeamsSubsystem = new MsTeamsSubsystem(NullLogger<MsTeamsSubsystem>.Instance, NullLogger<EventLog>.Instance, configuration, cdsCache);
 
-                    // Joined as PresenceSyncRunner joins them: the CDS subsystem fills the cache the Teams subsystem matches against.
-                    var cdsCache = new CdsCache(cds, serviceConfiguration);
-                    var cdsSubsystem = new CdsSubsystem(NullLogger<CdsSubsystem>.Instance, configuration, cdsCache, cds,
-                        new PresenceSyncConfiguration(NullLogger<PresenceSyncConfiguration>.Instance, cds));
-                    var msTeamsSubsystem = new MsTeamsSubsystem(NullLogger<MsTeamsSubsystem>.Instance, NullLogger<EventLog>.Instance, configuration, cdsCache);
-
-                    using (var stop = new CancellationTokenSource())
-                    {
-                        cdsSubsystem.StartUserSync(stop.Token);
-                        Task main = msTeamsSubsystem.GetMainTask(stop.Token);
-                        for (int i = 0; i < 60 && cds.Published.Count < 2; i++)
-                            await Task.Delay(500);
-                        stop.Cancel();
-                        await main;
-                    }
-
-                    var published = cds.Published.ToList();
-                    Assert.Equal(new[] { "7 MsTeams_teams-alice LoggedIn 86400", "7 MsTeams_teams-alice Speaking 60" }, published.Take(2));
-                    // Stopping withdraws what was published, activity first.
-                    Assert.Equal(new[] { "7 MsTeams_teams-alice Speaking 0", "7 MsTeams_teams-alice LoggedIn 0" }, published.Skip(2));
+                using (var stop = new CancellationTokenSource())
+                {
+                    cdsSubsystem.StartUserSync(stop.Token);
+                    Task main = msTeamsSubsystem.GetMainTask(stop.Token);
+                    for (int i = 0; i < 60 && cds.Published.Count < 2; i++)
+                        await Task.Delay(500);
+                    stop.Cancel();
+                    await main;
                 }
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
-        }
 
-        private static void MakeTrustedCertificate(string folder)
-        {
-            // The identity client trusts the sign-in stand-in through this user's Mono certificate store.
-            string store = Path.Combine(folder, "config");
-            var start = new ProcessStartInfo("sh", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "make-signin-cert.sh")}\" \"{folder}\"") { UseShellExecute = false };
-            start.EnvironmentVariables["XDG_CONFIG_HOME"] = store;
-            using (var process = Process.Start(start))
-            {
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
+                var published = cds.Published.ToList();
+                Assert.Equal(new[] { "7 MsTeams_teams-alice LoggedIn 86400", "7 MsTeams_teams-alice Speaking 60" }, published.Take(2));
+                // Stopping withdraws what was published, activity first.
+                Assert.Equal(new[] { "7 MsTeams_teams-alice Speaking 0", "7 MsTeams_teams-alice LoggedIn 0" }, published.Skip(2));
             }
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", store);
         }
 
         private static int FreePort()

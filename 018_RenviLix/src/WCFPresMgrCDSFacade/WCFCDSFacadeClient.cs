@@ -30,7 +30,12 @@ namespace RenviLix.WCFPresMgrCDSFacade
             var pipe = (NetNamedPipeBinding)binding;
             var tcp = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = pipe.MaxReceivedMessageSize };
             tcp.ReaderQuotas.MaxStringContentLength = pipe.ReaderQuotas.MaxStringContentLength;
-            return tcp;
+            // Mono's transaction flow channel factory leaves a transaction of its own as the calling thread's ambient
+            // one (the sync manager's worker: its next database write would enlist in it and keep the database
+            // locked); no transaction flows to the presence manager.
+            BindingElementCollection elements = tcp.CreateBindingElements();
+            elements.Remove<TransactionFlowBindingElement>();
+            return new CustomBinding(elements);
         }
 
         private static EndpointAddress MonoAddress(Binding binding, EndpointAddress remoteAddress)

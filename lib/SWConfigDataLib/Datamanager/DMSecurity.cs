@@ -113,6 +113,6 @@ namespace SWConfigDataLib.Datamanager
 
         /// <summary>The security level each admin profile requires, by AdminProfileID.</summary>
         public Dictionary<int, short> GetRequiredSecurityLevels() =>
-            Query("SELECT [AdminProfileID], [RequiredSecurityLevel] FROM [AdminProfiles]").Rows.Cast<DataRow>().ToDictionary(r => Convert.ToInt32(r[0]), r => Convert.ToInt16(r[1]));
+            Query("SELECT [AdminProfileID], [RequiredSecurityLevel] FROM [AdminProfiles]").Rows.Cast<DataRow>().ToDictionary(r => (int)r[0], r => Convert.ToInt16(r[1]));
     }
 }
