@@ -116,12 +116,12 @@ namespace Beldanix.Adapter.TaskScheduler
             return Task.Run(() =>
             {
                 logger.Verbose("GetTaskUserAccountAsync");
-                // The account name is derived from the enum name: a task type named X gives user
+                // The account name is derived from the enum value's first name: a task type named X gives user
                 // "XAcc" and full name "X Account". Renaming an enum member therefore creates a
                 // new account instead of reusing the old one.
-                var user = $"{taskType}Acc";
-                var accountFullname = $"{taskType} Account";
-                var accountDescription = $"Account handling the {taskType} scheduled task.";
+                var user = $"{taskType.FirstName()}Acc";
+                var accountFullname = $"{taskType.FirstName()} Account";
+                var accountDescription = $"Account handling the {taskType.FirstName()} scheduled task.";
 
                 // Creating an existing account reuses it and resets its password and flags, so
                 // calling this repeatedly is expected.
@@ -240,15 +240,15 @@ namespace Beldanix.Adapter.TaskScheduler
         {
             return Task.Run(() =>
             {
-                logger.Verbose("GetTaskUserAccountAsync: taskType: {taskType}", taskType); 
+                logger.Verbose("GetTaskUserAccountAsync: taskType: {taskType}", taskType.FirstName()); 
                 // Every field is filled from the task type name, so the values are predictable but
                 // do not match any real account path.
                 return Result.Ok(new UserInfo
                 {
-                    WindowsIdentity = taskType.ToString(),
+                    WindowsIdentity = taskType.FirstName(),
                     Password = securePassword,
-                    Path = taskType.ToString(),
-                    Username = taskType.ToString()
+                    Path = taskType.FirstName(),
+                    Username = taskType.FirstName()
                 });
             }, cancellationToken);
         }

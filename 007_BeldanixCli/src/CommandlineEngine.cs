@@ -34,6 +34,7 @@ namespace Beldanix.Cli
         private readonly IBeldanixEngineTaskCommand taskCommand;
         private readonly TextWriter output;
         private readonly TextReader input;
+        private readonly IWindowsApi windowsApi;
 
         public CommandlineEngine()
         {
@@ -41,7 +42,7 @@ namespace Beldanix.Cli
             output = Console.Out;
             input = Console.In;
 
-            var windowsApi = new WindowsApi(logger, new AppSettingsCli());
+            windowsApi = new WindowsApi(logger, new AppSettingsCli());
             var libManagerAccess = new LibManagerAccess(logger);
             var configuration = new BeldanixConfigurationAdapter(logger, libManagerAccess);
             var provisioningProvider = new CertificateProvisioningProvider(logger, windowsApi);
@@ -65,7 +66,8 @@ namespace Beldanix.Cli
             IBeldanixEngineTaskCommand taskCommand,
             IBeldanixEngineFenveDorDnsCommand fenveDorDnsCommand,
             IBeldanixCertificateCommand certificateCommand,
-            IBeldanixEngineRemoteConnectorCommand remoteConnectorCommand)
+            IBeldanixEngineRemoteConnectorCommand remoteConnectorCommand,
+            IWindowsApi windowsApi)
         {
             this.logger = logger;
             this.output = output;
@@ -76,6 +78,7 @@ namespace Beldanix.Cli
             this.fenveDorDnsCommand = fenveDorDnsCommand;
             this.certificateCommand = certificateCommand;
             this.remoteConnectorCommand = remoteConnectorCommand;
+            this.windowsApi = windowsApi;
         }
 
         public async Task<int> CreateShowConfigurationCommand()
@@ -95,9 +98,9 @@ namespace Beldanix.Cli
             var configuration = configurationResult.Value;
             var remoteConnector = remoteConnectorResult.Value;
             output.WriteLine($"Server name:              {configuration.Servername}");
-            output.WriteLine($"Server name mode:         {configuration.ServernameMode}");
+            output.WriteLine($"Server name mode:         {configuration.ServernameMode.FirstName()}");
             output.WriteLine($"Public IP address:        {configuration.PublicIpAddress}");
-            output.WriteLine($"TLS certificate mode:     {configuration.TlsCertificateMode}");
+            output.WriteLine($"TLS certificate mode:     {configuration.TlsCertificateMode.FirstName()}");
             output.WriteLine($"Let's Encrypt e-mail:     {configuration.LetsEncryptEmailAddress}");
             output.WriteLine($"Remote access enabled:    {remoteConnector.EnableRemoteAccess}");
             output.WriteLine($"Authentication endpoint:  {remoteConnector.AuthenticationEndpointHost}:{remoteConnector.AuthenticationEndpointPort}");
@@ -197,6 +200,16 @@ namespace Beldanix.Cli
                 return Report(Result.Fail($"'{configurationInfo.Servername}' is not a valid host name."));
             }
 
+            // The file is read and checked before anything is stored, as the wizard's certificate step does.
+            var certificateFile = new FileInfo(configurationInfo.CertFile);
+            var validationResult = windowsApi.IsCertificateValid(certificateFile, configurationInfo.Password);
+            if (validationResult.IsFailed || validationResult.Value == CertificateValidationResult.Expired ||
+                validationResult.Value == CertificateValidationResult.PrivateKeyMissing)
+            {
+                return Report(validationResult.IsFailed ? validationResult.ToResult()
+                    : Result.Fail($"The certificate in {certificateFile.FullName} can't be installed: {validationResult.Value.FirstName()}"));
+            }
+
             var result = await RemoveScheduledTasks();
             result = result.IsFailed ? result : await setConfigurationCommand.SetServernameModeAsync(ServernameMode.Manual);
             result = result.IsFailed ? result : await setConfigurationCommand.SetTlsModeAsync(CertificateMode.Manual);
@@ -206,7 +219,7 @@ namespace Beldanix.Cli
                 return Report(result);
             }
 
-            return await CreateInstallCertificateCommand(new FileInfo(configurationInfo.CertFile), configurationInfo.Password);
+            return await CreateInstallCertificateCommand(certificateFile, configurationInfo.Password);
         }
 
         public async Task<int> CreateInstallCertificateCommand(FileInfo certificateFile, SecureString password)
@@ -228,7 +241,7 @@ namespace Beldanix.Cli
 
         public async Task<int> CreateConfigureRemoteConnectorAccessCommand(RemoteConnectorAccessInfo accessInfo)
         {
-            // Options left out keep their stored values.
+            // Options left out keep their stored values (the parser gives a left-out host as "").
             var currentResult = await getConfigurationCommand.GetRemoteConnectorInfoAsync();
             if (currentResult.IsFailed)
             {
@@ -238,9 +251,9 @@ namespace Beldanix.Cli
             var current = currentResult.Value;
             var result = await remoteConnectorCommand.SetRemoteConnectorAccessAsync(new RemoteConnectorAccessInfo
             {
-                AuthenticationEndpointHost = accessInfo.AuthenticationEndpointHost ?? current.AuthenticationEndpointHost,
+                AuthenticationEndpointHost = string.IsNullOrEmpty(accessInfo.AuthenticationEndpointHost) ? current.AuthenticationEndpointHost : accessInfo.AuthenticationEndpointHost,
                 AuthenticationEndpointPort = accessInfo.AuthenticationEndpointPort != 0 ? accessInfo.AuthenticationEndpointPort : current.AuthenticationEndpointPort,
-                ConnectorEndpointHost = accessInfo.ConnectorEndpointHost ?? current.ConnectorEndpointHost,
+                ConnectorEndpointHost = string.IsNullOrEmpty(accessInfo.ConnectorEndpointHost) ? current.ConnectorEndpointHost : accessInfo.ConnectorEndpointHost,
                 ConnectorEndpointPort = accessInfo.ConnectorEndpointPort != 0 ? accessInfo.ConnectorEndpointPort : current.ConnectorEndpointPort
             });
             return Report(result, "Remote access configured.");

@@ -163,7 +163,7 @@ namespace Beldanix.Cli
             });
 
 
-            // Every option here is optional. Omitted hosts reach the handler as null and omitted
+            // Every option here is optional. Omitted hosts reach the handler as "" and omitted
             // ports as 0. The defaults quoted in the help text are not applied in this method.
             var configureRemoteConnectorAccessCommand = new Command("access", "Configure remote access")
             {

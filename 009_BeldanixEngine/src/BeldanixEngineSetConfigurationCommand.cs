@@ -30,14 +30,14 @@ namespace Beldanix.Engine
 
         public async Task<Result> SetServernameModeAsync(ServernameMode mode, IProgress<int> progress = null, CancellationToken cancellationToken = default)
         {
-            logger.Verbose("SetServernameModeAsync {mode}", mode);
+            logger.Verbose("SetServernameModeAsync {mode}", mode.FirstName());
             return Check(await configuration.SetServernameModeAsync(mode, progress, cancellationToken),
                 ErrorCode.SetServernameModeFailed, "Set server name mode failed");
         }
 
         public async Task<Result> SetTlsModeAsync(CertificateMode certificateMode, IProgress<int> progress = null, CancellationToken cancellationToken = default)
         {
-            logger.Verbose("SetTlsModeAsync {mode}", certificateMode);
+            logger.Verbose("SetTlsModeAsync {mode}", certificateMode.FirstName());
             return Check(await configuration.SetTlsCertificateModeAsync(certificateMode, progress, cancellationToken),
                 ErrorCode.SetTlsModeFailed, "Set TLS certificate mode failed");
         }

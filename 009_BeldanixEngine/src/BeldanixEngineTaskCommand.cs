@@ -41,7 +41,7 @@ namespace Beldanix.Engine
         public async Task<Result> InstallTaskAsync(TaskType taskType, IProgress<int> progress,
             CancellationToken cancellationToken)
         {
-            logger.Verbose("Install task {taskType}", taskType);
+            logger.Verbose("Install task {taskType}", taskType.FirstName());
 
             // A fresh random password is made on every install and given to the account lookup, so
             // the task account's password is never the same as one used before.
@@ -152,15 +152,15 @@ namespace Beldanix.Engine
         }
 
         /// <summary>
-        /// The task name is the enum name, the same as the one CreateTaskSchedulerInfo uses. The
+        /// The task name is the enum value's first name, the same as the one CreateTaskSchedulerInfo uses. The
         /// account, its group memberships and its rights are left in place.
         /// </summary>
         public async Task<Result> RemoveTaskAsync(TaskType taskType, IProgress<int> progress,
             CancellationToken cancellationToken)
         {
-            logger.Verbose("Remove task {taskType}", taskType);
+            logger.Verbose("Remove task {taskType}", taskType.FirstName());
 
-            var taskName = taskType.ToString();
+            var taskName = taskType.FirstName();
 
             var removeTaskResult = await taskScheduler.RemoveTaskAsync(taskName, progress, cancellationToken);
             if (removeTaskResult.IsFailed)
@@ -263,14 +263,14 @@ namespace Beldanix.Engine
         }
 
         /// <summary>
-        /// The task name must stay equal to taskType.ToString(), because RemoveTaskAsync finds the
+        /// The task name must stay equal to taskType.FirstName(), because RemoveTaskAsync finds the
         /// task by that name.
         /// </summary>
         private TaskSchedulerInfo CreateTaskSchedulerInfo(TaskType taskType)
         {
             var taskSchedulerInfo = new TaskSchedulerInfo
             {
-                TaskName = taskType.ToString(),
+                TaskName = taskType.FirstName(),
                 TaskAuthor = "IpPbx",
                 RunElevated = true
             };

@@ -37,7 +37,7 @@ namespace Beldanix.Tests
                 new BeldanixEngineFenveDorDnsCommand(store, store, logger),
                 new BeldanixCertificateCommand(logger, store, windowsApi, provider,
                     new LetsEncryptCertificateGenerator(logger, "missing-client.exe", "Beldanix.Cli.exe"), store),
-                new BeldanixEngineRemoteConnectorCommand(logger, store, windowsApi, provider));
+                new BeldanixEngineRemoteConnectorCommand(logger, store, windowsApi, provider), windowsApi);
         }
 
         [Fact]
@@ -89,7 +89,7 @@ namespace Beldanix.Tests
         }
 
         [Fact]
-        public async Task ConfigureManual_RefusesABadHostName_AndAWrongPassword()
+        public async Task ConfigureManual_RefusesABadHostName_AndAWrongPassword_BeforeStoringAnything()
         {
             Assert.Equal(1, await engine.CreateConfigureManualCommand(new ConfigurationInfoManual { Servername = "bad host!", CertFile = "x.pfx" }));
             Assert.Equal(ServernameMode.NotConfigured, store.Configuration.ServernameMode);
@@ -98,9 +98,14 @@ namespace Beldanix.Tests
             File.WriteAllBytes(pfx, CreateServerCertificate("pbx.example.test").Export(X509ContentType.Pfx, "secret"));
             try
             {
-                var exitCode = await engine.CreateInstallCertificateCommand(new FileInfo(pfx), PasswordHelper.GetSecurePassword("wrong"));
+                var exitCode = await engine.CreateConfigureManualCommand(new ConfigurationInfoManual
+                {
+                    Servername = "pbx.example.test", CertFile = pfx, Password = PasswordHelper.GetSecurePassword("wrong")
+                });
                 Assert.Equal(1, exitCode);
                 Assert.Null(store.Certificate.Thumbprint);
+                Assert.Equal(string.Empty, store.Configuration.Servername);
+                Assert.Equal(CertificateMode.NotConfigured, store.Configuration.TlsCertificateMode);
             }
             finally
             {
@@ -125,6 +130,13 @@ namespace Beldanix.Tests
             Assert.Equal("host1.dns.test", store.Configuration.Servername);
             Assert.Equal(CertificateMode.LetsEncrypt, store.Configuration.TlsCertificateMode);
             Assert.Equal("admin@example.test", store.Configuration.LetsEncryptEmailAddress);
+
+            // Values with more names print, and name their tasks, by their first names.
+            Assert.Contains("Installed scheduled task \"IpPbxLetsEncrypt\" for user \"IpPbxLetsEncrypt\"", output.ToString());
+            Assert.Contains("Installed scheduled task \"IpPbxFenveDorDns\"", output.ToString());
+            Assert.Equal(0, await engine.CreateShowConfigurationCommand());
+            Assert.Contains("Server name mode:         Automatic", output.ToString());
+            Assert.Contains("TLS certificate mode:     Automatic", output.ToString());
         }
 
         [Fact]
@@ -136,7 +148,8 @@ namespace Beldanix.Tests
                 ConnectorEndpointHost = "rc.example.test", ConnectorEndpointPort = 16203
             };
 
-            Assert.Equal(0, await engine.CreateConfigureRemoteConnectorAccessCommand(new RemoteConnectorAccessInfo { ConnectorEndpointPort = 16300 }));
+            // Through the program's parser, which gives the left-out hosts as "".
+            Assert.Equal(0, new CommandlineParser(engine).Parse(new[] { "configure", "remoteconnector", "access", "-rp", "16300" }));
             Assert.Equal("auth.example.test", store.RemoteConnector.AuthenticationEndpointHost);
             Assert.Equal(16300, store.RemoteConnector.ConnectorEndpointPort);
 
