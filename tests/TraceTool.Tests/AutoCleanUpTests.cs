@@ -4,6 +4,7 @@ using Xunit;
 
 namespace TraceTool.Tests
 {
+    [Collection("TraceTool settings")]
     public class AutoCleanUpTests
     {
         /// <summary>

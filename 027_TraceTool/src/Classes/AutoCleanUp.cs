@@ -136,10 +136,15 @@ namespace TraceTool.Classes
         readonly List<string> removedFiles = new List<string>();
         TraceToolSettings.CleanUpLimit cleanUpLimit;
         int cleanUpValue;
-        readonly TraceToolSettings traceToolSettings = new TraceToolSettings();
+        readonly TraceToolSettings traceToolSettings;
 
-        public AutoCleanUp()
+        public AutoCleanUp() : this(new TraceToolSettings())
         {
+        }
+
+        public AutoCleanUp(TraceToolSettings traceToolSettings)
+        {
+            this.traceToolSettings = traceToolSettings;
             cleanUpLimit = traceToolSettings.CleanUpLimitSchema;
             cleanUpValue = traceToolSettings.CleanUpLimitValue;
             Program.Trace.WriteLine("Auto cleanup schema: " + cleanUpLimit + ", " + cleanUpValue);

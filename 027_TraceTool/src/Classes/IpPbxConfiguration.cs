@@ -291,9 +291,17 @@ namespace TraceTool.Classes
             string newDir1 = Environment.ExpandEnvironmentVariables(dir1);
             string newDir2 = Environment.ExpandEnvironmentVariables(dir2);
             var sb = new StringBuilder(MAX_PATH);
-            uint ret1 = GetShortPathName(dir1, sb, (uint)sb.Capacity);
             var sb2 = new StringBuilder(MAX_PATH);
-            uint ret2 = GetShortPathName(dir2, sb2, (uint)sb2.Capacity);
+            uint ret1 = 0, ret2 = 0;
+            try
+            {
+                ret1 = GetShortPathName(dir1, sb, (uint)sb.Capacity);
+                ret2 = GetShortPathName(dir2, sb2, (uint)sb2.Capacity);
+            }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+            {
+                // No kernel32 (Mono on Linux): the expanded full paths are compared.
+            }
             if (ret1 > 0 && ret2 > 0)
             {
                 newDir1 = sb.ToString();
@@ -526,7 +534,16 @@ namespace TraceTool.Classes
             string msiComponentStr = String.Format(guidFormat, componentGuid.ToString().ToUpperInvariant());
             var sb = new StringBuilder(MAX_PATH);
             int size = sb.Capacity;
-            InstallState state = MsiLocateComponent(msiComponentStr, sb, ref size);
+            InstallState state;
+            try
+            {
+                state = MsiLocateComponent(msiComponentStr, sb, ref size);
+            }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+            {
+                // No msi.dll (Mono on Linux): not installed.
+                return "";
+            }
             if (state != InstallState.INSTALLSTATE_LOCAL || size == 0)
             {
                 return "";
@@ -606,9 +623,17 @@ namespace TraceTool.Classes
                 return null;
             }
             var sb = new StringBuilder(MAX_PATH);
-            GetShortPathName(path, sb, (uint)sb.Capacity);
             var output = new StringBuilder(MAX_PATH);
-            GetLongPathName(sb.ToString(), output, (uint)output.Capacity);
+            try
+            {
+                GetShortPathName(path, sb, (uint)sb.Capacity);
+                GetLongPathName(sb.ToString(), output, (uint)output.Capacity);
+            }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+            {
+                // No kernel32 (Mono on Linux): the full path.
+                output.Append(Path.GetFullPath(path));
+            }
             if (output[output.Length - 1] == Path.DirectorySeparatorChar)
             {
                 output.Remove(output.Length - 1, 1);
@@ -714,9 +739,16 @@ namespace TraceTool.Classes
             const string guidFormat = "{{{0}}}";
             string componentCodeStr = String.Format(guidFormat, componentCode.ToString().ToUpperInvariant());
             var sb = new StringBuilder(40);
-            if (MsiGetProductCode(componentCodeStr, sb) == 0)
+            try
             {
-                return new Guid(sb.ToString().ToUpperInvariant());
+                if (MsiGetProductCode(componentCodeStr, sb) == 0)
+                {
+                    return new Guid(sb.ToString().ToUpperInvariant());
+                }
+            }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+            {
+                // No msi.dll (Mono on Linux): not installed.
             }
             return Guid.Empty;
         }

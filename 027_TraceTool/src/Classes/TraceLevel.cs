@@ -14,10 +14,15 @@ namespace TraceTool.Classes
         private static readonly string NameDefaultLevel = "Default";
         private bool isValidatedDefaultTraceLevel;
         private List<AppliedTraceLevel> appliedTraceLevels = new List<AppliedTraceLevel>();
-        private readonly TraceToolSettings traceToolSettings = new TraceToolSettings();
+        private readonly TraceToolSettings traceToolSettings;
 
-        public TraceLevel()
+        /// <summary>
+        /// The settings document is the one the clean-up settings are kept in too, so neither saves
+        /// a stale copy over the other.
+        /// </summary>
+        public TraceLevel(TraceToolSettings traceToolSettings)
         {
+            this.traceToolSettings = traceToolSettings;
             // When the history is only the default set, the live levels are compared with the
             // default file; if they drifted, the history is cleared and saved.
             appliedTraceLevels = traceToolSettings.AppliedTraceLevels;

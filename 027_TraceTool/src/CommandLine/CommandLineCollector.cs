@@ -137,8 +137,7 @@ namespace TraceTool.CommandLine
 
         /// <summary>
         /// Runs each enabled collector in turn. Each one catches and reports its own errors, so one
-        /// failing step does not stop the others. The exception is CollectSChannelRegistry, which
-        /// has no try/catch of its own and, on failure, skips the rest through this method's catch.
+        /// failing step does not stop the others.
         /// </summary>
         public void CreateFiles()
         {
@@ -199,11 +198,21 @@ namespace TraceTool.CommandLine
 
         private void CollectSChannelRegistry(DirectoryInfo outputDir, IpPbxConfiguration ipPbxConfig)
         {
-            var filePath = Path.Combine(outputDir.FullName, "SChannel.reg");
-            ipPbxConfig.SaveRegistryKey("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\SecurityProviders\\SCHANNEL",
-                filePath);
-            fileList.Add(filePath);
-            fileListCreated.Add(filePath);
+            try
+            {
+                var filePath = Path.Combine(outputDir.FullName, "SChannel.reg");
+                ipPbxConfig.SaveRegistryKey("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\SecurityProviders\\SCHANNEL",
+                    filePath);
+                fileList.Add(filePath);
+                fileListCreated.Add(filePath);
+            }
+            catch (Exception ex)
+            {
+                var text = "{\\b " + RtfLineWriter.Escape(ex.Message) + "}";
+                if (ex.InnerException != null)
+                    text = text + "\\line " + RtfLineWriter.Escape(ex.InnerException.Message);
+                delPrintError.Invoke(text);
+            }
         }
 
         /// <summary>
@@ -949,8 +958,16 @@ namespace TraceTool.CommandLine
             public DisableWow64FsRedirection()
             {
                 bool isWow64Process;
-                if (!IsWow64Process(Process.GetCurrentProcess().Handle, out isWow64Process))
-                    throw new Win32Exception();
+                try
+                {
+                    if (!IsWow64Process(Process.GetCurrentProcess().Handle, out isWow64Process))
+                        throw new Win32Exception();
+                }
+                catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+                {
+                    // No kernel32 (Mono on Linux): no WOW64 redirection to turn off.
+                    return;
+                }
 
                 if (isWow64Process)
                 {

@@ -32,6 +32,8 @@ namespace TraceTool.Forms
         private TraceLevelSet traceLevelSet;
         private IpPbxConfiguration ipPbxConfiguration;
         private AutoCleanUp autoCleanUp;
+        // The one settings document of the trace levels and the clean-up.
+        private TraceToolSettings traceToolSettings;
         private bool loading;
 
         public FormMain()
@@ -165,7 +167,7 @@ namespace TraceTool.Forms
         /// </summary>
         private void RefreshLevels()
         {
-            traceLevel = new TraceLevel();
+            traceLevel = new TraceLevel(traceToolSettings ??= new TraceToolSettings());
             traceLevelSet = new TraceLevelSet(Settings.Default.OemName);
             traceLevelSet.LoadXML(traceLevel.DefaultTraceLevelFile);
             traceLevelSet.Load();
@@ -261,7 +263,7 @@ namespace TraceTool.Forms
 
         private void RefreshCleanUp()
         {
-            autoCleanUp = new AutoCleanUp();
+            autoCleanUp = new AutoCleanUp(traceToolSettings ??= new TraceToolSettings());
             loading = true;
             try
             {
