@@ -45,6 +45,7 @@ namespace DirectoryHelper.Wizzard
             {
                 sheets[current].onFinish();
                 DialogResult = DialogResult.OK;
+                Close();
             });
             buttonClose.Click += (s, e) =>
             {
