@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Web;
 using System.Web.UI.WebControls;
 using Microsoft.Win32;
 
 /// <summary>
 /// The views the admin page shows in UpdatePanel1 (login, denied, queue wizard, administration) and their texts.
-/// The wizard steps and the administration view are shells: the page's navigation (HiddenFieldfunction) between
-/// them, without the screens' own content.
+/// The wizard steps are shells: the page's navigation (HiddenFieldfunction) between them, without the steps' content.
 /// </summary>
 public partial class adminvg
 {
@@ -23,6 +25,8 @@ public partial class adminvg
         { 8, new[] { "Zurück", "Back" } },
         { 9, new[] { "Weiter", "Next" } },
         { 10, new[] { "Neue Warteschlange", "New queue" } },
+        { 11, new[] { "Mitglieder", "Members" } },
+        { 12, new[] { "Verfügbare Benutzer", "Available users" } },
         { 323, new[] { "Es sind mehr Warteschlangen aktiv als Warteschlangen lizenziert sind.", "More queues are active than queues are licensed." } },
         { 440, new[] { "Es sind Standard- und Enhanced-Lizenzen zugleich vergeben.", "Standard and Enhanced licences are both assigned." } },
     };
@@ -109,11 +113,61 @@ public partial class adminvg
         view.Controls.Add(navigation_button("wizardnext", 9, step + "+"));
     }
 
-    /// <summary>The administration view; a new queue starts the wizard at step 1.</summary>
+    /// <summary>
+    /// The administration view: the active queues, each with the double panel of its members (svg_ta_queuemembers, by
+    /// userid) and the Velvodex users that can join it (by swyxuserid), which add_in_doublepanel and
+    /// remove_in_doublepanel change; a new queue starts the wizard at step 1.
+    /// </summary>
     private void create_administrative_tool(int view)
     {
         Panel panel = new_view("adminpanel", 1);
         panel.Controls.Add(navigation_button("newqueue", 10, "0+"));
+        try
+        {
+            using (SqlConnection conn = new SqlConnection(VGglobal.get_registry_generalconnectionstring("admin")))
+            {
+                conn.Open();
+                List<object[]> queues = read_rows(conn, "select q.queuenameid, s.swyxusername from svg_ta_queuenames q left join svg_ta_swyxusers s on s.swyxuserid = q.swyxuserid where q.active = 1 order by q.queuenameid");
+                List<object[]> members = read_rows(conn, "select m.queuenameid, u.userid, u.swyxuserid, u.name from svg_ta_queuemembers m inner join svg_ta_users u on u.userid = m.userid where u.active = 1 order by u.name");
+                List<object[]> users = read_rows(conn, "select swyxuserid, swyxusername from svg_ta_swyxusers where swyxuserid not in (select swyxuserid from svg_ta_queuenames where swyxuserid is not null) order by swyxusername");
+                foreach (object[] queue in queues)
+                {
+                    int id = Convert.ToInt32(queue[0]);
+                    List<object[]> inqueue = members.Where(m => Convert.ToInt32(m[0]) == id).ToList();
+                    Panel box = new Panel { ID = "queue" + id };
+                    box.Controls.Add(new Label { Text = HttpUtility.HtmlEncode(Convert.ToString(queue[1])) });
+                    box.Controls.Add(new_list("members" + id, 11, inqueue.Select(m => new ListItem(Convert.ToString(m[3]), Convert.ToString(m[1])))));
+                    box.Controls.Add(new_list("users" + id, 12, users.Where(u => !inqueue.Any(m => Equals(m[2], u[0])))
+                        .Select(u => new ListItem(Convert.ToString(u[1]), Convert.ToString(u[0])))));
+                    panel.Controls.Add(box);
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            VGglobal.global_log_to_file("admin", String.Format("Error in create_administrative_tool {0}", ex.Message), 3111);
+        }
+    }
+
+    private static List<object[]> read_rows(SqlConnection conn, string sql)
+    {
+        List<object[]> rows = new List<object[]>();
+        using (SqlCommand command = new SqlCommand(sql, conn))
+        using (SqlDataReader reader = command.ExecuteReader())
+            while (reader.Read())
+            {
+                object[] row = new object[reader.FieldCount];
+                reader.GetValues(row);
+                rows.Add(row);
+            }
+        return rows;
+    }
+
+    private ListBox new_list(string id, int title, IEnumerable<ListItem> items)
+    {
+        ListBox list = new ListBox { ID = id, ToolTip = get_tekst(title), SelectionMode = ListSelectionMode.Multiple };
+        list.Items.AddRange(items.ToArray());
+        return list;
     }
 
     private Button navigation_button(string id, int text, string function)

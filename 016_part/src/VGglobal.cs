@@ -287,7 +287,7 @@ using System.Net.Security;
             pos = 2;
             RegistryKey browser = local.OpenSubKey("SOFTWARE\\Velvodex\\VisualGroups", RegistryKeyPermissionCheck.ReadSubTree);
             pos = 3;
-            object obj = browser.GetValue("swyxapiendpoint", String.Format("https://{0}:9201/ippbx/api/v1.0/", get_registry_swyxadmin(callingmodule)));
+            object obj = browser.GetValue("swyxapiendpoint", swyxaddress);
             pos = 4;
             swyxaddress = obj.ToString();
             pos = 5;

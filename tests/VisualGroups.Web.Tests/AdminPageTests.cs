@@ -8,6 +8,12 @@ using Xunit;
 
 namespace VisualGroups.Web.Tests
 {
+    /// <summary>The tests of the site, which share its host (it takes one port).</summary>
+    [CollectionDefinition("Site")]
+    public sealed class SiteCollection : ICollectionFixture<SiteFixture>
+    {
+    }
+
     /// <summary>The site (010_part/site) served by its host, as README starts it, with the site's registry settings.</summary>
     public sealed class SiteFixture : IDisposable
     {
@@ -30,14 +36,16 @@ namespace VisualGroups.Web.Tests
 
         public string BaseUrl { get; }
 
-        public (int Status, string Body) Send(string path, string json = null)
+        /// <summary>A GET, or a POST of the body (JSON unless another type is given), in the session of the cookies if any.</summary>
+        public (int Status, string Body) Send(string path, string json = null, CookieContainer cookies = null, string contentType = "application/json; charset=utf-8")
         {
             var request = (HttpWebRequest)WebRequest.Create(BaseUrl + path);
             request.Timeout = 120000;
+            request.CookieContainer = cookies;
             if (json != null)
             {
                 request.Method = "POST";
-                request.ContentType = "application/json; charset=utf-8";
+                request.ContentType = contentType;
                 byte[] body = Encoding.UTF8.GetBytes(json);
                 using (Stream stream = request.GetRequestStream())
                     stream.Write(body, 0, body.Length);
@@ -57,7 +65,8 @@ namespace VisualGroups.Web.Tests
         }
     }
 
-    public class AdminPageTests : IClassFixture<SiteFixture>
+    [Collection("Site")]
+    public class AdminPageTests
     {
         private readonly SiteFixture site;
 
