@@ -1,7 +1,7 @@
 // Stand-in for SQL Server's side of its wire protocol (TDS 7.4) for one client connection, the messages that
 // System.Data.SqlClient sends for the VisualGroups pages: pre-login (no encryption), login (the SQL login of the
-// settings), SQL batches, and RPCs of sp_executesql with int, bit, float, nvarchar and varbinary parameters. Rows go
-// back as int, bigint, float, nvarchar(max) and varbinary(max) columns; a statement that fails, as SQL Server's error.
+// settings), SQL batches, and RPCs of sp_executesql with int, nvarchar and varbinary parameters. Rows go back as int,
+// nvarchar(max) and varbinary(max) columns; a statement that fails, as SQL Server's error.
 // SQL Server's isnull() is SQLite's ifnull(). Stored procedures other than sp_executesql are unknown here.
 using System;
 using System.Collections.Generic;
@@ -18,13 +18,12 @@ namespace SqlServerTds
 {
     internal sealed class Session
     {
-        private const byte Batch = 1, Rpc = 3, TabularResult = 4, Attention = 6, Login7 = 16, PreLogin = 18;
+        private const byte Batch = 1, Rpc = 3, TabularResult = 4, Login7 = 16, PreLogin = 18;
         private const byte DoneToken = 0xFD, DoneProc = 0xFE, DoneInProc = 0xFF;
-        private const ushort DoneMore = 1, DoneError = 2, DoneCount = 0x10, DoneAttention = 0x20, SelectCommand = 0xC1, OtherCommand = 0xC5;
+        private const ushort DoneMore = 1, DoneError = 2, DoneCount = 0x10, SelectCommand = 0xC1, OtherCommand = 0xC5;
         private const int PacketSize = 4096, ExecuteSqlProcId = 10;
-        // Column types: int, bigint, float, varbinary(max), nvarchar(max) in the collation SQL_Latin1_General_CP1_CI_AS.
-        private static readonly byte[] IntType = { 0x26, 4 }, BigIntType = { 0x26, 8 }, FloatType = { 0x6D, 8 }, BinaryType = { 0xA5, 0xFF, 0xFF },
-            StringType = { 0xE7, 0xFF, 0xFF, 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        // Column types: int, varbinary(max), nvarchar(max) in the collation SQL_Latin1_General_CP1_CI_AS.
+        private static readonly byte[] IntType = { 0x26, 4 }, BinaryType = { 0xA5, 0xFF, 0xFF }, StringType = { 0xE7, 0xFF, 0xFF, 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private static readonly Regex IsNull = new Regex(@"\bisnull\s*\(", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private readonly TcpClient client;
@@ -59,7 +58,6 @@ namespace SqlServerTds
                                 case Login7: open = Login(message, answer); break;
                                 case Batch: Execute(Encoding.Unicode.GetString(message, Headers(message), message.Length - Headers(message)), null, answer, false); break;
                                 case Rpc: Call(message, answer); break;
-                                case Attention: answer.Done(DoneToken, DoneAttention, 0, 0); break;
                                 default: throw new NotSupportedException(string.Format("Messages of type {0} are not taken by this stand-in.", type));
                             }
                         }
@@ -218,17 +216,10 @@ namespace SqlServerTds
             switch (type)
             {
                 case 0x26: // INTN
-                case 0x68: // BITN
-                case 0x6D: // FLTN
                 {
                     int length = message[++at];
-                    at++;
-                    object value = length == 0 ? null
-                        : type == 0x68 ? message[at] != 0
-                        : type == 0x6D ? (length == 4 ? BitConverter.ToSingle(message, at) : BitConverter.ToDouble(message, at))
-                        : length == 1 ? message[at] : length == 2 ? BitConverter.ToInt16(message, at) : length == 4 ? BitConverter.ToInt32(message, at) : (object)BitConverter.ToInt64(message, at);
-                    at += length;
-                    return value;
+                    at += 1 + length;
+                    return length == 0 ? null : length == 4 ? BitConverter.ToInt32(message, at - length) : (object)BitConverter.ToInt64(message, at - length);
                 }
                 case 0xE7: // NVARCHAR
                 case 0xA5: // VARBINARY
@@ -330,13 +321,8 @@ namespace SqlServerTds
             answer.Write((ushort)types.Length);
             for (int i = 0; i < types.Length; i++)
             {
-                object[] values = rows.Select(r => r[i]).Where(v => !(v is DBNull)).ToArray();
-                Type type = values.Length > 0 ? values[0].GetType() : reader.GetFieldType(i);
-                types[i] = type == typeof(byte[]) ? BinaryType
-                    : type == typeof(double) || type == typeof(float) || type == typeof(decimal) ? FloatType
-                    : type != typeof(long) && type != typeof(int) && type != typeof(short) && type != typeof(byte) && type != typeof(bool) ? StringType
-                    : reader.GetDataTypeName(i).IndexOf("bigint", StringComparison.OrdinalIgnoreCase) >= 0
-                        || values.Any(v => Convert.ToInt64(v) > int.MaxValue || Convert.ToInt64(v) < int.MinValue) ? BigIntType : IntType;
+                Type type = rows.Select(r => r[i]).FirstOrDefault(v => !(v is DBNull))?.GetType() ?? reader.GetFieldType(i);
+                types[i] = type == typeof(byte[]) ? BinaryType : type == typeof(long) || type == typeof(int) ? IntType : StringType;
                 answer.Write(0);          // user type
                 answer.Write((ushort)1);  // nullable
                 answer.Write(types[i]);
@@ -354,13 +340,8 @@ namespace SqlServerTds
                         answer.Write((byte)0);
                     else
                     {
-                        answer.Write(types[i][1]);
-                        if (types[i] == FloatType)
-                            answer.Write(Convert.ToDouble(value, CultureInfo.InvariantCulture));
-                        else if (types[i] == BigIntType)
-                            answer.Write(Convert.ToInt64(value, CultureInfo.InvariantCulture));
-                        else
-                            answer.Write(Convert.ToInt32(value, CultureInfo.InvariantCulture));
+                        answer.Write((byte)4);
+                        answer.Write(Convert.ToInt32(value, CultureInfo.InvariantCulture));
                     }
                 }
             }
