@@ -31,6 +31,12 @@ namespace IpPbxCDSSharedServiceLib.Tests
 
         [OperationContract, WebInvoke(Method = "POST", UriTemplate = "items", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         Item Post(Item item);
+
+        [OperationContract, WebGet(UriTemplate = "items/newest", ResponseFormat = WebMessageFormat.Json)]
+        Item Newest();
+
+        [OperationContract, WebGet(UriTemplate = "?name={name}", ResponseFormat = WebMessageFormat.Json)]
+        Item Find(string name);
     }
 
     [ServiceContract]
@@ -45,6 +51,10 @@ namespace IpPbxCDSSharedServiceLib.Tests
         public Item Get(string name) => new Item { Name = name + "@" + OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name, Count = 1 };
 
         public Item Post(Item item) => item;
+
+        public Item Newest() => new Item { Name = "newest" };
+
+        public Item Find(string name) => new Item { Name = "found " + name };
     }
 
     public class CounterA : ICounter
@@ -109,7 +119,7 @@ namespace IpPbxCDSSharedServiceLib.Tests
 
         private Task<HttpResponseMessage> Get(string route, string token)
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{m_iHttpPort}/test/v1.0/items/{route}");
+            var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{m_iHttpPort}/test/v1.0{route}");
             if (token != null)
                 request.Headers.Add("Authorization", "Bearer " + token);
             return m_Http.SendAsync(request);
@@ -121,7 +131,7 @@ namespace IpPbxCDSSharedServiceLib.Tests
         [Fact]
         public async Task RestRouteAndSoapOperationsOfTwoServicesOnOneTcpPortAnswer()
         {
-            var rest = await Get("pen", TokenValidator.Token("alice"));
+            var rest = await Get("/items/pen", TokenValidator.Token("alice"));
             Assert.Equal(HttpStatusCode.OK, rest.StatusCode);
             Assert.Contains("\"Name\":\"pen@alice\"", await rest.Content.ReadAsStringAsync());
 
@@ -136,8 +146,25 @@ namespace IpPbxCDSSharedServiceLib.Tests
         [Fact]
         public async Task RestCallersWithoutOrWithARefusedTokenGet401()
         {
-            Assert.Equal(HttpStatusCode.Unauthorized, (await Get("pen", null)).StatusCode);
-            Assert.Equal(HttpStatusCode.Unauthorized, (await Get("pen", TokenValidator.Token("alice") + "x")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Get("/items/pen", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Get("/items/pen", TokenValidator.Token("alice") + "x")).StatusCode);
+        }
+
+        [Fact]
+        public async Task RestLiteralSegmentIsPreferredToAVariableBeforeIt()
+        {
+            var rest = await Get("/items/newest", TokenValidator.Token("alice"));
+            Assert.Contains("\"Name\":\"newest\"", await rest.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task RestTemplateBeginningWithQueryMatchesTheAddressWithAndWithoutSlash()
+        {
+            foreach (string route in new[] { "?name=pen", "/?name=pen" })
+            {
+                var rest = await Get(route, TokenValidator.Token("alice"));
+                Assert.Contains("\"Name\":\"found pen\"", await rest.Content.ReadAsStringAsync());
+            }
         }
 
         [Fact]

@@ -282,6 +282,7 @@ namespace IpPbxCDSSharedServiceLib.Services
                         endpoint.Behaviors.Add(new RestErrorHandler());
                         if (IsMono)
                         {
+                            endpoint.Behaviors.Add(new MonoUriTemplates());
                             endpoint.Behaviors.Add(new MonoPatchRequests());
                         }
                     }

@@ -19,6 +19,9 @@
 //   (The error handler also answers the faults with an HTTP status on every runtime.)
 // - MonoPatchRequests: Mono's WCF takes only POST, PUT, GET, DELETE and OPTIONS requests and leaves any other
 //   one unanswered; a PATCH is handed to it as a PUT that carries its method, which the operation selection reads.
+// - MonoUriTemplates: Mono's WebHttp selects the first template that matches in contract order, where WCF prefers
+//   literal path segments to variables; and it matches a template that begins with '?' only when the address ends
+//   with a slash. Its templates are ordered as WCF prefers them, and the address is read with the slash.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -745,5 +748,60 @@ namespace IpPbxCDSSharedServiceLib.Services
             }
             return select?.Invoke(request) ?? schemes;
         }
+    }
+
+    /// <summary>Selects the REST operations by their URI templates as WCF does (see the top of this file).</summary>
+    internal class MonoUriTemplates : IEndpointBehavior, IDispatchOperationSelector
+    {
+        private IDispatchOperationSelector m_Inner;
+        private string m_sAddressPath;
+
+        public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection parameters)
+        {
+        }
+
+        public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime runtime)
+        {
+        }
+
+        /// <summary>Orders the templates of WebHttp's selector (a table per HTTP method) as WCF prefers them; equal ones keep the contract's order.</summary>
+        public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher dispatcher)
+        {
+            m_Inner = dispatcher.DispatchRuntime.OperationSelector;
+            dispatcher.DispatchRuntime.OperationSelector = this;
+            m_sAddressPath = endpoint.Address.Uri.AbsolutePath.TrimEnd('/');
+            if (m_Inner.GetType().GetField("tables", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(m_Inner) is IDictionary<string, UriTemplateTable> tables)
+            {
+                foreach (UriTemplateTable table in tables.Values)
+                {
+                    KeyValuePair<UriTemplate, object>[] ordered = table.KeyValuePairs.OrderBy(p => Preference(p.Key), StringComparer.Ordinal).ToArray();
+                    table.KeyValuePairs.Clear();
+                    foreach (KeyValuePair<UriTemplate, object> pair in ordered)
+                    {
+                        table.KeyValuePairs.Add(pair);
+                    }
+                }
+            }
+        }
+
+        public void Validate(ServiceEndpoint endpoint)
+        {
+        }
+
+        /// <summary>The endpoint's own address is read with a trailing slash, so that the templates that begin with '?' match it.</summary>
+        public string SelectOperation(ref Message message)
+        {
+            Uri to = message.Headers.To;
+            if (to != null && to.AbsolutePath.Equals(m_sAddressPath, StringComparison.OrdinalIgnoreCase))
+            {
+                message.Headers.To = new Uri(to.GetLeftPart(UriPartial.Path) + "/" + to.Query);
+            }
+            return m_Inner.SelectOperation(ref message);
+        }
+
+        /// <summary>A character per path segment, in WCF's order of preference: literal, literal with variables, variable, wildcard.</summary>
+        private static string Preference(UriTemplate template) =>
+            string.Concat(template.ToString().Split('?')[0].Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(segment => segment.Contains("*") ? '3' : !segment.Contains("{") ? '0' : segment.StartsWith("{") && segment.IndexOf('}') == segment.Length - 1 ? '2' : '1'));
     }
 }
