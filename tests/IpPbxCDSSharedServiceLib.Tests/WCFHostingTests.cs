@@ -37,6 +37,24 @@ namespace IpPbxCDSSharedServiceLib.Tests
 
         [OperationContract, WebGet(UriTemplate = "?name={name}", ResponseFormat = WebMessageFormat.Json)]
         Item Find(string name);
+
+        [OperationContract, WebGet(UriTemplate = "faults/{status}", ResponseFormat = WebMessageFormat.Json)]
+        Item Fail(string status);
+    }
+
+    [ServiceContract]
+    public interface IDevice
+    {
+        [OperationContract, WebInvoke(Method = "PUT", UriTemplate = "{id}/status")]
+        void SetStatus(string id, Item item);
+    }
+
+    /// <summary>A fault with an HTTP status and a detail, as the services' web faults; its status is unset.</summary>
+    public class StatusFault : FaultException<string>
+    {
+        public StatusFault(string detail) : base(detail) { }
+
+        public HttpStatusCode StatusCode => 0;
     }
 
     [ServiceContract]
@@ -50,11 +68,23 @@ namespace IpPbxCDSSharedServiceLib.Tests
     {
         public Item Get(string name) => new Item { Name = name + "@" + OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name, Count = 1 };
 
-        public Item Post(Item item) => item;
+        public Item Post(Item item) => item ?? new Item { Name = "no item" };
 
         public Item Newest() => new Item { Name = "newest" };
 
         public Item Find(string name) => new Item { Name = "found " + name };
+
+        /// <summary>Sets the response's status, as the services' exception handling does, and fails with a fault without status.</summary>
+        public Item Fail(string status)
+        {
+            WebOperationContext.Current.OutgoingResponse.StatusCode = (HttpStatusCode)int.Parse(status);
+            throw new StatusFault("failed");
+        }
+    }
+
+    public class DeviceService : IDevice
+    {
+        public void SetStatus(string id, Item item) { }
     }
 
     public class CounterA : ICounter
@@ -90,9 +120,18 @@ namespace IpPbxCDSSharedServiceLib.Tests
         public WCFHostingTests()
         {
             WCFHosting.JasonWebTokenValidator = new TokenValidator();
+            // A device that is refused with a digest challenge, as the desk phones' authentication answers one without credentials.
+            WCFHosting.DeviceAuthentication = (type, certificate) =>
+            {
+                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.Unauthorized;
+                WebOperationContext.Current.OutgoingResponse.Headers["WWW-Authenticate"] = "Digest realm=\"test\"";
+                return false;
+            };
             var configs = new[]
             {
                 new WCFHosting.ServiceBindConfig(typeof(ItemService), typeof(IItems), "test/v1.0", m_iHttpPort, false, WCFHosting.tTcpReceiveTimeout),
+                new WCFHosting.ServiceBindConfig(typeof(DeviceService), typeof(IDevice), "test/device", m_iHttpPort, false, WCFHosting.tTcpReceiveTimeout)
+                    { AuthentificationType = WCFHosting.AuthentificationType.LorveniaAddressWithPin },
                 new WCFHosting.ServiceBindConfig(typeof(CounterA), typeof(ICounter), false, true, false, WCFHosting.tTcpReceiveTimeout),
                 new WCFHosting.ServiceBindConfig(typeof(CounterB), typeof(ICounter), false, true, false, WCFHosting.tTcpReceiveTimeout),
             };
@@ -106,6 +145,7 @@ namespace IpPbxCDSSharedServiceLib.Tests
         {
             m_Hosting.Stop();
             WCFHosting.JasonWebTokenValidator = null;
+            WCFHosting.DeviceAuthentication = null;
         }
 
         private static int FreePort()
@@ -122,6 +162,13 @@ namespace IpPbxCDSSharedServiceLib.Tests
             var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{m_iHttpPort}/test/v1.0{route}");
             if (token != null)
                 request.Headers.Add("Authorization", "Bearer " + token);
+            return m_Http.SendAsync(request);
+        }
+
+        private Task<HttpResponseMessage> Send(HttpMethod method, string route, string body, string contentType = "application/json")
+        {
+            var request = new HttpRequestMessage(method, $"http://127.0.0.1:{m_iHttpPort}/test/{route}") { Content = new StringContent(body, Encoding.UTF8, contentType) };
+            request.Headers.Add("Authorization", "Bearer " + TokenValidator.Token("alice"));
             return m_Http.SendAsync(request);
         }
 
@@ -164,6 +211,35 @@ namespace IpPbxCDSSharedServiceLib.Tests
             {
                 var rest = await Get(route, TokenValidator.Token("alice"));
                 Assert.Contains("\"Name\":\"found pen\"", await rest.Content.ReadAsStringAsync());
+            }
+        }
+
+        [Fact]
+        public async Task RestUnknownRouteIs404AndAFaultWithoutStatusHasItsResponseStatusElse400()
+        {
+            Assert.Equal(HttpStatusCode.NotFound, (await Get("/nothing/here", TokenValidator.Token("alice"))).StatusCode);
+            Assert.Equal(HttpStatusCode.Conflict, (await Get("/faults/409", TokenValidator.Token("alice"))).StatusCode);
+            var fault = await Get("/faults/200", TokenValidator.Token("alice"));
+            Assert.Equal(HttpStatusCode.BadRequest, fault.StatusCode);
+            Assert.Equal("\"failed\"", await fault.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task RestEmptyBodyIsNoValueAndABodyThatCannotBeReadIs400()
+        {
+            Assert.Contains("\"Name\":\"no item\"", await (await Send(HttpMethod.Post, "v1.0/items", "")).Content.ReadAsStringAsync());
+            foreach (string body in new[] { "{\"Name\":", "x", "{\"Count\":\"many\"}" })
+                Assert.Equal(HttpStatusCode.BadRequest, (await Send(HttpMethod.Post, "v1.0/items", body, "text/plain")).StatusCode);
+        }
+
+        [Fact]
+        public async Task DeviceIsChallengedBeforeItsBodyIsRead()
+        {
+            foreach (string body in new[] { "", "{\"Name\":" })
+            {
+                var rest = await Send(HttpMethod.Put, "device/1/status", body);
+                Assert.Equal(HttpStatusCode.Unauthorized, rest.StatusCode);
+                Assert.Equal("Digest realm=\"test\"", rest.Headers.WwwAuthenticate.ToString());
             }
         }
 

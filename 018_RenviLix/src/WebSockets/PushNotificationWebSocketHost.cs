@@ -176,8 +176,11 @@ namespace RenviLix.WebSockets
                 socket.Close(CloseStatusCode.Away);
             }
 
+            /// <summary>A close reason has at most 123 bytes (WebSocketSharp refuses a longer one and leaves the socket open): it is cut to fit.</summary>
             public override Task CloseAsync(WebSocketCloseStatus status, string description, CancellationToken cancellationToken)
             {
+                while (System.Text.Encoding.UTF8.GetByteCount(description ?? "") > 123)
+                    description = description.Substring(0, description.Length - 1);
                 socket.CloseAsync((ushort)status, description);
                 return Task.FromResult(true);
             }

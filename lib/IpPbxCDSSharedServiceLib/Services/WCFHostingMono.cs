@@ -10,12 +10,18 @@
 //   validators never called, no security context). The adapter reads the caller's credentials (bearer
 //   token, Basic, the access token header), calls the validators set on WCFHosting and sets the security
 //   context the services read. On the desk phones' endpoints it runs WCFHosting.DeviceAuthentication (their
-//   managers' part) where WCF would run their manager, after the operation is selected, with the client
-//   certificate of the request: Mono's WCF hands on none, its HttpListener keeps only the TLS connection's.
+//   managers' part) where WCF would run their manager, after the operation is selected and before the body is
+//   read, with the client certificate of the request: Mono's WCF hands on none, its HttpListener keeps only the
+//   TLS connection's.
 // - RestErrorHandler: a request body Mono's WebHttp cannot map, or a fault it writes without SOAP
 //   version, ends the process; the content type mapper and this error handler answer such requests instead.
 //   Its message encoder fails on a POST without content type or body (a device's logon) while the request is
 //   received, which also ends the process: BodyEncoding reads such a request as an empty raw body.
+//   Mono's formatter fails on an empty body where WCF reads no value, and its channel and dispatcher drop a
+//   request whose body is no well-formed JSON (an XmlException) without an answer: BodyEncoding and
+//   RequestFormatter read an empty body as no value and answer a body they cannot read with 400. Mono's
+//   WebHttp answers an address that no template matches with 404 (EndpointNotFoundException), as WCF does;
+//   the error handler keeps that status.
 //   (The error handler also answers the faults with an HTTP status on every runtime.)
 // - MonoPatchRequests: Mono's WCF takes only POST, PUT, GET, DELETE and OPTIONS requests and leaves any other
 //   one unanswered; a PATCH is handed to it as a PUT that carries its method, which the operation selection reads.
@@ -300,7 +306,7 @@ namespace IpPbxCDSSharedServiceLib.Services
             }
             foreach (DispatchOperation operation in dispatcher.DispatchRuntime.Operations)
             {
-                operation.Invoker = new DeviceAuthenticationInvoker(operation.Invoker, m_Type);
+                operation.Formatter = new DeviceAuthenticationFormatter(operation.Formatter, m_Type);
             }
         }
 
@@ -422,23 +428,19 @@ namespace IpPbxCDSSharedServiceLib.Services
             internal WebHeaderCollection Headers { get; }
         }
 
-        /// <summary>Authenticates a desk phone before its operation is invoked (see the top of this file).</summary>
-        private class DeviceAuthenticationInvoker : IOperationInvoker
+        /// <summary>Authenticates a desk phone before its request's body is read (see the top of this file).</summary>
+        private class DeviceAuthenticationFormatter : IDispatchMessageFormatter
         {
-            private readonly IOperationInvoker m_Inner;
+            private readonly IDispatchMessageFormatter m_Inner;
             private readonly WCFHosting.AuthentificationType m_Type;
 
-            internal DeviceAuthenticationInvoker(IOperationInvoker inner, WCFHosting.AuthentificationType type)
+            internal DeviceAuthenticationFormatter(IDispatchMessageFormatter inner, WCFHosting.AuthentificationType type)
             {
                 m_Inner = inner;
                 m_Type = type;
             }
 
-            public bool IsSynchronous => m_Inner.IsSynchronous;
-
-            public object[] AllocateInputs() => m_Inner.AllocateInputs();
-
-            public object Invoke(object instance, object[] inputs, out object[] outputs)
+            public void DeserializeRequest(Message message, object[] parameters)
             {
                 try
                 {
@@ -446,14 +448,12 @@ namespace IpPbxCDSSharedServiceLib.Services
                 }
                 catch (Exception ex)
                 {
-                    throw new TargetInvocationException(ex); // the exception Mono hands to the error handlers
+                    throw new TargetInvocationException(ex); // the exception Mono hands to the error handlers with the request's context
                 }
-                return m_Inner.Invoke(instance, inputs, out outputs);
+                m_Inner.DeserializeRequest(message, parameters);
             }
 
-            public IAsyncResult InvokeBegin(object instance, object[] inputs, AsyncCallback callback, object state) => m_Inner.InvokeBegin(instance, inputs, callback, state);
-
-            public object InvokeEnd(object instance, out object[] outputs, IAsyncResult result) => m_Inner.InvokeEnd(instance, out outputs, result);
+            public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result) => m_Inner.SerializeReply(messageVersion, parameters, result);
 
             /// <summary>
             /// A certificate the validator refuses is refused as WCF's HTTPS transport does (403); an exception of the
@@ -531,6 +531,8 @@ namespace IpPbxCDSSharedServiceLib.Services
     internal class RestErrorHandler : IEndpointBehavior, IErrorHandler
     {
         private static readonly STraceInfo ClassTrace = new STraceInfo(TraceModules.WcfCommunication, typeof(RestErrorHandler));
+        private const string EmptyBody = "RestErrorHandler.EmptyBody";
+        private const string UnreadableBody = "RestErrorHandler.UnreadableBody";
 
         public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection parameters)
         {
@@ -543,6 +545,14 @@ namespace IpPbxCDSSharedServiceLib.Services
         public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher dispatcher)
         {
             dispatcher.ChannelDispatcher.ErrorHandlers.Add(this);
+            if (WCFHosting.IsMono)
+            {
+                foreach (DispatchOperation operation in dispatcher.DispatchRuntime.Operations)
+                {
+                    OperationDescription od = endpoint.Contract.Operations.Find(operation.Name);
+                    operation.Formatter = new RequestFormatter(operation.Formatter, od != null && od.Messages[0].Body.Parts.Any(p => p.Type == typeof(Stream)));
+                }
+            }
         }
 
         public void Validate(ServiceEndpoint endpoint)
@@ -570,6 +580,18 @@ namespace IpPbxCDSSharedServiceLib.Services
             else if (status is HttpStatusCode && detail != null)
             {
                 body = detail.GetValue(error);
+                if ((int)status < 100)
+                {
+                    // No status (the web API fault of an exception that is no system one): the status its operation
+                    // set on the response, else a web fault's default.
+                    HttpStatusCode set = WebOperationContext.Current?.OutgoingResponse.StatusCode ?? HttpStatusCode.OK;
+                    status = (int)set >= 400 ? set : HttpStatusCode.BadRequest;
+                }
+            }
+            else if (WCFHosting.IsMono && error is EndpointNotFoundException)
+            {
+                status = HttpStatusCode.NotFound; // WebHttp's answer to an address that no template matches
+                body = "Endpoint not found.";
             }
             else if (WCFHosting.IsMono)
             {
@@ -664,14 +686,38 @@ namespace IpPbxCDSSharedServiceLib.Services
 
                 /// <summary>Without content type the inner encoder reads the body as raw bytes.</summary>
                 public override Message ReadMessage(ArraySegment<byte> buffer, BufferManager bufferManager, string contentType) =>
-                    m_Inner.ReadMessage(buffer, bufferManager, buffer.Count == 0 ? null : contentType);
+                    Read(() => m_Inner.ReadMessage(buffer, bufferManager, buffer.Count == 0 ? null : contentType), buffer.Count == 0);
 
                 public override Message ReadMessage(Stream stream, int maxSizeOfHeaders, string contentType)
                 {
                     MemoryStream body = new MemoryStream();
                     stream.CopyTo(body);
                     body.Position = 0;
-                    return m_Inner.ReadMessage(body, maxSizeOfHeaders, body.Length == 0 ? null : contentType);
+                    return Read(() => m_Inner.ReadMessage(body, maxSizeOfHeaders, body.Length == 0 ? null : contentType), body.Length == 0);
+                }
+
+                /// <summary>
+                /// Marks an empty body for <see cref="RequestFormatter"/>; a body the inner encoder cannot begin to read
+                /// (Mono's channel drops such a request unanswered) becomes an empty message that carries the error.
+                /// </summary>
+                private Message Read(Func<Message> read, bool bEmpty)
+                {
+                    Message message;
+                    try
+                    {
+                        message = read();
+                    }
+                    catch (XmlException ex)
+                    {
+                        message = Message.CreateMessage(MessageVersion, null);
+                        message.Properties[UnreadableBody] = ex.Message;
+                        return message;
+                    }
+                    if (bEmpty)
+                    {
+                        message.Properties[EmptyBody] = true;
+                    }
+                    return message;
                 }
 
                 public override void WriteMessage(Message message, Stream stream) => m_Inner.WriteMessage(message, stream);
@@ -679,6 +725,61 @@ namespace IpPbxCDSSharedServiceLib.Services
                 public override ArraySegment<byte> WriteMessage(Message message, int maxMessageSize, BufferManager bufferManager, int messageOffset) =>
                     m_Inner.WriteMessage(message, maxMessageSize, bufferManager, messageOffset);
             }
+        }
+
+        /// <summary>
+        /// Reads an empty body as no value (JSON null) where the operation takes no stream, as WCF does, and answers a
+        /// body that cannot be read as the operation's parameters with 400 (see the top of this file).
+        /// </summary>
+        private class RequestFormatter : IDispatchMessageFormatter
+        {
+            private readonly IDispatchMessageFormatter m_Inner;
+            private readonly bool m_bStreamBody;
+
+            internal RequestFormatter(IDispatchMessageFormatter inner, bool bStreamBody)
+            {
+                m_Inner = inner;
+                m_bStreamBody = bStreamBody;
+            }
+
+            public void DeserializeRequest(Message message, object[] parameters)
+            {
+                if (message.Properties.ContainsKey(EmptyBody) && !m_bStreamBody)
+                {
+                    Message none = Message.CreateMessage(message.Version, null, JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes("null"), XmlDictionaryReaderQuotas.Max));
+                    none.Headers.To = message.Headers.To;
+                    none.Properties.CopyProperties(message.Properties);
+                    none.Properties[WebBodyFormatMessageProperty.Name] = new WebBodyFormatMessageProperty(WebContentFormat.Json);
+                    message = none;
+                }
+                try
+                {
+                    if (message.Properties.TryGetValue(UnreadableBody, out object error))
+                    {
+                        throw new XmlException((string)error);
+                    }
+                    m_Inner.DeserializeRequest(message, parameters);
+                }
+                catch (Exception ex)
+                {
+                    throw new TargetInvocationException(new HttpError(HttpStatusCode.BadRequest, ex.Message)); // the exception Mono hands to the error handlers with the request's context
+                }
+            }
+
+            public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result) => m_Inner.SerializeReply(messageVersion, parameters, result);
+        }
+
+        /// <summary>A request the host refuses, answered with its status and its message as detail.</summary>
+        private class HttpError : Exception
+        {
+            internal HttpError(HttpStatusCode status, string message) : base(message)
+            {
+                StatusCode = status;
+            }
+
+            public HttpStatusCode StatusCode { get; }
+
+            public string Detail => Message;
         }
 
         /// <summary>Reads XML bodies as XML, files as raw bytes and everything else as JSON.</summary>
