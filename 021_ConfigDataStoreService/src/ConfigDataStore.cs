@@ -115,7 +115,7 @@ namespace ConfigDataStoreService
             push.WebSocket = true;
             bindConfigs.Add(push);
             bindConfigs.Add(Rest(typeof(DeviceLoginService), typeof(IDeviceLogonService), "device/logon", httpPort, bHttps, AuthentificationType.LorveniaInternalWithUserPin));
-            bindConfigs.Add(Rest(typeof(DeviceLogoffService), typeof(IDeviceLogoffService), "device/logoff", httpPort, bHttps, AuthentificationType.LorveniaInternalWithUserPin));
+            bindConfigs.Add(Rest(typeof(DeviceLogoffService), typeof(IDeviceLogoffService), "device/logoff", httpPort, bHttps, AuthentificationType.LorveniaAddressWithPin));
             bindConfigs.Add(Rest(typeof(ProvisioningService), typeof(IProvisioningService), "device", httpPort, bHttps, AuthentificationType.LorveniaAddressWithPin));
             bindConfigs.Add(Rest(typeof(ProvisioningService), typeof(IProvisioningService), "device/mtls", httpPublicPort, true, AuthentificationType.LorveniaCertificate));
             bindConfigs.Add(Rest(typeof(ProvisioningService), typeof(IProvisioningService), "device", httpLorveniaPort, false, AuthentificationType.LorveniaAddressWithPin));
@@ -197,10 +197,17 @@ namespace ConfigDataStoreService
             RenviLix.ChangeManagement.ChangeManager.Start();
             // Hands what the services queue for the presence manager (e.g. reg-less presence publications) on to it.
             RenviLix.Server.SyncManager.SyncManager.Start();
+            RenviLix.Server.PresMgrManager.PresMgrAPIManager.Start();
+            CallDetailRecords.Start();
             FileUploadManager.Start();
+            BlobManager.Start(Properties.Settings.Default.UseMigratedBlob);
             UserFileQuotas.Get().LoadAll();
             RenviLix.Async.CallEntryManager.Start();
             RenviLix.Server.SystemPhones.Provisioning.OnServiceStart();
+            BlobManager.OnServiceStart();
+            RenviLix.Security.Certificates.RemoteConnectorCertificates.Start(false);
+            DBMaintenanceManager.Init(RenviLix.WSConfig.GetMaintenanceConnection());
+            RenviLix.Server.VoiceTranscriptions.VoiceTranscriptions.Instance.OnStart();
             RenviLix.Server.UserSync.FederatedIdentityImporter.Reset(ServiceName, true, false);
             ClassTrace.Trace("Start", "Started");
         }
@@ -209,8 +216,14 @@ namespace ConfigDataStoreService
         {
             m_WCFHosting?.Stop();
             FileUploadManager.Stop();
+            BlobManager.Stop();
             RenviLix.Async.CallEntryManager.Stop();
+            CallDetailRecords.Stop();
+            RenviLix.Server.PresMgrManager.PresMgrAPIManager.Stop();
             RenviLix.Server.SystemPhones.OpnVpnProvisioning.Stop();
+            RenviLix.Security.Certificates.RemoteConnectorCertificates.OnStop();
+            DBMaintenanceManager.Deinit();
+            RenviLix.Server.VoiceTranscriptions.VoiceTranscriptions.Instance.OnStop();
             RenviLix.ChangeManagement.ChangeManager.Stop();
             RenviLix.Server.SyncManager.SyncManager.Stop();
             PushNotificationEndpoint.Stop();
