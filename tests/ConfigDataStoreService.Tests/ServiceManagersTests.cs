@@ -1,0 +1,208 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.Threading;
+using System.Transactions;
+using IpPbx.Configuration.Controller.Adapter;
+using IpPbx.Configuration.Model.Entities;
+using IpPbx.Web.Model;
+using IpPbxPresMgr;
+using IpPbxPresMgrSubs;
+using RenviLix.Transport.Users;
+using RenviLix.WebServices.Interfaces;
+using SWConfigDataLib.Datamanager;
+using SWConfigDataSharedLib.Config;
+using Xunit;
+
+namespace ConfigDataStoreService.Tests
+{
+    /// <summary>The jobs of the managers the service starts: call detail records, remote connector certificates, device logoff.</summary>
+    public partial class ConfigDataStoreTests
+    {
+        private string AdminToken() => YealinkPhone.Facade(m_Service.TcpPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
+
+        [Fact]
+        public void CallDetailRecordWrittenThroughThePbxFacadeIsReadBackOverRest()
+        {
+            string token = AdminToken();
+            YealinkPhone.Facade(m_Service.TcpPort, "CIppbxServerFacadeImpl", token, (IIppbxServerFacade pbx) =>
+            {
+                pbx.WriteCallDetailRecords(new[] { new CallDetailRecord { EntryDate = DateTime.Now, CallId = 4711 } });
+                return 0;
+            });
+
+            string records = "";
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!records.Contains("\"CallId\":4711") && watch.Elapsed < TimeSpan.FromSeconds(10))
+            {
+                Thread.Sleep(100);
+                var request = new HttpRequestMessage(HttpMethod.Get, Url($"instance/calldetailrecords/{DateTime.Now.Year}/{DateTime.Now.Month}?responsetype=json"));
+                request.Headers.Add("Authorization", "Bearer " + token);
+                records = m_Http.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+            }
+            Assert.Contains("\"CallId\":4711", records);
+        }
+
+        [Fact]
+        public void RemoteConnectorCertificatesAreValidForTheConfiguredPeriod()
+        {
+            // As the command line's "configure remoteconnector certificates automatic" does it.
+            string token = AdminToken();
+            YealinkPhone.Facade(m_Service.TcpPort, "CGlobalConfigEnumImpl", token, (IGlobalConfigEnum globalConfig) =>
+            {
+                var config = globalConfig.GetRemoteConnectorConfig();
+                config.CertificateMode = CertificateMode.Generated;
+                globalConfig.SaveRemoteConnectorConfig(config);
+                return 0;
+            });
+            YealinkPhone.Facade(m_Service.TcpPort, "CAdminFacadeImpl", token, (IAdminFacade admin) =>
+            {
+                admin.CreateRootAndServerCertificate("", true);
+                return 0;
+            });
+
+            // Under Mono the client channels leave a transaction on this thread: the store is read outside it.
+            using (new TransactionScope(TransactionScopeOption.Suppress))
+            {
+                int days = (int)new DMGlobalConfig().ReadGlobalConfigItem("Server", "RemoteConnector", "ServerValidityPeriod", 365, true);
+                Assert.InRange(new RemoteConnectorDataAdapter().GetServerCertificateExpirationDate().Value, DateTime.Today.AddDays(days - 1), DateTime.Today.AddDays(days + 1));
+            }
+        }
+
+        [Fact]
+        public void DeskPhoneLogsOffWithItsMacAddressAndPin()
+        {
+            string token = AdminToken();
+            int carol = YealinkPhone.Facade(m_Service.TcpPort, "CUserEnumImpl", token, (IUserEnum users) =>
+            {
+                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", users.GetSupportedClientVersions().Last()));
+                var created = new TUserEnum { UsersEntries = new[] { NewUser("Device pool", "lorveniaPool", null), NewUser("Carol", null, "1234") }, UsersDeletedEntries = new TUserEnum.TUserEntry[0] };
+                users.updateEnum(ref created);
+                return created.UsersEntries[1].m_UserID;
+            });
+            YealinkPhone.Facade(m_Service.TcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) => lorvenia.CreateUserPhone(carol, "00:15:65:aa:bb:cc", "4711"));
+
+            // The phone answers the digest challenge with its MAC address and PIN.
+            var request = (HttpWebRequest)WebRequest.Create(Url("device/logoff/001565aabbcc"));
+            request.Method = "POST";
+            request.ContentLength = 0;
+            request.Credentials = new NetworkCredential("001565aabbcc", "4711");
+            using (var response = (HttpWebResponse)request.GetResponse())
+            {
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            }
+            Assert.Empty(YealinkPhone.Facade(m_Service.TcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) => lorvenia.GetDeviceInfos(carol, null, "")));
+        }
+
+        private static TUserEnum.TUserEntry NewUser(string name, string shortName, string pin) => new TUserEnum.TUserEntry
+        {
+            m_UserID_Is_Null = true, m_Name = name, m_ShortName = shortName, m_ShortName_Is_Null = shortName == null, m_LanPhonePin = pin, m_LanPhonePin_Is_Null = pin == null,
+            m_LocationID = 1, m_ProfileID = 1, m_FeatureProfileID = 1, m_AdminProfileID = 2,
+            m_TMembershipEnum = new TMembershipEnum { MembershipEntries = new TMembershipEnum.TMembershipEntry[0], MembershipDeletedEntries = new TMembershipEnum.TMembershipEntry[0] },
+            m_TUserEmailAddressesEnum = new TUserEmailAddressesEnum { UserEmailAddressesEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0], UserEmailAddressesDeletedEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0] },
+            m_TInternalNumberEnum = new TInternalNumberEnum { InternalNumbersEntries = new TInternalNumberEnum.TInternalNumberEntry[0], InternalNumbersDeletedEntries = new TInternalNumberEnum.TInternalNumberEntry[0] }
+        };
+    }
+
+    /// <summary>
+    /// A do-not-disturb set through the phone client facade reaches the presence manager (017), started as the PBX server
+    /// starts it. Both reach each other at the addresses of their settings (free ports): the run has an application domain
+    /// of its own with these settings.
+    /// </summary>
+    public class DoNotDisturbTests
+    {
+        [Fact]
+        public void DoNotDisturbSetThroughThePhoneClientFacadeReachesThePresenceManager()
+        {
+            int presMgrPort = FreePort(), cdsPort = FreePort();
+            string config = Path.GetTempFileName();
+            File.WriteAllText(config, "<configuration><appSettings><add key='WCFHostingMachineName' value='127.0.0.1' />"
+                + string.Concat(new[] { "WCFSubscriberFacadeImpl", "WCFCDSFacadeImpl", "WCFPresenceSyncFacadeImpl" }.Select(s => $"<add key='WCFHostingTcpPort.{s}' value='{presMgrPort}' />"))
+                + $"<add key='CDSPresenceManagerFacadeAddress' value='net.tcp://127.0.0.1:{cdsPort}/ConfigDatastore/WCFPresenceManagerFacadeImpl' />"
+                + "</appSettings></configuration>");
+            AppDomain domain = AppDomain.CreateDomain("presence", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            try
+            {
+                var run = (PresenceRun)domain.CreateInstanceAndUnwrap(typeof(PresenceRun).Assembly.FullName, typeof(PresenceRun).FullName);
+                Assert.Equal(new[] { 0, 2 }, run.SetDoNotDisturb(cdsPort, FreePort()));
+            }
+            finally
+            {
+                File.Delete(config);
+            }
+        }
+
+        internal static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+
+    /// <summary>
+    /// Runs in the application domain of the test: the service and the presence manager with the administrator's phone
+    /// registered; returns his state before and after he sets do-not-disturb (0 logged in, 2 do not disturb).
+    /// </summary>
+    public class PresenceRun : MarshalByRefObject
+    {
+        public int[] SetDoNotDisturb(int cdsPort, int httpPort)
+        {
+            string directory = Path.Combine(Path.GetTempPath(), "cds-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            // Its performance counters as the PBX server's setup creates them, before the service's (one process here).
+            var presenceManager = new PresenceManagerImpl();
+            presenceManager.Setup(false);
+            var service = new ConfigDataStore();
+            service.StartServices(new SDBConnection("Data Source=" + Path.Combine(directory, "config.db")), cdsPort, httpPort, DoNotDisturbTests.FreePort(), DoNotDisturbTests.FreePort(), true);
+            try
+            {
+                string token = YealinkPhone.Facade(cdsPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
+                // The administrator of a fresh database logs in with no kind of device; as an administrator would, he is
+                // given all kinds, so that his registered phone logs him in.
+                YealinkPhone.Facade(cdsPort, "CUserEnumImpl", token, (IUserEnum users) =>
+                {
+                    OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", users.GetSupportedClientVersions().Last()));
+                    var admin = users.getEnumUserIDFilterEx(1, true).UsersEntries.Single();
+                    admin.m_LoginDeviceType = (byte)IpPbxCDSSharedServiceLib.CDS.DataContracts.LoginDeviceType.LOGIN_ALL;
+                    users.updateEntry(ref admin, true);
+                    return 0;
+                });
+                presenceManager.Init(new IntersiteSubscriptionManagerRecorder(), true);
+                presenceManager.SetActiveState(true);
+                presenceManager.RegisterUserDevice(1, "admin-phone", "phone", "", "", 8, "1.0", "", false, DateTime.UtcNow.ToFileTimeUtc(), "en", "", "", "", false);
+                int before = Eventually(() => presenceManager.GetSimpleUserStateById(1), 0);
+
+                YealinkPhone.Facade(cdsPort, "CPhoneClientFacadeImpl", token, (IPhoneClientFacade phone) =>
+                {
+                    phone.SetRichPresenceInfo(1, false, true, DateTime.MaxValue);
+                    return 0;
+                });
+                return new[] { before, Eventually(() => presenceManager.GetSimpleUserStateById(1), 2) };
+            }
+            finally
+            {
+                presenceManager.Stop();
+                service.StopServices();
+            }
+        }
+
+        private static int Eventually(Func<int> state, int expected)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (state() != expected && watch.Elapsed < TimeSpan.FromSeconds(20))
+            {
+                Thread.Sleep(50);
+            }
+            return state();
+        }
+    }
+}
