@@ -41,26 +41,30 @@ namespace RenviLix.WebServices
             try
             {
                 SWSSecurityManager.AssertCallingPrincipalRole(AdminWriteRoles);
-
-                // The same items and defaults the phonebook synchronisation uses.
-                var globalConfig = new DMGlobalConfig();
-                byte[] encryptedPassword = (byte[])globalConfig.ReadGlobalConfigItem("Server", "Ldap", "LdapAdminPassword", new byte[0], false);
-                string baseDn = (string)globalConfig.ReadGlobalConfigItem("Server", "Ldap", "LdapDn", "O=velvodex", false);
-                return new LdapConfigurationInfo
-                {
-                    Host = LdapSynchronizer.GetLdapHostname(),
-                    Port = (int)globalConfig.ReadGlobalConfigItem("Server", "Ldap", "LdapPort", 636, false),
-                    BaseDn = baseDn,
-                    PhonebookDn = "CN=GlobalPhonebook," + baseDn,
-                    AdministratorDn = (string)globalConfig.ReadGlobalConfigItem("Server", "Ldap", "LdapAdminDn", "CN=Administrator,O=velvodex", false),
-                    AdministratorPassword = encryptedPassword.Length > 0 ? new SCrypt().DecryptDES(encryptedPassword) : string.Empty
-                };
+                return ReadLdapConfigurationInfo();
             }
             catch (Exception e)
             {
                 ClassTrace.TraceError("GetLdapConfigurationInfo", "Failed with {0}", e.Message);
                 throw new FaultException<TException>(SSoapException.CreateTException(e));
             }
+        }
+
+        /// <summary>The stored LDAP settings, with the items and defaults the phonebook synchronisation uses (also read for the phones' files).</summary>
+        internal static LdapConfigurationInfo ReadLdapConfigurationInfo()
+        {
+            var globalConfig = new DMGlobalConfig();
+            byte[] encryptedPassword = (byte[])globalConfig.ReadGlobalConfigItem("Server", "Ldap", "LdapAdminPassword", new byte[0], false);
+            string baseDn = (string)globalConfig.ReadGlobalConfigItem("Server", "Ldap", "LdapDn", "O=velvodex", false);
+            return new LdapConfigurationInfo
+            {
+                Host = LdapSynchronizer.GetLdapHostname(),
+                Port = (int)globalConfig.ReadGlobalConfigItem("Server", "Ldap", "LdapPort", 636, false),
+                BaseDn = baseDn,
+                PhonebookDn = "CN=GlobalPhonebook," + baseDn,
+                AdministratorDn = (string)globalConfig.ReadGlobalConfigItem("Server", "Ldap", "LdapAdminDn", "CN=Administrator,O=velvodex", false),
+                AdministratorPassword = encryptedPassword.Length > 0 ? new SCrypt().DecryptDES(encryptedPassword) : string.Empty
+            };
         }
 
         #endregion

@@ -136,27 +136,29 @@ namespace IpPbx.Configuration.Model.Entities
         public List<int> WebExtensionUserIds { get; set; }
     }
 
+    /// <summary>A flag set: the callers filter devices by the bits a stored type shares with a mask; All has every bit.</summary>
+    [Flags]
     public enum LorveniaDeviceType
     {
-        All,
-        DectBase,
-        DesktopPart,
-        MobilePart,
-        Base,
-        ConfigManager,
-        DC,
-        DECTHandsetGap,
-        Dect,
-        DectSystem,
-        GenericUrlProvisioning,
-        PhoneWithSignalButton,
-        Recepcionist,
-        StandardLineProvisioning,
-        SystemBase,
-        SystemPhone,
-        TDect,
-        VelvodexPhone,
-        VelvodexSoftphone,
+        All = -1,
+        DectBase = 1 << 0,
+        DesktopPart = 1 << 1,
+        MobilePart = 1 << 2,
+        Base = 1 << 3,
+        ConfigManager = 1 << 4,
+        DC = 1 << 5,
+        DECTHandsetGap = 1 << 6,
+        Dect = 1 << 7,
+        DectSystem = 1 << 8,
+        GenericUrlProvisioning = 1 << 9,
+        PhoneWithSignalButton = 1 << 10,
+        Recepcionist = 1 << 11,
+        StandardLineProvisioning = 1 << 12,
+        SystemBase = 1 << 13,
+        SystemPhone = 1 << 14,
+        TDect = 1 << 15,
+        VelvodexPhone = 1 << 16,
+        VelvodexSoftphone = 1 << 17,
     }
 
     public enum PhoneKeyFunction

@@ -12,10 +12,12 @@ using Scope = IpPbx.LORVENIA.Provisioning.Model.Scope;
 using IpPbx.Configuration.Controller;
 using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Model;
+using IpPbx.Configuration.Model.DataAnnotations;
 using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Model.Info;
 using IpPbx.LORVENIA.Provisioning.Model;
 using SWConfigDataLib.Datamanager;
+using SWConfigDataSharedLib.Exceptions;
 using SWConfigDataSharedLib.Security;
 using SWConfigDataSharedLib.Tracing;
 using RenviLix.ChangeManagement;
@@ -31,7 +33,7 @@ namespace RenviLix.Server.SystemPhones
     /// MEF-loaded plug-ins) fills its template with the <see cref="DeviceConfiguration"/> built here
     /// from the database.
     ///
-    /// Device scope files are only served to the device itself (the MAC address the request was
+    /// The files of a device are only served to the device itself (the MAC address the request was
     /// authenticated with) or to the master base of its DECT system. The SIP password of a device is
     /// stored only as a digest hash, so the file carries a freshly generated password (stored as the
     /// device's new credentials) unless the context asks to keep the credentials; then the file gets
@@ -57,20 +59,28 @@ namespace RenviLix.Server.SystemPhones
             var context = _deviceContext;
             UserLorveniaDevice device = string.IsNullOrEmpty(context.MacAddress) ? null : _lorveniaDataAdapter.GetUserLorveniaDevice(context.MacAddress);
 
-            if (context.Scope == Scope.Device)
+            if (context.Scope == Scope.Device && device == null)
             {
-                if (device == null)
-                {
-                    throw Fault(HttpStatusCode.NotFound, "Device not configured: " + context.MacAddress);
-                }
+                throw Fault(HttpStatusCode.NotFound, "Device not configured: " + context.MacAddress);
+            }
+            if (device != null)
+            {
                 AssertMayRead(device);
             }
 
             var configuration = BuildConfiguration(context, device, true);
 
             // The templates of the vendor packages are stored as system files of category Style when a package is activated.
-            string template = string.IsNullOrEmpty(context.TemplateFileName) ? string.Empty
-                : DMFiles.GetFileContents(new GenericFileOperationAdapter().GetFileData(context.TemplateFileName, FileScope.System, PreDefinedFileCategory.Style));
+            string template;
+            try
+            {
+                template = string.IsNullOrEmpty(context.TemplateFileName) ? string.Empty
+                    : DMFiles.GetFileContents(new GenericFileOperationAdapter().GetFileData(context.TemplateFileName, FileScope.System, PreDefinedFileCategory.Style));
+            }
+            catch (SArgumentException ex)
+            {
+                throw Fault(HttpStatusCode.NotFound, ex.Message);
+            }
 
             Stream result;
             using (var reader = new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(template))))
@@ -88,6 +98,10 @@ namespace RenviLix.Server.SystemPhones
             }
 
             var copy = new MemoryStream();
+            if (result.CanSeek)
+            {
+                result.Position = 0;
+            }
             result.CopyTo(copy);
             copy.Position = 0;
             try
@@ -145,6 +159,7 @@ namespace RenviLix.Server.SystemPhones
 
         private DeviceConfiguration BuildConfiguration(DeviceContext context, UserLorveniaDevice device, bool withLinkedDevices)
         {
+            var ldap = RenviLix.WebServices.CAdminFacadeImpl.ReadLdapConfigurationInfo();
             var config = new DeviceConfiguration
             {
                 GlobalConfiguration = new GlobalConfiguration
@@ -156,6 +171,10 @@ namespace RenviLix.Server.SystemPhones
                 {
                     ProvisioningUrl = context.Supports_mTls ? Provisioning.GetProvisioningUrl4mTls(device?.HardwareId) : Provisioning.GetProvisioningUrl(device?.HardwareId),
                 },
+                // The phones read the global phonebook; the firmware of the device types whose update is enabled.
+                LdapConfiguration = new LdapConfiguration { LdapServerAddress = ldap.Host, LdapPort = ldap.Port, LdapBaseDn = ldap.PhonebookDn, LdapUsername = ldap.AdministratorDn, LdapPassword = ldap.AdministratorPassword },
+                FirmwareConfigurations = _lorveniaDataAdapter.GetFirmwareDcfs().Where(x => x.UpdateEnabled)
+                    .Select(x => new FirmwareConfiguration { DeviceTypeId = x.DeviceTypeId, DeviceTargetFirmwareVersion = x.FwVersion, DeviceFirmwareDownloadUrl = x.FwUrl }).ToList(),
                 LocalWebAccessPassword = ReadLocalWebAccessPassword(),
                 LanguageAndCultureConfiguration = new LanguageAndCultureConfiguration
                 {
@@ -176,7 +195,7 @@ namespace RenviLix.Server.SystemPhones
             {
                 DectSystemId = device.DectSystemId,
                 Mac = device.MacAddress,
-                Ipei = device.Ipei,
+                Ipei = DecimalIpei(device.Ipei),
                 FriendlyName = string.IsNullOrEmpty(device.Name) ? userName : device.Name,
             };
             config.UserConfiguration = new UserConfiguration
@@ -293,6 +312,18 @@ namespace RenviLix.Server.SystemPhones
                 rng.GetBytes(bytes);
             }
             return new string(bytes.Select(b => alphabet[b % alphabet.Length]).ToArray());
+        }
+
+        /// <summary>
+        /// The IPEI in the 13-digit decimal form the plug-ins read: the stored ten hex digits are a leading 0,
+        /// the manufacturer code (4 hex digits, written as 5 decimal digits) and the serial number (5 hex
+        /// digits, written as 8). For example "0000C0002A" gives "0001200000042".
+        /// </summary>
+        private static string DecimalIpei(string ipei)
+        {
+            return IpeiAttribute.TryGetIpeiFromHardwareId(ipei, out var hex)
+                ? Convert.ToInt32(hex.Substring(1, 4), 16).ToString("D5") + Convert.ToInt32(hex.Substring(5), 16).ToString("D8")
+                : ipei;
         }
 
         private static string SafeUserName(int userId)
