@@ -61,7 +61,7 @@ namespace ConfigDataStoreService.Tests
         private string Url(string route) => $"http://127.0.0.1:{m_Service.HttpPort}/ippbx/client/v1.0/{route}";
 
         private T Facade<T>(string service) =>
-            new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), $"net.tcp://127.0.0.1:{m_Service.TcpPort}/ConfigDatastore/{service}").CreateChannel();
+            new ChannelFactory<T>(Admin.Binding(), $"net.tcp://127.0.0.1:{m_Service.TcpPort}/ConfigDatastore/{service}").CreateChannel();
 
         private Task<HttpResponseMessage> Login(string password) =>
             m_Http.PostAsync(Url("login/acquiretoken"), new StringContent("{\"UserName\":\"admin\",\"Password\":\"" + password + "\"}", Encoding.UTF8, "application/json"));
