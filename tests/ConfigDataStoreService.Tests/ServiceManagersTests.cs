@@ -25,13 +25,13 @@ namespace ConfigDataStoreService.Tests
     /// <summary>The jobs of the managers the service starts: call detail records, remote connector certificates, device logoff.</summary>
     public partial class ConfigDataStoreTests
     {
-        private string AdminToken() => YealinkPhone.Facade(m_Service.TcpPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
+        private string AdminToken() => Admin.Facade(m_Service.TcpPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
 
         [Fact]
         public void CallDetailRecordWrittenThroughThePbxFacadeIsReadBackOverRest()
         {
             string token = AdminToken();
-            YealinkPhone.Facade(m_Service.TcpPort, "CIppbxServerFacadeImpl", token, (IIppbxServerFacade pbx) =>
+            Admin.Facade(m_Service.TcpPort, "CIppbxServerFacadeImpl", token, (IIppbxServerFacade pbx) =>
             {
                 pbx.WriteCallDetailRecords(new[] { new CallDetailRecord { EntryDate = DateTime.Now, CallId = 4711 } });
                 return 0;
@@ -54,14 +54,14 @@ namespace ConfigDataStoreService.Tests
         {
             // As the command line's "configure remoteconnector certificates automatic" does it.
             string token = AdminToken();
-            YealinkPhone.Facade(m_Service.TcpPort, "CGlobalConfigEnumImpl", token, (IGlobalConfigEnum globalConfig) =>
+            Admin.Facade(m_Service.TcpPort, "CGlobalConfigEnumImpl", token, (IGlobalConfigEnum globalConfig) =>
             {
                 var config = globalConfig.GetRemoteConnectorConfig();
                 config.CertificateMode = CertificateMode.Generated;
                 globalConfig.SaveRemoteConnectorConfig(config);
                 return 0;
             });
-            YealinkPhone.Facade(m_Service.TcpPort, "CAdminFacadeImpl", token, (IAdminFacade admin) =>
+            Admin.Facade(m_Service.TcpPort, "CAdminFacadeImpl", token, (IAdminFacade admin) =>
             {
                 admin.CreateRootAndServerCertificate("", true);
                 return 0;
@@ -79,14 +79,14 @@ namespace ConfigDataStoreService.Tests
         public void DeskPhoneLogsOffWithItsMacAddressAndPin()
         {
             string token = AdminToken();
-            int carol = YealinkPhone.Facade(m_Service.TcpPort, "CUserEnumImpl", token, (IUserEnum users) =>
+            int carol = Admin.Facade(m_Service.TcpPort, "CUserEnumImpl", token, (IUserEnum users) =>
             {
                 OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", users.GetSupportedClientVersions().Last()));
                 var created = new TUserEnum { UsersEntries = new[] { NewUser("Device pool", "lorveniaPool", null), NewUser("Carol", null, "1234") }, UsersDeletedEntries = new TUserEnum.TUserEntry[0] };
                 users.updateEnum(ref created);
                 return created.UsersEntries[1].m_UserID;
             });
-            YealinkPhone.Facade(m_Service.TcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) => lorvenia.CreateUserPhone(carol, "00:15:65:aa:bb:cc", "4711"));
+            Admin.Facade(m_Service.TcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) => lorvenia.CreateUserPhone(carol, "00:15:65:aa:bb:cc", "4711"));
 
             // The phone answers the digest challenge with its MAC address and PIN.
             var request = (HttpWebRequest)WebRequest.Create(Url("device/logoff/001565aabbcc"));
@@ -97,7 +97,7 @@ namespace ConfigDataStoreService.Tests
             {
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             }
-            Assert.Empty(YealinkPhone.Facade(m_Service.TcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) => lorvenia.GetDeviceInfos(carol, null, "")));
+            Assert.Empty(Admin.Facade(m_Service.TcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) => lorvenia.GetDeviceInfos(carol, null, "")));
         }
 
         private static TUserEnum.TUserEntry NewUser(string name, string shortName, string pin) => new TUserEnum.TUserEntry
@@ -165,10 +165,10 @@ namespace ConfigDataStoreService.Tests
             service.StartServices(new SDBConnection("Data Source=" + Path.Combine(directory, "config.db")), cdsPort, httpPort, DoNotDisturbTests.FreePort(), DoNotDisturbTests.FreePort(), true);
             try
             {
-                string token = YealinkPhone.Facade(cdsPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
+                string token = Admin.Facade(cdsPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
                 // The administrator of a fresh database logs in with no kind of device; as an administrator would, he is
                 // given all kinds, so that his registered phone logs him in.
-                YealinkPhone.Facade(cdsPort, "CUserEnumImpl", token, (IUserEnum users) =>
+                Admin.Facade(cdsPort, "CUserEnumImpl", token, (IUserEnum users) =>
                 {
                     OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", users.GetSupportedClientVersions().Last()));
                     var admin = users.getEnumUserIDFilterEx(1, true).UsersEntries.Single();
@@ -181,7 +181,7 @@ namespace ConfigDataStoreService.Tests
                 presenceManager.RegisterUserDevice(1, "admin-phone", "phone", "", "", 8, "1.0", "", false, DateTime.UtcNow.ToFileTimeUtc(), "en", "", "", "", false);
                 int before = Eventually(() => presenceManager.GetSimpleUserStateById(1), 0);
 
-                YealinkPhone.Facade(cdsPort, "CPhoneClientFacadeImpl", token, (IPhoneClientFacade phone) =>
+                Admin.Facade(cdsPort, "CPhoneClientFacadeImpl", token, (IPhoneClientFacade phone) =>
                 {
                     phone.SetRichPresenceInfo(1, false, true, DateTime.MaxValue);
                     return 0;
