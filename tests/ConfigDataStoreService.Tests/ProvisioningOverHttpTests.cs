@@ -136,8 +136,8 @@ namespace ConfigDataStoreService.Tests
                 lorvenia.AddFirmwareDcfs(new[] { new FirmwareLorvenia { VendorId = vendorId, DeviceTypeId = deviceTypeId, FwVersion = version, FwUrl = url, UpdateEnabled = true } }));
         }
 
-        /// <summary>A user of the default profiles with an internal number (or none), created as the admin client does.</summary>
-        public static int CreateUser(int tcpPort, string token, string name, string number, string shortName = null)
+        /// <summary>A user of the default profiles with an internal number (or none) and a phone PIN (or none), created as the admin client does.</summary>
+        public static int CreateUser(int tcpPort, string token, string name, string number, string shortName = null, string pin = null)
         {
             return Facade(tcpPort, "CUserEnumImpl", token, (IUserEnum users) =>
             {
@@ -148,7 +148,7 @@ namespace ConfigDataStoreService.Tests
                     {
                         new TUserEnum.TUserEntry
                         {
-                            m_UserID_Is_Null = true, m_Name = name, m_ShortName = shortName, m_LocationID = 1, m_ProfileID = 1, m_FeatureProfileID = 1, m_AdminProfileID = 2,
+                            m_UserID_Is_Null = true, m_Name = name, m_ShortName = shortName, m_LanPhonePin = pin, m_LanPhonePin_Is_Null = pin == null, m_LocationID = 1, m_ProfileID = 1, m_FeatureProfileID = 1, m_AdminProfileID = 2,
                             m_TMembershipEnum = new TMembershipEnum { MembershipEntries = new TMembershipEnum.TMembershipEntry[0], MembershipDeletedEntries = new TMembershipEnum.TMembershipEntry[0] },
                             m_TUserEmailAddressesEnum = new TUserEmailAddressesEnum { UserEmailAddressesEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0], UserEmailAddressesDeletedEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0] },
                             m_TInternalNumberEnum = new TInternalNumberEnum
@@ -234,6 +234,32 @@ namespace ConfigDataStoreService.Tests
             Assert.Equal(HttpStatusCode.Unauthorized, wrongPin.Status);
             Assert.Equal(HttpStatusCode.Unauthorized, unknown.Status);
             Assert.Equal(HttpStatusCode.Forbidden, bensMacWithAnnasCredentials.Status);
+        }
+
+        /// <summary>Logged off by its user (digest: MAC address and PIN), a phone goes to the device pool, whose phones are unassigned.</summary>
+        [Fact]
+        public void PhoneLoggedOffToThePoolShowsUnassignedWithoutSipAccount()
+        {
+            string token = Admin.LoadPackage(m_Service.TcpPort, "IpPbx.LORVENIA.Provisioning.Yealink.zip", "Yealink");
+            if (Admin.Facade(m_Service.TcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) => lorvenia.GetLorveniaPoolUserId()) == 0)
+            {
+                Admin.CreateUser(m_Service.TcpPort, token, "Device pool", null, "lorveniaPool");
+            }
+            int dora = Admin.CreateUser(m_Service.TcpPort, token, "Dora Eck", "203", null, "1234");
+            Admin.Facade(m_Service.TcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) => lorvenia.CreateUserPhone(dora, "00:15:65:c0:db:71", "4713"));
+            var assigned = Provision("mac.cfg", "00:15:65:c0:db:71", "4713");
+
+            var logoff = (HttpWebRequest)WebRequest.Create(Url("device/logoff/001565c0db71"));
+            logoff.Method = "POST";
+            logoff.ContentLength = 0;
+            logoff.Credentials = new NetworkCredential("001565c0db71", "4713");
+            logoff.GetResponse().Dispose();
+            var pooled = Provision("mac.cfg", "00:15:65:c0:db:71", "4713");
+
+            Assert.Contains("account.1.label = Dora Eck", assigned.File);
+            Assert.Contains("account.1.label = Unassigned", pooled.File);
+            Assert.Contains("account.1.enable = 0", pooled.File);
+            Assert.DoesNotContain("account.1.user_name", pooled.File);
         }
 
         [Fact]

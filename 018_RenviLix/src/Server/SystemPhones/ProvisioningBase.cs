@@ -190,7 +190,8 @@ namespace RenviLix.Server.SystemPhones
                 return config;
             }
 
-            string userName = SafeUserName(device.UserID);
+            // A device of the pool (user lorveniaPool) is unassigned: no user's name and no SIP account.
+            string userName = device.UserID == new UserDataAdapter().GetUserIdByShortname("lorveniaPool") ? string.Empty : SafeUserName(device.UserID);
             config.DeviceInfo = new DeviceInfoConfiguration
             {
                 DectSystemId = device.DectSystemId,
@@ -207,7 +208,7 @@ namespace RenviLix.Server.SystemPhones
             {
                 config.AutoProvisioning.MasterBaseMacAddress = _lorveniaDataAdapter.GetDectSystem(device.DectSystemId.Value)?.MasterBaseMacAddress;
             }
-            config.SipCredentials = GetSipCredentials(context, device);
+            config.SipCredentials = config.UserConfiguration.LoggedIn ? GetSipCredentials(context, device) : null;
             foreach (var key in _lorveniaDataAdapter.GetLorveniaDevicePhoneKeys(device.UserID, device.Id) ?? new List<UserLorveniaPhoneKey>())
             {
                 config.KeyConfigurations.Add(ToKeyConfiguration(key));
