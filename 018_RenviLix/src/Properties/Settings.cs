@@ -41,7 +41,7 @@ namespace RenviLix.Properties
         /// PushNotificationWebSocketHost under ippbx/client/v1.0/pushnotification.
         /// </summary>
         [ApplicationScopedSetting]
-        [DefaultSettingValue("9202")]
+        [DefaultSettingValue("9203")]
         public int PushNotificationWebSocketPort => (int)this[nameof(PushNotificationWebSocketPort)];
 
         /// <summary>Thumbprint of the LocalMachine\My certificate that decrypts stored passwords.</summary>
