@@ -1,8 +1,9 @@
-// Stand-in for the Microsoft Graph service: the two routes the Teams presence sync calls, answered
-// over HTTP on 127.0.0.1 from the users and presences it is given. GET {base}/users/delta lists the
-// users (a $deltatoken from the returned delta link lists only those changed since), and POST
-// {base}/communications/getPresencesByUserId returns the presences of the given user ids. A request
-// needs a bearer token that the sign-in stand-in issued.
+// Stand-in for the Microsoft Graph service: the routes the Teams presence sync and the data store's
+// user sync call, answered over HTTP on 127.0.0.1 from the users and presences it is given, under any
+// version segment of the base address (beta, v1.0). GET {base}/users/delta lists the users (a
+// $deltatoken from the returned delta link lists only those changed since), GET {base}/users/{id}
+// returns one user, and POST {base}/communications/getPresencesByUserId returns the presences of the
+// given user ids. A request needs a bearer token that the sign-in stand-in issued.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,6 +21,9 @@ namespace MsGraphService
         public string Id { get; set; }
         public string DisplayName { get; set; }
         public string Mail { get; set; }
+        public string UserPrincipalName { get; set; }
+        public string[] BusinessPhones { get; set; } = new string[0];
+        public string MobilePhone { get; set; }
         public string Availability { get; set; } = "PresenceUnknown";
         public string Activity { get; set; } = "PresenceUnknown";
     }
@@ -27,7 +31,6 @@ namespace MsGraphService
     public class GraphService : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
-        private readonly string baseUrl;
         private readonly Func<string, bool> isTokenIssued;
         private readonly object sync = new object();
         private readonly Dictionary<string, GraphUser> users = new Dictionary<string, GraphUser>();
@@ -36,9 +39,8 @@ namespace MsGraphService
 
         public GraphService(string baseUrl, Func<string, bool> isTokenIssued)
         {
-            this.baseUrl = baseUrl.TrimEnd('/');
             this.isTokenIssued = isTokenIssued;
-            listener.Prefixes.Add(this.baseUrl + "/");
+            listener.Prefixes.Add(new Uri(baseUrl).GetLeftPart(UriPartial.Authority) + "/");
             listener.Start();
             Task.Run(Serve);
         }
@@ -97,23 +99,36 @@ namespace MsGraphService
                 return;
             }
 
-            string path = request.Url.AbsolutePath.TrimEnd('/');
-            string basePath = new Uri(baseUrl).AbsolutePath.TrimEnd('/');
-            if (request.HttpMethod == "GET" && path == basePath + "/users/delta")
+            // The version segment of the request (beta, v1.0) is its base path.
+            string fullPath = request.Url.AbsolutePath.TrimEnd('/');
+            int versionEnd = fullPath.IndexOf('/', 1);
+            string basePath = versionEnd < 0 ? fullPath : fullPath.Substring(0, versionEnd);
+            string path = fullPath.Substring(basePath.Length);
+            string userId = path.StartsWith("/users/") ? Uri.UnescapeDataString(path.Substring(7)) : null;
+            if (request.HttpMethod == "GET" && path == "/users/delta")
             {
                 int.TryParse(request.QueryString["$deltatoken"], out int since);
                 lock (sync)
                 {
-                    var changed = users.Values.Where(u => userVersions[u.Id] > since)
-                        .Select(u => new { id = u.Id, displayName = u.DisplayName, mail = u.Mail }).ToList();
+                    var changed = users.Values.Where(u => userVersions[u.Id] > since).Select(ToJson).ToList();
                     Reply(context, 200, new Dictionary<string, object>
                     {
                         ["value"] = changed,
-                        ["@odata.deltaLink"] = $"{baseUrl}/users/delta?$deltatoken={version}"
+                        ["@odata.deltaLink"] = $"{request.Url.GetLeftPart(UriPartial.Authority)}{basePath}/users/delta?$deltatoken={version}"
                     });
                 }
             }
-            else if (request.HttpMethod == "POST" && path == basePath + "/communications/getPresencesByUserId")
+            else if (request.HttpMethod == "GET" && userId != null && !userId.Contains("/"))
+            {
+                lock (sync)
+                {
+                    if (users.TryGetValue(userId, out GraphUser user))
+                        Reply(context, 200, ToJson(user));
+                    else
+                        Reply(context, 404, new { error = new { code = "Request_ResourceNotFound", message = $"User '{userId}' does not exist." } });
+                }
+            }
+            else if (request.HttpMethod == "POST" && path == "/communications/getPresencesByUserId")
             {
                 JObject body;
                 using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
@@ -131,6 +146,12 @@ namespace MsGraphService
                 Reply(context, 404, new { error = new { code = "Request_ResourceNotFound", message = request.HttpMethod + " " + path } });
             }
         }
+
+        private static object ToJson(GraphUser u) => new
+        {
+            id = u.Id, displayName = u.DisplayName, mail = u.Mail, userPrincipalName = u.UserPrincipalName,
+            businessPhones = u.BusinessPhones ?? new string[0], mobilePhone = u.MobilePhone
+        };
 
         private static void Reply(HttpListenerContext context, int status, object body)
         {

@@ -1,7 +1,9 @@
 // Stand-in for Microsoft Graph and its sign-in service, as a console program: it reads its settings
 // and users from the JSON file named on the command line (graph-data.json by default), serves both
 // on 127.0.0.1, and takes presence changes on standard input as
-// "presence <userId> <availability> <activity>" until "quit" or the end of input.
+// "presence <userId> <availability> <activity>" until "quit" or the end of input. The application
+// ClientId signs in with the user name and password, or on its own with ClientSecret or with a
+// certificate whose public part is in ClientCertificateFile (relative to the data file).
 using System;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
@@ -18,6 +20,8 @@ namespace MsGraphService
         public string ClientId { get; set; }
         public string UserName { get; set; }
         public string Password { get; set; }
+        public string ClientSecret { get; set; }
+        public string ClientCertificateFile { get; set; }
         public GraphUser[] Users { get; set; }
     }
 
@@ -30,12 +34,14 @@ namespace MsGraphService
             string dataDirectory = Path.GetDirectoryName(Path.GetFullPath(dataFile));
             var certificate = new X509Certificate2(Path.Combine(dataDirectory, settings.CertificateFile), settings.CertificatePassword);
 
-            using (var signIn = new SignInService(settings.SignInPort, certificate, settings.ClientId, settings.UserName, settings.Password))
+            var clientCertificate = string.IsNullOrEmpty(settings.ClientCertificateFile) ? null : new X509Certificate2(Path.Combine(dataDirectory, settings.ClientCertificateFile));
+
+            using (var signIn = new SignInService(settings.SignInPort, certificate, settings.ClientId, settings.UserName, settings.Password, settings.ClientSecret, clientCertificate))
             using (var graph = new GraphService(settings.GraphUrl, signIn.IsIssued))
             {
                 foreach (var user in settings.Users ?? new GraphUser[0])
                     graph.AddOrUpdateUser(user);
-                Console.WriteLine($"Graph stand-in on {settings.GraphUrl}, sign-in stand-in on https://127.0.0.1:{signIn.Port}/tfp/<tenant>/<policy>");
+                Console.WriteLine($"Graph stand-in on {settings.GraphUrl}, sign-in stand-in on https://127.0.0.1:{signIn.Port}/tfp/<tenant>/<policy> and https://127.0.0.1:{signIn.Port}/<tenant>/v2.0");
 
                 string line;
                 while ((line = Console.ReadLine()) != null && line.Trim() != "quit")

@@ -1,8 +1,11 @@
 // Stand-in for the Microsoft sign-in service (Azure AD): a token endpoint over TLS on 127.0.0.1 that
 // issues an access token to the configured client for the configured user name and password
-// (resource owner password grant) and refuses anything else. Its authority has the shape
-// https://127.0.0.1:<port>/tfp/<tenant>/<policy>, for which the identity client asks no cloud host
-// for instance discovery. Only tokens issued here open the Graph stand-in.
+// (resource owner password grant), or to the configured client itself with its client secret or a
+// client assertion signed with its certificate (client credentials grant), and refuses anything else.
+// Its authority has the shape https://127.0.0.1:<port>/tfp/<tenant>/<policy>, for which the identity
+// client asks no cloud host for instance discovery, or that of an OpenID Connect authority
+// (https://127.0.0.1:<port>/<tenant>/v2.0, whose metadata document it serves). Only tokens issued here
+// open the Graph stand-in.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -11,11 +14,13 @@ using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace MsGraphService
 {
@@ -26,14 +31,19 @@ namespace MsGraphService
         private readonly string clientId;
         private readonly string userName;
         private readonly string password;
+        private readonly string clientSecret;
+        private readonly X509Certificate2 clientCertificate;
         private readonly ConcurrentDictionary<string, string> issuedTokens = new ConcurrentDictionary<string, string>();
 
-        public SignInService(int port, X509Certificate2 certificate, string clientId, string userName, string password)
+        public SignInService(int port, X509Certificate2 certificate, string clientId, string userName, string password,
+            string clientSecret = null, X509Certificate2 clientCertificate = null)
         {
             this.certificate = certificate;
             this.clientId = clientId;
             this.userName = userName;
             this.password = password;
+            this.clientSecret = clientSecret;
+            this.clientCertificate = clientCertificate;
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -84,8 +94,16 @@ namespace MsGraphService
 
                     int status;
                     object reply;
+                    const string metadataPath = "/.well-known/openid-configuration";
                     if (requestLine.Length > 1 && requestLine[0] == "POST" && requestLine[1].EndsWith("/token", StringComparison.OrdinalIgnoreCase))
-                        reply = IssueToken(ParseForm(new string(body)), out status);
+                        reply = IssueToken(ParseForm(new string(body)), $"https://127.0.0.1:{Port}{requestLine[1]}", out status);
+                    else if (requestLine.Length > 1 && requestLine[0] == "GET" && requestLine[1].EndsWith(metadataPath, StringComparison.OrdinalIgnoreCase))
+                    {
+                        string authority = $"https://127.0.0.1:{Port}{requestLine[1].Substring(0, requestLine[1].Length - metadataPath.Length)}";
+                        string tenantPath = authority.EndsWith("/v2.0") ? authority.Substring(0, authority.Length - 5) : authority;
+                        status = 200;
+                        reply = new { issuer = authority, authorization_endpoint = tenantPath + "/oauth2/v2.0/authorize", token_endpoint = tenantPath + "/oauth2/v2.0/token" };
+                    }
                     else
                     {
                         status = 404;
@@ -105,9 +123,11 @@ namespace MsGraphService
             }
         }
 
-        private object IssueToken(Dictionary<string, string> form, out int status)
+        private object IssueToken(Dictionary<string, string> form, string tokenEndpoint, out int status)
         {
             form.TryGetValue("grant_type", out string grantType);
+            if (grantType == "client_credentials")
+                return IssueClientToken(form, tokenEndpoint, out status);
             form.TryGetValue("client_id", out string requestClientId);
             form.TryGetValue("username", out string requestUserName);
             form.TryGetValue("password", out string requestPassword);
@@ -132,6 +152,51 @@ namespace MsGraphService
                 id_token = Base64Url("{\"alg\":\"none\"}") + "." + Base64Url(JsonConvert.SerializeObject(new { sub = userId, oid = userId, tid = "standin", preferred_username = userName })) + ".",
                 client_info = Base64Url(JsonConvert.SerializeObject(new { uid = userId, utid = "standin" }))
             };
+        }
+
+        /// <summary>A token for the client itself, when it proves who it is with its secret or its certificate.</summary>
+        private object IssueClientToken(Dictionary<string, string> form, string tokenEndpoint, out int status)
+        {
+            form.TryGetValue("client_id", out string requestClientId);
+            form.TryGetValue("client_secret", out string requestSecret);
+            form.TryGetValue("client_assertion_type", out string assertionType);
+            form.TryGetValue("client_assertion", out string assertion);
+            bool proven = requestSecret != null
+                ? !string.IsNullOrEmpty(clientSecret) && requestSecret == clientSecret
+                : assertionType == "urn:ietf:params:oauth:client-assertion-type:jwt-bearer" && IsSignedByClientCertificate(assertion, tokenEndpoint);
+            if (requestClientId != clientId || !proven)
+            {
+                status = 401;
+                return new { error = "invalid_client", error_description = "The client secret or client assertion is not valid for this client." };
+            }
+
+            string accessToken = Guid.NewGuid().ToString("N");
+            issuedTokens[accessToken] = clientId;
+            status = 200;
+            return new { token_type = "Bearer", access_token = accessToken, expires_in = 3600 };
+        }
+
+        /// <summary>
+        /// A client assertion for this client and this token endpoint, not yet expired and signed (RS256, as the client
+        /// signs it for an OpenID Connect authority) with the key of the configured client certificate.
+        /// </summary>
+        private bool IsSignedByClientCertificate(string assertion, string tokenEndpoint)
+        {
+            string[] parts = (assertion ?? "").Split('.');
+            if (clientCertificate == null || parts.Length != 3)
+                return false;
+            JObject header = JObject.Parse(Encoding.UTF8.GetString(FromBase64Url(parts[0])));
+            JObject claims = JObject.Parse(Encoding.UTF8.GetString(FromBase64Url(parts[1])));
+            return (string)header["alg"] == "RS256"
+                && clientCertificate.GetRSAPublicKey().VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), FromBase64Url(parts[2]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                && (string)claims["iss"] == clientId && (string)claims["sub"] == clientId && (string)claims["aud"] == tokenEndpoint
+                && DateTimeOffset.FromUnixTimeSeconds((long)claims["exp"]) > DateTimeOffset.UtcNow;
+        }
+
+        private static byte[] FromBase64Url(string text)
+        {
+            string base64 = text.Replace('-', '+').Replace('_', '/');
+            return Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '='));
         }
 
         private static Dictionary<string, string> ParseForm(string body) =>

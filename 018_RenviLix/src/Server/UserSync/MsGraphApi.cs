@@ -27,7 +27,8 @@ namespace RenviLix.Server.UserSync
 
         public MsGraphApi(string baseUrl, IAuthenticationProvider authenticationProvider)
         {
-            _client = new BaseClient((string.IsNullOrEmpty(baseUrl) ? "https://graph.microsoft.com/v1.0" : baseUrl).TrimEnd('/'), authenticationProvider);
+            // The endpoint stores the Graph address without version (FederationDataAdapter's default https://graph.microsoft.com).
+            _client = new BaseClient((string.IsNullOrEmpty(baseUrl) ? "https://graph.microsoft.com" : baseUrl).TrimEnd('/') + "/v1.0", authenticationProvider);
         }
 
         /// <summary>All users (changes since the delta link); the new delta link comes back with them.</summary>

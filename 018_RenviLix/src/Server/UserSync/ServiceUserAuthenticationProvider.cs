@@ -38,7 +38,7 @@ namespace RenviLix.Server.UserSync
 			if (credentials.CredentialType == CredentialType.Password)
 			{
 				string password = credentials.GetPassword(EncryptionCertificateProvider.GetDefault());
-				_app = ConfidentialClientApplicationBuilder.Create(endpoint.ApplicationId).WithTenantId(endpoint.DomainId).WithClientSecret(password)
+				_app = Create(endpoint.ApplicationId, endpoint.DomainId).WithClientSecret(password)
 					.WithRedirectUri("http://localhost/")
 					.Build();
 				// A client secret has no certificate expiry, so the days counter is set to
@@ -49,7 +49,7 @@ namespace RenviLix.Server.UserSync
 			if (credentials.CredentialType == CredentialType.Cert)
 			{
 				System.Security.Cryptography.X509Certificates.X509Certificate2 certificate = credentials.GetCertificate(EncryptionCertificateProvider.GetDefault());
-				_app = ConfidentialClientApplicationBuilder.Create(endpoint.ApplicationId).WithTenantId(endpoint.DomainId).WithCertificate(certificate)
+				_app = Create(endpoint.ApplicationId, endpoint.DomainId).WithCertificate(certificate)
 					.WithRedirectUri("http://localhost/")
 					.Build();
 				// Whole days left until the certificate's NotAfter, truncated: 45.7 days gives 45.
@@ -65,7 +65,7 @@ namespace RenviLix.Server.UserSync
 		{
 			string authorizationEndpoint = OpenIdConnectConfigurationProvider.GetOpenIdConnectConfiguration(config.MetadataDocument).AuthorizationEndpoint;
 			ClassTrace.Trace("()", "Initializing app authentication against <" + authorizationEndpoint + "> with appId=" + config.ApplicationId);
-			_app = ConfidentialClientApplicationBuilder.Create(config.ApplicationId).WithTenantId(config.DomainId).WithClientSecret(clientSecret)
+			_app = Create(config.ApplicationId, config.DomainId).WithClientSecret(clientSecret)
 				.WithRedirectUri("http://localhost/")
 				.Build();
 			FederatedIdentityImporter.SetPerformanceCounterValue(SPerformanceCounterManager.FederationCounterName.FederatedMsLoginCertificateDays, int.MaxValue);
@@ -75,10 +75,21 @@ namespace RenviLix.Server.UserSync
 		{
 			string authorizationEndpoint = OpenIdConnectConfigurationProvider.GetOpenIdConnectConfiguration(config.MetadataDocument).AuthorizationEndpoint;
 			ClassTrace.Trace("()", "Initializing app authentication against <" + authorizationEndpoint + "> with appId=" + config.ApplicationId);
-			_app = ConfidentialClientApplicationBuilder.Create(config.ApplicationId).WithTenantId(config.DomainId).WithCertificate(clientCertificate)
+			_app = Create(config.ApplicationId, config.DomainId).WithCertificate(clientCertificate)
 				.WithRedirectUri("http://localhost/")
 				.Build();
 			FederatedIdentityImporter.SetPerformanceCounterValue(SPerformanceCounterManager.FederationCounterName.FederatedMsLoginCertificateDays, (int)clientCertificate.NotAfter.Subtract(DateTime.Today).TotalDays);
+		}
+
+		/// <summary>
+		/// The client signs in at the tenant's Microsoft sign-in address, or at the OpenID Connect authority that the
+		/// app setting EntraIdAuthorityUrl names when it is set (e.g. https://127.0.0.1:5443/{tenant}/v2.0).
+		/// </summary>
+		private static ConfidentialClientApplicationBuilder Create(string applicationId, string tenantId)
+		{
+			string authority = System.Configuration.ConfigurationManager.AppSettings["EntraIdAuthorityUrl"];
+			var builder = ConfidentialClientApplicationBuilder.Create(applicationId);
+			return string.IsNullOrEmpty(authority) ? builder.WithTenantId(tenantId) : builder.WithOidcAuthority(authority);
 		}
 
 		public async Task AuthenticateRequestAsync(HttpRequestMessage request)
