@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -6,6 +7,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using IpPbx.Web.Model;
@@ -17,7 +19,11 @@ using Xunit;
 
 namespace ConfigDataStoreService.Tests
 {
-    /// <summary>The service started in-process on free ports (SOAP over net.tcp, REST over HTTP) against a fresh SQLite database.</summary>
+    /// <summary>
+    /// The service started in-process on free ports (SOAP over net.tcp, REST over HTTP) against a fresh SQLite database. The
+    /// TLS certificates of the mail and sign-in stand-ins are trusted through a Mono certificate store of its own
+    /// (XDG_CONFIG_HOME), made before anything reads the store: Mono keeps the first store it has read.
+    /// </summary>
     public class RunningService : IDisposable
     {
         private readonly ConfigDataStore m_Service = new ConfigDataStore();
@@ -26,6 +32,16 @@ namespace ConfigDataStoreService.Tests
         {
             string directory = Path.Combine(Path.GetTempPath(), "cds-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
+            foreach (string script in new[] { "make-mail-cert.sh", "make-signin-cert.sh" })
+            {
+                var start = new ProcessStartInfo("sh", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, script)}\" \"{directory}\"") { UseShellExecute = false };
+                start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(directory, "config");
+                using (var process = Process.Start(start))
+                    process.WaitForExit();
+            }
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(directory, "config"));
+            MailCertificate = new X509Certificate2(Path.Combine(directory, "mail.pfx"), "standin");
+            SignInCertificate = new X509Certificate2(Path.Combine(directory, "signin.pfx"), "standin", X509KeyStorageFlags.Exportable);
             m_Service.StartServices(new SDBConnection("Data Source=" + Path.Combine(directory, "config.db")), TcpPort, HttpPort, FreePort(), FreePort(), true);
         }
 
@@ -33,12 +49,16 @@ namespace ConfigDataStoreService.Tests
 
         public int HttpPort { get; } = FreePort();
 
+        public X509Certificate2 MailCertificate { get; }
+
+        public X509Certificate2 SignInCertificate { get; }
+
         public void Dispose()
         {
             m_Service.StopServices();
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

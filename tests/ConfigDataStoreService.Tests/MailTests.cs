@@ -1,0 +1,110 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Mail;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using IpPbx.Configuration.Model.Entities;
+using RenviLix.Transport.Users;
+using RenviLix.WebServices.Interfaces;
+using SWConfigDataLib.Datamanager;
+using SWConfigDataSharedLib.Exceptions;
+using SWConfigDataSharedLib.WCFUtils;
+using Xunit;
+
+namespace ConfigDataStoreService.Tests
+{
+    /// <summary>
+    /// The administrator's calls (admin/admin) on the SOAP facades of a running service for the mails: a user with an
+    /// e-mail address, welcome mails, a test mail and a mail in the name of the PBX. README's mail example runs them
+    /// against the service on 9094.
+    /// </summary>
+    public static class AdminMails
+    {
+        public static int CreateUser(int tcpPort, string name, string mailAddress) => Facade(tcpPort, "CUserEnumImpl", (IUserEnum users) =>
+        {
+            var created = new TUserEnum
+            {
+                UsersEntries = new[]
+                {
+                    new TUserEnum.TUserEntry
+                    {
+                        m_UserID_Is_Null = true, m_Name = name, m_LocationID = 1, m_ProfileID = 1, m_FeatureProfileID = 1, m_AdminProfileID = 2,
+                        m_TMembershipEnum = new TMembershipEnum { MembershipEntries = new TMembershipEnum.TMembershipEntry[0], MembershipDeletedEntries = new TMembershipEnum.TMembershipEntry[0] },
+                        m_TUserEmailAddressesEnum = new TUserEmailAddressesEnum
+                        {
+                            UserEmailAddressesEntries = new[] { new TUserEmailAddressesEnum.TUserEmailAddressesEntry { m_EntryID_Is_Null = true, m_UserID_Is_Null = true, m_Address = mailAddress } },
+                            UserEmailAddressesDeletedEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0]
+                        },
+                        m_TInternalNumberEnum = new TInternalNumberEnum { InternalNumbersEntries = new TInternalNumberEnum.TInternalNumberEntry[0], InternalNumbersDeletedEntries = new TInternalNumberEnum.TInternalNumberEntry[0] }
+                    }
+                },
+                UsersDeletedEntries = new TUserEnum.TUserEntry[0]
+            };
+            users.updateEnum(ref created);
+            return created.UsersEntries[0].m_UserID;
+        });
+
+        public static void SendWelcomeMail(int tcpPort, params int[] userIds) =>
+            Facade(tcpPort, "CAdminFacadeImpl", (IAdminFacade admin) => { admin.SendWelcomeMail(userIds); return 0; });
+
+        /// <summary>A test mail to the sender, with the SMTP server settings as the administrator enters them.</summary>
+        public static void SendTestMail(int tcpPort, string senderAndRecipient) =>
+            Facade(tcpPort, "CAdminFacadeImpl", (IAdminFacade admin) => admin.SendTestEMail("localhost", senderAndRecipient, "", "", 25, false, false, MailMode.SmtpServer));
+
+        public static void SendMail(int tcpPort, string recipient, string subject, string body) =>
+            Facade(tcpPort, "CAdminFacadeImpl", (IAdminFacade admin) => { admin.SendIpPbxMail(recipient, subject, body, false); return 0; });
+
+        /// <summary>A call with the administrator's access token and the admin client's version in the headers, as the admin client sends them.</summary>
+        private static TResult Facade<T, TResult>(int tcpPort, string service, Func<T, TResult> call)
+        {
+            var factory = new ChannelFactory<ILogin>(new NetTcpBinding(SecurityMode.None), $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/CLoginImpl");
+            string token = factory.CreateChannel().AcquireToken(new IpPbx.Web.Model.Credentials { UserName = "admin", Password = "admin" }).AccessToken;
+            factory.Close();
+            T channel = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/{service}").CreateChannel();
+            using ((IClientChannel)channel)
+            using (new OperationContextScope((IContextChannel)channel))
+            {
+                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader(SCustomHeader.HeaderName, SCustomHeader.HeaderNamespace, new SCustomHeaderData { AccessToken = token }));
+                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", RenviLix.WSConfig.GetSupportedClientVersionsStrings(RenviLix.WSConfig.ClientType.AdminClient).Last()));
+                return call(channel);
+            }
+        }
+    }
+
+    public partial class ConfigDataStoreTests
+    {
+        /// <summary>
+        /// The administrator sends welcome mails to two users and a test mail: the store hands them to its mail service (the
+        /// stand-in, at the global config item MailServerPort), which delivers them with the users' names and addresses; a
+        /// mail with no recipient is refused before it leaves the store.
+        /// </summary>
+        [Fact]
+        public void WelcomeMailsAndATestMailReachTheMailServiceAndAnEmptyRecipientIsRefused()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "cds-mails-" + Guid.NewGuid().ToString("N"));
+            using (var mailService = new MailService.MailService(0, m_Service.MailCertificate, folder))
+            {
+                new DMGlobalConfig().WriteGlobalConfigItem("CDS", "MailServer", "MailServerPort", mailService.Port);
+                int alice = AdminMails.CreateUser(m_Service.TcpPort, "Alice Mail", "alice.mail@example.com");
+                int bob = AdminMails.CreateUser(m_Service.TcpPort, "Bob Mail", "bob.mail@example.com");
+
+                AdminMails.SendWelcomeMail(m_Service.TcpPort, alice, bob);
+                AdminMails.SendTestMail(m_Service.TcpPort, "admin.mail@example.com");
+                var refused = Assert.Throws<FaultException<TException>>(() => AdminMails.SendMail(m_Service.TcpPort, " ", "Subject", "Body"));
+                Assert.Contains("Recipient address is missing", refused.Detail.Message);
+
+                var mails = Directory.GetFiles(folder, "*.eml").Select(File.ReadAllText).ToList();
+                Assert.Equal(3, mails.Count);
+                Assert.Contains(mails, mail => mail.Contains("To: alice.mail@example.com") && Body(mail).Contains("Alice Mail"));
+                Assert.Contains(mails, mail => mail.Contains("To: bob.mail@example.com") && Body(mail).Contains("Bob Mail"));
+                Assert.Contains(mails, mail => mail.Contains("To: admin.mail@example.com"));
+            }
+            Directory.Delete(folder, true);
+        }
+
+        /// <summary>The text of a delivered mail's body (base64 in the file).</summary>
+        private static string Body(string mail) =>
+            System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(mail.Split(new[] { "\r\n\r\n" }, StringSplitOptions.None)[1].Trim()));
+    }
+}
