@@ -45,7 +45,6 @@ CREATE TABLE [FederatedContactNumber] ([NumberId] INTEGER PRIMARY KEY AUTOINCREM
 CREATE TABLE [FederatedContact] ([ContactId] INTEGER PRIMARY KEY AUTOINCREMENT, [FederatedId] nvarchar NOT NULL, [Source] nvarchar NOT NULL, [Name] nvarchar NOT NULL, [lastModifiedDateTime] datetimeoffset);
 CREATE TABLE [FederatedContactOwner] ([ContactId] int NOT NULL, [UserOid] nvarchar NOT NULL, PRIMARY KEY ([ContactId], [UserOid]));
 CREATE TABLE [FederatedIdentity] ([UserId] int NOT NULL, [FeferationEndpointType] int NOT NULL, [Oid] nvarchar, [UniquePrincipalName] nvarchar, PRIMARY KEY ([UserId], [FeferationEndpointType]));
-CREATE TABLE [FederatedIdentityList] ([UserId] int NOT NULL, [FederationEndpointType] int NOT NULL, [Address] nvarchar NOT NULL, [Name] nvarchar NOT NULL, [Oid] nvarchar, [UniquePrincipalName] nvarchar, PRIMARY KEY ([UserId], [FederationEndpointType], [Address], [Name]));
 CREATE TABLE [FederationLog] ([Id] INTEGER PRIMARY KEY AUTOINCREMENT, [Action] int NOT NULL DEFAULT 0, [At] datetimeoffset NOT NULL, [By] nvarchar, [Oid] uniqueidentifier, [Upn] nvarchar, [DisplayName] nvarchar, [Result] int NOT NULL DEFAULT 0, [OldValue] nvarchar NOT NULL);
 CREATE TABLE [FileCategories] ([Category] nvarchar NOT NULL, [FileDataLocation] tinyint NOT NULL DEFAULT 0, PRIMARY KEY ([Category]));
 CREATE TABLE [FileCategoryDataGroupUsage] ([GroupId] int NOT NULL, [Category] nvarchar NOT NULL, [FileDataLocation] tinyint NOT NULL, [FileUsage] bigint, PRIMARY KEY ([GroupId], [Category], [FileDataLocation]));
@@ -231,6 +230,8 @@ CREATE VIEW [UserIdentityView] AS SELECT u.UserID, u.Name, coalesce(c.Login, u.L
   f.GlobalId AS FeatureProfileGlobalId
   FROM Users u LEFT JOIN UserCredentials c ON c.UserId = u.UserID LEFT JOIN AdminProfiles a ON a.AdminProfileID = u.AdminProfileID
   LEFT JOIN FeatureProfile f ON f.FeatureProfileID = u.FeatureProfileID CROSS JOIN (SELECT TenantDomain FROM GlobalConfig LIMIT 1) g;
+CREATE VIEW [FederatedIdentityList] AS SELECT f.UserId, f.FeferationEndpointType AS FederationEndpointType, ifnull(e.Address, '') AS Address, u.Name, f.Oid, f.UniquePrincipalName
+  FROM FederatedIdentity f JOIN Users u ON u.UserID = f.UserId LEFT JOIN UserEmailAddresses e ON e.UserID = f.UserId AND e.Type = 0;
 CREATE VIEW [UserLegacyView] AS SELECT UserID, Name, Login, IpPbxLoginAllowed, PasswordExpired, IpPbxPassword FROM Users;
 CREATE VIEW [AdminUserIdentityView] AS SELECT a.AdminUserID, a.WindowsIdentitiy, g.TenantDomain, a.AdminProfileID AS AdminProfileId, p.Name AS AdminProfileName,
   p.RequiredSecurityLevel FROM AdminUsers a JOIN AdminProfiles p ON p.AdminProfileID = a.AdminProfileID CROSS JOIN (SELECT TenantDomain FROM GlobalConfig LIMIT 1) g;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Mail;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using IpPbx.Configuration.Model.Entities;
@@ -15,11 +14,11 @@ using Xunit;
 namespace ConfigDataStoreService.Tests
 {
     /// <summary>
-    /// The administrator's calls (admin/admin) on the SOAP facades of a running service for the mails: a user with an
-    /// e-mail address, welcome mails, a test mail and a mail in the name of the PBX. README's mail example runs them
-    /// against the service on 9094.
+    /// The administrator's calls (admin/admin) on the SOAP facades of a running service: a user with an e-mail address and
+    /// its name, the mail server settings, welcome mails, a test mail and a mail in the name of the PBX. README's mail and
+    /// Entra ID examples run them against the service on 9094.
     /// </summary>
-    public static class AdminMails
+    public static class Administrator
     {
         public static int CreateUser(int tcpPort, string name, string mailAddress) => Facade(tcpPort, "CUserEnumImpl", (IUserEnum users) =>
         {
@@ -45,6 +44,13 @@ namespace ConfigDataStoreService.Tests
             return created.UsersEntries[0].m_UserID;
         });
 
+        public static string UserName(int tcpPort, int userId) =>
+            Facade(tcpPort, "CUserEnumImpl", (IUserEnum users) => users.getEnumUserIDFilterEx(userId, false).UsersEntries.Single().m_Name);
+
+        /// <summary>The PBX's mail settings as the administrator enters them: its sender address, mails over an SMTP server.</summary>
+        public static void ConfigureMailServer(int tcpPort, string senderAddress) => Facade(tcpPort, "CAdminFacadeImpl", (IAdminFacade admin) =>
+            admin.PutMailServerConfiguration(new IpPbx.Configuration.Model.Info.MailServerConfiguration { MailMode = MailMode.SmtpServer, SenderAddress = senderAddress, SmtpServer = "localhost", SmtpPort = 25 }));
+
         public static void SendWelcomeMail(int tcpPort, params int[] userIds) =>
             Facade(tcpPort, "CAdminFacadeImpl", (IAdminFacade admin) => { admin.SendWelcomeMail(userIds); return 0; });
 
@@ -58,10 +64,10 @@ namespace ConfigDataStoreService.Tests
         /// <summary>A call with the administrator's access token and the admin client's version in the headers, as the admin client sends them.</summary>
         private static TResult Facade<T, TResult>(int tcpPort, string service, Func<T, TResult> call)
         {
-            var factory = new ChannelFactory<ILogin>(new NetTcpBinding(SecurityMode.None), $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/CLoginImpl");
+            var factory = new ChannelFactory<ILogin>(RunningService.TcpBinding(), $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/CLoginImpl");
             string token = factory.CreateChannel().AcquireToken(new IpPbx.Web.Model.Credentials { UserName = "admin", Password = "admin" }).AccessToken;
             factory.Close();
-            T channel = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/{service}").CreateChannel();
+            T channel = new ChannelFactory<T>(RunningService.TcpBinding(), $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/{service}").CreateChannel();
             using ((IClientChannel)channel)
             using (new OperationContextScope((IContextChannel)channel))
             {
@@ -86,12 +92,13 @@ namespace ConfigDataStoreService.Tests
             using (var mailService = new MailService.MailService(0, m_Service.MailCertificate, folder))
             {
                 new DMGlobalConfig().WriteGlobalConfigItem("CDS", "MailServer", "MailServerPort", mailService.Port);
-                int alice = AdminMails.CreateUser(m_Service.TcpPort, "Alice Mail", "alice.mail@example.com");
-                int bob = AdminMails.CreateUser(m_Service.TcpPort, "Bob Mail", "bob.mail@example.com");
+                Administrator.ConfigureMailServer(m_Service.TcpPort, "pbx.mail@example.com");
+                int alice = Administrator.CreateUser(m_Service.TcpPort, "Alice Mail", "alice.mail@example.com");
+                int bob = Administrator.CreateUser(m_Service.TcpPort, "Bob Mail", "bob.mail@example.com");
 
-                AdminMails.SendWelcomeMail(m_Service.TcpPort, alice, bob);
-                AdminMails.SendTestMail(m_Service.TcpPort, "admin.mail@example.com");
-                var refused = Assert.Throws<FaultException<TException>>(() => AdminMails.SendMail(m_Service.TcpPort, " ", "Subject", "Body"));
+                Administrator.SendWelcomeMail(m_Service.TcpPort, alice, bob);
+                Administrator.SendTestMail(m_Service.TcpPort, "admin.mail@example.com");
+                var refused = Assert.Throws<FaultException<TException>>(() => Administrator.SendMail(m_Service.TcpPort, " ", "Subject", "Body"));
                 Assert.Contains("Recipient address is missing", refused.Detail.Message);
 
                 var mails = Directory.GetFiles(folder, "*.eml").Select(File.ReadAllText).ToList();

@@ -44,6 +44,14 @@ namespace RenviLix.Properties
         [DefaultSettingValue("9203")]
         public int PushNotificationWebSocketPort => (int)this[nameof(PushNotificationWebSocketPort)];
 
+        /// <summary>
+        /// OpenID Connect authority (e.g. https://127.0.0.1:5443/{tenant}/v2.0) where the Entra ID sync signs in instead of
+        /// Microsoft's sign-in address of the tenant; empty for Microsoft's.
+        /// </summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("")]
+        public string EntraIdAuthorityUrl => (string)this[nameof(EntraIdAuthorityUrl)];
+
         /// <summary>Thumbprint of the LocalMachine\My certificate that decrypts stored passwords.</summary>
         [ApplicationScopedSetting]
         [DefaultSettingValue("")]

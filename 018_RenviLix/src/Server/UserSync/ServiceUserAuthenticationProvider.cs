@@ -83,11 +83,11 @@ namespace RenviLix.Server.UserSync
 
 		/// <summary>
 		/// The client signs in at the tenant's Microsoft sign-in address, or at the OpenID Connect authority that the
-		/// app setting EntraIdAuthorityUrl names when it is set (e.g. https://127.0.0.1:5443/{tenant}/v2.0).
+		/// setting EntraIdAuthorityUrl names when it is set.
 		/// </summary>
 		private static ConfidentialClientApplicationBuilder Create(string applicationId, string tenantId)
 		{
-			string authority = System.Configuration.ConfigurationManager.AppSettings["EntraIdAuthorityUrl"];
+			string authority = Properties.Settings.Default.EntraIdAuthorityUrl;
 			var builder = ConfidentialClientApplicationBuilder.Create(applicationId);
 			return string.IsNullOrEmpty(authority) ? builder.WithTenantId(tenantId) : builder.WithOidcAuthority(authority);
 		}
