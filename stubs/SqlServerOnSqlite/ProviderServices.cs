@@ -1,7 +1,7 @@
 // Stand-in for SQL Server's Entity Framework provider (SqlProviderServices): wraps System.Data.SQLite's EF6 provider
 // so that the SQL Server store types the maps name (rowversion, datetime2, datetimeoffset, varbinary, image, bigint,
-// ...) are accepted, DateTimeOffset values are stored as text, and its commands run through the stand-in's Command.
-// SQL generation stays SQLite's.
+// ...) are accepted, DateTimeOffset values are stored as text, an OUTER APPLY of one row becomes subqueries, and its
+// commands run through the stand-in's Command. SQL generation stays SQLite's.
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -35,7 +35,7 @@ namespace SqlServerOnSqlite
         protected override DbProviderManifest GetDbProviderManifest(string manifestToken) => new Manifest(Inner.GetProviderManifest(manifestToken));
 
         protected override DbCommandDefinition CreateDbCommandDefinition(DbProviderManifest providerManifest, DbCommandTree commandTree) =>
-            new CommandDefinition(Inner.CreateCommandDefinition(((Manifest)providerManifest).Inner, DtoRewriter.Rewrite(commandTree)));
+            new CommandDefinition(Inner.CreateCommandDefinition(((Manifest)providerManifest).Inner, ApplyRewriter.Rewrite(DtoRewriter.Rewrite(commandTree))));
 
         protected override void SetDbParameterValue(DbParameter parameter, TypeUsage parameterType, object value) =>
             Inner.SetParameterValue(parameter, parameterType, value is DateTimeOffset offset ? Format(offset) : value);
@@ -217,6 +217,134 @@ namespace SqlServerOnSqlite
         {
             public bool Found;
             public override void Visit(DbConstantExpression e) { if (IsDto(e.ResultType)) Found = true; }
+        }
+    }
+
+    // SQLite has no APPLY (a join whose right side reads the left row), which SQL Server runs for a FirstOrDefault inside
+    // a projection: an OUTER APPLY of at most one row under a projection becomes a projection of its input in which each
+    // column of the applied row is a correlated subquery (SELECT column ... LIMIT 1), NULL where it finds no row.
+    internal sealed class ApplyRewriter : DefaultExpressionVisitor
+    {
+        public static DbCommandTree Rewrite(DbCommandTree tree)
+        {
+            var q = tree as DbQueryCommandTree;
+            if (q == null || !Finder.Has(q.Query))
+                return tree;
+            return new DbQueryCommandTree(q.MetadataWorkspace, q.DataSpace, q.Query.Accept(new ApplyRewriter()), false, q.UseDatabaseNullSemantics);
+        }
+
+        public override DbExpression Visit(DbProjectExpression expression)
+        {
+            var applies = new List<DbApplyExpression>();
+            DbExpression input = expression.Input.Expression;
+            for (var apply = input as DbApplyExpression; apply != null && OneRow(apply); apply = input as DbApplyExpression)
+            {
+                applies.Insert(0, apply);
+                input = apply.Input.Expression;
+            }
+            if (applies.Count == 0)
+                return base.Visit(expression);
+            // The row each APPLY gives: its input's row (at the bottom the input's own variable) and the applied row.
+            DbExpressionBinding bottom = applies[0].Input;
+            Row row = new Row { Value = bottom.Variable };
+            foreach (DbApplyExpression apply in applies)
+            {
+                DbExpression applied = Substitution.Run(apply.Apply.Expression, apply.Input.VariableName, row);
+                if (applied == null)
+                    return base.Visit(expression);
+                row = new Row { Columns = { [apply.Input.VariableName] = row, [apply.Apply.VariableName] = new Row { Applied = applied } } };
+            }
+            DbExpression projection = Substitution.Run(expression.Projection, expression.Input.VariableName, row);
+            return projection == null ? base.Visit(expression) : base.Visit(bottom.Project(projection));
+        }
+
+        private static bool OneRow(DbApplyExpression apply) =>
+            apply.ExpressionKind == DbExpressionKind.OuterApply && OneRow(apply.Apply.Expression)
+            && apply.Apply.VariableType.EdmType is RowType type && type.Properties.All(p => p.TypeUsage.EdmType is PrimitiveType);
+
+        private static bool OneRow(DbExpression expression) =>
+            expression is DbLimitExpression limit ? limit.Limit is DbConstantExpression count && Convert.ToInt64(count.Value) == 1
+            : expression is DbProjectExpression project && OneRow(project.Input.Expression);
+
+        /// <summary>What a variable of an APPLY's row stands for: an expression, a row of such, or a row read by a subquery.</summary>
+        private sealed class Row
+        {
+            public DbExpression Value;
+            public DbExpression Applied;
+            public readonly Dictionary<string, Row> Columns = new Dictionary<string, Row>();
+
+            /// <summary>The expression for a path of property names, or null where the path ends inside a row.</summary>
+            public DbExpression Resolve(IEnumerable<string> path)
+            {
+                string[] names = path.ToArray();
+                if (Value != null)
+                    return names.Aggregate(Value, (e, name) => e.Property(name));
+                if (Applied != null)
+                {
+                    if (names.Length != 1)
+                        return null;
+                    DbExpressionBinding column = Applied.Bind();
+                    return column.Project(column.Variable.Property(names[0])).Limit(DbExpression.FromInt64(1)).Element();
+                }
+                return names.Length > 0 && Columns.TryGetValue(names[0], out Row next) ? next.Resolve(names.Skip(1)) : null;
+            }
+        }
+
+        /// <summary>Replaces the paths from one variable by what they stand for; null where a use can't be replaced.</summary>
+        private sealed class Substitution : DefaultExpressionVisitor
+        {
+            private readonly string variable;
+            private readonly Row row;
+            private bool failed;
+
+            private Substitution(string variable, Row row)
+            {
+                this.variable = variable;
+                this.row = row;
+            }
+
+            public static DbExpression Run(DbExpression expression, string variable, Row row)
+            {
+                var substitution = new Substitution(variable, row);
+                DbExpression result = substitution.VisitExpression(expression);
+                return substitution.failed ? null : result;
+            }
+
+            public override DbExpression Visit(DbPropertyExpression expression)
+            {
+                var path = new List<string>();
+                DbExpression instance = expression;
+                for (; instance is DbPropertyExpression property; instance = property.Instance)
+                    path.Insert(0, property.Property.Name);
+                if (!(instance is DbVariableReferenceExpression reference) || reference.VariableName != variable)
+                    return base.Visit(expression);
+                DbExpression resolved = row.Resolve(path);
+                failed |= resolved == null;
+                return resolved ?? expression;
+            }
+
+            public override DbExpression Visit(DbVariableReferenceExpression expression)
+            {
+                if (expression.VariableName != variable)
+                    return base.Visit(expression);
+                DbExpression resolved = row.Resolve(new string[0]);
+                failed |= resolved == null;
+                return resolved ?? expression;
+            }
+        }
+
+        private sealed class Finder : BasicExpressionVisitor
+        {
+            private bool found;
+
+            public static bool Has(DbExpression expression)
+            {
+                var finder = new Finder();
+                expression.Accept(finder);
+                return finder.found;
+            }
+
+            public override void Visit(DbApplyExpression expression) => found = true;
         }
     }
 }

@@ -85,13 +85,14 @@ namespace SqlServerOnSqlite
         /// <summary>
         /// SQLite's connection string for the file of a SQL Server connection string: Guids stored as text, waits on
         /// locks, foreign keys enforced (the schema's ON DELETE CASCADE, as SQL Server does), the connection's own
-        /// type names (Connection).
+        /// type names (Connection), no enlisting in an ambient transaction: the code opens none, and those Mono's WCF
+        /// leaves on pool threads are never completed (the writes would hold the database's lock until they time out).
         /// </summary>
         internal static string ToSqlite(string connectionString)
         {
             string file = DataSource(connectionString);
             return string.IsNullOrEmpty(file) ? string.Empty
-                : new SQLiteConnectionStringBuilder { DataSource = file, BinaryGUID = false, JournalMode = SQLiteJournalModeEnum.Wal, DefaultTimeout = 30, ForeignKeys = true,
+                : new SQLiteConnectionStringBuilder { DataSource = file, BinaryGUID = false, JournalMode = SQLiteJournalModeEnum.Wal, DefaultTimeout = 30, ForeignKeys = true, Enlist = false,
                     Flags = SQLiteConnectionFlags.Default | SQLiteConnectionFlags.UseConnectionTypes }.ToString();
         }
     }
