@@ -58,18 +58,6 @@ namespace ConfigDataStoreService.Tests
             m_Service.StopServices();
         }
 
-        /// <summary>
-        /// The tests' net.tcp binding, without transaction flow: under Mono its channel factory leaves a transaction of its
-        /// own as the calling thread's ambient one (as WCFCDSFacadeClient notes), and on that pool thread the service's next
-        /// database write would enlist in it and keep the database locked.
-        /// </summary>
-        public static Binding TcpBinding()
-        {
-            BindingElementCollection elements = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue }.CreateBindingElements();
-            elements.Remove<TransactionFlowBindingElement>();
-            return new CustomBinding(elements);
-        }
-
         internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -93,7 +81,7 @@ namespace ConfigDataStoreService.Tests
         private string Url(string route) => $"http://127.0.0.1:{m_Service.HttpPort}/ippbx/client/v1.0/{route}";
 
         private T Facade<T>(string service) =>
-            new ChannelFactory<T>(RunningService.TcpBinding(), $"net.tcp://127.0.0.1:{m_Service.TcpPort}/ConfigDatastore/{service}").CreateChannel();
+            new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), $"net.tcp://127.0.0.1:{m_Service.TcpPort}/ConfigDatastore/{service}").CreateChannel();
 
         private Task<HttpResponseMessage> Login(string password) =>
             m_Http.PostAsync(Url("login/acquiretoken"), new StringContent("{\"UserName\":\"admin\",\"Password\":\"" + password + "\"}", Encoding.UTF8, "application/json"));

@@ -64,10 +64,10 @@ namespace ConfigDataStoreService.Tests
         /// <summary>A call with the administrator's access token and the admin client's version in the headers, as the admin client sends them.</summary>
         private static TResult Facade<T, TResult>(int tcpPort, string service, Func<T, TResult> call)
         {
-            var factory = new ChannelFactory<ILogin>(RunningService.TcpBinding(), $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/CLoginImpl");
+            var factory = new ChannelFactory<ILogin>(new NetTcpBinding(SecurityMode.None), $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/CLoginImpl");
             string token = factory.CreateChannel().AcquireToken(new IpPbx.Web.Model.Credentials { UserName = "admin", Password = "admin" }).AccessToken;
             factory.Close();
-            T channel = new ChannelFactory<T>(RunningService.TcpBinding(), $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/{service}").CreateChannel();
+            T channel = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/{service}").CreateChannel();
             using ((IClientChannel)channel)
             using (new OperationContextScope((IContextChannel)channel))
             {

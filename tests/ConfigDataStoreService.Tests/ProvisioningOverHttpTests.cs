@@ -42,7 +42,7 @@ namespace ConfigDataStoreService.Tests
         /// <summary>A call on the facade with the caller's access token in the header, as the administrator client sends it.</summary>
         internal static TResult Facade<T, TResult>(int tcpPort, string service, string token, Func<T, TResult> call)
         {
-            T channel = new ChannelFactory<T>(RunningService.TcpBinding(),
+            T channel = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue },
                 $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/{service}").CreateChannel();
             using (new OperationContextScope((IContextChannel)channel))
             {
