@@ -10,4 +10,9 @@ openssl req -x509 -newkey rsa:2048 -nodes -keyout "$dir/mail.key" -out "$dir/mai
 # Mono's TLS reads only the older PKCS#12 encryption.
 openssl pkcs12 -export -inkey "$dir/mail.key" -in "$dir/mail.pem" -out "$dir/mail.pfx" -passout pass:standin \
   -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
-cert-sync --user "$dir/mail.pem" >/dev/null
+# cert-sync makes the store hold the given certificates only, and keeps a stored one of the same subject: the
+# older one of this subject goes, those of other subjects are given again.
+trusted=${XDG_CONFIG_HOME:-$HOME/.config}/.mono/new-certs/Trust
+rm -f "$trusted/$(openssl x509 -in "$dir/mail.pem" -noout -subject_hash).0"
+cat "$dir/mail.pem" "$trusted"/* > "$dir/trusted.pem" 2>/dev/null || true
+cert-sync --user "$dir/trusted.pem" >/dev/null
