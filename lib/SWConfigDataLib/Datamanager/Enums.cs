@@ -64,12 +64,16 @@ namespace SWConfigDataLib.Datamanager
         ALL = int.MaxValue,
     }
 
-    /// <summary>State of a phone call in the call journal (UserPhoneCalls.State) and of a callback request.</summary>
+    /// <summary>
+    /// State of a phone call in the call journal (UserPhoneCalls.State) and of a callback request. The spcs names
+    /// are those of the stored states (8-14) that the REST call list reads; spcsHost is none of them.
+    /// </summary>
     public enum SPCState
     {
         Idle, Alerting, Ringing, Talking, Hold, Detached, Disconnected, Offline,
         Missed, MissedNotified, Success, OGLocalClear, OGRemoteClear, CallForwarded, CallForwardedNotified,
-        spcsUnanswered, spcsAnswered, spcsConnected, spcsRemoteAnswered, spcsCallForwarded, spcsVoiceMailed, spcsHost, spcsDone,
+        spcsUnanswered = Missed, spcsVoiceMailed = MissedNotified, spcsAnswered = Success, spcsConnected = OGLocalClear,
+        spcsRemoteAnswered = OGRemoteClear, spcsCallForwarded = CallForwarded, spcsDone = CallForwardedNotified, spcsHost,
     }
 
     /// <summary>State of a callback-on-busy request.</summary>

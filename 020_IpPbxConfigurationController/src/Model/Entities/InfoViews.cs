@@ -202,13 +202,14 @@ namespace IpPbx.Configuration.Model.Info
 
     /// <summary>
     /// The changes of a user's call journal that one operation made, for the notification of the
-    /// user's clients.
+    /// user's clients. PhoneCalls starts empty (the call actions clear it); VoiceMessages stays null
+    /// until a message is added (the voice-message actions test for that).
     /// </summary>
     public class CallJournalUpdate
     {
         public int UserId { get; set; }
         public List<VoiceMessage> VoiceMessages { get; set; }
-        public List<UserPhoneCallListViewEntry> PhoneCalls { get; set; }
+        public List<UserPhoneCallListViewEntry> PhoneCalls { get; set; } = new List<UserPhoneCallListViewEntry>();
 
         public void AddVoiceMessage(VoiceMessage voiceMessage)
         {

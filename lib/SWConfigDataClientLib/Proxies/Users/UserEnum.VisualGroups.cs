@@ -57,16 +57,13 @@ namespace SWConfigDataClientLib.Proxies.Users
 
         internal UserEnum Owner;
 
-        /// <summary>Makes this a new user (no UserID yet) with every setting off or empty.</summary>
+        /// <summary>Makes this a new user (no UserID yet) with every setting off or empty, and NULL where a new entry sends NULL.</summary>
         public void SetDefaultValues()
         {
+            var defaults = new UserEntry();
             foreach (FieldInfo field in typeof(UserEntry).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                field.SetValue(this, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
-            UserID = -1;
+                field.SetValue(this, field.GetValue(defaults));
             userIdIsNull = true;
-            memberships = new ChildList.Memberships();
-            emailAddresses = new ChildList.EmailAddresses();
-            internalNumbers = new ChildList.InternalNumbers();
         }
 
         /// <summary>Saves this user through the facade that read it.</summary>

@@ -132,6 +132,14 @@ namespace SWConfigDataClientLib.Proxies.Users
         [DataMember(Name = "m_TMembershipEnum")] private ChildList.Memberships memberships = new ChildList.Memberships();
         [DataMember(Name = "m_TUserEmailAddressesEnum")] private ChildList.EmailAddresses emailAddresses = new ChildList.EmailAddresses();
         [DataMember(Name = "m_TInternalNumberEnum")] private ChildList.InternalNumbers internalNumbers = new ChildList.InternalNumbers();
+        // The value columns that may be NULL and that this entry doesn't carry: a new user sends them as NULL, as
+        // the store's data set takes them (not as 0).
+        [DataMember] private bool m_DefaultFwd_Is_Null = true, m_SuppressOwnNumber_Is_Null = true, m_DelRedialListOnExit_Is_Null = true,
+            m_DelPhoneCallListOnExit_Is_Null = true, m_DelPhoneCBListOnExit_Is_Null = true, m_SecondCallEnabled_Is_Null = true, m_FwdSecCall_Is_Null = true,
+            m_EnablePhoneCallList_Is_Null = true, m_RedialImmediately_Is_Null = true, m_MaxRedialListLen_Is_Null = true, m_MaxPhoneCallListLen_Is_Null = true,
+            m_FwdOnBusy_Is_Null = true, m_FwdOnNoAnswer_Is_Null = true, m_FwdOnNoAnswerTimeout_Is_Null = true, m_MaxVoiceMailRecLen_Is_Null = true,
+            m_RecordingCodec_Is_Null = true, m_RIEnabled_Is_Null = true, m_RIUsePIN_Is_Null = true, m_EnableParallelCalls_Is_Null = true,
+            m_ACDEnabled_Is_Null = true, m_VoiceMessageQuotaHandling_Is_Null = true, m_LoginTime_Is_Null = true;
 
         public override string ToString() => Name;
     }
