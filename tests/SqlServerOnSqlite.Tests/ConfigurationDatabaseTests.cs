@@ -117,6 +117,28 @@ namespace SqlServerOnSqlite.Tests
         }
 
         [Fact]
+        public void TeamsTrunkIsTheOneSwitchedBesideASiteLink()
+        {
+            // A site link and a Teams trunk, with the port bundle types the database stores for them.
+            using (var connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + file))
+            {
+                connection.Open();
+                foreach (var (name, type) in new[] { ("Site link", (short)SWConfigDataLib.Datamanager.PortBundleType.TrunkSyncCDS5), ("Teams", (short)128) })
+                    using (var insert = new System.Data.SQLite.SQLiteCommand("INSERT INTO [PortBundle] ([Name], [PortBundleType], [ProviderID], [ProviderSettingsName]) VALUES (@p0, @p1, '', ''); "
+                        + "INSERT INTO [Port] ([PortBundleID], [Name], [Host], [Enabled]) VALUES (last_insert_rowid(), @p0, 'localhost', 0)", connection))
+                    {
+                        insert.Parameters.AddWithValue("@p0", name);
+                        insert.Parameters.AddWithValue("@p1", type);
+                        insert.ExecuteNonQuery();
+                    }
+            }
+
+            Port port = new PortDataAdapter(connectionString).EnableMsTeamsPort(true, null);
+            Assert.Equal("Teams", port.Name);
+            Assert.True(port.Enabled);
+        }
+
+        [Fact]
         public void FileDataIsAppendedAndReadInChunks()
         {
             var files = new DbFileDataAdapter(connectionString);

@@ -450,14 +450,15 @@ namespace IpPbx.Configuration.Model.Info
         public int? VolumeOfRingingToneInternal { get; set; }
     }
 
+    /// <summary>Type of a port bundle (PortBundle.PortBundleType); a Teams trunk is stored as 128.</summary>
     public enum PortBundleType
     {
         Analog,
         BotLinkProfile,
         Iplus,
         Isdn,
-        MsTeams,
-        MsTeamsProfile,
+        MsTeams = 128,
+        MsTeamsProfile = 5,
         Nat,
         Sip,
         SipTrunk,
