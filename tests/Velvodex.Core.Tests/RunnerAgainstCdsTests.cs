@@ -100,7 +100,7 @@ namespace Velvodex.Core.Tests
                 }
 
                 // Alice's Teams device (a login for a day) and her call (for a minute), on a device that can't change her login.
-                Assert.Equal(new[] { $"2 MsTeams_teams-alice PresenceSync {(int)ERegLessPublicationType.Device} 86400", $"2 MsTeams_teams-alice PresenceSync {(int)ERegLessPublicationType.Ringing} 60" },
+                Assert.Equal(new[] { $"2 MsTeams_teams-alice PresenceSync {(int)ERegLessPublicationType.Device} 86400", $"2 MsTeams_teams-alice PresenceSync {(int)ERegLessPublicationType.Speaking} 60" },
                     PresenceManagerSide.Received.Take(2));
                 Assert.All(PresenceManagerSide.Received, publication => Assert.StartsWith("2 MsTeams_teams-alice ", publication));
 

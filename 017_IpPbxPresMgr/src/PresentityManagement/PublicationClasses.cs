@@ -177,13 +177,13 @@ namespace IpPbxPresMgr.PresentityManagement
                     ? SimpleUserCallState.DoNotDisturb
                     : SimpleUserCallState.LoggedIn;
 
-                // Ringing maps to LoggedIn or DoNotDisturb. Talking and Hold map to LoggedOff,
-                // with the talking or hold flag set.
+                // Speaking gives the call state LoggedIn (or DoNotDisturb). Away and DoNotDisturb give
+                // LoggedOff, with the away or do-not-disturb flag set.
                 context.SetInternalUserStateFromRestApiCallSync(
                     Transport.DeviceUuId,
-                    (Transport.PublicationType == ERegLessPublicationType.Ringing) ? state : SimpleUserCallState.LoggedOff,
-                    Transport.PublicationType == ERegLessPublicationType.Talking,
-                    Transport.PublicationType == ERegLessPublicationType.Hold,
+                    (Transport.PublicationType == ERegLessPublicationType.Speaking) ? state : SimpleUserCallState.LoggedOff,
+                    Transport.PublicationType == ERegLessPublicationType.Away,
+                    Transport.PublicationType == ERegLessPublicationType.DoNotDisturb,
                     true); // NotifyPresenceServer = true, because client is in UA mode
             }
         }
@@ -213,9 +213,9 @@ namespace IpPbxPresMgr.PresentityManagement
         {
             get
             {
-                // Ringing, Talking and Hold share one key per device, so a new activity replaces
-                // the previous one, e.g. "uuid.Ringing" for all three.
-                return $"{Transport.DeviceUuId}.{(IsActivityPublication ? ERegLessPublicationType.Ringing : Transport.PublicationType)}";
+                // Speaking, Away and DoNotDisturb share one key per device, so a new activity replaces
+                // the previous one, e.g. "uuid.Speaking" for all three.
+                return $"{Transport.DeviceUuId}.{(IsActivityPublication ? ERegLessPublicationType.Speaking : Transport.PublicationType)}";
             }
         }
 
@@ -223,10 +223,10 @@ namespace IpPbxPresMgr.PresentityManagement
         {
             get
             {
-                // Relies on Ringing..Hold being a contiguous range in ERegLessPublicationType;
+                // Relies on Speaking..DoNotDisturb being a contiguous range in ERegLessPublicationType;
                 // reordering the enum changes which types count as activity.
-                return Transport.PublicationType >= ERegLessPublicationType.Ringing && 
-                    Transport.PublicationType <= ERegLessPublicationType.Hold;
+                return Transport.PublicationType >= ERegLessPublicationType.Speaking && 
+                    Transport.PublicationType <= ERegLessPublicationType.DoNotDisturb;
             }
         }
     }

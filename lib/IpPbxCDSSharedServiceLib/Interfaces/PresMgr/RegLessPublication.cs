@@ -5,10 +5,9 @@ namespace IpPbxCDSSharedServiceLib.Interfaces.PresMgr
 {
     /// <summary>
     /// Kind of a publication of a device that is not registered at the PBX (REST clients,
-    /// presence synchronisation). The values are those of the REST publication type (None,
-    /// LoggedIn, Speaking, Away, DoNotDisturb); the presence manager names them by what they do
-    /// to the device: Device (a logged-in device, also a Teams direct routing registration), and
-    /// the activities Ringing, Talking and Hold, which are a contiguous range.
+    /// presence synchronisation), with the values of the REST publication type: Device (a
+    /// logged-in device, also a Teams direct routing registration), and the activities Speaking,
+    /// Away and DoNotDisturb, which are a contiguous range.
     /// </summary>
     [DataContract]
     public enum ERegLessPublicationType
@@ -17,9 +16,9 @@ namespace IpPbxCDSSharedServiceLib.Interfaces.PresMgr
         RegLessPublicationType_None = None,
         [EnumMember] Device = 1,
         TeamsAppDeviceRegistration = Device,
-        [EnumMember] Ringing = 2,
-        [EnumMember] Talking = 3,
-        [EnumMember] Hold = 4,
+        [EnumMember] Speaking = 2,
+        [EnumMember] Away = 3,
+        [EnumMember] DoNotDisturb = 4,
     }
 
     /// <summary>
