@@ -166,12 +166,20 @@ namespace SWConfigDataClientLib
             return proxy;
         }
 
+        /// <summary>
+        /// No transaction flows to the store: under Mono the transaction flow channel factory leaves a transaction of
+        /// its own as the calling thread's ambient one, which the next channel factory on that thread finds completed.
+        /// </summary>
         private static Binding NewBinding(SecurityMode security)
         {
-            return new NetTcpBinding(security)
+            BindingElementCollection elements = new NetTcpBinding(security)
             {
                 MaxReceivedMessageSize = int.MaxValue,
-                ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max,
+                ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max
+            }.CreateBindingElements();
+            elements.Remove<TransactionFlowBindingElement>();
+            return new CustomBinding(elements)
+            {
                 SendTimeout = TimeSpan.FromMinutes(5),
                 ReceiveTimeout = TimeSpan.FromMinutes(30)
             };

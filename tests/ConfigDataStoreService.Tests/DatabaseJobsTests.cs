@@ -18,8 +18,8 @@ namespace ConfigDataStoreService.Tests
     {
         private TResult AsAdmin<T, TResult>(string service, System.Func<T, TResult> call)
         {
-            string token = YealinkPhone.Facade(m_Service.TcpPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
-            return YealinkPhone.Facade(m_Service.TcpPort, service, token, call);
+            string token = Admin.Facade(m_Service.TcpPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
+            return Admin.Facade(m_Service.TcpPort, service, token, call);
         }
 
         private async Task<HttpResponseMessage> AsAdmin(HttpMethod method, string route, string json = null)
