@@ -17,7 +17,10 @@ namespace VisualGroups.Web.Tests
     {
         public static void Create(int tcpPort)
         {
-            var binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue };
+            // No transaction flow: under Mono the flow channel factory leaves a transaction on the calling thread.
+            BindingElementCollection elements = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue }.CreateBindingElements();
+            elements.Remove<TransactionFlowBindingElement>();
+            var binding = new CustomBinding(elements);
             ILogin login = new ChannelFactory<ILogin>(binding, $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/CLoginImpl").CreateChannel();
             string token = login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken;
             IFeatureProfileEnum profiles = new ChannelFactory<IFeatureProfileEnum>(binding, $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/CFeatureProfileEnumImpl").CreateChannel();
