@@ -1,11 +1,16 @@
+using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.Text;
 using System.Threading.Tasks;
 using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Model.Info;
 using IpPbx.Web.Model;
+using RenviLix.Transport.Users;
 using RenviLix.WebServices.Interfaces;
+using SWConfigDataSharedLib.WCFUtils;
 using Xunit;
 
 namespace ConfigDataStoreService.Tests
@@ -22,12 +27,51 @@ namespace ConfigDataStoreService.Tests
             return YealinkPhone.Facade(m_Service.TcpPort, service, token, call);
         }
 
-        private async Task<HttpResponseMessage> AsAdmin(HttpMethod method, string route, string json = null)
+        private Task<HttpResponseMessage> AsAdmin(HttpMethod method, string route, string json = null) =>
+            As("admin", "admin", method, route, json == null ? null : new StringContent(json, Encoding.UTF8, "application/json"));
+
+        private async Task<HttpResponseMessage> As(string login, string password, HttpMethod method, string route, HttpContent content = null)
         {
-            string body = await (await Login("admin")).Content.ReadAsStringAsync();
-            var request = new HttpRequestMessage(method, Url(route)) { Content = json == null ? null : new StringContent(json, Encoding.UTF8, "application/json") };
+            var credentials = new StringContent("{\"UserName\":\"" + login + "\",\"Password\":\"" + password + "\"}", Encoding.UTF8, "application/json");
+            string body = await (await m_Http.PostAsync(Url("login/acquiretoken"), credentials)).Content.ReadAsStringAsync();
+            var request = new HttpRequestMessage(method, Url(route)) { Content = content };
             request.Headers.Add("Authorization", "Bearer " + body.Split(new[] { "\"AccessToken\":\"" }, System.StringSplitOptions.None)[1].Split('"')[0]);
             return await m_Http.SendAsync(request);
+        }
+
+        /// <summary>A user of the client user profile with an internal number and a login, created through the user facade as the admin client does.</summary>
+        private int CreateClientUser(string name, string number, string password)
+        {
+            string token = YealinkPhone.Facade(m_Service.TcpPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
+            var users = new ChannelFactory<IUserEnum>(new NetTcpBinding(SecurityMode.None), $"net.tcp://127.0.0.1:{m_Service.TcpPort}/ConfigDatastore/CUserEnumImpl").CreateChannel();
+            using ((IClientChannel)users)
+            using (new OperationContextScope((IContextChannel)users))
+            {
+                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader(SCustomHeader.HeaderName, SCustomHeader.HeaderNamespace, new SCustomHeaderData { AccessToken = token }));
+                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", users.GetSupportedClientVersions().Last()));
+                var created = new TUserEnum
+                {
+                    UsersEntries = new[]
+                    {
+                        new TUserEnum.TUserEntry
+                        {
+                            m_UserID_Is_Null = true, m_Name = name, m_LocationID = 1, m_ProfileID = 1, m_FeatureProfileID = 1, m_AdminProfileID = 2, m_IpPbxLoginAllowed = true,
+                            m_TMembershipEnum = new TMembershipEnum { MembershipEntries = new TMembershipEnum.TMembershipEntry[0], MembershipDeletedEntries = new TMembershipEnum.TMembershipEntry[0] },
+                            m_TUserEmailAddressesEnum = new TUserEmailAddressesEnum { UserEmailAddressesEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0], UserEmailAddressesDeletedEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0] },
+                            m_TInternalNumberEnum = new TInternalNumberEnum
+                            {
+                                InternalNumbersEntries = new[] { new TInternalNumberEnum.TInternalNumberEntry { m_Number = number, m_InternalNumberID_Is_Null = true, m_UserID_Is_Null = true, m_GroupID_Is_Null = true } },
+                                InternalNumbersDeletedEntries = new TInternalNumberEnum.TInternalNumberEntry[0]
+                            }
+                        }
+                    },
+                    UsersDeletedEntries = new TUserEnum.TUserEntry[0]
+                };
+                users.updateEnum(ref created);
+                int id = created.UsersEntries[0].m_UserID;
+                users.SetUserCredentials(id, name.ToLowerInvariant(), password, false);
+                return id;
+            }
         }
 
         [Fact]
@@ -74,6 +118,22 @@ namespace ConfigDataStoreService.Tests
             Assert.Equal(HttpStatusCode.OK, get.StatusCode);
             Assert.Contains("\"DomainId\":\"dom\"", body);
             Assert.Contains("\"Username\":\"svc@example.com\"", body);
+        }
+    
+        [Fact]
+        public async Task ClientUserReadsItsOwnProfileAndFilesAndNoOneElses()
+        {
+            int id = CreateClientUser("Dora", "301", "Dora-Pass-1");
+            var own = await As("dora", "Dora-Pass-1", HttpMethod.Get, $"user/{id}");
+            var other = await As("dora", "Dora-Pass-1", HttpMethod.Get, "user/1");
+            string upload = await (await As("dora", "Dora-Pass-1", HttpMethod.Post, "files/data?category=Recording", new ByteArrayContent(Encoding.UTF8.GetBytes("memo")))).Content.ReadAsStringAsync();
+            var added = await As("dora", "Dora-Pass-1", HttpMethod.Post, "files/?fileUploadId=" + upload.Trim('"'), new StringContent("{\"Name\":\"memo.txt\",\"Scope\":1,\"Category\":19}", Encoding.UTF8, "application/json"));
+            var file = await As("dora", "Dora-Pass-1", HttpMethod.Get, "files/" + (await added.Content.ReadAsStringAsync()).Trim('"'));
+
+            Assert.Equal(HttpStatusCode.OK, own.StatusCode);
+            Assert.Contains("\"Name\":\"Dora\"", await own.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.Forbidden, other.StatusCode);
+            Assert.Equal("memo", await file.Content.ReadAsStringAsync());
         }
     }
 }
