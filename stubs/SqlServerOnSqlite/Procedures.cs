@@ -86,13 +86,18 @@ namespace SqlServerOnSqlite
             return 0;
         }
 
-        /// <summary>Deletes the user with the rows of every table that refers to it by UserID; returns the rows deleted.</summary>
+        /// <summary>
+        /// Deletes the user with the rows of every table that refers to it by UserID (its internal numbers and login among
+        /// them) or to one of its internal numbers by InternalNumberID (public numbers among them); returns the rows deleted.
+        /// </summary>
         private static int DeleteUser(Call call)
         {
             object userId = call["Original_UserID"];
-            DataTable tables = call.Query("Name:String",
-                "SELECT m.name FROM sqlite_master m JOIN pragma_table_info(m.name) c WHERE m.type = 'table' AND m.name <> 'Users' AND c.name = 'UserID' COLLATE NOCASE");
-            foreach (DataRow table in tables.Rows)
+            DataRowCollection Tables(string column, string owner) => call.Query("Name:String",
+                "SELECT m.name FROM sqlite_master m JOIN pragma_table_info(m.name) c WHERE m.type = 'table' AND m.name <> @p1 AND c.name = @p0 COLLATE NOCASE", column, owner).Rows;
+            foreach (DataRow table in Tables("InternalNumberID", "InternalNumbers"))
+                call.Exec("DELETE FROM [" + table[0] + "] WHERE InternalNumberID IN (SELECT InternalNumberID FROM InternalNumbers WHERE UserID = @p0)", userId);
+            foreach (DataRow table in Tables("UserID", "Users"))
                 call.Exec("DELETE FROM [" + table[0] + "] WHERE UserID = @p0", userId);
             call.Exec("DELETE FROM Users WHERE UserID = @p0", userId);
             return 0;

@@ -8,8 +8,10 @@ using System.Threading.Tasks;
 using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Model.Info;
 using IpPbx.Web.Model;
+using RenviLix.Transport.PublicNumbers;
 using RenviLix.Transport.Users;
 using RenviLix.WebServices.Interfaces;
+using SWConfigDataSharedLib.Exceptions;
 using SWConfigDataSharedLib.WCFUtils;
 using Xunit;
 
@@ -39,8 +41,8 @@ namespace ConfigDataStoreService.Tests
             return await m_Http.SendAsync(request);
         }
 
-        /// <summary>A user of the client user profile with an internal number and a login, created through the user facade as the admin client does.</summary>
-        private int CreateClientUser(string name, string number, string password)
+        /// <summary>A call on the user facade with the administrator's token and the admin client's version, as the admin client sends them.</summary>
+        private TResult OnUserFacade<TResult>(System.Func<IUserEnum, TResult> call)
         {
             string token = YealinkPhone.Facade(m_Service.TcpPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
             var users = new ChannelFactory<IUserEnum>(new NetTcpBinding(SecurityMode.None), $"net.tcp://127.0.0.1:{m_Service.TcpPort}/ConfigDatastore/CUserEnumImpl").CreateChannel();
@@ -49,6 +51,15 @@ namespace ConfigDataStoreService.Tests
             {
                 OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader(SCustomHeader.HeaderName, SCustomHeader.HeaderNamespace, new SCustomHeaderData { AccessToken = token }));
                 OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", users.GetSupportedClientVersions().Last()));
+                return call(users);
+            }
+        }
+
+        /// <summary>A user of the client user profile with an internal number, a public number routed to it and a login (its name in lower case).</summary>
+        private int CreateClientUser(string name, string number, string password)
+        {
+            int id = OnUserFacade(users =>
+            {
                 var created = new TUserEnum
                 {
                     UsersEntries = new[]
@@ -68,10 +79,17 @@ namespace ConfigDataStoreService.Tests
                     UsersDeletedEntries = new TUserEnum.TUserEntry[0]
                 };
                 users.updateEnum(ref created);
-                int id = created.UsersEntries[0].m_UserID;
-                users.SetUserCredentials(id, name.ToLowerInvariant(), password, false);
-                return id;
-            }
+                users.SetUserCredentials(created.UsersEntries[0].m_UserID, name.ToLowerInvariant(), password, false);
+                return created.UsersEntries[0].m_UserID;
+            });
+            int internalNumberID = OnUserFacade(users => users.getEnumUserIDFilterEx(id, true).UsersEntries.Single().m_TInternalNumberEnum.InternalNumbersEntries.Single().m_InternalNumberID);
+            AsAdmin("CPublicNumberEnumImpl", (IPublicNumberEnum numbers) =>
+            {
+                var entry = new TPublicNumberEnum.TPublicNumberEntry { m_PublicNumberID_Is_Null = true, m_InternalNumberID = internalNumberID, m_Number = "+49231" + number };
+                numbers.addPublicNumberEntry(ref entry);
+                return entry.m_PublicNumberID;
+            });
+            return id;
         }
 
         [Fact]
@@ -134,6 +152,21 @@ namespace ConfigDataStoreService.Tests
             Assert.Contains("\"Name\":\"Dora\"", await own.Content.ReadAsStringAsync());
             Assert.Equal(HttpStatusCode.Forbidden, other.StatusCode);
             Assert.Equal("memo", await file.Content.ReadAsStringAsync());
+        }
+    
+        [Fact]
+        public async Task DeletedUserTakesItsNumbersAndLoginAlongAndAnUnknownOneIsAMissingRecord()
+        {
+            int id = CreateClientUser("Emil", "401", "Emil-Pass-1");
+
+            OnUserFacade(users => { users.deleteUserEntry(id); return 0; });
+            var login = await m_Http.PostAsync(Url("login/acquiretoken"), new StringContent("{\"UserName\":\"emil\",\"Password\":\"Emil-Pass-1\"}", Encoding.UTF8, "application/json"));
+            var unknown = Assert.Throws<FaultException<TException>>(() => OnUserFacade(users => { users.deleteUserEntry(id); return 0; }));
+
+            Assert.Equal(HttpStatusCode.Unauthorized, login.StatusCode);
+            Assert.Empty(AsAdmin("CPublicNumberEnumImpl", (IPublicNumberEnum numbers) => numbers.getEnumByNumber("+49231401", new RenviLix.Transport.TOrderBy[0]).PublicNumbersEntries));
+            Assert.Empty(AsAdmin("CInternalNumberEnumImpl", (IInternalNumberEnum numbers) => numbers.getEnumByNumber("401", new RenviLix.Transport.TOrderBy[0]).InternalNumbersEntries));
+            Assert.Equal("User Not Found", unknown.Detail.Message);
         }
     }
 }

@@ -229,8 +229,8 @@ namespace SWConfigDataLib.Datamanager
             {
                 if (deletions && row.RowState == DataRowState.Deleted)
                 {
-                    count += Command(connection, "DELETE FROM " + name + " WHERE " + where,
-                        key.Select(c => row[c, DataRowVersion.Original]).ToArray(), transaction).ExecuteNonQuery();
+                    object[] keys = key.Select(c => row[c, DataRowVersion.Original]).ToArray();
+                    count += (DeleteCommand(connection, transaction, table, keys) ?? Command(connection, "DELETE FROM " + name + " WHERE " + where, keys, transaction)).ExecuteNonQuery();
                 }
                 else if (!deletions && row.RowState == DataRowState.Added)
                 {
@@ -261,6 +261,9 @@ namespace SWConfigDataLib.Datamanager
             }
             return count;
         }
+
+        /// <summary>The command that deletes a row of the table by its key where the database has its own way; null: a DELETE.</summary>
+        protected virtual DbCommand DeleteCommand(DbConnection connection, DbTransaction transaction, DataTable table, object[] key) => null;
 
         /// <summary>Sets the identity the database gave a new row, and the same key in its child rows.</summary>
         private static void SetIdentity(DataRow row, DataColumn identity, object value)

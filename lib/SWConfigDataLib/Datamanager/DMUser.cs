@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using System.Linq;
 using SWConfigDataLib.Factories;
 using SWConfigDataSharedLib.Config;
+using SWConfigDataSharedLib.Exceptions;
 
 namespace SWConfigDataLib.Datamanager
 {
@@ -108,11 +110,11 @@ namespace SWConfigDataLib.Datamanager
         public void fillDataSetByNTAccountName(ref DataSetUser ds, bool clear, string NTAccount) =>
             FillUsers(ds, clear, null, "[UserID] IN (SELECT [UserID] FROM [UserNTAccounts] WHERE [NTAccount] = @p0)", embeddedSubTables, NTAccount);
 
-        /// <summary>Fills the user with the ID (with the embedded sub tables if asked) and returns its row, or null.</summary>
+        /// <summary>Fills the user with the ID (with the embedded sub tables if asked) and returns its row; a user not found is a missing record.</summary>
         public DataSetUser.UsersRow selectSingleEntry(ref DataSetUser ds, int UserID, bool withSubtables)
         {
             FillUsers(ds, false, null, "[UserID] = @p0", withSubtables ? embeddedSubTables : SubtableNames.None, UserID);
-            return ds.Users.FindByUserID(UserID);
+            return ds.Users.FindByUserID(UserID) ?? throw new UserDbException(UserDbException.Err.RecordNotFound, "User Not Found");
         }
 
         public void fillDataSetWithChildData(ref DataSetUser ds, DataSetUser.UsersRow row, SubtableNames sub) => FillSubtables(ds, sub, new object[] { row.UserID });
@@ -134,6 +136,19 @@ namespace SWConfigDataLib.Datamanager
         }
 
         public int updateDataSet(DataSetUser ds) => Update(ds, writeOrder);
+
+        /// <summary>A user is deleted by the database's procedure, with its numbers, its login and the rows that belong to it.</summary>
+        protected override DbCommand DeleteCommand(DbConnection connection, DbTransaction transaction, DataTable table, object[] key)
+        {
+            if (table.TableName != "Users")
+                return null;
+            DbCommand command = Command(connection, "EXEC [dbo].[ixtenex_delUser] @Original_UserID", new object[0], transaction);
+            DbParameter userID = command.CreateParameter();
+            userID.ParameterName = "@Original_UserID";
+            userID.Value = key[0];
+            command.Parameters.Add(userID);
+            return command;
+        }
 
         public int updateDataSet(DataSetUser.UsersRow row) => updateDataSet((DataSetUser)row.Table.DataSet);
 
