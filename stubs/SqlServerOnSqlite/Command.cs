@@ -17,8 +17,10 @@ namespace SqlServerOnSqlite
         private static readonly Regex Dbo = new Regex(@"(\[dbo\]|\bdbo)\.(?=[\[\w])", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         // SQLite's EF6 SQL for Skip without Take has OFFSET without LIMIT, which SQLite only takes after a LIMIT.
         private static readonly Regex BareOffset = new Regex(@"(?<!\bLIMIT\s+(-?\d+|@\w+)\s+)\bOFFSET\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        // SQL Server writes a view of one table into its table (Entity Framework sets the login through UserLegacyView); SQLite can't.
-        private static readonly Regex ViewUpdate = new Regex(@"^\s*UPDATE\s+\[UserLegacyView\]", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        // SQL Server writes a view of one table into its table (Entity Framework changes users through the views of Users);
+        // SQLite can't: the update goes to the Users rows of the view's rows its WHERE selects.
+        private static readonly Regex ViewUpdate = new Regex(@"^\s*UPDATE\s+\[(User(?:Legacy|Forwarding|Phone|Profile)View)\]\s+SET\s+(?<set>.*?)\s+WHERE\s+(?<where>[^;]*)",
+            RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
 
         private readonly SQLiteCommand inner;
         private readonly Parameters parameters = new Parameters();
@@ -133,7 +135,7 @@ namespace SqlServerOnSqlite
             inner.CommandText = text.IndexOf("dbo", StringComparison.OrdinalIgnoreCase) >= 0 ? Dbo.Replace(text, string.Empty) : text;
             if (text.IndexOf("OFFSET", StringComparison.OrdinalIgnoreCase) >= 0)
                 inner.CommandText = BareOffset.Replace(inner.CommandText, "LIMIT -1 OFFSET");
-            inner.CommandText = ViewUpdate.Replace(inner.CommandText, "UPDATE [Users]");
+            inner.CommandText = ViewUpdate.Replace(inner.CommandText, "UPDATE [Users] SET ${set} WHERE [UserID] IN (SELECT [UserID] FROM [$1] WHERE ${where})");
             inner.Parameters.Clear();
             foreach (DbParameter parameter in parameters.Items)
                 inner.Parameters.Add(ToSqlite(parameter));

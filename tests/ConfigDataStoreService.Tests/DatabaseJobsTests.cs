@@ -168,5 +168,26 @@ namespace ConfigDataStoreService.Tests
             Assert.Empty(AsAdmin("CInternalNumberEnumImpl", (IInternalNumberEnum numbers) => numbers.getEnumByNumber("401", new RenviLix.Transport.TOrderBy[0]).InternalNumbersEntries));
             Assert.Equal("User Not Found", unknown.Detail.Message);
         }
+    
+        [Fact]
+        public async Task ClientUserChangesItsForwarding()
+        {
+            int id = CreateClientUser("Fritz", "501", "Fritz-Pass-1");
+            var put = await As("fritz", "Fritz-Pass-1", HttpMethod.Put, $"user/{id}/forwardingconfiguration",
+                new StringContent("{\"Unconditional\":{\"Number\":\"0123\",\"State\":1,\"Timeout\":0},\"Busy\":{\"State\":0},\"NoReply\":{\"State\":0}}", Encoding.UTF8, "application/json"));
+            var get = await As("fritz", "Fritz-Pass-1", HttpMethod.Get, $"user/{id}/forwardingconfiguration");
+
+            Assert.Equal(HttpStatusCode.OK, put.StatusCode);
+            Assert.Contains("\"Unconditional\":{\"Number\":\"0123\",\"State\":1", await get.Content.ReadAsStringAsync());
+        }
+
+        /// <summary>Without a password certificate the user's two-factor key can't be stored encrypted: the code's own error.</summary>
+        [Fact]
+        public async Task FirstFactorLoginWithoutPasswordCertificateAnswersThatItCantEncrypt()
+        {
+            var login = await m_Http.PostAsync(Url("login/acquirefirstfactortoken"), new StringContent("{\"UserName\":\"admin\",\"Password\":\"admin\"}", Encoding.UTF8, "application/json"));
+
+            Assert.Contains("No certificate to encrypt for", await login.Content.ReadAsStringAsync());
+        }
     }
 }

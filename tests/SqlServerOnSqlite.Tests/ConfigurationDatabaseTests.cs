@@ -130,5 +130,23 @@ namespace SqlServerOnSqlite.Tests
             Assert.Equal(0, files.DeleteFileData(id));
             Assert.Null(files.GetFileSize(id));
         }
+    
+        /// <summary>Writes through the views and tables whose columns the database fills: the tab list's timestamp, the
+        /// failed PIN count of the phone view and the two-factor key, which is the user's.</summary>
+        [Fact]
+        public void TabListFailedPinCountAndTwoFactorKeyAreStored()
+        {
+            var tabs = new UserProfileDataAdapter(connectionString);
+            tabs.PutTabConfiguration(1, new List<TabInfo> { new TabInfo { TabNumber = 1, PageNumber = 1, Title = "Team" } }, 2, UserProfileDataAdapter.TabListName.@default, out bool updated);
+            var users = new UserDataAdapter(connectionString);
+            users.AddTwoFactorAuthKey(new UserTwoFactorAuthKey { UserId = 2, CreatedAt = DateTimeOffset.UtcNow, PresharedKey = "KEY" });
+
+            Assert.True(updated);
+            Assert.Equal("Team", tabs.GetTabConfiguration(1, UserProfileDataAdapter.TabListName.@default).Single().Title);
+            Assert.Equal(1, users.IncreasePhonePinAuthFailedCount(1));
+            Assert.Equal(2, users.IncreasePhonePinAuthFailedCount(1));
+            Assert.Equal("KEY", users.GetTwoFactorAuthKey(2).PresharedKey);
+            Assert.Null(users.GetTwoFactorAuthKey(1));
+        }
     }
 }

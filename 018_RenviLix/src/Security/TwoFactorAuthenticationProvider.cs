@@ -51,7 +51,7 @@ namespace RenviLix.Security
                 PresharedKey = ToBase32(secret)
             };
             var certificate = EncryptionCertificateProvider.GetDefault();
-            entry.Thumbprint = certificate.Thumbprint;
+            entry.Thumbprint = certificate?.Thumbprint;
             entry.Encrpyt(certificate);
             new UserDataAdapter().AddTwoFactorAuthKey(entry);
             ClassTrace.TraceInfo(nameof(CreateNewTwoFactorPresharedKey), "({0})", userId);

@@ -261,7 +261,9 @@ namespace IpPbx.Configuration.Controller.Common
             modelBuilder.Entity<SubstitutedNumber>().ToTable("SubstitutedNumbers");
             modelBuilder.Entity<SyncPort>().ToTable("SyncPorts").HasKey(x => x.PortID);
             modelBuilder.Entity<UserEntryUaCsta>().ToTable("UserEntryUaCstas").HasKey(x => x.UserID);
-            modelBuilder.Entity<UserTwoFactorAuthKey>().ToTable("UserTwoFactorAuthKeys").HasKey(x => x.UserId);
+            // The key is the user's id, not one the database makes.
+            modelBuilder.Entity<UserTwoFactorAuthKey>().ToTable("UserTwoFactorAuthKeys").HasKey(x => x.UserId)
+                .Property(x => x.UserId).HasDatabaseGeneratedOption(System.ComponentModel.DataAnnotations.Schema.DatabaseGeneratedOption.None);
 
             // Group is a second class over the Groups table beside GroupEntry (mapped above): it came in only through
             // SignalRelation's navigations and made a second table. The relation's ends are its own columns.
