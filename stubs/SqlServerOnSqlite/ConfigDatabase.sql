@@ -263,9 +263,10 @@ CREATE VIEW [TrunkRecordingView] AS SELECT t.TrunkRecordingId, t.CallDirection, 
 -- default location and profiles, the administrator "admin" with the local password "admin", the service users and
 -- the mail templates.
 INSERT INTO [SchemaVersion] ([Version], [DateTime], [DacPackVersion]) VALUES (1000010, CURRENT_TIMESTAMP, '1.0.0.0');
--- The server's login device types are the code's own fallback (PC, IP phone and registered device: 2 | 4 | 8).
-INSERT INTO [GlobalConfig] ([NumberRangeStart], [NumberRangeEnd], [TenantDomain], [DefaultRedialListLen], [DefaultPhoneCallListLen], [DefaultSIPRealm], [LoginDeviceType])
-  VALUES ('100', '999', '', 20, 20, 'localhost', 14);
+-- The server's login device types are the code's own fallback (PC, IP phone and registered device: 2 | 4 | 8); trunk
+-- recordings with the code's defaults (no storage quota, default file handling).
+INSERT INTO [GlobalConfig] ([NumberRangeStart], [NumberRangeEnd], [TenantDomain], [DefaultRedialListLen], [DefaultPhoneCallListLen], [DefaultSIPRealm], [LoginDeviceType],
+  [RecordingsStorageSizeInMB], [RecFileHandling]) VALUES ('100', '999', '', 20, 20, 'localhost', 14, 0, 0);
 -- The mail server settings the admin edits, mail off until then (SMTP's port 25).
 INSERT INTO [MailServer] ([EntryID], [SmtpServer], [UseSmtpAuthentication], [VoiceMailSenderAddress], [SmtpPort], [SmtpWithTls], [MailMode]) VALUES (1, NULL, 0, NULL, 25, 0, 0);
 -- The remote connector configuration, off until it is configured (client certificates made automatically once it is on).

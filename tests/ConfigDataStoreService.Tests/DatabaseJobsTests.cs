@@ -189,5 +189,14 @@ namespace ConfigDataStoreService.Tests
 
             Assert.Contains("No certificate to encrypt for", await login.Content.ReadAsStringAsync());
         }
+    
+        [Fact]
+        public async Task SystemHealthReadsTheSchemaVersionThroughTheSelectedDatabase()
+        {
+            var health = await AsAdmin(HttpMethod.Get, "login/systemhealth");
+
+            Assert.Equal(HttpStatusCode.OK, health.StatusCode);
+            Assert.Contains("\"ActualSchemaVersion\":\"1.0.0.0\"", await health.Content.ReadAsStringAsync());
+        }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Data.Common;
-using System.Data.SqlClient;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -22,8 +21,12 @@ namespace SWConfigDataLib.Config
 
         private static string dbConnectionString = string.Empty;
 
-        /// <summary>The ADO.NET provider of the data managers.</summary>
-        public static DbProviderFactory ProviderFactory { get; set; } = SqlClientFactory.Instance;
+        /// <summary>The ADO.NET provider of the data managers and of the connection settings' own queries (<see cref="SDBConnection"/>).</summary>
+        public static DbProviderFactory ProviderFactory
+        {
+            get => SDBConnection.ProviderFactory;
+            set => SDBConnection.ProviderFactory = value;
+        }
 
         /// <summary>The statement that reads the identity value of the last insert on the same connection.</summary>
         public static string IdentitySql { get; set; } = "SELECT CAST(SCOPE_IDENTITY() AS int)";

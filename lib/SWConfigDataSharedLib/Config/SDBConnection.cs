@@ -1,4 +1,5 @@
 using System;
+using System.Data.Common;
 using System.Data.SqlClient;
 using Microsoft.Win32;
 using SWConfigDataSharedLib.Security;
@@ -19,6 +20,9 @@ namespace SWConfigDataSharedLib.Config
         }
 
         private readonly SqlConnectionStringBuilder builder;
+
+        /// <summary>The ADO.NET provider the connection is opened with (SqlClient, or the one the data managers select).</summary>
+        public static DbProviderFactory ProviderFactory { get; set; } = SqlClientFactory.Instance;
 
         /// <summary>Takes a plain connection string, or one crypted without additional key.</summary>
         public SDBConnection(string connectionString)
@@ -111,12 +115,27 @@ namespace SWConfigDataSharedLib.Config
             }
         }
 
-        private T Query<T>(string sql, Func<SqlCommand, T> read)
+        private DbConnection Open()
         {
-            using (var connection = new SqlConnection(ConnectionString(false)))
-            using (var command = new SqlCommand(sql, connection))
+            DbConnection connection = ProviderFactory.CreateConnection();
+            connection.ConnectionString = ConnectionString(false);
+            connection.Open();
+            return connection;
+        }
+
+        private T Query<T>(string sql, Func<DbCommand, T> read, params object[] args)
+        {
+            using (DbConnection connection = Open())
+            using (DbCommand command = connection.CreateCommand())
             {
-                connection.Open();
+                command.CommandText = sql;
+                for (int i = 0; i < args.Length; i++)
+                {
+                    DbParameter parameter = command.CreateParameter();
+                    parameter.ParameterName = "@p" + i;
+                    parameter.Value = args[i];
+                    command.Parameters.Add(parameter);
+                }
                 return read(command);
             }
         }
@@ -127,9 +146,8 @@ namespace SWConfigDataSharedLib.Config
             error = string.Empty;
             try
             {
-                using (var connection = new SqlConnection(ConnectionString(false)))
-                    connection.Open();
-                return true;
+                using (Open())
+                    return true;
             }
             catch (Exception ex) when (!throwException)
             {
@@ -141,12 +159,11 @@ namespace SWConfigDataSharedLib.Config
         /// <summary>Whether a DATABASEPROPERTYEX option (e.g. IsAutoShrink) is set on the database.</summary>
         public bool IsDatabaseOptionSet(string option)
         {
-            return Query("SELECT CONVERT(int, DATABASEPROPERTYEX(DB_NAME(), @option))", command =>
+            return Query("SELECT CONVERT(int, DATABASEPROPERTYEX(DB_NAME(), @p0))", command =>
             {
-                command.Parameters.AddWithValue("@option", option);
                 object value = command.ExecuteScalar();
                 return value != null && value != DBNull.Value && Convert.ToInt32(value) == 1;
-            });
+            }, option);
         }
 
         /// <summary>Server product, edition and versions, database file sizes, and whether the edition limits the size (Express).</summary>
@@ -163,7 +180,7 @@ namespace SWConfigDataSharedLib.Config
             int engineEdition = 0;
             Query(sql, command =>
             {
-                using (SqlDataReader reader = command.ExecuteReader())
+                using (DbDataReader reader = command.ExecuteReader())
                 {
                     if (reader.Read())
                     {
@@ -189,12 +206,14 @@ namespace SWConfigDataSharedLib.Config
             maxFileSizeKB = isThrottled ? (majorVersion >= 10 ? 10 * 1024 * 1024 : 4 * 1024 * 1024) : 0;
         }
 
-        /// <summary>Version of the DAC package the database was deployed with (0.0 where none is registered).</summary>
+        /// <summary>
+        /// Version of the DAC package the database was deployed with, as its newest schema version records it (0.0 where
+        /// none is recorded).
+        /// </summary>
         public Version GetCurrentDacPackVersion()
         {
-            return Query("SELECT TOP 1 CONVERT(nvarchar(64), type_version) FROM msdb.dbo.sysdac_instances WHERE instance_name = @name ORDER BY date_created DESC", command =>
+            return Query("SELECT [DacPackVersion] FROM [dbo].[SchemaVersion] ORDER BY [Version] DESC", command =>
             {
-                command.Parameters.AddWithValue("@name", DBName);
                 Version version;
                 return Version.TryParse(command.ExecuteScalar() as string, out version) ? version : new Version(0, 0);
             });
