@@ -70,7 +70,7 @@ namespace Velvodex.Core.Tests
             {
                 // The store keeps its string settings encrypted with its password certificate.
                 EncryptionCertificateProvider.SetDefaultCertificate(signInCertificate.Certificate);
-                AddUser("Alice", "alice@example.com", "201");
+                int alice = AddUser("Alice", "alice@example.com", "201");
                 AddUser("Bob", "bob@example.com", "202");
                 string baseUrl = $"http://127.0.0.1:{restPort}/ippbx/client/v1.0/";
                 string graphUrl = $"http://127.0.0.1:{FreePort()}/beta";
@@ -100,9 +100,9 @@ namespace Velvodex.Core.Tests
                 }
 
                 // Alice's Teams device (a login for a day) and her call (for a minute), on a device that can't change her login.
-                Assert.Equal(new[] { $"2 MsTeams_teams-alice PresenceSync {(int)ERegLessPublicationType.Device} 86400", $"2 MsTeams_teams-alice PresenceSync {(int)ERegLessPublicationType.Ringing} 60" },
+                Assert.Equal(new[] { $"{alice} MsTeams_teams-alice PresenceSync {(int)ERegLessPublicationType.Device} 86400", $"{alice} MsTeams_teams-alice PresenceSync {(int)ERegLessPublicationType.Ringing} 60" },
                     PresenceManagerSide.Received.Take(2));
-                Assert.All(PresenceManagerSide.Received, publication => Assert.StartsWith("2 MsTeams_teams-alice ", publication));
+                Assert.All(PresenceManagerSide.Received, publication => Assert.StartsWith($"{alice} MsTeams_teams-alice ", publication));
 
                 // After the hand-off the sync manager's worker still commits its writes: the timestamp it persists for each
                 // one issued (the second persist runs after the first timestamp is counted).
@@ -168,11 +168,11 @@ namespace Velvodex.Core.Tests
         private static StringContent Json(JObject body) => new StringContent(body.ToString(), Encoding.UTF8, "application/json");
 
         /// <summary>A phone-system user with an e-mail address and an internal number (a phonebook entry).</summary>
-        private static void AddUser(string name, string mail, string number)
+        private static int AddUser(string name, string mail, string number)
         {
             var user = new User { Name = name, Login = name, EMailAddr = mail, LocationID = 1, ProfileID = 1, FeatureProfileID = 1, AdminProfileID = 2, IpPbxLoginAllowed = true };
             user.InternalNumbers.Add(new InternalNumber { Number = number });
-            new UserDataAdapter().CreateUser(user);
+            return new UserDataAdapter().CreateUser(user).UserID;
         }
 
         private static int FreePort()
