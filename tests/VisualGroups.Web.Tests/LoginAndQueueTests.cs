@@ -1,6 +1,5 @@
 using System;
 using System.Data.SqlClient;
-using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -29,14 +28,6 @@ namespace VisualGroups.Web.Tests
             string folder = Path.Combine(Path.GetTempPath(), "vg-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             store.StartServices(new SDBConnection("Data Source=" + Path.Combine(folder, "config.db")), 9094, 9100, FreePort(), FreePort(), true);
-            // The store's database has no "User Administrator", the admin profile the pages give their licence user.
-            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(folder, "config.db")))
-            using (var command = new SQLiteCommand("INSERT INTO AdminProfiles (Name, DisplayName) VALUES (@name, @name)", connection))
-            {
-                connection.Open();
-                command.Parameters.AddWithValue("@name", "User Administrator");
-                command.ExecuteNonQuery();
-            }
             FeatureProfiles.Create(9094);
             sqlServer = Start("SqlServerTds", Path.Combine(folder, "svg_ta.db"));
             signIn = Start("ManagementApiLogin", string.Empty);
