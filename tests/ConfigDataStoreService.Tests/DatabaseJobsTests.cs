@@ -44,7 +44,7 @@ namespace ConfigDataStoreService.Tests
         /// <summary>A call on the user facade with the administrator's token and the admin client's version, as the admin client sends them.</summary>
         private TResult OnUserFacade<TResult>(System.Func<IUserEnum, TResult> call)
         {
-            string token = YealinkPhone.Facade(m_Service.TcpPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
+            string token = Admin.Facade(m_Service.TcpPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
             var users = new ChannelFactory<IUserEnum>(new NetTcpBinding(SecurityMode.None), $"net.tcp://127.0.0.1:{m_Service.TcpPort}/ConfigDatastore/CUserEnumImpl").CreateChannel();
             using ((IClientChannel)users)
             using (new OperationContextScope((IContextChannel)users))
