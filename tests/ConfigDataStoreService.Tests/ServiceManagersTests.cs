@@ -8,7 +8,6 @@ using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
-using System.Transactions;
 using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Model.Entities;
 using IpPbx.Web.Model;
@@ -67,12 +66,8 @@ namespace ConfigDataStoreService.Tests
                 return 0;
             });
 
-            // Under Mono the client channels leave a transaction on this thread: the store is read outside it.
-            using (new TransactionScope(TransactionScopeOption.Suppress))
-            {
-                int days = (int)new DMGlobalConfig().ReadGlobalConfigItem("Server", "RemoteConnector", "ServerValidityPeriod", 365, true);
-                Assert.InRange(new RemoteConnectorDataAdapter().GetServerCertificateExpirationDate().Value, DateTime.Today.AddDays(days - 1), DateTime.Today.AddDays(days + 1));
-            }
+            int days = (int)new DMGlobalConfig().ReadGlobalConfigItem("Server", "RemoteConnector", "ServerValidityPeriod", 365, true);
+            Assert.InRange(new RemoteConnectorDataAdapter().GetServerCertificateExpirationDate().Value, DateTime.Today.AddDays(days - 1), DateTime.Today.AddDays(days + 1));
         }
 
         [Fact]
