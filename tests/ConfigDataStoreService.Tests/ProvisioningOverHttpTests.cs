@@ -170,6 +170,7 @@ namespace ConfigDataStoreService.Tests
         public static TResult Facade<T, TResult>(int tcpPort, string service, string token, Func<T, TResult> call)
         {
             T channel = new ChannelFactory<T>(Binding(), $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/{service}").CreateChannel();
+            using ((IClientChannel)channel)
             using (new OperationContextScope((IContextChannel)channel))
             {
                 if (token != null)
