@@ -77,11 +77,19 @@ namespace ConfigDataStoreService.Tests
             int carol = Admin.Facade(m_Service.TcpPort, "CUserEnumImpl", token, (IUserEnum users) =>
             {
                 OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", users.GetSupportedClientVersions().Last()));
-                var created = new TUserEnum { UsersEntries = new[] { NewUser("Device pool", "lorveniaPool", null), NewUser("Carol", null, "1234") }, UsersDeletedEntries = new TUserEnum.TUserEntry[0] };
+                var created = new TUserEnum { UsersEntries = new[] { NewUser("Device pool", "lorveniaPool", null), NewUser("Carol", null, "1234"), NewUser("Dan", null, null) }, UsersDeletedEntries = new TUserEnum.TUserEntry[0] };
                 users.updateEnum(ref created);
+                Admin.Facade(m_Service.TcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) => lorvenia.CreateUserPhone(created.UsersEntries[2].m_UserID, "00:15:65:aa:bb:cd", "4712"));
                 return created.UsersEntries[1].m_UserID;
             });
             Admin.Facade(m_Service.TcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) => lorvenia.CreateUserPhone(carol, "00:15:65:aa:bb:cc", "4711"));
+
+            // A phone whose user has no PIN stays with the user: 403, as the code answers.
+            var refused = (HttpWebRequest)WebRequest.Create(Url("device/logoff/001565aabbcd"));
+            refused.Method = "POST";
+            refused.ContentLength = 0;
+            refused.Credentials = new NetworkCredential("001565aabbcd", "4712");
+            Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)Assert.Throws<WebException>(() => refused.GetResponse()).Response).StatusCode);
 
             // The phone answers the digest challenge with its MAC address and PIN.
             var request = (HttpWebRequest)WebRequest.Create(Url("device/logoff/001565aabbcc"));

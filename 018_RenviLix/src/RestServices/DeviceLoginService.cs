@@ -90,6 +90,10 @@ namespace RenviLix.RestServices
                 // user.
                 Provisioning.MoveDevice(lorveniaAdapter, macAddress, device.UserID, userId);
             }
+            catch (WebFaultException<WebApiFault>)
+            {
+                throw;
+            }
             catch (Exception exc)
             {
                 ClassTrace.TraceError("Logon", "Failed with {0}", exc.Message);

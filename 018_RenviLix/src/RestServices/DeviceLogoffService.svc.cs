@@ -96,6 +96,10 @@ namespace RenviLix.RestServices
                 // pass first.
                 Provisioning.MoveDevice(lorveniaAdapter, macAddress, device.UserID, poolUserId);
             }
+            catch (WebFaultException<WebApiFault>)
+            {
+                throw;
+            }
             catch (Exception exc)
             {
                 ClassTrace.TraceError("Logoff", "Failed with {0}", exc.Message);
