@@ -2,17 +2,14 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.ServiceModel;
-using System.ServiceModel.Channels;
 using System.Text;
 using System.Threading.Tasks;
 using IpPbx.Configuration.Model.Entities;
 using IpPbx.Configuration.Model.Info;
-using IpPbx.Web.Model;
 using RenviLix.Transport.PublicNumbers;
 using RenviLix.Transport.Users;
 using RenviLix.WebServices.Interfaces;
 using SWConfigDataSharedLib.Exceptions;
-using SWConfigDataSharedLib.WCFUtils;
 using Xunit;
 
 namespace ConfigDataStoreService.Tests
@@ -23,11 +20,7 @@ namespace ConfigDataStoreService.Tests
     /// </summary>
     public partial class ConfigDataStoreTests
     {
-        private TResult AsAdmin<T, TResult>(string service, System.Func<T, TResult> call)
-        {
-            string token = Admin.Facade(m_Service.TcpPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
-            return Admin.Facade(m_Service.TcpPort, service, token, call);
-        }
+        private TResult AsAdmin<T, TResult>(string service, System.Func<T, TResult> call) => Admin.Facade(m_Service.TcpPort, service, Admin.Token(m_Service.TcpPort), call);
 
         private Task<HttpResponseMessage> AsAdmin(HttpMethod method, string route, string json = null) =>
             As("admin", "admin", method, route, json == null ? null : new StringContent(json, Encoding.UTF8, "application/json"));
@@ -42,46 +35,15 @@ namespace ConfigDataStoreService.Tests
         }
 
         /// <summary>A call on the user facade with the administrator's token and the admin client's version, as the admin client sends them.</summary>
-        private TResult OnUserFacade<TResult>(System.Func<IUserEnum, TResult> call)
-        {
-            string token = Admin.Facade(m_Service.TcpPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
-            var users = new ChannelFactory<IUserEnum>(new NetTcpBinding(SecurityMode.None), $"net.tcp://127.0.0.1:{m_Service.TcpPort}/ConfigDatastore/CUserEnumImpl").CreateChannel();
-            using ((IClientChannel)users)
-            using (new OperationContextScope((IContextChannel)users))
-            {
-                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader(SCustomHeader.HeaderName, SCustomHeader.HeaderNamespace, new SCustomHeaderData { AccessToken = token }));
-                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", users.GetSupportedClientVersions().Last()));
-                return call(users);
-            }
-        }
+        private TResult OnUserFacade<TResult>(System.Func<IUserEnum, TResult> call) => Administrator.Facade(m_Service.TcpPort, "CUserEnumImpl", call);
 
         /// <summary>A user of the client user profile with an internal number, a public number routed to it and a login (its name in lower case).</summary>
         private int CreateClientUser(string name, string number, string password)
         {
-            int id = OnUserFacade(users =>
-            {
-                var created = new TUserEnum
-                {
-                    UsersEntries = new[]
-                    {
-                        new TUserEnum.TUserEntry
-                        {
-                            m_UserID_Is_Null = true, m_Name = name, m_LocationID = 1, m_ProfileID = 1, m_FeatureProfileID = 1, m_AdminProfileID = 2, m_IpPbxLoginAllowed = true,
-                            m_TMembershipEnum = new TMembershipEnum { MembershipEntries = new TMembershipEnum.TMembershipEntry[0], MembershipDeletedEntries = new TMembershipEnum.TMembershipEntry[0] },
-                            m_TUserEmailAddressesEnum = new TUserEmailAddressesEnum { UserEmailAddressesEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0], UserEmailAddressesDeletedEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0] },
-                            m_TInternalNumberEnum = new TInternalNumberEnum
-                            {
-                                InternalNumbersEntries = new[] { new TInternalNumberEnum.TInternalNumberEntry { m_Number = number, m_InternalNumberID_Is_Null = true, m_UserID_Is_Null = true, m_GroupID_Is_Null = true } },
-                                InternalNumbersDeletedEntries = new TInternalNumberEnum.TInternalNumberEntry[0]
-                            }
-                        }
-                    },
-                    UsersDeletedEntries = new TUserEnum.TUserEntry[0]
-                };
-                users.updateEnum(ref created);
-                users.SetUserCredentials(created.UsersEntries[0].m_UserID, name.ToLowerInvariant(), password, false);
-                return created.UsersEntries[0].m_UserID;
-            });
+            TUserEnum.TUserEntry user = Admin.NewUser(name, number);
+            user.m_IpPbxLoginAllowed = true;
+            int id = Admin.CreateUsers(m_Service.TcpPort, Admin.Token(m_Service.TcpPort), user)[0];
+            OnUserFacade(users => { users.SetUserCredentials(id, name.ToLowerInvariant(), password, false); return 0; });
             int internalNumberID = OnUserFacade(users => users.getEnumUserIDFilterEx(id, true).UsersEntries.Single().m_TInternalNumberEnum.InternalNumbersEntries.Single().m_InternalNumberID);
             AsAdmin("CPublicNumberEnumImpl", (IPublicNumberEnum numbers) =>
             {

@@ -8,7 +8,6 @@ using RenviLix.Transport.Users;
 using RenviLix.WebServices.Interfaces;
 using SWConfigDataLib.Datamanager;
 using SWConfigDataSharedLib.Exceptions;
-using SWConfigDataSharedLib.WCFUtils;
 using Xunit;
 
 namespace ConfigDataStoreService.Tests
@@ -20,29 +19,12 @@ namespace ConfigDataStoreService.Tests
     /// </summary>
     public static class Administrator
     {
-        public static int CreateUser(int tcpPort, string name, string mailAddress) => Facade(tcpPort, "CUserEnumImpl", (IUserEnum users) =>
+        public static int CreateUser(int tcpPort, string name, string mailAddress)
         {
-            var created = new TUserEnum
-            {
-                UsersEntries = new[]
-                {
-                    new TUserEnum.TUserEntry
-                    {
-                        m_UserID_Is_Null = true, m_Name = name, m_LocationID = 1, m_ProfileID = 1, m_FeatureProfileID = 1, m_AdminProfileID = 2,
-                        m_TMembershipEnum = new TMembershipEnum { MembershipEntries = new TMembershipEnum.TMembershipEntry[0], MembershipDeletedEntries = new TMembershipEnum.TMembershipEntry[0] },
-                        m_TUserEmailAddressesEnum = new TUserEmailAddressesEnum
-                        {
-                            UserEmailAddressesEntries = new[] { new TUserEmailAddressesEnum.TUserEmailAddressesEntry { m_EntryID_Is_Null = true, m_UserID_Is_Null = true, m_Address = mailAddress } },
-                            UserEmailAddressesDeletedEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0]
-                        },
-                        m_TInternalNumberEnum = new TInternalNumberEnum { InternalNumbersEntries = new TInternalNumberEnum.TInternalNumberEntry[0], InternalNumbersDeletedEntries = new TInternalNumberEnum.TInternalNumberEntry[0] }
-                    }
-                },
-                UsersDeletedEntries = new TUserEnum.TUserEntry[0]
-            };
-            users.updateEnum(ref created);
-            return created.UsersEntries[0].m_UserID;
-        });
+            TUserEnum.TUserEntry user = Admin.NewUser(name);
+            user.m_TUserEmailAddressesEnum.UserEmailAddressesEntries = new[] { new TUserEmailAddressesEnum.TUserEmailAddressesEntry { m_EntryID_Is_Null = true, m_UserID_Is_Null = true, m_Address = mailAddress } };
+            return Admin.CreateUsers(tcpPort, Admin.Token(tcpPort), user)[0];
+        }
 
         public static string UserName(int tcpPort, int userId) =>
             Facade(tcpPort, "CUserEnumImpl", (IUserEnum users) => users.getEnumUserIDFilterEx(userId, false).UsersEntries.Single().m_Name);
@@ -62,20 +44,11 @@ namespace ConfigDataStoreService.Tests
             Facade(tcpPort, "CAdminFacadeImpl", (IAdminFacade admin) => { admin.SendIpPbxMail(recipient, subject, body, false); return 0; });
 
         /// <summary>A call with the administrator's access token and the admin client's version in the headers, as the admin client sends them.</summary>
-        private static TResult Facade<T, TResult>(int tcpPort, string service, Func<T, TResult> call)
+        internal static TResult Facade<T, TResult>(int tcpPort, string service, Func<T, TResult> call) => Admin.Facade(tcpPort, service, Admin.Token(tcpPort), (T channel) =>
         {
-            var factory = new ChannelFactory<ILogin>(new NetTcpBinding(SecurityMode.None), $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/CLoginImpl");
-            string token = factory.CreateChannel().AcquireToken(new IpPbx.Web.Model.Credentials { UserName = "admin", Password = "admin" }).AccessToken;
-            factory.Close();
-            T channel = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), $"net.tcp://127.0.0.1:{tcpPort}/ConfigDatastore/{service}").CreateChannel();
-            using ((IClientChannel)channel)
-            using (new OperationContextScope((IContextChannel)channel))
-            {
-                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader(SCustomHeader.HeaderName, SCustomHeader.HeaderNamespace, new SCustomHeaderData { AccessToken = token }));
-                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", RenviLix.WSConfig.GetSupportedClientVersionsStrings(RenviLix.WSConfig.ClientType.AdminClient).Last()));
-                return call(channel);
-            }
-        }
+            OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", RenviLix.WSConfig.GetSupportedClientVersionsStrings(RenviLix.WSConfig.ClientType.AdminClient).Last()));
+            return call(channel);
+        });
     }
 
     public partial class ConfigDataStoreTests

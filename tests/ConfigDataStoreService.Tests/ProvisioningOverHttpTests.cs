@@ -106,7 +106,7 @@ namespace ConfigDataStoreService.Tests
         /// <summary>Logs the administrator in and loads the vendor package unless it is installed; gives the access token.</summary>
         public static string LoadPackage(int tcpPort, string package, string packageId)
         {
-            string token = Facade(tcpPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
+            string token = Token(tcpPort);
             if (Facade(tcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) => lorvenia.GetInstalledVendorPackages().Any(x => x.PackageId == packageId)))
             {
                 return token;
@@ -131,40 +131,44 @@ namespace ConfigDataStoreService.Tests
         /// <summary>Stores the firmware a device type is to run (update enabled).</summary>
         public static void SetFirmware(int tcpPort, string vendorId, string deviceTypeId, string version, string url)
         {
-            string token = Facade(tcpPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
+            string token = Token(tcpPort);
             Facade(tcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) =>
                 lorvenia.AddFirmwareDcfs(new[] { new FirmwareLorvenia { VendorId = vendorId, DeviceTypeId = deviceTypeId, FwVersion = version, FwUrl = url, UpdateEnabled = true } }));
         }
 
-        /// <summary>A user of the default profiles with an internal number (or none) and a phone PIN (or none), created as the admin client does.</summary>
-        public static int CreateUser(int tcpPort, string token, string name, string number, string shortName = null, string pin = null)
+        /// <summary>The administrator's access token.</summary>
+        public static string Token(int tcpPort) => Facade(tcpPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
+
+        /// <summary>A new user of the default profiles with an internal number (or none), a short name (or none) and a phone PIN (or none).</summary>
+        public static TUserEnum.TUserEntry NewUser(string name, string number = null, string shortName = null, string pin = null) => new TUserEnum.TUserEntry
         {
-            return Facade(tcpPort, "CUserEnumImpl", token, (IUserEnum users) =>
+            m_UserID_Is_Null = true, m_Name = name, m_ShortName = shortName, m_ShortName_Is_Null = shortName == null, m_LanPhonePin = pin, m_LanPhonePin_Is_Null = pin == null,
+            m_LocationID = 1, m_ProfileID = 1, m_FeatureProfileID = 1, m_AdminProfileID = 2,
+            m_TMembershipEnum = new TMembershipEnum { MembershipEntries = new TMembershipEnum.TMembershipEntry[0], MembershipDeletedEntries = new TMembershipEnum.TMembershipEntry[0] },
+            m_TUserEmailAddressesEnum = new TUserEmailAddressesEnum { UserEmailAddressesEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0], UserEmailAddressesDeletedEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0] },
+            m_TInternalNumberEnum = new TInternalNumberEnum
             {
-                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", users.GetSupportedClientVersions().Last()));
-                var created = new TUserEnum
-                {
-                    UsersEntries = new[]
-                    {
-                        new TUserEnum.TUserEntry
-                        {
-                            m_UserID_Is_Null = true, m_Name = name, m_ShortName = shortName, m_LanPhonePin = pin, m_LanPhonePin_Is_Null = pin == null, m_LocationID = 1, m_ProfileID = 1, m_FeatureProfileID = 1, m_AdminProfileID = 2,
-                            m_TMembershipEnum = new TMembershipEnum { MembershipEntries = new TMembershipEnum.TMembershipEntry[0], MembershipDeletedEntries = new TMembershipEnum.TMembershipEntry[0] },
-                            m_TUserEmailAddressesEnum = new TUserEmailAddressesEnum { UserEmailAddressesEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0], UserEmailAddressesDeletedEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0] },
-                            m_TInternalNumberEnum = new TInternalNumberEnum
-                            {
-                                InternalNumbersEntries = number == null ? new TInternalNumberEnum.TInternalNumberEntry[0]
-                                    : new[] { new TInternalNumberEnum.TInternalNumberEntry { m_InternalNumberID_Is_Null = true, m_UserID_Is_Null = true, m_GroupID_Is_Null = true, m_Number = number } },
-                                InternalNumbersDeletedEntries = new TInternalNumberEnum.TInternalNumberEntry[0]
-                            }
-                        }
-                    },
-                    UsersDeletedEntries = new TUserEnum.TUserEntry[0]
-                };
-                users.updateEnum(ref created);
-                return created.UsersEntries[0].m_UserID;
+                InternalNumbersEntries = number == null ? new TInternalNumberEnum.TInternalNumberEntry[0]
+                    : new[] { new TInternalNumberEnum.TInternalNumberEntry { m_InternalNumberID_Is_Null = true, m_UserID_Is_Null = true, m_GroupID_Is_Null = true, m_Number = number } },
+                InternalNumbersDeletedEntries = new TInternalNumberEnum.TInternalNumberEntry[0]
+            }
+        };
+
+        /// <summary>Creates the users through the user facade, with the admin client's version, as the admin client does; gives their ids.</summary>
+        public static int[] CreateUsers(int tcpPort, string token, params TUserEnum.TUserEntry[] users)
+        {
+            return Facade(tcpPort, "CUserEnumImpl", token, (IUserEnum userEnum) =>
+            {
+                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", userEnum.GetSupportedClientVersions().Last()));
+                var created = new TUserEnum { UsersEntries = users, UsersDeletedEntries = new TUserEnum.TUserEntry[0] };
+                userEnum.updateEnum(ref created);
+                return created.UsersEntries.Select(x => x.m_UserID).ToArray();
             });
         }
+
+        /// <summary>A user of the default profiles with an internal number (or none) and a phone PIN (or none), created as the admin client does.</summary>
+        public static int CreateUser(int tcpPort, string token, string name, string number, string shortName = null, string pin = null) =>
+            CreateUsers(tcpPort, token, NewUser(name, number, shortName, pin))[0];
 
         /// <summary>A call on the facade with the caller's access token in the header, as the administrator client sends it.</summary>
         public static TResult Facade<T, TResult>(int tcpPort, string service, string token, Func<T, TResult> call)

@@ -4,13 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
 using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Model.Entities;
-using IpPbx.Web.Model;
 using IpPbxPresMgr;
 using IpPbxPresMgrSubs;
 using RenviLix.Transport.Users;
@@ -24,12 +22,10 @@ namespace ConfigDataStoreService.Tests
     /// <summary>The jobs of the managers the service starts: call detail records, remote connector certificates, device logoff.</summary>
     public partial class ConfigDataStoreTests
     {
-        private string AdminToken() => Admin.Facade(m_Service.TcpPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
-
         [Fact]
         public void CallDetailRecordWrittenThroughThePbxFacadeIsReadBackOverRest()
         {
-            string token = AdminToken();
+            string token = Admin.Token(m_Service.TcpPort);
             Admin.Facade(m_Service.TcpPort, "CIppbxServerFacadeImpl", token, (IIppbxServerFacade pbx) =>
             {
                 pbx.WriteCallDetailRecords(new[] { new CallDetailRecord { EntryDate = DateTime.Now, CallId = 4711 } });
@@ -52,7 +48,7 @@ namespace ConfigDataStoreService.Tests
         public void RemoteConnectorCertificatesAreValidForTheConfiguredPeriod()
         {
             // As the command line's "configure remoteconnector certificates automatic" does it.
-            string token = AdminToken();
+            string token = Admin.Token(m_Service.TcpPort);
             Admin.Facade(m_Service.TcpPort, "CGlobalConfigEnumImpl", token, (IGlobalConfigEnum globalConfig) =>
             {
                 var config = globalConfig.GetRemoteConnectorConfig();
@@ -73,15 +69,10 @@ namespace ConfigDataStoreService.Tests
         [Fact]
         public void DeskPhoneLogsOffWithItsMacAddressAndPin()
         {
-            string token = AdminToken();
-            int carol = Admin.Facade(m_Service.TcpPort, "CUserEnumImpl", token, (IUserEnum users) =>
-            {
-                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", users.GetSupportedClientVersions().Last()));
-                var created = new TUserEnum { UsersEntries = new[] { NewUser("Device pool", "lorveniaPool", null), NewUser("Carol", null, "1234"), NewUser("Dan", null, null) }, UsersDeletedEntries = new TUserEnum.TUserEntry[0] };
-                users.updateEnum(ref created);
-                Admin.Facade(m_Service.TcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) => lorvenia.CreateUserPhone(created.UsersEntries[2].m_UserID, "00:15:65:aa:bb:cd", "4712"));
-                return created.UsersEntries[1].m_UserID;
-            });
+            string token = Admin.Token(m_Service.TcpPort);
+            int[] users = Admin.CreateUsers(m_Service.TcpPort, token, Admin.NewUser("Device pool", shortName: "lorveniaPool"), Admin.NewUser("Carol", pin: "1234"), Admin.NewUser("Dan"));
+            int carol = users[1];
+            Admin.Facade(m_Service.TcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) => lorvenia.CreateUserPhone(users[2], "00:15:65:aa:bb:cd", "4712"));
             Admin.Facade(m_Service.TcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) => lorvenia.CreateUserPhone(carol, "00:15:65:aa:bb:cc", "4711"));
 
             // A phone whose user has no PIN stays with the user: 403, as the code answers.
@@ -102,15 +93,6 @@ namespace ConfigDataStoreService.Tests
             }
             Assert.Empty(Admin.Facade(m_Service.TcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) => lorvenia.GetDeviceInfos(carol, null, "")));
         }
-
-        private static TUserEnum.TUserEntry NewUser(string name, string shortName, string pin) => new TUserEnum.TUserEntry
-        {
-            m_UserID_Is_Null = true, m_Name = name, m_ShortName = shortName, m_ShortName_Is_Null = shortName == null, m_LanPhonePin = pin, m_LanPhonePin_Is_Null = pin == null,
-            m_LocationID = 1, m_ProfileID = 1, m_FeatureProfileID = 1, m_AdminProfileID = 2,
-            m_TMembershipEnum = new TMembershipEnum { MembershipEntries = new TMembershipEnum.TMembershipEntry[0], MembershipDeletedEntries = new TMembershipEnum.TMembershipEntry[0] },
-            m_TUserEmailAddressesEnum = new TUserEmailAddressesEnum { UserEmailAddressesEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0], UserEmailAddressesDeletedEntries = new TUserEmailAddressesEnum.TUserEmailAddressesEntry[0] },
-            m_TInternalNumberEnum = new TInternalNumberEnum { InternalNumbersEntries = new TInternalNumberEnum.TInternalNumberEntry[0], InternalNumbersDeletedEntries = new TInternalNumberEnum.TInternalNumberEntry[0] }
-        };
     }
 
     /// <summary>
@@ -123,7 +105,7 @@ namespace ConfigDataStoreService.Tests
         [Fact]
         public void DoNotDisturbSetThroughThePhoneClientFacadeReachesThePresenceManager()
         {
-            int presMgrPort = FreePort(), cdsPort = FreePort();
+            int presMgrPort = RunningService.FreePort(), cdsPort = RunningService.FreePort();
             string config = Path.GetTempFileName();
             File.WriteAllText(config, "<configuration><appSettings><add key='WCFHostingMachineName' value='127.0.0.1' />"
                 + string.Concat(new[] { "WCFSubscriberFacadeImpl", "WCFCDSFacadeImpl", "WCFPresenceSyncFacadeImpl" }.Select(s => $"<add key='WCFHostingTcpPort.{s}' value='{presMgrPort}' />"))
@@ -133,21 +115,12 @@ namespace ConfigDataStoreService.Tests
             try
             {
                 var run = (PresenceRun)domain.CreateInstanceAndUnwrap(typeof(PresenceRun).Assembly.FullName, typeof(PresenceRun).FullName);
-                Assert.Equal(new[] { 0, 2 }, run.SetDoNotDisturb(cdsPort, FreePort()));
+                Assert.Equal(new[] { 0, 2 }, run.SetDoNotDisturb(cdsPort, RunningService.FreePort()));
             }
             finally
             {
                 File.Delete(config);
             }
-        }
-
-        internal static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 
@@ -165,10 +138,10 @@ namespace ConfigDataStoreService.Tests
             var presenceManager = new PresenceManagerImpl();
             presenceManager.Setup(false);
             var service = new ConfigDataStore();
-            service.StartServices(new SDBConnection("Data Source=" + Path.Combine(directory, "config.db")), cdsPort, httpPort, DoNotDisturbTests.FreePort(), DoNotDisturbTests.FreePort(), true);
+            service.StartServices(new SDBConnection("Data Source=" + Path.Combine(directory, "config.db")), cdsPort, httpPort, RunningService.FreePort(), RunningService.FreePort(), true);
             try
             {
-                string token = Admin.Facade(cdsPort, "CLoginImpl", null, (ILogin login) => login.AcquireToken(new Credentials { UserName = "admin", Password = "admin" }).AccessToken);
+                string token = Admin.Token(cdsPort);
                 // The administrator of a fresh database logs in with no kind of device; as an administrator would, he is
                 // given all kinds, so that his registered phone logs him in.
                 Admin.Facade(cdsPort, "CUserEnumImpl", token, (IUserEnum users) =>
