@@ -290,6 +290,22 @@ namespace ConfigDataStoreService.Tests
             Assert.Equal(new[] { "%IPEI_START%:0000C0002A", "%IPEI_START%:0000C0002B" }, multicell.Where(x => x.StartsWith("%IPEI_START%")));
         }
 
+        /// <summary>A base that can do mutual TLS, asking without credentials, is sent on to the mutual-TLS endpoint with the file's path.</summary>
+        [Fact]
+        public void DectBaseWithoutCredentialsIsRedirectedToTheMutualTlsEndpoint()
+        {
+            Admin.LoadPackage(m_Service.TcpPort, "IpPbx.LORVENIA.Provisioning.Zenranix.zip", "Zenranix");
+            var request = (HttpWebRequest)WebRequest.Create(Url("device/provision/00087b123456.cfg"));
+            request.UserAgent = "Zenranix DECT BS 600 S/8.00.100 MAC00087B123456";
+            request.AllowAutoRedirect = false;
+
+            using (var response = (HttpWebResponse)request.GetResponse())
+            {
+                Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+                Assert.EndsWith(":9101/ippbx/client/v1.0/device/mtls/provision/00087b123456.cfg", response.Headers[HttpResponseHeader.Location]);
+            }
+        }
+
         /// <summary>A device's logon comes without body and content type (which Mono's WebHttp can't read) and gets the digest challenge.</summary>
         [Fact]
         public void DeviceLogonWithoutCredentialsIsChallenged()

@@ -11,8 +11,8 @@
 //   token, Basic, the access token header), calls the validators set on WCFHosting and sets the security
 //   context the services read. On the desk phones' endpoints it runs WCFHosting.DeviceAuthentication (their
 //   managers' part) where WCF would run their manager, after the operation is selected and before the body is
-//   read, with the client certificate of the request: Mono's WCF hands on none, its HttpListener keeps only the
-//   TLS connection's.
+//   read, with the request's template match (Mono's formatter sets it as it reads the body) and the client
+//   certificate of the request: Mono's WCF hands on none, its HttpListener keeps only the TLS connection's.
 // - RestErrorHandler: a request body Mono's WebHttp cannot map, or a fault it writes without SOAP
 //   version, ends the process; the content type mapper and this error handler answer such requests instead.
 //   Its message encoder fails on a POST without content type or body (a device's logon) while the request is
@@ -306,7 +306,9 @@ namespace IpPbxCDSSharedServiceLib.Services
             }
             foreach (DispatchOperation operation in dispatcher.DispatchRuntime.Operations)
             {
-                operation.Formatter = new DeviceAuthenticationFormatter(operation.Formatter, m_Type);
+                OperationDescription od = endpoint.Contract.Operations.Find(operation.Name);
+                string template = od?.Behaviors.Find<WebGetAttribute>()?.UriTemplate ?? od?.Behaviors.Find<WebInvokeAttribute>()?.UriTemplate;
+                operation.Formatter = new DeviceAuthenticationFormatter(operation.Formatter, m_Type, template == null ? null : new UriTemplate(template), endpoint.Address.Uri);
             }
         }
 
@@ -433,15 +435,24 @@ namespace IpPbxCDSSharedServiceLib.Services
         {
             private readonly IDispatchMessageFormatter m_Inner;
             private readonly WCFHosting.AuthentificationType m_Type;
+            private readonly UriTemplate m_Template;
+            private readonly Uri m_BaseAddress;
 
-            internal DeviceAuthenticationFormatter(IDispatchMessageFormatter inner, WCFHosting.AuthentificationType type)
+            internal DeviceAuthenticationFormatter(IDispatchMessageFormatter inner, WCFHosting.AuthentificationType type, UriTemplate template, Uri baseAddress)
             {
                 m_Inner = inner;
                 m_Type = type;
+                m_Template = template;
+                m_BaseAddress = baseAddress;
             }
 
             public void DeserializeRequest(Message message, object[] parameters)
             {
+                // Mono's formatter matches the request's template (UriTemplateMatch) as it reads the body: the authentication reads it before.
+                if (m_Template != null && message.Headers.To != null)
+                {
+                    WebOperationContext.Current.IncomingRequest.UriTemplateMatch = m_Template.Match(m_BaseAddress, message.Headers.To);
+                }
                 try
                 {
                     Authenticate();
