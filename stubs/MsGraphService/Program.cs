@@ -1,6 +1,6 @@
 // Stand-in for Microsoft Graph and its sign-in service, as a console program: it reads its settings
-// and users from the JSON file named on the command line (graph-data.json by default), serves both
-// on 127.0.0.1, and takes presence changes on standard input as
+// and users (with their contacts and calendar events) from the JSON file named on the command line
+// (graph-data.json by default), serves both on 127.0.0.1, and takes presence changes on standard input as
 // "presence <userId> <availability> <activity>" until "quit" or the end of input. The application
 // ClientId signs in with the user name and password, or on its own with ClientSecret or with a
 // certificate whose public part is in ClientCertificateFile (relative to the data file).

@@ -68,14 +68,16 @@ namespace ConfigDataStoreService.Tests
         }
     }
 
-    public partial class ConfigDataStoreTests : IClassFixture<RunningService>
+    public partial class ConfigDataStoreTests : IClassFixture<RunningService>, IClassFixture<PresenceDomain>
     {
         private readonly RunningService m_Service;
+        private readonly PresenceDomain m_Presence;
         private readonly HttpClient m_Http = new HttpClient();
 
-        public ConfigDataStoreTests(RunningService service)
+        public ConfigDataStoreTests(RunningService service, PresenceDomain presence)
         {
             m_Service = service;
+            m_Presence = presence;
         }
 
         private string Url(string route) => $"http://127.0.0.1:{m_Service.HttpPort}/ippbx/client/v1.0/{route}";

@@ -95,80 +95,108 @@ namespace ConfigDataStoreService.Tests
         }
     }
 
-    /// <summary>
-    /// A do-not-disturb set through the phone client facade reaches the presence manager (017), started as the PBX server
-    /// starts it. Both reach each other at the addresses of their settings (free ports): the run has an application domain
-    /// of its own with these settings.
-    /// </summary>
-    public class DoNotDisturbTests
+    public partial class ConfigDataStoreTests
     {
+        /// <summary>A do-not-disturb set through the phone client facade reaches the presence manager.</summary>
         [Fact]
         public void DoNotDisturbSetThroughThePhoneClientFacadeReachesThePresenceManager()
         {
+            Assert.Equal(new[] { 0, 2 }, m_Presence.Run.SetDoNotDisturb());
+        }
+    }
+
+    /// <summary>
+    /// The presence manager (017), started as the PBX server starts it, and a service of its own, which reach each other at
+    /// the addresses of their settings (free ports): they run in an application domain of their own with these settings.
+    /// One such pair serves the tests of what reaches the presence manager (Mono gives a process one page for the
+    /// performance counters of all its services).
+    /// </summary>
+    public class PresenceDomain : IDisposable
+    {
+        private readonly string config = Path.GetTempFileName();
+
+        public PresenceDomain()
+        {
             int presMgrPort = RunningService.FreePort(), cdsPort = RunningService.FreePort();
-            string config = Path.GetTempFileName();
             File.WriteAllText(config, "<configuration><appSettings><add key='WCFHostingMachineName' value='127.0.0.1' />"
                 + string.Concat(new[] { "WCFSubscriberFacadeImpl", "WCFCDSFacadeImpl", "WCFPresenceSyncFacadeImpl" }.Select(s => $"<add key='WCFHostingTcpPort.{s}' value='{presMgrPort}' />"))
                 + $"<add key='CDSPresenceManagerFacadeAddress' value='net.tcp://127.0.0.1:{cdsPort}/ConfigDatastore/WCFPresenceManagerFacadeImpl' />"
                 + "</appSettings></configuration>");
             AppDomain domain = AppDomain.CreateDomain("presence", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
-            try
-            {
-                var run = (PresenceRun)domain.CreateInstanceAndUnwrap(typeof(PresenceRun).Assembly.FullName, typeof(PresenceRun).FullName);
-                Assert.Equal(new[] { 0, 2 }, run.SetDoNotDisturb(cdsPort, RunningService.FreePort()));
-            }
-            finally
-            {
-                File.Delete(config);
-            }
+            Run = (PresenceRun)domain.CreateInstanceAndUnwrap(typeof(PresenceRun).Assembly.FullName, typeof(PresenceRun).FullName);
+            Run.Start(cdsPort, RunningService.FreePort());
+        }
+
+        public PresenceRun Run { get; }
+
+        public void Dispose()
+        {
+            Run.Stop();
+            File.Delete(config);
         }
     }
 
     /// <summary>
-    /// Runs in the application domain of the test: the service and the presence manager with the administrator's phone
-    /// registered; returns his state before and after he sets do-not-disturb (0 logged in, 2 do not disturb).
+    /// Runs in the application domain of the presence tests: the service and the presence manager with the administrator
+    /// and Alice (a client user with a login and an e-mail address) as their users.
     /// </summary>
-    public class PresenceRun : MarshalByRefObject
+    public partial class PresenceRun : MarshalByRefObject
     {
-        public int[] SetDoNotDisturb(int cdsPort, int httpPort)
+        private const string AliceAddress = "alice.presence@example.com", AliceLogin = "alice.presence", AlicePassword = "Secret#2024p";
+        private readonly PresenceManagerImpl presenceManager = new PresenceManagerImpl();
+        private readonly ConfigDataStore service = new ConfigDataStore();
+        private int cdsPort, httpPort, alice;
+
+        public override object InitializeLifetimeService() => null;
+
+        public void Start(int cdsPort, int httpPort)
         {
+            this.cdsPort = cdsPort;
+            this.httpPort = httpPort;
             string directory = Path.Combine(Path.GetTempPath(), "cds-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
             // Its performance counters as the PBX server's setup creates them, before the service's (one process here).
-            var presenceManager = new PresenceManagerImpl();
             presenceManager.Setup(false);
-            var service = new ConfigDataStore();
             service.StartServices(new SDBConnection("Data Source=" + Path.Combine(directory, "config.db")), cdsPort, httpPort, RunningService.FreePort(), RunningService.FreePort(), true);
-            try
+            string token = Admin.Token(cdsPort);
+            // The administrator of a fresh database logs in with no kind of device; as an administrator would, he is
+            // given all kinds, so that his registered phone logs him in.
+            Admin.Facade(cdsPort, "CUserEnumImpl", token, (IUserEnum users) =>
             {
-                string token = Admin.Token(cdsPort);
-                // The administrator of a fresh database logs in with no kind of device; as an administrator would, he is
-                // given all kinds, so that his registered phone logs him in.
-                Admin.Facade(cdsPort, "CUserEnumImpl", token, (IUserEnum users) =>
-                {
-                    OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", users.GetSupportedClientVersions().Last()));
-                    var admin = users.getEnumUserIDFilterEx(1, true).UsersEntries.Single();
-                    admin.m_LoginDeviceType = (byte)IpPbxCDSSharedServiceLib.CDS.DataContracts.LoginDeviceType.LOGIN_ALL;
-                    users.updateEntry(ref admin, true);
-                    return 0;
-                });
-                presenceManager.Init(new IntersiteSubscriptionManagerRecorder(), true);
-                presenceManager.SetActiveState(true);
-                presenceManager.RegisterUserDevice(1, "admin-phone", "phone", "", "", 8, "1.0", "", false, DateTime.UtcNow.ToFileTimeUtc(), "en", "", "", "", false);
-                int before = Eventually(() => presenceManager.GetSimpleUserStateById(1), 0);
+                OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientVersion", "", users.GetSupportedClientVersions().Last()));
+                var admin = users.getEnumUserIDFilterEx(1, true).UsersEntries.Single();
+                admin.m_LoginDeviceType = (byte)IpPbxCDSSharedServiceLib.CDS.DataContracts.LoginDeviceType.LOGIN_ALL;
+                users.updateEntry(ref admin, true);
+                return 0;
+            });
+            TUserEnum.TUserEntry user = Admin.NewUser("Alice Presence");
+            user.m_IpPbxLoginAllowed = true;
+            user.m_TUserEmailAddressesEnum.UserEmailAddressesEntries = new[] { new TUserEmailAddressesEnum.TUserEmailAddressesEntry { m_EntryID_Is_Null = true, m_UserID_Is_Null = true, m_Address = AliceAddress } };
+            alice = Admin.CreateUsers(cdsPort, token, user)[0];
+            Administrator.Facade(cdsPort, "CUserEnumImpl", (IUserEnum users) => users.SetUserCredentials(alice, AliceLogin, AlicePassword, false));
+            presenceManager.Init(new IntersiteSubscriptionManagerRecorder(), true);
+            presenceManager.SetActiveState(true);
+        }
 
-                Admin.Facade(cdsPort, "CPhoneClientFacadeImpl", token, (IPhoneClientFacade phone) =>
-                {
-                    phone.SetRichPresenceInfo(1, false, true, DateTime.MaxValue);
-                    return 0;
-                });
-                return new[] { before, Eventually(() => presenceManager.GetSimpleUserStateById(1), 2) };
-            }
-            finally
+        /// <summary>The administrator's state before and after he sets do-not-disturb on his registered phone (0 logged in, 2 do not disturb).</summary>
+        public int[] SetDoNotDisturb()
+        {
+            presenceManager.RegisterUserDevice(1, "admin-phone", "phone", "", "", 8, "1.0", "", false, DateTime.UtcNow.ToFileTimeUtc(), "en", "", "", "", false);
+            int before = Eventually(() => presenceManager.GetSimpleUserStateById(1), 0);
+
+            Admin.Facade(cdsPort, "CPhoneClientFacadeImpl", Admin.Token(cdsPort), (IPhoneClientFacade phone) =>
             {
-                presenceManager.Stop();
-                service.StopServices();
-            }
+                phone.SetRichPresenceInfo(1, false, true, DateTime.MaxValue);
+                return 0;
+            });
+            return new[] { before, Eventually(() => presenceManager.GetSimpleUserStateById(1), 2) };
+        }
+
+        public void Stop()
+        {
+            presenceManager.Stop();
+            service.StopServices();
+            StopEntraIdSync();
         }
 
         private static int Eventually(Func<int> state, int expected)

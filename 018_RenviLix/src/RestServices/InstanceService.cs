@@ -906,8 +906,8 @@ namespace RenviLix.RestServices
         }
 
         /// <summary>
-        /// Test route (not an operation of the contract): the appointments of a user, the caller's
-        /// own or, for a web administrator, any user's.
+        /// The appointments of a user (as the calendar sync stored them), the caller's own or, for a
+        /// web administrator, any user's.
         /// </summary>
         public List<UserAppointment> GetUserAppointments(string userId)
         {

@@ -51,8 +51,9 @@ namespace IpPbx.Configuration.Model.Entities
         AzureEntraID,
         Cognitive,
         IdentityProvider,
-        Microsoft,
-        MicrosoftOffice365MailAccess,
+        /// <summary>The Graph endpoint under the name the contact and calendar sync give it.</summary>
+        Microsoft = MsEntraIdGraph,
+        MicrosoftOffice365MailAccess = 8,
         PresenceSyncApi,
     }
 

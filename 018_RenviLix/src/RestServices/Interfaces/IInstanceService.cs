@@ -250,10 +250,7 @@ namespace RenviLix.RestServices.Interfaces
         [Description("Get presence sync service configuration")]
         PresenceSyncServiceConfiguration GetPresenceSyncServiceConfiguration();
 
-        /// <summary>
-        /// This has no OperationContract, so WCF does not expose it as an operation of this
-        /// contract.
-        /// </summary>
+        [OperationContract]
         [WebInvoke(UriTemplate = "appointments/{userId}/list", ResponseFormat = WebMessageFormat.Json, Method = "GET")]
         [Description("Test Method")]
         List<IpPbx.Configuration.Controller.Model.UserAppointment> GetUserAppointments(string userId);

@@ -432,6 +432,12 @@ namespace RenviLix.Server.UserSync
                 {
                     await ImportUsersAsync(actor, api).ConfigureAwait(false);
                 }
+                if (actor != "Timer")
+                {
+                    // An import someone started syncs the linked users' contacts and calendars now, not at their turn.
+                    ContactSync.ResetNextSyncList();
+                    CalendarSync.ResetNextSyncList();
+                }
                 if (ContactSyncEnabled)
                 {
                     await ContactSync.ImportContacts().ConfigureAwait(false);
