@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Security.Cryptography.X509Certificates;
@@ -42,12 +41,12 @@ namespace ConfigDataStoreService.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(directory, "config"));
             MailCertificate = new X509Certificate2(Path.Combine(directory, "mail.pfx"), "standin");
             SignInCertificate = new X509Certificate2(Path.Combine(directory, "signin.pfx"), "standin", X509KeyStorageFlags.Exportable);
-            m_Service.StartServices(new SDBConnection("Data Source=" + Path.Combine(directory, "config.db")), TcpPort, HttpPort, FreePort(), FreePort(), true);
+            m_Service.StartServices(new SDBConnection("Data Source=" + Path.Combine(directory, "config.db")), TcpPort, HttpPort, TestPorts.Free(), TestPorts.Free(), true);
         }
 
-        public int TcpPort { get; } = FreePort();
+        public int TcpPort { get; } = TestPorts.Free();
 
-        public int HttpPort { get; } = FreePort();
+        public int HttpPort { get; } = TestPorts.Free();
 
         public X509Certificate2 MailCertificate { get; }
 
@@ -58,14 +57,6 @@ namespace ConfigDataStoreService.Tests
             m_Service.StopServices();
         }
 
-        internal static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
     }
 
     public partial class ConfigDataStoreTests : IClassFixture<RunningService>, IClassFixture<PresenceDomain>

@@ -29,13 +29,13 @@ namespace ConfigDataStoreService.Tests
         public async Task AnEntraIdSyncLinksAndRenamesTheDirectorysUsersAndAWrongSecretIsRefused()
         {
             const string ClientId = "0c4f1c55-0000-4000-8000-00000000a001", Secret = "StandIn-Secret-1";
-            int signInPort = RunningService.FreePort();
+            int signInPort = TestPorts.Free();
             string authority = $"https://127.0.0.1:{signInPort}/standin-tenant/v2.0";
             RenviLix.Properties.Settings.Default["EntraIdAuthorityUrl"] = authority;
             // The store keeps the client secret encrypted with its password certificate.
             EncryptionCertificateProvider.SetDefaultCertificate(m_Service.SignInCertificate);
             int alice = Administrator.CreateUser(m_Service.TcpPort, "Alice Sync", "alice.sync@example.com");
-            string graphUrl = $"http://127.0.0.1:{RunningService.FreePort()}";
+            string graphUrl = $"http://127.0.0.1:{TestPorts.Free()}";
             using (var signIn = new SignInService(signInPort, m_Service.SignInCertificate, ClientId, null, null, Secret))
             using (var graph = new GraphService(graphUrl + "/v1.0", signIn.IsIssued))
             {
@@ -144,8 +144,8 @@ namespace ConfigDataStoreService.Tests
             if (http != null)
                 return;
             const string ClientId = "0c4f1c55-0000-4000-8000-00000000a001", Secret = "StandIn-Secret-1";
-            int signInPort = RunningService.FreePort();
-            string authority = $"https://127.0.0.1:{signInPort}/standin-tenant/v2.0", graphUrl = $"http://127.0.0.1:{RunningService.FreePort()}";
+            int signInPort = TestPorts.Free();
+            string authority = $"https://127.0.0.1:{signInPort}/standin-tenant/v2.0", graphUrl = $"http://127.0.0.1:{TestPorts.Free()}";
             var certificate = new X509Certificate2(signInPfx, "standin", X509KeyStorageFlags.Exportable);
             RenviLix.Properties.Settings.Default["EntraIdAuthorityUrl"] = authority;
             EncryptionCertificateProvider.SetDefaultCertificate(certificate);

@@ -117,14 +117,14 @@ namespace ConfigDataStoreService.Tests
 
         public PresenceDomain()
         {
-            int presMgrPort = RunningService.FreePort(), cdsPort = RunningService.FreePort();
+            int presMgrPort = TestPorts.Free(), cdsPort = TestPorts.Free();
             File.WriteAllText(config, "<configuration><appSettings><add key='WCFHostingMachineName' value='127.0.0.1' />"
                 + string.Concat(new[] { "WCFSubscriberFacadeImpl", "WCFCDSFacadeImpl", "WCFPresenceSyncFacadeImpl" }.Select(s => $"<add key='WCFHostingTcpPort.{s}' value='{presMgrPort}' />"))
                 + $"<add key='CDSPresenceManagerFacadeAddress' value='net.tcp://127.0.0.1:{cdsPort}/ConfigDatastore/WCFPresenceManagerFacadeImpl' />"
                 + "</appSettings></configuration>");
             AppDomain domain = AppDomain.CreateDomain("presence", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
             Run = (PresenceRun)domain.CreateInstanceAndUnwrap(typeof(PresenceRun).Assembly.FullName, typeof(PresenceRun).FullName);
-            Run.Start(cdsPort, RunningService.FreePort());
+            Run.Start(cdsPort, TestPorts.Free());
         }
 
         public PresenceRun Run { get; }
@@ -157,7 +157,7 @@ namespace ConfigDataStoreService.Tests
             Directory.CreateDirectory(directory);
             // Its performance counters as the PBX server's setup creates them, before the service's (one process here).
             presenceManager.Setup(false);
-            service.StartServices(new SDBConnection("Data Source=" + Path.Combine(directory, "config.db")), cdsPort, httpPort, RunningService.FreePort(), RunningService.FreePort(), true);
+            service.StartServices(new SDBConnection("Data Source=" + Path.Combine(directory, "config.db")), cdsPort, httpPort, TestPorts.Free(), TestPorts.Free(), true);
             string token = Admin.Token(cdsPort);
             // The administrator of a fresh database logs in with no kind of device; as an administrator would, he is
             // given all kinds, so that his registered phone logs him in.

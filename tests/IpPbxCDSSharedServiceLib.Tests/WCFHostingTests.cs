@@ -3,7 +3,6 @@ using System.IdentityModel.Selectors;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -112,8 +111,8 @@ namespace IpPbxCDSSharedServiceLib.Tests
 
     public class WCFHostingTests : IDisposable
     {
-        private readonly int m_iTcpPort = FreePort();
-        private readonly int m_iHttpPort = FreePort();
+        private readonly int m_iTcpPort = TestPorts.Free();
+        private readonly int m_iHttpPort = TestPorts.Free();
         private readonly WCFHosting m_Hosting;
         private readonly HttpClient m_Http = new HttpClient();
 
@@ -148,14 +147,6 @@ namespace IpPbxCDSSharedServiceLib.Tests
             WCFHosting.DeviceAuthentication = null;
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         private Task<HttpResponseMessage> Get(string route, string token)
         {

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using IpPbxCDSSharedServiceLib.CDS;
 using IpPbxCDSSharedServiceLib.CommonModules;
@@ -27,7 +25,7 @@ namespace RenviLix.Tests
         [Fact]
         public void Rich_status_reaches_the_presence_manager_and_comes_back_as_phonebook_status()
         {
-            int presMgrPort = FreePort(), cdsPort = FreePort();
+            int presMgrPort = TestPorts.Free(), cdsPort = TestPorts.Free();
             string config = Path.GetTempFileName();
             File.WriteAllText(config, "<configuration><appSettings><add key='WCFHostingMachineName' value='127.0.0.1' />"
                 + string.Concat(new[] { "WCFSubscriberFacadeImpl", "WCFCDSFacadeImpl", "WCFPresenceSyncFacadeImpl" }.Select(s => $"<add key='WCFHostingTcpPort.{s}' value='{presMgrPort}' />"))
@@ -46,14 +44,6 @@ namespace RenviLix.Tests
             }
         }
 
-        private static int FreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
     }
 
     /// <summary>

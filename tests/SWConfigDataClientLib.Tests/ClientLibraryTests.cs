@@ -1,9 +1,7 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Security;
@@ -32,26 +30,18 @@ namespace SWConfigDataClientLib.Tests
         {
             string directory = Path.Combine(Path.GetTempPath(), "cds-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
-            service.StartServices(new SDBConnection("Data Source=" + Path.Combine(directory, "config.db")), TcpPort, HttpPort, FreePort(), FreePort(), true);
+            service.StartServices(new SDBConnection("Data Source=" + Path.Combine(directory, "config.db")), TcpPort, HttpPort, TestPorts.Free(), TestPorts.Free(), true);
         }
 
-        public int TcpPort { get; } = FreePort();
+        public int TcpPort { get; } = TestPorts.Free();
 
-        public int HttpPort { get; } = FreePort();
+        public int HttpPort { get; } = TestPorts.Free();
 
         public void Dispose()
         {
             service.StopServices();
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
     }
 
     /// <summary>The callers of the client library against the running store: the connectivity setup command line (007 through 015) and the user import (019).</summary>

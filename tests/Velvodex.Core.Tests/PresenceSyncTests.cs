@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
@@ -37,7 +35,7 @@ namespace Velvodex.Core.Tests
         [Fact]
         public async Task TeamsPresenceOfAUserMatchedByMailReachesTheCdsAndUnmatchedUsersAreSkipped()
         {
-            string graphUrl = $"http://127.0.0.1:{FreePort()}/beta";
+            string graphUrl = $"http://127.0.0.1:{TestPorts.Free()}/beta";
 
             using (var signIn = new SignInService(0, signInCertificate.Certificate, ClientId, TeamsUser, TeamsPassword))
             using (var graph = new GraphService(graphUrl, signIn.IsIssued))
@@ -81,14 +79,6 @@ namespace Velvodex.Core.Tests
             }
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         private static CdsRestApiEmployee Employee(int siteId, int employeeId, string name, string mail) => new CdsRestApiEmployee
         {

@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
@@ -57,9 +56,9 @@ namespace Velvodex.Core.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "velvodex-cds-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            int restPort = FreePort();
+            int restPort = TestPorts.Free();
             var cds = new ConfigDataStore();
-            cds.StartServices(new SDBConnection("Data Source=" + Path.Combine(folder, "config.db")), FreePort(), restPort, FreePort(), FreePort(), true);
+            cds.StartServices(new SDBConnection("Data Source=" + Path.Combine(folder, "config.db")), TestPorts.Free(), restPort, TestPorts.Free(), TestPorts.Free(), true);
             var presenceManager = new ServiceHost(typeof(PresenceManagerSide));
             presenceManager.AddServiceEndpoint(typeof(IPresenceManagerSide), new NetTcpBinding(SecurityMode.None), System.Configuration.ConfigurationManager.AppSettings["WCFCDSFacadeTcpAddress"]);
             // Mono's Open leaves a transaction of its own as the thread's ambient one (as WCFHosting.Start notes).
@@ -73,7 +72,7 @@ namespace Velvodex.Core.Tests
                 int alice = AddUser("Alice", "alice@example.com", "201");
                 AddUser("Bob", "bob@example.com", "202");
                 string baseUrl = $"http://127.0.0.1:{restPort}/ippbx/client/v1.0/";
-                string graphUrl = $"http://127.0.0.1:{FreePort()}/beta";
+                string graphUrl = $"http://127.0.0.1:{TestPorts.Free()}/beta";
                 using (var signIn = new SignInService(0, signInCertificate.Certificate, ClientId, TeamsUser, TeamsPassword))
                 using (var graph = new GraphService(graphUrl, signIn.IsIssued))
                 {
@@ -175,13 +174,5 @@ namespace Velvodex.Core.Tests
             return new UserDataAdapter().CreateUser(user).UserID;
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
     }
 }

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.Xml.Linq;
@@ -27,7 +26,7 @@ namespace VisualGroups.Web.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "vg-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            store.StartServices(new SDBConnection("Data Source=" + Path.Combine(folder, "config.db")), 9094, 9100, FreePort(), FreePort(), true);
+            store.StartServices(new SDBConnection("Data Source=" + Path.Combine(folder, "config.db")), 9094, 9100, TestPorts.Free(), TestPorts.Free(), true);
             FeatureProfiles.Create(9094);
             sqlServer = Start("SqlServerTds", Path.Combine(folder, "svg_ta.db"));
             signIn = Start("ManagementApiLogin", string.Empty);
@@ -67,14 +66,6 @@ namespace VisualGroups.Web.Tests
             return folder;
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
     }
 
     [Collection("Site")]
