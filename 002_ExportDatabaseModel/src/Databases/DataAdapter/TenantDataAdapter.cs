@@ -673,7 +673,7 @@ namespace Databases.DataAdapter
             {
                 // Counts internal numbers, not users. Two conference users with 3 and 2 numbers
                 // give 5 rooms.
-                return context.Users.Where(x => x.ConferenceUser == true).Select(x => x.InternalNumbers.Count).Sum();
+                return context.Users.Where(x => x.ConferenceUser == true).Select(x => (int?)x.InternalNumbers.Count).Sum() ?? 0;
             }
         }
 
