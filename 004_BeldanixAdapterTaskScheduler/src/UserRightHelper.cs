@@ -96,7 +96,7 @@ namespace Beldanix.Adapter.TaskScheduler
                 // before allocation.
                 if (pSid != IntPtr.Zero)
                 {
-                    FreeSid(pSid);
+                    Marshal.FreeHGlobal(pSid);
                 }
 
                 if (pPolicyHandle != IntPtr.Zero)
@@ -157,7 +157,7 @@ namespace Beldanix.Adapter.TaskScheduler
             IntPtr PolicyHandle, // LSA_HANDLE
             IntPtr AccountSid, // PSID
             LsaUnicodeString[] UserRights,
-            long CountOfRights
+            int CountOfRights
         );
 
         [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
