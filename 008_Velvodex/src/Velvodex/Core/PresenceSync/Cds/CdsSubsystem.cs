@@ -89,6 +89,14 @@ namespace Velvodex.Core.PresenceSync.Cds
                 await this.GetLocalSiteId();
                 await Common.Looper.LoopAsync(this.FetchEmployeesAsync, "CdsUserList", this.userListPeriodSeconds, 0, this.logger, stoppingToken);
             }
+            catch (System.OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+            {
+                this.logger.LogTrace("CDS user sync has been stopped");
+            }
+            catch (System.Exception e)
+            {
+                this.logger.LogError(e, "CDS user sync has ended with a failure");
+            }
             finally
             {
                 // The loop can end through cancellation or an exception. Either way the phone
