@@ -194,6 +194,10 @@ namespace Velvodex.Core.PresenceSync.Cds
                         presenceKeyValue.Value.MissedFromUpdateCount++;
                     }
                 }
+                else
+                {
+                    presenceKeyValue.Value.MissedFromUpdateCount = 0;
+                }
             }
 
             foreach (var userId in removalList)
