@@ -312,18 +312,20 @@ namespace Beldanix.Desktop.ViewModels
                 return false;
             }
 
-            // Failures of the mode settings only raise an alert. Success depends solely on the DNS
-            // info result.
+            // A failure of any mode setting raises an alert and stops the update. Success needs
+            // every step to succeed.
             var servernameModeResult = await engineSetConfigurationCommand.SetServernameModeAsync(ServernameMode.Manual);
             if (servernameModeResult.IsFailed)
             {
                 ShowErrorAlert(servernameModeResult);
+                return false;
             }
 
             var tlsModeResult = await engineSetConfigurationCommand.SetTlsModeAsync(CertificateMode.Manual);
             if (tlsModeResult.IsFailed)
             {
                 ShowErrorAlert(tlsModeResult);
+                return false;
             }
 
             var fqdnResult = await engineSetConfigurationCommand.SetDnsInfoAsync(OwnServername, string.Empty);
