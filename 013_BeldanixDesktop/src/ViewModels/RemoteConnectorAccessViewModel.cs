@@ -515,6 +515,11 @@ namespace Beldanix.Desktop.ViewModels
         {
             // Restores the values last read from the server. Each assignment runs through the
             // setters, so validation errors are recomputed for the restored values.
+            if (this.remoteConnectorConfigFromDb == null)
+            {
+                return;
+            }
+
             this.RemoteConnectorEndpoint = this.remoteConnectorConfigFromDb.ConnectorEndpointHost;
             this.RemoteConnectorEndpointPort = this.remoteConnectorConfigFromDb.ConnectorEndpointPort.ToString();
             this.AuthenticationEndpoint = this.remoteConnectorConfigFromDb.AuthenticationEndpointHost;
