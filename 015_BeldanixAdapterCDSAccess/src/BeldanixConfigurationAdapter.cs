@@ -254,6 +254,10 @@ namespace Beldanix.Adapter.CDSAccess
                 // This is read-modify-write: only the two endpoints change, and the enabled flag,
                 // thumbprints and certificate settings are saved back as read.
                 var remoteConnectorConfig = libManager.GetGlobalConfigEnum().GetRemoteConnectorConfig();
+                if (remoteConnectorConfig == null)
+                {
+                    return Result.Fail("Could not get remote connector config");
+                }
                 remoteConnectorConfig.AuthenticationEndpoint.Host = remoteConnectorAccessInfo.AuthenticationEndpointHost;
                 remoteConnectorConfig.AuthenticationEndpoint.Port = remoteConnectorAccessInfo.AuthenticationEndpointPort;
                 remoteConnectorConfig.ConnectorEndpoint.Host = remoteConnectorAccessInfo.ConnectorEndpointHost;
@@ -271,6 +275,10 @@ namespace Beldanix.Adapter.CDSAccess
             {
                 // The whole config is read and saved back, so only the enabled flag changes.
                 var remoteConnectorConfig = libManager.GetGlobalConfigEnum().GetRemoteConnectorConfig();                
+                if (remoteConnectorConfig == null)
+                {
+                    return Result.Fail("Could not get remote connector config");
+                }
                 remoteConnectorConfig.Enabled = true;
                 libManager.GetGlobalConfigEnum().SaveRemoteConnectorConfig(remoteConnectorConfig);
 
