@@ -2933,9 +2933,10 @@ using System.Net.Security;
             if (accesstoken != string.Empty)
             {
                 string tmpfeatureuuid = get_registry_swyxonfeatureprofileuuid(callingmodule);
+                int featureprofileid = 0;
                 if (tmpfeatureuuid != string.Empty)
                 {
-                    get_featureprofileid(callingmodule, tmpfeatureuuid, accesstoken);
+                    featureprofileid = get_featureprofileid(callingmodule, tmpfeatureuuid, accesstoken);
                 }
 
                 string apiurl = string.Empty;
@@ -2961,6 +2962,10 @@ using System.Net.Security;
                     s = s + "{\n";
                     s = s + string.Format("\"Name\":\"{0}\",\n", queuename);
                     s = s + string.Format("\"Comment\":\"VG Queue\",\n");
+                    if (featureprofileid != 0)
+                    {
+                        s = s + string.Format("\"FeatureProfileId\":{0},\n", featureprofileid);
+                    }
                     s = s + string.Format("\"ShortName\":\"visgroup\"\n");
                     s = s + string.Format("}}\n");
                     global_log_to_file(callingmodule, s, 7777, 4);
