@@ -108,12 +108,12 @@ namespace IpPbxPresMgr.PresentityManagement
             m_NextAppointments = new List<TAppointment>();
 
             // Only entries starting strictly after the end of the current chain count, and the
-            // earliest-ending one becomes the seed of the next period.
+            // earliest-starting one becomes the seed of the next period.
             var nextConnected = appointments.Values
                 .Where(x =>
                     x.StartTime > nextAfter &&
                     x.ShowAs >= ShowAs.Tentative)
-                .OrderBy(x => x.EndTime)
+                .OrderBy(x => x.StartTime)
                 .FirstOrDefault();
 
             if (nextConnected != null)
