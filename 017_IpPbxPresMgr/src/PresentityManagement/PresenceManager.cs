@@ -113,7 +113,8 @@ namespace IpPbxPresMgr.PresentityManagement
                         m_SiteManagerList.Add(site.gSiteID, siteManager);
                         // The site count is incremented only when a new manager is created, never
                         // when an existing one is updated.
-                        PresenceManager.ms_SiteCounter.Increment();
+                        if (PresenceManager.ms_SiteCounter != null)
+                            PresenceManager.ms_SiteCounter.Increment();
                         ClassTrace.TraceInfo("AddSite", "New");
                     }
 
