@@ -316,7 +316,7 @@ namespace IpPbxPresMgr.PresentityManagement
             {
                 // The stamp is set on every add or remove, even one that leaves the list
                 // unchanged, so readers recopy the whole list.
-                m_bLastReadOfUserDeviceList = DateTime.UtcNow;
+                m_bLastReadOfUserDeviceList = DateTime.UtcNow > m_bLastReadOfUserDeviceList ? DateTime.UtcNow : m_bLastReadOfUserDeviceList.AddTicks(1);
                 m_UserDevices[sDeviceSessionID] = device.CreateTransportObject(iUserID);
             }
         }
@@ -325,7 +325,7 @@ namespace IpPbxPresMgr.PresentityManagement
         {
             lock (m_UserDevices)
             {
-                m_bLastReadOfUserDeviceList = DateTime.UtcNow;
+                m_bLastReadOfUserDeviceList = DateTime.UtcNow > m_bLastReadOfUserDeviceList ? DateTime.UtcNow : m_bLastReadOfUserDeviceList.AddTicks(1);
                 m_UserDevices.Remove(sDeviceSessionID);
             }
         }
@@ -435,10 +435,11 @@ namespace IpPbxPresMgr.PresentityManagement
                     while (m_Queue.Count == 0 && !m_Stop)
                     {
                         ClassTrace.TraceVerbose(nameof(worker), "Start Waiting (SiteId: {0})", iSiteID);
-                        // Reset drops a signal that arrived before the wait. Actions enqueued
-                        // earlier are then handled only after the next Set or the timeout.
+                        // Reset drops a signal that arrived before the wait, so the queue and the
+                        // stop flag are checked again before waiting.
                         m_WaitEvent.Reset();
-                        m_WaitEvent.WaitOne(100000, false);
+                        if (m_Queue.Count == 0 && !m_Stop)
+                            m_WaitEvent.WaitOne(100000, false);
                         ClassTrace.TraceVerbose(nameof(worker), "Stop Waiting (SiteId: {0})", iSiteID);
                         break;
                     }
