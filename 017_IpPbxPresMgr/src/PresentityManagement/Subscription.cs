@@ -144,7 +144,14 @@ namespace IpPbxPresMgr.PresentityManagement
                         ClassTrace.TraceVerbose("Unsubscribe", "{0:X}", m_iSubscriptionID);
                         // The subscriber is told the reason before the runtime wrapper is
                         // released; after the release the interface can no longer be called.
-                        m_iSubscription.UnSubscribeByNotifierWithReason((int)m_eUnsubscribeReason);
+                        try
+                        {
+                            m_iSubscription.UnSubscribeByNotifierWithReason((int)m_eUnsubscribeReason);
+                        }
+                        catch (Exception er)
+                        {
+                            ClassTrace.TraceWarning("Unsubscribe", string.Format("UnSubscribeByNotifierWithReason failed {0:X}: {1}", m_iSubscriptionID, er.Message));
+                        }
                         try
                         {
                             Marshal.FinalReleaseComObject(m_iSubscription);
@@ -220,7 +227,7 @@ namespace IpPbxPresMgr.PresentityManagement
             // locks are re-entrant.
             lock (m_Sync)
             {
-                if (status == RichUserState.Busy && m_PresentityContext.LastUserStatusInclAlerting == RichUserState.Alerting)
+                if (m_bValid && status == RichUserState.Busy && m_PresentityContext.LastUserStatusInclAlerting == RichUserState.Alerting)
                 {
                     ClassTrace.TraceInfo("Notify", "SubscriptionOnBusy modify status to ActiveInternal because user status is Alerting");
                     status = RichUserState.ActiveInternal;
