@@ -85,9 +85,17 @@ namespace RenviLix.Async
                 {
                     aUserIds.Add(row.UserID);
                 }
-                // The indexer expects each row's users to be one of the two peers; a row from the
-                // wider call id fill that names a third user would throw KeyNotFoundException.
+                // A row from the wider call id fill may name a third user, who gets an entry on
+                // demand alongside the two peers.
+                if (!aNofication.ContainsKey(row.CalledUserID))
+                {
+                    aNofication[row.CalledUserID] = new List<int>();
+                }
                 aNofication[row.CalledUserID].Add(row.IpPbxPhoneCallID);
+                if (!aServiceNofication.ContainsKey(row.UserID))
+                {
+                    aServiceNofication[row.UserID] = new List<int>();
+                }
                 aServiceNofication[row.UserID].Add(row.IpPbxPhoneCallID);
                 row.Delete();
 
