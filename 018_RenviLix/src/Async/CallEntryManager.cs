@@ -276,19 +276,19 @@ namespace RenviLix.Async
                         // rate counter goes up by one.
                         if (o is CallEntryAddAction)
                         {
-                            if (m_sSingleton.pendingActionCount != null)
-                                m_sSingleton.pendingActionCount.IncrementBy(-1);
+                            if (pendingActionCount != null)
+                                pendingActionCount.IncrementBy(-1);
 
-                            if (m_sSingleton.actionPerSecondCount != null)
-                                m_sSingleton.actionPerSecondCount.IncrementBy(1);
+                            if (actionPerSecondCount != null)
+                                actionPerSecondCount.IncrementBy(1);
                         }
                         else
                         {
-                            if (m_sSingleton.pendingActionCount != null)
-                                m_sSingleton.pendingActionCount.Decrement();
+                            if (pendingActionCount != null)
+                                pendingActionCount.Decrement();
 
-                            if (m_sSingleton.actionPerSecondCount != null)
-                                m_sSingleton.actionPerSecondCount.Increment();
+                            if (actionPerSecondCount != null)
+                                actionPerSecondCount.Increment();
                         }
 
                         o = null;
@@ -869,7 +869,7 @@ namespace RenviLix.Async
                     // Call state notification is much more granular than message count notification. Implementing complete 
                     //   message count notifications for each call state notification is infeasible due to load issues.  Only 
                     //   today's calls are considered for count notifications.
-                    nm.NewIncoming = nm.NewIncoming - noChanged;
+                    nm.NewIncoming = m_Value ? nm.NewIncoming - noChanged : nm.NewIncoming + noChanged;
 
                     TMessageCount loc_MessageCount = new TMessageCount {
                         NumMessages = nm,
