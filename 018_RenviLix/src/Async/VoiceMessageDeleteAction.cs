@@ -63,7 +63,7 @@ namespace RenviLix.Async
 				// use that instance.
 				if (!voiceMessageDataAdapter.DeleteVoiceMessage(voiceMessage.CallId, out voiceMessage))
 				{
-					CallEntryManager.ClassTrace.TraceWarning("ProcessAction", $"Could not delete voice message for callId: {voiceMessage.CallId}.");
+					CallEntryManager.ClassTrace.TraceWarning("ProcessAction", $"Could not delete voice message for callId: {callId}.");
 					return;
 				}
 				// Only ids that were actually deleted are reported to clients as removed.
