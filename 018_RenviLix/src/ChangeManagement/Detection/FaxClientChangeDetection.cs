@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using SWConfigDataLib.Datamanager;
 using RenviLix.ChangeManagement.Logging;
 using RenviLix.Transport;
@@ -11,6 +12,7 @@ namespace RenviLix.ChangeManagement.Detection
     public class FaxClientChangeDetection
     {
         private TFaxClientLocalConfig faxClientConfig;
+        private readonly Dictionary<int, TFaxClientLocalConfig> faxClientConfigs = new Dictionary<int, TFaxClientLocalConfig>();
         private FaxServerChangeLog changeLog;
 
 
@@ -18,11 +20,12 @@ namespace RenviLix.ChangeManagement.Detection
         {
             this.changeLog = changeLog;
 
-            // With several rows only the last one is kept as the snapshot; with none the snapshot
-            // stays null.
+            // Each row is kept as a snapshot by user ID, the last one also as the default; with
+            // none the snapshot stays null.
             foreach (DataSetFaxServer.FaxClientLocalConfigRow faxClientRow in ds.FaxClientLocalConfig)
             {
                 faxClientConfig = getConfig(faxClientRow);
+                faxClientConfigs[faxClientConfig.UserID] = faxClientConfig;
             }
         }
 
@@ -35,12 +38,15 @@ namespace RenviLix.ChangeManagement.Detection
 
         public void DetectChanges(DataSetFaxServer.FaxClientLocalConfigRow row)
         {
-            changedFaxClientConfig(faxClientConfig, row);
+            TFaxClientLocalConfig config;
+            if (!faxClientConfigs.TryGetValue(getConfig(row).UserID, out config))
+                config = faxClientConfig;
+            changedFaxClientConfig(config, row);
         }
 
         /// <summary>
-        /// Every row is compared against the same single snapshot, which is updated after each
-        /// comparison.
+        /// Every row is compared against the snapshot held for its user, which is updated after
+        /// each comparison.
         /// </summary>
         public void DetectChanges(DataSetFaxServer ds)
         {
