@@ -341,8 +341,8 @@ namespace RenviLix.ChangeManagement.Detection
             // Call ChangeManager to have it deal with the changes.
             foreach (int id in modifiedProps.Keys)
             {
-                // Each notification gets a list that may hold repeated names, because the shared
-                // lists and the per-port bundle entries can add the same name more than once.
+                // Each notification gets a list that may hold repeated names, because the
+                // per-port bundle entries can add the same name more than once.
                 ChangeManager.NotifyPortChanged(id, modifiedProps[id]);
             }
         }
@@ -367,10 +367,9 @@ namespace RenviLix.ChangeManagement.Detection
                     {
                         if (!modifiedProps.ContainsKey(p.PortID))
                         {
-                            // The same propertyNames list instance is shared across all ports of
-                            // the bundle. A later AddRange into one port's list also shows up in
-                            // the other ports' lists, which can repeat names.
-                            modifiedProps.Add(p.PortID, propertyNames);
+                            // Each port gets its own copy of propertyNames, so a later AddRange
+                            // into one port's list does not show up in the other ports' lists.
+                            modifiedProps.Add(p.PortID, new List<string>(propertyNames));
                         }
                         else
                         {
@@ -405,7 +404,7 @@ namespace RenviLix.ChangeManagement.Detection
                         {
                             if (!modifiedProps.ContainsKey(p.PortID))
                             {
-                                modifiedProps.Add(p.PortID, names);
+                                modifiedProps.Add(p.PortID, new List<string>(names));
                             }
                             else
                             {
@@ -554,7 +553,7 @@ namespace RenviLix.ChangeManagement.Detection
                         {
                             if (!modifiedProps.ContainsKey(p.PortID))
                             {
-                                modifiedProps.Add(p.PortID, names);
+                                modifiedProps.Add(p.PortID, new List<string>(names));
                             }
                             else
                             {
