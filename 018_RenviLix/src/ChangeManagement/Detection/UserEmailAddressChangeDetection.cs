@@ -167,7 +167,7 @@ namespace RenviLix.ChangeManagement.Detection
             foreach (Transport.TUserEmailAddress entry in RemovedList)
             {
                 // Here the removal is logged before notifying; the data-set overload notifies
-                // first and does not call OnDeleteUserEmailAddress.
+                // first.
                 changeLog.LogUserEmailAddressRemoved(entry);
                 PhonebookManager.NotifyUserEmailAddressChanged(entry, IsRemoved: true);
                 FederatedIdentityImporter.OnDeleteUserEmailAddress(SWSSecurityManager.GetCurrentPrincipalName(), entry.UserID);
@@ -226,6 +226,7 @@ namespace RenviLix.ChangeManagement.Detection
             {
                 PhonebookManager.NotifyUserEmailAddressChanged(entry, IsRemoved: true);
                 changeLog.LogUserEmailAddressRemoved(entry);
+                FederatedIdentityImporter.OnDeleteUserEmailAddress(SWSSecurityManager.GetCurrentPrincipalName(), entry.UserID);
             }
             RemovedList.Clear();
 
