@@ -98,7 +98,7 @@ namespace RenviLix.ChangeManagement.Detection
 
             // The redial check must run before applyConfig, which would overwrite the value being
             // compared.
-            if (userRow.bRedialImmediately != config.RedialImmediately)
+            if (!userRow.IsbRedialImmediatelyNull() && userRow.bRedialImmediately != config.RedialImmediately)
             {
                 usersWithChangedCallConfiguration.Add(config.UserID);
             }
