@@ -269,9 +269,13 @@ namespace RenviLix.ChangeManagement.Logging
                 new QualilifiedEntityID(SyncManager.iSideID, iSiteID, QualilifiedEntityType.SITE);
             string result = string.Empty;
 
-            // This never triggers the load. An unknown site returns null through the out
+            // A cache miss triggers the full load at most once. An unknown site returns null through the out
             // parameter, not an empty string.
-            singleton.idMap.TryGetValue(id, out result);
+            if (!singleton.idMap.TryGetValue(id, out result))
+            {
+                Initialize();
+                singleton.idMap.TryGetValue(id, out result);
+            }
 
             return result;
         }
