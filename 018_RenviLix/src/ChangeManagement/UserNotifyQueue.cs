@@ -749,9 +749,9 @@ namespace RenviLix.ChangeManagement
         internal class PersonalPhonebookReloadNotifyAction : UserNotifyAction
         {
             /// <summary>
-            /// This is compared with the subscriber's iEntityID. Since the source entity is a
-            /// default QualilifiedEntityID, a pending reload for one user can be replaced by a
-            /// later reload for a different user.
+            /// This is compared with the subscriber's iEntityID. The action is queued without
+            /// replacement, so a pending reload for one user is never replaced by a reload for a
+            /// different user.
             /// </summary>
             private int _userId;
             private DateTime Changed = DateTime.UtcNow;
@@ -777,8 +777,7 @@ namespace RenviLix.ChangeManagement
                     {
                         if (null == subscriptions[subscriptionId].UserID)
                         {
-                            ClassTrace.TraceError("PersonalPhonebookReloadNotifyAction", $"Subscription {m_eNotifyType} found without userid!");
-                            ChangeManager.RemoveSubscription(this.m_eNotifyType, subscriptionId);
+                            ClassTrace.TraceVerbose("PersonalPhonebookReloadNotifyAction", $"Subscription {m_eNotifyType} without userid skipped");
                             continue;
                         }
                         if (subscriptions[subscriptionId].UserID.iEntityID != _userId)
@@ -856,9 +855,9 @@ namespace RenviLix.ChangeManagement
         public static void NotifyPersonalPhonebookReload(int userId)
         {
             ClassTrace.TraceInfo("NotifyPersonalPhonebookReload", "()");
-            // true lets this personal reload replace, or be replaced by, a pending reload queued
-            // with the same default source entity, whatever the user.
-            ms_Singleton.AddUserNotifyAction(new PersonalPhonebookReloadNotifyAction(userId), true);
+            // false makes every personal reload get delivered, because all personal reloads
+            // share the default source entity, whatever the user.
+            ms_Singleton.AddUserNotifyAction(new PersonalPhonebookReloadNotifyAction(userId), false);
         }
 
         public static void NotifyCallJournal(CallJournalUpdate callJournalUpdate)
