@@ -119,7 +119,7 @@ namespace RenviLix.Defaults
             {
                 list.Add(new IpPbx.Configuration.Model.Info.KeyValuePairInfo()
                 {
-                    PredefinedKey = IpPbx.Configuration.Model.Info.KeyValuePairInfo.PredefinedClientDataKey.InitialListTab,
+                    PredefinedKey = key,
                     ValueInt = intValue,
                     Key = key.ToString(),
                     ValueString = stringValue
