@@ -452,6 +452,8 @@ namespace RenviLix.RestServices
                 fr.Compressed = fileInformation.Compressed;
                 // The file is pointed at the new upload's data.
                 fr.FileDataID = fileUploadJob;
+                fr.FileSize = fileUploadJobEntry.FileSize;
+                fr.FileDataLocation = (byte)fileUploadJobEntry.FileDataLocation;
 
                 dmFiles.updateDataSetWithoutFileData(dsFiles);
                 fileChangeDetection.DetectChanges(dsFiles.Files[0]);
