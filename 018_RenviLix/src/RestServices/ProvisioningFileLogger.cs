@@ -58,11 +58,11 @@ namespace RenviLix.RestServices
                         WriteItemsToFile();
                     });
                 }
-            }
 
-            // The add runs outside the lock, against whichever queue the field holds at that
-            // moment.
-            queue.TryAdd(loggerItem);
+                // The add runs inside the lock, so the idle timer cannot complete the queue in
+                // between.
+                queue.TryAdd(loggerItem);
+            }
         }
 
         public void WriteItemsToFile()
@@ -77,20 +77,27 @@ namespace RenviLix.RestServices
 
                 ClassTrace.TraceVerbose("WriteItemsToFile", "Write provisioning file {0}{1}", filePath, fileName);
 
-                // wenn das Verzeichnis noch nicht exisitiert, dann wird es erstellt 
-                if (!System.IO.Directory.Exists(filePath))
+                try
                 {
-                    System.IO.Directory.CreateDirectory(filePath);
+                    // wenn das Verzeichnis noch nicht exisitiert, dann wird es erstellt 
+                    if (!System.IO.Directory.Exists(filePath))
+                    {
+                        System.IO.Directory.CreateDirectory(filePath);
+                    }
+                    // FileMode.Create replaces an existing file of the same name; the path and name
+                    // are joined without a separator.
+                    using (FileStream fs = new FileStream(filePath + fileName, FileMode.Create))
+                    {
+                        // The stream is rewound first because its position may be at the end after it
+                        // was filled.
+                        reader.Position = 0;
+                        reader.CopyTo(fs);
+                        reader.Close();
+                    }
                 }
-                // FileMode.Create replaces an existing file of the same name; the path and name
-                // are joined without a separator.
-                using (FileStream fs = new FileStream(filePath + fileName, FileMode.Create))
+                catch (Exception ex)
                 {
-                    // The stream is rewound first because its position may be at the end after it
-                    // was filled.
-                    reader.Position = 0;
-                    reader.CopyTo(fs);
-                    reader.Close();
+                    ClassTrace.TraceError("WriteItemsToFile", "Writing provisioning file {0}{1} failed: {2}", filePath, fileName, ex.Message);
                 }
 
                 // Restarting the timer on every drained queue means completion happens only after
@@ -107,9 +114,12 @@ namespace RenviLix.RestServices
         {
             // The queue is completed only if it is still empty when the timer fires; otherwise the
             // writer keeps running.
-            if (queue.Count == 0)
+            lock (mutex)
             {
-                queue.CompleteAdding();
+                if (queue.Count == 0)
+                {
+                    queue.CompleteAdding();
+                }
             }
             this.markAsComplete.Stop();
         }
