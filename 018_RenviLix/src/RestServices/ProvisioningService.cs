@@ -135,6 +135,9 @@ namespace RenviLix.RestServices
                     throw new System.ServiceModel.Web.WebFaultException<WebApiFault>(webApiFault, webApiFault.HttpStatusCode);
                 }
 
+                int userId;
+                Validate(deviceId, out userId);
+
                 var lorveniaDataAdapter = new LorveniaDataAdapter();
                 var phoneDevice = lorveniaDataAdapter.GetUserLorveniaDevice(deviceId);
                 if (phoneDevice == null || phoneDevice.DectSystemId == null)
