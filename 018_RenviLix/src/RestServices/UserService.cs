@@ -675,7 +675,7 @@ namespace RenviLix.RestServices
                // jobId, which links the stored bytes to the row.
                FileUploadManager.CreateJob(jobId, Datamanager.PreDefinedFileCategory.Avatar.ToString());
 
-               FileUploadManager.GetJob(jobId).AddChunk(0, avatarFile.GetBuffer(), true);
+               FileUploadManager.GetJob(jobId).AddChunk(0, avatarFile.ToArray(), true);
 
                // originalFileSize is the PNG length. FileSize on the row comes from the job
                // instead.
@@ -2658,8 +2658,8 @@ namespace RenviLix.RestServices
 
             ClassTrace.TraceInfo("PutHotKeyList", $"UserID: {userId}");
 
-            // The list name is validated against the tab list names.
-            var eListName = ParseTabListName(listName);
+            // The list name is validated against the hot key list names.
+            var eListName = ParseHotKeyListName(listName);
 
             List < HotKeyInfo > updatedHotKeys = new UserProfileDataAdapter().PutHotKeys(userId, eListName.ToString(), parameter.HotKeys, parameter.HotKeyCount, out var hotKeysUpdated);
             if (hotKeysUpdated)
