@@ -66,9 +66,8 @@ namespace RenviLix.Security.OpenIdConnect
         }
 
         /// <summary>
-        /// On a cached endpoint this returns Enabled &amp;&amp; AuthenticationEnabled, but right
-        /// after a fresh load it only checks for non-null, so the first call can return true where
-        /// later calls return false.
+        /// On a cached endpoint and right after a fresh load this returns
+        /// Enabled &amp;&amp; AuthenticationEnabled, and false when no endpoint is found.
         /// </summary>
         private static bool EnsureEndpointConfiguration()
         {
@@ -77,7 +76,7 @@ namespace RenviLix.Security.OpenIdConnect
                 return _federationEndpointConfiguration.Enabled && _federationEndpointConfiguration.AuthenticationEnabled;
             }
             _federationEndpointConfiguration = new FederationDataAdapter().GetEnabledFederationEndpoint();
-            return (_federationEndpointConfiguration != null);
+            return (_federationEndpointConfiguration != null) && _federationEndpointConfiguration.Enabled && _federationEndpointConfiguration.AuthenticationEnabled;
         }
 
         /// <summary>
