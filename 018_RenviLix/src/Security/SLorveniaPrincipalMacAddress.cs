@@ -78,8 +78,8 @@ namespace RenviLix.Security
             }
 
             var userDataAdapter = new UserDataAdapter();
-            // UserInfo is loaded last; if no user matches, the later log of UserInfo.Name would
-            // fail.
+            // UserInfo is loaded last; if no user matches, it stays null and the later log
+            // shows no user name.
             UserInfo = userDataAdapter.GetUserInfoByUserId(userLorveniaDevice.UserID);            
         }
 
@@ -114,7 +114,7 @@ namespace RenviLix.Security
                     MacAddress);
             }
 
-            SPrincipal.ClassTrace.TraceVerbose("Refresh", "Digest: macAddress: {0}/ user: {1} is authenticated successfully", MacAddress, UserInfo.Name);            
+            SPrincipal.ClassTrace.TraceVerbose("Refresh", "Digest: macAddress: {0}/ user: {1} is authenticated successfully", MacAddress, UserInfo != null ? UserInfo.Name : null);            
             m_InitTime = DateTime.Now;
         }
 
