@@ -212,19 +212,18 @@ namespace RenviLix.Security
 
         public override string GetTenantDomain()
         {
-            // These casts throw if qs is not an IpPbx identity; Refresh sets qs to the claims
-            // identity.
-            return ((SIpPbxIndentity)qs).TenantDomain;
+            // Refresh sets qs to the claims identity, so the IpPbx identity values may be absent.
+            return (qs as SIpPbxIndentity)?.TenantDomain;
         }
 
         public override string GetAdminProfileName()
         {
-            return ((SIpPbxIndentity)qs).AdminProfile;
+            return (qs as SIpPbxIndentity)?.AdminProfile ?? AdminProfile;
         }
 
         public override string GetUserEmailAddress()
         {
-            return ((SIpPbxIndentity)qs).UserEmailAddress;
+            return (qs as SIpPbxIndentity)?.UserEmailAddress ?? qs.Name;
         }
 
         /// <summary>
