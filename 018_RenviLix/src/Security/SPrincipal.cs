@@ -461,6 +461,10 @@ namespace RenviLix.Security
             {
                 trustedUserPrincipal = (STrustedPrincipal)pr;
             }
+            if ((trustedUserPrincipal != null) && (trustedUserPrincipal.GetIpPbxUserID() == 0) && onlyIpPbxUsers)
+            {
+                trustedUserPrincipal = null;
+            }
             if (trustedUserPrincipal == null)
             {
                 lock (StaticLock)
