@@ -614,7 +614,10 @@ namespace RenviLix.Security
 
             for (int i = 0; i < tPortEntry.m_TPortParameterEnum.PortParametersEntries.Length; i++)
             {
-                HideStringDES(ref tPortEntry.m_TPortParameterEnum.PortParametersEntries[i].m_ValueBinary);
+                if (tPortEntry.m_TPortParameterEnum.PortParametersEntries[i].m_Name.Equals("SIPPassword"))
+                {
+                    HideStringDES(ref tPortEntry.m_TPortParameterEnum.PortParametersEntries[i].m_ValueBinary);
+                }
             }
         }
 
