@@ -554,16 +554,20 @@ namespace RenviLix.Server
                 {
                     foreach (TUserProfileElement e in elements)
                     {
-                        ClientUserDataListEntry valueToChange = m_BlobList[UserID].GetUserProfileElement(e.Key, out changed);
-                        // The handler attaches each time this runs, and it records the key that
-                        // raised the change.
-                        valueToChange.PropertyChanged += (o, args) => 
+                        bool elementChanged;
+                        ClientUserDataListEntry valueToChange = m_BlobList[UserID].GetUserProfileElement(e.Key, out elementChanged);
+                        changed |= elementChanged;
+                        // The handler is attached only while this element is set, and it records
+                        // the key that raised the change.
+                        void OnValueChanged(object o, EventArgs args)
                         {
                             changed = true;
                             onPropertyChanged?.Invoke(e.Key);
-                        };
+                        }
+                        valueToChange.PropertyChanged += OnValueChanged;
                         valueToChange.ValueInt = e.ValueInt;
                         valueToChange.ValueString = e.ValueString;
+                        valueToChange.PropertyChanged -= OnValueChanged;
                     }
                     m_BlobList[UserID].SubmitChanges();
                 }
