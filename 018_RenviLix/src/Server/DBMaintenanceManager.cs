@@ -90,10 +90,10 @@ namespace RenviLix.Server
 			autoshrink = false;
 			autoclose = false;
 
-			// Skips the query when there is no connection, when an earlier call failed, or when a
-			// cloud instance id is configured. Once m_LastException is set it is never cleared
-			// here, so later calls stay on the defaults until a new instance is created.
-			if ((m_Connection == null) || (m_LastException != null) || (!String.IsNullOrEmpty(LoadSettingsSync.GetWSLibSettings().PowerCloud_InstanceId)))
+			// Skips the query when there is no connection or when a cloud instance id is
+			// configured. An earlier failure does not block this call; a successful database read
+			// clears m_LastException.
+			if ((m_Connection == null) || (!String.IsNullOrEmpty(LoadSettingsSync.GetWSLibSettings().PowerCloud_InstanceId)))
 			{
 				ClassTrace.TraceWarning("UpdateInformations", "() Connection null");
 				return;
@@ -160,8 +160,8 @@ namespace RenviLix.Server
                 {
                     ClassTrace.TraceException(ex, true);
                 }
-                // A file-system failure also sets m_LastException, which stops later database
-                // reads and statistics updates.
+                // A file-system failure also sets m_LastException, which stops the following
+                // statistics update.
                 m_LastException = ex;
 			}
 
@@ -236,8 +236,8 @@ namespace RenviLix.Server
 
         private void UpdateStatistics()
         {
-            // Uses the same guard as UpdateInformations, so statistics are not updated after any
-            // recorded failure.
+            // Also checks m_LastException, so statistics are not updated after a failure recorded
+            // by the last UpdateInformations call.
             if ((m_Connection == null) || (m_LastException != null) || (!String.IsNullOrEmpty(LoadSettingsSync.GetWSLibSettings().PowerCloud_InstanceId)))
             {
                 ClassTrace.TraceWarning("UpdateStatistics", "() Connection null");
