@@ -65,9 +65,10 @@ namespace RenviLix.Server.Factories
               ClassTrace.TraceError("Creating HTTP client failed, certificate not available");
               return false;
             }
+            string certificateName = new X509Certificate2(certificate).GetNameInfo(X509NameType.SimpleName, false);
             if (errors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch) && 
-                !certificate.Subject.Contains("*.velvodex.net") && 
-                !certificate.Subject.Contains("*.velvodex.engineering"))
+                certificateName != "*.velvodex.net" && 
+                certificateName != "*.velvodex.engineering")
             {
               ClassTrace.TraceError($"Creating HTTP client failed, certificate validation failed with {errors}");
               return false;
