@@ -82,7 +82,7 @@ namespace RenviLix.Server.FileDataLocations
 
         /// <summary>
         /// Each chunk opens the file again and writes at the running offset; OpenWrite does not
-        /// truncate, so old bytes past the new end remain.
+        /// truncate, so the length is cut to the end of each chunk written.
         /// </summary>
         public void WriteFileData(byte[] data)
         {
@@ -90,6 +90,7 @@ namespace RenviLix.Server.FileDataLocations
             {
                 fileStream.Seek((long)this._writeOffset, SeekOrigin.Begin);
                 fileStream.Write(data, 0, data.Length);
+                fileStream.SetLength(fileStream.Position);
                 fileStream.Close();
                 this._writeOffset += data.Length;
             }
