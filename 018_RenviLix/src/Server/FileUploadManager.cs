@@ -457,7 +457,11 @@ namespace RenviLix.Server
 
 				foreach (var ID in IDList)
 				{
-					var job = m_JobList[ID];
+					UploadJob job;
+					lock (this)
+					{
+						job = m_JobList[ID];
+					}
 					// CheckTimeout locks the job, not the manager, so slow deletes of timed-out
 					// data do not block CreateJob or GetJob.
 					job.CheckTimeout();
