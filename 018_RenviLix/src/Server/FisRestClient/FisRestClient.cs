@@ -72,7 +72,7 @@ namespace RenviLix.Server.FisRestClient
         /// </summary>
         public async Task<FisResult> GetFirmwareAsync(string fisVersionId)
         {
-            using (var client = new HttpClient(new WebRequestHandler {ServerCertificateValidationCallback = this.SslCheck}) { BaseAddress = new Uri(this.BaseAddress ?? "") })
+            using (var client = new HttpClient(new WebRequestHandler {ServerCertificateValidationCallback = this.SslCheck}) { BaseAddress = new Uri(string.IsNullOrEmpty(this.BaseAddress) ? "" : this.BaseAddress + "/") })
             {
                 HttpResponseMessage response = null;
 
