@@ -27,6 +27,7 @@ namespace RenviLix.Server.LdapPhonebookSync
         private readonly ConcurrentDictionary<int, LdapPhonebookEntry> _ldapEditablePhonebookEntryDict = new ConcurrentDictionary<int, LdapPhonebookEntry>();
         private readonly ConcurrentDictionary<int, LdapPhonebookEntry> _ldapGroupPhonebookEntryDict = new ConcurrentDictionary<int, LdapPhonebookEntry>();
         private ConcurrentDictionary<ExternalUserKey, LdapPhonebookEntry> _ldapExternalPhonebookEntryDict = new ConcurrentDictionary<ExternalUserKey, LdapPhonebookEntry>();
+        private bool _externalLoadFailed;
 
         private LdapSynchronizer _ldapSynchronizer;
 
@@ -128,6 +129,12 @@ namespace RenviLix.Server.LdapPhonebookSync
             // to find entries to remove from LDAP. Clearing in place instead would lose the old
             // set and leave removed contacts in the directory.
             LoadExternalPhoneBookEntries();
+            if (_externalLoadFailed)
+            {
+                ClassTrace.TraceWarning("Loading external phonebook entries failed. Keeping previous entries.");
+                _ldapExternalPhonebookEntryDict = oldExternals;
+                return;
+            }
             CleanupDeletedExternalPhonebookEntries(oldExternals);
             _ldapSynchronizer.PerformPhonebookSync(_ldapExternalPhonebookEntryDict.Values);
             ClassTrace.TraceVerbose("Reloading external phonebook entries done!");
@@ -136,6 +143,7 @@ namespace RenviLix.Server.LdapPhonebookSync
         private void LoadExternalPhoneBookEntries()
         {
             ClassTrace.TraceVerbose("Loading external phonebook entries...");
+            _externalLoadFailed = false;
             try
             {
                 var allExternalPhonebookEntries = new ExternalPhonebookAdapter().GetExternalNumList()
@@ -146,6 +154,7 @@ namespace RenviLix.Server.LdapPhonebookSync
             }
             catch (Exception ex)
             {
+                _externalLoadFailed = true;
                 ClassTrace.TraceException(ex, true);
             }
 
