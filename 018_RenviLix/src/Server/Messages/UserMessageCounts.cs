@@ -50,6 +50,8 @@ namespace RenviLix.Server.Messages
         private readonly ConcurrentDictionary<int, List<GroupMessageCount>> _groupMessages =
             new ConcurrentDictionary<int, List<GroupMessageCount>>();
 
+        private static readonly object SyncRoot = new object();
+
         private static UserMessageCounts _singleton;
         public UserMessageCounts()
         {
@@ -100,39 +102,42 @@ namespace RenviLix.Server.Messages
         /// </summary>
         private List<GroupMessageCount> IncreaseInternalGroupCount(int groupId, int voiceMessagesTotalInc, int voiceMessageNewInc)
         {
-            if (!_groupMessages.TryGetValue(groupId, out var result))
+            lock (SyncRoot)
             {
-                UserDataAdapter adapter = new UserDataAdapter();
-                result = adapter.GetGroupMessageCountByGroupId(groupId);
-                _groupMessages[groupId] = result;
+                if (!_groupMessages.TryGetValue(groupId, out var result))
+                {
+                    UserDataAdapter adapter = new UserDataAdapter();
+                    result = adapter.GetGroupMessageCountByGroupId(groupId);
+                    _groupMessages[groupId] = result;
 
-                result.ForEach(ApplyGroupToUsers);
+                    result.ForEach(ApplyGroupToUsers);
+
+                    return result;
+                }
+
+                // Each row is one member's view of the group; counts are floored at zero, e.g. 1 plus
+                // -3 gives 0.
+                result.ForEach(x =>
+                {
+                    x.NumGroupVoiceMessages = x.NumGroupVoiceMessages.GetValueOrDefault() + voiceMessagesTotalInc;
+                    x.NumNewGroupVoiceMessages = x.NumNewGroupVoiceMessages.GetValueOrDefault() + voiceMessageNewInc;
+
+                    if (x.NumGroupVoiceMessages.GetValueOrDefault() < 0)
+                    {
+                        x.NumGroupVoiceMessages = 0;
+                    }
+
+                    if (x.NumNewGroupVoiceMessages.GetValueOrDefault() < 0)
+                    {
+                        x.NumNewGroupVoiceMessages = 0;
+                    }
+                });
+
+                 // Copies the changed group counts into the cached totals of every member who has one.
+                 result.ForEach(ApplyGroupToUsers);
 
                 return result;
             }
-
-            // Each row is one member's view of the group; counts are floored at zero, e.g. 1 plus
-            // -3 gives 0.
-            result.ForEach(x =>
-            {
-                x.NumGroupVoiceMessages = x.NumGroupVoiceMessages.GetValueOrDefault() + voiceMessagesTotalInc;
-                x.NumNewGroupVoiceMessages = x.NumNewGroupVoiceMessages.GetValueOrDefault() + voiceMessageNewInc;
-
-                if (x.NumGroupVoiceMessages.GetValueOrDefault() < 0)
-                {
-                    x.NumGroupVoiceMessages = 0;
-                }
-
-                if (x.NumNewGroupVoiceMessages.GetValueOrDefault() < 0)
-                {
-                    x.NumNewGroupVoiceMessages = 0;
-                }
-            });
-
-             // Copies the changed group counts into the cached totals of every member who has one.
-             result.ForEach(ApplyGroupToUsers);
-
-            return result;
         }
 
         /// <summary>
@@ -143,8 +148,11 @@ namespace RenviLix.Server.Messages
         {
             if (_messages != null && _messages.TryGetValue( groupCount.UserId, out var count ) )
             {
-                count.Groups[groupCount.GroupId] = new NumGroupMessages()
-                    {GroupId = groupCount.GroupId, New = groupCount.NumNewGroupVoiceMessages.GetValueOrDefault(), Total = groupCount.NumGroupVoiceMessages.GetValueOrDefault()};
+                lock (SyncRoot)
+                {
+                    count.Groups[groupCount.GroupId] = new NumGroupMessages()
+                        {GroupId = groupCount.GroupId, New = groupCount.NumNewGroupVoiceMessages.GetValueOrDefault(), Total = groupCount.NumGroupVoiceMessages.GetValueOrDefault()};
+                }
             }
         }
 
@@ -204,6 +212,7 @@ namespace RenviLix.Server.Messages
         {
             Init();
             _singleton._messages.TryRemove(userId, out _);
+            _singleton._groupMessages.TryRemove(groupId, out _);
         }
 
         /// <summary>
@@ -214,17 +223,20 @@ namespace RenviLix.Server.Messages
         {
             Init();
 
-            if (_singleton._messages.TryGetValue(userId, out var numMessages))
+            lock (SyncRoot)
             {
-                 numMessages?.Groups.Remove(groupId);
-            }
-
-            if (_singleton._groupMessages.TryGetValue(groupId, out var gm))
-            {
-                var found = gm.FirstOrDefault(x => x.UserId == userId);
-                if (found != null)
+                if (_singleton._messages.TryGetValue(userId, out var numMessages))
                 {
-                    gm.Remove(found);
+                     numMessages?.Groups.Remove(groupId);
+                }
+
+                if (_singleton._groupMessages.TryGetValue(groupId, out var gm))
+                {
+                    var found = gm.FirstOrDefault(x => x.UserId == userId);
+                    if (found != null)
+                    {
+                        gm.Remove(found);
+                    }
                 }
             }
         }
@@ -252,7 +264,22 @@ namespace RenviLix.Server.Messages
             {
                 return; // User not registered
             }
-            var msgCount = new TMessageCount { NumMessages = fullCount };
+            NumMessages snapshot;
+            lock (SyncRoot)
+            {
+                snapshot = new NumMessages
+                {
+                    UserId = fullCount.UserId,
+                    NewVoicemails = fullCount.NewVoicemails,
+                    NewVoiceMessages = fullCount.NewVoiceMessages,
+                    VoiceMessages = fullCount.VoiceMessages,
+                    NewIncoming = fullCount.NewIncoming,
+                    TotalIncoming = fullCount.TotalIncoming,
+                    Outgoing = fullCount.Outgoing,
+                    Groups = new Dictionary<int, NumGroupMessages>(fullCount.Groups),
+                };
+            }
+            var msgCount = new TMessageCount { NumMessages = snapshot };
             ChangeManager.NotifyMessageCountChanged(userId, msgCount);
             PushNotificationEndpoint.NotifyMessageCountChanged(userId, msgCount);
         }
