@@ -222,7 +222,7 @@ namespace RenviLix.Server.PhonebookManager
 
         public override int GetHashCode()
         {
-            return this.m_EntityID.GetHashCode() ^ this.m_strNumber.GetHashCode() ^ this.m_bHide.GetHashCode();
+            return this.m_EntityID.GetHashCode() ^ this.m_strNumber.GetHashCode();
         }
 
         /// <summary>
@@ -667,7 +667,7 @@ namespace RenviLix.Server.PhonebookManager
 
         public override int GetHashCode()
         {
-            return (this.m_EntityID.GetHashCode() ^ this.FileId.GetHashCode() ^ this.LastModificationTime.GetHashCode());
+            return (this.m_EntityID.GetHashCode() ^ this.FileId.GetHashCode());
         }
 
         /// <summary>
