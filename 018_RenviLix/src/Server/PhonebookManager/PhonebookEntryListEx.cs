@@ -93,7 +93,11 @@ namespace RenviLix.Server.PhonebookManager
                    || entry is TPBXPhonebookUserData
                    || entry is TPBXEditablePhonebookEntryData)
                 {
-                    m_dEntityMap.Remove(entry.m_EntityID);
+                    TPBXPhonebookDataEntryBase mappedEntry;
+                    if (m_dEntityMap.TryGetValue(entry.m_EntityID, out mappedEntry) && mappedEntry.m_lRefID == entry.m_lRefID)
+                    {
+                        m_dEntityMap.Remove(entry.m_EntityID);
+                    }
                 }
                 if (m_dEntityElementsMap.ContainsKey(entry.m_EntityID))
                 {
