@@ -610,6 +610,16 @@ namespace RenviLix.Server.PhonebookManager
                     // already present employees.
                     employee.Presence.StatusText = innerEntry.m_sAwayText;
                     employee.Presence.IsForwardingEnabled = innerEntry.m_bUnconditionalForwarding | innerEntry.m_bUnconditionalForwardingToVoiceMail;
+                    employee.Presence.CurrentBusyInfo = innerEntry.m_eCurrentBusyState == 0 ? null : new BusyInfo
+                    {
+                        State = innerEntry.m_eCurrentBusyState,
+                        Till = innerEntry.m_dCurrentBusyStateTill
+                    };
+                    employee.Presence.NextBusyInfo = innerEntry.m_eNextBusyState == 0 ? null : new BusyInfo
+                    {
+                        State = innerEntry.m_eNextBusyState ?? 0,
+                        Till = innerEntry.m_dNextBusyStateTill
+                    };
                 }
 
                 return employees.Values;
@@ -737,13 +747,18 @@ namespace RenviLix.Server.PhonebookManager
                         ms_Singleton.rwLock.ExitWriteLock();
                     }
                 }
+
+                ms_Singleton.rwLock.EnterReadLock();
             }
             finally
             {
-                // The lock is released before the cached lists are read, so the entries and their
-                // Presence objects below are used without any lock.
+                // The upgradeable lock is released once the read lock is held, so the entries and
+                // their Presence objects below are used under the read lock.
                 ms_Singleton.rwLock.ExitUpgradeableReadLock();
             }
+
+            try
+            {
 
             // The cached list is used directly; presence is written into these shared entries, so
             // concurrent callers see each other's receiver-specific presence.
@@ -813,6 +828,11 @@ namespace RenviLix.Server.PhonebookManager
             }
 
             return entries;
+            }
+            finally
+            {
+                ms_Singleton.rwLock.ExitReadLock();
+            }
         }
 
         internal static WebPhonebookEntry GetWebPhonebookEntry(QualilifiedEntityID reveiverId, QualilifiedEntityID entryId, bool includePresence)
@@ -903,7 +923,8 @@ namespace RenviLix.Server.PhonebookManager
             QualilifiedEntityID qeid = new QualilifiedEntityID(iSiteID, iUserID, QualilifiedEntityType.eQUET_User);
 
             // Locking notwendig, da man fuer den SysDial-Prefix schreiben muss...
-            lock (ms_Singleton)
+            ms_Singleton.rwLock.EnterWriteLock();
+            try
             {
                 if (ms_Singleton.m_dStatusEntityMap.ContainsKey(qeid))
                 {
@@ -929,6 +950,10 @@ namespace RenviLix.Server.PhonebookManager
                     UserNotifyQueue.NotifyPhonebookChanged(ms_Singleton.m_dStatusEntityMap[qeid], false, true);
                     PushNotificationEndpoint.NotifyPhonebookStatusChanged(new UserPresence { UserId = iUserID, SiteId = iSiteID, PresenceStatus = eStatus });
                 }
+            }
+            finally
+            {
+                ms_Singleton.rwLock.ExitWriteLock();
             }
             ClassTrace.TraceInfo("SetPhonebookStatus", "done");
         }
@@ -1017,12 +1042,12 @@ namespace RenviLix.Server.PhonebookManager
             contact.m_iType = config.Type;
             contact.m_strAddress = config.Address;
 
-            // The timestamp is drawn before the write lock is taken.
-            contact.m_lTimeStamp = NextTimestamp();
-
             ms_Singleton.rwLock.EnterWriteLock();
             try
             {
+                // The timestamp is drawn after the write lock is taken.
+                contact.m_lTimeStamp = NextTimestamp();
+
                 TPBXPhonebookUserEmailAddressData newContact = ms_Singleton.m_EntryListEx.GetEntry(contact.m_EntityID) as TPBXPhonebookUserEmailAddressData;
                 if (newContact != null)
                 {
