@@ -96,6 +96,7 @@ namespace RenviLix.Server.PowerCloud
             var connectionNumber = Interlocked.Increment(ref connectionCount);
             do
             {
+                ClientWebSocket socket = null;
                 try
                 {
                     logger.Trace("ConnectAsync", $"WebSocket {connectionNumber} Connecting to {baseUri}...");
@@ -107,19 +108,23 @@ namespace RenviLix.Server.PowerCloud
                     // Build Uri
                     var uri = new Uri(this.baseUri + "/cirrus/uctenantsocket" + "?TenantInstanceId=" + LicenseManager.InstanceId);
 
-                    this.webSocket = new ClientWebSocket();
-                    this.webSocket.Options.SetBuffer(ReceiveChunkSize, SendChunkSize);
-                    this.webSocket.Options.ClientCertificates.Add(this.clientCertificate);
+                    socket = new ClientWebSocket();
+                    this.webSocket = socket;
+                    socket.Options.SetBuffer(ReceiveChunkSize, SendChunkSize);
+                    socket.Options.ClientCertificates.Add(this.clientCertificate);
 
-                    this.webSocket.Options.SetRequestHeader("Authorization", $"bearer {authenticationResult.AccessToken}");
+                    socket.Options.SetRequestHeader("Authorization", $"bearer {authenticationResult.AccessToken}");
 
-                    await this.webSocket.ConnectAsync(uri, cancellationToken);
+                    await socket.ConnectAsync(uri, cancellationToken);
 
                     logger.Trace("ConnectAsync", $"WebSocket {connectionNumber} Connected. Token is valid until UTC:{this.tokenValidTo}");
 
                     // This returns only when the socket is no longer open or the token is
                     // cancelled, so one pass of the loop lasts one connection.
-                    await Task.WhenAll(Receive( cancellationToken));
+                    if (this.webSocket == socket)
+                    {
+                        await Task.WhenAll(Receive( cancellationToken));
+                    }
 
                     logger.Trace("ConnectAsync", "Cancelled");
                 }
@@ -170,8 +175,8 @@ namespace RenviLix.Server.PowerCloud
                 {
                     // This runs on every path, so a retry always builds a new ClientWebSocket; a
                     // socket that has been aborted or closed cannot be reused.
-                    this.webSocket?.Dispose();
-                    this.webSocket = null;
+                    socket?.Dispose();
+                    Interlocked.CompareExchange(ref this.webSocket, null, socket);
                     logger.Trace("ConnectAsync", $"WebSocket {connectionNumber} disposed, Closed: {true}");
                 }
             } while (!this.closed && !cancellationToken.IsCancellationRequested && GetNumberOfPendingTranscriptions() > 0 &&  connectionNumber == connectionCount); // try to reconnect until websocket is not closed (no further reconnect)
@@ -267,17 +272,18 @@ namespace RenviLix.Server.PowerCloud
                 // This buffer matches ReceiveChunkSize; longer messages arrive in several frames
                 // and are put back together in messageBuffer.
                 var buffer = new byte[256];
+                var socket = this.webSocket;
 
-                while (this.webSocket?.State == WebSocketState.Open)
+                while (socket?.State == WebSocketState.Open)
                 {
-                    var result = await this.webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), token);
+                    var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), token);
                     logger.Trace("Receive", $"Websocket Receive: {result.MessageType}, {result.CloseStatus}, {result.EndOfMessage}");
-                    if (result.MessageType == WebSocketMessageType.Close && this.webSocket != null)
+                    if (result.MessageType == WebSocketMessageType.Close)
                     {
-                        await this.webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None);
-                        // Setting the field to null ends the while condition, and the finally
-                        // block in ConnectAsync then sees nothing left to dispose.
-                        this.webSocket = null;
+                        await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None);
+                        // The field is cleared only while it still holds this socket, so a
+                        // newer connection's socket stays in place.
+                        Interlocked.CompareExchange(ref this.webSocket, null, socket);
                         break;
                     }
 
