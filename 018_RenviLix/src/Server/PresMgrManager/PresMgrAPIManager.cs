@@ -357,7 +357,7 @@ namespace RenviLix.Server.PresMgrManager
         /// Once this holds a value, LocalSiteId returns the cached value without asking the data
         /// adapter again.
         /// </summary>
-        private static int? _iLocalSiteId = 0;
+        private static int? _iLocalSiteId = null;
 
         private PresMgrAPIManager()
         {
