@@ -725,6 +725,27 @@ namespace RenviLix.Server.ProvisioningTasks
 
                 foreach (var provisioningTask in provisioningTasks)
                 {
+                    // A task that was never sent has no backend task, so it is closed locally.
+                    if (!provisioningTask.BackEndTaskId.HasValue)
+                    {
+                        provisioningTasksDataAdapter
+                            .SetProvisioningTaskState(
+                                provisioningTask.Id,
+                                ProvTaskState.Finished,
+                                "Cancelled",
+                                null,
+                                ProvTaskResult.Cancelled
+                            );
+
+                        if (provisioningTask.TaskType is ProvTaskType.Activate or ProvTaskType.Deactivate)
+                        {
+                            PublicNumberProvisioningTasks.OnPublicNumberProvisioningTaskChanged(
+                                provisioningTask.Id);
+                        }
+
+                        continue;
+                    }
+
                     // A task is cancelled by cancelling it in the backend. If that fails, it is tried again in the next run.
                     if (provisioningTask.BackEndTaskId.HasValue)
                     {
