@@ -79,10 +79,10 @@ namespace RenviLix.Server
                 {
                     FeatureProfileHashValues.Clear();
                 }
-                // m_uNominalSnapshots, the access dates and m_uClientCheck are not reset here.
-                // Each client overwrites them before use, except m_uClientCheck, which keeps the
-                // previous client's value when there is no entry.
+                // m_uNominalSnapshots and the access dates are not reset here.
+                // Each client overwrites them before use.
                 m_cClient = Guid.Empty;
+                m_uClientCheck = 0;
                 m_sClient = "";
                 m_uMissedSnapshots = 0;
                 base.Clear();
@@ -1736,7 +1736,7 @@ namespace RenviLix.Server
                 if (cItem.m_sType == "feature")
                 {
                     // get the value of feature basic functionality
-                    if (cItem.m_sName.Equals(
+                    if (cItem.m_sName != null && cItem.m_sName.Equals(
                         (string)cFeatureNames[FeatureListBase.SClFeatureBasicFunctionality]))
                     {
                         // If the basic functionality feature is missing for this server, the
@@ -2204,6 +2204,17 @@ namespace RenviLix.Server
             // summarize the accounting for the last client
             if (cClientData.m_cClient != Guid.Empty)
             {
+                // current client has failures
+                if (cFailedRecords[cIpPbxClientId] != null)
+                {
+                    // mark current client data with failure for each failed date
+                    foreach (DateTime scDate
+                        in ((Hashtable)cFailedRecords[cIpPbxClientId]).Keys)
+                    {
+                        cClientData.Add(scDate.Date, "FAILED", "", 0);
+                        ms_cTrace.TraceVerbose("CreateMainXmlElements", "+ " + scDate.Date.ToString(m_csDateFormat) + " marked as 'FAILED'");
+                    }
+                }
                 // transfer client check value into client data
                 if (cClientChecks.ContainsKey(cIpPbxClientId))
                 {
@@ -2283,7 +2294,7 @@ namespace RenviLix.Server
                 if (cItem.m_sType == "feature")
                 {
                     // get the value of feature basic functionality
-                    if (cItem.m_sName.Equals(
+                    if (cItem.m_sName != null && cItem.m_sName.Equals(
                         (string)cFeatureNames[FeatureListBase.SClFeatureBasicFunctionality]))
                     {
                         // In the totals, the basic functionality amount is the sum over all
