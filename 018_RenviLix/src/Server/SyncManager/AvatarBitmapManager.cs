@@ -209,6 +209,11 @@ namespace RenviLix.Server.SyncManager
                     // This only marks the rows as deleted in the in-memory dataset.
                     row.Delete();
                 }
+                // Only the deletions are written; AddFile has already stored the changed bitmaps,
+                // and their rows here still hold the old values.
+                SWConfigDataLib.Datamanager.DataSetFiles dsDeleted = (SWConfigDataLib.Datamanager.DataSetFiles)ds.GetChanges(System.Data.DataRowState.Deleted);
+                if (dsDeleted != null)
+                    dm.updateDataSetWithoutFileData(dsDeleted);
 
                 ClassTrace.TraceInfo("UpdateAvatarBitmaps", "Done");
             }
