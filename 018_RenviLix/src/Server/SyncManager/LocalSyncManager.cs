@@ -175,11 +175,7 @@ namespace RenviLix.Server.SyncManager
                     UpdateSyncGroupItem item = (UpdateSyncGroupItem)itr;
                     groupItems.Add(item);
                 }
-                if (itr is DeletedSyncUserItem)
-                {
-                    UpdateSyncGroupItem item = (UpdateSyncGroupItem)itr;
-                    groupItems.Add(item);
-                }
+                // A deleted user has no place in UserItems; the snapshot below leaves it out.
             }
 
             foreach (LocalUserListRow entry in ds.LocalUserList)
