@@ -1488,7 +1488,8 @@ namespace RenviLix.Server.SyncManager
                     ClassTrace.TraceVerbose("Init", "Reading last Timestamp...");
                     // The message clock resumes from the persisted value, with 1 when no value is
                     // stored, so timestamps keep increasing across restarts.
-                    m_VTimestamp = (Int64)pGUDM.ReadGlobalConfigItem("CDS", "GlobalConfig", "Timestamp", (long)1L, false);
+                    long lStoredTimestamp = (Int64)pGUDM.ReadGlobalConfigItem("CDS", "GlobalConfig", "Timestamp", (long)1L, false);
+                    m_VTimestamp = Math.Max(m_VTimestamp, lStoredTimestamp);
                     m_bValid = true;
                     ClassTrace.TraceVerbose("Init", "Last Timestamp: {0}", m_VTimestamp.ToString());
                 }
@@ -1747,10 +1748,11 @@ namespace RenviLix.Server.SyncManager
                     {
                         bFound = true;
                         // A link is updated only by a message newer than the stored row, so a
-                        // late, older message cannot overwrite routing data. Note that Timestamp
-                        // itself is not advanced here.
+                        // late, older message cannot overwrite routing data. The stored Timestamp
+                        // advances to the newest accepted message.
                         if (lTS > prow.Timestamp)
                         {
+                            prow.Timestamp = lTS;
                             if (prow.Hops != iHops || prow.RoutingIpPbxID != iRoutingSiteID || prow.IsCallbackIpAddressNull() || !callbackAddress.Equals(prow.CallbackIpAddress))
                             {
                                 prow.Hops = iHops;
@@ -1784,6 +1786,10 @@ namespace RenviLix.Server.SyncManager
                         liRoutingInfo.Add(new RenviLix.PresMgr.Transport.TRoutingServerImpl(port.ConnectedIpPbxID, port.RoutingIpPbxID, port.PortID, port.Hops, port.IsCallbackIpAddressNull() ? "" : port.CallbackIpAddress).Clone());
                     }
                     SyncManager.AddAction(new UpdateRoutingDataAction(liRoutingInfo.ToArray()));
+                }
+                else if (pDataSync.HasChanges())
+                {
+                    pManager.UpdateDataSet(pDataSync);
                 }
             }
         }
