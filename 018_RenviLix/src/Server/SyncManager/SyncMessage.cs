@@ -238,7 +238,7 @@ namespace RenviLix.Server.SyncManager
 					"\tRequestFullSync: {0}\n", 
 					bRequestFullSync ) ;
 				// The counts read m_FullPayLoad, so every message that is not a delete request
-				// needs a full payload with non-null lists.
+				// needs a full payload with non-null user, group and relation lists.
 				s.AppendFormat ( 
 					"\tNumber of users: {0}\n", 
 					m_FullPayLoad.UserItems.Length) ;
@@ -250,7 +250,7 @@ namespace RenviLix.Server.SyncManager
 					m_FullPayLoad.RelationItems.Length) ;
 				s.AppendFormat (
 					"\tNumber of user email addresses: {0}\n", 
-					m_FullPayLoad.UserEmailAddresses.Length ) ;
+					m_FullPayLoad.UserEmailAddresses != null ? m_FullPayLoad.UserEmailAddresses.Length : 0 ) ;
                 if (m_FullPayLoad.AvatarBitmaps != null)
                 {
                     s.AppendFormat(
