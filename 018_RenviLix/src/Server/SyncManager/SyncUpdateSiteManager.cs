@@ -107,10 +107,16 @@ namespace RenviLix.Server.SyncManager
                 m_DeletedUsers.Add(item.m_gSiteID, new Dictionary<int, DeletedSyncUserItem>(20));
             }
 
-            // Unlike the update collections, this uses Add with no timestamp check. A second
-            // deletion of the same user for the same site before the collection is cleared throws
-            // ArgumentException.
-            m_DeletedUsers[item.m_gSiteID].Add(item.m_iUserID, item);
+            // As with the update collections, a strictly newer timestamp replaces the stored item.
+            if (m_DeletedUsers[item.m_gSiteID].ContainsKey(item.m_iUserID))
+            {
+                if (m_DeletedUsers[item.m_gSiteID][item.m_iUserID].m_lTimestamp < item.m_lTimestamp)
+                    m_DeletedUsers[item.m_gSiteID][item.m_iUserID] = item;
+            }
+            else
+            {
+                m_DeletedUsers[item.m_gSiteID].Add(item.m_iUserID, item);
+            }
         }
 
         /// <summary>
@@ -170,8 +176,8 @@ namespace RenviLix.Server.SyncManager
 
         /// <summary>
         /// Returns deleted users, then updated users, then updated groups, grouped site by site.
-        /// Only sites that have an entry in the deleted-users dictionary are visited. Updated users
-        /// and groups of other sites are not returned, and server items are never returned here.
+        /// Every site with deleted users, updated users or updated groups is visited. Server items
+        /// are never returned here.
         /// </summary>
         internal List<SyncItem> GetAllItems(bool bClear)
         {
@@ -179,11 +185,14 @@ namespace RenviLix.Server.SyncManager
             // group updates gives (2 + 3) * 20 = 100 slots. The list grows past that if needed.
             List<SyncItem> items = new List<SyncItem>((m_DeletedUsers.Count + m_UpdatedGroups.Count) * 20);
 
-            foreach (Guid key in m_DeletedUsers.Keys)
+            foreach (Guid key in m_DeletedUsers.Keys.Union(m_UpdatedUsers.Keys).Union(m_UpdatedGroups.Keys).ToList())
             {
-                foreach (DeletedSyncUserItem delItem in m_DeletedUsers[key].Values)
+                if (m_DeletedUsers.ContainsKey(key))
                 {
-                    items.Add(delItem);
+                    foreach (DeletedSyncUserItem delItem in m_DeletedUsers[key].Values)
+                    {
+                        items.Add(delItem);
+                    }
                 }
                 if (m_UpdatedUsers.ContainsKey(key))
                 {
@@ -206,7 +215,8 @@ namespace RenviLix.Server.SyncManager
                 {
                     // Clearing here is safe because only the inner dictionaries change, not the
                     // key collection being enumerated.
-                    m_DeletedUsers[key].Clear();
+                    if (m_DeletedUsers.ContainsKey(key))
+                        m_DeletedUsers[key].Clear();
                     if (m_UpdatedUsers.ContainsKey(key))
                         m_UpdatedUsers[key].Clear();
                     if (m_UpdatedGroups.ContainsKey(key))
