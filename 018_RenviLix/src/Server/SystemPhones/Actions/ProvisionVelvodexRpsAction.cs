@@ -73,9 +73,9 @@ namespace RenviLix.Server.SystemPhones.Actions
 
                 if (vendorImpl == null)
                 {
-                    // This failure and the exception handlers set OpenVpnConfigState, not
-                    // VelvodexRpsState.
-                    device.OpenVpnConfigState = OpenVpnDeviceState.Failes;
+                    // This failure and the exception handlers set VelvodexRpsState to
+                    // Failed.
+                    device.VelvodexRpsState = VelvodexRpsDeviceState.Failed;
                     lorveniaDataAdapter.PutPhoneDevice(device);
                     trace.TraceError("ProvisionVelvodexRpsAction", "No vendor package found for deviceTypeId=" + device.PhoneID + " or macAddress=" + device.MacAddress);
                     return;
@@ -157,7 +157,7 @@ namespace RenviLix.Server.SystemPhones.Actions
                 trace.Trace("ProvisionVelvodexRpsAction",  "Failed with: AggregateException " + ex.Flatten().Message);
                 if (device != null)
                 {
-                    device.OpenVpnConfigState = OpenVpnDeviceState.Failes;
+                    device.VelvodexRpsState = VelvodexRpsDeviceState.Failed;
                     lorveniaDataAdapter.PutPhoneDevice(device);
                 }
             }
@@ -166,7 +166,7 @@ namespace RenviLix.Server.SystemPhones.Actions
                 trace.Trace("ProvisionVelvodexRpsAction", "Failed with:" + ex.GetType().Name + ": " + ex.Message);
                 if (device != null)
                 {
-                    device.OpenVpnConfigState = OpenVpnDeviceState.Failes;
+                    device.VelvodexRpsState = VelvodexRpsDeviceState.Failed;
                     lorveniaDataAdapter.PutPhoneDevice(device);
                 }
             }
