@@ -566,10 +566,9 @@ namespace RenviLix.Server.SystemPhones
                 return null;
             }
             lorveniaNotifyInfo.SipRegisterCallId = DeviceListManager.GetSipUserSessionIdByMacAddress(hardwareId);
-            // GetUse_mTls is given the normalised hardware id here, although it looks up vendor
-            // device info by device type id; a MAC that matches no DeviceTypeId yields false and
-            // the plain URL.
-            lorveniaNotifyInfo.Uri = GetUse_mTls(hardwareId) ? GetProvisioningUrl4mTls() : GetProvisioningUrl();
+            // GetUse_mTls is given the device type id (PhoneID) of the device with this hardware
+            // id; a device that is not found yields false and the plain URL.
+            lorveniaNotifyInfo.Uri = GetUse_mTls(new LorveniaDataAdapter().GetUserLorveniaDevice(hardwareId)?.PhoneID) ? GetProvisioningUrl4mTls() : GetProvisioningUrl();
 
             return lorveniaNotifyInfo;
         }
@@ -716,7 +715,7 @@ namespace RenviLix.Server.SystemPhones
                                    : new UriBuilder("http", host, ProvisioningUrlPort, ProvisioningUrlPath);
             }
             else
-                builder = new UriBuilder("https", host, ProvisioningUrlSecurePort,
+                builder = new UriBuilder("https", host, use_mTls ? ProvisioningUrl4mTLSPort : ProvisioningUrlSecurePort,
                     use_mTls? ProvisioningUrlPath4mTls : ProvisioningUrlPath);
 
             ClassTrace.TraceInfo("CreateProvisioningUrl", "url: {0}", builder.ToString());
