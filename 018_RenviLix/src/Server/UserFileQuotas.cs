@@ -238,19 +238,19 @@ namespace RenviLix.Server
         }
 
         /// <summary>
-        /// Takes only a read lock but may insert a default entry into the dictionary when the user
-        /// is unknown.
+        /// Takes the write lock because it may insert a default entry into the dictionary when the
+        /// user is unknown.
         /// </summary>
         public UserFileQuotaInfo GetUserFileQuotaInfo(int userId)
         {
-            _lockSlim.EnterReadLock();
+            _lockSlim.EnterWriteLock();
             try
             {
                 return GetUserFileQuotaInfoUnsafe(userId);
             }
             finally
             {
-                _lockSlim.ExitReadLock();
+                _lockSlim.ExitWriteLock();
             }
         }
 
@@ -379,14 +379,14 @@ namespace RenviLix.Server
         }
 
         /// <summary>
-        /// The database query runs outside the lock to keep it short. The read lock still allows
-        /// the insert in GetUserFileQuotaInfoUnsafe and replaces Usages on the shared instance.
+        /// The database query runs outside the lock to keep it short. The write lock covers the
+        /// insert in GetUserFileQuotaInfoUnsafe and replacing Usages on the shared instance.
         /// </summary>
         public UserFileQuotaInfo LoadUserFileQuotaInfo(int userId)
         {
             List<FileCategoryDataUserUsage> usages =
                 new PlatformDataAdatper().GetFileUserUsage(userId, PreDefinedFileCategory.VoiceMessage.ToString()) ?? new List<FileCategoryDataUserUsage>();
-            _lockSlim.EnterReadLock();
+            _lockSlim.EnterWriteLock();
             try
             {
                 UserFileQuotaInfo info = GetUserFileQuotaInfoUnsafe(userId);
@@ -395,7 +395,7 @@ namespace RenviLix.Server
             }
             finally
             {
-                _lockSlim.ExitReadLock();
+                _lockSlim.ExitWriteLock();
             }
         }
 
@@ -422,7 +422,7 @@ namespace RenviLix.Server
         {
             List<FileCategoryDataGroupUsage> usages =
                 new PlatformDataAdatper().GetFileGroupUsage(groupId, PreDefinedFileCategory.VoiceMessage.ToString()) ?? new List<FileCategoryDataGroupUsage>();
-            _lockSlim.EnterReadLock();
+            _lockSlim.EnterWriteLock();
             try
             {
                 GroupFileQuotaInfo info = GetGroupFileQuotaInfoUnsafe(groupId);
@@ -431,7 +431,7 @@ namespace RenviLix.Server
             }
             finally
             {
-                _lockSlim.ExitReadLock();
+                _lockSlim.ExitWriteLock();
             }
         }
     }
