@@ -35,6 +35,11 @@ namespace RenviLix.Server.UserSync
                 CalendarSync.RemoveUser(existing.Oid);
             }
 
+            if (_federatedIdentitiesByOid.TryGetValue(identity.Oid, out var previous) && previous.UserId != identity.UserId)
+            {
+                _federatedIdentitiesUserId.Remove(previous.UserId);
+            }
+
             _federatedIdentitiesByOid[identity.Oid] = identity;
             _federatedIdentitiesUserId[identity.UserId] = identity;
 
