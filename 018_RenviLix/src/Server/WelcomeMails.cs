@@ -76,8 +76,7 @@ namespace RenviLix.Server
             ClassTrace.TraceInfo("SendWelcomeMail", "UserId Count: {0}", userIds.Length);
 
             // This may return null when the configuration cannot be read. Null selects the plain
-            // template here, but GetWelcomeMailBody reads remoteAccessConfig.Enabled without a
-            // null check.
+            // template here, and GetWelcomeMailBody treats it as remote access disabled.
             RemoteConnectorConfig remoteAccessConfig = GetRemoteAccessConfig();
 
             // Get template
@@ -376,7 +375,7 @@ namespace RenviLix.Server
                 tokens.Add("{PublicNumbers}", splittedPublicNumbers);
                 tokens.Add("{PublicFaxNumbers}", splittedPublicFaxNumbers);
 
-                bool remoteAccessEnabled = remoteAccessConfig.Enabled;
+                bool remoteAccessEnabled = remoteAccessConfig != null && remoteAccessConfig.Enabled;
                 tokens.Add("{RemoteAccessEnabled}", remoteAccessEnabled ? EnabledResult : DisabledResult);
                 // Endpoint hosts and ports are filled only when remote access is enabled.
                 // Otherwise they are empty, and the external URLs built below also stay empty.
