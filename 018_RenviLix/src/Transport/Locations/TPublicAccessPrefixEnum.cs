@@ -112,15 +112,21 @@ namespace RenviLix.Transport.Locations
 		//--- delete all overloader
 		public virtual void Delete()
 		{
-			// Here every entry is deleted, including unbound ones. An entry with an empty
-			// DataRowId still goes through GetBoundDataRow.
+			// Here every bound entry is deleted. An entry with an empty DataRowId was never
+			// stored, so it is skipped.
 			for(int i = 0; i < this.PublicAccessPrefixEntries.Length; i++)
 			{
-				this.PublicAccessPrefixEntries[i].Delete();
+				if (!this.PublicAccessPrefixEntries[i].m_DataRowId.Equals(Guid.Empty))
+				{
+					this.PublicAccessPrefixEntries[i].Delete();
+				}
 			}
 			for (int i = 0; i < this.PublicAccessPrefixDeletedEntries.Length; i++)
 			{
-				this.PublicAccessPrefixDeletedEntries[i].Delete();
+				if (!this.PublicAccessPrefixDeletedEntries[i].m_DataRowId.Equals(Guid.Empty))
+				{
+					this.PublicAccessPrefixDeletedEntries[i].Delete();
+				}
 			}
 		}
 
