@@ -99,7 +99,17 @@ namespace RenviLix
         {
             // The outer check lets later calls skip the write lock once the list for this type
             // exists.
-            if (!versions.ContainsKey(type))
+            bool exists;
+            initVersionLock.EnterReadLock();
+            try
+            {
+                exists = versions.ContainsKey(type);
+            }
+            finally
+            {
+                initVersionLock.ExitReadLock();
+            }
+            if (!exists)
             {
                 initVersionLock.EnterWriteLock();
                 try
@@ -272,7 +282,15 @@ namespace RenviLix
             }
             // Returns the shared cached instance, not a copy. Changes made by a caller are seen by
             // every later caller.
-            return versions[type];
+            initVersionLock.EnterReadLock();
+            try
+            {
+                return versions[type];
+            }
+            finally
+            {
+                initVersionLock.ExitReadLock();
+            }
         }
 
         /// <summary>
