@@ -373,8 +373,8 @@ namespace RenviLix.WebServices
                 ClassTrace.TraceInfo("PutServiceSetting", $"{setting.Service}, {setting.Key}, (host: {setting.HostName}) Level: {currentSetting.Level}");
 
                 // The role needed depends on the level stored for the setting, so it is checked
-                // only after the lookup. A level not listed here gets no extra check at this
-                // point.
+                // only after the lookup. A level not listed here needs the same role as the
+                // critical level.
                 switch (currentSetting.Level)
                 {
                     case SettingAccessLevel.Critical:
@@ -385,6 +385,9 @@ namespace RenviLix.WebServices
                         break;
                     case SettingAccessLevel.Advanced:
                         SWSSecurityManager.AssertCallingPrincipalRole(BuildInRoles.ConfigAdvanced, BuildInRoles.DockerGatewayServiceHost);
+                        break;
+                    default:
+                        SWSSecurityManager.AssertCallingPrincipalRole(BuildInRoles.ConfigCritical, BuildInRoles.DockerGatewayServiceHost);
                         break;
                 }
 
