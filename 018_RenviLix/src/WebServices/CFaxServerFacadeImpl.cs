@@ -316,6 +316,7 @@ namespace RenviLix.WebServices
       try
       {
         SDiagnostics.OnCallReceived(ClassTrace, "UnregisterFaxServer", SPerformanceCounterManager.CounterName.Invalid);
+        SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
         return FaxServerManager.UnregisterFaxServer(szHost);
       }
       catch (Exception e)
@@ -392,6 +393,7 @@ namespace RenviLix.WebServices
         UserID = 0;
         UserName = string.Empty;
         EMail = string.Empty;
+        SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
         DMUser user = new DMUser();
         DataSetUser dataSetUser = new DataSetUser();
         user.fillDataSetByInternalNumber(ref dataSetUser, false, numberOrName,
