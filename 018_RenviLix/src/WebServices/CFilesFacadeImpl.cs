@@ -673,9 +673,15 @@ namespace RenviLix.WebServices
                     userId = oFile.UserID;
                 }
 
-                checkFileAccess((FileScope)oFile.Scope, userId, 0, FileAccess.Write, oFile.Private, oFile.SystemFile, oFile.ReadOnly, oFile.Category);
+                int groupId = 0;
+                if (!oFile.IsGroupIDNull())
+                {
+                    groupId = oFile.GroupID;
+                }
+
+                checkFileAccess((FileScope)oFile.Scope, userId, groupId, FileAccess.Write, oFile.Private, oFile.SystemFile, oFile.ReadOnly, oFile.Category);
                 // always check also for the new filescope
-                checkFileAccess((FileScope)Scope, userId, 0, FileAccess.Write, bPrivate, bSystem, bReadOnly, Category);
+                checkFileAccess((FileScope)Scope, userId, groupId, FileAccess.Write, bPrivate, bSystem, bReadOnly, Category);
 
                 // update the row
                 oFile = (DataSetFiles.FilesRow)ds.Files.Rows[0];
@@ -1429,6 +1435,11 @@ namespace RenviLix.WebServices
                 SDiagnostics.OnCallReceived(ClassTrace, "DeleteFileOfUser", SPerformanceCounterManager.CounterName.FileRequests);
 
                 SWSSecurityManager.AssertCallingPrincipalRole(BuildInRoles.IPPBX_REST_FILE_USER);
+
+                if (SWSSecurityManager.GetCurrentIpPbxUserID() != UserID)
+                {
+                    SWSSecurityManager.AssertCallingPrincipalRole(BuildInRoles.IPPBX_REST_FILE_ADMIN);
+                }
 
                 DMFiles dm = new DMFiles();
 
