@@ -238,6 +238,8 @@ namespace RenviLix.WebServices
 			{
 				SDiagnostics.OnCallReceived(ClassTrace, "FullSync", SPerformanceCounterManager.CounterName.CounterLoad10Min, false);
 
+				SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
+
 				SyncManager.InitStatic();
 				SyncManager.AddAction(new SyncManager.BroadcastSyncMessageAction(true));
 			}
@@ -351,7 +353,7 @@ namespace RenviLix.WebServices
 				bool bCallPickupEnabled;
 				bool bParkedCallIndicationEnabled;
 				dmPhoneClient.GetPresenceData(iUserID, out IsAway, out DoNotDisturb, out FreeStatusText, out FreeStatusDate, out AutoFreeStatusText, out AutoFreeStatusDate, out bCallPickupEnabled, out bParkedCallIndicationEnabled);
-				dmPhoneClient.SetPresenceData(iUserID, IsAway, DoNotDisturb, strText, DateTime.MinValue, AutoFreeStatusText, AutoFreeStatusDate, bCallPickupEnabled, bParkedCallIndicationEnabled);
+				dmPhoneClient.SetPresenceData(iUserID, IsAway, DoNotDisturb, strText, FreeStatusDate, AutoFreeStatusText, AutoFreeStatusDate, bCallPickupEnabled, bParkedCallIndicationEnabled);
 
 				PresMgrAPIManager.AddAction(new PresMgrAPIManager.SetPersistentRichPresenceInformationAction(iUserID, IsAway, DoNotDisturb, strText, FreeStatusDate, AutoFreeStatusText, AutoFreeStatusDate, bCallPickupEnabled, bParkedCallIndicationEnabled));
 
