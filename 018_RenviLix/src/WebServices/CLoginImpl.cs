@@ -100,9 +100,9 @@ namespace RenviLix.WebServices
                 var ownPrincipal = new SIpPbxPrincipal(credentials.UserName, credentials.Password);
                 ownPrincipal.IsPasswordPolicyEnabled();
                 // An expired password still yields tokens with the PasswordExpired result, so the
-                // client can use them to set a new password. This check comes before Locked, so an
-                // account that is both expired and locked is reported as PasswordExpired.
-                if (ownPrincipal.PasswordExpired)
+                // client can use them to set a new password. This check is skipped for a locked
+                // account, so an account that is both expired and locked is reported as AccountLocked.
+                if (ownPrincipal.PasswordExpired && !ownPrincipal.Locked)
                 {
                     return new UserCredentialsAuthenticationResult
                     {
