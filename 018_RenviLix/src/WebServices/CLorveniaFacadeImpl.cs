@@ -619,10 +619,10 @@ namespace RenviLix.WebServices
 				var deleteLorveniaDeviceResult = lorveniaAdapter.DeleteLorveniaDevice(macAddress);
 				ClassTrace.TraceVerbose($"MacAddress={macAddress} Result={deleteLorveniaDeviceResult.SuccessDelete}");
 
-				SLoginManager.RemovePrincipalFromCache(deleteLorveniaDeviceResult.RemovedUserLorveniaDevice.MacAddress);
-
 				if (deleteLorveniaDeviceResult.RemovedUserLorveniaDevice != null)
 				{
+					SLoginManager.RemovePrincipalFromCache(deleteLorveniaDeviceResult.RemovedUserLorveniaDevice.MacAddress);
+
 					var changeInfo = new LorveniaDeviceInfo()
 					{
 						UserId = deleteLorveniaDeviceResult.RemovedUserLorveniaDevice.UserID,
@@ -637,7 +637,7 @@ namespace RenviLix.WebServices
 						DataModification.Deleted);
 				}
 
-				var sipUserSessionId = DeviceListManager.GetSipUserSessionIdByMacAddress(deleteLorveniaDeviceResult.RemovedUserLorveniaDevice.MacAddress);
+				var sipUserSessionId = deleteLorveniaDeviceResult.RemovedUserLorveniaDevice == null ? null : DeviceListManager.GetSipUserSessionIdByMacAddress(deleteLorveniaDeviceResult.RemovedUserLorveniaDevice.MacAddress);
 
 				//Notify server to remove binding and subscriptions for device with callid:
 				if (CAdminFacadeImpl.ServerControlCallback != null && !string.IsNullOrEmpty(sipUserSessionId))
@@ -1040,7 +1040,7 @@ namespace RenviLix.WebServices
 					datamanager.updateDataSetWithoutFileData(fileDataset);
 				}
 
-				return false;
+				return true;
 			}
 			catch (Exception e)
 			{
@@ -1289,6 +1289,7 @@ namespace RenviLix.WebServices
 
 				var lorveniaAdapter = new LorveniaDataAdapter();
 				var lorveniaDevice = lorveniaAdapter.GetUserLorveniaDevice(hardwareId);
+				if (lorveniaDevice?.UserID != SWSSecurityManager.GetCurrentIpPbxUserID()) SWSSecurityManager.AssertCallingPrincipalRole(BuildInRoles.ApplicationSuperUser);
 
 				if (lorveniaDevice.ConfiguredKeyModules >= lorveniaDevice.MaxNumberOfKeyModules)
 				{
@@ -1448,7 +1449,8 @@ namespace RenviLix.WebServices
 
 				var lorveniaAdapter = new LorveniaDataAdapter();
 				var device = lorveniaAdapter.GetUserLorveniaDevice(userId, hardwareId);
-				if (device == null) Provisioning.KeyConfigLabelToEnumValue(keyConfig);
+				if (device == null) return false;
+				Provisioning.KeyConfigLabelToEnumValue(keyConfig);
 
 				var result = lorveniaAdapter.PutLorveniaDevicePhoneKeys(userId, device.Id, keyConfig);
 
@@ -1575,7 +1577,12 @@ namespace RenviLix.WebServices
 				var outCollection = new X509Certificate2Collection();
 				outCollection.Import(certBytes, "", X509KeyStorageFlags.Exportable);
 
-				byte[] certBytesWithoutPrivateKey = outCollection.Export(X509ContentType.Pfx);
+				// Copy the certificates alone, without their private keys:
+				var publicCollection = new X509Certificate2Collection();
+				foreach (X509Certificate2 cert in outCollection)
+					publicCollection.Add(new X509Certificate2(cert.RawData));
+
+				byte[] certBytesWithoutPrivateKey = publicCollection.Export(X509ContentType.Pfx);
 
 				// Convert to base64 string:
 				certificate = Convert.ToBase64String(certBytesWithoutPrivateKey);
@@ -2120,7 +2127,7 @@ namespace RenviLix.WebServices
 						DataModification.Deleted);
 				}
 
-				var sipUserSessionId = DeviceListManager.GetSipUserSessionIdByMacAddress(deleteLorveniaDeviceResult.RemovedUserLorveniaDevice.MacAddress);
+				var sipUserSessionId = deleteLorveniaDeviceResult.RemovedUserLorveniaDevice == null ? null : DeviceListManager.GetSipUserSessionIdByMacAddress(deleteLorveniaDeviceResult.RemovedUserLorveniaDevice.MacAddress);
 
 				//Notify server to remove binding and subscriptions for device with callid:
 				if (CAdminFacadeImpl.ServerControlCallback != null && !string.IsNullOrEmpty(sipUserSessionId))
