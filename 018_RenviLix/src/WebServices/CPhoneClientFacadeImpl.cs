@@ -101,7 +101,7 @@ namespace RenviLix.WebServices
                 if (userId == SWSSecurityManager.GetCurrentIpPbxUserID())
                     SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
                 else
-                    SWSSecurityManager.AssertCallingPrincipalRole(accessRolesServer);
+                    SWSSecurityManager.AssertCallingPrincipalRole(writeAccessRolesServer);
 
                 ClassTrace.TraceInfo("PutKeyValuePairs", "UserID: {0}, Name: {1}", userId, name);
                 if (ClassTrace.TraceSwitch.Level == TraceLevel.Verbose)
