@@ -1012,6 +1012,9 @@ namespace RenviLix.WebServices
             try
             {
                 SDiagnostics.OnCallReceived(ClassTrace, "GetNumberFormatProfileByID", SPerformanceCounterManager.CounterName.WSCallCount1, false);
+
+                SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
+
                 var allNumberFormatProfiles = new IpPbx.Configuration.Controller.Adapter.ProfileDataAdapter().GetNumberProfiles(providerID);
                 return new TNumberProfileEnum(allNumberFormatProfiles.ToDataSet());
             }
