@@ -443,6 +443,8 @@ namespace RenviLix.WebServices
 					SPerformanceCounterManager.CounterName.Reserved,
 					false);
 
+				SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
+
 				var dmpm = new DMPortManager();
 				var ds = new DataSetPortManager();
 
@@ -573,6 +575,8 @@ namespace RenviLix.WebServices
 					SPerformanceCounterManager.CounterName.Reserved,
 					false);
 
+				SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
+
 				var jsm = new DMPortManager();
 				var ds = new DataSetPortManager();
 
@@ -641,6 +645,8 @@ namespace RenviLix.WebServices
 					SPerformanceCounterManager.CounterName.Reserved,
 					false);
 
+				SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
+
 				var jsm = new DMPortManager();
 				var ds = new DataSetPortManager();
 
@@ -706,6 +712,8 @@ namespace RenviLix.WebServices
 					"WriteBoardConfiguation",
 					SPerformanceCounterManager.CounterName.Reserved,
 					false);
+
+				SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
 
 				StringBuilder Buf = new StringBuilder(300);
 				XmlWriter Wr = XmlWriter.Create(Buf);
