@@ -101,11 +101,11 @@ namespace RenviLix.WebServices
             ClassTrace.TraceInfo("CheckVersion", "()");
             try
             {
-                // The version is checked against the server client list, but the message reports
-                // the phone client list.
+                // The version is checked against the server client list, and the message reports
+                // the same list.
                 if (!WSConfig.GetSupportedClientVersions(WSConfig.ClientType.ServerClient).ContainsKey(SServerContext.Current.ClientVersion))
                 {
-                    throw new SConfigDataException(SMessageResources.WrongVersion, WSConfig.GetSupportedClientVersionsString(WSConfig.ClientType.PhoneClient), SServerContext.Current.ClientVersion);
+                    throw new SConfigDataException(SMessageResources.WrongVersion, WSConfig.GetSupportedClientVersionsString(WSConfig.ClientType.ServerClient), SServerContext.Current.ClientVersion);
                 }
             }
             catch (Exception ex)
