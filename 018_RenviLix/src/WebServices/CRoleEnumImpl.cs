@@ -244,6 +244,8 @@ namespace RenviLix.WebServices
 
                 if (validateAndSave)
                 {
+                    SWSSecurityManager.AssertCallingPrincipalRole(BuildInRoles.SuperAdmin);
+
                     //update the entry
                     DataSetSecurity.RolesRow roleRow = entry.GetBoundDataRow();
                     ds = entry.GetBoundDataSet();
@@ -296,7 +298,7 @@ namespace RenviLix.WebServices
             {
                 SDiagnostics.OnCallReceived(ClassTrace, "updateEnum", SPerformanceCounterManager.CounterName.Done);
 
-                SWSSecurityManager.AssertCallingPrincipalRole(BuildInRoles.Admin_Users_Role_Read);
+                SWSSecurityManager.AssertCallingPrincipalRole(BuildInRoles.SuperAdmin);
 
                 DMSecurity DM = new DMSecurity();
 
