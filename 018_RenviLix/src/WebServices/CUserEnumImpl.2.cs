@@ -311,7 +311,7 @@ namespace RenviLix.WebServices
                 WCFUtils.SDiagnostics.OnCallReceived(ClassTrace, "getEnumFilter");
 
                 // assert if principal is in the predefined role
-                if (SWSSecurityManager.GetCurrentIpPbxUserID() != UserID)
+                if (SWSSecurityManager.GetCurrentIpPbxUserID() != UserID || !aRowId.Equals(Guid.Empty))
                 {
                     SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
                 }
