@@ -457,7 +457,7 @@ namespace RenviLix.WebServices
             {
                 //    Debugging & Tracing
                 SDiagnostics.OnCallReceived(ClassTrace);
-                SWSSecurityManager.AssertCallingPrincipalRole(BuildInRoles.PhoneCallRead);
+                SWSSecurityManager.AssertCallingPrincipalRole(writeRoles);
                 ClassTrace.TraceInfo("DeleteUserPhoneCalls", "({0})", UserID);
 
                 CallEntryManager.AddAction(new CallEntryDeleteListAction(UserID));
