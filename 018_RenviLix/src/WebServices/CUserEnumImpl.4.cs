@@ -217,7 +217,7 @@ namespace RenviLix.WebServices
             try
             {
                 SDiagnostics.OnCallReceived(ClassTrace, "AddUserFile", SPerformanceCounterManager.CounterName.SWSConfigCounter, false);
-                SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
+                SWSSecurityManager.AssertCallingPrincipalRole(writeRoles);
                 DMUser dmUser = new DMUser();
                 // pick up the possibly new data rows
                 dsUser = tEntry.GetBoundDataSet();
@@ -342,9 +342,10 @@ namespace RenviLix.WebServices
 
                 dsUser = tSignalRelationEntry.GetBoundDataSet();
 
+                var signalRelationUserId = signalRelationRow.UserId;
                 signalRelationRow.Delete();
 
-                dmUser.updateSubtableDataTable(dsUser.SignalRelations, DMUser.SubtableNames.sntSignalRelations, signalRelationRow.UserId);
+                dmUser.updateSubtableDataTable(dsUser.SignalRelations, DMUser.SubtableNames.sntSignalRelations, signalRelationUserId);
             }
             catch (Exception he)
             {
