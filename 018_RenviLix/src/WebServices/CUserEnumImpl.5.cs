@@ -519,17 +519,18 @@ namespace RenviLix.WebServices
         {
             WCFUtils.SDiagnostics.OnCallReceived(ClassTrace, "GetADUserSids", default(SPerformanceCounterManager.CounterName), false);
 
-            var searchResults = AccessActiveDirectory(filterFormat, suggestion, propertyName);
-
-            foreach (var searchResult in searchResults)
+            using (var searchResults = AccessActiveDirectory(filterFormat, suggestion, propertyName))
             {
-                var sidProperty = ((SearchResult)searchResult).Properties[propertyName];
-                // Results without an objectSid value are skipped, so the list can hold fewer
-                // entries than there are hits.
-                var sidBytes = sidProperty.Count > 0 ? (byte[])sidProperty[0] : null;
-                if (sidBytes != null)
+                foreach (var searchResult in searchResults)
                 {
-                    result.Add(ConvertToSid(sidBytes));
+                    var sidProperty = ((SearchResult)searchResult).Properties[propertyName];
+                    // Results without an objectSid value are skipped, so the list can hold fewer
+                    // entries than there are hits.
+                    var sidBytes = sidProperty.Count > 0 ? (byte[])sidProperty[0] : null;
+                    if (sidBytes != null)
+                    {
+                        result.Add(ConvertToSid(sidBytes));
+                    }
                 }
             }
 
@@ -562,13 +563,15 @@ namespace RenviLix.WebServices
 
             try
             {
-                var searchResults = AccessActiveDirectory(filterFormat, sid, propertyNameToLoad);
-                var searchResult = searchResults.Cast<SearchResult>().FirstOrDefault();
-
-                if (searchResult != null)
+                using (var searchResults = AccessActiveDirectory(filterFormat, sid, propertyNameToLoad))
                 {
-                    var nameProperty = searchResult.Properties[propertyNameToLoad];
-                    accountName = nameProperty.Count > 0 ? nameProperty[0].ToString() : string.Empty;
+                    var searchResult = searchResults.Cast<SearchResult>().FirstOrDefault();
+
+                    if (searchResult != null)
+                    {
+                        var nameProperty = searchResult.Properties[propertyNameToLoad];
+                        accountName = nameProperty.Count > 0 ? nameProperty[0].ToString() : string.Empty;
+                    }
                 }
             }
             catch (ActiveDirectoryOperationException)
@@ -606,16 +609,18 @@ namespace RenviLix.WebServices
 
             try
             {
-                var searchResults = AccessActiveDirectory(filterFormat, samAccountName, propertyName);
-                var searchResult = searchResults.Cast<SearchResult>().FirstOrDefault();
-
-                if (searchResult != null)
+                using (var searchResults = AccessActiveDirectory(filterFormat, samAccountName, propertyName))
                 {
-                    var sidProperty = searchResult.Properties[propertyName];
-                    var sidBytes = sidProperty.Count > 0 ? (byte[])sidProperty[0] : null;
-                    if (sidBytes != null)
+                    var searchResult = searchResults.Cast<SearchResult>().FirstOrDefault();
+
+                    if (searchResult != null)
                     {
-                        sid = ConvertToSid(sidBytes);
+                        var sidProperty = searchResult.Properties[propertyName];
+                        var sidBytes = sidProperty.Count > 0 ? (byte[])sidProperty[0] : null;
+                        if (sidBytes != null)
+                        {
+                            sid = ConvertToSid(sidBytes);
+                        }
                     }
                 }
             }
