@@ -243,7 +243,7 @@ namespace RenviLix.WebServices
         ClassTrace.TraceInfo("SetUserMINs", "(UserID: {0}, MINs: {1})", UserID, sb.ToString());
 
         // This function may only be executed when a valid administrative admin is logged in.
-        SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
+        SWSSecurityManager.AssertCallingPrincipalRole(writeRoles);
 
         // make a dictionary of the current entries of this user:
         Dictionary<string, DataSetPhoneClient.MobileIdentificationNumbersRow> allExistingUsers = new Dictionary<string, DataSetPhoneClient.MobileIdentificationNumbersRow>();
