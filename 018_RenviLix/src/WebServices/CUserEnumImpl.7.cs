@@ -416,10 +416,10 @@ public partial class CUserEnumImpl : IUserEnum
 
                 if (changeLog.Count > 0)
                 {
-                    // The first list names every requested user. The second takes only users whose
-                    // change entries record a new assignment, read from the change log.
-                    ChangeManager.NotifyUserAddOnFeatureIds(userIds.Select(x => new Tuple<int, Guid>(x, featureId)).ToList(),
-                        changeLog.GetChanges().Where(x => x.KindOfChange == KindOfChange.AddUserAddonFeature).Select(x => new Tuple<int,Guid>(x.ItemID, featureId)).ToList(), false);
+                    // The first list takes only users whose change entries record a new assignment,
+                    // read from the change log. The second list stays empty.
+                    ChangeManager.NotifyUserAddOnFeatureIds(changeLog.GetChanges().Where(x => x.KindOfChange == KindOfChange.AddUserAddonFeature).Select(x => new Tuple<int,Guid>(x.ItemID, featureId)).ToList(),
+                        new List<Tuple<int, Guid>>(), false);
 
                     if (FeatureListBase.SClVelvodexDirect4MSTeams.Equals(featureId))
                     {
@@ -551,6 +551,14 @@ public partial class CUserEnumImpl : IUserEnum
                 {
                     // new user
                     userId = CreateServiceUser(userDa, loginName, serviceName + " on " + host);
+                }
+                else
+                {
+                    UserIdentity existing = new LoginDataAdapter().GetUserIdentity(userId);
+                    if (existing == null || existing.AdminProfileId != userDa.GetAdministratorProfileId("IpPbxServer"))
+                    {
+                        throw new SArgumentException("invalid login name");
+                    }
                 }
 
                 if (userId != 0)
