@@ -1035,7 +1035,7 @@ namespace RenviLix.WebServices.Interfaces
         void SendWelcomeMail(
             int[] userIds);
 
-        [OperationContract]
+        [OperationContract(ProtectionLevel = System.Net.Security.ProtectionLevel.EncryptAndSign)]
         [FaultContract(typeof(TException))]
         int SendTestEMail(
             string MailServer, 
@@ -1182,7 +1182,7 @@ namespace RenviLix.WebServices.Interfaces
         /// Username and password are set together here. The next call changes only the username,
         /// leaving any stored password in place.
         /// </summary>
-        [OperationContract]
+        [OperationContract(ProtectionLevel = System.Net.Security.ProtectionLevel.EncryptAndSign)]
         [FaultContract(typeof(TException))]
         void SetOutboundHttpProxyCredentials(string username, string password);
 
