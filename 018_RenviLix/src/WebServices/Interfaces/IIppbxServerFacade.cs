@@ -612,18 +612,18 @@ namespace RenviLix.WebServices.Interfaces
 
 
         /// <summary>
-        /// The returned byte array travels under the contract default ProtectionLevel.None, unlike
-        /// the credential and certificate operations that demand EncryptAndSign.
+        /// The returned byte array demands EncryptAndSign, like the credential and certificate
+        /// operations.
         /// </summary>
-        [OperationContract()]
+        [OperationContract(ProtectionLevel = System.Net.Security.ProtectionLevel.EncryptAndSign)]
         [FaultContract(typeof(TException))]		
         byte[] ResetDynamicUserPSK( int UserID );
 
 
         /// <summary>
-        /// Same protection level as ResetDynamicUserPSK: the contract default, not EncryptAndSign.
+        /// Same protection level as ResetDynamicUserPSK: EncryptAndSign.
         /// </summary>
-        [OperationContract()]
+        [OperationContract(ProtectionLevel = System.Net.Security.ProtectionLevel.EncryptAndSign)]
         [FaultContract(typeof(TException))]		
         byte[] ResetDynamicPortPSK( int PortID );
 
