@@ -718,7 +718,7 @@ namespace RenviLix.WebServices.Interfaces
         [OperationContract]
         [FaultContract(typeof(TException))]
         ICollection<RingingSoundInfo> PutRingingSounds(int userId, Guid? originatingSubscription, ICollection<RingingSoundInfo> incomingRingingSoundInfos, int totalNumber);
-        [OperationContract]
+        [OperationContract(ProtectionLevel = ProtectionLevel.EncryptAndSign)]
         [FaultContract(typeof(TException))]
         TUserSipCredentialsShort GetSipCredentials(int userId);
         [OperationContract]
