@@ -147,13 +147,13 @@ namespace RenviLix.WebServices.Interfaces
     [FaultContract(typeof(TException))]
     TNumberProfileEnum GetNumberFormatProfileByID(String providerID);
     /// <summary>
-    /// The key is carried as raw bytes over a contract with ProtectionLevel.None, unlike
-    /// GetPortLoginID in IPortManagerFacade.
+    /// The key is carried as raw bytes, so this operation raises the contract's ProtectionLevel.None
+    /// to EncryptAndSign.
     /// </summary>
-    [OperationContract]
+    [OperationContract(ProtectionLevel = System.Net.Security.ProtectionLevel.EncryptAndSign)]
     [FaultContract(typeof(TException))]
     byte[] GetStaticPSK(Int32 PortID);
-    [OperationContract]
+    [OperationContract(ProtectionLevel = System.Net.Security.ProtectionLevel.EncryptAndSign)]
     [FaultContract(typeof(TException))]
     void SetStaticPSK(Int32 PortID, byte[] PSK);
     /// <summary>
