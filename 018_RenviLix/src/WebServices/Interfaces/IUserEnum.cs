@@ -350,10 +350,10 @@ namespace RenviLix.WebServices.Interfaces
         [OperationContract, FaultContract(typeof(TException))]
         string[] GetNtAccounts(int userId);
 
-        [OperationContract, FaultContract(typeof(TException))]
+        [OperationContract(ProtectionLevel = ProtectionLevel.EncryptAndSign), FaultContract(typeof(TException))]
         byte[] GetStaticPSK(int UserID);
 
-        [OperationContract, FaultContract(typeof(TException))]
+        [OperationContract(ProtectionLevel = ProtectionLevel.EncryptAndSign), FaultContract(typeof(TException))]
         void SetStaticPSK(int UserID, byte[] PSK);
 
         [OperationContract, FaultContract(typeof(TException))]
@@ -406,8 +406,8 @@ namespace RenviLix.WebServices.Interfaces
 
         /// <summary>
         /// EncryptAndSign is set here because the password travels in the request.
-        /// GetUserCredentials, ResetUserCredentials and CreateUserPasswordResetRequest below keep
-        /// the contract-level protection of None.
+        /// GetUserCredentials and CreateUserPasswordResetRequest below keep the contract-level
+        /// protection of None.
         /// </summary>
         [OperationContract(ProtectionLevel = ProtectionLevel.EncryptAndSign), FaultContract(typeof(TException))]
         UserPasswordSetResult SetUserCredentials(int userId, string login, string password, bool userHasToChangePassword);
@@ -418,7 +418,7 @@ namespace RenviLix.WebServices.Interfaces
         [OperationContract, FaultContract(typeof(TException))]
         bool DeleteUserCredentials(int userId);
 
-        [OperationContract, FaultContract(typeof(TException))]
+        [OperationContract(ProtectionLevel = ProtectionLevel.EncryptAndSign), FaultContract(typeof(TException))]
         string ResetUserCredentials(int userId);
 
         [OperationContract, FaultContract(typeof(TException))]
