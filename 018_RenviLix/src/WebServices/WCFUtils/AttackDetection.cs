@@ -7,12 +7,13 @@ namespace RenviLix.WebServices.WCFUtils
 {
   /// <summary>
   /// Per-address login throttling. The two history maps are static, so every instance shares them,
-  /// but each instance has its own lock, so instances do not exclude one another.
+  /// and every instance uses one shared lock, so instances exclude one another.
   /// </summary>
   internal class AttackDetection
   {
     private STraceInfo trace;
-    private ReaderWriterLockSlim lockObj = new ReaderWriterLockSlim();
+    private static readonly ReaderWriterLockSlim sharedLock = new ReaderWriterLockSlim();
+    private ReaderWriterLockSlim lockObj = AttackDetection.sharedLock;
 
     internal AttackDetection(STraceInfo trace)
     {
