@@ -157,7 +157,8 @@ namespace DirectoryHelper.Wizzard
         }
 
         /// <summary>
-        /// This always moves one step forward and returns true after the import dialog closes.
+        /// This moves one step forward and returns true after the import dialog closes; a digits
+        /// box that holds no number keeps the wizard on this sheet.
         /// </summary>
         public bool onNext(out int offset)
         {
@@ -175,7 +176,14 @@ namespace DirectoryHelper.Wizzard
             {
                 // The text box accepts at most two characters, so the parsed value is at most 99.
                 // The designer default is 3.
-                importManager.UserDefaultValues.DigitsOfInternalNumber = int.Parse(textBoxDigists.Text);
+                int digits;
+                if (!int.TryParse(textBoxDigists.Text, out digits))
+                {
+                    wizzard.SetCursor(current);
+                    MessageBox.Show("Please enter the number of digits for internal phone numbers.", "Attention", MessageBoxButtons.OK);
+                    return false;
+                }
+                importManager.UserDefaultValues.DigitsOfInternalNumber = digits;
             }
             else
             {
@@ -183,7 +191,14 @@ namespace DirectoryHelper.Wizzard
             }
             if (checkBoxCreateInternalFaxNumbers.Checked && checkBoxCreateInternalFaxNumbers.Enabled)
             {
-                importManager.UserDefaultValues.DigitsOfInternalFaxNumber = int.Parse(textBoxFaxDigits.Text);
+                int faxDigits;
+                if (!int.TryParse(textBoxFaxDigits.Text, out faxDigits))
+                {
+                    wizzard.SetCursor(current);
+                    MessageBox.Show("Please enter the number of digits for internal fax numbers.", "Attention", MessageBoxButtons.OK);
+                    return false;
+                }
+                importManager.UserDefaultValues.DigitsOfInternalFaxNumber = faxDigits;
             }
             else
             {
