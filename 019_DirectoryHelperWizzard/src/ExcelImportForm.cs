@@ -149,11 +149,12 @@ namespace DirectoryHelper.Wizzard {
         string selectedCol = (string)cell.Value;
 
         // set user import properties
-        int index = this.sheetColumnNames.IndexOf(selectedCol) + 1;
-        // IndexOf is zero-based and the grid shows headers in sheet order, so adding one gives the
-        // one-based column number that EPPlus Cells expects; the third header becomes column 3.
-        // The placeholder is never in sheetColumnNames, so without this check it would give -1 + 1
-        // = 0 instead of the -1 that ReadExcelFile treats as not mapped.
+        int index = this.sheetColumnNames.IndexOf(selectedCol) + this.excelPackage.Workbook.Worksheets[this.comboBoxSelectedSheet.SelectedItem.ToString()].Dimension.Start.Column;
+        // IndexOf is zero-based and the grid shows headers in sheet order starting at the used
+        // range's first column, so adding that start column gives the one-based column number that
+        // EPPlus Cells expects; with the range starting at column A the third header becomes column 3.
+        // The placeholder is never in sheetColumnNames, so without this check it would give -1 plus
+        // the start column instead of the -1 that ReadExcelFile treats as not mapped.
         if(cell.Value.Equals(doNotImportString)) {
           index = -1;
         }
