@@ -37,12 +37,12 @@ namespace IpPbx.Configuration.Controller.Adapter
 	  public static string GetGlobalConfigItemStringValue(IpPbxContext context, string section, string subSection,
 		 string keyName, string defaultValue)
 	  {
-		 var value = (from x in context.GlobalConfigItems
+		 var item = (from x in context.GlobalConfigItems
 			where x.Section == section && x.SubSection == subSection && x.KeyName == keyName
-			select x.ValueString).FirstOrDefault();
+			select new { x.ValueString, x.ValueText }).FirstOrDefault();
+		 var value = item == null ? null : item.ValueString ?? item.ValueText;
 
-		 // A row stored as TEXT has a null ValueString, so a long string reads as missing and is
-		 // replaced by the default.
+		 // A row stored as TEXT has a null ValueString, so its value is read from ValueText.
 		 if (value == null)
 		 {
 			WriteGlobalConfigItem(context, section, subSection, keyName, defaultValue);
