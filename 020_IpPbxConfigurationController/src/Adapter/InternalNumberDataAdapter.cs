@@ -134,18 +134,18 @@ namespace IpPbx.Configuration.Controller.Adapter
 				}
 
 				// Only the leading digits are looked up. Example: with key 3, "4015" is checked
-				// against "401". The first matching length decides the result, so the order of the
-				// dictionary keys can change which entry is reported.
+				// against "401". The first matching length that is not the record itself or a shared
+				// public access prefix decides the result.
 				if (uniqueInternalMap[length].TryGetValue(number.Substring(0, length), out var result))
 				{
 					// The same record being saved again is not a collision.
 					if (result.SourceTable == table && sourceId == result.SourceId)
-							return true;
+							continue;
 
 					// Two public access prefixes may share digits, matching how the map builder
 					// merges duplicate prefixes.
 					if (table == UniqueInternalSourceTable.PAP && result.SourceTable == UniqueInternalSourceTable.PAP)
-						return true;
+						continue;
 					return false;
 				}
 			}
