@@ -556,9 +556,10 @@ namespace IpPbx.Configuration.Controller.Adapter
 								.ToList();
                             break;
                         case LorveniaDeviceInfoFilter.UserAllocation:
+                            int allocationUserId = GetUserIdFromString(filterValue, lorveniaPoolUser);
                             deviceInfos = context.LorveniaDeviceInfos
                                 .Where(x =>
-                                    x.UserId == GetUserIdFromString(filterValue, lorveniaPoolUser) &&
+                                    x.UserId == allocationUserId &&
                                     (x.LorveniaDeviceType & type) > (LorveniaDeviceType) 0)
 								.ToList();
                             break;
