@@ -1334,9 +1334,9 @@ namespace IpPbx.Configuration.Controller.Adapter
                     mailServer.SmtpPort = config.SmtpPort;
                     mailServer.VoiceMailSenderAddress = config.SenderAddress;
 
-                    // With no credentials the id is set to 0 rather than null, so the stored value
-                    // is 0 whenever no SMTP user is configured.
-                    mailServer.SmtpCredentialsId = mailServer.SmtpCredentials?.Id ?? 0;
+                    // With no credentials the id is set to null, so the stored value is null
+                    // whenever no SMTP user is configured.
+                    mailServer.SmtpCredentialsId = mailServer.SmtpCredentials?.Id;
 
                     // Only properties of the MailServer entity are reported here; credential
                     // changes were already reported above with masked values. Every property of a
