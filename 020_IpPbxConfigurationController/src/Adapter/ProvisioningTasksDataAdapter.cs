@@ -867,7 +867,7 @@ namespace IpPbx.Configuration.Controller.Adapter
                     }
                     foreach (var n in context.PublicNumbers.Where(x => otherPublicNumbers.Contains(x.PublicNumberID)))
                     {
-                        onChange(new ChangeInfo { Type = KindOfChange.PublicNumberChanged, ItemId = n.PublicNumberID, ItemName = n.Number, ItemAttributeName = "IsTeamsNumber", ParentName = "PublicNumber", OldValue = n.IsTeamsNumber.ToString(), NewValue = status.IsTeamsNumber.ToString() });
+                        onChange(new ChangeInfo { Type = KindOfChange.PublicNumberChanged, ItemId = n.PublicNumberID, ItemName = n.Number, ItemAttributeName = "IsTeamsNumber", ParentName = "PublicNumber", OldValue = n.IsTeamsNumber.ToString(), NewValue = false.ToString() });
                         n.IsTeamsNumber = false;
                     }
                     context.SaveChanges();
