@@ -82,12 +82,7 @@ namespace IpPbx.Configuration.Controller.Adapter
                     context.Configuration.AutoDetectChangesEnabled = false;
                     reference = context.UserTokenReferences.FirstOrDefault(x => x.UserId == userId);
                     if (reference != null) return reference;
-                    object lockObject;
-                    if (!_lockObjects.TryGetValue(userId, out lockObject))
-                    {
-                        lockObject = new object();
-                        _lockObjects[userId] = lockObject;
-                    }
+                    object lockObject = _lockObjects.GetOrAdd(userId, key => new object());
                     classTrace.Trace("GetUserTokenReference", $"No reference found for {userId}");
                     // A second caller for the same user may have created the reference while this
                     // one waited for the lock. The query is repeated inside the lock so only one
