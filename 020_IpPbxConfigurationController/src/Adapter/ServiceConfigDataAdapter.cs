@@ -120,6 +120,7 @@ namespace IpPbx.Configuration.Controller.Adapter
                                                                           && x.Key == setting.Key && x.Default);
                         if (def != null)
                         {
+                            ctx.Entry(def).State = System.Data.Entity.EntityState.Detached;
                             // Decrypted so the plain default value is copied instead of its stored
                             // form.
                             def.Decrypt(cert);
@@ -539,9 +540,10 @@ namespace IpPbx.Configuration.Controller.Adapter
                         else
                         {
                             // Existing value rows keep their value and type, and only the access
-                            // level changes, so a batch never overwrites configured values.
+                            // level changes, so a batch never overwrites configured values. A value
+                            // that is already encrypted is left as stored.
                             existing.Level = serviceSetting.Level;
-                            if (cert != null)
+                            if (cert != null && existing.ValueStringEncrypted == null)
                                 existing.Encrypt(cert);
                         }
                     }
