@@ -424,7 +424,7 @@ namespace IpPbx.Configuration.Controller.Adapter
         }
 
         /// <summary>
-        /// Reports the saved change to onChange, one call per property of every tracked
+        /// Reports the saved change to onChange, one call per modified property of every tracked
         /// UserForwardingConfig entry in the Modified state. Each call carries the current value as
         /// new and the original value as old, both as strings, and a null value stays null. ItemId
         /// and ItemName always come from fwdConfig, not from the entry being listed. That matches
@@ -437,11 +437,14 @@ namespace IpPbx.Configuration.Controller.Adapter
             // stays Unchanged, so it produces no calls at all.
             foreach (var changedEntity in context.ChangeTracker.Entries<UserForwardingConfig>().Where(x => x.State == System.Data.Entity.EntityState.Modified))
             {
-                // Lists every property of the entity, not only the ones that differ. For example,
-                // after changing only MaxVoiceMailRecLen from 60 to 120, there is still one call
-                // per property, and most of them have the same old and new value.
+                // Lists only the properties that differ. For example, after changing only
+                // MaxVoiceMailRecLen from 60 to 120, there is a single call for that property.
                 foreach (string property in changedEntity.CurrentValues.PropertyNames)
                 {
+                    if (!changedEntity.Property(property).IsModified)
+                    {
+                        continue;
+                    }
                     // onChange is invoked before SaveChanges. If the save then throws, the
                     // callback has already seen changes that were never stored.
                     onChange(new ChangeInfo
