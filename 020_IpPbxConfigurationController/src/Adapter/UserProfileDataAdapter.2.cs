@@ -75,6 +75,7 @@ namespace IpPbx.Configuration.Controller.Adapter
                     if (nameKeyList == null)
                     {
                         nameKeyList = GetDefaultNameKeyListInfo(userId);
+                        nameKeyList.Name = nameStr;
                         // Add returns the tracked instance, so later changes to MaxNameKeyCount
                         // and to the entries are saved through this same object. The default list
                         // is saved at once and gets its key before entries refer to its
@@ -124,8 +125,9 @@ namespace IpPbx.Configuration.Controller.Adapter
                     {
                         // A new default list has no entries yet, so every non-empty incoming key
                         // becomes an additional key below. Note that the default list is named
-                        // "default", not after the requested list name.
+                        // after the requested list name.
                         nameKeyList = GetDefaultNameKeyListInfo(userId);
+                        nameKeyList.Name = nameStr;
                         nameKeyList = db.NameKeyLists.Add(nameKeyList);
                         db.SaveChanges();
                     }
@@ -270,12 +272,13 @@ namespace IpPbx.Configuration.Controller.Adapter
 
                     var modifiedNumberHistoryEntries = list.NumberHistoryListEntries
                         .Where(x => numberHistoryList.NumberHistoryListEntries.Any(y => x.NumberHistoryListEntryId == y.NumberHistoryListEntryId))
+                        .Where(x => !additionalNumberHistoryEntries.Contains(x))
                       
                         .ToList();
 
                     // SetValues copies every scalar column, NumberHistoryListId included, from the
-                    // incoming entry onto the tracked one. Added entries match themselves here
-                    // too.
+                    // incoming entry onto the tracked one. Added entries are not part of this
+                    // set.
                     modifiedNumberHistoryEntries.ForEach(x => context.Entry(x).CurrentValues.SetValues(numberHistoryList.NumberHistoryListEntries.FirstOrDefault(y => y.NumberHistoryListEntryId == x.NumberHistoryListEntryId)));
 
                     // removes those that are no longer part of the incoming list
