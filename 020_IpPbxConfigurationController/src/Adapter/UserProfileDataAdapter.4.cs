@@ -39,8 +39,8 @@ namespace IpPbx.Configuration.Controller.Adapter
                     list.MaxHotKeyCount = updateList.HotKeyListEntries.Count;
 
                     // This runs before the update step, so the added entries are already in
-                    // list.HotKeyListEntries when entriesToUpdate is built. SetValues then copies
-                    // each one's own values back onto it.
+                    // list.HotKeyListEntries when entriesToUpdate is built. entriesToUpdate
+                    // therefore leaves them out.
                     var entriesToAdd = updateList.HotKeyListEntries.Where(x => !list.HotKeyListEntries.Any(y => x.HotKeyListEntryId == y.HotKeyListEntryId)).ToList();
                     entriesToAdd.ForEach(x =>
                     {
@@ -51,7 +51,7 @@ namespace IpPbx.Configuration.Controller.Adapter
 
                     // If updateList holds two entries with the same id, FirstOrDefault means only
                     // the first one's values are applied.
-                    var entriesToUpdate = list.HotKeyListEntries.Where(x => updateList.HotKeyListEntries.Any(y => x.HotKeyListEntryId == y.HotKeyListEntryId)).ToList();
+                    var entriesToUpdate = list.HotKeyListEntries.Where(x => !entriesToAdd.Contains(x) && updateList.HotKeyListEntries.Any(y => x.HotKeyListEntryId == y.HotKeyListEntryId)).ToList();
                     entriesToUpdate.ForEach(x =>
                         context.Entry(x).CurrentValues.SetValues(updateList.HotKeyListEntries.FirstOrDefault(y => y.HotKeyListEntryId == x.HotKeyListEntryId)));
 
