@@ -578,6 +578,8 @@ namespace IpPbx.Configuration.Controller
                 // Any failure, including a save rejected for a duplicate, becomes a null login,
                 // which the caller treats as "skip this user".
                 user.Login = null;
+                foreach (var entry in context.ChangeTracker.Entries<UserLegacyViewEntry>().Where(e => e.State == EntityState.Modified).ToList())
+                    entry.State = EntityState.Unchanged;
             }
         }
 
