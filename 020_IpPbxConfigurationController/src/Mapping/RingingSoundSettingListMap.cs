@@ -42,7 +42,7 @@ namespace IpPbx.Configuration.Controller.Mapping
             this.Property(x => x.MaxCount).HasColumnName(@"MaxCount").HasColumnType("int").IsRequired();
             // A timestamp column is filled by the database on each insert and update, so values
             // set in code are not what is stored.
-            this.Property(x => x.Timestamp).HasColumnName(@"Timestamp").HasColumnType("timestamp").IsOptional();
+            this.Property(x => x.Timestamp).HasColumnName(@"Timestamp").HasColumnType("timestamp").IsOptional().IsRowVersion();
         }
     }
 }
