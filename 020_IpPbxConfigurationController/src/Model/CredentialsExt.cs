@@ -150,7 +150,7 @@ namespace IpPbx.Configuration.Controller.Model
                 // loaded as exportable.
                 return new X509Certificate2(
                     credentials.AuthenticationCertificateData, 
-                    credentials.GetPassword(cert),
+                    credentials.GetPassword(cert, isProtectWithMachineKey),
                     X509KeyStorageFlags.Exportable);
             }
             catch (Exception e)
