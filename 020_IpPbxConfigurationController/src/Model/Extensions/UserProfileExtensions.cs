@@ -532,7 +532,8 @@ namespace IpPbx.Configuration.Controller.Model.Extensions
             // added, so the three steps below all compare against the state at entry. ItspKeyCode
             // is the only match key; Mapping and SortOfKey never take part in deciding whether a
             // key is new, kept or obsolete.
-            var incomingCodes = phoneSetting.m_ProgKeySettings.Select(x => x.ItspKeyCode).ToList();
+            var progKeySettings = phoneSetting.m_ProgKeySettings ?? new CProgKeySetting[0];
+            var incomingCodes = progKeySettings.Select(x => x.ItspKeyCode).ToList();
             var existingCodes = entry.PhoneSettingProgKeys.Select(x => x.ItspKeyCode).ToList();
 
             // A stored key whose code is absent from the incoming settings is removed through the
@@ -540,7 +541,7 @@ namespace IpPbx.Configuration.Controller.Model.Extensions
             var obsoleteEntities = entry.PhoneSettingProgKeys.Where(x => !incomingCodes.Contains(x.ItspKeyCode)).ToList();
             // Codes that are not yet stored become new rows. If the incoming array repeats a code,
             // each repeat is added as a separate row.
-            var newCodes = phoneSetting.m_ProgKeySettings.Where(x => !existingCodes.Contains(x.ItspKeyCode)).ToList();
+            var newCodes = progKeySettings.Where(x => !existingCodes.Contains(x.ItspKeyCode)).ToList();
 
             //Remove not existing codes
             context.PhoneSettingProgKeys.RemoveRange(obsoleteEntities);
@@ -550,7 +551,7 @@ namespace IpPbx.Configuration.Controller.Model.Extensions
             {
                 // With duplicate incoming codes, the first match wins for every stored key with
                 // that code.
-                var matchedCode = phoneSetting.m_ProgKeySettings.FirstOrDefault(x => x.ItspKeyCode == entryPhoneSettingProgKey.ItspKeyCode);
+                var matchedCode = progKeySettings.FirstOrDefault(x => x.ItspKeyCode == entryPhoneSettingProgKey.ItspKeyCode);
                 // A stored key without an incoming match is one of the obsolete entities removed
                 // above, so it is skipped rather than overwritten.
                 if (matchedCode == null)
@@ -767,7 +768,7 @@ namespace IpPbx.Configuration.Controller.Model.Extensions
                 SelfLabelingFlags = (uint)setting.SelfLabelingFlags.GetValueOrDefault(),
                 RingingToneInternal = setting.RingingToneInternal.GetValueOrDefault(),
                 VolumeOfRingingToneInternal = setting.VolumeOfRingingToneInternal.GetValueOrDefault(),
-                m_ProgKeySettings = setting.PhoneSettingProgKeys.OrderBy(x => x.ItspKeyCode).Select(x => new CProgKeySetting { ItspKeyCode = x.ItspKeyCode, Mapping = x.Mapping, SortOfKey = x.SortOfKey }).ToArray()
+                m_ProgKeySettings = setting.PhoneSettingProgKeys?.OrderBy(x => x.ItspKeyCode).Select(x => new CProgKeySetting { ItspKeyCode = x.ItspKeyCode, Mapping = x.Mapping, SortOfKey = x.SortOfKey }).ToArray()
             };
         }
 
