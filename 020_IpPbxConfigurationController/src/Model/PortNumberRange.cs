@@ -48,6 +48,9 @@ namespace IpPbx.Configuration.Controller.Model
 
                 string tailnubmer = number.Substring(internalNumber.Length);
 
+                if (string.IsNullOrEmpty(this.TailNumberStart) || string.IsNullOrEmpty(this.TailNumberEnd))
+                    return false;
+
                 // Shorter tails are padded with zeros to the TailNumberStart length; for example
                 // bounds "00" to "99" and tail "5" give "50".
                 int fillerCount = this.TailNumberStart.Length - (number.Length - internalNumber.Length);
@@ -143,9 +146,8 @@ namespace IpPbx.Configuration.Controller.Model
 
                 if (i == maxLen)
                 {
-                    // Start and end are the same number, so it is returned without '+' and
-                    // whatever skip is.
-                    return endNumber;
+                    // Start and end are the same number, so only skip 0 falls inside the range.
+                    return skip > 0 ? null : String.Format("+{0}", endNumber);
                 }
 
    
