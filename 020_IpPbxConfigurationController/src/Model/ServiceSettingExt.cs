@@ -77,9 +77,12 @@ namespace IpPbx.Configuration.Controller.Model
             try
             {
                 // GetPlainText returns null rather than throwing when the stored thumbprint's
-                // certificate is missing or lacks a private key, so this path still reports
-                // success with a null value.
-                setting.ValueString = setting.GetPlainText(cert);
+                // certificate is missing or lacks a private key, so a null value is reported
+                // as a failed decryption.
+                var plainText = setting.GetPlainText(cert);
+                if (plainText == null)
+                    throw new SArgumentException(SMessageResources.CertificateNotValidForDecryption);
+                setting.ValueString = plainText;
                 setting.ObscureInUI = true;
                 setting.DecryptionSucceeded = true;
                 setting.ErrorMessage = null;
