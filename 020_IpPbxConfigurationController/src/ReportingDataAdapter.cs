@@ -100,12 +100,12 @@ namespace IpPbx.Configuration.Controller
                         Value = snapshotDate
                     };
 
-                    // max() over no matching rows yields one NULL row, which cannot become a
-                    // DateTime, so a client with no successful accounting day on or before
-                    // snapshotDate ends up in HandleException.
-                    day = context.Database.SqlQuery<DateTime>("SELECT max([AccountingDay]) LastDate FROM [dbo].[Accounting] where Accounting.Status = 1 and ClientID=@ClientID and AccountingDay<= @snapshotDate"
+                    // max() over no matching rows yields one NULL row, so a client with no
+                    // successful accounting day on or before snapshotDate yields false.
+                    var latest = context.Database.SqlQuery<DateTime?>("SELECT max([AccountingDay]) LastDate FROM [dbo].[Accounting] where Accounting.Status = 1 and ClientID=@ClientID and AccountingDay<= @snapshotDate"
                         , clientParameter, snapshotDateParameter).First();
-                    return true;
+                    day = latest ?? default(DateTime);
+                    return latest.HasValue;
                 }
             }
             catch (Exception ex)
