@@ -409,9 +409,10 @@ namespace IpPbx.Configuration.Controller
                 {
                     // The one-hour window uses local DateTime.Now, while the other timestamps
                     // written here use UtcNow.
+                    var newSince = DateTime.Now.Subtract(TimeSpan.FromHours(1));
                     return onlyNew ?  context.VoiceMessages.Count(x =>
                                x.TranscriptionState == VoiceMessageTranscriptionState.Requested &&
-                               x.StartTime > DateTime.Now.Subtract(TimeSpan.FromHours(1))) :
+                               x.StartTime > newSince) :
                             context.VoiceMessages.Count(x => x.TranscriptionState == VoiceMessageTranscriptionState.Requested);
                 }
             }
