@@ -45,7 +45,7 @@ namespace IpPbx.LORVENIA.Provisioning.Zenranix
         private readonly SipUserAgentRegExpression _sipUserAgentRegExpression = new SipUserAgentRegExpression() { RegularExpression = HttpUserAgentRegex, FirmwareVersionPosition = 3, ProductNamePosition = 2, VendorPosition = 1 }; 
 
         private const string HttpUserAgentRegex = "^[ ]*(Zenranix) DECT ([^\\/]+)\\/([0-9.]+) MAC([0-9a-fA-F]+)";
-        private const string HttpUserAgentRegex_2 = "\\(Device=(Zenranix) DECT (600 L)\\/([^\\)]+)\\)\\(IP=[0-9.]+\\)\\(MAC=(00-08-7B-20-A8-61)\\)\\(HW=5\\)";
+        private const string HttpUserAgentRegex_2 = "\\(Device=(Zenranix) DECT (600 L)\\/([^\\)]+)\\)\\(IP=[0-9.]+\\)\\(MAC=([0-9a-fA-F]{2}(?:-[0-9a-fA-F]{2}){5})\\)\\(HW=5\\)";
 
         /// <summary>
         /// A device has credentials only if it has a SipCredentials object and the password is not
@@ -694,7 +694,7 @@ namespace IpPbx.LORVENIA.Provisioning.Zenranix
 
             // Logged-out handsets get an empty mailbox name, so the list keeps one entry per
             // handset.
-            var voiceMailBoxNames = ListParam(group.Select(deviceConfig => StringParam(isLoggedIn(deviceConfig) ? deviceConfig.SipCredentials.SipUserId : "")));
+            var voiceMailBoxNames = ListParam(group.Select(deviceConfig => StringParam(isLoggedIn(deviceConfig) && deviceConfig.SipCredentials != null ? deviceConfig.SipCredentials.SipUserId : "")));
             AppendParam(configList, "SUBSCR_SIP_UA_DATA_VOICE_MAILBOX_NAME", voiceMailBoxNames);
             AppendParam(configList, "SUBSCR_SIP_UA_DATA_VOICE_MAIL_NUMBER", RepeatedListParam(StringParam("##10"), group.Count())); 
             var handsetStatus = ListParam(group.Select(deviceConfig => isLoggedIn(deviceConfig) ? "0x01" : "0x00"));
@@ -727,7 +727,8 @@ namespace IpPbx.LORVENIA.Provisioning.Zenranix
 
             if (bPrimary)
             {
-                var cleanedMac = devConfig.AutoProvisioning.MasterBaseMacAddress.Replace(":", "").ToUpper();
+                var masterMac = string.IsNullOrEmpty(devConfig.AutoProvisioning.MasterBaseMacAddress) ? devContext.MacAddress : devConfig.AutoProvisioning.MasterBaseMacAddress;
+                var cleanedMac = masterMac.Replace(":", "").ToUpper();
                 SetParam(configList, "NETWORK_DATA_CONFIG_PRIMARY_MAC", CommaSeparatedMac(cleanedMac));
             }
 
