@@ -28,8 +28,8 @@ namespace IpPbx.LORVENIA.Provisioning.Yealink
         /// <param name="logger">The logger.</param>
         public YeaLinkCustomParamaterParser(ILog logger)
         {
-            // Lines accumulate across calls, so reusing one parser instance re-parses earlier
-            // files too.
+            // Lines are cleared at the start of each stream parse, so one parser instance can be
+            // reused.
             this.configLines = new Dictionary<int, string>();
             this.logger = logger;
         }
@@ -46,9 +46,10 @@ namespace IpPbx.LORVENIA.Provisioning.Yealink
             string readLine;
             var count = 0;
             // Keys are zero-based line indices, so the dictionary keeps file order.
+            this.configLines.Clear();
             while ((readLine = configFile.ReadLine()) != null)
             {
-                // Add throws on a duplicate key if this instance already read a file.
+                // Lines from an earlier file were cleared above, so keys are unique.
                 this.configLines.Add(count++, readLine);
             }
 
@@ -225,10 +226,10 @@ namespace IpPbx.LORVENIA.Provisioning.Yealink
                     if (customInfoToCompare.parameter.Any(x => x.Key == param.Key))
                     {
                         // Between two device-limited blocks the one with fewer devices keeps the
-                        // key; if both lists are the same size, both lose it.
+                        // key; if both lists are the same size, both keep it.
                         if (customInfoOrig.deviceList.Any() && customInfoToCompare.deviceList.Any())
                         {
-                            if (customInfoOrig.deviceList.Count() >= customInfoToCompare.deviceList.Count())
+                            if (customInfoOrig.deviceList.Count() > customInfoToCompare.deviceList.Count())
                             {
                                 result.parameter.Remove(param);
                             }
