@@ -116,7 +116,7 @@ namespace TraceTool.Classes
         static extern uint LsaOpenPolicy(ref LSA_UNICODE_STRING SystemName, ref LSA_OBJECT_ATTRIBUTES ObjectAttributes, int DesiredAccess, out IntPtr PolicyHandle);
 
         [DllImport("advapi32.dll", SetLastError = true, PreserveSig = true)]
-        static extern UInt32 LsaAddAccountRights(IntPtr PolicyHandle, IntPtr AccountSid, LSA_UNICODE_STRING[] UserRights, long CountOfRights);
+        static extern UInt32 LsaAddAccountRights(IntPtr PolicyHandle, IntPtr AccountSid, LSA_UNICODE_STRING[] UserRights, int CountOfRights);
 
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Auto)]
         static extern bool LookupAccountName(string systemName, string accountName, IntPtr sid, ref int sidSize, StringBuilder domainName, ref int domainNameSize, ref int sidNameUse);
@@ -1096,7 +1096,7 @@ namespace TraceTool.Classes
                 // Cleanup runs on both success and exception, and only for handles that were
                 // actually obtained.
                 if (sid != IntPtr.Zero)
-                    FreeSid(sid);
+                    Marshal.FreeHGlobal(sid);
                 if (hPolicy != IntPtr.Zero)
                     LsaClose(hPolicy);
             }
