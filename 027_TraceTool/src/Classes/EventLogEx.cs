@@ -42,13 +42,14 @@ namespace TraceTool.Classes
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
-            // The handle is closed before the error is read; the last-error value is taken from
-            // the marshaller's saved copy, which the close does not affect.
+            // The last-error value is read before the handle is closed, since the close
+            // would overwrite the marshaller's saved copy.
             var success = BackupEventLog(handle, filename);
+            var error = Marshal.GetLastWin32Error();
             CloseEventLog(handle);
             if (!success)
             {
-                throw new Win32Exception(Marshal.GetLastWin32Error());
+                throw new Win32Exception(error);
             }
         }
     }
