@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Xml;
 
@@ -183,7 +184,7 @@ namespace TraceTool.Classes
                 return;
             }
 
-            foreach (XmlNode switchNode in switchNodes)
+            foreach (XmlNode switchNode in switchNodes.Cast<XmlNode>().ToList())
             {
                 // Removes every switch, not only the ones this tool manages.
                 xmlNodeSwitches.RemoveChild(switchNode);
