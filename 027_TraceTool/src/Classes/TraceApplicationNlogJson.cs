@@ -135,8 +135,7 @@ namespace TraceTool.Classes
         }
 
         /// <summary>
-        /// Only the names listed here are recognised. Any other name, including fatal and debug,
-        /// loads as 0 (Off).
+        /// Only the names listed here are recognised. Any other name loads as 0 (Off).
         /// </summary>
         static uint ToTraceLevel(string serilogLevel)
         {
@@ -146,13 +145,20 @@ namespace TraceTool.Classes
             {
                 case "off":
                     return 0;
+                case "fatal":
+                    return 1;
                 case "error":
                     return 2;
                 case "warning":
+                case "warn":
                     return 3;
                 case "information":
+                case "info":
                     return 4;
+                case "debug":
+                    return 5;
                 case "verbose":
+                case "trace":
                     return 6;
                 default:
                     return 0;
