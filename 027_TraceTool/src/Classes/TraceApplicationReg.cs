@@ -142,7 +142,7 @@ namespace TraceTool.Classes
                     }
                     try
                     {
-                        var level = Convert.ToUInt32(regKey.GetValue(name));
+                        var level = unchecked((uint) Convert.ToInt32(regKey.GetValue(name)));
                         SetModuleTraceLevel(name, level);
                     }
                     catch
