@@ -89,7 +89,7 @@ namespace TraceTool.Tests
                 "<configuration><appSettings><add key='serilog:minimum-level:override:Net' value='Warning'/>" +
                 "<add key='serilog:minimum-level:override:Db' value='Fatal'/><add key='other' value='1'/></appSettings></configuration>");
             app.LoadSystemSettings();
-            Assert.Equal("Net=3,Db=0", Modules(app));
+            Assert.Equal("Net=3,Db=1", Modules(app));
 
             var reset = Create<TraceApplicationSerilog>(File.ReadAllText(app.FullPath));
             reset.SetModuleTraceLevel("Net", 5);

@@ -196,12 +196,16 @@ namespace TraceTool.Classes
             {
                 case "off":
                     return 0;
+                case "fatal":
+                    return 1;
                 case "error":
                     return 2;
                 case "warning":
                     return 3;
                 case "information":
                     return 4;
+                case "debug":
+                    return 5;
                 case "verbose":
                     return 6;
                 default:
@@ -219,8 +223,7 @@ namespace TraceTool.Classes
                     return "Off";
                 case 1: // Fatal
                     // Saving is lossy: 1 saves as Error and loads back as 2, and 5 saves as
-                    // Verbose and loads back as 6. Fatal and Debug are not recognised when loading
-                    // and map to 0.
+                    // Verbose and loads back as 6. Fatal and Debug load as 1 and 5.
                     return "Error";
                 case 2: // Error
                     return "Error";
