@@ -209,6 +209,7 @@ namespace TraceTool.Classes
 
         public void Save()
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(xmlFilename));
             xmlDoc.Save(xmlFilename);
         }
 
