@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Xml;
 
@@ -180,9 +181,7 @@ namespace TraceTool.Classes
                 return;
             }
 
-            // SelectNodes returns a snapshot list, so removing children while iterating it does
-            // not skip nodes.
-            foreach (XmlNode traceLevelNode in traceLevelNodes)
+            foreach (XmlNode traceLevelNode in traceLevelNodes.Cast<XmlNode>().ToList())
             {
                 appSettingsNode.RemoveChild(traceLevelNode);
             }
