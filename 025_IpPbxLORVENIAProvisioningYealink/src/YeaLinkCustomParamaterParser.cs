@@ -245,7 +245,7 @@ namespace IpPbx.LORVENIA.Provisioning.Yealink
                         }
                         else if (customInfoOrig.modelList.Any() && customInfoToCompare.modelList.Any())
                         {
-                            if (customInfoOrig.modelList.Count() >= customInfoToCompare.modelList.Count())
+                            if (customInfoOrig.modelList.Count() > customInfoToCompare.modelList.Count())
                             {
                                 result.parameter.Remove(param);
                             }
