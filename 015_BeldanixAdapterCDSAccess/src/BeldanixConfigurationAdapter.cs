@@ -293,6 +293,11 @@ namespace Beldanix.Adapter.CDSAccess
             {
                 // The whole config is read and saved back, so only the enabled flag changes.
                 var remoteConnectorConfig = libManager.GetGlobalConfigEnum().GetRemoteConnectorConfig();                
+                if (remoteConnectorConfig == null)
+                {
+                    // Nothing stored, so nothing is enabled.
+                    return Result.Ok();
+                }
                 remoteConnectorConfig.Enabled = false;
                 libManager.GetGlobalConfigEnum().SaveRemoteConnectorConfig(remoteConnectorConfig);
 
