@@ -31,6 +31,18 @@ namespace Velvodex.Core.Tests
         }
 
         [Fact]
+        public void AUserWhoReappearsStartsCountingMissesAgain()
+        {
+            var tracker = new VelvodexPresenceTracker(NullLogger.Instance, new ConfigurationBuilder().Build());
+            Update(tracker, Alice, new Dictionary<string, int?> { ["t1"] = 3 });
+            Update(tracker, Alice, new Dictionary<string, int?>());
+            Update(tracker, Alice, new Dictionary<string, int?>());
+            Update(tracker, Alice, new Dictionary<string, int?> { ["t1"] = 3 });
+
+            Assert.Empty(Update(tracker, Alice, new Dictionary<string, int?>()));
+        }
+
+        [Fact]
         public void AUserNoLongerMatchedHasItsStateAndLoginWithdrawn()
         {
             var tracker = new VelvodexPresenceTracker(NullLogger.Instance, new ConfigurationBuilder().Build());
