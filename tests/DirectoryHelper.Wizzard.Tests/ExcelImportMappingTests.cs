@@ -114,5 +114,38 @@ namespace DirectoryHelper.Wizzard.Tests
             Assert.True(template.EmailAddress && template.importPublicNumber && template.importFaxNumber && template.NtAccount && template.FeatureProfile);
             Assert.True(importManager.UserDefaultValues.importPublic && importManager.UserDefaultValues.importPublicFax);
         }
+
+        [Fact]
+        public void ASheetWhoseFirstColumnIsEmptyIsReadFromItsHeaders()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "DirectoryHelperTests-" + Guid.NewGuid().ToString("N") + ".xlsx");
+            var headers = new[] { "Comment", "User Name", "Login", "Email" };
+            using (var package = new ExcelPackage(new FileInfo(file)))
+            {
+                var sheet = package.Workbook.Worksheets.Add("Users");
+                for (var column = 0; column < headers.Length; column++)
+                {
+                    sheet.Cells[1, column + 2].Value = headers[column];
+                    sheet.Cells[2, column + 2].Value = "v-" + headers[column];
+                }
+                package.Save();
+            }
+            var importManager = new UserImportManager(new LibManager());
+            try
+            {
+                using (var form = new Sheet(importManager, file))
+                {
+                    form.onShow();
+                    Assert.True(form.onNext(out _));
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+
+            var user = Assert.Single(importManager.UserExcelImportTemplate.Users);
+            Assert.Equal(headers.Select(h => "v-" + h), new[] { user.Comment, user.Name, user.Login, user.EMail });
+        }
     }
 }
