@@ -91,6 +91,15 @@ namespace IpPbx.LORVENIA.Provisioning.Tests
         }
 
         [Fact]
+        public void A600LBaseIsKnownByTheMacInItsBracketedUserAgent()
+        {
+            var context = Context("(Device=Zenranix DECT 600 L/8.10.100)(IP=192.168.1.20)(MAC=00-08-7B-65-43-21)(HW=5)", "mac_zenranix", "cfg");
+
+            Assert.Equal("BS 600 L", context.DeviceTypeId);
+            Assert.Equal("00:08:7b:65:43:21", context.MacAddress.ToLowerInvariant());
+        }
+
+        [Fact]
         public void UnknownDevicesFilesAndVendorErrorsAreRefused()
         {
             Assert.Null(Context("Zenranix DECT HS 999/8.00.100 MAC00087B123456", "00087b123456", "cfg"));
