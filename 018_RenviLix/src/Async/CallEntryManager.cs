@@ -248,8 +248,10 @@ namespace RenviLix.Async
 
                         m_WaitEvent.Reset();
                         // The 100000 ms timeout wakes the worker at least every 100 seconds to
-                        // check m_Stop and the queue, even when no Set arrives.
-                        m_WaitEvent.WaitOne(100000, false);
+                        // check m_Stop and the queue, even when no Set arrives. The queue is
+                        // checked again after Reset, which drops a Set that came before it.
+                        if (m_Queue.Count == 0 && !m_Stop)
+                            m_WaitEvent.WaitOne(100000, false);
 
                         ClassTrace.TraceVerbose("loop", "Stop Waiting");
                     }

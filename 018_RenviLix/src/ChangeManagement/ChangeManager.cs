@@ -1094,8 +1094,10 @@ namespace RenviLix.ChangeManagement
                     {
                         m_WaitEvent.Reset();
                         // The 100000 ms timeout (100 s) bounds the wait, so the stop flag and
-                        // queue are rechecked at least that often even without a Set.
-                        m_WaitEvent.WaitOne(100000, false);
+                        // queue are rechecked at least that often even without a Set. The queue
+                        // is checked again after Reset, which drops a Set that came before it.
+                        if (m_Queue.Count == 0 && !m_Stop)
+                            m_WaitEvent.WaitOne(100000, false);
                     }
 
                     // Drains the whole queue before waiting again. Items enqueued during the drain

@@ -265,8 +265,10 @@ namespace RenviLix.ChangeManagement
                         m_WaitEvent.Reset();
                         // The wait lasts at most 100000 ms, then the loop runs again even if
                         // nothing was signalled. m_Stop is checked only at the end of each pass,
-                        // so a worker that is busy or waiting finishes that first.
-                        m_WaitEvent.WaitOne(100000, false);
+                        // so a worker that is busy or waiting finishes that first. The queue is
+                        // checked again after Reset, which drops a Set that came before it.
+                        if (!userNotifyQueue.TryPeek(out actionId))
+                            m_WaitEvent.WaitOne(100000, false);
                     }
 
                     if (averageQueueDurationCount != null)

@@ -130,10 +130,11 @@ namespace RenviLix.Server
                     if (_queue.Count == 0 && !_stop)
                     {
                         ClassTrace.TraceVerbose("loop", "Start Waiting");
-                        // Reset runs after the emptiness check, so a Set from a producer between
-                        // the check and this call is lost. The timeout covers that case.
+                        // Reset drops a Set from a producer between the check and this call, so
+                        // the queue is checked again before waiting.
                         WaitEvent.Reset();
-                        WaitEvent.WaitOne(100000, false);
+                        if (_queue.Count == 0 && !_stop)
+                            WaitEvent.WaitOne(100000, false);
                         ClassTrace.TraceVerbose("loop", "Stop Waiting");
                     }
 

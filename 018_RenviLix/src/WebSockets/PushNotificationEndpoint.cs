@@ -170,8 +170,10 @@ namespace RenviLix.WebSockets
                     {
                         m_WaitEvent.Reset();
                         // The wait times out after 100 seconds, so m_Stop is rechecked at least
-                        // that often even when nothing is queued.
-                        m_WaitEvent.WaitOne(100000);
+                        // that often even when nothing is queued. The queue is checked again
+                        // after Reset, which drops a Set that came before it.
+                        if (!pushbackNotifyQueue.TryPeek(out action))
+                            m_WaitEvent.WaitOne(100000);
                     }
 
                     // The average-duration counter and its base are cleared on every wake cycle,
