@@ -53,5 +53,31 @@ namespace RenviLix.Tests
             Assert.Equal(groupId, notification.Item2.EntityID);
             Assert.False(ofOtherGroup.Calls.TryTake(out _, TimeSpan.FromSeconds(1)));
         }
+
+        [Fact]
+        public void PersonalPhonebookReloadReachesItsUserAndKeepsThePhonebookSubscriptionsWithoutUser()
+        {
+            int userId = Database.CreateUser("reloader", "Reload-2024!");
+            var withoutUser = new Client();
+            var ofUser = new Client();
+            ChangeManager.AddSubscription(Guid.NewGuid(), SubscriptionType.PhoneBook, withoutUser.Callback, 0);
+            ChangeManager.AddSubscription(userId, Guid.NewGuid(), SubscriptionType.PhoneBook, ofUser.Callback, 0);
+
+            // Other notifications may come in between; each client waits for the one named.
+            bool Receives(Client client, string method)
+            {
+                while (client.Calls.TryTake(out var call, TimeSpan.FromSeconds(10)))
+                {
+                    if (call.Item1 == method) return true;
+                }
+                return false;
+            }
+
+            UserNotifyQueue.NotifyPersonalPhonebookReload(userId);
+            Assert.True(Receives(ofUser, "OnNotifyPersonalPhoneBookReload"));
+
+            UserNotifyQueue.NotifyPhonebookReload();
+            Assert.True(Receives(withoutUser, "OnNotifyPhoneBookReload"));
+        }
     }
 }
