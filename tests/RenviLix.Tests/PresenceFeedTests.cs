@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using IpPbxCDSSharedServiceLib.CDS;
 using IpPbxCDSSharedServiceLib.CommonModules;
+using IpPbxCDSSharedServiceLib.Interfaces.CDS.DataContracts;
 using IpPbxCDSSharedServiceLib.Services;
 using IpPbxPresMgr;
 using IpPbxPresMgrSubs;
@@ -25,25 +26,38 @@ namespace RenviLix.Tests
         [Fact]
         public void Rich_status_reaches_the_presence_manager_and_comes_back_as_phonebook_status()
         {
+            string[] result = InOwnDomain("presence", (run, cdsPort) => run.SetDoNotDisturb(cdsPort));
+            Assert.Equal(new[] { "in a meeting", "in a meeting" }, result);
+        }
+
+        [Fact]
+        public void Free_time_before_the_next_appointments_ends_when_the_earliest_of_them_starts()
+        {
+            DateTime now = DateTime.Now;
+            DateTime start = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second).AddHours(1);
+            // A long meeting in an hour and a short one inside it, an hour later.
+            DateTime? freeTill = InOwnDomain("appointments", (run, cdsPort) => run.FreeTill(cdsPort, start, start.AddHours(4), start.AddHours(1), start.AddHours(2)));
+            Assert.Equal(start, freeTill);
+        }
+
+        private static T InOwnDomain<T>(string name, Func<PresenceFeed, int, T> test)
+        {
             int presMgrPort = TestPorts.Free(), cdsPort = TestPorts.Free();
             string config = Path.GetTempFileName();
             File.WriteAllText(config, "<configuration><appSettings><add key='WCFHostingMachineName' value='127.0.0.1' />"
                 + string.Concat(new[] { "WCFSubscriberFacadeImpl", "WCFCDSFacadeImpl", "WCFPresenceSyncFacadeImpl" }.Select(s => $"<add key='WCFHostingTcpPort.{s}' value='{presMgrPort}' />"))
                 + $"<add key='CDSPresenceManagerFacadeAddress' value='net.tcp://127.0.0.1:{cdsPort}/ConfigDatastore/WCFPresenceManagerFacadeImpl' />"
                 + "</appSettings></configuration>");
-            AppDomain domain = AppDomain.CreateDomain("presence", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            AppDomain domain = AppDomain.CreateDomain(name, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
             try
             {
-                var run = (PresenceFeed)domain.CreateInstanceAndUnwrap(typeof(PresenceFeed).Assembly.FullName, typeof(PresenceFeed).FullName);
-                string[] result = run.SetDoNotDisturb(cdsPort);
-                Assert.Equal(new[] { "in a meeting", "in a meeting" }, result);
+                return test((PresenceFeed)domain.CreateInstanceAndUnwrap(typeof(PresenceFeed).Assembly.FullName, typeof(PresenceFeed).FullName), cdsPort);
             }
             finally
             {
                 File.Delete(config);
             }
         }
-
     }
 
     /// <summary>
@@ -78,6 +92,52 @@ namespace RenviLix.Tests
             finally
             {
                 PresMgrAPIManager.Stop();
+                presenceManager.Stop();
+                cds.Stop();
+            }
+        }
+
+        /// <summary>
+        /// The user, free now, gets two busy appointments; returns the end of his free time that the data store's
+        /// phonebook got back from the presence manager.
+        /// </summary>
+        public DateTime? FreeTill(int cdsPort, DateTime firstStart, DateTime firstEnd, DateTime secondStart, DateTime secondEnd)
+        {
+            int user = Database.CreateUser("appointments", "Appoint-2024!");
+            _ = RenviLix.Server.SyncManager.SyncManager.iSideID; // the data store has its site
+            WCFHosting cds = new WCFHosting(new[] { new WCFHosting.ServiceBindConfig(typeof(PresMgr.WCFPresenceManagerFacadeImpl), typeof(IWCFPresenceManagerFacade), true, false, false, WCFHosting.tTcpReceiveTimeout) },
+                "ConfigDatastore", cdsPort, 0);
+            cds.Start(false);
+            PresenceManagerImpl presenceManager = new PresenceManagerImpl();
+            try
+            {
+                presenceManager.Init(new IntersiteSubscriptionManagerRecorder(), true);
+                presenceManager.SetActiveState(true);
+                var appointments = new System.Collections.Generic.List<TAppointment>
+                {
+                    new TAppointment { Id = 1, Header = "Workshop", StartTime = firstStart, EndTime = firstEnd, ShowAs = ShowAs.Busy },
+                    new TAppointment { Id = 2, Header = "Call", StartTime = secondStart, EndTime = secondEnd, ShowAs = ShowAs.Busy },
+                };
+                Func<DateTime?> freeTill = () => Phonebook.GetRichStatusEntries(0, 0, 0, false, new System.Collections.Generic.List<QualilifiedEntityID>()).SingleOrDefault(e => e.m_EntityID.iEntityID == user)?.m_dCurrentBusyStateTill;
+                Stopwatch watch = Stopwatch.StartNew();
+                bool set = false;
+                while (watch.Elapsed < TimeSpan.FromSeconds(20) && (!set || freeTill() == null))
+                {
+                    // The presence manager takes the appointments once it has loaded the user, as the data store hands them over.
+                    try
+                    {
+                        if (!set) new IpPbxPresMgr.WCFFacades.WCFCDSFacadeImpl().SetAppointments(user, true, appointments, new System.Collections.Generic.List<int>());
+                        set = true;
+                    }
+                    catch (System.ServiceModel.FaultException)
+                    {
+                    }
+                    Thread.Sleep(50);
+                }
+                return freeTill();
+            }
+            finally
+            {
                 presenceManager.Stop();
                 cds.Stop();
             }
