@@ -490,7 +490,12 @@ namespace RenviLix.Server
 					{
 						// Ids still used by a running upload or held through RegisterFileDataId
 						// are left alone until released.
-						if (!m_JobList.ContainsKey(fileDataId) && !m_RegisteredFileDataIds.Contains(fileDataId))
+						bool bInUse;
+						lock (this)
+						{
+							bInUse = m_JobList.ContainsKey(fileDataId) || m_RegisteredFileDataIds.Contains(fileDataId);
+						}
+						if (!bInUse)
 						{
 							ClassTrace.TraceInfo("HouseKeeping", "Abandoned FileData {0} will be removed", fileDataId);
 							// The cutoff is now minus 12 minutes, passed to DeleteFileData as its
@@ -506,7 +511,12 @@ namespace RenviLix.Server
 					{
 						// A file on the share is deleted only when no database row points at it
 						// with the file-system location and no upload is writing it.
-						if (!fileDataIdInDb.ContainsKey(fileDataId) && !m_JobList.ContainsKey(fileDataId))
+						bool bInUse;
+						lock (this)
+						{
+							bInUse = m_JobList.ContainsKey(fileDataId);
+						}
+						if (!fileDataIdInDb.ContainsKey(fileDataId) && !bInUse)
 						{
 							ClassTrace.TraceInfo("HouseKeeping", "Abandoned FileData {0} will be removed from FS", fileDataId);
 							var fileDataManager = new FileDataManager(fileDataId);
@@ -573,7 +583,12 @@ namespace RenviLix.Server
 							{
 								// Same rule for S3: objects with no database row for S3 and no
 								// active job are deleted.
-								if (!fileDataIdsInDatabase.ContainsKey(fileDataId) && !m_JobList.ContainsKey(fileDataId))
+								bool bInUse;
+								lock (this)
+								{
+									bInUse = m_JobList.ContainsKey(fileDataId);
+								}
+								if (!fileDataIdsInDatabase.ContainsKey(fileDataId) && !bInUse)
 								{
 									ClassTrace.TraceInfo("HouseKeeping", "Abandoned FileData {0} will be removed from S3 storage", fileDataId);
 									S3FileDataManager.Delete(fileDataId);
