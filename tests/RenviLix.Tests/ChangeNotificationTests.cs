@@ -5,6 +5,8 @@ using System.Runtime.Remoting.Proxies;
 using RenviLix.ChangeManagement;
 using RenviLix.ChangeManagement.Detection;
 using RenviLix.ChangeManagement.Interfaces;
+using RenviLix.Server;
+using RenviLix.Transport;
 using SWConfigDataLib.Datamanager;
 using Xunit;
 
@@ -78,6 +80,31 @@ namespace RenviLix.Tests
 
             UserNotifyQueue.NotifyPhonebookReload();
             Assert.True(Receives(withoutUser, "OnNotifyPhoneBookReload"));
+        }
+
+        [Fact]
+        public void ChangedProfileElementIsNotifiedWhenAnotherElementStaysTheSame()
+        {
+            int userId = Database.CreateUser("profile", "Profile-2024!");
+            var client = new Client();
+            ChangeManager.AddSubscription(Guid.NewGuid(), SubscriptionType.UserData, client.Callback, userId);
+            BlobManager.Start(false);
+            try
+            {
+                BlobManager.GetBlob(userId);
+                BlobManager.SetUserProfileElements(userId, new[] { new TUserProfileElement { Key = "TestFirst", ValueInt = 1 }, new TUserProfileElement { Key = "TestSecond", ValueInt = 1 } });
+                Assert.True(client.Calls.TryTake(out _, TimeSpan.FromSeconds(10)));
+
+                BlobManager.SetUserProfileElements(userId, new[] { new TUserProfileElement { Key = "TestFirst", ValueInt = 2 }, new TUserProfileElement { Key = "TestSecond", ValueInt = 1 } });
+
+                Assert.True(client.Calls.TryTake(out var notification, TimeSpan.FromSeconds(10)));
+                Assert.Equal("OnNotifyChanged", notification.Item1);
+                Assert.Equal(2, BlobManager.GetUserProfileElementIntValue(userId, "TestFirst", 0));
+            }
+            finally
+            {
+                BlobManager.Stop();
+            }
         }
     }
 }
