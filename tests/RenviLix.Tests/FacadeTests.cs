@@ -4,6 +4,7 @@ using IpPbx.Configuration.Controller;
 using IpPbx.Configuration.Controller.Model;
 using RenviLix.Server.PowerCloud.Model;
 using RenviLix.Server.PowerCloud.Profiles;
+using RenviLix.Transport.Users;
 using RenviLix.WebServices;
 using Xunit;
 
@@ -43,6 +44,21 @@ namespace RenviLix.Tests
             var principal = Database.SignIn("helper", "Helper-2024!");
             Assert.True(principal.IsInRole("SecureValuesR"));
             Assert.False(principal.IsInRole("Administrators"));
+        }
+
+        [Fact]
+        public void AdministratorDeletesASignalRelation()
+        {
+            int signalled = Database.CreateUser("signalled", "Signal-2024!");
+            int signalling = Database.CreateUser("signalling", "Signal-2024!");
+            Database.Execute("INSERT INTO SignalRelations (UserId, Type, SignalToUserId, SiteId, SignalToSiteId) VALUES (@p0, 3, @p1, 0, 0)", signalling, signalled);
+            Database.SignIn("admin", "admin");
+            var facade = new CUserEnumImpl();
+            TSignalRelationEnum Relations() => facade.GetSignalRelations(facade.getEnumUserIDFilterEx(signalling, true).UsersEntries.Single());
+
+            facade.DeleteSignalRelation(Relations().SignalRelationsEntries.Single());
+
+            Assert.Empty(Relations().SignalRelationsEntries);
         }
     }
 }
