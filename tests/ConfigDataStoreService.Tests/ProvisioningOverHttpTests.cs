@@ -122,7 +122,7 @@ namespace ConfigDataStoreService.Tests
             });
             Facade(tcpPort, "CLorveniaFacadeImpl", token, (ILorveniaFacade lorvenia) =>
             {
-                lorvenia.ImportVendorPackageFile(fileId); // answers false also where it imported the package
+                if (!lorvenia.ImportVendorPackageFile(fileId)) throw new InvalidOperationException("The vendor package was not imported");
                 return lorvenia.ActivateVendorPackage(packageId, "1.0", true) ? true : throw new InvalidOperationException("The vendor package was not activated");
             });
             return token;
