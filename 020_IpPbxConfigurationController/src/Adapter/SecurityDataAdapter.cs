@@ -37,14 +37,9 @@ namespace IpPbx.Configuration.Controller.Adapter
         {
             try
             {
-                object lockObject;
                 // A null id locks on the entry for 0, so deleting all references shares a lock
                 // with user 0.
-                if (!_lockObjects.TryGetValue(userId.GetValueOrDefault(), out lockObject))
-                {
-                    lockObject = new object();
-                    _lockObjects[userId.GetValueOrDefault()] = lockObject;
-                }
+                object lockObject = _lockObjects.GetOrAdd(userId.GetValueOrDefault(), key => new object());
                 lock (lockObject)
                 {
                     using (var context = this.CreateSecurityContext())
