@@ -960,7 +960,7 @@ namespace IpPbx.Configuration.Controller.Adapter
                             ItemAttributeName = "IsTeamsNumber",
                             ParentName = "PublicNumber",
                             OldValue = publicNumber.IsTeamsNumber.ToString(),
-                            NewValue = status.IsTeamsNumber.ToString()
+                            NewValue = false.ToString()
                         });
                         publicNumber.IsTeamsNumber = false;
                     }
