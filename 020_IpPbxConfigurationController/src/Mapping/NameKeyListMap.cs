@@ -30,7 +30,7 @@ namespace IpPbx.Configuration.Controller.Mapping
             Property(x => x.Imported).HasColumnName("Imported").HasColumnType("datetime").IsOptional();
             Property(x => x.MaxNameKeyCount).HasColumnName("MaxNameKeyCount").HasColumnType("int").IsRequired();
             // Mapped as a SQL Server timestamp column, which the database sets on every write.
-            Property(x => x.Timestamp).HasColumnName("Timestamp").HasColumnType("timestamp").IsOptional();
+            Property(x => x.Timestamp).HasColumnName("Timestamp").HasColumnType("timestamp").IsOptional().IsRowVersion();
         }
     }
 }

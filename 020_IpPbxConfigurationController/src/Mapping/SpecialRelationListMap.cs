@@ -37,7 +37,7 @@ namespace IpPbx.Configuration.Controller.Mapping
             Property(x => x.MaxCount).HasColumnName("MaxCount").HasColumnType("int").IsRequired();
             // The SQL "timestamp" type is a database-maintained rowversion that changes on every
             // update of the row.
-            Property(x => x.Timestamp).HasColumnName("Timestamp").HasColumnType("timestamp").IsOptional();
+            Property(x => x.Timestamp).HasColumnName("Timestamp").HasColumnType("timestamp").IsOptional().IsRowVersion();
         }
     }
 }

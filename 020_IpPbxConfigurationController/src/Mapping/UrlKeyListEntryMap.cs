@@ -62,7 +62,8 @@ namespace IpPbx.Configuration.Controller.Mapping
             Property(x => x.Timestamp)
                 .HasColumnName("Timestamp")
                 .HasColumnType("timestamp")
-                .IsOptional();
+                .IsOptional()
+                .IsRowVersion();
 
             // UserBitmap is stored as nvarchar(256), not as a binary type.
             Property(x => x.UserBitmap)

@@ -68,7 +68,8 @@ namespace IpPbx.Configuration.Controller.Mapping
             Property(x => x.Timestamp)
                 .HasColumnName("Timestamp")
                 .HasColumnType("timestamp")
-                .IsOptional();
+                .IsOptional()
+                .IsRowVersion();
         }
     }
 }
