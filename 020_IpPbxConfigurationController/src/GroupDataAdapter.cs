@@ -125,11 +125,13 @@ namespace IpPbx.Configuration.Controller
                         var changes = context.ChangeTracker.Entries<GroupEntry>().Where(x => x.State == EntityState.Added || x.State == EntityState.Modified);
                         foreach (var change in changes)
                         {
-                            // Every property of a modified entry is reported, not only the ones
-                            // whose values differ, so onChange can receive entries where OldValue
-                            // equals NewValue.
+                            // Every property of an added entry and each changed property of a
+                            // modified entry is reported.
                             foreach (var property in change.CurrentValues.PropertyNames)
                             {
+                                if (change.State == EntityState.Modified && !change.Property(property).IsModified)
+                                    continue;
+
                                 // OldValue comes from OriginalValues only for Modified entries; an
                                 // Added entry has no originals, so its OldValue stays null.
                                 onChange(new ChangeInfo { ItemId = group.GroupId, Type = KindOfChange.Edited, ItemName = group.Name, ItemAttributeName = property, ParentName = String.Empty, NewValue = change.CurrentValues[property]?.ToString(), OldValue = change.State == EntityState.Modified ? change.OriginalValues[property]?.ToString() : null });

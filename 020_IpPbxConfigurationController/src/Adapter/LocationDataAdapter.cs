@@ -101,10 +101,13 @@ namespace IpPbx.Configuration.Controller.Adapter
                     // Modified here only if SetValues changed at least one value.
                     foreach (var addedEntry in dbContext.ChangeTracker.Entries<Location>().Where(x => x.State == System.Data.Entity.EntityState.Modified))
                     {
-                        // Raises one change entry per property of the modified location, with old
+                        // Raises one change entry per changed property of the modified location, with old
                         // and new values as strings, or null for null values.
                         foreach (var propName in addedEntry.CurrentValues.PropertyNames)
                         {
+                            if (addedEntry.State == EntityState.Modified && !addedEntry.Property(propName).IsModified)
+                                continue;
+
                             onChange(new ChangeInfo
                                      {
                                          ItemId = foundLocation.LocationID,

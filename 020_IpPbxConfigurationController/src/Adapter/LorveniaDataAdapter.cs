@@ -1502,8 +1502,8 @@ namespace IpPbx.Configuration.Controller.Adapter
 
         /// <summary>
         /// Overwrites the stored system with the given values; MaxBaseStations and MaxHandsets are
-        /// only changed when given. onChange is called once for every property of a modified
-        /// system, changed or not, before saving. Returns null when the system does not exist.
+        /// only changed when given. onChange is called once for every changed property of a
+        /// modified system, before saving. Returns null when the system does not exist.
         /// </summary>
         public DectSystem PutDectSystem(DectSystem dectSystem, Action<ChangeInfo> onChange)
         {
@@ -1532,6 +1532,9 @@ namespace IpPbx.Configuration.Controller.Adapter
                     {
                         foreach (var propertyName in dbEntityEntry.CurrentValues.PropertyNames)
                         {
+                            if (dbEntityEntry.State == EntityState.Modified && !dbEntityEntry.Property(propertyName).IsModified)
+                                continue;
+
                             onChange(new ChangeInfo
                             {
                                 ItemId = currentDectSystem.DectSystemId,

@@ -348,13 +348,17 @@ namespace IpPbx.Configuration.Controller.Adapter
                         ce.LetsEncryptEmail = configuration.LetsEncryptEmail;
                     }
 
-                    // Every property of an added or modified entry is reported. For a new row the
+                    // Every property of an added entry and each changed property of a modified
+                    // entry is reported. For a new row the
                     // old value is null, which is why the callback can see the name and id as
                     // well.
                     foreach (var Item in context.ChangeTracker.Entries<BeldanixConfiguration>().Where(x => x.State == EntityState.Modified || x.State == EntityState.Added))
                     {
                         foreach (var field in Item.CurrentValues.PropertyNames)
                         {
+                            if (Item.State == EntityState.Modified && !Item.Property(field).IsModified)
+                                continue;
+
                             onChange(new ChangeInfo()
                             {
                                 Type = KindOfChange.BeldanixConfigurationChange,
@@ -456,6 +460,9 @@ namespace IpPbx.Configuration.Controller.Adapter
                     {
                         foreach (var field in Item.CurrentValues.PropertyNames)
                         {
+                            if (Item.State == EntityState.Modified && !Item.Property(field).IsModified)
+                                continue;
+
                             onChange(new ChangeInfo()
                             {
                                 Type = KindOfChange.BeldanixCertificateChange,
@@ -593,12 +600,15 @@ namespace IpPbx.Configuration.Controller.Adapter
                     // and only the URL is replaced.
                     exitingConfig.S3CredentialId = credentials?.Id ?? exitingConfig.S3CredentialId;
 
-                    // Reports every GlobalConfig property of a modified entry, not only the S3
+                    // Reports each changed GlobalConfig property of a modified entry, not only the S3
                     // fields, with the old and new values as strings.
                     foreach (var cem in context.ChangeTracker.Entries<GlobalConfig>().Where(x => x.State == EntityState.Modified || x.State == EntityState.Added))
                     {
                         foreach (var field in cem.CurrentValues.PropertyNames)
                         {
+                            if (cem.State == EntityState.Modified && !cem.Property(field).IsModified)
+                                continue;
+
                             onChange(new ChangeInfo()
                             {
                                 Type = KindOfChange.Change,
@@ -668,6 +678,9 @@ namespace IpPbx.Configuration.Controller.Adapter
                     {
                         foreach (var field in cem.CurrentValues.PropertyNames)
                         {
+                            if (cem.State == EntityState.Modified && !cem.Property(field).IsModified)
+                                continue;
+
                             onChange(new ChangeInfo()
                             {
                                 Type = KindOfChange.Change,
@@ -1339,12 +1352,15 @@ namespace IpPbx.Configuration.Controller.Adapter
                     mailServer.SmtpCredentialsId = mailServer.SmtpCredentials?.Id;
 
                     // Only properties of the MailServer entity are reported here; credential
-                    // changes were already reported above with masked values. Every property of a
-                    // modified entry is sent, including ones that did not change.
+                    // changes were already reported above with masked values. Only the changed
+                    // properties of a modified entry are sent.
                     foreach (var Item in context.ChangeTracker.Entries<MailServer>().Where(x => x.State == EntityState.Modified || x.State == EntityState.Added))
                     {
                         foreach (var field in Item.CurrentValues.PropertyNames)
                         {
+                            if (Item.State == EntityState.Modified && !Item.Property(field).IsModified)
+                                continue;
+
                             onChange(new ChangeInfo()
                             {
                                 Type = KindOfChange.Change,

@@ -654,12 +654,15 @@ namespace IpPbx.Configuration.Controller.Adapter
                     }
                     // Entries() runs change detection, so edited properties show up as Modified
                     // here. A newly added row is in the Added state and is not reported by this
-                    // loop. Every property of a modified row is reported, changed or not. The
+                    // loop. Only the changed properties of a modified row are reported. The
                     // records are sent before SaveChanges, so they go out even if saving fails.
                     foreach (var entry in context.ChangeTracker.Entries<Model.AudioCodesLivePlatform>().Where(x => x.State == EntityState.Modified || x.State == EntityState.Deleted))
                     {
                         foreach (var prop in entry.CurrentValues.PropertyNames)
                         {
+                            if (entry.State == EntityState.Modified && !entry.Property(prop).IsModified)
+                                continue;
+
                             onChange(new ChangeInfo
                             {
                                 ItemId = 1,

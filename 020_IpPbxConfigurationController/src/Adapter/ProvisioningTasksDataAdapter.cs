@@ -601,12 +601,14 @@ namespace IpPbx.Configuration.Controller.Adapter
                     // Must run before SaveChanges, because saving resets entries to Unchanged and
                     // overwrites their original values. Only Modified or Deleted entries are
                     // reported, so a newly added row is covered by the creation entry above, not
-                    // here. Every property of a modified row is reported, including ones whose
-                    // value did not change.
+                    // here. Only the changed properties of a modified row are reported.
                     foreach (var entry in context.ChangeTracker.Entries<AudioCodesLivePlatform>().Where(x => x.State == System.Data.Entity.EntityState.Modified || x.State == System.Data.Entity.EntityState.Deleted))
                     {
                         foreach (var attr in entry.CurrentValues.PropertyNames)
                         {
+                            if (entry.State == System.Data.Entity.EntityState.Modified && !entry.Property(attr).IsModified)
+                                continue;
+
                             onChange(new ChangeInfo
                             {
                                 ItemId = 1,
