@@ -60,5 +60,27 @@ namespace RenviLix.Tests
 
             Assert.Empty(Relations().SignalRelationsEntries);
         }
+
+        [Fact]
+        public void NewNumberHistoryEntriesKeepTheirOwnNumbers()
+        {
+            int userId = Database.CreateUser("historian", "History-2024!", adminProfileId: 2);
+            Database.SignIn("historian", "History-2024!");
+            var facade = new CPhoneClientFacadeImpl();
+
+            facade.UpdateNumberHistoryList(new SWConfigDataLib.Datamanager.ClientUserData.NumberHistoryList
+            {
+                UserID = userId,
+                Name = "default",
+                NumberHistoryListEntries =
+                {
+                    new SWConfigDataLib.Datamanager.ClientUserData.NumberHistoryListEntry { HistoryNumber = 0, DialNumber = "111" },
+                    new SWConfigDataLib.Datamanager.ClientUserData.NumberHistoryListEntry { HistoryNumber = 1, DialNumber = "222" },
+                },
+            });
+
+            var stored = facade.GetNumberHistoryList(userId, "default").NumberHistoryListEntries.OrderBy(x => x.HistoryNumber);
+            Assert.Equal(new[] { "111", "222" }, stored.Select(x => x.DialNumber));
+        }
     }
 }
