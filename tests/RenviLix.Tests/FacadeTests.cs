@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using IpPbx.Configuration.Controller;
+using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Controller.Model;
 using RenviLix.Server.PowerCloud.Model;
 using RenviLix.Server.PowerCloud.Profiles;
@@ -81,6 +82,20 @@ namespace RenviLix.Tests
 
             var stored = facade.GetNumberHistoryList(userId, "default").NumberHistoryListEntries.OrderBy(x => x.HistoryNumber);
             Assert.Equal(new[] { "111", "222" }, stored.Select(x => x.DialNumber));
+        }
+
+        [Fact]
+        public void NameKeysOfTheMobileListAreStoredUnderThatList()
+        {
+            int userId = Database.CreateUser("mobilist", "Mobile-2024!");
+            var adapter = new UserProfileDataAdapter();
+
+            adapter.ReplaceNameKeys(userId, NameKeyListListName.mobile, new List<NameKeyListEntry> { new NameKeyListEntry { NameKeyNumber = 0, DialNumber = "123", Label = "Desk", UserBitmap = "" } }, 5, out _, out _);
+
+            var stored = adapter.GetNameKeyList(userId, NameKeyListListName.mobile);
+            Assert.NotNull(stored);
+            Assert.Equal("123", Assert.Single(stored.NameKeyListEntries).DialNumber);
+            Assert.Null(adapter.GetNameKeyList(userId, NameKeyListListName.@default));
         }
     }
 }
