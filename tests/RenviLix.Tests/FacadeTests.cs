@@ -1,12 +1,15 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using IpPbx.Configuration.Controller;
 using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Controller.Model;
+using IpPbx.Configuration.Model.Entities;
 using RenviLix.Server.PowerCloud.Model;
 using RenviLix.Server.PowerCloud.Profiles;
 using RenviLix.Transport.Users;
 using RenviLix.WebServices;
+using VelbeNo.Certificate;
 using Xunit;
 
 namespace RenviLix.Tests
@@ -96,6 +99,24 @@ namespace RenviLix.Tests
             Assert.NotNull(stored);
             Assert.Equal("123", Assert.Single(stored.NameKeyListEntries).DialNumber);
             Assert.Null(adapter.GetNameKeyList(userId, NameKeyListListName.@default));
+        }
+
+        [Fact]
+        public void StoredSecretSurvivesABatchThatChangesOnlyItsAccessLevel()
+        {
+            _ = Database.ConnectionString;
+            var generator = new X509CertGenerator { KeySize = 1024 };
+            generator.SetDistinguishedNames("configuration", "DE", null, null, "Example", null);
+            var certificate = generator.CreateRootCert(X509KeyStorageFlags.Exportable);
+            var adapter = new ServiceConfigDataAdapter();
+            ServiceSetting Secret(SettingAccessLevel level) => new ServiceSetting { Service = "Mail", HostName = "pbx", Key = "Password", ValueType = ServiceSettingValueType.String, ValueString = "s3cret", Level = level };
+
+            adapter.PutServiceConfiguration(new List<ServiceSetting> { Secret(SettingAccessLevel.Standard) }, certificate, change => { });
+            adapter.PutServiceConfiguration(new List<ServiceSetting> { Secret(SettingAccessLevel.Critical) }, certificate, change => { });
+
+            var stored = Assert.Single(adapter.GetServiceConfiguration("Mail", "pbx", "Password", certificate));
+            Assert.Equal(SettingAccessLevel.Critical, stored.Level);
+            Assert.Equal("s3cret", stored.ValueString);
         }
     }
 }
