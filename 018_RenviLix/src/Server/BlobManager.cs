@@ -963,11 +963,11 @@ namespace RenviLix.Server
                     if ((m_Queue.Count == 0) && (!m_Stop))
                     {
                         // Reset before waiting. A Set between the Count check and the Reset is
-                        // therefore lost, and the queued item waits for the next signal or the 100
-                        // s timeout.
+                        // lost, so the queue is checked again after the Reset.
                         m_WaitEvent.Reset();
                         //Normally this is stopped by the m_WaitEvent, otherwise we wait for 100 s
-                        m_WaitEvent.WaitOne(100000, false); 
+                        if ((m_Queue.Count == 0) && (!m_Stop))
+                            m_WaitEvent.WaitOne(100000, false); 
                     }
 
                     BlobAction ba = null;

@@ -415,13 +415,14 @@ namespace RenviLix.Server.PresMgrManager
                     {
                         ClassTrace.TraceVerbose("worker", "Start Waiting");
                         // The event is reset before waiting. A Set from AddAction that arrives
-                        // after the Count check but before this reset is lost, and the worker then
-                        // sleeps until the timeout.
+                        // after the Count check but before this reset is lost, so the queue is
+                        // checked again after the reset.
                         waitEvent.Reset();
 
                         // 100000 ms is 100 seconds. The timeout bounds how long a missed signal
                         // can delay queued actions.
-                        waitEvent.WaitOne(100000, false);  // wake up every 100 seconds max (even if no item has been queued)
+                        if (queue.Count == 0 && !stop)
+                            waitEvent.WaitOne(100000, false);  // wake up every 100 seconds max (even if no item has been queued)
 
                         ClassTrace.TraceVerbose("worker", "Stop Waiting");
                     }

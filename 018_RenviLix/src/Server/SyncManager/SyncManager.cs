@@ -1109,12 +1109,12 @@ namespace RenviLix.Server.SyncManager
                         // cannot block later signalling updates forever.
                         UpdateUserGroupSignallingDataAction.Reset();
                         // Resetting before WaitOne discards a Set that arrived while the queue was
-                        // being drained; an action enqueued in the gap between the Count check and
-                        // the Reset is still picked up on the next wake at the latest.
+                        // being drained, so the queue is checked again after the Reset.
                         m_WaitEvent.Reset();
                         // The wait is bounded at 100000 ms, so the loop wakes at least that often
                         // to recheck m_Stop and the queue even if no Set arrives.
-                        m_WaitEvent.WaitOne(100000, false);
+                        if ((m_Queue.Count == 0) && (!m_Stop))
+                            m_WaitEvent.WaitOne(100000, false);
                         ClassTrace.TraceVerbose("worker", "Stop Waiting");
                     }
                     if (m_Pause)
