@@ -35,7 +35,7 @@ namespace SW_WebServices { }
 namespace IpPbx.Configuration.Model.Enumerations
 {
     /// <summary>
-    /// Imported with "using static" by UserDataAdapter.2.cs, which uses none of its members.
+    /// Imported with "using static" by UserDataAdapter.ViewsAndProfiles.cs, which uses none of its members.
     /// </summary>
     public static class UserCtiFeatures
     {

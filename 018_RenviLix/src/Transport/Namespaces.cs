@@ -1,5 +1,5 @@
-// Namespaces that callers import but take no type from: RenviLix.Transport.Common (CUserEnumImpl.3),
-// BasicDefinitions (CUserEnumImpl.8), StationConfig (CIppbxServerFacadeImpl.3) and IspLocation
+// Namespaces that callers import but take no type from: RenviLix.Transport.Common (CUserEnumImpl.AddUsersAndCallLists),
+// BasicDefinitions (CUserEnumImpl.ServiceUserNames), StationConfig (CIppbxServerFacadeImpl.UsersAndPhonebook) and IspLocation
 // (IPortManagerFacade). They are declared so those using lines resolve.
 namespace RenviLix.Transport.Common { }
 namespace RenviLix.Transport.BasicDefinitions { }
