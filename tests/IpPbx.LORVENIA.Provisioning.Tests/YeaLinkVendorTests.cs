@@ -23,7 +23,7 @@ namespace IpPbx.LORVENIA.Provisioning.Tests
                 dir = dir.Parent;
             }
 
-            var package = Path.Combine(dir.FullName, "025_IpPbxLORVENIAProvisioningYealink", "package");
+            var package = Path.Combine(dir.FullName, "IpPbx.LORVENIA.Provisioning.Yealink", "package");
             Assert.Contains(templateFileName, Content.DeserializeFromFile(Path.Combine(package, "content.xml")).Templates);
             return new StreamReader(Path.Combine(package, templateFileName));
         }

@@ -14,7 +14,7 @@ namespace VisualGroups.Web.Tests
     {
     }
 
-    /// <summary>The site (010_part/site) served by its host, as README starts it, with the site's registry settings.</summary>
+    /// <summary>The site (VisualGroups.Web/site) served by its host, as README starts it, with the site's registry settings.</summary>
     public sealed class SiteFixture : IDisposable
     {
         private readonly Process host;
@@ -22,9 +22,9 @@ namespace VisualGroups.Web.Tests
         public SiteFixture()
         {
             string part = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(part, "010_part")))
+            while (!Directory.Exists(Path.Combine(part, "VisualGroups.Web")))
                 part = Path.GetDirectoryName(part.TrimEnd(Path.DirectorySeparatorChar));
-            part = Path.Combine(part, "010_part");
+            part = Path.Combine(part, "VisualGroups.Web");
             string exe = Path.Combine(part, "site", "bin", "IisHost.exe");
             BaseUrl = string.Format("http://127.0.0.1:{0}/", ConfigurationManager.OpenExeConfiguration(exe).AppSettings.Settings["Port"].Value);
             var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true };

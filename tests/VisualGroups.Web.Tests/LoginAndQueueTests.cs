@@ -31,7 +31,7 @@ namespace VisualGroups.Web.Tests
             sqlServer = Start("SqlServerTds", Path.Combine(folder, "svg_ta.db"));
             signIn = Start("ManagementApiLogin", string.Empty);
             // the value of the site's registry settings (Mono's file of the key)
-            ConnectionString = XDocument.Load(Path.Combine(Repository(), "010_part", "registry", "LocalMachine", "software", "velvodex", "visualgroups", "values.xml"))
+            ConnectionString = XDocument.Load(Path.Combine(Repository(), "VisualGroups.Web", "registry", "LocalMachine", "software", "velvodex", "visualgroups", "values.xml"))
                 .Root.Elements("value").Single(v => (string)v.Attribute("name") == "queuegeneralcon").Value;
         }
 
