@@ -118,5 +118,17 @@ namespace RenviLix.Tests
             Assert.Equal(SettingAccessLevel.Critical, stored.Level);
             Assert.Equal("s3cret", stored.ValueString);
         }
+
+        [Fact]
+        public void ServerFacadeKeepsTheFreeStatusTextItIsGiven()
+        {
+            int userId = Database.CreateUser("freestatus", "Free-2024!");
+            Database.SignIn("admin", "admin");
+            var facade = new CIppbxServerFacadeImpl();
+
+            facade.SetFreeStatusText(userId, "back at two");
+
+            Assert.Equal("back at two", facade.GetFreeStatusText(userId));
+        }
     }
 }
