@@ -408,6 +408,8 @@ namespace RenviLix.WebServices
 					SPerformanceCounterManager.CounterName.Reserved,
 					false);
 
+				SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
+
 				var jsm = new DMPortManager();
 				var ds = new DataSetPortManager();
 
@@ -492,6 +494,8 @@ namespace RenviLix.WebServices
 					SPerformanceCounterManager.CounterName.Reserved,
 					false);
 
+				SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
+
 				var jsm = new DMPortManager();
 				var ds = new DataSetPortManager();
 
@@ -531,6 +535,8 @@ namespace RenviLix.WebServices
 					"GetPortParameterStringValue",
 					SPerformanceCounterManager.CounterName.Reserved,
 					false);
+
+				SWSSecurityManager.AssertCallingPrincipalRole(accessRoles);
 
 				var jsm = new DMPortManager();
 				var ds = new DataSetPortManager();
