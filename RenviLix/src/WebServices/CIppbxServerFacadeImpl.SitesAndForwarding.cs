@@ -461,9 +461,9 @@ namespace RenviLix.WebServices
 				StopWatch sw = new StopWatch();
 				ClassTrace.TraceInfo("SetForwardOnBusyNumber", "( userID: {0}, number: {1})", userID, number);
 
-				CheckForforwardingEnabled(userID);
-
 				SWSSecurityManager.AssertCallingPrincipalRole(adminRoles);
+
+				CheckForforwardingEnabled(userID);
 
 				UserChangeLog changeLog = new UserChangeLog(SWSSecurityManager.GetCurrentPrincipalName());
 				var config = new UserForwardingDataAdapter().SetForwardOnBusyNumber(userID, number, info => changeLog.Add(info));
