@@ -349,6 +349,8 @@ namespace RenviLix.WebServices
 		{
 			try
 			{
+				SWSSecurityManager.AssertCallingPrincipalRole(BuildInRoles.ApplicationSystemSettingAccess, BuildInRoles.TenantAdmin);
+
 				DMGlobalConfig datamanager = new DMGlobalConfig();
 				object locWebAccessPasswordSetting = datamanager.ReadGlobalConfigItem("LORVENIA", "System", "LocalWebAccessPassword", null);
 				if (!(locWebAccessPasswordSetting is byte[]))
@@ -378,6 +380,12 @@ namespace RenviLix.WebServices
 		{
 			try
 			{
+				SWSSecurityManager.AssertCallingPrincipalRole(
+					BuildInRoles.ApplicationSystemSettingAdmin,
+					BuildInRoles.ApplicationAdmin,
+					BuildInRoles.ApplicationDeviceAdmin,
+					BuildInRoles.ApplicationSystemSettingManager);
+
 				DMGlobalConfig datamanager = new DMGlobalConfig();
 				SCrypt crypt = new SCrypt();
 
