@@ -134,9 +134,9 @@ namespace Beldanix.Adapter.TaskScheduler
 
             using (var groupRootEntry = new DirectoryEntry($"WinNT://{domainName}"))
             {
-                var group = groupRootEntry.Children.Find(groupNameOnly, "group");
                 try
                 {
+                    var group = groupRootEntry.Children.Find(groupNameOnly, "group");
                     // The user is identified by its full WinNT ADsPath, which is why UserInfo.Path
                     // must be set.
                     group.Invoke("Add", userInfo.Path);
