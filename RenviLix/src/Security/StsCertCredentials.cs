@@ -74,9 +74,10 @@ namespace RenviLix.Security
 
 		public static void Reset()
 		{
-			// Clearing the credentials forces Init to reload the certificate; the thumbprint is
-			// kept, so an unchanged certificate is not reapplied.
+			// Clearing the credentials and the thumbprint forces Init to reload and reapply the
+			// certificate, also an unchanged one.
 			singleton._signingCredentials = null;
+			singleton._certificateThumbprint = null;
 			Init();
 		}
 
