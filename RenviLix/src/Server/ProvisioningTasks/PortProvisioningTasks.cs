@@ -125,7 +125,7 @@ namespace RenviLix.Server.ProvisioningTasks
             var portDataAdapter = new PortDataAdapter();
             var transmitted = new
             {
-                Action = ProvTaskType.CreateOrUpdateCustomer
+                Action = ProvTaskType.Deprovision
             };
             var executeTask = new
             {
@@ -138,7 +138,7 @@ namespace RenviLix.Server.ProvisioningTasks
             taskAdapter.AddProvisioningTask("Remove Customer",
                 JsonConvert.SerializeObject(transmitted),
                 JsonConvert.SerializeObject(executeTask),
-                ProvTaskType.CreateOrUpdateCustomer);
+                ProvTaskType.Deprovision);
 
             ClassTrace.TraceInfo(method, $"New provisioning task for removing audio codes service, {cancelledCount} active tasks cancelled");
 
