@@ -501,7 +501,7 @@ namespace RenviLix.WebServices
 
                 var ds = new DataSetSyncManager();
                 new DMSyncManager().fillDataSetWithConnectedSites(ds, 0, false, true, false);
-                return new TConnectedSiteEnum(ds);
+                return new TConnectedSiteEnum(ds, false);
             }
             catch (Exception ex)
             {

@@ -146,7 +146,7 @@ namespace RenviLix.WebServices
 
 				for (int i = 0; i < DsConnectedSites.ConnectedSites.Count; i++)
 					if (DsConnectedSites.ConnectedSites[i].SiteGUID.Equals(siteGuid))
-						return new TConnectedSiteEnum.TConnectedSiteEntry(DsConnectedSites.ConnectedSites[i]);
+						return new TConnectedSiteEnum.TConnectedSiteEntry(DsConnectedSites.ConnectedSites[i], false);
 
 				return null;
 			}
@@ -171,7 +171,7 @@ namespace RenviLix.WebServices
 				dm.fillDataSetWithConnectedSites(DsConnectedSites, siteId, false, true, false);
 
 				if (DsConnectedSites.ConnectedSites.Count > 0)
-					return new TConnectedSiteEnum.TConnectedSiteEntry(DsConnectedSites.ConnectedSites[0]);
+					return new TConnectedSiteEnum.TConnectedSiteEntry(DsConnectedSites.ConnectedSites[0], false);
 
 				return null;
 			}
@@ -195,7 +195,7 @@ namespace RenviLix.WebServices
 				DMSyncManager dm = new DMSyncManager();
 				dm.fillDataSetWithConnectedSites(DsConnectedSites, 0, false, true, false);
 
-				TConnectedSiteEnum enm = new TConnectedSiteEnum(DsConnectedSites);
+				TConnectedSiteEnum enm = new TConnectedSiteEnum(DsConnectedSites, false);
 				return enm;
 			}
 			catch (Exception e)

@@ -660,8 +660,8 @@ namespace RenviLix.Transport.GlobalConfig
             // </summary>
             public TServerPropertiesGeneralEntry(DataSetGlobalConfig.ServerPropertiesGeneralRow dataRow)
             {
-                // Initialization from a row always uses forUpdate true. The flag is passed on to
-                // Init, which does not read it.
+                // Initialization from a row always uses forUpdate true, so the entry is bound to
+                // its row.
                 this.Init(dataRow, true);
             }
             // <summary>
@@ -683,9 +683,9 @@ namespace RenviLix.Transport.GlobalConfig
             // </summary>
             public virtual void Init(DataSetGlobalConfig.ServerPropertiesGeneralRow dataRow, bool forUpdate)
             {
-                // The id is reset to empty on every Init. An entry built from a row therefore
-                // counts as new in UpdateDataSet unless its id is set somewhere else afterwards.
-                this.m_DataRowId = Guid.Empty;
+                // With forUpdate the row is registered in DataRowStore, so UpdateDataSet and Delete
+                // find it again; without it the entry stays unbound and counts as new.
+                this.m_DataRowId = forUpdate ? DataRowStore.Instance.Add(dataRow) : Guid.Empty;
                 // Columns read without an Is...Null check are read through the typed getters.
                 // Those getters throw StrongTypingException when the column holds DBNull, and for
                 // these columns the entry's null flag stays false.

@@ -78,8 +78,8 @@ namespace RenviLix.Transport.IppbxServer
 		}
 
 		/// <summary>
-		/// Every entry built by Init has an empty DataRowId, so here it is added as a new row
-		/// unless the caller supplied an id. Deleted entries with an empty id are skipped.
+		/// An entry without a DataRowId (not built for update) is added as a new row; a bound one
+		/// updates its row. Deleted entries with an empty id are skipped.
 		/// </summary>
 		public virtual new void UpdateDataSet(ref DataSetSyncManager ds)
 		{
@@ -108,7 +108,7 @@ namespace RenviLix.Transport.IppbxServer
 		public virtual void Delete()
 		{
 			// Delete goes through GetBoundDataRow for every entry. That needs a DataRowStore id,
-			// which Init never sets.
+			// which Init sets for an entry built for update.
 			for(int i = 0; i < this.ConnectedSitesEntries.Length; i++)
 			{
 				this.ConnectedSitesEntries[i].Delete();
@@ -218,12 +218,12 @@ namespace RenviLix.Transport.IppbxServer
 			}
 
 			/// <summary>
-			/// Unlike the prefix entry, forUpdate is ignored here and the row is never registered
-			/// in DataRowStore, so the entry always starts unbound.
+			/// As in the prefix entry, with forUpdate the row is registered in DataRowStore and the
+			/// entry is bound to it; without it the entry starts unbound.
 			/// </summary>
 			public virtual void Init(DataSetSyncManager.ConnectedSitesRow dataRow, bool forUpdate)
 			{
-				m_DataRowId = Guid.Empty;
+				m_DataRowId = forUpdate ? DataRowStore.Instance.Add(dataRow) : Guid.Empty;
 				
 				this.m_ConnectedIpPbxID = dataRow.ConnectedIpPbxID;
 	
