@@ -396,7 +396,7 @@ namespace RenviLix.WebServices.Interfaces
         /// <summary>
         /// Updates the OpenVPN server certificates, and, if the IPPBX has registered for a partner account, creates a new certificate bundle and updates the server target in the cloud
         /// </summary>
-        /// <param name="revocationList">An optional PEM encoded certificate revocation list. When not specified, the method will remove the revocation list and delete it from disk..</param>
+        /// <param name="revocationList">The PEM encoded certificate revocation list of the OpenVPN device certificates</param>
         /// <param name="certificatePem">The PEM encoded server certificate</param><returns></returns>
         [OperationContract]
         [FaultContract(typeof(TException))]
