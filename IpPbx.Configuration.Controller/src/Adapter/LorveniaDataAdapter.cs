@@ -1538,7 +1538,7 @@ namespace IpPbx.Configuration.Controller.Adapter
                             onChange(new ChangeInfo
                             {
                                 ItemId = currentDectSystem.DectSystemId,
-                                Type = KindOfChange.Delete,
+                                Type = KindOfChange.Change,
                                 ItemName = currentDectSystem.Name,
                                 ItemAttributeName = propertyName,
                                 ParentName = String.Empty,
