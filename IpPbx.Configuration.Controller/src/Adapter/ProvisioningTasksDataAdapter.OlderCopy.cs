@@ -148,6 +148,9 @@ namespace IpPbx.Configuration.Controller.Adapter
                     // The request is edited as a JSON object so that ProcessStep can be set. A
                     // document that is not a JSON object fails here, before anything is changed.
                     JObject requestDocDeserialized = JsonConvert.DeserializeObject<JObject>(requestDocument);
+                    // ProcessStep starts as "InitialCreate"; a replaced task below sets "Update" or
+                    // "Retry" instead.
+                    requestDocDeserialized["ProcessStep"] = "InitialCreate";
                     if (context.PortProvisionings.Any(x => x.PortId == portId && x.ProvisioningTask.TaskState != ProvTaskState.Completed))
                     {
                         // Collects every link of the port, finished or not. Each linked task is
@@ -173,9 +176,6 @@ namespace IpPbx.Configuration.Controller.Adapter
                         });
                         context.PortProvisionings.RemoveRange(provitions);
                     }
-                    // This runs after the cancel block, so any ProcessStep chosen there is always
-                    // replaced. Only the completed-task block below can leave "Update" or "Retry".
-                    requestDocDeserialized["ProcessStep"] = "InitialCreate";
 
                     // If the last task was completed, we cleanup as well
                     if (context.PortProvisionings.Any(x => x.PortId == portId && x.ProvisioningTask.TaskState == ProvTaskState.Completed))

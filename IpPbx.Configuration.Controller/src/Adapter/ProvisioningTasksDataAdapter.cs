@@ -126,6 +126,9 @@ namespace IpPbx.Configuration.Controller.Adapter
                     // requestDocument must parse as a JSON object, because ProcessStep is written
                     // into it by key and it is serialized back before storing.
                     var requestDocDeserialized = JsonConvert.DeserializeObject<JObject>(requestDocument);
+                    // ProcessStep starts as "InitialCreate"; a replaced task below sets "Update"
+                    // when it succeeded and "Retry" otherwise.
+                    requestDocDeserialized["ProcessStep"] = "InitialCreate";
                     // If the port has an unfinished task, every task linked to the port is
                     // cancelled and its link row removed. The tasks themselves stay, and their
                     // History and DisplayResult are carried into the new task.
@@ -146,10 +149,6 @@ namespace IpPbx.Configuration.Controller.Adapter
                         });
                         context.PortProvisionings.RemoveRange(prevs);
                     }
-                    // From here ProcessStep starts as "InitialCreate"; only the finished-task
-                    // branch below can replace it, with "Update" when the removed task succeeded
-                    // and "Retry" otherwise.
-                    requestDocDeserialized["ProcessStep"] = "InitialCreate";
                     // This query goes to the database, where the cancellations and link removals
                     // made above are not yet saved, so it still sees the rows as they were before
                     // this call.
