@@ -420,13 +420,13 @@ namespace IpPbx.Cloud.Configuration.Controller
                 case TrunkRecordingLogSorting.Date:
                     return query.OrderByDescending(x => x.Date);                
                 case TrunkRecordingLogSorting.Username:
-                    return parameters.Descending ? query.OrderByDescending(x => x.Date) : query.OrderBy(x => x.Date);
+                    return parameters.Descending ? query.OrderByDescending(x => x.Username) : query.OrderBy(x => x.Username);
                 case TrunkRecordingLogSorting.CallId:
                     return parameters.Descending ? query.OrderByDescending(x => x.CallId) : query.OrderBy(x => x.CallId);
                 case TrunkRecordingLogSorting.FileName:
                     return parameters.Descending ? query.OrderByDescending(x => x.FileName) : query.OrderBy(x => x.FileName);
                 case TrunkRecordingLogSorting.Action:
-                    return parameters.Descending ? query.OrderByDescending(x => x.Username) : query.OrderBy(x => x.Username);
+                    return parameters.Descending ? query.OrderByDescending(x => x.LoggedAction) : query.OrderBy(x => x.LoggedAction);
                 default:
                     throw new ArgumentOutOfRangeException();
             }
