@@ -347,16 +347,16 @@ namespace RenviLix.Server.PowerCloud
         }
 
         /// <summary>
-        /// Setting closed stops the ConnectAsync loop from reconnecting; if webSocket is null the
-        /// call throws inside the try, is logged and returns false.
+        /// Setting closed stops the ConnectAsync loop from reconnecting, also when the socket can't
+        /// be closed; if webSocket is null the call throws inside the try, is logged and returns false.
         /// </summary>
         public async Task<bool> CloseAsync()
         {
             try
             {
+                this.closed = true;
                 await this.webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
                 this.webSocket = null;
-                this.closed = true;
                 return true;
             }
             catch (Exception exception)
