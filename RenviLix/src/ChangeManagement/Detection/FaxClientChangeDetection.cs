@@ -20,8 +20,8 @@ namespace RenviLix.ChangeManagement.Detection
         {
             this.changeLog = changeLog;
 
-            // Each row is kept as a snapshot by user ID, the last one also as the default; with
-            // none the snapshot stays null.
+            // Each row is kept as a snapshot by user ID; a row of another user is compared against
+            // an empty configuration of its user.
             foreach (DataSetFaxServer.FaxClientLocalConfigRow faxClientRow in ds.FaxClientLocalConfig)
             {
                 faxClientConfig = getConfig(faxClientRow);
@@ -40,7 +40,7 @@ namespace RenviLix.ChangeManagement.Detection
         {
             TFaxClientLocalConfig config;
             if (!faxClientConfigs.TryGetValue(getConfig(row).UserID, out config))
-                config = faxClientConfig;
+                config = (faxClientConfigs.Count == 0 ? faxClientConfig : null) ?? new TFaxClientLocalConfig { UserID = row.UserID };
             changedFaxClientConfig(config, row);
         }
 
