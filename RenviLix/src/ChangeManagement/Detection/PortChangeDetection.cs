@@ -261,6 +261,14 @@ namespace RenviLix.ChangeManagement.Detection
             {
                 changeLog.LogPortBundleRemoved(config);
             }
+            // The ports of a removed bundle go with the bundle's entry.
+            foreach (TPort config in removedPorts.Values)
+            {
+                if (!removedPortBundles.ContainsKey(config.PortBundleID))
+                {
+                    changeLog.LogPortRemoved(config);
+                }
+            }
             // Only the bundle parameter and the port parameter removals are named by their Name.
             // Number replacements and ranges are named by "Deleted" followed by their ID, because
             // several of them can share one port.

@@ -30,6 +30,8 @@ namespace RenviLix.ChangeManagement.Logging
 
         public bool LogPortBundleRemoved(TPortBundle config) => LogItem(KindOfChange.Removed, config, "PortBundleID", "Name", null, bundles);
 
+        public bool LogPortRemoved(TPort config) => LogItem(KindOfChange.Removed, config, "PortID", "Name", null, ports);
+
         public bool LogPortBundleParameterAdded(TPortBundleParameter config, string ownerName) => LogItem(KindOfChange.Added, config, "EntryID", "Name", OwnerOf(config, ownerName, "PortBundleID", bundles), null);
 
         public bool LogPortBundleParameterRemoved(TPortBundleParameter config, string ownerName) => LogItem(KindOfChange.Removed, config, "EntryID", "Name", OwnerOf(config, ownerName, "PortBundleID", bundles), null);
