@@ -760,8 +760,7 @@ namespace RenviLix.Server.PhonebookManager
             try
             {
 
-            // The cached list is used directly; presence is written into these shared entries, so
-            // concurrent callers see each other's receiver-specific presence.
+            // The cached list is used directly; the presence is written into copies of its entries.
             List<WebPhonebookEntry> allEntries = includeHidden ? ms_Singleton.webPhonebookEntriesIncludeHidden : ms_Singleton.webPhonebookEntries;
 
             int count = paginationCount;
@@ -786,6 +785,7 @@ namespace RenviLix.Server.PhonebookManager
 
             if (includePresence)
             {
+                entries = entries.Select(x => x.WithOwnPresence()).ToList();
                 foreach (WebPhonebookEntry entry in entries)
                 {
                     // Je nachdem, ob man befugt ist, muss der Status gefiltert werden
@@ -864,6 +864,7 @@ namespace RenviLix.Server.PhonebookManager
                 // entry was found.
                 if (entry != null & includePresence)
                 {
+                    entry = entry.WithOwnPresence();
                     // Je nachdem, ob man befugt ist, muss der Status gefiltert werden
                     TPBXPhonebookStatusEntry2 statusEntry = ms_Singleton.GetStatusEntry(reveiverId, entry.UserEntitiy, true);
                     if (statusEntry != null)

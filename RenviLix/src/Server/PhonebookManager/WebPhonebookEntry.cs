@@ -61,5 +61,28 @@ namespace RenviLix.Server.PhonebookManager
 
             return false;
         }
+
+        /// <summary>
+        /// A copy of the entry whose employee has a presence of its own, to be filled with what one
+        /// receiver may see; the cached entry stays untouched.
+        /// </summary>
+        internal WebPhonebookEntry WithOwnPresence()
+        {
+            return new WebPhonebookEntry
+            {
+                UserEntitiy = UserEntitiy,
+                Telephone = Telephone,
+                Employee = new Employee
+                {
+                    SiteId = Employee.SiteId,
+                    EmployeeId = Employee.EmployeeId,
+                    Name = Employee.Name,
+                    ChatUserId = Employee.ChatUserId,
+                    Bitmap = Employee.Bitmap,
+                    AllEmployeeNumbers = Employee.AllEmployeeNumbers,
+                    Presence = new Presence(),
+                },
+            };
+        }
     }
 }
