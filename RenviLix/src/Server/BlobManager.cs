@@ -237,7 +237,7 @@ namespace RenviLix.Server
                 }
 
                 // On failure the cache is dropped without saving through _OnDBError, then one
-                // retry follows. A second failure is only logged and does not reach the caller.
+                // retry follows. A second failure is logged and thrown to the caller.
                 try
                 {
                     if (changed)
@@ -266,6 +266,7 @@ namespace RenviLix.Server
                         }
                         ClassTrace.TraceError("SetBlobSync", "failed: {0}", e.Message);
                         ClassTrace.TraceException(err);
+                        throw;
                     }
                 }
             }
