@@ -1,7 +1,10 @@
 using System;
 using System.Security.Claims;
 using System.Security.Principal;
+using System.ServiceModel;
 using System.Threading;
+using IpPbx.Configuration.Controller.Adapter;
+using IpPbx.Configuration.Model.Info;
 using RenviLix.Security;
 using RenviLix.WebServices;
 using SWConfigDataLib.Datamanager;
@@ -50,6 +53,18 @@ namespace RenviLix.Tests
             new CAdminFacadeImpl().GetCurrentUserRoles(out string administrativeProfile, out _, out _, out _, out _);
 
             Assert.Equal("IpPbxAdministrator", administrativeProfile);
+        }
+
+        [Fact]
+        public void UserWithoutAdminRoleIsRefusedAnotherUsersBusyForwardingNumberBeforeItsPermissionIsRead()
+        {
+            int blocked = Database.CreateUser("nofwd", "NoFwd-2024!x");
+            new UserProfileDataAdapter().PutKeyValuePairs(blocked, UserProfileDataAdapter.KeyValuePairListName.Main, new[] { new ProfileEntry { Key = "EnableForwardings", ValueInt = 0 } }, change => { });
+            Database.CreateUser("fwdcaller", "FwdCaller-2024!", adminProfileId: 2);
+            Database.SignIn("fwdcaller", "FwdCaller-2024!");
+
+            var refused = Assert.Throws<FaultException<TException>>(() => new CIppbxServerFacadeImpl().SetForwardOnBusyNumber(blocked, "200"));
+            Assert.Equal(nameof(SMessageResources.NoPrivilege), refused.Detail.MessageID);
         }
     }
 }
