@@ -66,5 +66,23 @@ namespace RenviLix.Tests
             var refused = Assert.Throws<FaultException<TException>>(() => new CIppbxServerFacadeImpl().SetForwardOnBusyNumber(blocked, "200"));
             Assert.Equal(nameof(SMessageResources.NoPrivilege), refused.Detail.MessageID);
         }
+
+        [Fact]
+        public void PhonesLocalWebAccessPasswordIsResetAndReadByTheAdministratorOnly()
+        {
+            Database.CreateUser("phoneuser", "PhoneUser-2024!", adminProfileId: 2);
+            var facade = new CLorveniaFacadeImpl();
+            Database.SignIn("admin", "admin");
+            facade.ResetLORVENIALocalWebAccessPassword();
+            string password = facade.GetLORVENIALocalWebAccessPassword();
+            Assert.NotEmpty(password);
+
+            Database.SignIn("phoneuser", "PhoneUser-2024!");
+            Assert.Throws<FaultException<TException>>(() => facade.GetLORVENIALocalWebAccessPassword());
+            Assert.Throws<FaultException<TException>>(() => facade.ResetLORVENIALocalWebAccessPassword());
+
+            Database.SignIn("admin", "admin");
+            Assert.Equal(password, facade.GetLORVENIALocalWebAccessPassword());
+        }
     }
 }
