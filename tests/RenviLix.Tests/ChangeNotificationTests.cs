@@ -1,14 +1,18 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using RenviLix.ChangeManagement;
 using RenviLix.ChangeManagement.Detection;
 using RenviLix.ChangeManagement.Interfaces;
+using RenviLix.ChangeManagement.Logging;
 using RenviLix.Server;
 using RenviLix.Transport;
+using RenviLix.Transport.PortBundle;
 using SWConfigDataLib.Datamanager;
 using Xunit;
+using KindOfChange = IpPbx.Configuration.Model.Info.KindOfChange;
 
 namespace RenviLix.Tests
 {
@@ -105,6 +109,47 @@ namespace RenviLix.Tests
             {
                 BlobManager.Stop();
             }
+        }
+
+        [Fact]
+        public void FaxClientSettingsOfAUserWithoutStoredSettingsAreLoggedAsChangesOfThatUser()
+        {
+            int userId = Database.CreateUser("faxclient", "Fax-2024!");
+            Database.SignIn("admin", "admin");
+            var ds = new DataSetFaxServer();
+            new DMFaxServer().fillDataSetWithFaxClientSettings(ds, userId);
+            var log = new FaxServerChangeLog();
+            var detection = new FaxClientChangeDetection(ds, log);
+
+            var row = (DataSetFaxServer.FaxClientLocalConfigRow)ds.FaxClientLocalConfig.NewRow();
+            row.UserID = userId;
+            row["FaxHeader"] = "Sales fax";
+            ds.FaxClientLocalConfig.Rows.Add(row);
+            detection.DetectChanges(row);
+
+            Assert.Contains(log.GetChanges(), c => c.ItemID == userId && c.AttributeName == "FaxHeader" && "Sales fax".Equals(c.NewValue));
+        }
+
+        [Fact]
+        public void PortDeletedFromAKeptBundleIsLoggedAsRemoved()
+        {
+            Database.SignIn("admin", "admin");
+            Database.Execute("INSERT INTO PortBundle (Name, ProviderID, ProviderSettingsName) VALUES ('Kept trunk', '', '')");
+            Database.Execute("INSERT INTO Port (PortBundleID, Name, Host) VALUES ((SELECT MAX(PortBundleID) FROM PortBundle), 'Old port', 'localhost')");
+            var ds = new DataSetPortBundle();
+            new DMPortBundle().fillDataSetByName(ref ds, null, "Kept trunk", DMPortBundle.embeddedSubTables);
+            var tEnum = new TPortBundleEnum(ds);
+            TPortEnum ports = tEnum.PortBundleEntries[0].m_TPortEnum;
+            TPortEnum.TPortEntry deleted = ports.PortEntries.Single();
+            ports.PortDeletedEntries = new[] { deleted };
+            ports.PortEntries = new TPortEnum.TPortEntry[0];
+            var log = new PortChangeLog();
+            var detection = new PortChangeDetection(ds, tEnum, log);
+
+            tEnum.UpdateDataSet(ref ds);
+            detection.DetectChanges(ds);
+
+            Assert.Contains(log.GetChanges(), c => c.KindOfChange == KindOfChange.Removed && c.ItemID == deleted.m_PortID);
         }
     }
 }
