@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using Beldanix.Adapter.TaskScheduler;
 using Beldanix.Adapter.WindowsApi;
 using Beldanix.Cli;
+using Beldanix.Contracts.Interfaces;
 using Beldanix.Contracts.Models;
 using Beldanix.Engine;
 using Beldanix.Utility;
@@ -228,6 +229,22 @@ namespace Beldanix.Tests
                     machineStore.Remove(certificate);
                 }
             }
+        }
+    }
+
+    public class TaskSchedulerAdapterTests
+    {
+        [Fact]
+        public async Task AddUserToWindowsGroup_AGroupThatCantBeFound_ComesBackAsAFailedResult()
+        {
+            var logger = new LoggerConfiguration().CreateLogger();
+            IBeldanixTaskScheduler adapter = new TaskSchedulerAdapter(logger, new WindowsApi(logger, new AppSettingsCli()));
+
+            // Mono has no WinNT directory provider, so no group can be found on this machine.
+            var result = await adapter.AddUserToWindowsGroupAsync(WindowsGroupType.Administrators,
+                new UserInfo { Username = "IpPbxLetsEncryptAcc", Path = "WinNT://localhost/IpPbxLetsEncryptAcc" });
+
+            Assert.True(result.IsFailed);
         }
     }
 }
