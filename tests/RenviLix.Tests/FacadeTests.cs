@@ -1,12 +1,19 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using System.ServiceModel;
+using IpPbx.Cloud.Configuration.Controller;
 using IpPbx.Configuration.Controller;
 using IpPbx.Configuration.Controller.Adapter;
 using IpPbx.Configuration.Controller.Model;
 using IpPbx.Configuration.Model.Entities;
+using IpPbx.Configuration.Model.Info;
+using IpPbx.Configuration.Model.Parameters;
+using Newtonsoft.Json.Linq;
 using RenviLix.Server.PowerCloud.Model;
 using RenviLix.Server.PowerCloud.Profiles;
+using RenviLix.Server.ProvisioningTasks;
 using RenviLix.Transport.Users;
 using RenviLix.WebServices;
 using VelbeNo.Certificate;
@@ -129,6 +136,68 @@ namespace RenviLix.Tests
             facade.SetFreeStatusText(userId, "back at two");
 
             Assert.Equal("back at two", facade.GetFreeStatusText(userId));
+        }
+
+        [Fact]
+        public void ChangedDectSystemNameIsLoggedAsAChange()
+        {
+            Database.SignIn("admin", "admin");
+            var facade = new CLorveniaFacadeImpl();
+            DectSystem created = facade.CreateDectSystem(new DectSystem { Name = "Hall", Sari = "1", Pin = "1234" });
+
+            facade.PutDectSystem(new DectSystem { DectSystemId = created.DectSystemId, Name = "Hall B", Sari = "1", Pin = "1234" });
+
+            var logged = new PlatformDataAdatper().GetChangeLog(DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1), null, null, out _);
+            Assert.Equal((int)KindOfChange.Change, logged.Single(x => x.ItemName == "Hall B" && x.AttributeName == "Name").Kind);
+        }
+
+        [Fact]
+        public void PortTaskReplacingAnUnfinishedOneIsARetry()
+        {
+            _ = Database.ConnectionString;
+            var adapter = new ProvisioningTasksDataAdapter();
+            adapter.AddPortProvisioningTask(9001, "Teams", "{}", "{}");
+
+            adapter.AddPortProvisioningTask(9001, "Teams", "{}", "{}");
+
+            Assert.Equal("Retry", (string)JObject.Parse(adapter.GetProvisioningInfoForPort(9001).RequestDocument)["ProcessStep"]);
+        }
+
+        [Fact]
+        public void TrunkRecordingLogSortsByUserNameAndByAction()
+        {
+            _ = Database.ConnectionString;
+            var adapter = new TrunkRecordingDataAdapter();
+            int id = adapter.AddTrunkRecording(new NewTrunkRecordingParam { CallId = 7, FileFullName = "call.wav", StartTimeUtc = DateTime.UtcNow, EndTimeUtc = DateTime.UtcNow, TrunkName = "T",
+                OriginationAddress = "1", OriginationAddressCanonical = "1", OriginationName = "A", InternalAddress = "2", InternalAddressCanonical = "2", InternalName = "B", RemoteAddress = "3", RemoteAddressCanonical = "3", RemoteName = "C" });
+            Guid fileId = Guid.NewGuid();
+            Database.Execute("UPDATE TrunkRecording SET FileId = @p0 WHERE TrunkRecordingId = @p1", fileId.ToString(), id);
+            adapter.AddDownloadLogEntry(fileId, "rec-b");
+            adapter.DeleteTrunkRecording(id, "rec-a", out _);
+            IEnumerable<string> Users(TrunkRecordingLogSorting sorting) => adapter.GetTrunkRecordingLog(new TrunkRecordingLogQueryParameters { UsernameFilter = "rec-", SortColumn = sorting }, out _).Select(x => x.Username);
+
+            Assert.Equal(new[] { "rec-a", "rec-b" }, Users(TrunkRecordingLogSorting.Username));
+            Assert.Equal(new[] { "rec-b", "rec-a" }, Users(TrunkRecordingLogSorting.Action));
+        }
+
+        [Fact]
+        public void RemovingTheDayOneConfigurationQueuesADeprovisioningTask()
+        {
+            _ = Database.ConnectionString;
+            PortProvisioningTasks.OnAudioCodesDayOneConfigRemoved();
+
+            var task = new ProvisioningTasksDataAdapter().GetProvisioningTasks(ProvTaskState.New).Single(x => x.Item == "Remove Customer");
+            Assert.Equal(ProvTaskType.Deprovision, task.TaskType);
+            Assert.Equal((int)ProvTaskType.Deprovision, (int)JObject.Parse(task.RequestDocument)["Action"]);
+        }
+
+        [Fact]
+        public void SynchronousProfileSaveThatFailsTwiceReachesTheCaller()
+        {
+            int userId = Database.CreateUser("profiler", "Profile-2024!", adminProfileId: 2);
+            Database.SignIn("profiler", "Profile-2024!");
+
+            Assert.ThrowsAny<FaultException>(() => new CPhoneClientFacadeImpl().setUserProfileDataSync(userId, new byte[] { 1, 2, 3, 4 }));
         }
     }
 }
