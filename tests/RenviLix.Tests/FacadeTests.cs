@@ -164,6 +164,19 @@ namespace RenviLix.Tests
         }
 
         [Fact]
+        public void PortTaskReplacingOneTheBackendReportedSucceededIsAnUpdate()
+        {
+            _ = Database.ConnectionString;
+            var adapter = new ProvisioningTasksDataAdapter();
+            adapter.AddPortProvisioningTask(9002, "Teams", "{}", "{}");
+            adapter.SetProvisioningTaskState(adapter.GetProvisioningInfoForPort(9002).Id, ProvTaskState.Finished, "done", null, ProvTaskResult.Succeeded);
+
+            adapter.AddPortProvisioningTask(9002, "Teams", "{}", "{}");
+
+            Assert.Equal("Update", (string)JObject.Parse(adapter.GetProvisioningInfoForPort(9002).RequestDocument)["ProcessStep"]);
+        }
+
+        [Fact]
         public void TrunkRecordingLogSortsByUserNameAndByAction()
         {
             _ = Database.ConnectionString;

@@ -482,13 +482,14 @@ namespace IpPbx.Configuration.Model.Info
         public int UserId { get; set; }
     }
 
+    /// <summary>The result of a provisioning task; the backend's result is stored as Succeeded and read as Success.</summary>
     public enum ProvTaskResult
     {
         Success,
         Aborted,
         Cancelled,
         Failed,
-        Succeeded,
+        Succeeded = Success,
     }
 
     public enum ProvTaskState
