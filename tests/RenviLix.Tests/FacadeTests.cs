@@ -152,28 +152,20 @@ namespace RenviLix.Tests
         }
 
         [Fact]
-        public void PortTaskReplacingAnUnfinishedOneIsARetry()
+        public void PortTaskReplacingAnUnfinishedOneIsARetryAndOneTheBackendReportedSucceededAnUpdate()
         {
             _ = Database.ConnectionString;
             var adapter = new ProvisioningTasksDataAdapter();
+            string Step(int port) => (string)JObject.Parse(adapter.GetProvisioningInfoForPort(port).RequestDocument)["ProcessStep"];
             adapter.AddPortProvisioningTask(9001, "Teams", "{}", "{}");
-
-            adapter.AddPortProvisioningTask(9001, "Teams", "{}", "{}");
-
-            Assert.Equal("Retry", (string)JObject.Parse(adapter.GetProvisioningInfoForPort(9001).RequestDocument)["ProcessStep"]);
-        }
-
-        [Fact]
-        public void PortTaskReplacingOneTheBackendReportedSucceededIsAnUpdate()
-        {
-            _ = Database.ConnectionString;
-            var adapter = new ProvisioningTasksDataAdapter();
             adapter.AddPortProvisioningTask(9002, "Teams", "{}", "{}");
             adapter.SetProvisioningTaskState(adapter.GetProvisioningInfoForPort(9002).Id, ProvTaskState.Finished, "done", null, ProvTaskResult.Succeeded);
 
+            adapter.AddPortProvisioningTask(9001, "Teams", "{}", "{}");
             adapter.AddPortProvisioningTask(9002, "Teams", "{}", "{}");
 
-            Assert.Equal("Update", (string)JObject.Parse(adapter.GetProvisioningInfoForPort(9002).RequestDocument)["ProcessStep"]);
+            Assert.Equal("Retry", Step(9001));
+            Assert.Equal("Update", Step(9002));
         }
 
         [Fact]
