@@ -1,7 +1,9 @@
 // Adapters of WCFHosting that do the host's part Mono's WCF lacks (used only under Mono):
 // - TcpPortSharing: the Windows Net.Tcp Port Sharing service. Mono's net.tcp listener takes a port for one
 //   service, so each service listens on a private loopback port and the shared port hands each connection on
-//   by the via address of its framing preamble.
+//   by the via address of its framing preamble. Mono's listener at times takes a connection and never opens its
+//   channel, and a client's Open waits for the answer without end: the whole preamble is handed on, and where the
+//   service doesn't acknowledge it within a few seconds, it goes to a new connection.
 // - MonoNetTcpDispatch: Mono's formatters fill their serializer cache without a lock, and concurrent first
 //   calls of an operation corrupt it: each operation's serializers are made once, in order, after Open().
 //   Its per-session instance contexts are kept in a dictionary without a lock, and sessions opened at the
@@ -126,7 +128,9 @@ namespace IpPbxCDSSharedServiceLib.Services
                 }
             }
 
-            /// <summary>Reads the preamble up to the via record (version, mode, via), connects to the service of that path and relays both ways.</summary>
+            private static readonly TimeSpan AckTimeout = TimeSpan.FromSeconds(5);
+
+            /// <summary>Reads the preamble (version, mode, via, encoding, end), hands it to the service of that path until the service acknowledges it, then relays both ways.</summary>
             private async Task Forward(TcpClient client)
             {
                 TcpClient service = null;
@@ -139,17 +143,23 @@ namespace IpPbxCDSSharedServiceLib.Services
                     {
                         throw new InvalidDataException("not a net.tcp preamble");
                     }
-                    int iLength = 0;
-                    for (int iShift = 0; ; iShift += 7)
+                    Uri via = new Uri(Encoding.UTF8.GetString(await Read(stream, preamble, await ReadSize(stream, preamble).ConfigureAwait(false)).ConfigureAwait(false)));
+                    for (byte bRecord = 0; bRecord != 0x0C;) // up to the preamble end
                     {
-                        byte b = (await Read(stream, preamble, 1).ConfigureAwait(false))[0];
-                        iLength |= (b & 0x7f) << iShift;
-                        if ((b & 0x80) == 0)
+                        bRecord = (await Read(stream, preamble, 1).ConfigureAwait(false))[0];
+                        if (bRecord == 0x03) // known encoding
                         {
-                            break;
+                            await Read(stream, preamble, 1).ConfigureAwait(false);
+                        }
+                        else if (bRecord == 0x04) // extensible encoding
+                        {
+                            await Read(stream, preamble, await ReadSize(stream, preamble).ConfigureAwait(false)).ConfigureAwait(false);
+                        }
+                        else if (bRecord != 0x0C)
+                        {
+                            throw new InvalidDataException("not a net.tcp preamble");
                         }
                     }
-                    Uri via = new Uri(Encoding.UTF8.GetString(await Read(stream, preamble, iLength).ConfigureAwait(false)));
                     int iPort;
                     lock (ms_Listeners)
                     {
@@ -158,10 +168,29 @@ namespace IpPbxCDSSharedServiceLib.Services
                             throw new EndpointNotFoundException(via.ToString());
                         }
                     }
-                    service = new TcpClient();
-                    await service.ConnectAsync(IPAddress.Loopback, iPort).ConfigureAwait(false);
-                    NetworkStream serviceStream = service.GetStream();
-                    preamble.WriteTo(serviceStream);
+                    NetworkStream serviceStream = null;
+                    byte[] ack = new byte[1];
+                    for (int iAttempt = 1; serviceStream == null; iAttempt++)
+                    {
+                        service?.Close();
+                        service = new TcpClient();
+                        await service.ConnectAsync(IPAddress.Loopback, iPort).ConfigureAwait(false);
+                        preamble.WriteTo(service.GetStream());
+                        Task<int> read = service.GetStream().ReadAsync(ack, 0, 1);
+                        if (await Task.WhenAny(read, Task.Delay(AckTimeout)).ConfigureAwait(false) == read)
+                        {
+                            if (await read.ConfigureAwait(false) == 0)
+                            {
+                                throw new EndOfStreamException();
+                            }
+                            serviceStream = service.GetStream();
+                        }
+                        else if (iAttempt == 3)
+                        {
+                            throw new TimeoutException(via + " did not acknowledge the preamble");
+                        }
+                    }
+                    await stream.WriteAsync(ack, 0, 1).ConfigureAwait(false);
                     await Task.WhenAny(stream.CopyToAsync(serviceStream), serviceStream.CopyToAsync(stream)).ConfigureAwait(false);
                 }
                 catch (Exception ex)
@@ -172,6 +201,20 @@ namespace IpPbxCDSSharedServiceLib.Services
                 {
                     service?.Close();
                     client.Close();
+                }
+            }
+
+            private static async Task<int> ReadSize(Stream stream, MemoryStream copy)
+            {
+                int iSize = 0;
+                for (int iShift = 0; ; iShift += 7)
+                {
+                    byte b = (await Read(stream, copy, 1).ConfigureAwait(false))[0];
+                    iSize |= (b & 0x7f) << iShift;
+                    if ((b & 0x80) == 0)
+                    {
+                        return iSize;
+                    }
                 }
             }
 
